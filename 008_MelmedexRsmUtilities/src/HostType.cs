@@ -1,0 +1,13 @@
+namespace Melmedex.Rsm.Utilities
+{
+    /// <summary>
+    /// Unknown is the default value.
+    /// </summary>
+    public enum HostType
+    {
+        Unknown,
+        Console,
+        Service,
+        WebService,
+    }
+}

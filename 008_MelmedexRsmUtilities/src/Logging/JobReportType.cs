@@ -1,0 +1,11 @@
+namespace Melmedex.Rsm.Utilities.Logging
+{
+    /// <summary>
+    /// Output format of a job report.
+    /// </summary>
+    public enum JobReportType
+    {
+        Text,
+        Html,
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+
+namespace Melmedex.Rsm.Utilities.Logging
+{
+    /// <summary>
+    /// Information combines Normal and Important. DevDebug sets bits above 0xFFFF, so All does not
+    /// include it.
+    /// </summary>
+    [Flags]
+    public enum LogMessageType
+    {
+        None =          0,
+        Normal =        1,
+        Important =     2,
+        Information =   Normal | Important,
+        Warning =       4,
+        Error =         8,
+        Exception =    16,
+
+        FileHandling = 32,
+
+        Debug =     32768,
+        DevDebug = 983040,
+
+        All_DevDebug = All | DevDebug,
+
+        All = 0xFFFF
+    }
+}

@@ -1,0 +1,94 @@
+using Melmedex.Rsm.UI.Common;
+using Melmedex.Rsm.UI.Common.ClusterConfig;
+using Melmedex.Rsm.UI.Common.JobMonitor;
+using Melmedex.Rsm.Utilities.Locale;
+using Melmedex.UI.Toolkit;
+using Melmedex.UI.Toolkit.Drawing;
+using Melmedex.Utilities;
+using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+
+namespace Melmedex.Rsm.UI.Core.JobMonitor
+{
+  internal class JobPropertiesControl : JobPropertiesView
+  {
+    #region Constructor
+
+    public JobPropertiesControl()
+    {
+      LogMessageHighlighting = DetermineMessageHighlighting();
+    }
+
+    #endregion Constructor
+
+    #region Methods
+
+    #region Virtual methods from JobPropertiesView that get overriden here
+
+    internal override void NotifySelectionChanged()
+    {
+      MonitorMainWindow.Instance.EnableOrDisableRemoveButtons();
+    }
+
+    internal override bool CanAddRow(JobViewItemTag itemTag)
+    {
+      return itemTag != null && (MonitorMainWindow.Instance.Tree.GetSelectedNodeTag() != null);
+    }
+
+    internal override DispatcherInformation GetSelectedNodeTagDispatcherInformation()
+    {
+      var nodeTag = MonitorMainWindow.Instance.Tree.GetSelectedNodeTag();
+      return nodeTag == null ? null : nodeTag.DispatcherInformation;
+    }
+
+    /// <summary>
+    /// Maps the filter list position to a state; the order must match the filter list in the main
+    /// window. Unknown indexes show all jobs.
+    /// </summary>
+    internal override JobStateFilter GetJobStateFilter()
+    {
+      switch (MonitorMainWindow.Instance.FilterIndex)
+      {
+        case 0: return JobStateFilter.None;
+        case 1: return JobStateFilter.Failed;
+        case 2: return JobStateFilter.New;
+        case 3: return JobStateFilter.Running;
+        case 4: return JobStateFilter.Queued;
+        case 5: return JobStateFilter.Finished;
+        default: return JobStateFilter.None;
+      }
+    }
+
+    internal override DispatcherStatus ViewingStatus(DispatcherInformation dispInfo)
+    { 
+      return dispInfo.Status;
+    }
+
+    #endregion Virtual methods from JobPropertiesView that get overriden here
+
+    #endregion Methods
+
+    #region Properties
+
+    /// <summary>
+    /// Stored in the shared monitor settings, so the value is kept across views and sessions rather
+    /// than per control.
+    /// </summary>
+    protected internal override bool ShowProgressPane
+    {
+        get { return SingleInstance.MonitorSettings.ShowProgressPane; }
+        set { SingleInstance.MonitorSettings.ShowProgressPane = value; }
+    }
+
+    #endregion Properties
+
+    #region Static Methods
+
+    private static bool DetermineMessageHighlighting()
+    {
+      // Highlighting is on unless the setting is present and says otherwise.
+      return AppSettingsConfiguration.RsmUiSettings.TryGet("LogView.MessageHighlighting", true);
+    }
+
+    #endregion Static Methods
+  }
+}

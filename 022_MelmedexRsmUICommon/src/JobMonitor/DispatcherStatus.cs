@@ -1,0 +1,12 @@
+namespace Melmedex.Rsm.UI.Common.JobMonitor
+{
+    /// <summary>
+    /// Known availability of the dispatcher.
+    /// </summary>
+    internal enum DispatcherStatus
+    {
+        Unavailable,
+        Available,
+        Unknown
+    }
+}

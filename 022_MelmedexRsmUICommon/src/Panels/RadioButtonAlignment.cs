@@ -1,0 +1,7 @@
+namespace Melmedex.Rsm.UI.Common.Panels
+{
+    /// <summary>
+    /// Places radio buttons above or below their content.
+    /// </summary>
+    public enum RadioButtonAlignment { Top, Bottom }
+}

@@ -1,0 +1,7 @@
+namespace Melmedex.Rsm.UI.Common
+{
+    /// <summary>
+    /// Whether a control goes above or below the others.
+    /// </summary>
+    public enum RowPosition { Top, Bottom };
+}

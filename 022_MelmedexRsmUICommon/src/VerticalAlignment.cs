@@ -1,0 +1,4 @@
+namespace Melmedex.Rsm.UI.Common
+{
+    public enum VerticalAlignment { Top, Middle, Bottom }
+}

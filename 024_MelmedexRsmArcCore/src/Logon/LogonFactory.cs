@@ -1,0 +1,30 @@
+using System;
+using Melmedex.Rsm.Utilities.Logon;
+
+namespace Melmedex.Rsm.Arc.Core.Logon
+{
+    public static class LogonFactory
+    {
+        /// <summary>
+        /// Any platform other than Unix, including MacOSX as reported by .NET Framework, gets the
+        /// Windows logon.
+        /// </summary>
+        public static GenericLogon CreateLogonForCurrentPlatform()
+        {
+            // figure out what platform we're on, then instantiate the right logon
+            switch (Environment.OSVersion.Platform)
+            {
+                case PlatformID.Unix:
+                {
+                    var logon = new LinuxLogon();
+                    return logon;
+                }
+                default:
+                {
+                    var logon = new WindowsLogon();
+                    return logon;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Melmedex.Rsm.StorageManagement
+{
+    public delegate void ThreadDoneCallback(int id);
+}

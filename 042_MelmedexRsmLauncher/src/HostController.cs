@@ -1,0 +1,106 @@
+namespace Melmedex.Rsm.Launcher
+{
+    using System;
+    using System.Globalization;
+    using System.Runtime.Remoting;
+    using System.Threading;
+    using Melmedex.Rsm.GeneralUtilities.FileSystem;
+
+    using Melmedex.Rsm.Utilities;
+    using Melmedex.Rsm.Utilities.Locale;
+
+    /// <summary>
+    /// HostControler is a marshall by reference object that
+    /// tells the Host what to do - Stop or Run on a given port.
+    /// </summary>
+    /// <remarks>
+    /// It uses an AutoResetEvent to make Run wait until Stop is called.
+    /// </remarks>
+    public class HostController : MarshalByRefObject, IHostController
+    {
+        private static readonly AutoResetEvent StopEvent;
+
+        static HostController()
+        {
+            StopEvent = new AutoResetEvent(false);
+        }
+
+        /// <summary>
+        /// Run in current thread
+        /// </summary>
+        /// <param name="portNumber">
+        /// Port launcher is running on
+        /// </param>
+        public void Run(int portNumber)
+        {
+            AppDomain.CurrentDomain.UnhandledException += ExceptionHandling.UnhandledExceptionHandler;
+
+            // just wait until a stop is requested.
+            StopEvent.WaitOne();
+            
+            RemotingServices.Disconnect(this);
+        }
+
+        /// <summary>
+        /// Create a "well known" client url for the launcher service.
+        /// We currently only support TCP at localhost on the "well known" port.
+        /// </summary>
+        /// <param name="objectUri">
+        /// The object uri. 
+        /// </param>
+        /// <param name="port">
+        /// The port.
+        /// </param>
+        /// <returns>
+        /// a valid url
+        /// </returns>
+        internal static string GetServerUrl(string objectUri, int port)
+        {
+            LogService.Log(LogLevel.Trace, "Activating {0} on port {1}", objectUri, port);
+            return string.Format(CultureInfo.InvariantCulture, "tcp://localhost:{0}/{1}", port, objectUri);
+        }
+
+        public void Stop()
+        {
+            LogService.Log(LogLevel.Info, SystemMessage.Format("Host Stopping..."));
+
+            StopEvent.Set();
+        }
+
+        public HostType Type
+        {
+            get
+            {
+                return HostType.RSMLauncher;
+            }
+        }
+
+        public string Owner
+        {
+            get
+            {
+                return IdentityHelper.CurrentIdentity;
+            }
+        }
+
+        public VersionInfo Version
+        {
+            get
+            {
+                return new VersionInfo();
+            }
+        }
+
+        public string GetLocalPathFromUNC(string uncPath)
+        {
+            try
+            {
+                return WindowsPathUtilities.GetLocalPathFromUnc(uncPath);
+            }
+            catch (Exception)
+            {
+            }
+            return null;
+        }
+    }
+}
