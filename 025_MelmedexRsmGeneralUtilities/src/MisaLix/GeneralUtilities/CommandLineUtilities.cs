@@ -7,7 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Management;
 
-namespace MisaLix.GeneralUtilities
+namespace Melmedex.Rsm.GeneralUtilities
 {
     /// <summary>
     /// Helper class to verify commandline arguments
