@@ -1,7 +1,7 @@
 using System;
 using System.Xml;
 using System.IO;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 
 namespace Melmedex.Rsm.Utilities

@@ -1,4 +1,4 @@
-using ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using System;
 using System.Diagnostics;
 

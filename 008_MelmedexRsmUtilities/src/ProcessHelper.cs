@@ -7,7 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using System.Text;
-using ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.GeneralUtilities;
 using System.Runtime.InteropServices;
 using System.Threading;

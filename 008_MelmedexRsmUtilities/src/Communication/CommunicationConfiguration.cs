@@ -1,4 +1,4 @@
-using ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 
 namespace Melmedex.Rsm.Utilities.Communication
 {

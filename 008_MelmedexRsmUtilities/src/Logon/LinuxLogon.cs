@@ -5,7 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Security;
 using System.Threading;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Credentials;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.ProcessUtils;

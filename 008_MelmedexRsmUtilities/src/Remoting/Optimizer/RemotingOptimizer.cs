@@ -1,6 +1,6 @@
 namespace Melmedex.Rsm.Utilities.Remoting.Optimizer
 {
-    using ApplicationConfiguration;
+    using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
     using System;
     using System.Collections.Generic;
     using System.Threading;
