@@ -15,5 +15,19 @@ namespace Melmedex.Rsm.Utilities
         Linux_x86_64    =      8,
         AllLinux        =      8,
         All             = 0xFFFF,
+        // Other names the callers use for the same values.
+        Windows         = Win64,
+        Windows64       = Win64,
+        PlatformWindows = Win64,
+        Linux           = Linux_x86_64,
+        Linux64         = Linux_x86_64,
+        UnixLinux       = Linux_x86_64,
+        PlatformLinux   = Linux_x86_64,
+        None            = Unknown,
+        Undefined       = Unknown,
+        Default         = Unknown,
+        Any             = All,
+        Generic         = All,
+        Cluster         = All,
     }
 }

@@ -51,7 +51,7 @@ namespace Melmedex.Rsm.Utilities
             // Dotted versions with more than one dot fail to parse and leave parsed at 0. Example:
             // "2.1" gives 2.1, but "2.1.3" gives 0.
             double.TryParse(
-                VersionInfo.DottedVersionString, out parsed);
+                ApplicationConfiguration.VersionInfo.DottedVersionString, out parsed);
 
             double result = parsed;
             if (v != null)

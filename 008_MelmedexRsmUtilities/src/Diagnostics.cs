@@ -22,7 +22,7 @@ namespace Melmedex.Rsm.Utilities
 		/// </summary>
 		/// <param name="exception"></param>
 		/// <returns></returns>
-		public static string FullExceptionTrace(Exception exception)
+		public static string FullExceptionTrace(this Exception exception)
 		{
 			// A top-level aggregate gets a "--- " header and one section per inner exception. Any
 			// other exception is printed innermost first. A null exception yields an empty string

@@ -261,7 +261,7 @@ namespace Melmedex.Rsm.GeneralUtilities
         /// <param name="path">The path.</param>
         /// <param name="searchPattern">The search pattern.</param>
         /// <returns></returns>
-        public static string[] TryDirectoryGetFiles(string path, string searchPattern)
+        public static string[] TryDirectoryGetFiles(this string path, string searchPattern)
         {
             return TryDirectoryGetFiles(path, searchPattern, SearchOption.TopDirectoryOnly);
         }
@@ -274,7 +274,7 @@ namespace Melmedex.Rsm.GeneralUtilities
         /// <param name="searchPattern">The search pattern.</param>
         /// <param name="searchOption">The search option.</param>
         /// <returns></returns>
-        public static string[] TryDirectoryGetFiles(string path,
+        public static string[] TryDirectoryGetFiles(this string path,
                                                      string searchPattern,
                                                      System.IO.SearchOption searchOption)
         {

@@ -338,7 +338,7 @@ namespace Melmedex.Rsm.GeneralUtilities.Encryption
         /// Zero-out the supplied clear text
         /// </summary>
         /// <param name="arrayToClear">The array to clear.</param>
-        public static void SecureClear(byte[] arrayToClear)
+        public static void SecureClear(this byte[] arrayToClear)
         {
             Array.Clear(arrayToClear, 0, arrayToClear.Length);
         }
