@@ -185,7 +185,7 @@ namespace Melmedex.MaterialDesigner.Wrapper
 
         public void onOutputParameterRemoved(string parameterName)
         {
-            callback.onParameterRemoved(parameterName);
+            callback.onOutputParameterRemoved(parameterName);
         }
     }
 }
