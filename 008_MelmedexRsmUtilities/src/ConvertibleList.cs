@@ -161,6 +161,31 @@ namespace Melmedex.Rsm.Utilities
             return GetQuotedStringForArgumentsWithSpecialCharacters(specialChars, quoteToUse, (s, b) => s);
         }
 
+        /// <summary>
+        /// Build a string of the items in this list separated by spaces, where any item containing
+        /// one of the special characters is quoted
+        /// </summary>
+        /// <param name="specialChars">Characters that trigger the quoting of an argument</param>
+        /// <param name="quoteToUse">String to use for quoting</param>
+        /// <param name="escape">Applied to every item; its second argument tells whether the item is
+        /// inside the quotes</param>
+        public string GetQuotedStringForArgumentsWithSpecialCharacters(char[] specialChars, string quoteToUse, Func<string, bool, string> escape)
+        {
+            var result = new StringBuilder();
+            foreach (var value in ListData)
+            {
+                if (value == null)
+                    continue;
+                if (result.Length > 0)
+                    result.Append(' ');
+                if (value.IndexOfAny(specialChars) >= 0)
+                    result.Append(quoteToUse).Append(escape(value, true)).Append(quoteToUse);
+                else
+                    result.Append(escape(value, false));
+            }
+            return result.ToString();
+        }
+
         public override string ToString()
         {
             return ToString("{0}");

@@ -311,7 +311,7 @@ namespace Melmedex.Rsm.Utilities
                 uint euid = NativeMethodsLinux.geteuid();
                 // The lookup uses the effective uid, so a setuid process reports the account it
                 // runs as, not the one that launched it; uid is only logged.
-                int retVal = NativeMethodsLinux.getpwuid_r(euid, pwd, a, 1024, ref result);
+                int retVal = NativeMethodsLinux.getpwuid_r(euid, pwd, a, 1024, out result);
                 // A zero return with a null result pointer (no entry for the uid) is not caught
                 // here.
                 if (retVal != 0)

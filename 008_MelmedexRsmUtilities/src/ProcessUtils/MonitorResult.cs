@@ -49,6 +49,10 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
         /// <summary>
         /// The operation is canceled
         /// </summary>
-        Canceled = 0x10000004
+        Canceled = 0x10000004,
+        /// <summary>
+        /// The bit shared by the states in which the operation has stopped
+        /// </summary>
+        Done = NotRunning
     }
 }
