@@ -1,4 +1,3 @@
-using Melmedex.Rsm.Utilities.Resources;
 using System.Management;
 using System.Security.Authentication;
 using Melmedex.Rsm.Utilities.Communication;

@@ -3,7 +3,6 @@ using System.Text;
 using System.IO;
 using System.Collections.Generic;
 using Melmedex.Rsm.Utilities.Locale;
-using Melmedex.Rsm.Utilities.SystemUtilities;
 
 namespace Melmedex.Rsm.Utilities.Logging
 {

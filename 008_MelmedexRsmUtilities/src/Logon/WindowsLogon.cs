@@ -9,10 +9,8 @@ using System.Security;
 using System.Threading;
 using Melmedex.Rsm.GeneralUtilities;
 using Melmedex.Rsm.Utilities.Credentials;
-using Melmedex.Rsm.Utilities.ExtensionMethods;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.ProcessUtils;
-using Melmedex.Rsm.GeneralUtilities.Logging;
 
 namespace Melmedex.Rsm.Utilities.Logon
 {

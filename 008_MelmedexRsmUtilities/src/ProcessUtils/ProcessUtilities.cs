@@ -5,10 +5,8 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Security.Permissions;
 using System.Threading;
-using Melmedex.Rsm.ExternalLibraryWrapper;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
-using Melmedex.Rsm.Utilities.CommandLineParser;
 using System.ServiceProcess;
 
 namespace Melmedex.Rsm.Utilities.ProcessUtils;

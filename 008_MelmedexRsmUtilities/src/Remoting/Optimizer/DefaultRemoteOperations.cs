@@ -1,7 +1,5 @@
 using System;
 using System.Globalization;
-using Melmedex.Rsm.Utilities.Common;
-using Melmedex.Rsm.Utilities.SystemUtilities;
 using Melmedex.Rsm.GeneralUtilities;
 
 namespace Melmedex.Rsm.Utilities.Remoting.Optimizer
