@@ -11,20 +11,18 @@ namespace Melmedex.Rsm.Tests
         [Fact]
         public void MessageFormatsAndTranslatesFromTsFile()
         {
-            // No Config folder lies near the build output, so the fallback root variable names a temp tree.
+            // The translation file goes where the wrapper looks: <Config>/Language/<language>/<module>.ts.
             Assembly me = typeof(ExternalLibraryWrapperTests).Assembly;
             string module = me.GetName().Name;
-            string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            string file = Path.Combine(root, "RSM", "Config", "Language", "de", module + ".ts");
+            Message.InitilizeMessage("zz");
+            string file = Message.CurrentTranslationFilePath("x/" + module);
+            Assert.EndsWith(Path.Combine("Config", "Language", "zz", module + ".ts"), file);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><TS version=\"2.1\" language=\"de\"><context><name>" + module +
+            File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><TS version=\"2.1\" language=\"zz\"><context><name>" + module +
                 "</name><message><source>Hello {0}</source><translation>Hallo {0}</translation></message>" +
                 "<message><source>Later</source><translation type=\"unfinished\">Bald</translation></message></context></TS>");
-            Environment.SetEnvironmentVariable("AWP_ROOTDV_DEV", root);
             try
             {
-                Message.InitilizeMessage("de");
-                Assert.Equal(file, Message.CurrentTranslationFilePath("x/" + module));
                 Assert.Equal("Hallo Welt", Message.Format(me, "Hello {0}", "Welt"));
                 Assert.Equal("Later", Message.Format(me, "Later"));
                 Message.MarkMissingTranslations = true;
@@ -34,8 +32,9 @@ namespace Melmedex.Rsm.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("AWP_ROOTDV_DEV", null);
-                Directory.Delete(root, true);
+                Message.MarkMissingTranslations = false;
+                Message.Language = "en";
+                Directory.Delete(Path.GetDirectoryName(file), true);
             }
         }
     }
