@@ -1,6 +1,7 @@
 using System;
 using SWF = System.Windows.Forms;
 using Melmedex.UI.Toolkit.Drawing;
+using Color = Melmedex.Utilities.Color;
 
 namespace Melmedex.UI.Toolkit
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SWF = System.Windows.Forms;
 using Melmedex.UI.Toolkit.Drawing;
+using Color = Melmedex.Utilities.Color;
 
 namespace Melmedex.UI.Toolkit
 {
@@ -189,13 +190,15 @@ namespace Melmedex.UI.Toolkit
         public int Value { get { return NativeBar.Value; } set { NativeBar.Value = Math.Max(NativeBar.Minimum, Math.Min(NativeBar.Maximum, value)); } }
     }
 
+    /// <summary>Shows an HTML text (as formatted plain text: the window system here has no browser engine).</summary>
     public class HtmlViewer : Control
     {
-        public HtmlViewer() : base(new SWF.WebBrowser { ScriptErrorsSuppressed = true }) { }
+        private string _html;
+        public HtmlViewer() : base(new SWF.RichTextBox { ReadOnly = true, BorderStyle = SWF.BorderStyle.None, BackColor = System.Drawing.SystemColors.Window }) { }
         public string Html
         {
-            get { return ((SWF.WebBrowser)Native).DocumentText; }
-            set { ((SWF.WebBrowser)Native).DocumentText = value ?? ""; }
+            get { return _html; }
+            set { _html = value; Native.Text = HtmlText.ToPlain(value ?? "", null); }
         }
     }
 }

@@ -61,32 +61,6 @@ namespace Melmedex.UI.Toolkit.Drawing
         public int Bottom { get { return Y + Height; } }
     }
 
-    /// <summary>An RGBA colour; components are bytes, the F accessors give them as 0..1.</summary>
-    public struct Color
-    {
-        private readonly byte _r, _g, _b, _a;
-        public Color(int red, int green, int blue) : this(red, green, blue, 255) { }
-        public Color(int red, int green, int blue, int alpha)
-        {
-            _r = Clamp(red); _g = Clamp(green); _b = Clamp(blue); _a = Clamp(alpha);
-        }
-        public Color(float red, float green, float blue, float alpha)
-            : this((int)Math.Round(red * 255), (int)Math.Round(green * 255), (int)Math.Round(blue * 255), (int)Math.Round(alpha * 255)) { }
-        private static byte Clamp(int v) { return (byte)(v < 0 ? 0 : v > 255 ? 255 : v); }
-        public int Red { get { return _r; } }
-        public int Green { get { return _g; } }
-        public int Blue { get { return _b; } }
-        public int Alpha { get { return _a; } }
-        public float RedF { get { return _r / 255f; } }
-        public float GreenF { get { return _g / 255f; } }
-        public float BlueF { get { return _b / 255f; } }
-        public float AlphaF { get { return _a / 255f; } }
-        internal SD.Color ToNative() { return SD.Color.FromArgb(_a, _r, _g, _b); }
-        internal static Color From(SD.Color c) { return new Color(c.R, c.G, c.B, c.A); }
-        public static implicit operator Melmedex.Utilities.Color(Color c) { return new Melmedex.Utilities.Color(c.Red, c.Green, c.Blue, c.Alpha); }
-        public static implicit operator Color(Melmedex.Utilities.Color c) { return new Color(c.Red, c.Green, c.Blue, c.Alpha); }
-    }
-
     [Flags]
     public enum FontStyle { Default = 0, Plain = 0, Bold = 1, Italic = 2, Underline = 4, Strikeout = 8 }
 
@@ -103,24 +77,6 @@ namespace Melmedex.UI.Toolkit.Drawing
         public string FamilyName { get { return Native.FontFamily.Name; } }
         public float PointSize { get { return Native.SizeInPoints; } }
         public FontStyle Style { get { return (FontStyle)(int)Native.Style; } }
-    }
-
-    /// <summary>A bitmap; a missing picture is a blank (transparent) placeholder.</summary>
-    public class Image
-    {
-        internal readonly SD.Image Native;
-        internal Image(SD.Image native) { Native = native; }
-        public Image(int width, int height) { Native = new SD.Bitmap(Math.Max(1, width), Math.Max(1, height)); }
-        public Size Size { get { return Size.From(Native.Size); } }
-        internal static Image Load(string path)
-        {
-            try
-            {
-                using (var stream = File.OpenRead(path))
-                    return new Image(new SD.Bitmap(SD.Image.FromStream(stream)));
-            }
-            catch (Exception) { return new Image(16, 16); }
-        }
     }
 
     public class Icon
@@ -152,16 +108,54 @@ namespace Melmedex.UI.Toolkit.Drawing
     }
 }
 
+namespace Melmedex.UI.Toolkit
+{
+    using Melmedex.UI.Toolkit.Drawing;
+
+    /// <summary>A bitmap; a missing picture is a blank (transparent) placeholder.</summary>
+    public class Image
+    {
+        internal readonly SD.Image Native;
+        internal Image(SD.Image native) { Native = native; }
+        public Image(int width, int height) { Native = new SD.Bitmap(Math.Max(1, width), Math.Max(1, height)); }
+        public Size Size { get { return Size.From(Native.Size); } }
+        internal static Image Load(string path)
+        {
+            try
+            {
+                using (var stream = File.OpenRead(path))
+                    return new Image(new SD.Bitmap(SD.Image.FromStream(stream)));
+            }
+            catch (Exception) { return new Image(16, 16); }
+        }
+    }
+
+}
+
 namespace Melmedex.Utilities
 {
-    /// <summary>Colour value used by the palette; converts to and from the toolkit's colour.</summary>
+    /// <summary>An RGBA colour; components are bytes, the F accessors give them as 0..1.</summary>
     public struct Color
     {
-        public Color(int red, int green, int blue, int alpha = 255) { Red = red; Green = green; Blue = blue; Alpha = alpha; }
-        public int Red { get; private set; }
-        public int Green { get; private set; }
-        public int Blue { get; private set; }
-        public int Alpha { get; private set; }
+        private readonly byte _r, _g, _b, _a;
+        public Color(int red, int green, int blue) : this(red, green, blue, 255) { }
+        public Color(int red, int green, int blue, int alpha)
+        {
+            _r = Clamp(red); _g = Clamp(green); _b = Clamp(blue); _a = Clamp(alpha);
+        }
+        public Color(float red, float green, float blue, float alpha)
+            : this((int)Math.Round(red * 255), (int)Math.Round(green * 255), (int)Math.Round(blue * 255), (int)Math.Round(alpha * 255)) { }
+        private static byte Clamp(int v) { return (byte)(v < 0 ? 0 : v > 255 ? 255 : v); }
+        public int Red { get { return _r; } }
+        public int Green { get { return _g; } }
+        public int Blue { get { return _b; } }
+        public int Alpha { get { return _a; } }
+        public float RedF { get { return _r / 255f; } }
+        public float GreenF { get { return _g / 255f; } }
+        public float BlueF { get { return _b / 255f; } }
+        public float AlphaF { get { return _a / 255f; } }
+        internal System.Drawing.Color ToNative() { return System.Drawing.Color.FromArgb(_a, _r, _g, _b); }
+        internal static Color From(System.Drawing.Color c) { return new Color(c.R, c.G, c.B, c.A); }
     }
 
     /// <summary>Named colours.</summary>

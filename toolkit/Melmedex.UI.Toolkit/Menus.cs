@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using SWF = System.Windows.Forms;
 using Melmedex.UI.Toolkit.Drawing;
+using Color = Melmedex.Utilities.Color;
 
 namespace Melmedex.UI.Toolkit
 {

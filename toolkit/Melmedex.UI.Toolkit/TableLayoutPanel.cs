@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SWF = System.Windows.Forms;
 using Melmedex.UI.Toolkit.Drawing;
+using Color = Melmedex.Utilities.Color;
 
 namespace Melmedex.UI.Toolkit
 {
