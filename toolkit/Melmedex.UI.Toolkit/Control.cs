@@ -20,7 +20,29 @@ namespace Melmedex.UI.Toolkit
     public enum BorderStyle
     {
         None, FixedSingle, Fixed = FixedSingle, Solid = FixedSingle, OneWayBoth = FixedSingle, DoubleLine = FixedSingle,
-        ThreeDSunken, RaisedLine = ThreeDSunken, RaisedOuter = ThreeDSunken,
+        ThreeDSunken, Fixed3D = ThreeDSunken, RaisedLine = ThreeDSunken, RaisedOuter = ThreeDSunken,
+    }
+
+    /// <summary>The modifier keys held; compares with KeyModifiers and with the modifier Keys.</summary>
+    public struct ModifierState
+    {
+        private readonly KeyModifiers _value;
+        internal ModifierState(KeyModifiers value) { _value = value; }
+        private static KeyModifiers FromKeys(Keys k)
+        {
+            var m = KeyModifiers.None;
+            if (((int)k & 0x10000) != 0) m |= KeyModifiers.Shift;
+            if (((int)k & 0x20000) != 0) m |= KeyModifiers.Control;
+            if (((int)k & 0x40000) != 0) m |= KeyModifiers.Alt;
+            return m;
+        }
+        public static implicit operator KeyModifiers(ModifierState s) { return s._value; }
+        public static bool operator ==(ModifierState a, KeyModifiers b) { return a._value == b; }
+        public static bool operator !=(ModifierState a, KeyModifiers b) { return a._value != b; }
+        public static bool operator ==(ModifierState a, Keys b) { return a._value == FromKeys(b); }
+        public static bool operator !=(ModifierState a, Keys b) { return a._value != FromKeys(b); }
+        public override bool Equals(object obj) { return obj is ModifierState && ((ModifierState)obj)._value == _value; }
+        public override int GetHashCode() { return (int)_value; }
     }
 
     public class MouseEventArgs : EventArgs
@@ -39,6 +61,19 @@ namespace Melmedex.UI.Toolkit
             return MouseButton.None;
         }
         public MouseButton Button { get; private set; }
+        /// <summary>The modifier keys held.</summary>
+        public ModifierState Modifiers
+        {
+            get
+            {
+                var k = SWF.Control.ModifierKeys;
+                var m = KeyModifiers.None;
+                if ((k & SWF.Keys.Shift) != 0) m |= KeyModifiers.Shift;
+                if ((k & SWF.Keys.Control) != 0) m |= KeyModifiers.Control;
+                if ((k & SWF.Keys.Alt) != 0) m |= KeyModifiers.Alt;
+                return new ModifierState(m);
+            }
+        }
         /// <summary>Position in the control.</summary>
         public Point Location { get; private set; }
         /// <summary>Position on the screen.</summary>
@@ -50,7 +85,7 @@ namespace Melmedex.UI.Toolkit
         internal readonly SWF.KeyEventArgs Native;
         internal KeyEventArgs(SWF.KeyEventArgs native) { Native = native; }
         public Keys KeyCode { get { return (Keys)(int)Native.KeyCode; } }
-        public KeyModifiers Modifiers
+        public ModifierState Modifiers
         {
             get
             {
@@ -58,7 +93,7 @@ namespace Melmedex.UI.Toolkit
                 if (Native.Shift) m |= KeyModifiers.Shift;
                 if (Native.Control) m |= KeyModifiers.Control;
                 if (Native.Alt) m |= KeyModifiers.Alt;
-                return m;
+                return new ModifierState(m);
             }
         }
         public bool SuppressKeyPress { get { return Native.SuppressKeyPress; } set { Native.SuppressKeyPress = value; } }
@@ -86,6 +121,8 @@ namespace Melmedex.UI.Toolkit
             Native.SizeChanged += (s, e) => { var h = SizeChanged; if (h != null) h(this, new SizeChangedEventArgs()); };
             Native.LocationChanged += (s, e) => { var h = LocationChanged; if (h != null) h(this, new LocationChangedEventArgs()); };
             Native.EnabledChanged += (s, e) => ProcessEnabledChanged();
+            Native.GotFocus += (s, e) => { var h = GotFocus; if (h != null) h(this, EventArgs.Empty); };
+            Native.LostFocus += (s, e) => { var h = LostFocus; if (h != null) h(this, EventArgs.Empty); };
         }
 
         /// <summary>An empty control, a plain area.</summary>
@@ -96,6 +133,8 @@ namespace Melmedex.UI.Toolkit
         public event EventHandler<KeyEventArgs> KeyDown;
         public event EventHandler<SizeChangedEventArgs> SizeChanged;
         public event EventHandler<LocationChangedEventArgs> LocationChanged;
+        public event EventDelegate GotFocus;
+        public event EventDelegate LostFocus;
 
         protected virtual void OnMouseDown(MouseEventArgs e) { var h = MouseDown; if (h != null) h(this, e); }
         protected virtual void OnMouseUp(MouseEventArgs e) { var h = MouseUp; if (h != null) h(this, e); }
@@ -142,6 +181,11 @@ namespace Melmedex.UI.Toolkit
         public int Width { get { return Native.Width; } set { Native.Width = value; } }
         public int Height { get { return Native.Height; } set { Native.Height = value; } }
         public virtual Point Location { get { return Point.From(Native.Location); } set { Native.Location = value.ToNative(); } }
+        /// <summary>Position and size in the parent.</summary>
+        public Rectangle Bounds { get { var b = Native.Bounds; return new Rectangle(b.X, b.Y, b.Width, b.Height); } }
+        /// <summary>The size the control would like to have.</summary>
+        public Size PreferredSize { get { return Size.From(Native.PreferredSize); } }
+        public bool Focused { get { return Native.Focused || Native.ContainsFocus; } }
         public IntPtr Handle { get { return Native.Handle; } }
         public bool InvokeRequired { get { return Native.IsHandleCreated && Native.InvokeRequired; } }
         public bool HasFocus { get { return Native.Focused; } }
@@ -175,6 +219,12 @@ namespace Melmedex.UI.Toolkit
         {
             if (Native.IsHandleCreated) Native.BeginInvoke(action);
             else action();
+        }
+
+        public void BeginInvoke(Delegate method, params object[] args)
+        {
+            if (Native.IsHandleCreated) Native.BeginInvoke(method, args);
+            else method.DynamicInvoke(args);
         }
 
         public void Invoke(Action action)

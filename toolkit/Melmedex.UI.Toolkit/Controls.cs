@@ -68,8 +68,17 @@ namespace Melmedex.UI.Toolkit
         }
     }
 
-    public class TextBoxTextChangedEventArgs : EventArgs { }
-    public class TextBoxTextFinalizedEventArgs : EventArgs { }
+    public class TextBoxTextChangedEventArgs : EventArgs
+    {
+        internal TextBoxTextChangedEventArgs(string text) { Text = text; }
+        public string Text { get; private set; }
+    }
+
+    public class TextBoxTextFinalizedEventArgs : EventArgs
+    {
+        internal TextBoxTextFinalizedEventArgs(string text) { Text = text; }
+        public string Text { get; private set; }
+    }
 
     public class TextBox : Control
     {
@@ -80,12 +89,12 @@ namespace Melmedex.UI.Toolkit
         {
             NativeTextBox = (SWF.TextBox)Native;
             Text = text;
-            NativeTextBox.TextChanged += (s, e) => { var h = TextChanged; if (h != null) h(this, new TextBoxTextChangedEventArgs()); };
+            NativeTextBox.TextChanged += (s, e) => { var h = TextChanged; if (h != null) h(this, new TextBoxTextChangedEventArgs(NativeTextBox.Text)); };
             NativeTextBox.Leave += (s, e) => RaiseFinalized();
             NativeTextBox.KeyDown += (s, e) => { if (e.KeyCode == SWF.Keys.Enter) RaiseFinalized(); };
         }
 
-        private void RaiseFinalized() { var h = TextFinalized; if (h != null) h(this, new TextBoxTextFinalizedEventArgs()); }
+        private void RaiseFinalized() { var h = TextFinalized; if (h != null) h(this, new TextBoxTextFinalizedEventArgs(NativeTextBox.Text)); }
 
         public event EventHandler<TextBoxTextChangedEventArgs> TextChanged;
         /// <summary>Raised when editing ends (Enter or leaving the box).</summary>
@@ -123,6 +132,7 @@ namespace Melmedex.UI.Toolkit
         }
         public event EventDelegate CheckStateChanged;
         public bool Checked { get { return NativeCheckBox.Checked; } set { NativeCheckBox.Checked = value; } }
+        public bool IsChecked { get { return NativeCheckBox.Checked; } set { NativeCheckBox.Checked = value; } }
         public CheckState CheckState
         {
             get { return (CheckState)(int)NativeCheckBox.CheckState; }
@@ -141,9 +151,15 @@ namespace Melmedex.UI.Toolkit
         }
         public event EventDelegate Toggled;
         public bool Checked { get { return NativeRadio.Checked; } set { NativeRadio.Checked = value; } }
+        public bool IsChecked { get { return NativeRadio.Checked; } set { NativeRadio.Checked = value; } }
     }
 
-    public class ComboBoxSelectionChangedEventArgs : EventArgs { }
+    public class ComboBoxSelectionChangedEventArgs : EventArgs
+    {
+        internal ComboBoxSelectionChangedEventArgs(int index) { Index = index; }
+        /// <summary>The index of the item now selected (-1 for none).</summary>
+        public int Index { get; private set; }
+    }
 
     public class ComboBox : Control
     {
@@ -151,9 +167,23 @@ namespace Melmedex.UI.Toolkit
         public ComboBox() : base(new SWF.ComboBox { DropDownStyle = SWF.ComboBoxStyle.DropDownList })
         {
             NativeCombo = (SWF.ComboBox)Native;
-            NativeCombo.SelectedIndexChanged += (s, e) => { var h = SelectionChanged; if (h != null) h(this, new ComboBoxSelectionChangedEventArgs()); };
+            NativeCombo.SelectedIndexChanged += (s, e) => { var h = SelectionChanged; if (h != null) h(this, new ComboBoxSelectionChangedEventArgs(NativeCombo.SelectedIndex)); };
+            NativeCombo.Leave += (s, e) => RaiseEditFinalized();
+            NativeCombo.KeyDown += (s, e) => { if (e.KeyCode == SWF.Keys.Enter) RaiseEditFinalized(); };
         }
         public event EventHandler<ComboBoxSelectionChangedEventArgs> SelectionChanged;
+        /// <summary>Raised when editing of the text ends (Enter or leaving), for an editable box.</summary>
+        public event EventHandler<TextBoxTextFinalizedEventArgs> EditTextFinalized;
+        private void RaiseEditFinalized()
+        {
+            if (!IsTextEditable) return;
+            var h = EditTextFinalized; if (h != null) h(this, new TextBoxTextFinalizedEventArgs(NativeCombo.Text));
+        }
+        public void AddItem(string text) { NativeCombo.Items.Add(text ?? ""); }
+        public void Clear() { NativeCombo.Items.Clear(); }
+        public int Count { get { return NativeCombo.Items.Count; } }
+        /// <summary>The text of the selected item (or the edited text).</summary>
+        public string SelectedText { get { return NativeCombo.SelectedItem as string ?? NativeCombo.Text; } }
 
         public bool IsTextEditable
         {

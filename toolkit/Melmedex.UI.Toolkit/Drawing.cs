@@ -59,6 +59,7 @@ namespace Melmedex.UI.Toolkit.Drawing
         public int Top { get { return Y; } }
         public int Right { get { return X + Width; } }
         public int Bottom { get { return Y + Height; } }
+        public Point CenterPoint { get { return new Point(X + Width / 2, Y + Height / 2); } }
     }
 
     [Flags]
@@ -86,6 +87,16 @@ namespace Melmedex.UI.Toolkit.Drawing
         {
             var bmp = image != null ? new SD.Bitmap(image.Native) : new SD.Bitmap(16, 16);
             Native = SD.Icon.FromHandle(bmp.GetHicon());
+        }
+    }
+
+    public static class TextExtensions
+    {
+        /// <summary>The whole-pixel size of the text in the font.</summary>
+        public static Size TextSize(this string text, Font font)
+        {
+            var s = Graphics.MeasureStringWithNonspecificGraphics(text, font);
+            return new Size((int)Math.Ceiling(s.Width), (int)Math.Ceiling(s.Height));
         }
     }
 
@@ -135,7 +146,7 @@ namespace Melmedex.UI.Toolkit
 namespace Melmedex.Utilities
 {
     /// <summary>An RGBA colour; components are bytes, the F accessors give them as 0..1.</summary>
-    public struct Color
+    public class Color
     {
         private readonly byte _r, _g, _b, _a;
         public Color(int red, int green, int blue) : this(red, green, blue, 255) { }

@@ -11,7 +11,8 @@ namespace Melmedex.UI.Toolkit
     public enum GridViewAutoSizeMode { None, ColumnHeader, AllCells, DisplayedCells, Fill, FillDisplayed, FillToDisplayedCells }
     public enum GridViewHeaderStyle { Standard, Flat, Invisible }
     public enum GridViewHeaderCellClickBehavior { None, Select, Sort }
-    public enum CellSelectionStatus { None = 0 }
+    /// <summary>Selection marks of a row: None means not selected.</summary>
+    public static class CellSelectionStatus { public const int None = 0; }
 
     public class GridViewCellEditEventArgs : EventArgs
     {
@@ -34,10 +35,12 @@ namespace Melmedex.UI.Toolkit
 
     public class GridViewColumnHeaderCellClickEventArgs : EventArgs
     {
-        internal GridViewColumnHeaderCellClickEventArgs(int index, MouseButton button) { Index = index; Button = button; }
+        internal GridViewColumnHeaderCellClickEventArgs(GridViewColumn column, MouseEventArgs mouse) { Index = column.Index; MouseEventArgs = mouse; AssociatedColumns = new[] { column }; }
         /// <summary>The column whose header was clicked.</summary>
         public int Index { get; private set; }
-        public MouseButton Button { get; private set; }
+        public MouseEventArgs MouseEventArgs { get; private set; }
+        /// <summary>The columns under the clicked header.</summary>
+        public GridViewColumn[] AssociatedColumns { get; private set; }
     }
 
     public class ScrollableControlScrolledEventArgs : EventArgs
@@ -60,6 +63,8 @@ namespace Melmedex.UI.Toolkit
         }
 
         internal SWF.DataGridView Grid { get { return Native.DataGridView; } }
+        /// <summary>The grid view the cell is in (null before it is placed).</summary>
+        public GridView ParentGridView { get { return Grid != null ? Grid.Tag as GridView : null; } }
 
         public object Tag { get; set; }
         public bool ReadOnly { get { return Native.ReadOnly; } set { Native.ReadOnly = value; } }
@@ -103,10 +108,13 @@ namespace Melmedex.UI.Toolkit
         }
 
         /// <summary>Selects the cell (alone).</summary>
-        public void Select()
+        public void Select() { Select(true); }
+
+        /// <summary>Selects the cell; clearOthers replaces the selection, otherwise the cell is added to it.</summary>
+        public void Select(bool clearOthers)
         {
             if (Grid == null || Native.RowIndex < 0) return;
-            Grid.ClearSelection();
+            if (clearOthers) Grid.ClearSelection();
             Native.Selected = true;
         }
 
@@ -128,6 +136,8 @@ namespace Melmedex.UI.Toolkit
         public GridViewTextCell() : this("") { }
         public GridViewTextCell(string text) : base(new SWF.DataGridViewTextBoxCell()) { Text = text; }
         public string Text { get { return Convert.ToString(Native.Value); } set { Native.Value = value; } }
+        /// <summary>An image shown before the text.</summary>
+        public Image Image { get; set; }
     }
 
     public class GridViewCheckBoxCell : GridViewCell
@@ -153,6 +163,7 @@ namespace Melmedex.UI.Toolkit
         public string Text { get { return _text; } set { _text = value; Invalidate(); } }
         public Image Image { get { return _image; } set { _image = value; Invalidate(); } }
         public string ToolTipText { get; set; }
+        public Font Font { get; set; }
         public bool Visible { get { return _visible; } set { _visible = value; Invalidate(); } }
         public bool Enabled { get { return _enabled; } set { _enabled = value; Invalidate(); } }
         /// <summary>Drawn flat, like a label.</summary>
@@ -478,7 +489,7 @@ namespace Melmedex.UI.Toolkit
                 var h = CellMouseClick;
                 if (h != null) h(this, new GridViewCellMouseClickEventArgs(Cells[e.RowIndex, e.ColumnIndex], CellMouse(e)));
             };
-            Grid.ColumnHeaderMouseClick += (s, e) => OnColumnHeaderCellClick(new GridViewColumnHeaderCellClickEventArgs(e.ColumnIndex, MouseEventArgs.ToButton(e.Button)));
+            Grid.ColumnHeaderMouseClick += (s, e) => OnColumnHeaderCellClick(new GridViewColumnHeaderCellClickEventArgs(Columns[e.ColumnIndex], CellMouse(e)));
             Grid.CellParsing += Grid_CellParsing;
             Grid.Scroll += (s, e) =>
             {
@@ -491,7 +502,7 @@ namespace Melmedex.UI.Toolkit
 
         private MouseEventArgs CellMouse(SWF.DataGridViewCellMouseEventArgs e)
         {
-            var r = Grid.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, false);
+            var r = e.RowIndex >= 0 ? Grid.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, false) : Grid.GetCellDisplayRectangle(e.ColumnIndex, -1, false);
             var local = new Point(r.X + e.X, r.Y + e.Y);
             return new MouseEventArgs(MouseEventArgs.ToButton(e.Button), local, MapToGlobal(local));
         }
@@ -556,6 +567,18 @@ namespace Melmedex.UI.Toolkit
         }
 
         public bool MultiSelect { get { return Grid.MultiSelect; } set { Grid.MultiSelect = value; } }
+        /// <summary>What a click on a column header does (None: only the click event).</summary>
+        public GridViewHeaderCellClickBehavior ColumnHeaderCellClickBehavior { get; set; }
+        /// <summary>Colour of the lines between cells.</summary>
+        public Color CellBorderColor { get { return Color.From(Grid.GridColor); } set { Grid.GridColor = value.ToNative(); } }
+        /// <summary>Default background of the cells.</summary>
+        public Color CellBackColor
+        {
+            get { return Color.From(Grid.DefaultCellStyle.BackColor); }
+            set { Grid.DefaultCellStyle.BackColor = value.ToNative(); Grid.BackgroundColor = value.ToNative(); }
+        }
+        /// <summary>Arrow keys move between cells while a cell is edited.</summary>
+        public bool NavigateOnEditing { get; set; }
         /// <summary>Text is not wrapped while a cell is edited.</summary>
         public bool NoWrapOnEditing { get; set; }
         public bool RowHeadersVisible { get { return Grid.RowHeadersVisible; } set { Grid.RowHeadersVisible = value; } }

@@ -68,6 +68,8 @@ namespace Melmedex.UI.Toolkit
         public bool IsCheckable { get; set; }
         public bool IsChecked { get { return NativeMenuItem.Checked; } set { NativeMenuItem.Checked = value; } }
         /// <summary>Sets the key combination that chooses the item.</summary>
+        public void SetShortcut(Keys key) { SetShortcut(KeyModifiers.None, key); }
+
         public void SetShortcut(KeyModifiers modifiers, Keys key)
         {
             var k = (SWF.Keys)(int)key;
@@ -152,7 +154,7 @@ namespace Melmedex.UI.Toolkit
         public ToolBarComboBox() : base(new SWF.ToolStripComboBox { DropDownStyle = SWF.ComboBoxStyle.DropDownList })
         {
             NativeCombo = (SWF.ToolStripComboBox)NativeItem;
-            NativeCombo.SelectedIndexChanged += (s, e) => { var h = SelectionChanged; if (h != null) h(this, new ComboBoxSelectionChangedEventArgs()); };
+            NativeCombo.SelectedIndexChanged += (s, e) => { var h = SelectionChanged; if (h != null) h(this, new ComboBoxSelectionChangedEventArgs(NativeCombo.SelectedIndex)); };
         }
         public event EventHandler<ComboBoxSelectionChangedEventArgs> SelectionChanged;
         public void AddItem(string text) { NativeCombo.Items.Add(text); }
@@ -181,6 +183,7 @@ namespace Melmedex.UI.Toolkit
         internal readonly SWF.StatusStrip Strip = new SWF.StatusStrip();
         internal StatusBar() { Items = new MenuElementCollection(Strip.Items); }
         public MenuElementCollection Items { get; private set; }
+        public void Refresh() { Strip.Refresh(); }
         public bool ShowGrip { get { return Strip.SizingGrip; } set { Strip.SizingGrip = value; } }
     }
 

@@ -84,6 +84,11 @@ namespace Melmedex.UI.Toolkit
             get { return NativeList.SelectionMode == SWF.SelectionMode.MultiExtended; }
             set { NativeList.SelectionMode = value ? SWF.SelectionMode.MultiExtended : SWF.SelectionMode.One; }
         }
+        public BorderStyle BorderStyle
+        {
+            get { return NativeList.BorderStyle == SWF.BorderStyle.None ? BorderStyle.None : NativeList.BorderStyle == SWF.BorderStyle.Fixed3D ? BorderStyle.ThreeDSunken : BorderStyle.FixedSingle; }
+            set { NativeList.BorderStyle = value == BorderStyle.None ? SWF.BorderStyle.None : value == BorderStyle.ThreeDSunken ? SWF.BorderStyle.Fixed3D : SWF.BorderStyle.FixedSingle; }
+        }
         /// <summary>A dotted frame marks the focused item.</summary>
         public bool DrawFocusBorderOnFocusedItem { get; set; }
         public IList<int> SelectedIndices { get { return NativeList.SelectedIndices.Cast<int>().ToList(); } }
@@ -106,8 +111,10 @@ namespace Melmedex.UI.Toolkit
 
     public class CheckedListBoxItemCheckedEventArgs : EventArgs
     {
-        internal CheckedListBoxItemCheckedEventArgs(int index) { Index = index; }
+        internal CheckedListBoxItemCheckedEventArgs(int index, CheckState currentValue) { Index = index; CurrentValue = currentValue; }
         public int Index { get; private set; }
+        /// <summary>The item's check state now.</summary>
+        public CheckState CurrentValue { get; private set; }
     }
 
     public class CheckedListBox : ListBox
@@ -120,7 +127,7 @@ namespace Melmedex.UI.Toolkit
             NativeChecked.ItemCheck += (s, e) =>
             {
                 int index = e.Index;
-                NativeChecked.BeginInvokeIfCreated(() => { var h = ItemChecked; if (h != null) h(this, new CheckedListBoxItemCheckedEventArgs(index)); });
+                NativeChecked.BeginInvokeIfCreated(() => { var h = ItemChecked; if (h != null) h(this, new CheckedListBoxItemCheckedEventArgs(index, GetItemCheckedState(index))); });
             };
         }
         public event EventHandler<CheckedListBoxItemCheckedEventArgs> ItemChecked;
@@ -144,6 +151,7 @@ namespace Melmedex.UI.Toolkit
         internal VSplitContainer(SWF.Orientation orientation) : base(new SWF.SplitContainer { Orientation = orientation })
         {
             Split = (SWF.SplitContainer)Native;
+            Split.HandleCreated += (s, e) => ApplySplit();
         }
         /// <summary>Puts the control in the first pane; resizable says whether the pane grows with the container.</summary>
         public void SetPanel1(Control control, bool resizable) { SetPanel(Split.Panel1, control); if (!resizable) Split.FixedPanel = SWF.FixedPanel.None; }
@@ -155,21 +163,28 @@ namespace Melmedex.UI.Toolkit
             control.Native.Dock = SWF.DockStyle.Fill;
             panel.Controls.Add(control.Native);
         }
+        public bool Panel1Collapsed { get { return Split.Panel1Collapsed; } set { Split.Panel1Collapsed = value; } }
         public bool Panel2Collapsed { get { return Split.Panel2Collapsed; } set { Split.Panel2Collapsed = value; } }
-        /// <summary>The splitter position as a percentage of the container.</summary>
-        public int SplitPercent
+        private float _splitFraction = 0.5f;
+        /// <summary>The first pane's share of the container, from 0 to 1.</summary>
+        public float SplitPercent
         {
             get
             {
                 int total = Split.Orientation == SWF.Orientation.Vertical ? Split.Width : Split.Height;
-                return total <= 0 ? 50 : (int)Math.Round(100.0 * Split.SplitterDistance / total);
+                return total <= 0 ? _splitFraction : (float)Split.SplitterDistance / total;
             }
             set
             {
-                int total = Split.Orientation == SWF.Orientation.Vertical ? Split.Width : Split.Height;
-                int d = total * Math.Max(0, Math.Min(100, value)) / 100;
-                try { if (d > 0) Split.SplitterDistance = d; } catch (InvalidOperationException) { }
+                _splitFraction = Math.Max(0f, Math.Min(1f, value));
+                ApplySplit();
             }
+        }
+        private void ApplySplit()
+        {
+            int total = Split.Orientation == SWF.Orientation.Vertical ? Split.Width : Split.Height;
+            int d = (int)(total * _splitFraction);
+            try { if (d > Split.Panel1MinSize && d < total - Split.Panel2MinSize) Split.SplitterDistance = d; } catch (InvalidOperationException) { }
         }
     }
 

@@ -14,7 +14,11 @@ namespace Melmedex.UI.Toolkit
     }
 
     public class TreeViewSelectionChangedEventArgs : EventArgs { }
-    public class TreeViewContextMenuEventArgs : EventArgs { }
+    public class TreeViewContextMenuEventArgs : EventArgs
+    {
+        internal TreeViewContextMenuEventArgs(Point globalLocation) { GlobalLocation = globalLocation; }
+        public Point GlobalLocation { get; private set; }
+    }
 
     public class TreeNodeCollection : IEnumerable<TreeNode>
     {
@@ -95,8 +99,9 @@ namespace Melmedex.UI.Toolkit
                 if (e.Button == SWF.MouseButtons.Right && ContextMenuEventsEnabled && ContextMenu != null)
                 {
                     var h = BeforeShowContextMenu;
-                    if (h != null) h(this, new TreeViewContextMenuEventArgs());
-                    ContextMenu.Show(Point.From(Tree.PointToScreen(e.Location)));
+                    var at = Point.From(Tree.PointToScreen(e.Location));
+                    if (h != null) h(this, new TreeViewContextMenuEventArgs(at));
+                    ContextMenu.Show(at);
                 }
             };
         }
@@ -111,6 +116,8 @@ namespace Melmedex.UI.Toolkit
         public event EventHandler<TreeViewContextMenuEventArgs> BeforeShowContextMenu;
 
         public ContextMenu ContextMenu { get; set; }
+        /// <summary>Whether more than one node can be selected (this tree keeps one).</summary>
+        public bool IsMultiSelectable { get; set; }
         public bool ContextMenuEventsEnabled { get; set; }
         /// <summary>Whether a double click expands or collapses a node.</summary>
         public bool ExpandNodeOnDoubleClickEnabled { get; set; } = true;
