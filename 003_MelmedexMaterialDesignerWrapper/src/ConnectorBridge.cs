@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Melmedex.MaterialDesigner.Connector;
+using Melmedex.Rsm.Utilities;
 using Melmedex.Utilities;
 using SpaceClaim;
 using SpaceClaim.Api.V17;
