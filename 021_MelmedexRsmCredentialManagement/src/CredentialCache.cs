@@ -246,7 +246,7 @@ namespace Melmedex.Rsm.CredentialManagement
                 {
                     return false;
                 }
-                return Utilities.Credentials.Utilities.TryGetPasswordAndUsernameFromPasswordEntry(match, ref accountName, ref password);
+                return Utilities.Credentials.Utilities.TryGetPasswordAndUsernameFromPasswordEntry(match, out accountName, out password);
             }
 
 
