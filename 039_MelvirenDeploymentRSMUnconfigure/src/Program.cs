@@ -8,6 +8,7 @@ using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Utilities.ProcessUtils;
 using Message = Melmedex.Rsm.Utilities.Locale.Message;
 using SystemMessage = Melmedex.Rsm.Utilities.Locale.SystemMessage;
+using DataReceivedEventArgs = System.Diagnostics.DataReceivedEventArgs;
 
 namespace Melviren.Deployment.RSMUnconfigure
 {
