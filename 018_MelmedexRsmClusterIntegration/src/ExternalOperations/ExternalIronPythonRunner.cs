@@ -99,7 +99,7 @@ namespace Melmedex.Rsm.ClusterIntegration.ExternalOperations
         public IExternalOperationWaitHandle Run(IJobHandle jobHandle, IExternalOperationData operationData, string workingDirectory, IDictionary<string, string> variables, ITopLevelCommandCallbacks callbacks)
         {
             // Create an informational thread
-            IronPythonMonitoringCallback ipyInfo = new IronPythonMonitoringCallback(leaveStreamOpen: true);
+            IronPythonMonitoringCallback ipyInfo = new IronPythonMonitoringCallback(filterOutputVariableDefinitionsFromOutput: true);
             // The script runs on its own thread so that the wait handle can poll for cancellation
             // and abort it.
             Thread pythonThread = new Thread(() => RunningSingleShotThread(jobHandle, operationData, workingDirectory, variables, callbacks, ipyInfo))

@@ -163,8 +163,8 @@ internal ITopLevelCommandResults Run(IJobHandle jobHandle, string workingDirecto
 	IDictionary<string, VariableValue> initialVariablesForPreAndPostOperations = new VariableDictionary(additionalVariables);
 
 	// Add the global input variables
-	initialVariablesForPrimaryOperations.AddDictionaryToDictionary(_topLevelCommand.PrimaryOperationGlobalInputVariables);
-	initialVariablesForPreAndPostOperations.AddDictionaryToDictionary(_topLevelCommand.PreAndPostOperationGlobalInputVariables);
+	VariableUtilities.AddDictionaryToDictionary(initialVariablesForPrimaryOperations, _topLevelCommand.PrimaryOperationGlobalInputVariables);
+	VariableUtilities.AddDictionaryToDictionary(initialVariablesForPreAndPostOperations, _topLevelCommand.PreAndPostOperationGlobalInputVariables);
 
 	// Run the pre run commands
 	TransformationChainData preAndPostOperationTransformationChain = _topLevelCommand.TransformationData.PreAndPostTransformationChain;

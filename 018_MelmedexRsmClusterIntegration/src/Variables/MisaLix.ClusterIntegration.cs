@@ -608,6 +608,13 @@ namespace Melmedex.Rsm.ClusterIntegration.TopLevel
         bool RanToSuccessfulCompletion { get; }
     }
 
+    /// <summary>
+    /// Receives the output of the commands a top level command runs, and its messages.
+    /// </summary>
+    public interface ITopLevelCommandCallbacks : ProcessSupport.IProcessCallbacks, Interfaces.IDisplayOutput
+    {
+    }
+
     public interface ITopLevelCommandErrorNotificationCallbacks
     {
         void ExternalOperationFailed(ExternalOperations.IExternalOperationData operationData, ExternalOperations.IExternalOperationResults operationResults);
