@@ -14,6 +14,13 @@ namespace Melmedex.Rsm.Utilities
         WARN,
         ERROR,
         FATAL,
-        PERFORMANCE
+        PERFORMANCE,
+
+        // Mixed-case names used by callers; each is the same level as its upper-case name.
+        Trace = DEBUG,
+        Debug = DEBUG,
+        Info = INFO,
+        Warning = WARN,
+        Error = ERROR
     }
 }

@@ -10,7 +10,6 @@ using System.Runtime.Remoting.Lifetime;
 using System.Security;
 using System.Threading;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.CommunicationChannels;
 using Melmedex.Rsm.Utilities.Logging;
 using Melmedex.Rsm.Utilities.Logon;
 using Melmedex.Rsm.Utilities.ProcessUtils;
@@ -755,7 +754,7 @@ namespace Melmedex.Rsm.UPUtilities
             string domain;
             string username;
             IdentityHelper.SplitIdentity(logonIdentity, out domain, out username);
-            _hToken = _logon.LogonUser(username, domain, Password, _logonType, LogonProvider.Default);
+            _hToken = _logon.LogonUser(username, domain, Password, _logonType, LogonProvider.Default, false);
 
             // VerifyCredentials stops here, so the token is cached but the profile is not loaded
             // and the post-logon tasks are not run.

@@ -19,6 +19,13 @@ namespace Melmedex.Rsm.Utilities.Logging
 
         FileHandling = 32,
 
+        Info =         64,
+        Verbose =     128,
+        StackTrace =  256,
+        // Kept in the caller's message list only, never sent to the service log.
+        Special =     512,
+        OperationError = 1024 | Error,
+
         Debug =     32768,
         DevDebug = 983040,
 

@@ -33,8 +33,18 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
         /// <summary>The output consumed by the last Expect, up to and including its match.</summary>
         private string _lastExpectOutput = string.Empty;
 
+        /// <summary>Everything received, kept per stream for GetLinesFromCache.</summary>
+        private readonly StringBuilder _stdoutCache = new StringBuilder();
+        private readonly StringBuilder _stderrCache = new StringBuilder();
+
         private IProcess _process;
         private bool _disposed;
+
+        public enum OutputSource
+        {
+            Stdout,
+            Stderr
+        }
 
         private CommandExpectProcess(IProcess process)
         {
@@ -167,6 +177,19 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
         }
 
         /// <summary>
+        /// Gets every line the process has written to the given stream so far.
+        /// </summary>
+        public IEnumerable<string> GetLinesFromCache(OutputSource source)
+        {
+            string output;
+            lock (_outputLock)
+            {
+                output = (source == OutputSource.Stderr ? _stderrCache : _stdoutCache).ToString();
+            }
+            return output.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0).ToList();
+        }
+
+        /// <summary>
         /// Writes the line to the process input, followed by a line feed.
         /// </summary>
         public void SendLine(string line)
@@ -191,6 +214,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             lock (_outputLock)
             {
                 _unmatched.Append(e.Data);
+                (e.Source == ProcessUtils.OutputSource.StdErr ? _stderrCache : _stdoutCache).Append(e.Data);
                 Monitor.PulseAll(_outputLock);
             }
         }

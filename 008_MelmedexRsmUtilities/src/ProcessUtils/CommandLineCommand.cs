@@ -84,6 +84,18 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
         }
 
         /// <summary>
+        /// Releases the runner that watched the process; the output lines gathered stay readable.
+        /// </summary>
+        public void EndAsyncCommand()
+        {
+            if (_runner != null)
+            {
+                _runner.Dispose();
+                _runner = null;
+            }
+        }
+
+        /// <summary>
         /// True once the process has ended and the runner watching it has finished.
         /// </summary>
         public override bool IsCommandDone()

@@ -38,5 +38,9 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
         /// A session created by unlocking a locked screen.
         /// </summary>
         Unlock = 0x00000007,
+        /// <summary>
+        /// Like Network, but the credentials are kept so the logon session can reach network resources.
+        /// </summary>
+        NetworkClear = 0x00000008,
     }
 }
