@@ -10,6 +10,7 @@ using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Utilities.Locale;
 using IWshRuntimeLibrary;
 using File = System.IO.File;
+using DataReceivedEventArgs = System.Diagnostics.DataReceivedEventArgs;
 
 namespace Melviren.Deployment.RSMConfigure
 {
