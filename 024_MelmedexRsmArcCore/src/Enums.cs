@@ -116,4 +116,53 @@ namespace Melmedex.Rsm.Arc.Core
 		Normal = 2,
 		Incomplete = 4
 	}
+
+	// Request/reply intent pairs the arc tools send, named as the tools name them.
+	public enum MessageClassification : byte
+	{
+		START_KILL_PROCESS = MessageIntent.CancelJobToMaster,
+		STOP_KILL_PROCESS = MessageIntent.CanceledJobFromMaster,
+		START_SECURE_LAUNCH_PROCESS = MessageIntent.LaunchSecondaryProcessToMaster,
+		STOP_SECURE_LAUNCH_PROCESS = MessageIntent.LaunchSecondaryProcessFromMaster,
+		START_GET_NODELOAD = MessageIntent.GetNodeLoadInformationToMaster,
+		STOP_GET_NODELOAD = MessageIntent.GetNodeLoadInformationFromMaster,
+		START_GET_QUEUES = MessageIntent.GetQueuesToMaster,
+		STOP_GET_QUEUES = MessageIntent.GetQueuesFromMaster
+	}
+
+	public enum CommandTargets : byte
+	{
+		Job = MessageIntent.StatusJobToMaster,
+		DataStore = MessageIntent.GetAllJobsStatusToMaster
+	}
+
+	public enum JobCommands : byte
+	{
+		JobStatus = MessageIntent.StatusedJobFromMaster
+	}
+
+	public enum DataCommands : byte
+	{
+		JobStatus = MessageIntent.GetAllJobsStatusFromMaster
+	}
+
+	public enum PacketType : byte
+	{
+		CommData = MessageIntent.SubmitJobToMaster,
+		CommandResponse = MessageIntent.SubmittedJobFromMaster
+	}
+
+	public enum CommandLineRespond : byte
+	{
+		Off = MessageIntent.SetQueuesFromMaster,
+		Return = MessageIntent.GetQueuesFromMaster
+	}
+
+	public enum JobSubmissionState
+	{
+		Success = 0,
+		ExceptionOccurred = 1,
+		NoMessageReceived = 2,
+		RunningOutsideOfRsm = 3
+	}
 }

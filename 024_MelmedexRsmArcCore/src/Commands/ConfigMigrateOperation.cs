@@ -1,6 +1,5 @@
 using Melmedex.Rsm.GeneralUtilities;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.Client;
 using Melmedex.Rsm.Utilities.Communication;
 using Melmedex.Rsm.Utilities.Credentials;
 using Melmedex.Rsm.Utilities.Locale;
@@ -160,7 +159,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
 
             // The validator receives the service's reply. A false return from it, or a transport
             // failure, stops the migration before any files are touched.
-            var communicator = new Communicator<ConvertibleString, ConvertibleString>(GetDatabaseValidater, Commands.Utilities.OnCommandCommunicationFailure);
+            var communicator = new Communicator<ConvertibleString, ConvertibleString>(GetDatabaseValidater, Utilities.OnCommandCommunicationFailure);
 
             if (
                 !communicator.SendObjectToRemoteMachine(
@@ -245,7 +244,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             // only a communication failure stops the loop, and queues already sent stay added.
             foreach (DataEntityPair<QueueEntry> queueEntryPath in queueManager.Database)
             {
-                var sendingCommunicator = new Communicator<DataEntityPair<QueueEntry>, ConvertibleString>(SetQueuesValidater, Commands.Utilities.OnCommandCommunicationFailure);
+                var sendingCommunicator = new Communicator<DataEntityPair<QueueEntry>, ConvertibleString>(SetQueuesValidater, Utilities.OnCommandCommunicationFailure);
                 if (
                     !sendingCommunicator.SendObjectToRemoteMachine(
                         hostMachine: Utilities.GetHostName(),

@@ -2,13 +2,11 @@ using System;
 using Melmedex.Rsm.Arc.Core.Data;
 using Melmedex.Rsm.Arc.Core.Managers;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.Client;
 using Melmedex.Rsm.Utilities.Communication;
 using Melmedex.Rsm.Utilities.Credentials;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.GeneralUtilities;
 using System.Globalization;
-using Melmedex.Rsm.Utilities.ClusterUtilities;
 
 namespace Melmedex.Rsm.Arc.Core.Commands
 {
@@ -225,7 +223,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
         {
             var slaveInfoRetuned = new SlaveNodeConfigInfo();
             var sendingString = new ConvertibleString(slaveName);
-            var communicator = new Communicator<ConvertibleString, SlaveNodeConfigInfo>((x, y, z) => GetSlaveValidater(x, y, z, displayText, out slaveInfoRetuned), Commands.Utilities.OnCommandCommunicationFailure);
+            var communicator = new Communicator<ConvertibleString, SlaveNodeConfigInfo>((x, y, z) => GetSlaveValidater(x, y, z, displayText, out slaveInfoRetuned), Utilities.OnCommandCommunicationFailure);
             bool success =
                 communicator.SendObjectToRemoteMachine(
                     hostMachine: slaveName,
@@ -242,7 +240,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
 
         private static bool SendSlaveInfoToSlaveForUpdate(string slaveName, SlaveNodeConfigInfo slaveInfo)
         {
-            var communicator = new Communicator<SlaveNodeConfigInfo, ConvertibleString>(SetSlaveValidater, Commands.Utilities.OnCommandCommunicationFailure);
+            var communicator = new Communicator<SlaveNodeConfigInfo, ConvertibleString>(SetSlaveValidater, Utilities.OnCommandCommunicationFailure);
             bool success =
                 communicator.SendObjectToRemoteMachine(
                     hostMachine: slaveName,

@@ -49,7 +49,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             // asked for help.
             if (IdentityHelper.IsCurrentIdentitySpecialAdminAccount)
             {
-                Console.WriteLine(Locale.SystemMessage.Format("System Admin accounts are not allowed to run jobs " +
+                Console.WriteLine(Rsm.Utilities.Locale.SystemMessage.Format("System Admin accounts are not allowed to run jobs " +
                                                               "or cache their passwords"));
                 return 3;
             }
@@ -64,7 +64,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             //Discover if the flags have correct values
             if (args.Length > 2)
             {
-                Console.WriteLine(Locale.SystemMessage.Format("Too many arguments were provided."));
+                Console.WriteLine(Rsm.Utilities.Locale.SystemMessage.Format("Too many arguments were provided."));
                 PrintUsage();
                 return 1;
             }
@@ -98,9 +98,9 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                         IEnumerable<ConsoleKey> terminatingCharacters = new List<ConsoleKey>{ConsoleKey.Enter , ConsoleKey.Escape};
                         
                         Console.WriteLine("");
-                        Console.WriteLine(Locale.SystemMessage.Format("Caching credentials for: {0} ", username));
+                        Console.WriteLine(Rsm.Utilities.Locale.SystemMessage.Format("Caching credentials for: {0} ", username));
                         Console.WriteLine();
-                        Console.Write(Locale.SystemMessage.Format("Password: "));
+                        Console.Write(Rsm.Utilities.Locale.SystemMessage.Format("Password: "));
 
                         ConsoleKeyInfo cki;
                         int numberEnteredCharacters = 0;
@@ -197,7 +197,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                             if (hasSetValues)
                             {
                                 Console.WriteLine(
-                                    Locale.SystemMessage.Format(
+                                    Rsm.Utilities.Locale.SystemMessage.Format(
                                         "-l flag can not be used with -a flag.  -l flag is ignored."));
                                 continue;
                             }
@@ -206,7 +206,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                             if (++i >= args.Length)
                             {
                                 Console.WriteLine(
-                                    Locale.SystemMessage.Format("Need to specify a Linux user name after '-l' flag"));
+                                    Rsm.Utilities.Locale.SystemMessage.Format("Need to specify a Linux user name after '-l' flag"));
                                 return false;
                             }
                             username = args[i];
@@ -218,14 +218,14 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                             if (hasSetValues)
                             {
                                 Console.WriteLine(
-                                    Locale.SystemMessage.Format(
+                                    Rsm.Utilities.Locale.SystemMessage.Format(
                                         "-w flag can not be used with -a flag.  -w flag is ignored."));
                                 continue;
                             }
                             if (++i >= args.Length)
                             {
                                 Console.WriteLine(
-                                    Locale.SystemMessage.Format("Need to specify a Windows user name after '-w' flag"));
+                                    Rsm.Utilities.Locale.SystemMessage.Format("Need to specify a Windows user name after '-w' flag"));
                                 return false;
                             }
                             username = args[i];
@@ -237,14 +237,14 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                             if (hasSetValues)
                             {
                                 Console.WriteLine(
-                                    Locale.SystemMessage.Format(
+                                    Rsm.Utilities.Locale.SystemMessage.Format(
                                         "-a flag can not be used with -l and -w flags.  -a flag is ignored."));
                                 continue;
                             }
                             if (++i >= args.Length)
                             {
                                 Console.WriteLine(
-                                    Locale.SystemMessage.Format("Need to specify a user name after '-a' flag"));
+                                    Rsm.Utilities.Locale.SystemMessage.Format("Need to specify a user name after '-a' flag"));
                                 return false;
                             }
                             username = args[i];
@@ -256,7 +256,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                             _useAutomatedModeStandardInput = true;
                             break;
                         default:
-                            Console.WriteLine(Locale.SystemMessage.Format("Found unknown flag or parameter: {0}", args[i]));
+                            Console.WriteLine(Rsm.Utilities.Locale.SystemMessage.Format("Found unknown flag or parameter: {0}", args[i]));
                             Console.WriteLine("");
                             PrintUsage();
                             break;

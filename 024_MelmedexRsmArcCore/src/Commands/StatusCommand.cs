@@ -81,7 +81,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                 Console.WriteLine(StatusOutputFormat, job.JobNumber, messages[0]);
                 if (messages.Length > 1)
                 {
-                    Console.WriteLine(Locale.SystemMessage.Format("Errors Found!"));
+                    Console.WriteLine(Rsm.Utilities.Locale.SystemMessage.Format("Errors Found!"));
                     Console.WriteLine();
                     for (int i = 1; i < messages.Length; i++)
                     {
@@ -91,7 +91,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                 }
                 return true;
             }
-            Console.WriteLine(Locale.SystemMessage.Format("Job Not Status'd.  Error: {0} : {1}", returnedText, communicationResult));
+            Console.WriteLine(Rsm.Utilities.Locale.SystemMessage.Format("Job Not Status'd.  Error: {0} : {1}", returnedText, communicationResult));
             return false;
         }
 
@@ -133,10 +133,10 @@ namespace Melmedex.Rsm.Arc.Core.Commands
 
             if (communicationResult == "no_response")
             {
-                Console.WriteLine(Locale.SystemMessage.Format("No jobs to display"));
+                Console.WriteLine(Rsm.Utilities.Locale.SystemMessage.Format("No jobs to display"));
                 return false;
             }
-            Console.WriteLine(Locale.SystemMessage.Format("Jobs Not Status'd.  Error: {0} : {1}", returnedText,communicationResult));
+            Console.WriteLine(Rsm.Utilities.Locale.SystemMessage.Format("Jobs Not Status'd.  Error: {0} : {1}", returnedText,communicationResult));
             return false;
         }
 

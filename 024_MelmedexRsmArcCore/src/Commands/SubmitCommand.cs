@@ -12,6 +12,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
     using Melmedex.Rsm.Utilities.Credentials;
     using Melmedex.Rsm.Utilities.Databases;
     using Melmedex.Rsm.Utilities.Locale;
+    using Utilities = Melmedex.Rsm.Arc.Core.Utilities;
 
     /// <summary>
     /// A command line parser for ARC submit

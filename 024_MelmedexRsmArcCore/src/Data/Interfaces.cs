@@ -5,7 +5,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Utilities.Credentials;
-using Utilities = Melmedex.Rsm.Utilities.Utilities;
 
 namespace Melmedex.Rsm.Arc.Core.Data
 {

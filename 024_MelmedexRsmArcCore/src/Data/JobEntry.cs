@@ -261,6 +261,14 @@ namespace Melmedex.Rsm.Arc.Core.Data
         }
 
         /// <summary>
+        /// The machine a job stands for is its master node.
+        /// </summary>
+        string IProcessInfo.MachineName
+        {
+            get { return MasterNode; }
+        }
+
+        /// <summary>
         /// Determines if the job should be in a terminal state
         /// </summary>
         public bool IsTerminal

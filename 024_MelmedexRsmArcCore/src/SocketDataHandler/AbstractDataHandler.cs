@@ -26,58 +26,58 @@ namespace Melmedex.Rsm.Arc.Core.SocketDataHandler
 				case MessageIntent.SubmitJobToMaster:
 				case MessageIntent.SubmitJobToSlave:
 					{
-						return Utilities.Communication.Utilities.VerifyPacketDataFinisher<CredentialEntityInfo<JobEntry>>( data );
+						return Rsm.Utilities.Communication.Utilities.VerifyPacketDataFinisher<CredentialEntityInfo<JobEntry>>( data );
 					}
 				case MessageIntent.CancelJobToMaster:
 				case MessageIntent.KillJobToSlave:
 				case MessageIntent.LaunchSecondaryProcessToMaster:
 				case MessageIntent.LaunchSecondaryProcessToSlave:
 					{
-						return Utilities.Communication.Utilities.VerifyPacketDataFinisher<CredentialEntityInfo<ProcessRequest>>( data );
+						return Rsm.Utilities.Communication.Utilities.VerifyPacketDataFinisher<CredentialEntityInfo<ProcessRequest>>( data );
 					}
 				case MessageIntent.StatusJobToMaster:
 				case MessageIntent.SubmitResourceRequestToSlave:
 				case MessageIntent.SubmitResourceUnloadToSlave:
 				case MessageIntent.SlaveUpdateJobStatus:
 					{
-						return Utilities.Communication.Utilities.VerifyPacketDataFinisher<JobEntry>( data );
+						return Rsm.Utilities.Communication.Utilities.VerifyPacketDataFinisher<JobEntry>( data );
 					}
 				case MessageIntent.AddQueuesToMaster:
 				case MessageIntent.ModQueuesToMaster:
 				case MessageIntent.RemQueuesToMaster:
 					{
 						return
-							Utilities.Communication.Utilities.VerifyPacketDataFinisher<DataEntityPair<QueueEntry>>( data );
+							Rsm.Utilities.Communication.Utilities.VerifyPacketDataFinisher<DataEntityPair<QueueEntry>>( data );
 					}
 				case MessageIntent.SlaveUpdateLoad:
 					{
 						return
-							Utilities.Communication.Utilities.VerifyPacketDataFinisher<DataEntityPair<MachineResources>>( data );
+							Rsm.Utilities.Communication.Utilities.VerifyPacketDataFinisher<DataEntityPair<MachineResources>>( data );
 					}
 				// Only this reply intent is checked, because it carries a dictionary rather than a
 				// single item.
 				case MessageIntent.GetNodeLoadInformationFromMaster:
 					{
 						return
-							Utilities.Communication.Utilities.VerifyPacketDataFinisher<
+							Rsm.Utilities.Communication.Utilities.VerifyPacketDataFinisher<
 								ConvertibleDictionary<DataEntityPair<MachineResources>, SlaveNodeConfigInfo>>( data );
 					}
 				case MessageIntent.GetAllJobsStatusToMaster:
 				case MessageIntent.GetQueuesToMaster:
 				case MessageIntent.GetNodeLoadInformationToMaster:
 					{
-						return Utilities.Communication.Utilities.VerifyPacketDataFinisher<DataStore>( data );
+						return Rsm.Utilities.Communication.Utilities.VerifyPacketDataFinisher<DataStore>( data );
 					}
 				case MessageIntent.GetSlaveInfoToSlave:
 				case MessageIntent.GetDatabaseDirectoryToMaster:
 				case MessageIntent.GetDatabaseDirectoryFromMaster:
 					{
-						return Utilities.Communication.Utilities.VerifyPacketDataFinisher<ConvertibleString>( data );
+						return Rsm.Utilities.Communication.Utilities.VerifyPacketDataFinisher<ConvertibleString>( data );
 					}
 				case MessageIntent.SetSlaveInfoToSlave:
 					{
 						return
-							Utilities.Communication.Utilities.VerifyPacketDataFinisher<SlaveNodeConfigInfo>( data );
+							Rsm.Utilities.Communication.Utilities.VerifyPacketDataFinisher<SlaveNodeConfigInfo>( data );
 					}
 				default:
 					{
