@@ -177,7 +177,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             machine = string.Empty;
             // Defaults used when no flag is given: the current identity with Cluster scope.
             username = IdentityHelper.CurrentIdentity;
-            scope = MachineScope.Cluster;
+            scope = MachineScope.AllMachines;
             // The first of -l, -w or -a wins. Any later one is reported and ignored. Its value is
             // then read as a flag of its own in the next loop pass.
             bool hasSetValues = false;
@@ -210,7 +210,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                                 return false;
                             }
                             username = args[i];
-                            scope = MachineScope.Linux;
+                            scope = MachineScope.AllLinuxMachines;
                             hasSetValues = true;
                             break;
                         case "-W":
@@ -229,7 +229,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                                 return false;
                             }
                             username = args[i];
-                            scope = MachineScope.Windows;
+                            scope = MachineScope.AllWindowsMachines;
                             hasSetValues = true;
                             break;
                         case "-A":
@@ -248,7 +248,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                                 return false;
                             }
                             username = args[i];
-                            scope = MachineScope.Cluster;
+                            scope = MachineScope.AllMachines;
                             hasSetValues = true;
                             break;
                         case "-C":
