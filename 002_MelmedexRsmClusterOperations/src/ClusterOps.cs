@@ -1,9 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using Melmedex.Rsm.ClusterIntegration;
-using Melmedex.Rsm.ClusterIntegration.Configurations;
 using Melmedex.Rsm.ClusterIntegration.ExternalOperations;
-using Melmedex.Rsm.ClusterIntegration.PostProcessing;
 using Melmedex.Rsm.ClusterIntegration.TopLevel;
 using Melmedex.Rsm.ClusterOperations.Operations;
 using Melmedex.Rsm.Utilities;

@@ -1,6 +1,5 @@
 using System.Linq;
 using Melmedex.Rsm.ClusterIntegration.ExternalOperations;
-using Melmedex.Rsm.ClusterIntegration.PostProcessing;
 using Melmedex.Rsm.ClusterIntegration.TopLevel;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.Logging;

@@ -1,6 +1,5 @@
 using Melmedex.Rsm.Utilities;
 // ReSharper disable once RedundantUsingDirective
-using Melmedex.Rsm.ClusterIntegration.CliDriver;
 
 namespace Melmedex.Rsm.ClusterOperations
 {

@@ -24,7 +24,7 @@ namespace Melmedex.Rsm.ClusterOperations.Behaviors
         public EkmServoBehaviors(IClusterOperationsLogger logger, string workingDirectory, ClusterType cluster, IEnumerable<string> inputFiles)
             : base(logger, workingDirectory, cluster, inputFiles)
         {
-            throw new NotSupportedException(Locale.Message.Format("Should Not run EKM Servo job on new Architecture"));
+            throw new NotSupportedException(Melmedex.Rsm.Utilities.Locale.Message.Format("Should Not run EKM Servo job on new Architecture"));
         }
     }
 }

@@ -90,14 +90,14 @@ namespace Melmedex.Rsm.ClusterOperations.Behaviors
                     // rewrite it.
                     if (!FileExists(Logger, WorkingDirectory, InterruptFileName))
                     {
-                        Logger.AddMessage(LogMessageType.Debug, LogMessageSource.Cluster, 30000, Locale.SystemMessage.Format("Creating interrupt file {0}.", InterruptFileName));
+                        Logger.AddMessage(LogMessageType.Debug, LogMessageSource.Cluster, 30000, Melmedex.Rsm.Utilities.Locale.SystemMessage.Format("Creating interrupt file {0}.", InterruptFileName));
 
                         var interruptionWriter = new StreamWriter(Path.Combine(WorkingDirectory, InterruptFileName));
                         interruptionWriter.Write(InterruptFileData);
                         interruptionWriter.Close();
                     }
 
-                    Logger.AddMessage(LogMessageType.Important, LogMessageSource.Cluster, 30000, Locale.SystemMessage.Format("An interrupt has been requested, The solver will attempt to stop gracefully as soon as possible."));
+                    Logger.AddMessage(LogMessageType.Important, LogMessageSource.Cluster, 30000, Melmedex.Rsm.Utilities.Locale.SystemMessage.Format("An interrupt has been requested, The solver will attempt to stop gracefully as soon as possible."));
                 }
                 catch (Exception ex)
                 {
@@ -105,7 +105,7 @@ namespace Melmedex.Rsm.ClusterOperations.Behaviors
                     // as Ignored, even though no interrupt file was written.
                     if (ex is IOException || ex is UnauthorizedAccessException || ex is SecurityException)
                     {
-                        Logger.AddMessage(Locale.Message.Format("Interrupt: Couldn't write interrupt information. Reason: {0}", Diagnostics.FullExceptionTrace(ex)));
+                        Logger.AddMessage(Melmedex.Rsm.Utilities.Locale.Message.Format("Interrupt: Couldn't write interrupt information. Reason: {0}", Diagnostics.FullExceptionTrace(ex)));
                     }
                     else
                     {
@@ -114,7 +114,7 @@ namespace Melmedex.Rsm.ClusterOperations.Behaviors
                 }
                 return CancelResult.Ignored;
             }
-            Logger.AddMessage(LogMessageType.Debug, LogMessageSource.Cluster, 30000, Locale.SystemMessage.Format("Cancel has been called."));
+            Logger.AddMessage(LogMessageType.Debug, LogMessageSource.Cluster, 30000, Melmedex.Rsm.Utilities.Locale.SystemMessage.Format("Cancel has been called."));
             return CancelResult.Handled;
         }
 
@@ -146,7 +146,7 @@ namespace Melmedex.Rsm.ClusterOperations.Behaviors
             }
 
             var result = File.Exists(Path.Combine(workingDirectory, relativePath));
-            logger.AddMessage(LogMessageType.Debug, LogMessageSource.Cluster, 30000, Locale.SystemMessage.Format("{0} {1}",
+            logger.AddMessage(LogMessageType.Debug, LogMessageSource.Cluster, 30000, Melmedex.Rsm.Utilities.Locale.SystemMessage.Format("{0} {1}",
                                                                                                                                        relativePath,
                                                                                                                                        (result ? "exists" : "doesn't exist")));
 

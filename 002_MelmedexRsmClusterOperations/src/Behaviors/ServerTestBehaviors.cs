@@ -58,7 +58,7 @@ namespace Melmedex.Rsm.ClusterOperations.Behaviors
             // skipped for this test.
             if (!immediate)
             {
-                Logger.AddMessage(Locale.Message.Format("Gracefully cancelling test"));
+                Logger.AddMessage(Melmedex.Rsm.Utilities.Locale.Message.Format("Gracefully cancelling test"));
                 return CancelResult.Ignored;
             }
             // Immediate requests fall through to the base handling.

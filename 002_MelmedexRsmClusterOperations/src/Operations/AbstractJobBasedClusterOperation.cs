@@ -377,7 +377,7 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
             // instance is built and the parallel environment stays empty.
             if (CommandGroup == null)
             {
-                var finalPlatformIsLinux = (CommandsXmlReader.GetFinalPlatform(jobInfo.FinalPlatform) & Platform.Linux) != 0;
+                var finalPlatformIsLinux = (CommandsXmlReader.GetFinalPlatform(jobInfo.FinalPlatform) & CommandPlatform.Linux) != 0;
                 Cluster = CreateClusterInstanceForPostSubmit(
                     _clusterInstanceCreator,
                     _logger,
@@ -397,7 +397,7 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
                 commandGroup.NativeSettings = jobInfo.AlternateNativeOptions;
             }
 
-            var remotePlatformIsLinux = (commandGroup.Platform & Platform.Linux) != 0;
+            var remotePlatformIsLinux = (commandGroup.Platform & CommandPlatform.Linux) != 0;
             // Distributed execution needs both the operation's permission and the command group's
             // request.
             var useDistributed = allowDistributed && commandGroup.Distributed;

@@ -7,8 +7,8 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
     using Melmedex.Rsm.ClusterIntegration;
     using Melmedex.Rsm.ClusterIntegration.TopLevel;
     using Melmedex.Rsm.Utilities;
-    using Melmedex.Rsm.Utilities.ApplicationConfiguration;
     using Melmedex.Rsm.Utilities.Locale;
+    using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
     using Melmedex.Rsm.Utilities.Logging;
 
     /// <summary>

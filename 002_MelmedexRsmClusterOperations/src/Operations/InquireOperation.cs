@@ -5,8 +5,8 @@ using System.Threading;
 using Melmedex.Rsm.ClusterIntegration;
 using Melmedex.Rsm.ClusterIntegration.TopLevel;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Logging;
 
 namespace Melmedex.Rsm.ClusterOperations.Operations

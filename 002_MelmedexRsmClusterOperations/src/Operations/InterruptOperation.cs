@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Melmedex.Rsm.ClusterIntegration;
 using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Utilities.Locale;
+using Melmedex.Rsm.Utilities.Logging;
 
 namespace Melmedex.Rsm.ClusterOperations.Operations
 {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.AppConfig;
 using Melmedex.Rsm.Utilities.CommandsXml;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.Logging;
@@ -12,7 +11,6 @@ using Melmedex.Rsm.ClusterIntegration;
 using Melmedex.Rsm.ClusterIntegration.Interfaces;
 using Melmedex.Rsm.ClusterIntegration.TopLevel;
 using Melmedex.Rsm.ClusterIntegration.Variables;
-using Melmedex.Utilities.Parsing;
 
 namespace Melmedex.Rsm.ClusterOperations.Operations
 {
@@ -353,11 +351,11 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
             string os;
             switch (jobInfo.ClusterType)
             {
-                case ClusterType.SUN_HPCS2:
+                case ClusterType.SGE:
                 case ClusterType.TORQUE:
                 case ClusterType.PBS:
                 case ClusterType.LSF:
-                case ClusterType.MSCCS:
+                case ClusterType.MSCC:
                 case ClusterType.CUSTOM:
                     // The listed cluster types are written by their enum name; any other type is
                     // written as AutoDetermine.
@@ -652,7 +650,7 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
             }
 
             //When the client is Windows and the server is UNIX we have to convert the awp_root variable to a $ format.
-            if ((commandGroup.Platform & Platform.Windows) != 0)
+            if ((commandGroup.Platform & CommandPlatform.Windows) != 0)
             {
                 foreach (GenericCommand jobCommand in commandGroup.Commands)
                 {

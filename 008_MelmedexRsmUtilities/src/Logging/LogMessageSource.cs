@@ -18,6 +18,14 @@ namespace Melmedex.Rsm.Utilities.Logging
         Cluster =              64,
         Client =              128,
         UserProxy =           256,
+        ClusterOperations =   512,
+        RsmFramework =       1024,
+        User =               2048,
+
+        // Other names of the sources above.
+        ClusterOperation = ClusterOperations,
+        RSM = RsmFramework,
+        System = OperatingSystem,
 
         All =               65535,
         Unknown =           65535

@@ -29,6 +29,23 @@ namespace Melmedex.Rsm.Utilities.Logging
         Debug =     32768,
         DevDebug = 983040,
 
+        // Names used by the cluster operations; RSM_HPC_* are the level prefixes of the cluster scripts' output.
+        Default = Normal,
+        SimpleMessage = Normal,
+        Transcript = Normal,
+        Caution = Warning,
+        Diagnostic = Debug,
+        Trace = Verbose,
+        RSM_HPC_INFO = Info,
+        RSM_HPC_DEBUG = Debug,
+        RSM_HPC_FILE = FileHandling,
+        RSM_HPC_FILEDEBUG = FileHandling | Debug,
+        RSM_HPC_DEVDEBUG = DevDebug,
+        RSM_HPC_FILEDEVDEBUG = FileHandling | DevDebug,
+        RSM_HPC_WARN = Warning,
+        RSM_HPC_ERROR = Error,
+        RSM_HPC_OUTPUT = Normal,
+
         All_DevDebug = All | DevDebug,
 
         All = 0xFFFF
