@@ -4,7 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Xml;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 
 namespace Melmedex.Rsm.ManagementUtilities
@@ -62,7 +62,7 @@ namespace Melmedex.Rsm.ManagementUtilities
         /// Gets the build version of the RSM client components.
         /// </summary>
         /// <value>The version.</value>
-        public static Version Version { get { return VersionInfo.Version; } }
+        public static Version Version { get { return ApplicationConfiguration.VersionInfo.Version; } }
 
         /// <summary>
         /// Gets the configuration directory.

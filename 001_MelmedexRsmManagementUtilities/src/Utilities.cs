@@ -12,7 +12,7 @@ using Melmedex.Rsm.ManagementUtilities.History;
 using Melmedex.Rsm.ManagementUtilities.Jobs;
 using Melmedex.Rsm.UPUtilities;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Communication;
 using Melmedex.Rsm.Utilities.Credentials;
 using Melmedex.Rsm.Utilities.Remoting;
@@ -323,7 +323,7 @@ namespace Melmedex.Rsm.ManagementUtilities
                 using (var proxyLauncher = InitializeProxyLauncher(username, password, submitHost))
                 {
                     // Launching the UserProxy process is time consuming, so we get the result, and disconnect.
-                    return proxyLauncher.LaunchProxyProcess();
+                    return proxyLauncher.LaunchProxyProcess(0);
                 }
             }
             finally

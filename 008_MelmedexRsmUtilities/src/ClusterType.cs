@@ -12,6 +12,16 @@ namespace Melmedex.Rsm.Utilities
         ARC,
         PORTAL,
         A365,
-        XMLRPC
+        XMLRPC,
+        XmlRpcCloud,
+        Azure,
+        Undefined,
+        Null,
+
+        // Mixed-case names used by callers; each is the same type as its upper-case name.
+        None = NONE,
+        Custom = CUSTOM,
+        Portal = PORTAL,
+        XmlRpc = XMLRPC
     }
 }

@@ -21,6 +21,7 @@ namespace Melmedex.Rsm.Utilities
         Debug = DEBUG,
         Info = INFO,
         Warning = WARN,
+        Warn = WARN,
         Error = ERROR
     }
 }

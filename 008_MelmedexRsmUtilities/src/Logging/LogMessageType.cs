@@ -25,6 +25,7 @@ namespace Melmedex.Rsm.Utilities.Logging
         // Kept in the caller's message list only, never sent to the service log.
         Special =     512,
         OperationError = 1024 | Error,
+        MajorInfo =  2048,
 
         Debug =     32768,
         DevDebug = 983040,

@@ -1,3 +1,4 @@
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("Melmedex.Rsm.CredentialManagement")]
+[assembly: InternalsVisibleTo("Melmedex.Rsm.ManagementUtilities")]
