@@ -2,3 +2,4 @@ using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("Melmedex.Rsm.CredentialManagement")]
 [assembly: InternalsVisibleTo("Melmedex.Rsm.UPUtilities")]
+[assembly: InternalsVisibleTo("Melmedex.Rsm.ManagementUtilities")]
