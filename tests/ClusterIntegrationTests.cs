@@ -54,18 +54,11 @@ namespace Melmedex.Rsm.Tests
 
         private static readonly string Scripts = CreateScriptsAndSettings();
 
-        // The settings file (JobScript EnableIronPython) in the folder the override variable names;
-        // messages look for their translations under the fallback root's RSM/Config.
+        // The shipped settings file (Config/) has JobScript EnableIronPython on.
         private static string CreateScriptsAndSettings()
         {
             string dir = Path.Combine(Path.GetTempPath(), "ci_" + Guid.NewGuid().ToString("N"));
-            string settingsDir = Path.Combine(dir, "v" + new VersionInfo().VersionString);
-            Directory.CreateDirectory(settingsDir);
-            Directory.CreateDirectory(Path.Combine(dir, "RSM", "Config"));
-            Environment.SetEnvironmentVariable("ANSFRAMEWORK_ROOTDV_DEV", dir);
-            File.WriteAllText(Path.Combine(settingsDir, "MisaLix.AppSettings.config"),
-                "<configuration><appSettings name=\"JobScript\"><add key=\"EnableIronPython\" value=\"true\" /></appSettings></configuration>");
-            Environment.SetEnvironmentVariable("MELMEDEX_RSM_APPSETTINGS_DIR", dir);
+            Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "parse.py"), ParseScript);
             return dir;
         }
