@@ -23,8 +23,11 @@ namespace Melmedex.Rsm.Utilities.Databases
         /// AbstractDatabaseOperations constructor.
         /// The database will be loaded.
         /// </summary>
-        protected AbstractDatabaseOperations(string fileName, bool clean)
+        protected AbstractDatabaseOperations(string fileName, bool clean, string rootXmlTag = null, string databaseVersion = null)
         {
+            // The root tag and version are needed by a save during this constructor, so they come in here.
+            RootXmlTag = rootXmlTag;
+            DatabaseVersion = databaseVersion;
             // The backup path is always the database path with ".bak" appended, so both files live
             // side by side.
             FileName = fileName;

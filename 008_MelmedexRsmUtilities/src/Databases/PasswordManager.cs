@@ -21,12 +21,8 @@ namespace Melmedex.Rsm.Utilities.Databases
         /// The list of passwords will be loaded from disk as part of constructor processing
         /// </summary>
         public PasswordManager(string fileName)
-            : base(fileName, false)
+            : base(fileName, false, "userDatabase", "1")
         {
-            // These are set after the base constructor has already loaded or saved, so a save
-            // during that load sees them unset.
-            RootXmlTag = "userDatabase";
-            DatabaseVersion = "1";
             AutoSave = true;
         }
 
@@ -36,10 +32,8 @@ namespace Melmedex.Rsm.Utilities.Databases
         /// The list of passwords will be loaded from disk as part of constructor processing
         /// </summary>
         public PasswordManager(string fileName, bool autoSave)
-            : base(fileName, false)
+            : base(fileName, false, "userDatabase", "1")
         {
-            RootXmlTag = "userDatabase";
-            DatabaseVersion = "1";
             AutoSave = autoSave;
         }
         #endregion
