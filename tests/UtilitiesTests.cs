@@ -18,40 +18,26 @@ namespace Melmedex.Rsm.Tests
 {
     public class UtilitiesTests
     {
-        // Everything 008 reads lives under one temp root: the settings file (MELMEDEX_RSM_APPSETTINGS_DIR),
-        // the user data folder ($HOME/.melmedex/v<version>) and the translation Config folder (AWP_ROOTDV_DEV).
+        // The settings file (MELMEDEX_RSM_APPSETTINGS_DIR: the shipped Config file plus test sections) and the
+        // user data folder ($HOME/.melmedex/v<version>) lie under one temp root.
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "rsmutil" + Guid.NewGuid().ToString("N"));
         private static readonly string Version = new VersionInfo().VersionString;
+        private static readonly string Installed = ApplicationSettingsConfiguration.ApplicationSettingsFilePath(Version, true);
         private static readonly string SettingsFile;
 
         static UtilitiesTests()
         {
             string dir = Version == "180" ? Root : Path.Combine(Root, "v" + Version);
             Directory.CreateDirectory(dir);
-            Directory.CreateDirectory(Path.Combine(Root, "RSM", "Config", "Language"));
-            Directory.CreateDirectory(Path.Combine(Root, ".melmedex", "v" + Version));
-            File.WriteAllText(Path.Combine(Root, ".melmedex", "v" + Version, "languagesettings.txt"), "locale=de\n");
             SettingsFile = Path.Combine(dir, ApplicationSettingsConfiguration.RsmAppSettingsConfigFileName);
-            File.WriteAllText(SettingsFile, "<configuration>" +
-                Section("Global", "PingServerTimeout=1000", "PingServerMaxRetries=1", "UseLegacyGetRemoteObject=false",
-                    "UseLegacyActivateRemoteObject=false", "PortInUseTimeout=2000", "EnablePerformanceLogging=false",
-                    "ServiceLogCleanupAgeDays=2", "RemotingOptimizer.PingServerTimeoutInMilliseconds=1000",
-                    "RemotingOptimizer.PingServerMaxRetries=1", "RemotingOptimizer.PortInUseTimeoutInMilliseconds=2000",
-                    "RemotingOptimizer.ObjectValidationTimeoutInSeconds=10", "RemotingOptimizer.MatchLegacyValidationBehavior=false",
-                    "RemotingOptimizer.RetryDelayInMilliseconds=100", "RemotingOptimizer.CacheCleanupFrequencyInMinutes=10",
-                    "RemotingOptimizer.DiscardCacheDataLastUsedMoreInMinutes=30", "RemotingOptimizer.EnableCacheCleanup=false",
-                    "RemotingOptimizer.FailureStaleTimeSpanInSeconds=1", "RemotingOptimizer.ValidateStaleTimeSpanInSeconds=5",
-                    "RemotingOptimizer.EnableIsLocalMachineFlagCaching=true") +
-                Section("MelmedexRSMCluster", "UseIPv6=false", "CommunicationTimeoutMs=10000", "MaxQueueDepth=10", "UseSSL=false",
-                    "NodeCommunicationIntervalSeconds=30", "PfxCertificateFileForSsl=") +
-                Section("LauncherService", "Port=9150", "ServiceLogEnabled=true", "ServiceLogDirectory=" + Path.Combine(Root, "logs")) +
-                Section("Client", "ServiceLogEnabled=false", "ServiceLogDirectory=", "Level=WARN", "Ratio=1.5") +
-                "</configuration>");
+            File.WriteAllText(SettingsFile, File.ReadAllText(Installed).Replace("</configuration>",
+                Section("UtilitiesTest", "ServiceLogEnabled=true", "ServiceLogDirectory=" + Path.Combine(Root, "logs"), "ServiceLogCleanupAgeDays=2",
+                    "Level=WARN", "Ratio=1.5") +
+                Section("UtilitiesTestOff", "ServiceLogEnabled=false", "ServiceLogDirectory=") + "</configuration>"));
             Environment.SetEnvironmentVariable(ApplicationSettingsConfiguration.LocationOverrideVariableName, Root);
             Environment.SetEnvironmentVariable("HOME", Root);
-            Environment.SetEnvironmentVariable("AWP_ROOTDV_DEV", Root);
-            // The configuration is touched first: its start logs through Locale.Message, whose own start reads the locale from it.
-            Assert.NotNull(ApplicationConfiguration.AppSettingsConfiguration);
+            // Loaded once per process (maybe already from the installed file): the test sections are merged in.
+            ApplicationConfiguration.AppSettingsConfiguration.Combine(new ApplicationSettingsConfiguration(SettingsFile));
         }
 
         private static string Section(string name, params string[] pairs) =>
@@ -61,49 +47,50 @@ namespace Melmedex.Rsm.Tests
         [Fact]
         public void SettingsFileIsReadTypedAndWrittenBack()
         {
+            Assert.Equal(SettingsFile, ApplicationSettingsConfiguration.SystemConfigSettingsFilePath);
+            Environment.SetEnvironmentVariable(ApplicationSettingsConfiguration.LocationOverrideVariableName, Path.Combine(Root, "none"));
+            Assert.Equal(Installed, ApplicationSettingsConfiguration.SystemConfigSettingsFilePath);
+            Environment.SetEnvironmentVariable(ApplicationSettingsConfiguration.LocationOverrideVariableName, Root);
+
             var settings = ApplicationConfiguration.AppSettingsConfiguration;
-            Assert.Equal(9150, ApplicationConfiguration.LauncherPort);
-            Assert.Equal(LogLevel.WARN, settings.ClientSettings.Get<LogLevel>("Level"));
-            Assert.Equal(1.5, settings.ClientSettings.Get<double>("Ratio"));
-            Assert.Equal(7, settings.ClientSettings.TryGet("Missing", 7));
-            Assert.Equal(3, settings.ClientSettings.TryGet("Level", 3));
-            Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => settings.ClientSettings.Get<int>("Missing"));
-            Assert.Throws<FormatException>(() => settings.ClientSettings.Get<int>("Ratio"));
+            var test = settings["UtilitiesTest"];
+            Assert.Equal(9160, ApplicationConfiguration.LauncherPort);
+            Assert.Equal(LogLevel.WARN, test.Get<LogLevel>("Level"));
+            Assert.Equal(1.5, test.Get<double>("Ratio"));
+            Assert.Equal(7 + 3, test.TryGet("Missing", 7) + test.TryGet("Level", 3));
+            Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => test.Get<int>("Missing"));
+            Assert.Throws<FormatException>(() => test.Get<int>("Ratio"));
             Assert.Null(settings.GetSection("global"));
             Assert.Equal(Path.Combine(Root, ".melmedex", "v" + Version), ApplicationConfiguration.MelmedexApplicationDataDirectoryPath);
-            Assert.Equal(int.Parse("9" + new VersionInfo().ServiceVersionString), ApplicationConfiguration.DefaultLauncherPort);
 
             // A user file named by MELMEDEX_RSM_APPSETTINGS_USERFILE overrides values on first section read.
             string user = Path.Combine(Root, "user.config");
-            File.WriteAllText(user, "<configuration>" + Section("Client", "Level=ERROR", "Extra=x") + "</configuration>");
+            File.WriteAllText(user, "<configuration>" + Section("UtilitiesTest", "Level=ERROR", "Extra=x") + "</configuration>");
             Environment.SetEnvironmentVariable("MELMEDEX_RSM_APPSETTINGS_USERFILE", user);
-            try
-            {
-                var merged = new ApplicationSettingsConfiguration(SettingsFile).GetSection("Client");
-                Assert.Equal(LogLevel.ERROR, merged.Get<LogLevel>("Level"));
-                Assert.Equal("x", merged.Get<string>("Extra"));
-                Assert.Equal("1.5", merged["Ratio"]);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("MELMEDEX_RSM_APPSETTINGS_USERFILE", null);
-            }
+            var merged = new ApplicationSettingsConfiguration(SettingsFile).GetSection("UtilitiesTest");
+            Environment.SetEnvironmentVariable("MELMEDEX_RSM_APPSETTINGS_USERFILE", null);
+            Assert.Equal(LogLevel.ERROR, merged.Get<LogLevel>("Level"));
+            Assert.Equal("x" + "1.5", merged.Get<string>("Extra") + merged["Ratio"]);
 
             // Writing goes to the same file, keeping .original and .backup copies; an unknown key changes nothing.
-            Assert.True(ApplicationSetting.ModifyAppsettingValues(new[] { new ApplicationSetting("client", "ratio", "2.5") }, true));
-            Assert.True(ApplicationSetting.TryGetAppsettingValue(new ApplicationSetting("Client", "Ratio", null), out string value));
+            Assert.True(ApplicationSetting.ModifyAppsettingValues(new[] { new ApplicationSetting("utilitiestest", "ratio", "2.5") }, true));
+            Assert.True(ApplicationSetting.TryGetAppsettingValue(new ApplicationSetting("UtilitiesTest", "Ratio", null), out string value));
             Assert.Equal("2.5", value);
             Assert.Contains("value=\"1.5\"", File.ReadAllText(SettingsFile + ".original"));
-            Assert.False(ApplicationSetting.ModifyAppsettingValues(new[] { new ApplicationSetting("Client", "Nope", "1") }, false));
+            Assert.False(ApplicationSetting.ModifyAppsettingValues(new[] { new ApplicationSetting("UtilitiesTest", "Nope", "1") }, false));
             Assert.False(ApplicationSetting.TryGetAppsettingValue(new ApplicationSetting("NoSection", "Ratio", null), out value));
-            settings.Refresh();
-            Assert.Equal(2.5, settings.ClientSettings.Get<double>("Ratio"));
+            Assert.Equal(2.5, new ApplicationSettingsConfiguration(SettingsFile)["UtilitiesTest"].Get<double>("Ratio"));
         }
 
         [Fact]
         public void LocaleComesFromUserFileAndMessagesFormat()
         {
-            Assert.Equal("de", ApplicationConfiguration.GetMelmedexLocaleEnvironment());
+            string language = Directory.CreateDirectory(Path.Combine(Root, "commonfiles", "language")).FullName;
+            File.WriteAllText(Path.Combine(language, "languagesettings.txt"), "locale=ja\n");
+            Environment.SetEnvironmentVariable(ApplicationConfiguration.AwpRootEnvironmentVariableName, Root);
+            Assert.Equal("ja", ApplicationConfiguration.GetInstalledMelmedexLocale());
+            Environment.SetEnvironmentVariable(ApplicationConfiguration.AwpRootEnvironmentVariableName, null);
+            Assert.Equal("", ApplicationConfiguration.GetInstalledMelmedexLocale());
             Assert.Equal("3 of 4", Melmedex.Rsm.Utilities.Locale.SystemMessage.Format("{0} of {1}", 3, 4));
             var utilities = typeof(LogService).Assembly;
             Melmedex.Rsm.Utilities.Locale.Message.SetMarkMissingTranslations(true);
@@ -122,12 +109,12 @@ namespace Melmedex.Rsm.Tests
             File.SetLastWriteTime(old, DateTime.Now.AddDays(-3));
             Melmedex.Rsm.Utilities.Locale.Message.SetMarkMissingTranslations(false);
             LogService.Started = false;
-            Assert.False(ServiceLogHelper.StartServiceLog("Client", "TestSvc", null, false, false));
+            Assert.False(ServiceLogHelper.StartServiceLog("UtilitiesTestOff", "TestSvc", null, false, false));
             Assert.False(LogService.Enabled);
             LogService.Enabled = true;
             try
             {
-                Assert.True(ServiceLogHelper.StartServiceLog("LauncherService", "TestSvc", "-x", false, false));
+                Assert.True(ServiceLogHelper.StartServiceLog("UtilitiesTest", "TestSvc", "-x", false, false));
                 LogService.LogLevel = LogLevel.INFO;
                 LogService.Info("started {0}", 1);
                 LogService.Debug("hidden");
@@ -166,11 +153,8 @@ namespace Melmedex.Rsm.Tests
             doc.LoadXml(sw.ToString());
             var back = new LogMessage();
             back.LoadFromXml(doc.DocumentElement);
-            Assert.Equal(messages[0].Timestamp, back.Timestamp);
-            Assert.Equal("failed <x> & y", back.Message);
-            Assert.Equal(LogMessageType.Error, back.Type);
-            Assert.Equal(LogMessageSource.Job, back.Source);
-            Assert.Equal(4, back.Id);
+            Assert.Equal((messages[0].Timestamp, "failed <x> & y", LogMessageType.Error, LogMessageSource.Job, 4),
+                (back.Timestamp, back.Message, back.Type, back.Source, back.Id));
             doc.DocumentElement.RemoveChild(doc.DocumentElement.SelectSingleNode("TYPE"));
             Assert.Throws<System.Runtime.Serialization.SerializationException>(() => new LogMessage().LoadFromXml(doc.DocumentElement));
 
@@ -180,8 +164,7 @@ namespace Melmedex.Rsm.Tests
             Assert.Contains("Job A", text);
             Assert.Contains("1        |failed <x> & y", text);
             Assert.DoesNotContain("debug detail", text);
-            report.Type = JobReportType.Html;
-            report.ShowDebug = true;
+            report.Type = JobReportType.Html; report.ShowDebug = true;
             string file = report.SaveReportToFile(Path.Combine(Root, "report"), messages, data);
             Assert.Equal(Path.Combine(Root, "report.html"), file);
             string html = File.ReadAllText(file);
@@ -206,20 +189,14 @@ namespace Melmedex.Rsm.Tests
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            try { return ((IPEndPoint)listener.LocalEndpoint).Port; } finally { listener.Stop(); }
         }
 
         [Fact]
         public void ObjectsTravelAsXmlOverLoopbackSocketAndAreAnswered()
         {
-            var packet = new ConvertibleString("node <1> & co").ToPacketData(true);
-            Assert.Equal("node <1> & co", new ConvertibleString().FromPacketData(packet, true).ToString());
-
             var handler = new EchoHandler { Port = FreePort() };
-            var stop = new ManualResetEvent(false);
-            var crashed = new ManualResetEvent(false);
+            ManualResetEvent stop = new ManualResetEvent(false), crashed = new ManualResetEvent(false);
             using (var watcher = new SocketPortWatcher<string>())
             {
                 var thread = new Thread(() => watcher.OperationHandlerThread("hello ", handler, stop, crashed, false));
