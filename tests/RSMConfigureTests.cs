@@ -40,6 +40,7 @@ namespace Melmedex.Rsm.Tests
                     WorkingDirectory = bin
                 };
                 info.EnvironmentVariables["MONO_IOMAP"] = "all";
+                info.EnvironmentVariables.Remove("MELMEDEX_RSM_APPSETTINGS_DIR");
                 string output;
                 using (var process = Process.Start(info))
                 {

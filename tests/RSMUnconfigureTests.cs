@@ -40,6 +40,7 @@ namespace Melmedex.Rsm.Tests
                     RedirectStandardOutput = true,
                     RedirectStandardError = true
                 };
+                info.EnvironmentVariables.Remove("MELMEDEX_RSM_APPSETTINGS_DIR");
                 using (var process = Process.Start(info))
                 {
                     string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
