@@ -157,6 +157,14 @@ namespace Melmedex.Rsm.Utilities
         }
 
         /// <summary>
+        /// Fills this instance from plain text and makes it read-only.
+        /// </summary>
+        public SecureStringWrapper FromString(string data)
+        {
+            return FromChars(data.ToCharArray());
+        }
+
+        /// <summary>
         /// The caller's array is zeroed even if appending fails.
         /// </summary>
         public SecureStringWrapper FromChars(char[] stringChars)

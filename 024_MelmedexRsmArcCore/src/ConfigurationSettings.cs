@@ -1,31 +1,39 @@
+using Melmedex.Rsm.Utilities;
+using Melmedex.Rsm.Utilities.Communication;
+
 namespace Melmedex.Rsm.Arc.Core
 {
     /// <summary>
-    /// Settings of the built-in cluster (ports, database names, timings). The ports and the node
-    /// interval match the MelmedexRSMCluster section of MisaLix.AppSettings.config.
+    /// Settings of the built-in cluster (ports, database names, timings), read once from the
+    /// "MelmedexRSMCluster" section of the application settings file.
     /// </summary>
     public static class ConfigurationSettings
     {
-        public static int CommandPort = 9150;
-        public static int SlaveToMasterPort = 9151;
-        public static int MasterToSlavePort = 9152;
-        public static int CommunicationTime = 5000;
+        private static T Get<T>(string settingName)
+        {
+            return ApplicationConfiguration.AppSettingsConfiguration.GetSection(ApplicationSettingsConstants.NativeClusterSectionName).Get<T>(settingName);
+        }
 
-        public static bool AutoStartServicesEnabled = true;
+        public static readonly int CommandPort = Get<int>(ApplicationSettingsConstants.CommandCommunicationPort);
+        public static readonly int SlaveToMasterPort = Get<int>(ApplicationSettingsConstants.NodeToMasterCommunicationPort);
+        public static readonly int MasterToSlavePort = Get<int>(ApplicationSettingsConstants.MasterToNodeCommunicationPort);
+        public static readonly uint CommunicationTime = CommunicationConfiguration.CommunicationTime;
 
-        public static string DatabaseDirectory = string.Empty;
-        public static string MasterJobDatabaseName = "MasterJobDatabase.xml";
-        public static string MasterLoadDatabaseName = "MasterLoadDatabase.xml";
-        public static string MasterConfigDatabaseName = "MasterConfigDatabase.xml";
-        public static string SlaveJobDatabaseName = "SlaveJobDatabase.xml";
-        public static string SlaveLoadDatabaseName = "SlaveLoadDatabase.xml";
-        public static string SlaveConfigDatabaseName = "SlaveConfigDatabase.xml";
-        public static string PwDatabaseName = "PasswordDatabase.xml";
+        public static readonly bool AutoStartServicesEnabled = Get<bool>(ApplicationSettingsConstants.NativeClusterAutoStartServices);
 
-        public static int DatabaseUpdateTimeMilliseconds = 5000;
-        public static int DatabaseCleanupIntervalMilliseconds = 3600000;
-        public static int DatabaseCleanupMinJobs = 100;
-        public static int TimeBeforeFinishedJobsEligibleForCleanupMinutes = 1440;
-        public static int TimeBeforeFailedJobsEligibleForCleanupMinutes = 1440;
+        public static readonly string DatabaseDirectory = Get<string>(ApplicationSettingsConstants.JobDatabaseDirectory);
+        public static readonly string MasterJobDatabaseName = Get<string>(ApplicationSettingsConstants.JobDatabaseName);
+        public static readonly string MasterLoadDatabaseName = Get<string>(ApplicationSettingsConstants.LoadDatabaseName);
+        public static readonly string MasterConfigDatabaseName = Get<string>(ApplicationSettingsConstants.ConfigDatabaseName);
+        public static readonly string SlaveJobDatabaseName = Get<string>(ApplicationSettingsConstants.NodeJobDatabaseName);
+        public static readonly string SlaveLoadDatabaseName = Get<string>(ApplicationSettingsConstants.NodeLoadDatabaseName);
+        public static readonly string SlaveConfigDatabaseName = Get<string>(ApplicationSettingsConstants.NodeConfigDatabaseName);
+        public static readonly string PwDatabaseName = Get<string>(ApplicationSettingsConstants.PasswordDatabaseName);
+
+        public static readonly int DatabaseUpdateTimeMilliseconds = Get<int>(ApplicationSettingsConstants.DatabaseUpdateIntervalSeconds) * 1000;
+        public static readonly int DatabaseCleanupIntervalMilliseconds = Get<int>(ApplicationSettingsConstants.DatabaseCleanupIntervalMinutes) * 60000;
+        public static readonly int DatabaseCleanupMinJobs = Get<int>(ApplicationSettingsConstants.DatabaseCleanupMinNumberOfJobsToKeep);
+        public static readonly int TimeBeforeFinishedJobsEligibleForCleanupMinutes = Get<int>(ApplicationSettingsConstants.TimeBeforeFinishedEligibleForCleanupMinutes);
+        public static readonly int TimeBeforeFailedJobsEligibleForCleanupMinutes = Get<int>(ApplicationSettingsConstants.TimeBeforeFailedEligibleForCleanupMinutes);
     }
 }

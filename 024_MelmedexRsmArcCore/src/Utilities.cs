@@ -790,7 +790,7 @@ namespace Melmedex.Rsm.Arc.Core
                 // The named mutex serialises auto-start across concurrent submitting processes.
                 // When another process holds it, this one waits up to 20 seconds. On timeout both
                 // service checks are skipped.
-                using (var somethingMutex = MutexFactory.CreateMutex(true, "arcSubmitMutex", ref mutexAlreadyExists))
+                using (var somethingMutex = MutexFactory.CreateMutex(true, "arcSubmitMutex", out mutexAlreadyExists))
                 {
                     if (!mutexAlreadyExists)
                     {
@@ -901,7 +901,7 @@ namespace Melmedex.Rsm.Arc.Core
         {
 
             var mutexAlreadyExists = false;
-            using (var somethingMutex = MutexFactory.CreateMutex(true, "arcSubmitMutex", ref mutexAlreadyExists))
+            using (var somethingMutex = MutexFactory.CreateMutex(true, "arcSubmitMutex", out mutexAlreadyExists))
             {
                 if (!mutexAlreadyExists)
                 {

@@ -163,13 +163,13 @@ namespace Melmedex.Rsm.Arc.Core.Commands
 
             if (
                 !communicator.SendObjectToRemoteMachine(
-                    hostMachine: Utilities.GetHostName(),
-                    remotePort: ConfigurationSettings.CommandPort,
-                    objectToSend: new ConvertibleString(),
-                    commandByte: 47, 
-                    returnByte: 48,
-                    operationText: "migrate config",
-                    operationCommandText: "determine Database Directory"
+                    Utilities.GetHostName(),
+                    ConfigurationSettings.CommandPort,
+                    new ConvertibleString(),
+                    47, 
+                    48,
+                    "migrate config",
+                    "determine Database Directory"
                 )
                 ) 
             {
@@ -247,13 +247,13 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                 var sendingCommunicator = new Communicator<DataEntityPair<QueueEntry>, ConvertibleString>(SetQueuesValidater, Utilities.OnCommandCommunicationFailure);
                 if (
                     !sendingCommunicator.SendObjectToRemoteMachine(
-                        hostMachine: Utilities.GetHostName(),
-                        remotePort: ConfigurationSettings.CommandPort,
-                        objectToSend: queueEntryPath,
-                        commandByte: 37,      // add a queue to database
-                        returnByte: 40,
-                        operationText: "migrate config",
-                        operationCommandText: "add queue to database"
+                        Utilities.GetHostName(),
+                        ConfigurationSettings.CommandPort,
+                        queueEntryPath,
+                        37,      // add a queue to database
+                        40,
+                        "migrate config",
+                        "add queue to database"
                     )
                     )
                 {

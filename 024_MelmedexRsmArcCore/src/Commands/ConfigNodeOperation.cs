@@ -187,7 +187,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             bool success;
             try
             {
-                configInfo = new SlaveNodeConfigInfo(_masterMachine, _port, new MachineResources(ExecutionUnits.Cores, _maxCores, _memoryUnits, _maxMemory, _diskUnits, _maxDisk));
+                configInfo = new SlaveNodeConfigInfo(_masterMachine, _port, new MachineResources(ExecutionUnits.Cores, _maxCores, _memoryUnits, _maxMemory, _diskUnits, _maxDisk, false));
             }
             catch (System.IO.InvalidDataException e)
             {
@@ -226,13 +226,13 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             var communicator = new Communicator<ConvertibleString, SlaveNodeConfigInfo>((x, y, z) => GetSlaveValidater(x, y, z, displayText, out slaveInfoRetuned), Utilities.OnCommandCommunicationFailure);
             bool success =
                 communicator.SendObjectToRemoteMachine(
-                    hostMachine: slaveName,
-                    remotePort: ConfigurationSettings.MasterToSlavePort,
-                    objectToSend: sendingString,
-                    commandByte: 43,        //Get slave properties
-                    returnByte: 44,
-                    operationText: "config node",
-                    operationCommandText: "get execution node Info"
+                    slaveName,
+                    ConfigurationSettings.MasterToSlavePort,
+                    sendingString,
+                    43,        //Get slave properties
+                    44,
+                    "config node",
+                    "get execution node Info"
                     );
             slaveInfo = slaveInfoRetuned;
             return success;
@@ -243,13 +243,13 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             var communicator = new Communicator<SlaveNodeConfigInfo, ConvertibleString>(SetSlaveValidater, Utilities.OnCommandCommunicationFailure);
             bool success =
                 communicator.SendObjectToRemoteMachine(
-                    hostMachine: slaveName,
-                    remotePort: ConfigurationSettings.MasterToSlavePort,
-                    objectToSend: slaveInfo,
-                    commandByte: 45,                // Set slave properties
-                    returnByte: 46,
-                    operationText: "config node",
-                    operationCommandText: "set execution node info"
+                    slaveName,
+                    ConfigurationSettings.MasterToSlavePort,
+                    slaveInfo,
+                    45,                // Set slave properties
+                    46,
+                    "config node",
+                    "set execution node info"
                     );
             return success;
         }
@@ -264,7 +264,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
 
             // The title bar is printed even on failure, so an error message follows an empty
             // table.
-            CommandLineUtilities.PrintTitleBar(Utilities.SlaveFieldHeaders, Utilities.SlaveFieldWidths);
+            CommandLineUtilities.PrintTitleBar(Utilities.SlaveFieldHeaders, Utilities.SlaveFieldWidths, 1);
 
             if (!CommunicationStrings.IsFailureString(communicationResult))
             {
@@ -289,7 +289,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                 for (var i = 0; i < slaveInfoStrings.Length; i++)
                 {
                     if (slaveInfoStrings[i].Contains("*")) hasStarsToBePrinted = true;
-                    Console.Write(CommandLineUtilities.PadCentered(slaveInfoStrings[i], Utilities.SlaveFieldWidths[i]));
+                    Console.Write(CommandLineUtilities.PadCentered(slaveInfoStrings[i], Utilities.SlaveFieldWidths[i], 1, false, false));
                 }
 
                 // Place cursor at next line

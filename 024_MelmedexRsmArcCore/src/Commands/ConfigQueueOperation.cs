@@ -286,7 +286,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             DataStore data = new DataStore(queueName);
             Communicator<DataStore, ConvertibleString> comm =
                 new Communicator<DataStore, ConvertibleString>((storeData, returnText, commString) => GetQueuesValidater(storeData, returnText, commString, displayText, out queueInfo), Utilities.OnCommandCommunicationFailure);
-            bool operationSucceeded = comm.SendObjectToRemoteMachine(Utilities.GetHostName(), ConfigurationSettings.CommandPort, data, (byte)MessageIntent.GetQueuesFromMaster,
+            bool operationSucceeded = comm.SendObjectToRemoteMachine(Utilities.GetHostName(), ConfigurationSettings.CommandPort, data, (byte)MessageIntent.GetQueuesToMaster,
                 (byte)CommandLineRespond.Return, "arcConfig queue", "get all queues");
 
             queueData = queueInfo;
@@ -302,7 +302,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             System.Console.WriteLine();
             System.Console.WriteLine(updateLineText);
 
-            GeneralUtilities.CommandLineUtilities.PrintTitleBar(Utilities.QueueFieldHeaders, Utilities.QueueFieldWidths);
+            GeneralUtilities.CommandLineUtilities.PrintTitleBar(Utilities.QueueFieldHeaders, Utilities.QueueFieldWidths, 1);
 
             // If the command succeeded print the information. Else print error message.
             if (!CommunicationStrings.IsFailureString(communicationResult))
@@ -333,7 +333,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                         }
                         // The index i advances once per column, so a reply that is not a whole
                         // number of rows runs past the end of the array.
-                        System.Console.Write(GeneralUtilities.CommandLineUtilities.PadCentered(lines[i++], Utilities.QueueFieldWidths[j], charsOnEachSide: 1, padOnLeft: j >= 5, padOnRight: true));
+                        System.Console.Write(GeneralUtilities.CommandLineUtilities.PadCentered(lines[i++], Utilities.QueueFieldWidths[j], 1, j >= 5, true));
                     }
                     System.Console.WriteLine("");
                 } while (i < lines.Length);

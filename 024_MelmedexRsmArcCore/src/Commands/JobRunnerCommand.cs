@@ -53,7 +53,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             new CommandLineFlag(
                     ScriptNameArgument,
                     true,
-                    PositionRequirement.Last,
+                    PositionRequirement.AfterDelimiter,
                     "--",
                     false,
                     1,
@@ -65,7 +65,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             new CommandLineFlag(
                     ScriptArgsArgument,
                     false,
-                    PositionRequirement.Last,
+                    PositionRequirement.AfterDelimiter,
                     "--",
                     true,
                     2,
@@ -125,7 +125,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                 {
                     ci.DisplayDebugOutput(SystemMessage.Format("JobRunner Process ID {0} is starting.", Process.GetCurrentProcess().Id));
 
-                    IExternalOperationRunner runner = DefaultExternalOperationRunnerFactory.DefaultInstance.CreateExternalOperationRunner(ExternalOperationType.Command);
+                    IExternalOperationRunner runner = DefaultExternalOperationRunnerFactory.DefaultInstance.CreateExternalOperationRunner(ExternalOperationType.Process);
                     // A relative application is resolved against the working directory only when
                     // that file exists there. Otherwise it is left unchanged for normal lookup by
                     // the runner.

@@ -103,7 +103,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
         {
             // The title bar is printed before the result is checked, so it appears even for
             // "no_response" or an error.
-            CommandLineUtilities.PrintTitleBar(FieldHeaders, FieldWidths);
+            CommandLineUtilities.PrintTitleBar(FieldHeaders, FieldWidths, 1);
 
             if (communicationResult == "success")
             {
@@ -120,7 +120,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                 {
                     for (int h = 0; h < FieldHeaders.Length; h++)
                     {
-                        Console.Write(CommandLineUtilities.PadCentered(splitString[i++], FieldWidths[h]));
+                        Console.Write(CommandLineUtilities.PadCentered(splitString[i++], FieldWidths[h], 1, false, false));
                     }
 
                     Console.WriteLine("");

@@ -143,7 +143,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             }
 
             bool isOnWindows = !PlatformHelper.IsOnMono;
-            ConvertibleDictionary<ConvertibleString, ConvertibleString> environmentVariables = new ConvertibleDictionary<ConvertibleString, ConvertibleString>();
+            ConvertibleDictionary environmentVariables = new ConvertibleDictionary();
             if (variables.Any())
             {
                 // Only the first entry is tested for "all", case-insensitively, so "all" must come
@@ -159,7 +159,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                     }
 
                     // Bad variable, just skip it.
-                    if (Utilities.CheckEnvironmentVariableContainsInvalidCharacters(variable, isOnWindows))
+                    if (Utilities.CheckEnvironmentVariableContainsInvalidCharacters(variable, !isOnWindows, false))
                     {
                         continue;
                     }
@@ -194,7 +194,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                 string arcDatabaseDirectory = ApplicationConfiguration.DetermineArcDatabaseDirectory(null, true, ApplicationConfiguration.EnableDevelopmentFunctionality, ApplicationConfiguration.VersionInfo.VersionString);
                 IPasswordDatabaseInteractor db = new PasswordManager(Path.Combine(arcDatabaseDirectory, ConfigurationSettings.PwDatabaseName));
                 int resultCode;
-                if (!Utilities.TryGetPasswordWhenNeeded(db, out entry, out resultCode))
+                if (!Utilities.TryGetPasswordWhenNeeded(db, ref entry, out resultCode))
                 {
                     return resultCode;
                 }
@@ -330,12 +330,12 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             {
                 new List<CommandLineFlag>
                 {
-                    new CommandLineFlag(ScriptNameArgument, true, PositionRequirement.Exact, "--", false, 1, "Executable or script file", string.Empty, typeof(string)),
-                    new CommandLineFlag(ScriptArgsArgument, false, PositionRequirement.Exact, "--", true, 2, "Arguments for executable or script file", string.Empty, typeof(List<string>), null, new List<object>()), 
+                    new CommandLineFlag(ScriptNameArgument, true, PositionRequirement.AfterDelimiter, "--", false, 1, "Executable or script file", string.Empty, typeof(string), null, null),
+                    new CommandLineFlag(ScriptArgsArgument, false, PositionRequirement.AfterDelimiter, "--", true, 2, "Arguments for executable or script file", string.Empty, typeof(List<string>), null, new List<object>()), 
                 },
                 new List<CommandLineFlag>
                 {
-                    new CommandLineFlag(ScriptNameArgument, true, PositionRequirement.Last, string.Empty, false, 0, "Executable or batch file", string.Empty, typeof(string)),
+                    new CommandLineFlag(ScriptNameArgument, true, PositionRequirement.End, string.Empty, false, 0, "Executable or batch file", string.Empty, typeof(string), null, null),
                 },
             };
 

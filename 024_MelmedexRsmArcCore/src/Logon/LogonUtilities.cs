@@ -4,6 +4,7 @@ using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Utilities.Credentials;
 using Melmedex.Rsm.Utilities.Logon;
 using Melmedex.Rsm.Utilities.Locale;
+using ProcessUtils = Melmedex.Rsm.Utilities.ProcessUtils;
 
 namespace Melmedex.Rsm.Arc.Core.Logon
 {
@@ -28,7 +29,7 @@ namespace Melmedex.Rsm.Arc.Core.Logon
             IdentityHelper.SplitIdentity(credentials.GetUserNameForThisPlatform(), out domain, out pureUserName);
 
             LogService.Debug(SystemMessage.Format("Logging on {0}. Domain:{1}  UserName:{2}", credentials.GetUserNameForThisPlatform(), domain, pureUserName));
-            IntPtr sessionHandle = logon.LogonUser(IdentityHelper.CurrentIdentity, pureUserName, domain, credentials, ProcessUtils.LogonType.LOGON32_LOGON_INTERACTIVE, ProcessUtils.LogonProvider.LOGON32_PROVIDER_DEFAULT, true, environment);
+            IntPtr sessionHandle = logon.LogonUser(IdentityHelper.CurrentIdentity, pureUserName, domain, credentials, ProcessUtils.LogonType.Interactive, ProcessUtils.LogonProvider.Default, true, environment);
             // Loads the profile after logon, so the user's environment is available to the
             // launched process.
             logon.LoadUserProfile(pureUserName);

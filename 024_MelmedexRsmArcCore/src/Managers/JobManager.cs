@@ -28,12 +28,8 @@ namespace Melmedex.Rsm.Arc.Core.Managers
 
         #region C'tor
 
-        public JobManager(string fileName, bool clean) : base(fileName, clean)
+        public JobManager(string fileName, bool clean) : base(fileName, clean, "jobDatabase", "1")
         {
-            // C'tor setup code
-            RootXmlTag = "jobDatabase";
-            DatabaseVersion = "1";
-
             // The first call to CreateNewJobEntry derives the starting number from the loaded
             // entries instead of a stored counter.
             _jobNumberNeedsToBeSet = true;

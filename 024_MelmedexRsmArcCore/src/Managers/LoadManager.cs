@@ -10,10 +10,8 @@ namespace Melmedex.Rsm.Arc.Core.Managers
 {
 	public class LoadManager : AbstractDatabaseOperations<DataEntityPair<MachineResources>>, IExtendedLoadDatabaseInteractor
 	{
-		public LoadManager(string fileName, bool clean) : base(fileName, clean)
+		public LoadManager(string fileName, bool clean) : base(fileName, clean, "loadDatabase", "1")
 		{
-			RootXmlTag = "loadDatabase";
-			DatabaseVersion = "1";
 		}
 
 		public IEnumerable<DataEntityPair<MachineResources>> GetAllMachines()

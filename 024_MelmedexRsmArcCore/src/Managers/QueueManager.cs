@@ -27,10 +27,8 @@ namespace Melmedex.Rsm.Arc.Core.Managers
 
 		public QueueManager( string fileName, bool clean )
 			:
-				base( fileName, clean )
+				base( fileName, clean, "queueConfigDatabase", "1" )
 		{
-			this.RootXmlTag = "queueConfigDatabase";
-			this.DatabaseVersion = "1";
 		}
 
 		/// <summary>

@@ -20,10 +20,8 @@ namespace Melmedex.Rsm.Arc.Core.Managers
 		private static readonly object LockObject = new object();
 
 		public SlaveConfigDatabaseInteractor( string fileName, bool clean )
-			: base( fileName, clean )
+			: base( fileName, clean, "slaveConfigDatabase", "1" )
 		{
-			this.RootXmlTag = "slaveConfigDatabase";
-			this.DatabaseVersion = "1";
 		}
 
 		/// <summary>
