@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using System.IO;
 
-namespace Melmedex.Rsm.TestingClient
+namespace Melmedex.Rsm.Arc.Core
 {
     public static class AssemblyResolver
     {
