@@ -254,11 +254,11 @@ namespace Melmedex.Rsm.Arc.Master
             {
                 return true;
             }
-            else if (job.Status != JobStatus.Initializing && job.Status != JobStatus.InProgress && job.Status != JobStatus.Stopped)
+            else if (job.Status != JobStatus.ResourcesHeld && job.Status != JobStatus.Running && job.Status != JobStatus.Lost)
             {
                 //We can't send a message since no execution node is currently running the job, so instead
                 //directly indicate that the job is canceled
-                job.Status = JobStatus.Canceled;
+                job.Status = JobStatus.Cancelled;
                 return true;
             }
 
@@ -271,7 +271,7 @@ namespace Melmedex.Rsm.Arc.Master
                 ConvertibleString error = null;
                 var comm = new Communicator<CredentialEntityInfo<ProcessRequest>, ConvertibleString>(
                     (a, b, c) => CancelValidater(a, b, c, out error),
-                    (a, b, c, d, e) => { ArcUtilities.OnLoggedCommunicationFailure(a, b, c, d, e, "execution node", ref commException); });
+                    (a, b, c, d, e) => { ArcUtilities.OnLoggedCommunicationFailure(a, b, c, d, e, "execution node", out commException); });
 
                 var processRequest = new ProcessRequest(job.JobNumber, entry.Key, "", new ConvertibleList());
                 var secureProcessRequest = new CredentialEntityInfo<ProcessRequest>(credentials, processRequest);
@@ -292,7 +292,7 @@ namespace Melmedex.Rsm.Arc.Master
                     }
                 }
             }
-            if (!fail) job.Status = JobStatus.Canceled;
+            if (!fail) job.Status = JobStatus.Cancelled;
             return !fail;
         }
 

@@ -10,6 +10,7 @@ using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Utilities.Communication;
 using Melmedex.Rsm.Utilities.Credentials;
 using Melmedex.Rsm.Utilities.Locale;
+using MessageIntent = Melmedex.Rsm.Arc.Core.MessageIntent;
 
 namespace Melmedex.Rsm.Arc.Master
 {
@@ -25,7 +26,7 @@ namespace Melmedex.Rsm.Arc.Master
         /// <param name="loadDatabase">A load database for the operations required by this function</param>
         internal static void RunManagerIteration(IJobDatabaseInteractor jobDatabase, ILoadDatabaseInteractor loadDatabase)
         {
-            IEnumerable<CredentialEntityInfo<JobEntry>> readyJobs = jobDatabase.GetJobsInState(JobStatus.ReadytoRun);
+            IEnumerable<CredentialEntityInfo<JobEntry>> readyJobs = jobDatabase.GetJobsInState(JobStatus.Submitted);
 
             foreach (var secureJobEntry in readyJobs)
             {
@@ -78,7 +79,7 @@ namespace Melmedex.Rsm.Arc.Master
                 }
 
                 // If the job is not in error, place it back into the queue.
-                if (jobEntry.Status != JobStatus.Error)
+                if (jobEntry.Status != JobStatus.CouldntStart)
                 {
                     jobEntry.Status = JobStatus.Queued;
 
@@ -99,8 +100,8 @@ namespace Melmedex.Rsm.Arc.Master
             new Communicator<JobEntry, ConvertibleString>(
                 (entry, returnedText, commString) => Validater(entry, returnedText, commString, machineToNotify.Key, "failed submission resource rollback"),
                 OnCommunicationFailure
-            ).SendObjectToRemoteMachine(machineToNotify.Key, ConfigurationSettings.MasterToSlavePort, jobEntry, (byte)MessageIntent.UnloadNodeResourcesForJob,
-                (byte)MessageIntent.UnloadNodeResourcesForJobPackageReceived, "job submittor", "failed submission resource rollback");
+            ).SendObjectToRemoteMachine(machineToNotify.Key, ConfigurationSettings.MasterToSlavePort, jobEntry, (byte)MessageIntent.SubmitResourceUnloadToSlave,
+                (byte)MessageIntent.SubmittedResourceUnloadFromSlave, "job submittor", "failed submission resource rollback");
         }
 
         /// <summary>
@@ -141,8 +142,8 @@ namespace Melmedex.Rsm.Arc.Master
             if (resources.Key == jobEntry.MasterNode)
             {
                 friendlyOperationName = "submit job";
-                intentToSendMessage = MessageIntent.SubmitJob;
-                intentToReceiveResponse = MessageIntent.SubmitJobPackageReceived;
+                intentToSendMessage = MessageIntent.SubmitJobToSlave;
+                intentToReceiveResponse = MessageIntent.SubmittedJobFromSlave;
 
                 LogService.Debug("Sending job {0} for {1} to {2}", jobEntry.JobNumber, friendlyOperationName, resources.Key);
                 var communicator = new Communicator<CredentialEntityInfo<JobEntry>, ConvertibleString>(
@@ -157,8 +158,8 @@ namespace Melmedex.Rsm.Arc.Master
             else
             {
                 friendlyOperationName = "Job Resource Request";
-                intentToSendMessage = MessageIntent.RequestResourcesForJob;
-                intentToReceiveResponse = MessageIntent.RequestResourcesForJobPackageReceived;
+                intentToSendMessage = MessageIntent.SubmitResourceRequestToSlave;
+                intentToReceiveResponse = MessageIntent.SubmittedResourceRequestFromSlave;
 
                 LogService.Debug("Sending job {0} for {1} to {2}", jobEntry.JobNumber, friendlyOperationName, resources.Key);
                 var communicator = new Communicator<JobEntry, ConvertibleString>(
@@ -188,7 +189,7 @@ namespace Melmedex.Rsm.Arc.Master
             {
                 // A confirmation from the master means the job is running. A confirmation from any
                 // other node only means its resources are reserved.
-                job.Status = job.MasterNode == nodeName ? JobStatus.Running : JobStatus.ChosenAndReady;
+                job.Status = job.MasterNode == nodeName ? JobStatus.Running : JobStatus.ResourcesHeld;
                 return true;
             }
             else
@@ -214,7 +215,7 @@ namespace Melmedex.Rsm.Arc.Master
             {
                 LogService.Warn("An Invalid Data Exception has caused Job {0} to be removed from the queue.", job.JobNumber);
                 job.ErrorMessage = Diagnostics.FullExceptionTrace(ex);
-                job.Status = JobStatus.Error;
+                job.Status = JobStatus.CouldntStart;
             }
             else
             {

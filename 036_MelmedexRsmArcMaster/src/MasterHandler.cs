@@ -9,6 +9,7 @@ using Melmedex.Rsm.Utilities.Communication;
 using Melmedex.Rsm.Utilities.Credentials;
 using Melmedex.Rsm.Utilities.Databases;
 using Melmedex.Rsm.Utilities.Locale;
+using MessageIntent = Melmedex.Rsm.Arc.Core.MessageIntent;
 using IJobDatabase = Melmedex.Rsm.Arc.Core.Managers.IExtendedJobDatabaseInteractor;
 using ILoadDatabase = Melmedex.Rsm.Arc.Core.Managers.IExtendedLoadDatabaseInteractor;
 using IQueueDatabase = Melmedex.Rsm.Arc.Core.Managers.IQueueDatabaseInteractor;
@@ -20,7 +21,7 @@ namespace Melmedex.Rsm.Arc.Master
     /// <summary>
     /// Represents a data handler that is used for listening to open master socket ports
     /// </summary>
-    public class MasterHandler : SocketDataHandler.AbstractDataHandler<Tuple<IJobDatabase, ILoadDatabase, IQueueDatabase>>
+    public class MasterHandler : Core.SocketDataHandler.AbstractDataHandler<Tuple<IJobDatabase, ILoadDatabase, IQueueDatabase>>
     {
         private readonly int _portNumber;
 
@@ -64,7 +65,7 @@ namespace Melmedex.Rsm.Arc.Master
             // The last byte holds the message intent.
             switch (bytesReceived.Last())
             {
-                case (byte)MessageIntent.UpdateMachineLoad:
+                case (byte)MessageIntent.SlaveUpdateLoad:
                     var receivedDataObject = Utilities.Communication.Utilities.ConstructObjectFromRawData<DataEntityPair<MachineResources>>(bytesReceived);
                     try
                     {
@@ -78,11 +79,11 @@ namespace Melmedex.Rsm.Arc.Master
                         LogService.LogException(ex);
                         // After this failure reply, the "no_response" reply below is still written
                         // to the same stream. The node therefore receives two replies.
-                        Utilities.Communication.Utilities.ReturnMessageToStreamCallingCommand(sslStream, "remote_operation_failed", (byte)MessageIntent.UpdateMachineLoadPackageReceived);
+                        Utilities.Communication.Utilities.ReturnMessageToStreamCallingCommand(sslStream, "remote_operation_failed", (byte)MessageIntent.SlaveUpdatedLoad);
                     }
-                    Utilities.Communication.Utilities.ReturnMessageToStreamCallingCommand(sslStream, "no_response", (byte)MessageIntent.UpdateMachineLoadPackageReceived);
+                    Utilities.Communication.Utilities.ReturnMessageToStreamCallingCommand(sslStream, "no_response", (byte)MessageIntent.SlaveUpdatedLoad);
                     break;
-                case (byte)MessageIntent.UpdateJobStatus:
+                case (byte)MessageIntent.SlaveUpdateJobStatus:
                     var receivedJob = Utilities.Communication.Utilities.ConstructObjectFromRawData<JobEntry>(bytesReceived);
 
                     // Update the job status in the database
@@ -90,7 +91,7 @@ namespace Melmedex.Rsm.Arc.Master
                     // Success is signalled by echoing the job number in the invariant culture,
                     // which matches the check made by the node.
                     Utilities.Communication.Utilities.ReturnMessageToStreamCallingCommand(sslStream, jobIsUpdated ? receivedJob.JobNumber.ToString(CultureInfo.InvariantCulture) : "remote_operation_failed",
-                        (byte)MessageIntent.UpdateJobStatusPackageReceived);
+                        (byte)MessageIntent.SlaveUpdatedJobStatus);
 
                     // Resources are freed only after the status has been stored, and only for
                     // finished jobs that span several machines. Single-machine jobs have no remote
@@ -149,7 +150,7 @@ namespace Melmedex.Rsm.Arc.Master
 
                
                 if (communicator.SendObjectToRemoteMachine(resource.Key, ConfigurationSettings.MasterToSlavePort, (JobEntry)jobToUpdate,
-                       (byte)MessageIntent.UnloadNodeResourcesForJob, (byte)MessageIntent.UnloadNodeResourcesForJobPackageReceived,
+                       (byte)MessageIntent.SubmitResourceUnloadToSlave, (byte)MessageIntent.SubmittedResourceUnloadFromSlave,
                        "UnloadDistributedJobResources", "unload resource request for Job #" + jobToUpdate.JobNumber))
                 {
                     // Load entries are removed only for nodes that confirmed the unload. Nodes

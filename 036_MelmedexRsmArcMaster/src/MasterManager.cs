@@ -5,6 +5,7 @@ using Melmedex.Rsm.Arc.Core.Managers;
 using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Utilities.Communication;
 using Melmedex.Rsm.Utilities.Databases;
+using Locale = Melmedex.Rsm.Utilities.Locale;
 
 namespace Melmedex.Rsm.Arc.Master
 {
@@ -44,29 +45,29 @@ namespace Melmedex.Rsm.Arc.Master
             LogService.Info(Locale.SystemMessage.Format("Master Manager started on: {0} as {1}", Core.Utilities.GetHostName(), IdentityHelper.CurrentIdentity));
 
             var databaseDirectory =
-                ApplicationConfiguration.DetermineArcDatabaseDirectory(ConfigurationSettings.DatabaseDirectory,
-                                                                       vMajorMinor: ApplicationConfiguration.VersionInfo.VersionString);
+                ApplicationConfiguration.DetermineArcDatabaseDirectory(ConfigurationSettings.DatabaseDirectory, false, false,
+                                                                        ApplicationConfiguration.VersionInfo.VersionString);
 
             LogService.Info(Locale.SystemMessage.Format("Database directory determined as: {0}", databaseDirectory));
 
             var jobDatabasePath =
                 System.IO.Path.Combine(databaseDirectory,
                     ApplicationConfiguration.GetMachineSpecificArcDatabaseName(ConfigurationSettings.MasterJobDatabaseName,
-                        vMajorMinor: ApplicationConfiguration.VersionInfo.VersionString));
+                        version: ApplicationConfiguration.VersionInfo.VersionString));
 
             _jobDatabase = new JobManager(jobDatabasePath, cleanDatabase);
 
             var jobLoadDatabase =
                 System.IO.Path.Combine(databaseDirectory,
                     ApplicationConfiguration.GetMachineSpecificArcDatabaseName(ConfigurationSettings.MasterLoadDatabaseName,
-                        vMajorMinor: ApplicationConfiguration.VersionInfo.VersionString));
+                        version: ApplicationConfiguration.VersionInfo.VersionString));
 
             _loadDatabase = new LoadManager(jobLoadDatabase, cleanDatabase);
 
             var queueDatabase =
                 System.IO.Path.Combine(databaseDirectory,
                     ApplicationConfiguration.GetMachineSpecificArcDatabaseName(ConfigurationSettings.MasterConfigDatabaseName,
-                        vMajorMinor: ApplicationConfiguration.VersionInfo.VersionString));
+                        version: ApplicationConfiguration.VersionInfo.VersionString));
 
             // Unlike the job and load stores, the queue store is never cleaned at startup,
             // whatever cleanDatabase is.
@@ -89,7 +90,7 @@ namespace Melmedex.Rsm.Arc.Master
             // Purges only jobs that are Completed, Failed or Canceled; DatabaseCleanupMinJobs is
             // passed through to Clean unchanged.
             _cleanDatabaseDelegate = (source, e) => _jobDatabase.Clean(ConfigurationSettings.DatabaseCleanupMinJobs,
-                                                                       JobStatus.Completed | JobStatus.Failed | JobStatus.Canceled);
+                                                                       JobStatus.Finished | JobStatus.Failed | JobStatus.Cancelled);
 
             //Start the threads
             _schedulerAndSubmissionThread = new System.Threading.Thread(() => SchedulerAndSubmittorThread(_jobDatabase, _loadDatabase, _queueDatabase, _stopEvent, _threadCrashedEvent))
@@ -107,7 +108,7 @@ namespace Melmedex.Rsm.Arc.Master
             _asyncCommandWatcherThread = new System.Threading.Thread(() =>
                                                             new SocketPortWatcher<Tuple<IExtendedJobDatabaseInteractor, IExtendedLoadDatabaseInteractor, IQueueDatabaseInteractor>>()
                                                             .OperationHandlerThread(databaseTuple, new CommandHandler(ConfigurationSettings.CommandPort),
-                                                                                     _stopEvent, _threadCrashedEvent, pumpMessages:true)
+                                                                                     _stopEvent, _threadCrashedEvent, setupEncryption:true)
                                                 )
             {
                 Name = "CommandHandler"
@@ -116,7 +117,7 @@ namespace Melmedex.Rsm.Arc.Master
             _asyncSlaveWatcherThread = new System.Threading.Thread(() =>
                                                             new SocketPortWatcher<Tuple<IExtendedJobDatabaseInteractor, IExtendedLoadDatabaseInteractor, IQueueDatabaseInteractor>>()
                                                             .OperationHandlerThread(databaseTuple, new MasterHandler(ConfigurationSettings.SlaveToMasterPort),
-                                                                                     _stopEvent, _threadCrashedEvent, pumpMessages:false)
+                                                                                     _stopEvent, _threadCrashedEvent, setupEncryption:false)
                                 )
             {
                 Name = "MasterHandler"

@@ -35,7 +35,7 @@ namespace Melmedex.Rsm.Arc.Master
             // stays in the list only while its jobs in Submitted, InSubmission, Initializing or
             // Running state are fewer than the limit. For example, a limit of 3 with 3 such jobs
             // skips the queue, and a limit of 0 always skips it.
-            queueList = queueList.Where(x => (x.Data.AllowedMaxNumberOfJobs >= 0 ? ((x.Data.AllowedMaxNumberOfJobs > jobDatabase.GetJobsInState(new List<JobStatus> { JobStatus.Submitted, JobStatus.InSubmission, JobStatus.Initializing, JobStatus.Running }).Count(y => y.InternalObject.Queue == x.Key))) : true)).ToList();
+            queueList = queueList.Where(x => (x.Data.AllowedMaxNumberOfJobs >= 0 ? ((x.Data.AllowedMaxNumberOfJobs > jobDatabase.GetJobsInState(new List<JobStatus> { JobStatus.Submitted, JobStatus.Submitting, JobStatus.ResourcesHeld, JobStatus.Running }).Count(y => y.InternalObject.Queue == x.Key))) : true)).ToList();
 
 
 
@@ -77,7 +77,7 @@ namespace Melmedex.Rsm.Arc.Master
         private static bool CheckIfJobCanBeSubmitted(IJobEntry job, IQueueEntry queue, ILoadDatabaseInteractor clusterLoad, out IList<Melmedex.Rsm.Utilities.Credentials.DataEntityPair<MachineResources>> machineList)
         {
             machineList = new List<Melmedex.Rsm.Utilities.Credentials.DataEntityPair<MachineResources>>();
-            if (((ISubmittableJobEntry)job).Distribution == DistributionMode.OnOneNode)
+            if (((ISubmittableJobEntry)job).Distribution == DistributionMode.None)
             {
                 var machine = clusterLoad.GetAvailableMachines(((ISubmittableJobEntry)job).RequestedResources).FirstOrDefault(x => Core.Utilities.IsMachineInList(x.Key, queue.AllowedMachineList)); //find first machine with enough resources
                 // The job is placed on one node only if a single allowed machine can hold all
@@ -105,7 +105,7 @@ namespace Melmedex.Rsm.Arc.Master
             //else try to distribute the job
             switch (((ISubmittableJobEntry)job).Distribution)
             {
-                case DistributionMode.OnFewestNodes:
+                case DistributionMode.Fill:
                     // Machines are taken in the order returned by the load database. Each machine
                     // is filled completely until one can hold the remainder. For example, 5 units
                     // over machines with 3 and 4 free units give 3 units on the first and 2 on the
@@ -123,7 +123,7 @@ namespace Melmedex.Rsm.Arc.Master
                     }
                     break;
 
-                case DistributionMode.RoundRobin:
+                case DistributionMode.Span:
                     int currentMachineNumber = 0;
                     int reqBeforeIt = requestedCores;
                     int machineCount = availableMachineList.Count;
