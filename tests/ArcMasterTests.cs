@@ -1,0 +1,145 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Xml.Linq;
+using Melmedex.Rsm.Arc.Core;
+using Melmedex.Rsm.Arc.Core.Data;
+using Melmedex.Rsm.Arc.Core.Managers;
+using Melmedex.Rsm.Arc.Master;
+using Melmedex.Rsm.Utilities;
+using Melmedex.Rsm.Utilities.Communication;
+using Melmedex.Rsm.Utilities.Credentials;
+using Xunit;
+using MessageIntent = Melmedex.Rsm.Arc.Core.MessageIntent;
+
+namespace Melmedex.Rsm.Tests
+{
+    public class ArcMasterTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "arcmaster" + Guid.NewGuid().ToString("N"));
+
+        public ArcMasterTests() { Directory.CreateDirectory(_root); }
+
+        public void Dispose() { try { Directory.Delete(_root, true); } catch (IOException) { } }
+
+        private static string Bin => Path.GetDirectoryName(typeof(MasterManager).Assembly.Location);
+
+        private static MachineResources Cores(int count) =>
+            new MachineResources(ExecutionUnits.Cores, count, DataUnits.GigaByte, 0, DataUnits.GigaByte, 0, false);
+
+        private static void Run(Type type, string method, params object[] args) =>
+            type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
+
+        // The three master stores on files in the temp folder, one machine "n1" with 4 free cores in
+        // the default queue, and one queued job per requested core count.
+        private (JobManager jobs, LoadManager load, QueueManager queues) Stores(string machine, params int[] requests)
+        {
+            var jobs = new JobManager(Path.Combine(_root, "jobs.xml"), true);
+            var load = new LoadManager(Path.Combine(_root, "load.xml"), true);
+            var queues = new QueueManager(Path.Combine(_root, "queues.xml"), true);
+            load.UpdateClusterLoad(new DataEntityPair<MachineResources>(machine, Cores(4)));
+            queues.AddMachineToDefaultQueue(machine);
+            foreach (var cores in requests)
+                jobs.CreateNewJobEntry(QueueManager.DefaultQueueName, "job", "solver", new ConvertibleList(), _root, "out", "err",
+                    "user", Cores(cores), DistributionMode.Fill, new PasswordEntry(), new ConvertibleDictionary());
+            return (jobs, load, queues);
+        }
+
+        [Fact]
+        public void ConsoleStartListensAndCommandPortListsAndAddsQueues()
+        {
+            // The shipped settings with the databases in the temp folder; the ports stay as shipped.
+            string settingsDir = Path.Combine(_root, "settings", "v" + new VersionInfo().VersionString);
+            Directory.CreateDirectory(settingsDir);
+            string shipped = Bin;
+            while (!File.Exists(Path.Combine(shipped, "Config", "MisaLix.AppSettings.config"))) shipped = Path.GetDirectoryName(shipped);
+            var settings = XDocument.Load(Path.Combine(shipped, "Config", "MisaLix.AppSettings.config"));
+            var cluster = settings.Root.Elements("appSettings").Single(x => (string)x.Attribute("name") == "MelmedexRSMCluster");
+            string Key(string key) => (string)cluster.Elements("add").Single(x => (string)x.Attribute("key") == key).Attribute("value");
+            cluster.Elements("add").Single(x => (string)x.Attribute("key") == "JobDatabaseDirectory").SetAttributeValue("value", Path.Combine(_root, "db"));
+            settings.Save(Path.Combine(settingsDir, "MisaLix.AppSettings.config"));
+            int commandPort = int.Parse(Key("CommandCommunicationPort"));
+
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "ArcMasterService.exe") + "\" -console")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.EnvironmentVariables["MELMEDEX_RSM_APPSETTINGS_DIR"] = Path.Combine(_root, "settings");
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var process = Process.Start(info))
+            {
+                try
+                {
+                    var deadline = DateTime.Now.AddSeconds(30);
+                    while (!Listening(commandPort) && DateTime.Now < deadline && !process.HasExited) Thread.Sleep(200);
+                    Assert.True(Listening(commandPort), "master does not listen on " + commandPort);
+
+                    Assert.Contains("default", Queues(commandPort));
+                    var queue = new DataEntityPair<QueueEntry>("night", new QueueEntry(1, TimeSpan.Zero, new TimeSpan(23, 59, 59), true, -1, new[] { "n1" }, new[] { "all" }));
+                    string reply = null;
+                    var add = new Communicator<DataEntityPair<QueueEntry>, ConvertibleString>(
+                        (a, text, result) => { reply = result; return true; }, (a, ex, c, o, m) => reply = ex.Message);
+                    add.SendObjectToRemoteMachine("127.0.0.1", commandPort, queue, (byte)MessageIntent.AddQueuesToMaster,
+                        (byte)MessageIntent.SetQueuesFromMaster, "test", "add queue");
+                    Assert.Equal("no_response", reply);
+                    Assert.Contains("night", Queues(commandPort));
+                    // A second add of the same name is refused.
+                    add.SendObjectToRemoteMachine("127.0.0.1", commandPort, queue, (byte)MessageIntent.AddQueuesToMaster,
+                        (byte)MessageIntent.SetQueuesFromMaster, "test", "add queue");
+                    Assert.Equal("queue_already_exists", reply);
+                }
+                finally
+                {
+                    process.Kill();
+                    process.WaitForExit();
+                }
+            }
+        }
+
+        private static bool Listening(int port)
+        {
+            try { using (new TcpClient("127.0.0.1", port)) return true; }
+            catch (SocketException) { return false; }
+        }
+
+        private static string Queues(int port)
+        {
+            string queues = null;
+            var get = new Communicator<DataStore, ConvertibleString>(
+                (a, text, result) => { queues = (string)text; return true; }, (a, ex, c, o, m) => queues = ex.Message);
+            get.SendObjectToRemoteMachine("127.0.0.1", port, new DataStore(), (byte)MessageIntent.GetQueuesToMaster,
+                (byte)MessageIntent.GetQueuesFromMaster, "test", "get queues");
+            return queues;
+        }
+
+        [Fact]
+        public void SchedulerReservesCoresForJobsThatFitAndKeepsOthersQueued()
+        {
+            var (jobs, load, queues) = Stores("n1", 3, 8);
+            Run(typeof(Scheduler), "RunSchedulerIteration", jobs, load, queues);
+
+            jobs.TryGetJobByNumber(1, out var placed);
+            Assert.Equal(JobStatus.Submitted, placed.Status);
+            Assert.Equal("n1:3", (string)((ConvertibleDictionary<ConvertibleString, ConvertibleString>)placed.Environment).DictionaryData[(ConvertibleString)"ARC_NODES"]);
+            Assert.Equal(1, load.GetAllMachines().Single().Data.ExecutionUnitCount);
+            jobs.TryGetJobByNumber(2, out var tooBig);
+            Assert.Equal(JobStatus.Queued, tooBig.Status);
+        }
+
+        [Fact]
+        public void SubmitterRequeuesJobAndMarksNodeUnavailableWhenNodeDoesNotAnswer()
+        {
+            // Nothing listens on the node port of 127.0.0.1 here, so the send fails.
+            var (jobs, load, queues) = Stores("127.0.0.1", 2);
+            Run(typeof(Scheduler), "RunSchedulerIteration", jobs, load, queues);
+            Run(typeof(JobSubmitter), "RunManagerIteration", jobs, load);
+
+            jobs.TryGetJobByNumber(1, out var job);
+            Assert.Equal(JobStatus.Queued, job.Status);
+            Assert.Empty(job.AssignedResources);
+            Assert.False(load.GetAllMachines().Single().Data.Available);
+        }
+    }
+}
