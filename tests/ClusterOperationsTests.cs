@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Security;
 using System.Threading;
 using Melmedex.Rsm.ClusterOperations;
 using Melmedex.Rsm.Utilities;
@@ -42,8 +43,9 @@ namespace Melmedex.Rsm.Tests
                 Directory.CreateDirectory(workingDirectory);
                 File.WriteAllText(Path.Combine(workingDirectory, "in.txt"), "hello cluster\n");
                 File.WriteAllText(Path.Combine(workingDirectory, "commands.xml"),
-                    "<commands version=\"2\" name=\"job\"><command name=\"solve\"><application><app>/bin/sh</app></application>" +
-                    "<arguments><arg>-c \"" + command + "\"</arg></arguments></command></commands>");
+                    "<commands version=\"2\" name=\"job\"><environment><env name=\"RSM_CLIENT_" + ApplicationConfiguration.AwpRootEnvironmentVariableName +
+                    "\">" + Install + "</env></environment><command name=\"solve\"><application><app>/bin/sh</app></application>" +
+                    "<arguments><arg>-c \"" + SecurityElement.Escape(command) + "\"</arg></arguments></command></commands>");
             }
             var files = new FileHandlingDefinition();
             files.AddSearchPattern(FileHandlingDefinition.NormalTag, FileTransferDirection.Upload, "in.txt");
@@ -81,12 +83,17 @@ namespace Melmedex.Rsm.Tests
             return status;
         }
 
+        private static void AssertStatus(ClusterStatus expected, ClusterStatus status, ClusterOperationsLogger logger)
+        {
+            Assert.True(expected == status, status + "\n" + Log(logger));
+        }
+
         private static string Log(ClusterOperationsLogger logger)
         {
             var lines = new List<string>();
             foreach (ILogMessage message in logger.GetEntireLog)
             {
-                lines.Add(message.ToString());
+                lines.Add(message.Message);
             }
             return string.Join("\n", lines);
         }
@@ -99,7 +106,7 @@ namespace Melmedex.Rsm.Tests
             string jobId = Submit(job, logger);
 
             job = CreateJob(null, jobId, job.WorkingDirectory);
-            Assert.Equal(ClusterStatus.Finished, WaitWhileActive(job, logger));
+            AssertStatus(ClusterStatus.Finished, WaitWhileActive(job, logger), logger);
 
             var result = new JobBasedClusterOperations(logger, job).Finalize(job, logger, new ClusterJobHandle(new ManualResetEvent(false)),
                 job.FileDefinition.SearchPatternsForNormalOutputFiles, out JobCommandResults codes);
@@ -113,12 +120,12 @@ namespace Melmedex.Rsm.Tests
             var logger = new ClusterOperationsLogger(LogMessageType.Debug, LogMessageSource.System, 0);
             ClusterJobInfo job = CreateJob("sleep 60; echo late > out.txt", null);
             job = CreateJob(null, Submit(job, logger), job.WorkingDirectory);
-            Assert.Equal(ClusterStatus.Running, Status(job, logger));
+            AssertStatus(ClusterStatus.Running, Status(job, logger), logger);
 
             var result = new JobBasedClusterOperations(logger, job).Cancel(job, logger, new ClusterJobHandle(new ManualResetEvent(false)));
 
             Assert.True(result == ClusterOperationResult.Success, Log(logger));
-            Assert.Equal(ClusterStatus.Cancelled, WaitWhileActive(job, logger));
+            AssertStatus(ClusterStatus.Cancelled, WaitWhileActive(job, logger), logger);
             Assert.False(File.Exists(Path.Combine(job.WorkingDirectory, "out.txt")));
         }
     }

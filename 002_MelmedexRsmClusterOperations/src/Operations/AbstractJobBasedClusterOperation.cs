@@ -377,13 +377,13 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
             // instance is built and the parallel environment stays empty.
             if (CommandGroup == null)
             {
-                var finalPlatformIsLinux = (CommandsXmlReader.GetFinalPlatform(jobInfo.FinalPlatform) & CommandPlatform.Linux) != 0;
+                var finalPlatformIsWindows = (CommandsXmlReader.GetFinalPlatform(jobInfo.FinalPlatform) & CommandPlatform.Windows) != 0;
                 Cluster = CreateClusterInstanceForPostSubmit(
                     _clusterInstanceCreator,
                     _logger,
                     jobInfo,
                     environment,
-                    finalPlatformIsLinux,
+                    finalPlatformIsWindows,
                     clusterStaging,
                     string.Empty,
                     usedCallback);
@@ -397,7 +397,7 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
                 commandGroup.NativeSettings = jobInfo.AlternateNativeOptions;
             }
 
-            var remotePlatformIsLinux = (commandGroup.Platform & CommandPlatform.Linux) != 0;
+            var remotePlatformIsWindows = (commandGroup.Platform & CommandPlatform.Windows) != 0;
             // Distributed execution needs both the operation's permission and the command group's
             // request.
             var useDistributed = allowDistributed && commandGroup.Distributed;
@@ -417,7 +417,7 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
                 jobInfo.ClusterQueue,
                 jobInfo.ConfiguredQueue,
                 environment,
-                remotePlatformIsLinux,
+                remotePlatformIsWindows,
                 commandGroup.Cores,
                 commandGroup.Memory,
                 commandGroup.NativeSettings,
