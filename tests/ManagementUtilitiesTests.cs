@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using Melmedex.Rsm.ManagementUtilities;
+using Melmedex.Rsm.ManagementUtilities.History;
+using Melmedex.Rsm.ManagementUtilities.Jobs;
 using Melmedex.Rsm.Utilities;
+using Melmedex.Rsm.Utilities.Logging;
 using Xunit;
 
 namespace Melmedex.Rsm.Tests
@@ -33,6 +36,32 @@ namespace Melmedex.Rsm.Tests
             {
                 Directory.Delete(dir, true);
             }
+        }
+
+        [Fact]
+        public void JobHistoryRecordsFinishedJobAndAnswersQueries()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "rsm001h_" + Guid.NewGuid().ToString("N"));
+            var history = new JobHistoryManager(dir);
+            var definition = new JobDefinition { JobName = "solve", ClusterConfiguration = ConfigurationTools.CreateDefaultLocalhostClusterConfiguration(),
+                Queue = new Queue("Local", "local", "localhost", ClusterType.None, true) };
+            Id finished = history.CreateJob(definition);
+            Id running = history.CreateJob(definition);
+            history.UpdateSubmittedJob(finished, definition, JobStatus.Running);
+            history.UpdateSubmittedJob(running, definition, JobStatus.Running);
+            var messages = new ILogMessage[] { new LogMessage(LogMessageType.Info, LogMessageSource.System, 0, DateTime.Now, "solver done") };
+            history.UpdateStatus(finished, JobStatus.Finished, messages);
+            Assert.True(history.FinalizeJob(finished, new[] { 0, 3 }, messages));
+            Assert.False(history.FinalizeJob(finished, new[] { 0 }, messages));
+
+            var reread = new JobHistoryManager(dir);
+            Assert.Equal(new[] { finished }, reread.FinishedJobs);
+            Assert.Equal(new[] { running }, reread.RunningJobs);
+            Assert.Equal(JobStatus.Finished, reread.GetPersistedStatus(finished).JobStatus);
+            Assert.Equal(new[] { 0, 3 }, reread.GetExitCodes(finished));
+            Assert.Equal("solve", reread.GetJobDefinition(finished).JobName);
+            Assert.Throws<InvalidOperationException>(() => reread.GetExitCodes(running));
+            Directory.Delete(dir, true);
         }
     }
 }

@@ -1,0 +1,5 @@
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("Melmedex.Rsm.JobManagement")]
+[assembly: InternalsVisibleTo("Melmedex.Rsm.StorageManagement")]
+[assembly: InternalsVisibleTo("Melmedex.Rsm.Tests")]
