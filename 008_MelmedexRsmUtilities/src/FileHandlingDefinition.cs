@@ -79,6 +79,25 @@ namespace Melmedex.Rsm.Utilities
             return GetSearchPatterns(tag, FileTransferDirection.Download);
         }
 
+        /// <summary>
+        /// Whether the files uploaded for a job are recorded, so that only new or changed files go back.
+        /// </summary>
+        public bool TrackUploadedFiles { get; set; } = true;
+
+        /// <summary>
+        /// Whether the transferred files may still change while being read (a size mismatch is then only noted).
+        /// </summary>
+        public bool VolatileFiles { get; set; }
+
+        /// <summary>
+        /// Search patterns of every tag in the given direction except the exclusions.
+        /// </summary>
+        public ReadOnlyCollection<string> GetAllSearchPatterns(FileTransferDirection direction)
+        {
+            return _patterns.Where(p => p.Item2 == direction && !string.Equals(p.Item1, ExcludeTag, StringComparison.OrdinalIgnoreCase))
+                .Select(p => p.Item3).Distinct().ToList().AsReadOnly();
+        }
+
         public ReadOnlyCollection<string> GetSearchPatterns(string tag, FileTransferDirection direction)
         {
             return GetSearchPatterns(new[] { tag }, direction);

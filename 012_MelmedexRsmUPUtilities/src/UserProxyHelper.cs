@@ -94,7 +94,7 @@ namespace Melmedex.Rsm.UPUtilities
             }
         }
 
-        internal static IUserProxy GetUserProxy(string machine, int port)
+        public static IUserProxy GetUserProxy(string machine, int port)
         {
             if (string.IsNullOrEmpty(machine))
             {

@@ -211,7 +211,7 @@ namespace Melmedex.Rsm.StorageManagement
                             {
                                 new LogMessage(
                                     LogMessageType.Info,
-                                    LogMessageSource.DownloadProvider,
+                                    LogMessageSource.RsmFramework,
                                     0,
                                     SystemMessage.Format("Cancelled storage provider file transfer"))
                             });
@@ -245,7 +245,7 @@ namespace Melmedex.Rsm.StorageManagement
                 _error = TransferError.Cancelled;
                 EnsurePackageFinished();
                 LogService.Log(LogLevel.Info, "Transfer aborted for package {0} before starting background thread", _id);
-                AddMessage(new LogMessage(LogMessageType.Error, LogMessageSource.DownloadProvider, 0,
+                AddMessage(new LogMessage(LogMessageType.Error, LogMessageSource.RsmFramework, 0,
                     Message.Format("File transfer cancelled: {0}", tae.Message)));
             }
             catch (Exception ex)
@@ -258,9 +258,9 @@ namespace Melmedex.Rsm.StorageManagement
                 }
 
                 EnsurePackageFinished();
-                AddMessage(new LogMessage(LogMessageType.Exception, LogMessageSource.DownloadProvider, 0,
+                AddMessage(new LogMessage(LogMessageType.Exception, LogMessageSource.RsmFramework, 0,
                     Message.Format("File transfer failed: {0}", ex.Message)));
-                AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.DownloadProvider, 0,
+                AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.RsmFramework, 0,
                     ex.StackTrace));
                 // Unlike failures on the transfer thread, failures while starting are rethrown to
                 // the caller after being recorded.
@@ -270,7 +270,7 @@ namespace Melmedex.Rsm.StorageManagement
 
         void InternalStart()
         {
-            LogService.Log(LogLevel.Verbose, "Transferring package {0}", _id);
+            LogService.Log(LogLevel.Debug, "Transferring package {0}", _id);
 
             if (_package == null)
             {
@@ -292,18 +292,18 @@ namespace Melmedex.Rsm.StorageManagement
 
         void LogTransferPackage()
         {
-            AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.DownloadProvider, 0, string.Format(null, "File Transfer Package: {0} {1} {2}:{3}", _package.Direction, _package.Direction == TransferDirection.Upload ? "to" : "from", _package.Machine, _package.Port)));
-            AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.DownloadProvider, 0, string.Format(null, "    Local Path: {0}", _package.LocalPath)));
-            AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.DownloadProvider, 0, string.Format(null, "    Remote Path: {0}", _package.RemotePath)));
-            AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.DownloadProvider, 0, string.Format(null, "    Files: {0}", _package.Files.EnumerableToString())));
-            AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.DownloadProvider, 0, string.Format(null, "    Exclude: {0}", _package.Exclusions.EnumerableToString())));
+            AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.RsmFramework, 0, string.Format(null, "File Transfer Package: {0} {1} {2}:{3}", _package.Direction, _package.Direction == TransferDirection.Upload ? "to" : "from", _package.Machine, _package.Port)));
+            AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.RsmFramework, 0, string.Format(null, "    Local Path: {0}", _package.LocalPath)));
+            AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.RsmFramework, 0, string.Format(null, "    Remote Path: {0}", _package.RemotePath)));
+            AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.RsmFramework, 0, string.Format(null, "    Files: {0}", MiscUtilities.EnumerableToString(_package.Files))));
+            AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.RsmFramework, 0, string.Format(null, "    Exclude: {0}", MiscUtilities.EnumerableToString(_package.Exclusions))));
             if (_package.CompressionThreshold > 0)
             {
-                AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.DownloadProvider, 0, string.Format(null, "    Compression Threshold: {0}", _package.CompressionThreshold)));
+                AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.RsmFramework, 0, string.Format(null, "    Compression Threshold: {0}", _package.CompressionThreshold)));
             }
             if (!_package.TrackUploadFiles)
             {
-                AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.DownloadProvider, 0, string.Format(null, "    NOT Tracking Uploaded Files")));
+                AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.RsmFramework, 0, string.Format(null, "    NOT Tracking Uploaded Files")));
             }
         }
 
@@ -330,7 +330,7 @@ namespace Melmedex.Rsm.StorageManagement
                 if (IsCancelled)
                 {
                     LogService.Log(LogLevel.Info, "Transfer {0} Cancelled", _id);
-                    AddMessage(new LogMessage(LogMessageType.Error, LogMessageSource.DownloadProvider, 0,
+                    AddMessage(new LogMessage(LogMessageType.Error, LogMessageSource.RsmFramework, 0,
                         Message.Format("File transfer cancelled: {0}", _id)));
                     _error = TransferError.Cancelled;
                     return;
@@ -341,7 +341,7 @@ namespace Melmedex.Rsm.StorageManagement
             {
                 LogService.Log(LogLevel.Info, "Transfer aborted for package {0}", _id);
                 _error = TransferError.Cancelled;
-                AddMessage(new LogMessage(LogMessageType.Error, LogMessageSource.DownloadProvider, 0,
+                AddMessage(new LogMessage(LogMessageType.Error, LogMessageSource.RsmFramework, 0,
                     Message.Format("File transfer cancelled: {0}", tae.Message)));
             }
             catch (Exception ex)
@@ -351,9 +351,9 @@ namespace Melmedex.Rsm.StorageManagement
                     _error = TransferError.Exception;
                 }
 
-                AddMessage(new LogMessage(LogMessageType.Exception, LogMessageSource.DownloadProvider, 0,
+                AddMessage(new LogMessage(LogMessageType.Exception, LogMessageSource.RsmFramework, 0,
                     Message.Format("File transfer failed: {0}", ex.Message)));
-                AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.DownloadProvider, 0,
+                AddMessage(new LogMessage(LogMessageType.Verbose, LogMessageSource.RsmFramework, 0,
                     ex.StackTrace));
             }
             finally
@@ -429,9 +429,9 @@ namespace Melmedex.Rsm.StorageManagement
                     elapsedTime.TotalSeconds,
                     throughput);
 
-                AddMessage(new LogMessage(LogMessageType.Statistics, LogMessageSource.DownloadProvider, 0, info));
+                AddMessage(new LogMessage(LogMessageType.Info, LogMessageSource.RsmFramework, 0, info));
 
-                LogService.Log(LogLevel.Verbose, "[PERF] " + info);
+                LogService.Log(LogLevel.Debug, "[PERF] " + info);
             }
         }
 
@@ -508,9 +508,9 @@ namespace Melmedex.Rsm.StorageManagement
         /// Read once per process from user proxy settings; the defaults are 1 retry, no delay and a
         /// buffer of 2 messages.
         /// </summary>
-        protected readonly static int _maxRetries = Utilities.ApplicationConfiguration.AppSettingsConfiguration.UserProxySettings.TryGet("FileTransferMaxRetries", 1);
-        protected readonly static int _artificialTransferDelayMs = Utilities.ApplicationConfiguration.AppSettingsConfiguration.UserProxySettings.TryGet("ArtificialTransferDelayMs", 0);
-        protected readonly static int _transferMessageBufferSize = Utilities.ApplicationConfiguration.AppSettingsConfiguration.UserProxySettings.TryGet("TransferMessageBufferSize", 2);
+        protected readonly static int _maxRetries = Melmedex.Rsm.Utilities.ApplicationConfiguration.AppSettingsConfiguration.UserProxySettings.TryGet("FileTransferMaxRetries", 1);
+        protected readonly static int _artificialTransferDelayMs = Melmedex.Rsm.Utilities.ApplicationConfiguration.AppSettingsConfiguration.UserProxySettings.TryGet("ArtificialTransferDelayMs", 0);
+        protected readonly static int _transferMessageBufferSize = Melmedex.Rsm.Utilities.ApplicationConfiguration.AppSettingsConfiguration.UserProxySettings.TryGet("TransferMessageBufferSize", 2);
 
         protected abstract long DoTransfer();
         protected abstract string DoGetRemoteExpandedPath(string remotePath);

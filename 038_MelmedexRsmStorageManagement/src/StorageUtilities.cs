@@ -70,13 +70,13 @@ namespace Melmedex.Rsm.StorageManagement
             //transfer on-premises / IaaS clusters are based on the transfer type
             switch (transferOption)
             {
-                case FileTransferOption.Ssh:
+                case FileTransferOption.External:
                     return factory.CreateSshStorageManagement();
-                case FileTransferOption.OsCopy:
+                case FileTransferOption.NativeOS:
                     return factory.CreateFileCopyStorageManagement();
-                case FileTransferOption.RsmTransfer:
+                case FileTransferOption.NativeRsm:
                     return factory.CreateRsmStorageManagement();
-                case FileTransferOption.NoTransfer:
+                case FileTransferOption.None:
                     return factory.CreateNoCopyStorageManagement();
             }
 

@@ -400,7 +400,7 @@ namespace Melmedex.Rsm.StorageManagement
 
         private static void MessageLogger(ILogMessage message)
         {
-            var level = (message.Type & MessageType.Error) != 0 ? LogLevel.Error : LogLevel.Trace;
+            var level = (message.Type & LogMessageType.Error) != 0 ? LogLevel.Error : LogLevel.Trace;
             LogService.Log(level, message.Message);
         }
 

@@ -72,6 +72,14 @@ namespace Melmedex.Rsm.Utilities.Logging
         }
 
         /// <summary>
+        /// Initializes log message with ID 0
+        /// </summary>
+        public LogMessage(LogMessageType type, LogMessageSource source, string msg)
+            : this(type, source, 0, msg)
+        {
+        }
+
+        /// <summary>
         /// The time argument is in Utc
         /// </summary>
         public long Timestamp { get; set; }

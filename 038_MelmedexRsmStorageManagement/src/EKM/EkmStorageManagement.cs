@@ -154,10 +154,10 @@ namespace Melmedex.Rsm.StorageManagement.EKM
 
       // Get files
       List<ILogMessage> messages = new List<ILogMessage>();
-      messages.Add(new LogMessage(LogMessageType.Information, LogMessageSource.Service, 0,
+      messages.Add(new LogMessage(LogMessageType.Information, LogMessageSource.RsmFramework, 0,
                                   "Storage contents:"));
       messages.AddRange(list.Select(file => new LogMessage(LogMessageType.Information,
-                                                           LogMessageSource.Service, 0,
+                                                           LogMessageSource.RsmFramework, 0,
                                                            "    " + file)));
       return new ContentsResult(true, list, messages);
     }

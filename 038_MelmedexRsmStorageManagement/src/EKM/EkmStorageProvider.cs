@@ -10,7 +10,7 @@ using Melmedex.Rsm.EkmPortal;
 using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.ManagementUtilities.Ekm;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.Logging;
 
@@ -210,13 +210,13 @@ namespace Melmedex.Rsm.StorageManagement.EKM
             if (filesToUpload.Count > 0)
             {
                 string fileSpec = filesToUpload.Select(Path.GetFileName).Aggregate((a, b) => a + ", " + b);
-                Messages.Add(new LogMessage(LogMessageType.OutputUnformattable, LogMessageSource.Client, 0,
+                Messages.Add(new LogMessage(LogMessageType.Normal, LogMessageSource.Client, 0,
                                             Message.Format("Uploading files to Portal: {0}", fileSpec)));
             }
             
             foreach (string fileToUpload in filesToUpload)
             {
-                Messages.Add(new LogMessage(LogMessageType.OutputUnformattable, LogMessageSource.Client, 0,
+                Messages.Add(new LogMessage(LogMessageType.Normal, LogMessageSource.Client, 0,
                                             Message.Format("Uploading {0}...", fileToUpload)));
 
                 // The remote name is the path relative to the source directory, so subfolders keep
@@ -285,12 +285,12 @@ namespace Melmedex.Rsm.StorageManagement.EKM
             // Download patterns are used as file names, not expanded, so wildcards are passed to
             // the Portal as they are.
             string fileSpec = filesToDownload.Select(Path.GetFileName).Aggregate((a, b) => a + ", " + b);
-            Messages.Add(new LogMessage(LogMessageType.OutputUnformattable, LogMessageSource.Client, 0,
+            Messages.Add(new LogMessage(LogMessageType.Normal, LogMessageSource.Client, 0,
                                         Message.Format("Downloading files from Portal: {0}", fileSpec)));
 
             foreach (string fileToDownload in filesToDownload)
             {
-                Messages.Add(new LogMessage(LogMessageType.OutputUnformattable, LogMessageSource.Client, 0,
+                Messages.Add(new LogMessage(LogMessageType.Normal, LogMessageSource.Client, 0,
                                             Message.Format("Downloading {0}...", fileToDownload)));
 
                 // Each file is written under the local directory using its remote name.

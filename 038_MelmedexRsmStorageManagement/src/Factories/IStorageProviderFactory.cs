@@ -13,7 +13,7 @@ namespace Melmedex.Rsm.StorageManagement.Factories
         /// <param name="target">Specifies the source or destination.</param>
         /// <param name="addMessagesCallback">Method to call when messages are added.</param>
         IStorageProvider CreateStorageProvider(TransferTarget target,
-            AddMessagesCallback addMessagesCallback);
+            AddMessagesCallback addMessagesCallback = null);
 
         /// <summary>
         /// Creates a new IStorageProvider for the specified TransferPackage object.
@@ -25,6 +25,6 @@ namespace Melmedex.Rsm.StorageManagement.Factories
         IStorageProvider CreateStorageProvider(int id,
             TransferPackage package,
             AddMessagesCallback addMessagesCallback,
-            ThreadDoneCallback threadDoneCallback);
+            ThreadDoneCallback threadDoneCallback = null);
     }
 }

@@ -167,9 +167,9 @@ namespace Melmedex.Rsm.StorageManagement.SSH
             ReadOnlyCollection<string> files = provider.FindMatchingFiles(package);
             var messages = new List<ILogMessage>();
 
-            messages.Add(new LogMessage(LogMessageType.Output, LogMessageSource.Client, 0, "Storage contents:"));
+            messages.Add(new LogMessage(LogMessageType.Normal, LogMessageSource.Client, 0, "Storage contents:"));
             // Each file is indented four spaces under the heading line.
-            messages.AddRange(files.Select(file => new LogMessage(LogMessageType.Output, LogMessageSource.Client, 0, "    " + file)).Cast<ILogMessage>().ToList());
+            messages.AddRange(files.Select(file => new LogMessage(LogMessageType.Normal, LogMessageSource.Client, 0, "    " + file)).Cast<ILogMessage>().ToList());
 
             return new ContentsResult(true, files, messages);
         }

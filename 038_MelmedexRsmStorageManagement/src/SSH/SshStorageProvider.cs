@@ -6,6 +6,7 @@ using System.Threading;
 using Melmedex.Rsm.ClusterOperations;
 using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Utilities.Logging;
+using Locale = Melmedex.Rsm.Utilities.Locale;
 
 namespace Melmedex.Rsm.StorageManagement.SSH
 {
@@ -105,7 +106,7 @@ namespace Melmedex.Rsm.StorageManagement.SSH
             ClusterInfo cluster = new ClusterInfo(
                 IdentityHelper.CurrentIdentity,
                 "STORAGE_SSH",
-                ClusterType.Unknown,
+                ClusterType.Undefined,
                 environment,
                 new HashSet<string>(), // fileTransferMethods,
                 true, // onTarget,
@@ -182,7 +183,7 @@ namespace Melmedex.Rsm.StorageManagement.SSH
             ClusterInfo cluster = new ClusterInfo(
                 IdentityHelper.CurrentIdentity,
                 "STORAGE_SSH",
-                ClusterType.Unknown,
+                ClusterType.Undefined,
                 environment,
                 new HashSet<string>(), // fileTransferMethods,
                 true, // onTarget,
@@ -240,7 +241,7 @@ namespace Melmedex.Rsm.StorageManagement.SSH
             ClusterInfo cluster = new ClusterInfo(
                 IdentityHelper.CurrentIdentity,
                 "STORAGE_SSH",
-                ClusterType.Unknown,
+                ClusterType.Undefined,
                 environment,
                 new HashSet<string>(), // fileTransferMethods,
                 true, // onTarget,
@@ -311,7 +312,7 @@ namespace Melmedex.Rsm.StorageManagement.SSH
             ClusterInfo cluster = new ClusterInfo(
                 IdentityHelper.CurrentIdentity,
                 "STORAGE_SSH",
-                ClusterType.Unknown,
+                ClusterType.Undefined,
                 environment,
                 new HashSet<string>(), // fileTransferMethods,
                 true, // onTarget,

@@ -10,6 +10,7 @@ using Melmedex.Rsm.UPUtilities;
 using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.Logging;
+using Locale = Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.Remoting;
 
 namespace Melmedex.Rsm.StorageManagement.UserProxy
@@ -136,7 +137,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy
             {
                 addMessageCallback(new LogMessage(
                     LogMessageType.Warning,
-                    LogMessageSource.Server,
+                    LogMessageSource.UserProxy,
                     0,
                     SystemMessage.Format("No matching files found")));
             }
@@ -145,7 +146,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy
                 // The header names the remote path, then each file follows on its own offset line.
                 addMessageCallback(new LogMessage(
                     LogMessageType.Information,
-                    LogMessageSource.Server,
+                    LogMessageSource.UserProxy,
                     0,
                     string.Format(CultureInfo.CurrentCulture,
                         SystemMessage.Format("Files to be downloaded from {0}:", 
@@ -155,7 +156,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy
                 {
                     addMessageCallback(new LogMessage(
                         LogMessageType.Information,
-                        LogMessageSource.Server,
+                        LogMessageSource.UserProxy,
                         0,
                         MsgOffset + remoteFile));
                 }

@@ -4,14 +4,14 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 
-using MisaLix.GeneralUtilities;
-using MisaLix.ManagementUtilities;
-using MisaLix.StorageManagement.Factories;
-using MisaLix.Utilities;
-using MisaLix.Utilities.ApplicationConfiguration;
-using MisaLix.Utilities.Logging;
+using Melmedex.Rsm.GeneralUtilities;
+using Melmedex.Rsm.ManagementUtilities;
+using Melmedex.Rsm.StorageManagement.Factories;
+using Melmedex.Rsm.Utilities;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using Melmedex.Rsm.Utilities.Logging;
 
-namespace MisaLix.StorageManagement
+namespace Melmedex.Rsm.StorageManagement
 {
     /// <summary>
     /// Singleton that serves local folder work, remote storage calls and a transfer queue.

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 
-using MisaLix.Utilities;
-using MisaLix.ManagementUtilities;
+using Melmedex.Rsm.Utilities;
+using Melmedex.Rsm.ManagementUtilities;
 
-namespace MisaLix.StorageManagement
+namespace Melmedex.Rsm.StorageManagement
 {
     /// <summary>
     /// Serializable so the package can cross the remoting boundary by value.

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using MisaLix.Utilities;
-using MisaLix.Utilities.Logging;
+using Melmedex.Rsm.Utilities;
+using Melmedex.Rsm.Utilities.Logging;
 
-namespace MisaLix.StorageManagement
+namespace Melmedex.Rsm.StorageManagement
 {
     /// <summary>
     /// Explicit interface members pass straight to the base class, so both views show the same

@@ -145,8 +145,8 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
          List<ILogMessage> messages = new List<ILogMessage>();
          // The header and one indented line per file give a readable listing in the returned
          // messages.
-         messages.Add(new LogMessage(LogMessageType.Information, LogMessageSource.Both, 0, "Storage contents:"));
-         messages.AddRange((from file in files select(new LogMessage(LogMessageType.Information, LogMessageSource.Both, 0, "    " + file)) ).Cast<ILogMessage>());
+         messages.Add(new LogMessage(LogMessageType.Information, LogMessageSource.All, 0, "Storage contents:"));
+         messages.AddRange((from file in files select(new LogMessage(LogMessageType.Information, LogMessageSource.All, 0, "    " + file)) ).Cast<ILogMessage>());
 
          return new ContentsResult(true, files, messages);
       }

@@ -8,13 +8,11 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
    using System.Threading;
    using GeneralUtilities;
    using GeneralUtilities.FileSystem;
-   using Utilities;
-   using Utilities.ApplicationConfiguration;
-   using Utilities.Compression;
-   using Utilities.Diagnostics;
-   using Utilities.Locale;
-   using Utilities.Logging;
-   using Utilities.Unix;
+   using Melmedex.Rsm.Utilities;
+   using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
+   using Melmedex.Rsm.Utilities.Locale;
+   using Melmedex.Rsm.Utilities.Logging;
+   using Melmedex.Rsm.Utilities.Unix;
 
    /// <summary>
    /// Moves package files through the network share that corresponds to the package's remote path.
@@ -75,7 +73,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
 
          ILocalStorageManager localStorageManager = TransferManager.LocalStorageInstance;
          string directory = localStorageManager.CreateDirectory(location);
-         AddMessage(new LogMessage(LogMessageType.Service, Message.Format("Created storage directory {0}", directory)));
+         AddMessage(new LogMessage(LogMessageType.FileHandling, Message.Format("Created storage directory {0}", directory)));
          return directory;
       }
 
@@ -87,7 +85,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
 
          ILocalStorageManager localStorageManager = TransferManager.LocalStorageInstance;
          localStorageManager.DeleteDirectory(location, true);
-         AddMessage(new LogMessage(LogMessageType.Service, Message.Format("Deleted storage directory {0}", location)));
+         AddMessage(new LogMessage(LogMessageType.FileHandling, Message.Format("Deleted storage directory {0}", location)));
       }
 
 
@@ -129,7 +127,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
          }
          else if (_package.RemotePath != networkShareOfRemotePath)
          {
-            AddMessage(new LogMessage(LogMessageType.InstallWarning, LogMessageSource.OperatingSystem, 0,
+            AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.OperatingSystem, 0,
                                       Message.Format("Remote directory {0} shared as {1}.", _package.RemotePath, networkShareOfRemotePath)));
          }
       }
@@ -138,7 +136,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
       {
          // The total is computed from the uncompressed list. Compressed copies are smaller, so
          // progress can fall short of 100 and is capped at 99 in any case.
-         ReadOnlyCollection<string> fileList = Utilities.GetLocalMatchingFiles(_package, _package.LocalPath);
+         ReadOnlyCollection<string> fileList = Utilities.GetLocalMatchingFiles(_package, _package.LocalPath, false, false);
          PackageSize = GetLocalPackageSize(fileList);
 
          //
@@ -189,7 +187,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
                if (bytesUploaded == -2 && compressedFiles != null)
                {
                   // compressed first (we need more space on remote when uncompressing)
-                  compressedFiles.Add(file + Utilities.CompressedInputFileExtension);
+                  compressedFiles.Add(file + Melmedex.Rsm.Utilities.Compression.Utilities.CompressedInputFileExtension);
                   continue;
                }
                // A result of -1, meaning the file already exists remotely, adds nothing to the
@@ -209,7 +207,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
             {
                // Only the first error is recorded. A later error never overwrites an earlier, more
                // specific code such as ConnectionLost.
-               if (_error == TransferError.None)
+               if (_error == TransferError.NoError)
                   _error = TransferError.Exception;
                AddMessage(new LogMessage(LogMessageType.Error, LogMessageSource.OperatingSystem, 0, Message.Format("Exception uploading file: {0}", ex.Message)));
                AddMessage(new LogMessage(LogMessageType.Information, LogMessageSource.OperatingSystem, 0, ex.StackTrace));
@@ -229,9 +227,9 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
       private long UploadFile(string localFilePath)
       {
          // if file is large enough, then compress it (create a new file, f.cmpr, in the same directory as f)
-         CompressionResult compressionResult = Utilities.CompressFile(localFilePath, Utilities.CompressedInputFileExtension, _package.CompressionThreshold, false,
+         CompressionResult compressionResult = Utilities.CompressFile(localFilePath, Melmedex.Rsm.Utilities.Compression.Utilities.CompressedInputFileExtension, _package.CompressionThreshold, false,
                                                                       AddMessage);
-         if (compressionResult == CompressionResult.Compressed)
+         if (compressionResult == CompressionResult.Success)
             return -2; // don't transfer yet (let the transfer server remotely uncompress it after all files uploaded)
 
          long bytesUploaded = 0;
@@ -250,7 +248,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
             try
             {
                if (attempts == 0)
-                  AddMessage(new LogMessage(LogMessageType.InstallWarning, LogMessageSource.OperatingSystem, 0, Message.Format("Uploading file: {0}", localFilePath)));
+                  AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.OperatingSystem, 0, Message.Format("Uploading file: {0}", localFilePath)));
                long remoteFileSize;
 
                bytesUploaded = DoUploadFile(localFilePath, out remoteFileSize);
@@ -289,7 +287,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
                if (!needToRetry || attempts + 1 >= _maxRetries)
                {
                   string ext = Path.GetExtension(localFilePath);
-                  if (!string.IsNullOrEmpty(ext) && ext.Equals(Utilities.CompressedInputFileExtension)) // remove compressed file
+                  if (!string.IsNullOrEmpty(ext) && ext.Equals(Melmedex.Rsm.Utilities.Compression.Utilities.CompressedInputFileExtension)) // remove compressed file
                      File.Delete(localFilePath);
                }
             }
@@ -446,13 +444,13 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
                }
                else if (bytesDownloaded == -2 && compressedFiles != null)
                   // compressed first (we need more space on remote when uncompressing)
-                  compressedFiles.Add(relativeFile + Utilities.CompressedOutputFileExtension);
+                  compressedFiles.Add(relativeFile + Melmedex.Rsm.Utilities.Compression.Utilities.CompressedOutputFileExtension);
             }
             catch (ThreadAbortException)
             {} // don't need to throw
             catch (Exception ex)
             {
-               if (_error == TransferError.None)
+               if (_error == TransferError.NoError)
                   _error = TransferError.Exception;
                AddMessage(new LogMessage(LogMessageType.Error, LogMessageSource.OperatingSystem, 0, Message.Format("Exception downloading file: {0}", ex.Message)));
                AddMessage(new LogMessage(LogMessageType.Information, LogMessageSource.OperatingSystem, 0, ex.StackTrace));
@@ -504,7 +502,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
                   Directory.CreateDirectory(localDir);
                if (attempts == 0)
                {
-                  AddMessage(new LogMessage(LogMessageType.InstallWarning, LogMessageSource.OperatingSystem, 0, Message.Format("Downloading file: {0}", localFile)));
+                  AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.OperatingSystem, 0, Message.Format("Downloading file: {0}", localFile)));
                   // A file that already exists locally is replaced by the copy.
                   if (File.Exists(localFile))
                      AddMessage(new LogMessage(LogMessageType.Information, LogMessageSource.OperatingSystem, 0, Message.Format("Overwriting local file.")));
@@ -637,7 +635,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
          }
          catch (Exception ex)
          {
-            AddMessage(new LogMessage(LogMessageType.Service | LogMessageType.Warning, LogMessageSource.OperatingSystem, 0, Message.Format("Exception attempting OS file copy: {0}", ex.Message)));
+            AddMessage(new LogMessage(LogMessageType.FileHandling | LogMessageType.Warning, LogMessageSource.OperatingSystem, 0, Message.Format("Exception attempting OS file copy: {0}", ex.Message)));
             if (IsCancelled)
                return 0;
             throw;

@@ -26,7 +26,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
         public static int SendFilePropsMessage(ISocket socket, string fileName, long fileSize)
         {
             var writer = new SocketMessageWriter();
-            writer.Write((byte)MessageHeader.FileProperties);
+            writer.Write((byte)MessageHeader.FileProps);
             // BinaryWriter writes the name with a 7-bit-encoded length prefix, followed by an
             // 8-byte size.
             writer.Write(fileName);
@@ -40,7 +40,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
             var writer = new SocketMessageWriter();
             // Layout: 1-byte header, a 4-byte count, then count bytes of data. For bytesRead 4096,
             // the body is 4101 bytes.
-            writer.Write((byte) MessageHeader.Transfer);
+            writer.Write((byte) MessageHeader.Data);
             writer.Write(bytesRead);
             writer.Write(buffer, 0, bytesRead);
 

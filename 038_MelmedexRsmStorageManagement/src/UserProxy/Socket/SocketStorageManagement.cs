@@ -177,8 +177,8 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
             var matches = sp.FindMatchingFiles(package);
 
             var messages = new List<ILogMessage>();
-            messages.Add(new LogMessage(LogMessageType.Default, LogMessageSource.ClientSystem, 0, "Storage contents:"));
-            messages.AddRange(matches.Select(file => new LogMessage(LogMessageType.Default, LogMessageSource.ClientSystem, 0, "    " + file)).Cast<ILogMessage>());
+            messages.Add(new LogMessage(LogMessageType.Default, LogMessageSource.Client, 0, "Storage contents:"));
+            messages.AddRange(matches.Select(file => new LogMessage(LogMessageType.Default, LogMessageSource.Client, 0, "    " + file)).Cast<ILogMessage>());
 
             return new ContentsResult(true, matches, messages);
         }

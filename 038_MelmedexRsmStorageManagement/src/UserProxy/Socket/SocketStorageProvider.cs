@@ -81,7 +81,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 uniqueDir = transferServer.CreateUniqueDirectory(location);
                 AddMessage(
                     new LogMessage(
-                        LogMessageType.StorageMessage,
+                        LogMessageType.FileHandling,
                         Message.Format("Created storage directory {0} on {1}:{2}",
                             uniqueDir, _package.Target.Machine, _package.Target.Port)));
             }
@@ -102,7 +102,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                     _package.Target.Machine, _package.Target.Port))
             {
                 transferServer.DeleteDirectory(location, true);
-                AddMessage(new LogMessage(LogMessageType.StorageMessage,
+                AddMessage(new LogMessage(LogMessageType.FileHandling,
                     Message.Format("Deleted storage directory {0} on {1}:{2}",
                         location, _package.Target.Machine, _package.Target.Port)));
             }
@@ -165,7 +165,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
 
             if (IsCancelled)
             {
-                AddMessage(new LogMessage(LogMessageType.StorageCancelMessage, LogMessageSource.UserProxy,
+                AddMessage(new LogMessage(LogMessageType.Info, LogMessageSource.UserProxy,
                     SystemMessage.Format("Transfer cancelled")));
                 return numberOfBytesTransferred;
             }
@@ -214,9 +214,9 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                     // ConnectionLost, rather than overwriting it with the generic Exception.
                     if (_error == TransferError.NoError)
                         _error = TransferError.Exception;
-                    AddMessage(new LogMessage(LogMessageType.ErrorException, LogMessageSource.UserProxy,
+                    AddMessage(new LogMessage(LogMessageType.Exception, LogMessageSource.UserProxy,
                         Message.Format("Exception uploading file: {0}", ex.Message)));
-                    AddMessage(new LogMessage(LogMessageType.StorageMessage, LogMessageSource.UserProxy,
+                    AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                         ex.StackTrace));
                 }
 
@@ -240,7 +240,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
             CompressionResult result = Utilities.CompressFile(localFilePath,
                 Melmedex.Rsm.Utilities.Compression.Utilities.CompressedInputFileExtension, _package.CompressionThreshold, false, AddMessage);
 
-            if (result == CompressionResult.Compressed)
+            if (result == CompressionResult.Success)
                 return -2;
 
             long numberOfBytesTransferred = 0;
@@ -261,7 +261,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 try
                 {
                     if (retry == 0)
-                        AddMessage(new LogMessage(LogMessageType.StorageFileTransferMessage, LogMessageSource.UserProxy,
+                        AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                             Message.Format("Uploading file: {0}", localFilePath)));
 
                     long remoteFileSize;
@@ -281,14 +281,14 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                     // remoteFileSize is always 0 here, so the logged remote size is 0.
                     if (numberOfBytesTransferred == -1)
                     {
-                        AddMessage(new LogMessage(LogMessageType.StorageMessage, LogMessageSource.UserProxy,
+                        AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                             SystemMessage.Format(
                                 "        File already exists. Local size: {0} bytes. Remote size {1}.",
                                 localFileSize, remoteFileSize)));
                     }
                     else
                     {
-                        AddMessage(new LogMessage(LogMessageType.StorageMessage, LogMessageSource.UserProxy,
+                        AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                             SystemMessage.Format("        File size: {0} bytes,  transferred: {1} bytes.",
                                 localFileSize, numberOfBytesTransferred)));
 
@@ -304,9 +304,9 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 catch (Exception ex) // catch exceptions and try to retry transfer
                 {
                     retryUpload = true;
-                    AddMessage(new LogMessage(LogMessageType.ErrorException, LogMessageSource.UserProxy,
+                    AddMessage(new LogMessage(LogMessageType.Exception, LogMessageSource.UserProxy,
                         Message.Format("Exception uploading file: {0}", ex.Message)));
-                    AddMessage(new LogMessage(LogMessageType.StorageMessage, LogMessageSource.UserProxy,
+                    AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                         Diagnostics.FullExceptionTrace(ex)));
                 }
                 finally
@@ -337,7 +337,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 }
 
                 retry++;
-                AddMessage(new LogMessage(LogMessageType.StorageMessage, LogMessageSource.UserProxy,
+                AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                     SystemMessage.Format("        Retrying upload of {0}, {1} times", localFilePath, retry + 1)));
             }
             return numberOfBytesTransferred;
@@ -396,7 +396,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 //Log error, if file is not allow to be overwritten ...
                 if (status.Status == FileOpenStatus.FileAlreadyExists)
                 {
-                    AddMessage(new LogMessage(LogMessageType.WarningMessage, LogMessageSource.UserProxy,
+                    AddMessage(new LogMessage(LogMessageType.Warning, LogMessageSource.UserProxy,
                         Message.Format("File already exists: {0}", fullRemotePath)));
                     // The port is 0 here unless the server set one, so the finally block normally
                     // skips CloseSocket.
@@ -423,7 +423,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
             }
             catch (Exception ex)
             {
-                AddMessage(new LogMessage(LogMessageType.ErrorMessage, LogMessageSource.UserProxy,
+                AddMessage(new LogMessage(LogMessageType.Error, LogMessageSource.UserProxy,
                     Message.Format("Exception uploading file: {0}", ex.Message)));
                 SocketMessageUtilities.LogSocketException("Exception uploading file", ex);
                 // Tells CloseSocket to abort instead of finishing cleanly, and stops an exception
@@ -440,7 +440,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 }
                 catch (Exception ex)
                 {
-                    AddMessage(new LogMessage(LogMessageType.ErrorMessage, LogMessageSource.UserProxy,
+                    AddMessage(new LogMessage(LogMessageType.Error, LogMessageSource.UserProxy,
                         SystemMessage.Format("Exception closing socket: {0}", ex.Message)));
                     SocketMessageUtilities.LogSocketException("Exception closing socket", ex);
                     // When there was no earlier exception, a failure to close is surfaced to the
@@ -525,7 +525,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
 
             if (IsCancelled)
             {
-                AddMessage(new LogMessage(LogMessageType.StorageCancelMessage, LogMessageSource.UserProxy,
+                AddMessage(new LogMessage(LogMessageType.Info, LogMessageSource.UserProxy,
                     SystemMessage.Format("Transfer cancelled")));
                 return numberOfBytesTransferred;
             }
@@ -566,9 +566,9 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 {
                     if (_error == TransferError.NoError)
                         _error = TransferError.Exception;
-                    AddMessage(new LogMessage(LogMessageType.ErrorException, LogMessageSource.UserProxy,
+                    AddMessage(new LogMessage(LogMessageType.Exception, LogMessageSource.UserProxy,
                         Message.Format("Exception downloading file: {0}", ex.Message)));
-                    AddMessage(new LogMessage(LogMessageType.StorageMessage, LogMessageSource.UserProxy,
+                    AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                         ex.StackTrace));
                 }
 
@@ -619,10 +619,10 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
 
                     if (retry == 0)
                     {
-                        AddMessage(new LogMessage(LogMessageType.StorageFileTransferMessage, LogMessageSource.UserProxy,
+                        AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                             Message.Format("Downloading file: {0}", localDir)));
                         if (File.Exists(localDir))
-                            AddMessage(new LogMessage(LogMessageType.StorageMessage, LogMessageSource.UserProxy,
+                            AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                                 Message.Format("Overwriting local file.")));
                     }
 
@@ -638,13 +638,13 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                     // done.
                     if (numberOfBytesTransferred == -1)
                     {
-                        AddMessage(new LogMessage(LogMessageType.StorageMessage, LogMessageSource.UserProxy,
+                        AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                             SystemMessage.Format("        Remote file does not exist: {0}",
                                 UnixPath.Combine(_package.RemotePath, relativeFile))));
                     }
                     else if (numberOfBytesTransferred == -2)
                     {
-                        AddMessage(new LogMessage(LogMessageType.StorageMessage, LogMessageSource.UserProxy,
+                        AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                             SystemMessage.Format("        File has been compressed and will be transferred later.")));
                     }
                     else
@@ -673,14 +673,14 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                             // transferred count is then taken as correct so no retry happens.
                             if (remoteFileSize == -1)
                             {
-                                AddMessage(new LogMessage(LogMessageType.StorageMessage, LogMessageSource.UserProxy,
+                                AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                                     SystemMessage.Format(
                                         "Remote file {0} appears to not exist. Must be in hidden directory. Assuming correct size.",
                                         filePath)));
                                 remoteFileSize = numberOfBytesTransferred;
                             }
 
-                            AddMessage(new LogMessage(LogMessageType.StorageMessage, LogMessageSource.UserProxy,
+                            AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                                 SystemMessage.Format("        File size: {0} bytes,  transferred: {1} bytes.",
                                     remoteFileSize, numberOfBytesTransferred)));
 
@@ -695,7 +695,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                                 if (!_package.Volatile)
                                     downloadFailed = true;
                                 else
-                                    AddMessage(new LogMessage(LogMessageType.StorageMessage, LogMessageSource.UserProxy,
+                                    AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                                         SystemMessage.Format(
                                             "        NOTE: Remote file size is different than downloaded file.")));
                             }
@@ -715,9 +715,9 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 catch (Exception ex) // catch exceptions and try to retry transfer
                 {
                     downloadFailed = true;
-                    AddMessage(new LogMessage(LogMessageType.ErrorException, LogMessageSource.UserProxy,
+                    AddMessage(new LogMessage(LogMessageType.Exception, LogMessageSource.UserProxy,
                         Message.Format("Exception downloading file: {0}", ex.Message)));
-                    AddMessage(new LogMessage(LogMessageType.StorageMessage, LogMessageSource.UserProxy,
+                    AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                         ex.StackTrace));
                 }
                 finally
@@ -752,7 +752,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 }
 
                 retry++;
-                AddMessage(new LogMessage(LogMessageType.StorageMessage, LogMessageSource.UserProxy,
+                AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                     SystemMessage.Format("        Retrying downloading file {0}, {1} times", localDir, retry + 1)));
             }
 
@@ -805,7 +805,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 if (_reportFileNotFoundAsError)
                 {
                     _error = TransferError.FileNotFound;
-                    AddMessage(new LogMessage(LogMessageType.WarningMessage, LogMessageSource.UserProxy,
+                    AddMessage(new LogMessage(LogMessageType.Warning, LogMessageSource.UserProxy,
                         Message.Format("File not found: {0}", UnixPath.Combine(_package.RemotePath, relativeFile))));
                 }
                 // A missing remote file returns -1 whether or not it is reported, so the caller
@@ -833,7 +833,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 status = result;
                 if (status.Status == FileOpenStatus.FileDoesNotExist)
                 {
-                    AddMessage(new LogMessage(LogMessageType.WarningMessage, LogMessageSource.UserProxy,
+                    AddMessage(new LogMessage(LogMessageType.Warning, LogMessageSource.UserProxy,
                         Message.Format("File not found: {0}",
                             UnixPath.Combine(_package.RemotePath, relativeFileName))));
                     // The port is normally 0 here, so no close is sent.
@@ -858,7 +858,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
             }
             catch (Exception ex)
             {
-                AddMessage(new LogMessage(LogMessageType.ErrorMessage, LogMessageSource.UserProxy,
+                AddMessage(new LogMessage(LogMessageType.Error, LogMessageSource.UserProxy,
                     Message.Format("Exception downloading file: {0}", ex.Message)));
                 SocketMessageUtilities.LogSocketException("Exception downloading file", ex);
                 abortConnection = true;
@@ -875,7 +875,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 }
                 catch (Exception ex)
                 {
-                    AddMessage(new LogMessage(LogMessageType.ErrorMessage, LogMessageSource.UserProxy,
+                    AddMessage(new LogMessage(LogMessageType.Error, LogMessageSource.UserProxy,
                         SystemMessage.Format("Exception closing socket: {0}", ex.Message)));
                     SocketMessageUtilities.LogSocketException("Exception closing socket", ex);
                     if (!abortConnection) //don't suppress the original exception, if there is one

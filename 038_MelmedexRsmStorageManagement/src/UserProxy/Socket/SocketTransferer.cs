@@ -5,7 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Unix;
 
 namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
@@ -293,7 +293,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
 
             if (!asyncConnectResult.AsyncWaitHandle.WaitOne(SocketSettings.ListenerTimeoutMilliseconds))
             {
-                SocketMessageUtilities.LogSocketMessage(LogLevel.Verbose, "Timeout");
+                SocketMessageUtilities.LogSocketMessage(LogLevel.Debug, "Timeout");
                 Close(true);
 
                 throw new TimeoutException(string.Format(CultureInfo.CurrentCulture, "Timeout connecting to {0}:{1}...", _remoteMachine, _port));
@@ -302,7 +302,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
             _socket.EndConnect(asyncConnectResult);
             if (_socket.Connected)
             {
-                SocketMessageUtilities.LogSocketMessage(LogLevel.Verbose, "Connected to {0}:{1}", _remoteMachine, _port);
+                SocketMessageUtilities.LogSocketMessage(LogLevel.Debug, "Connected to {0}:{1}", _remoteMachine, _port);
             }
 
             if (Mode == SocketTransferMode.Receive)
@@ -334,7 +334,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 _port = result.Item1;
                 _listener = result.Item2;
 
-                SocketMessageUtilities.LogSocketMessage(LogLevel.Verbose, "Started Listening at {0}:{1}", _listener.LocalAddress, _port);
+                SocketMessageUtilities.LogSocketMessage(LogLevel.Debug, "Started Listening at {0}:{1}", _listener.LocalAddress, _port);
 
                 _listenerTimeout = new Timer(ListenerTimeoutCallback,
                                              null,
@@ -375,7 +375,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
         /// <exception cref="System.TimeoutException"></exception>
         private void SendFilePropsMessageAndWait(ISocket socket)
         {
-            SocketMessageUtilities.LogSocketMessage(LogLevel.Detail, String.Format(CultureInfo.CurrentCulture, "Waiting to send {0} [{1}]", LocalFilePath, _fileStream.Length));
+            SocketMessageUtilities.LogSocketMessage(LogLevel.Debug, String.Format(CultureInfo.CurrentCulture, "Waiting to send {0} [{1}]", LocalFilePath, _fileStream.Length));
 
             // Send FileProps message
 
@@ -562,7 +562,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 {
                     case MessageHeader.StartSend:
                         {
-                            SocketMessageUtilities.LogSocketMessage(LogLevel.Verbose, "StartSend message received.");
+                            SocketMessageUtilities.LogSocketMessage(LogLevel.Debug, "StartSend message received.");
                             _startEvent.Set();
                             break;
                         }
@@ -571,7 +571,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                             // The file name is followed by the size of the file we are getting
                             string fileName = msgReader.ReadString();
                             long length = msgReader.ReadInt64();
-                            SocketMessageUtilities.LogSocketMessage(LogLevel.Verbose, "FileProps message received: {0} [{1}].", fileName, length);
+                            SocketMessageUtilities.LogSocketMessage(LogLevel.Debug, "FileProps message received: {0} [{1}].", fileName, length);
 
                             if (length < 0)
                             {
@@ -610,7 +610,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                         }
                     case MessageHeader.Cancel:
                         {
-                            SocketMessageUtilities.LogSocketMessage(LogLevel.Verbose, "Cancel message received.");
+                            SocketMessageUtilities.LogSocketMessage(LogLevel.Debug, "Cancel message received.");
                             _cancelEvent.Set();
                             Close(true);
                             break;
@@ -628,7 +628,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                                 lastModTime = new DateTime(ticks, DateTimeKind.Utc);
                             }
 
-                            SocketMessageUtilities.LogSocketMessage(LogLevel.Verbose, "Done message received for file {0}", LocalFilePath);
+                            SocketMessageUtilities.LogSocketMessage(LogLevel.Debug, "Done message received for file {0}", LocalFilePath);
                             Close(false, lastModTime);
                             break;
                         }
@@ -701,7 +701,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                 Close(errorOccurred);
             }
 
-            SocketMessageUtilities.LogSocketMessage(LogLevel.Verbose, "Completed send of {0} to {1}", LocalFilePath, string.IsNullOrEmpty(_remoteMachine) ? "client" : _remoteMachine);
+            SocketMessageUtilities.LogSocketMessage(LogLevel.Debug, "Completed send of {0} to {1}", LocalFilePath, string.IsNullOrEmpty(_remoteMachine) ? "client" : _remoteMachine);
         }
 
         // Called when "listener" receives a "client" connect
@@ -719,7 +719,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                         return;
                     }
 
-                    SocketMessageUtilities.LogSocketMessage(LogLevel.Verbose, "Accepted connection");
+                    SocketMessageUtilities.LogSocketMessage(LogLevel.Debug, "Accepted connection");
 
                     // Get the socket for this connection
                     _socket = _listener.EndAcceptSocket(ar);
@@ -735,14 +735,14 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
 
                 if (Mode == SocketTransferMode.Receive)
                 {
-                    SocketMessageUtilities.LogSocketMessage(LogLevel.Verbose, "Receiving {0}...", LocalFilePath);
+                    SocketMessageUtilities.LogSocketMessage(LogLevel.Debug, "Receiving {0}...", LocalFilePath);
 
                     _lastReceive = DateTime.Now;
                     _connectionTimeout = new Timer(ReceiveTimerCallback, null, SocketSettings.ReceiveTimeoutMilliseconds, Timeout.Infinite);
                 }
                 else
                 {
-                    SocketMessageUtilities.LogSocketMessage(LogLevel.Verbose, "Sending {0}...", LocalFilePath);
+                    SocketMessageUtilities.LogSocketMessage(LogLevel.Debug, "Sending {0}...", LocalFilePath);
 
                     StartSending();
                 }
