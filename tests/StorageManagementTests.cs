@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Linq;
+using Melmedex.Rsm.ManagementUtilities;
+using Melmedex.Rsm.StorageManagement;
+using Melmedex.Rsm.Utilities;
+using Xunit;
+
+namespace Melmedex.Rsm.Tests
+{
+    public class StorageManagementTests
+    {
+        [Fact]
+        public void StorageIsCreatedFilledListedDownloadedAndReleased()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "rsm038_" + Guid.NewGuid().ToString("N"));
+            string configDir = Path.Combine(root, "config"), staging = Path.Combine(root, "staging");
+            string clientDir = Path.Combine(root, "client"), downloadDir = Path.Combine(root, "download");
+            foreach (var d in new[] { configDir, staging, clientDir, downloadDir }) Directory.CreateDirectory(d);
+            try
+            {
+                // A local cluster whose files move by OS copy into a shared staging folder.
+                var manager = new ConfigurationManager(configDir);
+                var config = ConfigurationTools.CreateBasicLocalhostClusterConfiguration("local", ClusterType.None, null);
+                config.FileTransferOption = FileTransferOption.NativeOS;
+                config.NetworkStagingDirectory = staging;
+                manager.AddConfiguration(config);
+                manager.AddQueue("q", "local", "local");
+                manager.Save();
+                File.WriteAllText(Path.Combine(clientDir, "a.dat"), "first input");
+                File.WriteAllText(Path.Combine(clientDir, "b.dat"), "second input");
+                File.WriteAllText(Path.Combine(clientDir, "notes.txt"), "not an input");
+
+                var client = new StorageManagementClient(configDir);
+                IStorageCreationResult created = client.CreateStorageAsync("q").WaitUntilDone();
+                Assert.True(created.Success);
+                string storageDir = client.PlatformDependentPath(created.StorageId.PersistableId);
+                Assert.True(Directory.Exists(storageDir));
+                Assert.StartsWith(staging, storageDir);
+
+                var inputs = new FileHandlingDefinition();
+                inputs.AddSearchPattern(FileHandlingDefinition.NormalTag, FileTransferDirection.Upload, "*.dat");
+                IStorageTransferResult upload = client.UploadStorageAsync(created.StorageId, clientDir, inputs).WaitUntilDone();
+                Assert.True(upload.Success);
+
+                Assert.Equal(new[] { "a.dat", "b.dat" }, upload.FilesTransferred.OrderBy(f => f));
+                Assert.False(File.Exists(Path.Combine(storageDir, "notes.txt")));
+
+                // The job rewrites one input and writes a result; the listing leaves out inputs
+                // unchanged since their upload.
+                File.WriteAllText(Path.Combine(storageDir, "b.dat"), "second input, changed");
+                File.WriteAllText(Path.Combine(storageDir, "result.out"), "result");
+                IStorageContentsResult contents = client.GetContentsStorageAsync(created.StorageId).WaitUntilDone();
+                Assert.True(contents.Success);
+                Assert.Equal(new[] { "b.dat", "result.out" }, contents.FilesTransferred.OrderBy(f => f));
+
+                var outputs = new FileHandlingDefinition();
+                outputs.AddSearchPattern(FileHandlingDefinition.NormalTag, FileTransferDirection.Download, "*.out");
+                IStorageTransferResult download = client.DownloadStorageAsync(created.StorageId, downloadDir, outputs).WaitUntilDone();
+                Assert.True(download.Success);
+                Assert.Equal("result", File.ReadAllText(Path.Combine(downloadDir, "result.out")));
+                Assert.Equal(new[] { "result.out" }, Directory.GetFiles(downloadDir).Select(Path.GetFileName));
+
+                Assert.True(client.ReleaseStorageAsync(created.StorageId).WaitUntilDone().Success);
+                Assert.False(Directory.Exists(storageDir));
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+    }
+}
