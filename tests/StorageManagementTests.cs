@@ -20,13 +20,7 @@ namespace Melmedex.Rsm.Tests
             try
             {
                 // A local cluster whose files move by OS copy into a shared staging folder.
-                var manager = new ConfigurationManager(configDir);
-                var config = ConfigurationTools.CreateBasicLocalhostClusterConfiguration("local", ClusterType.None, null);
-                config.FileTransferOption = FileTransferOption.NativeOS;
-                config.NetworkStagingDirectory = staging;
-                manager.AddConfiguration(config);
-                manager.AddQueue("q", "local", "local");
-                manager.Save();
+                SaveQueue(configDir, FileTransferOption.NativeOS, staging);
                 File.WriteAllText(Path.Combine(clientDir, "a.dat"), "first input");
                 File.WriteAllText(Path.Combine(clientDir, "b.dat"), "second input");
                 File.WriteAllText(Path.Combine(clientDir, "notes.txt"), "not an input");
@@ -68,6 +62,47 @@ namespace Melmedex.Rsm.Tests
             {
                 Directory.Delete(root, true);
             }
+        }
+
+        [Fact]
+        public void NoCopyStorageMovesNothingAndAnUnknownQueueFails()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "rsm038_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            try
+            {
+                SaveQueue(root, FileTransferOption.None, null);
+                File.WriteAllText(Path.Combine(root, "a.dat"), "input");
+                var client = new StorageManagementClient(root);
+
+                IStorageCreationResult created = client.CreateStorageAsync("q").WaitUntilDone();
+                Assert.Equal("no copy", client.PlatformDependentPath(created.StorageId.PersistableId));
+                var inputs = new FileHandlingDefinition();
+                inputs.AddSearchPattern(FileHandlingDefinition.NormalTag, FileTransferDirection.Upload, "*.dat");
+                IStorageTransferResult upload = client.UploadStorageAsync(created.StorageId, root, inputs).WaitUntilDone();
+                Assert.True(upload.Success);
+                Assert.Empty(upload.FilesTransferred);
+                Assert.True(client.ReleaseStorageAsync(created.StorageId).WaitUntilDone().Success);
+                Assert.True(File.Exists(Path.Combine(root, "a.dat")));
+
+                var failure = Assert.ThrowsAny<Exception>(() => client.CreateStorageAsync("missing").WaitUntilDone());
+                Assert.Contains("Queue does not exist", failure.ToString());
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+
+        private static void SaveQueue(string configDir, FileTransferOption transfer, string networkStaging)
+        {
+            var manager = new ConfigurationManager(configDir);
+            var config = ConfigurationTools.CreateBasicLocalhostClusterConfiguration("local", ClusterType.None, null);
+            config.FileTransferOption = transfer;
+            config.NetworkStagingDirectory = networkStaging;
+            manager.AddConfiguration(config);
+            manager.AddQueue("q", "local", "local");
+            manager.Save();
         }
     }
 }
