@@ -44,7 +44,7 @@ namespace Melmedex.Rsm.Arc.Kill
             AppDomain.CurrentDomain.AssemblyResolve += AssemblyResolver.LoadFromRsmFolder;
             // This is registered after the resolver, so loading Utilities can already use the
             // install-folder lookup.
-            AppDomain.CurrentDomain.UnhandledException += Utilities.CurrentDomain_UnhandledException;
+            AppDomain.CurrentDomain.UnhandledException += Core.Utilities.CurrentDomain_UnhandledException;
         }
     }
 }

@@ -31,7 +31,7 @@ namespace Melmedex.Rsm.Arc.Submit
       AppDomain.CurrentDomain.AssemblyResolve +=
         AssemblyResolver.LoadFromRsmFolder;
       AppDomain.CurrentDomain.UnhandledException +=
-        Utilities.CurrentDomain_UnhandledException;
+        Core.Utilities.CurrentDomain_UnhandledException;
     }
   }
 }

@@ -36,7 +36,7 @@ namespace Melmedex.Rsm.Arc.Config
             // Must be registered before any type from the install folder is touched.
             AppDomain.CurrentDomain.AssemblyResolve += AssemblyResolver.LoadFromRsmFolder;
 
-            AppDomain.CurrentDomain.UnhandledException += Utilities.CurrentDomain_UnhandledException;
+            AppDomain.CurrentDomain.UnhandledException += Core.Utilities.CurrentDomain_UnhandledException;
         }
     }
 }

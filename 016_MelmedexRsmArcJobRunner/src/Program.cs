@@ -37,7 +37,7 @@ namespace Melmedex.Rsm.Arc.JobRunner
             // Registered before any Core type is touched, so the shared libraries can be loaded
             // from the install folder.
             AppDomain.CurrentDomain.AssemblyResolve += AssemblyResolver.LoadFromRsmFolder;
-            AppDomain.CurrentDomain.UnhandledException += Utilities.CurrentDomain_UnhandledException;
+            AppDomain.CurrentDomain.UnhandledException += Core.Utilities.CurrentDomain_UnhandledException;
         }
     }
 }

@@ -30,7 +30,7 @@ namespace Melmedex.Rsm.Arc.Queues
         {
             AppDomain.CurrentDomain.AssemblyResolve += AssemblyResolver.LoadFromRsmFolder;
 
-            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(Utilities.CurrentDomain_UnhandledException);
+            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(Core.Utilities.CurrentDomain_UnhandledException);
         }
     }
 }

@@ -57,7 +57,7 @@ namespace Melmedex.Rsm.Arc.Status
             AppDomain.CurrentDomain.AssemblyResolve += AssemblyResolver.LoadFromRsmFolder;
             //
             // Load handling routine for handled or unhandled exceptions
-            AppDomain.CurrentDomain.UnhandledException += Utilities.CurrentDomain_UnhandledException;
+            AppDomain.CurrentDomain.UnhandledException += Core.Utilities.CurrentDomain_UnhandledException;
         }
     }
 }

@@ -29,7 +29,7 @@ namespace Melmedex.Rsm.Arc.Launch
         static void Initialize()
         {
             AppDomain.CurrentDomain.AssemblyResolve += AssemblyResolver.LoadFromRsmFolder;
-            AppDomain.CurrentDomain.UnhandledException += Utilities.CurrentDomain_UnhandledException;
+            AppDomain.CurrentDomain.UnhandledException += Core.Utilities.CurrentDomain_UnhandledException;
         }
     }
 }
