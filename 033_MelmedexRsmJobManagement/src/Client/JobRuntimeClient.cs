@@ -76,6 +76,17 @@ namespace Melmedex.Rsm.JobManagement.Client
             return op;
         }
 
+        /// <exception cref="ArgumentException"><c>jobId</c> is <c>null</c> or has <c>RealId</c>.</exception>
+        public IInquireAsyncResult InquireAsync(Id jobId, InquireType type, IEnumerable<string> tagsOrNames)
+        {
+            ValidateClientJobId(jobId);
+
+            var op = new InquireAsyncResult(jobId, type, tagsOrNames, JobHistoryManager, JobInteractionFactory, FileHandlerFactory);
+            op.Start();
+
+            return op;
+        }
+
         #endregion
     }
 }

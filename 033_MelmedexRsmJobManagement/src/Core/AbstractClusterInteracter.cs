@@ -3,7 +3,7 @@ using System.Threading;
 using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.ManagementUtilities.Jobs;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.Logging;
 using Melmedex.Rsm.Utilities.Remoting;
@@ -17,7 +17,7 @@ namespace Melmedex.Rsm.JobManagement.Core
     /// <typeparam name="TAsyncResult"></typeparam>
     /// <typeparam name="TResult"></typeparam>
     public abstract class AbstractClusterInteracter<TAsyncResult, TResult> : AbstractOptimizedRemotingObject, 
-        IOperationAsyncResult<TResult>, ICancellableAsyncResult, IDisposable
+        IOperationAsyncResult<TResult>, ICancellableAsyncResult, IDisposable, IOperationInteracter<TAsyncResult>
     {
         /// <summary>
         /// For performing an operation that requires interaction with an offload cluster.

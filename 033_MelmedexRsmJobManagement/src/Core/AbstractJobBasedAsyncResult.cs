@@ -12,7 +12,7 @@ using Melmedex.Rsm.ManagementUtilities.Jobs;
 using Melmedex.Rsm.ManagementUtilities.Log;
 using Melmedex.Rsm.StorageManagement;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Logging;
 
 namespace Melmedex.Rsm.JobManagement.Core

@@ -8,7 +8,7 @@ using Melmedex.Rsm.ManagementUtilities.Jobs;
 using Melmedex.Rsm.JobManagement.Client;
 using Melmedex.Rsm.JobManagement.Factories;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.PythonUtils;
 

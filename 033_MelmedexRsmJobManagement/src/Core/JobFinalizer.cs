@@ -4,7 +4,7 @@ using Melmedex.Rsm.JobManagement.Client;
 using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.ManagementUtilities.Jobs;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 
 namespace Melmedex.Rsm.JobManagement.Core
 {

@@ -9,7 +9,6 @@ using Melmedex.Rsm.CredentialManagement;
 using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.ManagementUtilities.Jobs;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.Jobs;
 using Melmedex.Rsm.Utilities.Logging;
 
 #endregion

@@ -6,7 +6,7 @@ using Melmedex.Rsm.JobManagement.Utilities;
 using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.ManagementUtilities.History;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.Logging;
 

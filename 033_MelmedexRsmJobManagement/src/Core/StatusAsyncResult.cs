@@ -4,9 +4,10 @@ using Melmedex.Rsm.JobManagement.Client;
 using Melmedex.Rsm.JobManagement.Factories;
 using Melmedex.Rsm.JobManagement.Utilities;
 using Melmedex.Rsm.ManagementUtilities;
+using Melmedex.Rsm.ManagementUtilities.History;
 using Melmedex.Rsm.ManagementUtilities.Jobs;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.Logging;
 

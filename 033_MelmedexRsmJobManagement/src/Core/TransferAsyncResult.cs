@@ -10,6 +10,7 @@ namespace Melmedex.Rsm.JobManagement.Core
     using ManagementUtilities.Jobs;
     using Melmedex.Rsm.Utilities;
     using Melmedex.Rsm.Utilities.Logging;
+    using Melmedex.Rsm.StorageManagement;
 
     /// <summary>
     /// Copies job files between the client directory and a destination machine without taking part

@@ -2,6 +2,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 {
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
+    using Melmedex.Rsm.StorageManagement;
     using Melmedex.Rsm.Utilities;
 
     /// <summary>

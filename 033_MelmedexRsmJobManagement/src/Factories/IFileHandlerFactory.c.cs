@@ -16,6 +16,10 @@ namespace Melmedex.Rsm.JobManagement.Factories
         public IFileHandler CreateFileHandler(string source, string destination, string machine, int remotePort, AddMessagesCallback messageCallback) =>
             new DefaultFileHandler(source, destination, machine, remotePort, messageCallback);
 
+        // DefaultFileHandler takes the protocol per transfer, in TransferFiles.
+        public IFileHandler CreateFileHandler(FileTransferOption protocol, string source, string destination, string machine, int remotePort, AddMessagesCallback messageCallback) =>
+            new DefaultFileHandler(source, destination, machine, remotePort, messageCallback);
+
         public IStorageManagementClient CreateStorageManagementClient() => new StorageManagementClient();
     }
 }
