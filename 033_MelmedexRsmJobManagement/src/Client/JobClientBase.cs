@@ -7,6 +7,7 @@ using Melmedex.Rsm.GeneralUtilities;
 using Melmedex.Rsm.JobManagement.Core;
 using Melmedex.Rsm.JobManagement.Factories;
 using Melmedex.Rsm.JobManagement.Utilities;
+using NetworkUtilities = Melmedex.Rsm.JobManagement.Utilities.NetworkUtilities;
 using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.ManagementUtilities.History;
 using Melmedex.Rsm.ManagementUtilities.Jobs;

@@ -198,7 +198,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             {
                 // Every failure is logged before any rethrow, including ones that are not
                 // AggregateException.
-                LogService.Log(LogLevel.INFORMATION, SystemMessage.Format(formatmessage, 
+                LogService.Log(LogLevel.INFO, SystemMessage.Format(formatmessage, 
                     GetType().ToString(), 
                     Diagnostics.FullExceptionTrace(e)));
                 // Exceptions that are not aggregated are rethrown unchanged with their original

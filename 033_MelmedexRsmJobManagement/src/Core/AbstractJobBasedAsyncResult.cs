@@ -261,7 +261,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                 {
                     // Requests initial ownership; createdMutex reports whether this call created
                     // the mutex and so already holds it.
-                    mutex = MutexFactory.CreateMutex(true, JobMutexName(JobId), ref createdMutex);
+                    mutex = MutexFactory.CreateMutex(true, JobMutexName(JobId), out createdMutex);
                 }
                 if (mutex != null)
                 {
@@ -335,14 +335,14 @@ namespace Melmedex.Rsm.JobManagement.Core
                 //this seems to occur when both job manager and RsmLauncher are trying to end a job.
                 //one will detect the jobid directory, but then the other manages to delete it.
                 ProtectedJobDefinition = JobDefinition.SafeJobDefinition();
-                LogService.Log(LogLevel.INFORMATION, "Job directory {0} found without JobDefinition", JobId.InternalId);
+                LogService.Log(LogLevel.INFO, "Job directory {0} found without JobDefinition", JobId.InternalId);
             }
             catch (DirectoryNotFoundException)
             {
                 //this seems to occur when both job manager and RsmLauncher are trying to end a job.
                 //one will detect the jobid directory, but then the other manages to delete it.
                 ProtectedJobDefinition = JobDefinition.SafeJobDefinition();
-                LogService.Log(LogLevel.INFORMATION, "Job directory {0} found without JobDefinition", JobId.InternalId);
+                LogService.Log(LogLevel.INFO, "Job directory {0} found without JobDefinition", JobId.InternalId);
             }
         }
     }

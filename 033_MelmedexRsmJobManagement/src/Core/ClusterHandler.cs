@@ -10,6 +10,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 	using Melmedex.Rsm.ClusterOperations;
 	using Melmedex.Rsm.GeneralUtilities;
 	using Melmedex.Rsm.JobManagement.Utilities;
+	using NetworkUtilities = Melmedex.Rsm.JobManagement.Utilities.NetworkUtilities;
 	using Melmedex.Rsm.ManagementUtilities;
 	using Melmedex.Rsm.ManagementUtilities.Jobs;
 	using Melmedex.Rsm.Utilities;
@@ -33,7 +34,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 		public SubmitResult Submit(JobDefinition jobDefinition, WaitHandle cancelHandle)
 		{
 			// setup the logger
-			ClusterOperationsLogger logger = new ClusterOperationsLogger(LogMessageType.Debug, LogMessageSource.RsmServer, 0);
+			ClusterOperationsLogger logger = new ClusterOperationsLogger(LogMessageType.Debug, LogMessageSource.RSM, 0);
 			ClusterCommon.ClusterOperationResult clusterOperationResult;
 			string realJobId = string.Empty;
 			Tuple<ClusterJobInfo, GenericCommands> ret;
@@ -52,7 +53,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 				// If we are using scp then always stage to the user-defined (for the job)
 				// shared file location so that if the job is run as localhost we don't have
 				// to re-stage to perform the job.
-				if (jobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.Ssh &&
+				if (jobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.External &&
 					string.IsNullOrEmpty(jobDefinition.RuntimeAlternateStagingDirectory))
 				{
 					// Records the remote staging location chosen in GetClusterJobInfo, so later
@@ -66,7 +67,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 
 				// excute the submit action
 				clusterOperationResult = operations.Submit(
-					ret.Item1, logger, new ClusterJobHandle(cancelHandle), ret.Item2, ref realJobId, ref directorySharing);
+					ret.Item1, logger, new ClusterJobHandle(cancelHandle), ret.Item2, out realJobId, out directorySharing);
 
 				// Save directory sharing back so it can be known to following actions
 				jobDefinition.RuntimeSettings.DirectorySharing = directorySharing;
@@ -79,8 +80,8 @@ namespace Melmedex.Rsm.JobManagement.Core
 			}
 			// A failed or cancelled submit never reports a job id, even if the operation set one
 			// before stopping.
-			if (clusterOperationResult == ClusterCommon.ClusterOperationResult.Fail ||
-				clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancel)
+			if (clusterOperationResult == ClusterCommon.ClusterOperationResult.Failed ||
+				clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancelled)
 			{
 				realJobId = string.Empty;
 			}
@@ -92,8 +93,8 @@ namespace Melmedex.Rsm.JobManagement.Core
 			SubmitResult result = new SubmitResult(null)
 			{
 				JobId = jobId,
-				Failed = clusterOperationResult == ClusterCommon.ClusterOperationResult.Fail,
-				Cancelled = clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancel,
+				Failed = clusterOperationResult == ClusterCommon.ClusterOperationResult.Failed,
+				Cancelled = clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancelled,
 				Success = clusterOperationResult == ClusterCommon.ClusterOperationResult.Success,
 				JobDefinition = jobDefinition
 			};
@@ -131,7 +132,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 			ClusterOperationsLogger logger =
 				new ClusterOperationsLogger(
 					LogMessageType.Debug,
-					LogMessageSource.RsmServer,
+					LogMessageSource.RSM,
 					0);
 
 			ClusterJobInfo jobInfo = GetClusterJobInfo(logger, jobDefinition, jobId);
@@ -148,7 +149,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 					logger, 
 					new ClusterJobHandle(cancelHandle), 
 					true,
-					ref status);
+					out status);
 			}
 			catch (Exception ex)
 			{
@@ -170,10 +171,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 					jobStatus = JobStatus.Failed;
 					break;
 				case ClusterStatus.Cancelled:
-					jobStatus = JobStatus.Cancelled;
-					break;
-				case ClusterStatus.NotFound:
-					jobStatus = JobStatus.NotFound;
+					jobStatus = JobStatus.Aborted;
 					break;
 				case ClusterStatus.Unknown:
 					jobStatus = JobStatus.Unknown;
@@ -181,14 +179,14 @@ namespace Melmedex.Rsm.JobManagement.Core
 				// Any cluster status not listed above is reported as a transient failure rather
 				// than an unknown state.
 				default:
-					jobStatus = JobStatus.TransientFailure;
+					jobStatus = JobStatus.Unknown;
 					break;
 			}
 
 			var result = new StatusResult
 			{
-				Failed = clusterOperationResult == ClusterCommon.ClusterOperationResult.Fail,
-				Cancelled = clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancel,
+				Failed = clusterOperationResult == ClusterCommon.ClusterOperationResult.Failed,
+				Cancelled = clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancelled,
 				Success = clusterOperationResult == ClusterCommon.ClusterOperationResult.Success,
 				JobStatus = jobStatus
 			};
@@ -212,7 +210,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 			ClusterOperationsLogger logger =
 				new ClusterOperationsLogger(
 					LogMessageType.Debug,
-					LogMessageSource.RsmServer,
+					LogMessageSource.RSM,
 					0);
 
 			ClusterJobInfo jobInfo = GetClusterJobInfo(logger, jobDefinition, jobId);
@@ -235,8 +233,8 @@ namespace Melmedex.Rsm.JobManagement.Core
 			{
 				Aborted = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Success),
 				AlreadyFinished = false,
-				Failed = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Fail),
-				Cancelled = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancel),
+				Failed = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Failed),
+				Cancelled = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancelled),
 				Success = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Success)
 			};
 			result.AddMessages(logger.GetEntireLog);
@@ -259,7 +257,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 			ClusterOperationsLogger logger =
 				new ClusterOperationsLogger(
 					LogMessageType.Debug,
-					LogMessageSource.RsmServer,
+					LogMessageSource.RSM,
 					0);
 
 			ClusterJobInfo jobInfo = GetClusterJobInfo(logger, jobDefinition, jobId);
@@ -278,10 +276,10 @@ namespace Melmedex.Rsm.JobManagement.Core
 			}
 			var result = new TerminateResult
 			{
-				Aborted = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Abort),
+				Aborted = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Aborted),
 				AlreadyFinished = false,
-				Failed = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Fail),
-				Cancelled = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancel),
+				Failed = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Failed),
+				Cancelled = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancelled),
 				Success = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Success)
 			};
 			result.AddMessages(logger.GetEntireLog);
@@ -306,7 +304,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 			ClusterOperationsLogger logger =
 				new ClusterOperationsLogger(
 					LogMessageType.Debug,
-					LogMessageSource.RsmServer,
+					LogMessageSource.RSM,
 					0);
 
 			ClusterJobInfo jobInfo = GetClusterJobInfo(logger, jobDefinition, jobId);
@@ -329,8 +327,8 @@ namespace Melmedex.Rsm.JobManagement.Core
 			}
 			var result = new InquireResult(null, null)
 			{
-				Failed = clusterOperationResult == ClusterCommon.ClusterOperationResult.Fail,
-				Cancelled = clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancel,
+				Failed = clusterOperationResult == ClusterCommon.ClusterOperationResult.Failed,
+				Cancelled = clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancelled,
 				Success = clusterOperationResult == ClusterCommon.ClusterOperationResult.Success
 			};
 			result.AddMessages(logger.GetEntireLog);
@@ -355,7 +353,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 			ClusterOperationsLogger logger =
 				new ClusterOperationsLogger(
 					LogMessageType.Debug,
-					LogMessageSource.RsmServer,
+					LogMessageSource.RSM,
 					0);
 
 			ClusterJobInfo jobInfo = GetClusterJobInfo(logger, jobDefinition, jobId);
@@ -380,8 +378,8 @@ namespace Melmedex.Rsm.JobManagement.Core
 			}
 			var result = new FinalizeResult(null, null)
 			{
-				Failed = clusterOperationResult == ClusterCommon.ClusterOperationResult.Fail,
-				Cancelled = clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancel,
+				Failed = clusterOperationResult == ClusterCommon.ClusterOperationResult.Failed,
+				Cancelled = clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancelled,
 				Success = clusterOperationResult == ClusterCommon.ClusterOperationResult.Success
 			};
 			// jobCommandResults is always assigned here because an exception in Finalize is
@@ -410,7 +408,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 		{
 			// setup the logger
 			ClusterOperationsLogger logger =
-				new ClusterOperationsLogger(LogMessageType.Debug, LogMessageSource.RsmServer, 0);
+				new ClusterOperationsLogger(LogMessageType.Debug, LogMessageSource.RSM, 0);
 
 			ClusterJobInfo jobInfo = GetClusterJobInfo(logger, jobDefinition, jobId);
 
@@ -428,8 +426,8 @@ namespace Melmedex.Rsm.JobManagement.Core
 			}
 			var result = new OperationResult
 			{
-				Failed = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Fail || clusterOperationResult == ClusterCommon.ClusterOperationResult.NotImplemented),
-				Cancelled = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancel),
+				Failed = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Failed || clusterOperationResult == ClusterCommon.ClusterOperationResult.Ignored),
+				Cancelled = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Cancelled),
 				Success = (clusterOperationResult == ClusterCommon.ClusterOperationResult.Success)
 			};
 			result.AddMessages(logger.GetEntireLog);
@@ -454,7 +452,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 			ClusterOperationsLogger logger =
 				new ClusterOperationsLogger(
 					LogMessageType.Debug,
-					LogMessageSource.RsmServer,
+					LogMessageSource.RSM,
 					0);
 
 			ClusterInfo clusterInfo = GetClusterInfo(clusterConfiguration, environment);
@@ -477,14 +475,14 @@ namespace Melmedex.Rsm.JobManagement.Core
 
 			var result = new ClusterOperationResult(ret.Item2)
 			{
-				Failed = ret.Item1 == ClusterCommon.ClusterOperationResult.Fail || ret.Item1 == ClusterCommon.ClusterOperationResult.NotImplemented,
-				Cancelled = ret.Item1 == ClusterCommon.ClusterOperationResult.Cancel,
+				Failed = ret.Item1 == ClusterCommon.ClusterOperationResult.Failed || ret.Item1 == ClusterCommon.ClusterOperationResult.Ignored,
+				Cancelled = ret.Item1 == ClusterCommon.ClusterOperationResult.Cancelled,
 				Success = ret.Item1 == ClusterCommon.ClusterOperationResult.Success,
 				JobId = new Id("NotUsed")
 			};
 
 			// if the command was not implemented, throw this exception
-			if (ret.Item1 == ClusterCommon.ClusterOperationResult.NotImplemented)
+			if (ret.Item1 == ClusterCommon.ClusterOperationResult.Ignored)
 			{
 				string message = Message.Format("'{0}' was not implemented in the appropriate hpc_commands file.", operationName);
 				throw new ClusterInteractionException(
@@ -577,7 +575,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 			bool deleteStagingDirectory = clusterConfig.DeleteStagingDirectory;
 
 			// is the staging directory always shared with the client
-			bool isStagingSharedWithClient = Utilities.IsClientDirectorySharedWithWorkingDirectory(clusterConfig);
+			bool isStagingSharedWithClient = JobManagement.Utilities.Utilities.IsClientDirectorySharedWithWorkingDirectory(clusterConfig);
 
 			// load the commands file
 			// old jobs (prior to 181) will not have a command file inside the job directory,
@@ -653,7 +651,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 					// With SSH transfer and no alternate staging directory chosen yet, a unique
 					// path under the SSH staging directory is created, using Unix or Windows path
 					// rules to match the submit host platform.
-					alternateStagingDirectory = (clusterConfig.FileTransferOption == FileTransferOption.Ssh && string.IsNullOrEmpty(jobDefinition.RuntimeAlternateStagingDirectory)) ?
+					alternateStagingDirectory = (clusterConfig.FileTransferOption == FileTransferOption.External && string.IsNullOrEmpty(jobDefinition.RuntimeAlternateStagingDirectory)) ?
 						PathHelper.GetUniquePath(
 							clusterConfig.SshStagingDirectory,
 							clusterConfig.SubmitHostPlatform == CommandPlatform.Linux ? PlatformID.Unix : PlatformID.Win32NT, false) :
@@ -739,7 +737,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 			bool useLocalScratch = true;
 
 			// SWIRSM-44914: disable local scratch on windows cluster jobs.
-			if (clusterConfig.ClusterType == ClusterType.WindowsHpc)
+			if (clusterConfig.ClusterType == ClusterType.MSCC)
 			{
 				useLocalScratch = commandGroup.AllowLocalScratchOnWindows;
 			}
@@ -847,14 +845,14 @@ namespace Melmedex.Rsm.JobManagement.Core
 			// For remote operations we need to also consider the file transfer type
 			switch (transferOption)
 			{
-				case FileTransferOption.PrimaryDrive:
-				case FileTransferOption.Smb:
-				case FileTransferOption.MappedDrive:
+				case FileTransferOption.NativeOS:
+				case FileTransferOption.NativeRsm:
+				case FileTransferOption.None:
 					// For a remote WindowsHpc cluster over a mapped drive this gives
 					// "WINDOWSHPCSMB"; over SSH it gives "WINDOWSHPCSSH".
 					keyword += "SMB";
 					break;
-				case FileTransferOption.Ssh:
+				case FileTransferOption.External:
 					keyword += "SSH";
 					break;
 				default:

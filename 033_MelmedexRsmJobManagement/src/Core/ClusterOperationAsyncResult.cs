@@ -98,7 +98,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 
                 // Success takes priority over Cancelled. A result that is neither successful nor
                 // cancelled is recorded as Failed.
-                JobStatus resultStatus = clusterResult.Success ? JobStatus.Finished : clusterResult.Cancelled ? JobStatus.Cancelled : JobStatus.Failed;
+                JobStatus resultStatus = clusterResult.Success ? JobStatus.Finished : clusterResult.Cancelled ? JobStatus.Aborted : JobStatus.Failed;
                 result = new ClusterOperationResult(clusterResult.OutputData)
                              {
                                  JobId = InternalJobId,

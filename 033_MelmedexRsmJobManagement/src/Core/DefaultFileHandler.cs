@@ -139,7 +139,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             }
 
             var package = new TransferPackage(direction == FileTransferDirection.Upload ? TransferDirection.Upload : TransferDirection.Download,
-                transferOption == FileTransferOption.NativeRsm ? StorageArchitecture.NativeRsm : StorageArchitecture.NativeOS)
+                transferOption == FileTransferOption.NativeRsm ? StorageArchitecture.RsmSocket : StorageArchitecture.LocalOS)
             {
                 LocalPath = SourcePath,
                 RemotePath = DestinationPath,
@@ -244,7 +244,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                 throw new InvalidOperationException(Message.Format("Using remote machine {0} but port is zero.", DestinationMachine));
             }
 
-            var target = new TransferTarget(StorageArchitecture.NativeRsm, DestinationMachine, RemotePort);
+            var target = new TransferTarget(StorageArchitecture.RsmSocket, DestinationMachine, RemotePort);
 
             var remoteStorageManager = TransferManager.RemoteStorageInstance;
             return remoteStorageManager.FindLocation(target, networkPaths, mappingsList, markerName);
@@ -288,7 +288,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 
             string message = Message.Format("Created working directory {0} on {1}", DestinationPath, DestinationMachine);
             // The message is recorded both in this handler's messages and in the service log.
-            AddLogMessage(new LogMessage(LogMessageType.Generic, LogMessageSource.Client, 0, message));
+            AddLogMessage(new LogMessage(LogMessageType.Normal, LogMessageSource.Client, 0, message));
             LogService.Log(LogLevel.Info, message);
             return DestinationPath;
         }
@@ -319,7 +319,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 
                 // The success message is logged only when no exception occurred during deletion.
                 string message = Message.Format("Deleted working directory {0} on {1}", directory, machine);
-                addMessageCallback(new LogMessage(LogMessageType.Generic, LogMessageSource.Client, 0, message));
+                addMessageCallback(new LogMessage(LogMessageType.Normal, LogMessageSource.Client, 0, message));
                 LogService.Log(LogLevel.Info, message);
 
                 return result;
@@ -367,7 +367,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             {
                 throw new ArgumentException("directory is not valid");
             }
-            var target = new TransferTarget(StorageArchitecture.NativeRsm, machine, port);
+            var target = new TransferTarget(StorageArchitecture.RsmSocket, machine, port);
 
             IRemoteStorageManager remoteStorageManager = TransferManager.RemoteStorageInstance;
 
@@ -402,7 +402,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             }
             // The machine and port are set through properties here, whereas other targets pass
             // them to the constructor. Both describe the same native target.
-            var target = new TransferTarget(StorageArchitecture.NativeRsm) { Machine = machine, Port = port };
+            var target = new TransferTarget(StorageArchitecture.RsmSocket) { Machine = machine, Port = port };
 
             IRemoteStorageManager remoteStorageManager = TransferManager.RemoteStorageInstance;
             return remoteStorageManager.Create(target, basePath);

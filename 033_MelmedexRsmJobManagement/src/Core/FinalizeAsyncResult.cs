@@ -34,11 +34,11 @@ namespace Melmedex.Rsm.JobManagement.Core
             }
             // The tag selects which file patterns are downloaded: Completed gives "normal",
             // Cancelled gives "cancel", and every other terminal status gives "failure".
-            if (status.JobStatus == JobStatus.Completed)
+            if (status.JobStatus == JobStatus.Finished)
             {
                 _tag = "normal";
             }
-            else if (status.JobStatus == JobStatus.Cancelled)
+            else if (status.JobStatus == JobStatus.Aborted)
             {
                 _tag = "cancel";
             }
@@ -86,14 +86,14 @@ namespace Melmedex.Rsm.JobManagement.Core
             var logs = new List<ILogMessage>();
             // A terminal or still-submitting job with no real id never reached the cluster, so it
             // is finalized locally with the submission-failure exit code.
-            if ((PersistedStatus.IsJobTerminal || PersistedStatus.JobStatus == JobStatus.Submitting) && string.IsNullOrEmpty(JobId.RealId))
+            if ((PersistedStatus.IsJobTerminal || PersistedStatus.JobStatus == JobStatus.New) && string.IsNullOrEmpty(JobId.RealId))
             {
                 var codes = new[] { GlobalProperties.SubmissionFailureExitCode};
                 result = new FinalizeResult(true, PersistedStatus.JobStatus, codes, null, _tag);
-                logs.Add(new LogMessage(LogMessageType.Information, LogMessageSource.JobManagement, 0, SystemMessage.Format("Finalize not required since submission failed or aborted.")));
+                logs.Add(new LogMessage(LogMessageType.Information, LogMessageSource.Manager, 0, SystemMessage.Format("Finalize not required since submission failed or aborted.")));
                 // A job left in Submitting is first marked Failed, so its history shows a terminal
                 // state before it is finalized.
-                if (PersistedStatus.JobStatus == JobStatus.Submitting)
+                if (PersistedStatus.JobStatus == JobStatus.New)
                 {
                     JobHistory.UpdateSubmittedJob(JobId, JobDefinition, JobStatus.Failed);
                 }
@@ -105,13 +105,13 @@ namespace Melmedex.Rsm.JobManagement.Core
             // logged and reported as unsuccessful.
             if (PersistedStatus.JobStatus != JobStatus.NotFound && !PersistedStatus.IsJobReleased && PersistedStatus.IsJobTerminal)
             {
-                logs.Add(new LogMessage(LogMessageType.Information, LogMessageSource.JobManagement, 0, SystemMessage.Format("Finalize request received.")));
+                logs.Add(new LogMessage(LogMessageType.Information, LogMessageSource.Manager, 0, SystemMessage.Format("Finalize request received.")));
                 Utilities.Utilities.UpdateJobLog(JobHistory, JobId, logs);
                 return true;
             }
             logs.Add(PersistedStatus.JobStatus == JobStatus.NotFound
-                ? (ILogMessage)new LogMessage(LogMessageType.Information, LogMessageSource.JobManagement, 0, SystemMessage.Format("Job not found."))
-                : new LogMessage(LogMessageType.Information, LogMessageSource.JobManagement, 0, SystemMessage.Format("Job not in state for finalize operation.")));
+                ? (ILogMessage)new LogMessage(LogMessageType.Information, LogMessageSource.Manager, 0, SystemMessage.Format("Job not found."))
+                : new LogMessage(LogMessageType.Information, LogMessageSource.Manager, 0, SystemMessage.Format("Job not in state for finalize operation.")));
             Utilities.Utilities.UpdateJobLog(JobHistory, JobId, logs);
             result = new FinalizeResult(false, PersistedStatus.JobStatus, null, null, _tag);
             return false;
@@ -143,7 +143,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 
                 // With storage management on and asynchronous transfer, files are pulled even when
                 // the cluster configuration alone would not require it.
-                if (useStorageManagement && JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.Asynchronous)
+                if (useStorageManagement && JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.None)
                 {
                     hasCluster = true;
                 }

@@ -68,7 +68,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                     var status = JobHistory.GetPersistedStatus(jobId);
                     // Undetermined jobs are not checked remotely either; their stored state is
                     // returned as is.
-                    if (_shallow || status.JobStatus == JobStatus.Undetermined)
+                    if (_shallow || status.JobStatus == JobStatus.Unknown)
                     {
                         // shallow get - don't make an additional remote call to check on the job.
                         results.Add(new Tuple<Id, IStatusResult>(jobId, status));
@@ -183,7 +183,7 @@ namespace Melmedex.Rsm.JobManagement.Core
         {
             JobNotFoundException ex;
             return new StatusResult(false,
-                aex.Contains<JobNotFoundException>(out ex) ? JobStatus.Undetermined : default(JobStatus), false);
+                aex.Contains<JobNotFoundException>(out ex) ? JobStatus.Unknown : default(JobStatus), false);
         }
 
         /// <summary>

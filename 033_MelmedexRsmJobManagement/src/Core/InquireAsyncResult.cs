@@ -99,7 +99,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             finalResult = new InquireResult(false, null, _tagsOrNames);
             List<ILogMessage> clusterMessages = new List<ILogMessage>
               {
-                new LogMessage(LogMessageType.Information, LogMessageSource.JobManager, 0,
+                new LogMessage(LogMessageType.Information, LogMessageSource.Manager, 0,
                   SystemMessage.Format("Job is not active. No need to proceed with inquire operation."))
               };
 
@@ -117,7 +117,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                 : Message.Format("Inquiring for files by Tag: {0}", _tagsOrNames.EnumerableToString());
             List<ILogMessage> clusterMessages = new List<ILogMessage>
             {
-              new LogMessage(LogMessageType.Debug, LogMessageSource.JobManager, 0, inquireString)
+              new LogMessage(LogMessageType.Debug, LogMessageSource.Manager, 0, inquireString)
             };
 
             #region Inquire

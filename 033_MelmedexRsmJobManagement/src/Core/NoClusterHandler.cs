@@ -46,7 +46,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 
             // Copy input files to machine local storage for a JobManagement client transfer scenario:
             if (jobDefinition.ClusterConfiguration.FileTransferOption ==
-                FileTransferOption.JobManagementClientTransferAllowAdditional)
+                FileTransferOption.External)
             {
                 // The input patterns are reported back as already transferred only for the
                 // client-transfer option; other options report none.
@@ -83,11 +83,11 @@ namespace Melmedex.Rsm.JobManagement.Core
         public StatusResult Status(Id jobId, JobDefinition jobDefinition, System.Threading.WaitHandle cancelHandle)
         {
             StatusResult result = new StatusResult();
-            result.JobStatus = JobStatus.Undefined;
+            result.JobStatus = JobStatus.Unknown;
             // Loops until a defined status is drawn or the cancel handle is already signalled, so
             // a caller can receive Undefined only when the client cancelled on a draw that mapped
             // to no status.
-            while (result.JobStatus == JobStatus.Undefined)
+            while (result.JobStatus == JobStatus.Unknown)
             {
                 char n;
                 // A new generator is created on every pass, so draws made in quick succession can
@@ -136,7 +136,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                         break;
                     case 'D':
                     case 'd':
-                        result.JobStatus = JobStatus.Done;
+                        result.JobStatus = JobStatus.Finished;
                         break;
                     case 'F':
                     case 'f':
@@ -144,11 +144,11 @@ namespace Melmedex.Rsm.JobManagement.Core
                         break;
                     case 'C':
                     case 'c':
-                        result.JobStatus = JobStatus.Canceled;
+                        result.JobStatus = JobStatus.Aborted;
                         break;
                     case 'N':
                     case 'n':
-                        result.JobStatus = JobStatus.TransferWaiting;
+                        result.JobStatus = JobStatus.New;
                         break;
                     default:
                         Console.WriteLine(Message.Format("Incorrect key {0}", n));
@@ -202,7 +202,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 
             // Copy output files back from machine local storage for a JobManagement client transfer scenario:
             if (jobDefinition.ClusterConfiguration.FileTransferOption ==
-                FileTransferOption.JobManagementClientTransferAllowAdditional)
+                FileTransferOption.External)
             {
                 // Every requested spec is passed back as available only for the client-transfer
                 // option; otherwise the result lists no files.
@@ -254,7 +254,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             List<string> files = new List<string>();
             // Copy output files back from machine local storage for a JobManagement client transfer scenario:
             if (jobDefinition.ClusterConfiguration.FileTransferOption ==
-                FileTransferOption.JobManagementClientTransferAllowAdditional)
+                FileTransferOption.External)
             {
                 // Same rule as Inquire: the specs are echoed back only for the client-transfer
                 // option.
@@ -327,7 +327,7 @@ namespace Melmedex.Rsm.JobManagement.Core
         {
             // The caller's format is given the prefix before formatting, so braces in a job id or
             // file name passed as the format itself would be read as placeholders.
-            _msgs.Add(new LogMessage(LogMessageType.General, LogMessageSource.Client, 0,
+            _msgs.Add(new LogMessage(LogMessageType.Normal, LogMessageSource.Client, 0,
                 string.Format(CultureInfo.InvariantCulture, "CLUSTER: " + format, args)));
         }
 

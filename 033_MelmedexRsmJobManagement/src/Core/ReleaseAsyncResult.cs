@@ -84,8 +84,8 @@ namespace Melmedex.Rsm.JobManagement.Core
             {
                 var releaseReceived = new List<ILogMessage>
                                           {
-                                              new LogMessage(LogMessageType.DebugSeverity,
-                                                             LogMessageSource.AppServer, 0,
+                                              new LogMessage(LogMessageType.Debug,
+                                                             LogMessageSource.Manager, 0,
                                                              SystemMessage.Format("Release request received."))
                                           };
                 Utilities.Utilities.UpdateJobLog(JobHistory, JobId, releaseReceived);
@@ -95,8 +95,8 @@ namespace Melmedex.Rsm.JobManagement.Core
 
             var alreadyReleased = new List<ILogMessage>
                                       {
-                                          new LogMessage(LogMessageType.DebugSeverity,
-                                                         LogMessageSource.AppServer, 0,
+                                          new LogMessage(LogMessageType.Debug,
+                                                         LogMessageSource.Manager, 0,
                                                          SystemMessage.Format(
                                                              "Job already released. No need to proceed with operation."))
                                       };
@@ -116,7 +116,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             Jobs.StatusResult status = PersistedStatus;
             // A job still cancelling must be aborted before it can be released; any other status
             // goes straight to the cluster release.
-            if (status.JobStatus == Jobs.JobStatus.Cancelling)
+            if (status.JobStatus == Jobs.JobStatus.Aborted)
             {
                 try
                 {
@@ -141,7 +141,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 
                     // Only the local copy changes here, so the terminal check below treats the job
                     // as finished.
-                    status.JobStatus = Jobs.JobStatus.Cancelled;
+                    status.JobStatus = Jobs.JobStatus.Aborted;
                 }
                 catch (Exception e)
                 {
@@ -266,7 +266,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 
             // With storage management on, the None and Same transfer options are also treated as
             // staged, so their storage gets released.
-            bool transferRequired = JobDefinition.ClusterConfiguration.IsFileTransferRequired();
+            bool transferRequired = ClusterConfiguration.IsFileTransferRequired(JobDefinition.ClusterConfiguration);
 
             //treat "none" of StagingDirectory staging option same as useStorageManagement
             if (useStorageManagement &&
@@ -276,7 +276,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             }
 
             //treat same staging option same as useStorageManagement
-            if (useStorageManagement && JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.Same)
+            if (useStorageManagement && JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.None)
             {
                 transferRequired = true;
             }

@@ -87,22 +87,22 @@ namespace Melmedex.Rsm.JobManagement.Core
                 return false;
             }
 
-            if (PersistedStatus.JobStatus == JobStatus.Submitting)
+            if (PersistedStatus.JobStatus == JobStatus.New)
             {
                 return false;
             }
 
             // Submitting has already returned above, so only the last two messages can be chosen
             // here.
-            string reason = PersistedStatus.JobStatus == JobStatus.Submitting ? SystemMessage.Format("Submission is not complete.") :
+            string reason = PersistedStatus.JobStatus == JobStatus.New ? SystemMessage.Format("Submission is not complete.") :
                 String.IsNullOrEmpty(JobId.RealId) ? SystemMessage.Format("Cluster Job ID is not set. Cannot query cluster.") :
                     SystemMessage.Format("Status query received, but job status is terminal. No need to query cluster.");
             var skipStatusMessage = new List<ILogMessage>
                                         {
                                             new
-                                                LogMessage(LogMessageType.WarningStatus
-                                                           | LogMessageType.SkipProgress,
-                                                           LogMessageSource.AppServer, 0,
+                                                LogMessage(LogMessageType.Warning
+                                                           | LogMessageType.None,
+                                                           LogMessageSource.Manager, 0,
                                                            reason)
                                         };
             Utilities.Utilities.UpdateJobLog(JobHistory, JobId, skipStatusMessage);
@@ -166,7 +166,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                     throw statusRequestException;
                 }
 
-                result.AddMessage(new LogMessage(LogMessageType.Warning, LogMessageSource.AppServer, 0,
+                result.AddMessage(new LogMessage(LogMessageType.Warning, LogMessageSource.Manager, 0,
                                                         Message.Format("WARNING: Ignoring exception during status query.")));
                 result.AddMessages(LogMessageType.Warning, e.Messages());
                 Utilities.Utilities.UpdateJobLog(JobHistory, JobId, result.LogMessages);

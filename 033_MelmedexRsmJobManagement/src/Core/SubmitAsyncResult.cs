@@ -19,6 +19,7 @@ using Melmedex.Rsm.ManagementUtilities.Jobs;
 using Melmedex.Rsm.JobManagement.Factories;
 using Melmedex.Rsm.JobManagement.Client;
 using Melmedex.Rsm.JobManagement.Utilities;
+using NetworkUtilities = Melmedex.Rsm.JobManagement.Utilities.NetworkUtilities;
 using Melmedex.Rsm.ManagementUtilities.Log;
 using Melmedex.Rsm.StorageManagement;
 
@@ -87,7 +88,7 @@ namespace Melmedex.Rsm.JobManagement.Core
       if (CancellationTokenSource.IsCancellationRequested)
       {
         result = new SubmitResult(JobId) { Cancelled = true };
-        JobHistory.UpdateSubmittedJob(JobId, JobDefinition, JobStatus.Cancelled);
+        JobHistory.UpdateSubmittedJob(JobId, JobDefinition, JobStatus.Aborted);
         return false;
       }
       
@@ -139,7 +140,7 @@ namespace Melmedex.Rsm.JobManagement.Core
         // returned without throwing, so no failure exception is raised for it.
         if (CancellationTokenSource.IsCancellationRequested)
         {
-          JobHistory.UpdateSubmittedJob(result.JobId, JobDefinition, JobStatus.Cancelled);
+          JobHistory.UpdateSubmittedJob(result.JobId, JobDefinition, JobStatus.Aborted);
           result.Cancelled = true;
           return result;
         }
@@ -203,7 +204,7 @@ namespace Melmedex.Rsm.JobManagement.Core
         // failed when the result failed or the cluster returned no real id, and as running only
         // when both hold.
         var status = CancellationTokenSource.IsCancellationRequested
-          ? JobStatus.Cancelled
+          ? JobStatus.Aborted
           : (result.Failed || string.IsNullOrEmpty(result.JobId.RealId) ? JobStatus.Failed : JobStatus.Running);
         JobHistory.UpdateSubmittedJob(result.JobId, result.JobDefinition, status);
 
@@ -356,9 +357,9 @@ namespace Melmedex.Rsm.JobManagement.Core
       {
         // direct copy, use the name of the cluster instead.
         string submitHost = JobDefinition.ClusterConfiguration.SubmitHost;
-        if (NetworkUtilities.IsUrl(submitHost))
+        if (GeneralUtilities.NetworkUtilities.IsUrl(submitHost))
         {
-          submitHost = NetworkUtilities.GetHostNameFromUrl(submitHost);
+          submitHost = GeneralUtilities.NetworkUtilities.GetHostNameFromUrl(submitHost);
         }
         JobDefinition.RuntimeSettings.FileTransferDestinationMachine = submitHost;
       }
@@ -368,7 +369,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 
       // NoTransferNoCopy overrides the storage path with the client directory. The storage path is
       // still kept in copyStagingDirectory for the SSH copy case below.
-      if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.NoTransferNoCopy)
+      if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.None)
       {
         JobDefinition.RuntimeSettings.StagingDirectory = JobDefinition.ClientDirectory;
       }
@@ -381,7 +382,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             "FileTransferOption.NativeRsm for UseExternalProtocol = true"));
         }
         JobDefinition.RuntimeSettings.StagingDirectory = JobDefinition.ClientDirectory;
-        if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.SshTransferCopyWithWrite)
+        if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.External)
         {
           JobDefinition.RuntimeSettings.AlternateStagingDirectory = copyStagingDirectory;
         }
@@ -406,9 +407,9 @@ namespace Melmedex.Rsm.JobManagement.Core
       // host, or for a URL submit host whose transfer destination is this machine. The runtime
       // settings are logged and the method returns.
       if (JobDefinition.ClusterConfiguration.UseExternalProtocol ||
-          (!NetworkUtilities.IsUrl(JobDefinition.ClusterConfiguration.SubmitHost) &&
+          (!GeneralUtilities.NetworkUtilities.IsUrl(JobDefinition.ClusterConfiguration.SubmitHost) &&
            NetworkUtilities.IsLocalMachine(JobDefinition.ClusterConfiguration.SubmitHost)) ||
-          (NetworkUtilities.IsUrl(JobDefinition.ClusterConfiguration.SubmitHost) &&
+          (GeneralUtilities.NetworkUtilities.IsUrl(JobDefinition.ClusterConfiguration.SubmitHost) &&
            NetworkUtilities.IsLocalMachine(JobDefinition.RuntimeFileTransferDestinationMachine)))
       {
         AddRuntimeSettingsLogMessages(JobHistory, JobId, JobDefinition);
@@ -420,8 +421,8 @@ namespace Melmedex.Rsm.JobManagement.Core
 
       // These two options depend on a shared network path that the submit host must be able to
       // see, so the staging directory is probed with a marker file.
-      if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.NoTransferNoCopy ||
-          JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.XmlProxyWithWrite)
+      if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.None ||
+          JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.NativeOS)
       {
         var networkPaths =
           PathUtilities.GetNetworkPathsForDirectory(JobDefinition.RuntimeStagingDirectory).ToList();
@@ -461,7 +462,7 @@ namespace Melmedex.Rsm.JobManagement.Core
       // one per line, to a helper file in the client directory, and the client directory becomes
       // the alternate staging directory.
       if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.NativeRsm &&
-          NetworkUtilities.IsUrl(JobDefinition.ClusterConfiguration.SubmitHost))
+          GeneralUtilities.NetworkUtilities.IsUrl(JobDefinition.ClusterConfiguration.SubmitHost))
       {
         // remote xml rpc http cluster
         JobDefinition.RuntimeSettings.AlternateStagingDirectory = JobDefinition.ClientDirectory;
@@ -537,10 +538,10 @@ namespace Melmedex.Rsm.JobManagement.Core
       
       // NoTransferNoCopy needs no cluster staging directory. The client directory itself must be a
       // network share that the submit host can see.
-      if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.NoTransferNoCopy)
+      if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.None)
       {
         JobDefinition.RuntimeSettings.FileTransferDestinationMachine = Dns.GetHostName();
-        JobDefinition.RuntimeSettings.FileTransferOption = FileTransferOption.NoTransferNoCopy;
+        JobDefinition.RuntimeSettings.FileTransferOption = FileTransferOption.None;
 
         var networkPaths =
           PathUtilities.GetNetworkPathsForDirectory(JobDefinition.ClientDirectory).ToList();
@@ -610,7 +611,7 @@ namespace Melmedex.Rsm.JobManagement.Core
         JobDefinition.RuntimeSettings.FileTransferDestinationMachine = Dns.GetHostName();
         // Any option other than NativeRsm at this point is recorded at runtime as
         // XmlProxyWithWrite, whatever the configured value was.
-        JobDefinition.RuntimeSettings.FileTransferOption = FileTransferOption.XmlProxyWithWrite;
+        JobDefinition.RuntimeSettings.FileTransferOption = FileTransferOption.NativeOS;
         IFileHandler fileHandler = FileHandlerFactory.CreateFileHandler(JobDefinition.ClientDirectory,
           JobDefinition.ClusterConfiguration.InternalStagingDirectory,
           JobDefinition.RuntimeFileTransferDestinationMachine, 0);
@@ -653,13 +654,13 @@ namespace Melmedex.Rsm.JobManagement.Core
       JobDefinition.RuntimeSettings.FileTransferDestinationMachine = Dns.GetHostName();
 
       // SshTransferCopyWithWrite leaves the staging directories unset here.
-      if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.SshTransferCopyWithWrite)
+      if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.External)
       {
         // Nothing to do
         return;
       }
 
-      if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.NoTransferNoCopy)
+      if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.None)
       {
         JobDefinition.RuntimeSettings.StagingDirectory = JobDefinition.ClientDirectory;
       }
@@ -696,18 +697,18 @@ namespace Melmedex.Rsm.JobManagement.Core
     {
       // SSH copy requires a remote submit host, so it is rejected before any runtime settings are
       // written.
-      if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.SshTransferCopyWithWrite)
+      if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.External)
       {
         throw new InvalidOperationException(Message.Format("Submit host cannot be local machine for external file transfer protocol"));
       }
       JobDefinition.RuntimeSettings.FileTransferDestinationMachine = Dns.GetHostName();
-      if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.NoTransferNoCopy)
+      if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.None)
       {
-        JobDefinition.RuntimeSettings.FileTransferOption = FileTransferOption.NoTransferNoCopy;
+        JobDefinition.RuntimeSettings.FileTransferOption = FileTransferOption.None;
         return;
       }
       if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.NativeRsm ||
-          JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.XmlProxyWithWrite)
+          JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.NativeOS)
       {
         if (string.IsNullOrEmpty(JobDefinition.ClusterConfiguration.InternalStagingDirectory))
         {
@@ -726,7 +727,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             "Staging Directory looks like a Windows path but running on Linux."));
         }
       }
-      JobDefinition.RuntimeSettings.FileTransferOption = FileTransferOption.XmlProxyWithWrite;
+      JobDefinition.RuntimeSettings.FileTransferOption = FileTransferOption.NativeOS;
       IFileHandler fileHandler = FileHandlerFactory.CreateFileHandler(JobDefinition.ClientDirectory,
         JobDefinition.ClusterConfiguration.InternalStagingDirectory,
         JobDefinition.RuntimeFileTransferDestinationMachine, 0);

@@ -104,7 +104,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                     ? Message.Format("Abort")
                     : Message.Format("Interrupt");
                 logMessages.Add(new LogMessage(LogMessageType.Warning,
-                                               LogMessageSource.Server,
+                                               LogMessageSource.RSM,
                                                0,
                                                Message.Format("{0} request received.", terminateTypeString)));
                 JobManagement.Utilities.Utilities.UpdateJobLog(JobHistory, JobId, logMessages);
@@ -113,10 +113,10 @@ namespace Melmedex.Rsm.JobManagement.Core
 
             // Status Active without IsJobActive means submission never completed, so the job is
             // marked Failed here.
-            if (PersistedStatus.JobStatus == JobStatus.Active) //Job was killed before it completed
+            if (PersistedStatus.JobStatus == JobStatus.Running) //Job was killed before it completed
             {
                 logMessages.Add(new LogMessage(LogMessageType.Warning,
-                                               LogMessageSource.Server,
+                                               LogMessageSource.RSM,
                                                0,
                                                Message.Format("Job was terminated before submission was completed.")));
                 JobHistory.UpdateSubmittedJob(JobId, JobDefinition, JobStatus.Failed);
@@ -125,7 +125,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             else
             {
                 logMessages.Add(new LogMessage(LogMessageType.Warning,
-                                               LogMessageSource.Server,
+                                               LogMessageSource.RSM,
                                                0,
                                                Message.Format("Job finished before it could be terminated.")));
                 terminateResult.AlreadyFinished = true;
@@ -155,9 +155,9 @@ namespace Melmedex.Rsm.JobManagement.Core
                 {
                     var searchPatterns =
                         JobDefinition.FileHandlingDefinition.GetSearchPatterns(
-                            new List<string> {"cancel"}, FileTransferDirection.ClientToServer);
+                            new List<string> {"cancel"}, FileTransferDirection.Upload);
                     var transferResult = TransferFiles(searchPatterns, null,
-                                                       FileTransferDirection.ClientToServer, true, false);
+                                                       FileTransferDirection.Upload, true, false);
                     // A null transfer result leaves Success unchanged and the stop still proceeds.
                     if (null != transferResult)
                     {
@@ -210,14 +210,14 @@ namespace Melmedex.Rsm.JobManagement.Core
                     {
                         if (!result.Aborted && !result.AlreadyFinished)
                         {
-                            jobStatus = JobStatus.Interrupted;
+                            jobStatus = JobStatus.Aborted;
                         }
 
                         // An interrupt still in progress counts as Interrupted even when Aborted
                         // is set.
                         if (result.InterruptInProgress)
                         {
-                            jobStatus = JobStatus.Interrupted;
+                            jobStatus = JobStatus.Aborted;
                         }
 
                         if (result.AlreadyFinished)
@@ -234,7 +234,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             catch (RemotingException remotingEx)
             {
                 result.AddMessage(new LogMessage(LogMessageType.Warning,
-                                                 LogMessageSource.Server,
+                                                 LogMessageSource.RSM,
                                                  0,
                                                  Message.Format(
                                                                 "Abort of cluster job failed: {0}.  Cluster job may have to be manually aborted.",
