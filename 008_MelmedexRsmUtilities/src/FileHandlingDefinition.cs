@@ -90,6 +90,11 @@ namespace Melmedex.Rsm.Utilities
         public bool VolatileFiles { get; set; }
 
         /// <summary>
+        /// Whether the client directory's contents are recorded before the job runs (when no transfer is needed).
+        /// </summary>
+        public bool SnapshotInitialDirectoryContents { get; set; }
+
+        /// <summary>
         /// Search patterns of every tag in the given direction except the exclusions.
         /// </summary>
         public ReadOnlyCollection<string> GetAllSearchPatterns(FileTransferDirection direction)

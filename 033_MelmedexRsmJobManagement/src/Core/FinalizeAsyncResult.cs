@@ -10,6 +10,7 @@ using Melmedex.Rsm.Utilities;
 using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Logging;
 using Melmedex.Rsm.Utilities.Locale;
+using Melmedex.Rsm.StorageManagement;
 
 namespace Melmedex.Rsm.JobManagement.Core
 {

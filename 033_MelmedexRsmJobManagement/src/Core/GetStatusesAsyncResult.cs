@@ -148,7 +148,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                     if (CancellationTokenSource.Token.IsCancellationRequested)
                         continue;
 
-                    IStatusAsyncResult statusAsyncResult = new StatusAsyncResult(id, JobHistory,
+                    var statusAsyncResult = new StatusAsyncResult(id, JobHistory,
                         _interactionFactory ?? new DefaultInteractionFactory(), new DefaultFileHandlerFactory());
                     statusAsyncResult.Start();
                     getStatusesResults.Add(new Tuple<Id, IStatusAsyncResult>(id, statusAsyncResult));

@@ -9,6 +9,8 @@ using Melmedex.Rsm.JobManagement.Factories;
 using Melmedex.Rsm.JobManagement.Utilities;
 using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.ManagementUtilities.History;
+using Melmedex.Rsm.ManagementUtilities.Jobs;
+using Melmedex.Rsm.StorageManagement;
 using Melmedex.Rsm.Utilities;
 using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
@@ -113,8 +115,8 @@ namespace Melmedex.Rsm.JobManagement.Core
             InquireResult result = new InquireResult(null, _tagsOrNames);
 
             string inquireString = _inquireType == InquireType.ByName
-                ? Message.Format("Inquiring for files by Name: {0}", _tagsOrNames.EnumerableToString())
-                : Message.Format("Inquiring for files by Tag: {0}", _tagsOrNames.EnumerableToString());
+                ? Message.Format("Inquiring for files by Name: {0}", MiscUtilities.EnumerableToString(_tagsOrNames))
+                : Message.Format("Inquiring for files by Tag: {0}", MiscUtilities.EnumerableToString(_tagsOrNames));
             List<ILogMessage> clusterMessages = new List<ILogMessage>
             {
               new LogMessage(LogMessageType.Debug, LogMessageSource.Manager, 0, inquireString)
@@ -166,7 +168,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             try
             {
                 // For InquireTag, a file download filter containing the reserved tag is not allowed
-                if ((_inquireType == InquireType.ByTag) && FileHandlingDefinition.ContainsReservedTag(_tagsOrNames))
+                if ((_inquireType == InquireType.ByTag) && _tagsOrNames.Any(FileHandlingDefinition.IsReservedTag))
                 {
                     throw new InvalidOperationException(
                         SystemMessage.Format("Do not inquire for reserved tags normal, failure, cancel, exclude"));
@@ -212,7 +214,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                 {
                     // The "not used" arguments fill the remote parameters. Only the local
                     // directory is searched here.
-                    var fileHandler = FileHandlerFactory.CreateFileHandler(JobDefinition.ClientDirectory, "not used", "not used", Melmedex.Rsm.Utilities.FileTransferMethod.LocalCopy);
+                    var fileHandler = FileHandlerFactory.CreateFileHandler(JobDefinition.ClientDirectory, "not used", "not used", 0);
                     // A missing client directory leaves the downloadable list empty instead of
                     // failing the search.
                     if (Directory.Exists(JobDefinition.ClientDirectory))

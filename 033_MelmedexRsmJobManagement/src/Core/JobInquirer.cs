@@ -31,7 +31,7 @@ namespace Melmedex.Rsm.JobManagement.Core
         {
             // Tags are turned into inquire-specific search patterns. Names are passed through
             // unchanged.
-            var searchPatternList = _type == InquireType.ByTag ? JobDefinition.FileHandlingDefinition.GetSearchPatternsForInquireFiles(_tagsOrNames) : _tagsOrNames;
+            var searchPatternList = _type == InquireType.ByTag ? JobDefinition.FileHandlingDefinition.GetSearchPatterns(_tagsOrNames, Melmedex.Rsm.Utilities.FileTransferDirection.Download) : _tagsOrNames;
 
             IClusterHandler clusterHandler = ClusterHandlerFactory.CreateClusterHandler(ClusterConfiguration.ClusterType);
             InquireResult result = clusterHandler.Inquire(JobId, JobDefinition, AsyncTask.WaitHandle, searchPatternList);

@@ -39,7 +39,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             CurrentJobId++;
             string submittedJobId = CurrentJobId.ToString(CultureInfo.InvariantCulture);
             AddMessage(Message.Format("Job submitted: <{0}>", submittedJobId));
-            SubmitResult result = new SubmitResult { Success = true, JobId = new Id(submittedJobId.Trim()) };
+            SubmitResult result = new SubmitResult(null) { Success = true, JobId = new Id(submittedJobId.Trim()) };
             // Every message gathered by this instance since it was created is copied, because the
             // collection is never cleared between calls.
             result.AddMessages(_msgs);
@@ -61,7 +61,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             string workingDirectory = !string.IsNullOrEmpty(jobDefinition.RuntimeAlternateStagingDirectory)
                 ? jobDefinition.RuntimeAlternateStagingDirectory
                 : jobDefinition.RuntimeStagingDirectory;
-            workingDirectory = PathHelper.ExpandEnvironmentVariables(workingDirectory);
+            workingDirectory = PathHelper.ExpandEnvironmentVariables(workingDirectory, true);
             Console.WriteLine(Message.Format("Creating output files in {0}", workingDirectory));
 
             // A failure to create the placeholder files is only written to the console; the submit
@@ -261,7 +261,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                 files.AddRange(fileSpecs.ToList());
             }
 
-            FinalizeResult result = new FinalizeResult(files);
+            FinalizeResult result = new FinalizeResult(files, null);
 
             // Return a string indicating the results of the finalize operation.
 
@@ -397,7 +397,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             }
 
             // Create mid-test output files:
-            outFiles = jobDefinition.FileHandlingDefinition.SearchPatternsForAllInquireFiles;
+            outFiles = jobDefinition.FileHandlingDefinition.GetSearchPatterns(jobDefinition.FileHandlingDefinition.InquireTags, FileTransferDirection.Download);
             foreach (string file in outFiles)
             {
                 // This code only supports single filenames, not filename with wildcards!
