@@ -1,0 +1,140 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security;
+using System.Threading;
+using Melmedex.Rsm.JobManagement.Client;
+using Melmedex.Rsm.ManagementUtilities;
+using Melmedex.Rsm.ManagementUtilities.History;
+using Melmedex.Rsm.ManagementUtilities.Jobs;
+using Melmedex.Rsm.Utilities;
+using Xunit;
+
+namespace Melmedex.Rsm.Tests
+{
+    // Jobs go through the job manager's clients to the shipped local cluster type (keyword LOCALHOST),
+    // with no file transfer: the job runs in its client directory.
+    [Collection("ClusterIntegration")]
+    public class JobManagementTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "jm033_" + Guid.NewGuid().ToString("N"));
+        private readonly string _queue = "jm033q_" + Guid.NewGuid().ToString("N");
+        private readonly ClusterConfiguration _config;
+        private readonly JobHistoryManager _history;
+
+        public JobManagementTests()
+        {
+            Directory.CreateDirectory(_root);
+            string install = Path.Combine(_root, "install");
+            string python = Path.Combine(install, PathHelper.GetCPythonPathUnderAwpRoot(CommandPlatform.Linux_x86_64));
+            Directory.CreateDirectory(Path.GetDirectoryName(python));
+            File.WriteAllText(python, "#!/bin/sh\nexec python3 \"$@\"\n");
+            Process.Start("chmod", "+x " + python).WaitForExit();
+            Directory.CreateDirectory(Path.Combine(install, "RSM", "Config", "scripts"));
+            File.Copy(Path.Combine(ApplicationConfiguration.RsmScriptsDirectoryPath, "ClusterJobs.py"), Path.Combine(install, "RSM", "Config", "scripts", "ClusterJobs.py"));
+            Environment.SetEnvironmentVariable(ApplicationConfiguration.AwpRootEnvironmentVariableName, install);
+
+            _config = ConfigurationTools.CreateBasicLocalhostClusterConfiguration(_queue, ClusterType.CUSTOM, null);
+            _config.CustomKeyword = "LOCALHOST";
+            var manager = new ConfigurationManager();
+            manager.AddConfiguration(_config, true);
+            manager.AddQueue(_queue, _queue, "local");
+            manager.Save();
+            _history = new JobHistoryManager(Path.Combine(_root, "history"));
+        }
+
+        public void Dispose()
+        {
+            var manager = new ConfigurationManager();
+            manager.RemoveQueue(_queue);
+            manager.Save();
+            ConfigurationManager.DeleteConfiguration(_config);
+            Directory.Delete(_root, true);
+        }
+
+        private Id CreateJob(string command, params string[] inputs)
+        {
+            string dir = Path.Combine(_root, "job_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "commands.xml"),
+                "<commands version=\"2\" name=\"job\"><command name=\"solve\"><application><app>/bin/sh</app></application>" +
+                "<arguments><arg>-c \"" + SecurityElement.Escape(command) + "\"</arg></arguments></command></commands>");
+            var files = new FileHandlingDefinition();
+            foreach (string input in inputs)
+            {
+                files.AddSearchPattern(FileHandlingDefinition.NormalTag, FileTransferDirection.Upload, input);
+            }
+            files.AddSearchPattern(FileHandlingDefinition.NormalTag, FileTransferDirection.Download, "out.txt");
+            var client = new JobSubmitClient { JobHistoryManager = _history };
+            return client.CreateJob(new JobDefinition { JobName = "solve", ClientDirectory = dir, CommandsXmlFileName = "commands.xml",
+                QueueName = _queue, FileHandlingDefinition = files });
+        }
+
+        private ISubmitResult Submit(Id jobId)
+        {
+            using (ISubmitAsyncResult submit = new JobSubmitClient { JobHistoryManager = _history }.SubmitJobAsync(jobId))
+            {
+                return submit.WaitUntilDone();
+            }
+        }
+
+        private IStatusResult WaitWhileActive(JobRuntimeClient runtime, Id jobId)
+        {
+            var watch = Stopwatch.StartNew();
+            while (true)
+            {
+                IStatusResult status = runtime.GetStatusAsync(jobId).WaitUntilDone();
+                if (status.JobStatus != JobStatus.Running && status.JobStatus != JobStatus.Queued || watch.Elapsed > TimeSpan.FromSeconds(60))
+                {
+                    return status;
+                }
+                Thread.Sleep(300);
+            }
+        }
+
+        [Fact]
+        public void JobWithTwoInputsRunsFinishesAndItsOutputAndHistoryComeBack()
+        {
+            Id jobId = CreateJob("cat a.txt b.txt > out.txt", "a.txt", "b.txt");
+            string dir = _history.GetJobDefinition(jobId).ClientDirectory;
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "one\n");
+            File.WriteAllText(Path.Combine(dir, "b.txt"), "two\n");
+
+            ISubmitResult submitted = Submit(jobId);
+            Assert.True(submitted.Success);
+            var runtime = new JobRuntimeClient { JobHistoryManager = _history };
+            IStatusResult status = WaitWhileActive(runtime, jobId);
+            Assert.Equal(JobStatus.Finished, status.JobStatus);
+
+            IFinalizeResult finalized = new JobFinalizeClient { JobHistoryManager = _history }.FinalizeAsync(jobId, status).WaitUntilDone();
+            Assert.True(finalized.Success);
+            Assert.Equal("one\ntwo\n", File.ReadAllText(Path.Combine(dir, "out.txt")));
+            Assert.Contains(jobId, new JobHistoryManager(Path.Combine(_root, "history")).FinishedJobs);
+            Assert.True(_history.IsJobFinalized(jobId));
+        }
+
+        [Fact]
+        public void RunningJobIsCancelled()
+        {
+            Id jobId = CreateJob("sleep 60; echo late > out.txt");
+            Assert.True(Submit(jobId).Success);
+            var runtime = new JobRuntimeClient { JobHistoryManager = _history };
+
+            ITerminateResult terminated = runtime.AbortAsync(jobId).WaitUntilDone();
+
+            Assert.True(terminated.Success);
+            Assert.Equal(JobStatus.Aborted, _history.GetPersistedStatus(jobId).JobStatus);
+        }
+
+        [Fact]
+        public void JobWithMissingInputFileFails()
+        {
+            Id jobId = CreateJob("cat a.txt > out.txt", "a.txt");
+
+            var ex = Assert.ThrowsAny<Exception>(() => Submit(jobId));
+
+            Assert.Equal(JobStatus.Failed, _history.GetPersistedStatus(jobId).JobStatus);
+            Assert.Contains("a.txt", ex.ToString());
+        }
+    }
+}
