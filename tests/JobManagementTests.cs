@@ -66,8 +66,8 @@ namespace Melmedex.Rsm.Tests
             }
             files.AddSearchPattern(FileHandlingDefinition.NormalTag, FileTransferDirection.Download, "out.txt");
             var client = new JobSubmitClient { JobHistoryManager = _history };
-            return client.CreateJob(new JobDefinition { JobName = "solve", ClientDirectory = dir, CommandsXmlFileName = "commands.xml",
-                QueueName = _queue, FileHandlingDefinition = files });
+            return client.CreateJob(new JobDefinition { JobName = "solve", DisplayName = "solve", ClientDirectory = dir, CommandsXmlFileName = "commands.xml",
+                Queue = new JobSubmitClient().GetQueue(_queue), FileHandlingDefinition = files });
         }
 
         private ISubmitResult Submit(Id jobId)
