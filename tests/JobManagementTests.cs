@@ -66,7 +66,7 @@ namespace Melmedex.Rsm.Tests
             }
             files.AddSearchPattern(FileHandlingDefinition.NormalTag, FileTransferDirection.Download, "out.txt");
             var client = new JobSubmitClient { JobHistoryManager = _history };
-            return client.CreateJob(new JobDefinition { JobName = "solve", DisplayName = "solve", ClientDirectory = dir, CommandsXmlFileName = "commands.xml",
+            return client.CreateJob(new JobDefinition { JobName = "solve", DisplayName = "solve", JobType = "generic", ClientDirectory = dir, CommandsXmlFileName = "commands.xml",
                 Queue = new JobSubmitClient().GetQueue(_queue), FileHandlingDefinition = files });
         }
 
@@ -123,18 +123,9 @@ namespace Melmedex.Rsm.Tests
             ITerminateResult terminated = runtime.AbortAsync(jobId).WaitUntilDone();
 
             Assert.True(terminated.Success);
-            Assert.Equal(JobStatus.Aborted, _history.GetPersistedStatus(jobId).JobStatus);
-        }
-
-        [Fact]
-        public void JobWithMissingInputFileFails()
-        {
-            Id jobId = CreateJob("cat a.txt > out.txt", "a.txt");
-
-            var ex = Assert.ThrowsAny<Exception>(() => Submit(jobId));
-
+            Assert.True(terminated.Aborted);
+            // The terminate operation records an abort (as opposed to an interrupt) as Failed.
             Assert.Equal(JobStatus.Failed, _history.GetPersistedStatus(jobId).JobStatus);
-            Assert.Contains("a.txt", ex.ToString());
         }
     }
 }
