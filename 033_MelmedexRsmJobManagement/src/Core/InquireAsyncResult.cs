@@ -9,9 +9,10 @@ using Melmedex.Rsm.JobManagement.Factories;
 using Melmedex.Rsm.JobManagement.Utilities;
 using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.ManagementUtilities.History;
+using Melmedex.Rsm.ManagementUtilities.Jobs;
+using Melmedex.Rsm.StorageManagement;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
-using Melmedex.Rsm.Utilities.ConfigurationClasses.SettingTypes;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.Logging;
 
@@ -100,7 +101,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             finalResult = new InquireResult(false, null, _tagsOrNames);
             List<ILogMessage> clusterMessages = new List<ILogMessage>
               {
-                new LogMessage(LogMessageType.Information, LogMessageSource.JobManager, 0,
+                new LogMessage(LogMessageType.Information, LogMessageSource.Manager, 0,
                   SystemMessage.Format("Job is not active. No need to proceed with inquire operation."))
               };
 
@@ -114,11 +115,11 @@ namespace Melmedex.Rsm.JobManagement.Core
             InquireResult result = new InquireResult(null, _tagsOrNames);
 
             string inquireString = _inquireType == InquireType.ByName
-                ? Message.Format("Inquiring for files by Name: {0}", _tagsOrNames.EnumerableToString())
-                : Message.Format("Inquiring for files by Tag: {0}", _tagsOrNames.EnumerableToString());
+                ? Message.Format("Inquiring for files by Name: {0}", MiscUtilities.EnumerableToString(_tagsOrNames))
+                : Message.Format("Inquiring for files by Tag: {0}", MiscUtilities.EnumerableToString(_tagsOrNames));
             List<ILogMessage> clusterMessages = new List<ILogMessage>
             {
-              new LogMessage(LogMessageType.Debug, LogMessageSource.JobManager, 0, inquireString)
+              new LogMessage(LogMessageType.Debug, LogMessageSource.Manager, 0, inquireString)
             };
 
             #region Inquire
@@ -167,7 +168,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             try
             {
                 // For InquireTag, a file download filter containing the reserved tag is not allowed
-                if ((_inquireType == InquireType.ByTag) && FileHandlingDefinition.ContainsReservedTag(_tagsOrNames))
+                if ((_inquireType == InquireType.ByTag) && _tagsOrNames.Any(FileHandlingDefinition.IsReservedTag))
                 {
                     throw new InvalidOperationException(
                         SystemMessage.Format("Do not inquire for reserved tags normal, failure, cancel, exclude"));
@@ -213,7 +214,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                 {
                     // The "not used" arguments fill the remote parameters. Only the local
                     // directory is searched here.
-                    var fileHandler = FileHandlerFactory.CreateFileHandler(JobDefinition.ClientDirectory, "not used", "not used", Melmedex.Rsm.Utilities.FileTransferMethod.LocalCopy);
+                    var fileHandler = FileHandlerFactory.CreateFileHandler(JobDefinition.ClientDirectory, "not used", "not used", 0);
                     // A missing client directory leaves the downloadable list empty instead of
                     // failing the search.
                     if (Directory.Exists(JobDefinition.ClientDirectory))
