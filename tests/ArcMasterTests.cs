@@ -49,33 +49,46 @@ namespace Melmedex.Rsm.Tests
             return (jobs, load, queues);
         }
 
-        [Fact]
-        public void ConsoleStartListensAndCommandPortListsAndAddsQueues()
+        // mono <program> in bin/ with the settings of root/settings (see StartMaster).
+        internal static ProcessStartInfo Mono(string root, string program, string args)
         {
-            // The shipped settings with the databases in the temp folder; the ports stay as shipped.
-            string settingsDir = Path.Combine(_root, "settings", "v" + new VersionInfo().VersionString);
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, program) + "\" " + args)
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.EnvironmentVariables["MELMEDEX_RSM_APPSETTINGS_DIR"] = Path.Combine(root, "settings");
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return info;
+        }
+
+        // The console master on the shipped settings with the databases in root/db; the ports stay as
+        // shipped. Returns once the command port listens.
+        internal static Process StartMaster(string root, out int commandPort)
+        {
+            string settingsDir = Path.Combine(root, "settings", "v" + new VersionInfo().VersionString);
             Directory.CreateDirectory(settingsDir);
             string shipped = Bin;
             while (!File.Exists(Path.Combine(shipped, "Config", "MisaLix.AppSettings.config"))) shipped = Path.GetDirectoryName(shipped);
             var settings = XDocument.Load(Path.Combine(shipped, "Config", "MisaLix.AppSettings.config"));
             var cluster = settings.Root.Elements("appSettings").Single(x => (string)x.Attribute("name") == "MelmedexRSMCluster");
             string Key(string key) => (string)cluster.Elements("add").Single(x => (string)x.Attribute("key") == key).Attribute("value");
-            cluster.Elements("add").Single(x => (string)x.Attribute("key") == "JobDatabaseDirectory").SetAttributeValue("value", Path.Combine(_root, "db"));
+            cluster.Elements("add").Single(x => (string)x.Attribute("key") == "JobDatabaseDirectory").SetAttributeValue("value", Path.Combine(root, "db"));
             settings.Save(Path.Combine(settingsDir, "MisaLix.AppSettings.config"));
-            int commandPort = int.Parse(Key("CommandCommunicationPort"));
+            commandPort = int.Parse(Key("CommandCommunicationPort"));
 
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "ArcMasterService.exe") + "\" -console")
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            info.EnvironmentVariables["MELMEDEX_RSM_APPSETTINGS_DIR"] = Path.Combine(_root, "settings");
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var process = Process.Start(info))
+            var process = Process.Start(Mono(root, "ArcMasterService.exe", "-console"));
+            var deadline = DateTime.Now.AddSeconds(30);
+            while (!Listening(commandPort) && DateTime.Now < deadline && !process.HasExited) Thread.Sleep(200);
+            if (!Listening(commandPort)) { if (!process.HasExited) process.Kill(); process.Dispose(); }
+            Assert.True(Listening(commandPort), "master does not listen on " + commandPort);
+            return process;
+        }
+
+        [Fact]
+        public void ConsoleStartListensAndCommandPortListsAndAddsQueues()
+        {
+            using (var process = StartMaster(_root, out int commandPort))
             {
                 try
                 {
-                    var deadline = DateTime.Now.AddSeconds(30);
-                    while (!Listening(commandPort) && DateTime.Now < deadline && !process.HasExited) Thread.Sleep(200);
-                    Assert.True(Listening(commandPort), "master does not listen on " + commandPort);
-
                     Assert.Contains("default", Queues(commandPort));
                     var queue = new DataEntityPair<QueueEntry>("night", new QueueEntry(1, TimeSpan.Zero, new TimeSpan(23, 59, 59), true, -1, new[] { "n1" }, new[] { "all" }));
                     string reply = null;
