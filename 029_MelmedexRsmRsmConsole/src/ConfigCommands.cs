@@ -167,8 +167,8 @@ namespace Melmedex.Rsm.RsmConsole
                 // and the parse ignores case.
                 switch (keyword)
                 {
-                    case "mshpc": type = ClusterType.MSHPC; break;
-                    case "uge": type = ClusterType.UGE; break;
+                    case "mshpc": type = ClusterType.MSCC; break;
+                    case "uge": type = ClusterType.SGE; break;
                     default: type = (ClusterType)Enum.Parse(typeof(ClusterType), Args[2], true); break;
                 }
 
@@ -401,7 +401,7 @@ namespace Melmedex.Rsm.RsmConsole
             string type = Console.ReadLine();
             // Only the exact text "MSHPC" takes the special branch. Other names go through a
             // case-sensitive Enum.Parse, which throws on a mismatch.
-            var ct = (type == "MSHPC") ? ClusterType.MSHPC :
+            var ct = (type == "MSHPC") ? ClusterType.MSCC :
                 (String.IsNullOrEmpty(type)) ? ClusterType.ARC :
                     (ClusterType)Enum.Parse(typeof(ClusterType), type);
 
@@ -530,10 +530,9 @@ namespace Melmedex.Rsm.RsmConsole
             List<string> stagingMappingPaths = new List<string>();
             string scratchPath = null;
             string scratchUnc = null;
-            // Only UGE gets default parallel environment names. SGE leaves both null and is
-            // rejected by the -ps and -pm options below.
-            string peSmp = (type == ClusterType.UGE) ? "pe_smp" : null;
-            string peMpi = (type == ClusterType.UGE) ? "pe_mpi" : null;
+            // Only SGE (also called UGE) gets default parallel environment names.
+            string peSmp = (type == ClusterType.SGE) ? "pe_smp" : null;
+            string peMpi = (type == ClusterType.SGE) ? "pe_mpi" : null;
             bool stagingDirCleanup = true;
             string sshAccount = null;
 
@@ -572,9 +571,9 @@ namespace Melmedex.Rsm.RsmConsole
                         switch (ttarg.ToLowerInvariant())
                         {
                             case "no": transferType = FileTransferOption.None; break;
-                            case "os": transferType = FileTransferOption.OS; break;
-                            case "rsm": transferType = FileTransferOption.RSM; break;
-                            case "scp": transferType = FileTransferOption.ScpOnly; break;
+                            case "os": transferType = FileTransferOption.NativeOS; break;
+                            case "rsm": transferType = FileTransferOption.NativeRsm; break;
+                            case "scp": transferType = FileTransferOption.External; break;
                             default: throw new ArgumentException("Unknown transfer type.");
                         }
                         break;
@@ -606,7 +605,7 @@ namespace Melmedex.Rsm.RsmConsole
                     case "-su":
                         // Only ARC and MSHPC accept a scratch UNC path; other types fail before
                         // the value is read.
-                        if (type != ClusterType.MSHPC && type != ClusterType.ARC)
+                        if (type != ClusterType.MSCC && type != ClusterType.ARC)
                         {
                             throw new ArgumentException("-scratchUNC only used for ARC and MSHPC clusters.");
                         }
@@ -616,7 +615,7 @@ namespace Melmedex.Rsm.RsmConsole
 
                     case "-pesmp":
                     case "-ps":
-                        if (type != ClusterType.UGE)
+                        if (type != ClusterType.SGE)
                         {
                             throw new ArgumentException("-peSmp only used for SGE/UGE clusters.");
                         }
@@ -626,7 +625,7 @@ namespace Melmedex.Rsm.RsmConsole
 
                     case "-pempi":
                     case "-pm":
-                        if (type != ClusterType.UGE)
+                        if (type != ClusterType.SGE)
                         {
                             throw new ArgumentException("-peMpi only used for SGE/UGE clusters.");
                         }
@@ -689,7 +688,7 @@ namespace Melmedex.Rsm.RsmConsole
 
             // ARC and MSHPC may omit the cluster queue and then get "Local"; every other type must
             // supply one.
-            if ((type != ClusterType.MSHPC) && (type != ClusterType.ARC) && String.IsNullOrEmpty(clusterQueue))
+            if ((type != ClusterType.MSCC) && (type != ClusterType.ARC) && String.IsNullOrEmpty(clusterQueue))
             {
                 throw new ArgumentException("Cluster Queue not provided");
             }
@@ -719,7 +718,7 @@ namespace Melmedex.Rsm.RsmConsole
                 throw new ArgumentException("Multiple mapping paths only allowed for no-copy configuration (i.e. client directory is usable as cluster staging directory).");
             }
 
-            if (String.IsNullOrEmpty(sshAccount) && (transferType == FileTransferOption.ScpOnly))
+            if (String.IsNullOrEmpty(sshAccount) && (transferType == FileTransferOption.External))
             {
                 throw new ArgumentException("Transfer type SCP but no SSH account provided.");
             }

@@ -125,7 +125,7 @@ namespace Melmedex.Rsm.RsmConsole
           case Melmedex.Rsm.Utilities.Remoting.HostStopResult.Success:
             Console.WriteLine("Stop request sent to RSM Launcher on {0}:{1}", machineStr, port);
             break;
-          case Melmedex.Rsm.Utilities.Remoting.HostStopResult.IncorrectCredentials:
+          case Melmedex.Rsm.Utilities.Remoting.HostStopResult.NotAllowed:
             Console.WriteLine("ERROR: Caller does not have sufficient privileges.");
             return;
           case Melmedex.Rsm.Utilities.Remoting.HostStopResult.Exception:

@@ -6,12 +6,11 @@ using System.Collections.ObjectModel;
 using System.Linq;
 
 using Melmedex.Rsm.Client.Core;
-using Melmedex.Rsm.Client.Core.Util;
+using Melmedex.Rsm.Client.Core.Utilities;
 using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Utilities.Logging;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Client.Core.Data.Runtime;
-using Melmedex.Rsm.Client.Core.Control.Core;
 using Melmedex.Rsm.Client.Core.Advanced;
 
 namespace Melmedex.Rsm.RsmConsole
