@@ -22,6 +22,8 @@ namespace Melmedex.Rsm.Utilities
         Info = INFO,
         Warning = WARN,
         Warn = WARN,
-        Error = ERROR
+        Error = ERROR,
+        Debug1 = DEBUG,
+        VerboseError = ERROR
     }
 }

@@ -47,6 +47,11 @@ namespace Melmedex.Rsm.Utilities
         }
 
         #region Constructors
+        public SecureStringWrapper()
+            : this(false)
+        {
+        }
+
         public SecureStringWrapper(bool forceCustomImplementation)
         {
             _baseSecureString = null;
@@ -154,6 +159,15 @@ namespace Melmedex.Rsm.Utilities
                 EncryptionHelper.SecureClear(data);
                 EncryptionHelper.SecureClear(stringChars);
             }
+        }
+
+        /// <summary>
+        /// Fills this instance from plain text (a null text gives an empty value) and makes it
+        /// read-only.
+        /// </summary>
+        public SecureStringWrapper FromString(string text)
+        {
+            return FromChars((text ?? string.Empty).ToCharArray());
         }
 
         /// <summary>

@@ -6,7 +6,7 @@ using System.Web.Script.Serialization;
 
 using Melmedex.Rsm.GeneralUtilities;
 using Melmedex.Rsm.GeneralUtilities.Strings;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Web.Data;
 using Melmedex.Rsm.Web.Data.Results;
 using Melmedex.Rsm.Web.Data.Results.Generic;
@@ -335,13 +335,13 @@ namespace Melmedex.Rsm.Web.Core
         }
 
         /// <summary>
-        /// Starts from None; Obscurity reports through the ref which method it detected, letting
+        /// Starts from None; Obscurity reports through the out parameter which method it detected, letting
         /// callers learn how the text was encoded.
         /// </summary>
         internal static string DoUnobscure(string data, out ObscureMethod methodUsed)
         {
             methodUsed = ObscureMethod.None;
-            return Obscurity.Unobscure(data, ref methodUsed);
+            return Obscurity.Unobscure(data, out methodUsed);
         }
 
         #endregion

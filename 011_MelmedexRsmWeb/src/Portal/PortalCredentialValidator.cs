@@ -1,7 +1,7 @@
 using System;
 using Melmedex.Rsm.CredentialManagement;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.ManagementUtilities;
 

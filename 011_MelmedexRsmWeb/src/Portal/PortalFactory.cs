@@ -2,7 +2,7 @@ namespace Melmedex.Rsm.Web.Portal
 {
     using Ekm;
     using Melmedex.Rsm.EkmPortal;
-    using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+    using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
     using XmlRpc;
 
     /// <summary>

@@ -14,6 +14,7 @@ using Melmedex.Rsm.Web.Data;
 using Melmedex.Rsm.Web.Data.Inputs;
 using Melmedex.Rsm.Web.Data.Results;
 using Melmedex.Rsm.Web.Data.Results.Generic;
+using FileSearchDefinition = Melmedex.Rsm.Web.Data.Inputs.FileSearchDefinition;
 
 namespace Melmedex.Rsm.Web.Portal
 {

@@ -13,7 +13,6 @@ namespace Melmedex.Rsm.Web.XmlRpc
     using Melmedex.Rsm.UPUtilities;
     using Melmedex.Rsm.Utilities;
     using Melmedex.Rsm.Utilities.Locale;
-    using Melmedex.Rsm.Utilities.Protocols;
     using Melmedex.Rsm.Web.Core;
     using Melmedex.Rsm.Web.Data.Inputs;
     using Melmedex.Rsm.Web.Data.Results;

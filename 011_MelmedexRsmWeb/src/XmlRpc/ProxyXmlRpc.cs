@@ -22,7 +22,8 @@ using Message = Melmedex.Rsm.Utilities.Locale.Message;
 using PasswordEntry = Melmedex.Rsm.Utilities.Credentials.PasswordEntry;
 using ProcessUtilities = Melmedex.Rsm.Utilities.ProcessUtils.ProcessUtilities;
 using PlatformHelper = Melmedex.Rsm.Utilities.PlatformHelper;
-using XmlRpcUtilities = Melmedex.Rsm.Web.Core.XmlRpcUtilities;
+using XmlRpcUtilities = Melmedex.Rsm.Web.XmlRpc.XmlRpcUtilities;
+using IFinalizeResult = Melmedex.Rsm.Web.Data.Results.IFinalizeResult;
 using IPasswordCache = Melmedex.Rsm.CredentialManagement.IBasicCredentialCache;
 using PasswordCacheFactory = Melmedex.Rsm.CredentialManagement.CredentialCacheFactory;
 
@@ -37,9 +38,9 @@ namespace Melmedex.Rsm.Web.XmlRpc
 		private const string ServiceName = "UserProxy";
 
 		internal static bool TokenVerification =
-			ApplicationConfiguration.AppSettingsConfiguration.LauncherServiceSettings.TryGet("TokenVerification", defaultValueIfNotFound: true);
+			ApplicationConfiguration.AppSettingsConfiguration.LauncherServiceSettings.TryGet("TokenVerification", defaultValue: true);
 
-		internal static string PortalMessagePrefix = ApplicationConfiguration.AppSettingsConfiguration.LauncherServiceSettings.TryGet("ProxyXmlRpcLogMessagePrefix", defaultValueIfNotFound: (string)null);
+		internal static string PortalMessagePrefix = ApplicationConfiguration.AppSettingsConfiguration.LauncherServiceSettings.TryGet("ProxyXmlRpcLogMessagePrefix", defaultValue: (string)null);
 
 		private JobSubmitClient _submitClient;
 		private JobRuntimeClient _runtimeClient;
@@ -955,8 +956,8 @@ namespace Melmedex.Rsm.Web.XmlRpc
 			string arguments = BuildServoCommandArgs(input);
 			var javaPath =
 				Environment.OSVersion.Platform == PlatformID.Unix ? 
-					PathHelper.ExpandEnvironmentVariables(input.JavaPathLinux) : 
-					PathHelper.ExpandEnvironmentVariables(input.JavaPathWindows);
+					PathHelper.ExpandEnvironmentVariables(input.JavaPathLinux, true) : 
+					PathHelper.ExpandEnvironmentVariables(input.JavaPathWindows, true);
 
 			LogXmlRpcCall(LogLevel.Info, Utilities.Locale.SystemMessage.Format("Starting process {0} {1} as {2}...", javaPath, arguments, currentIdentity));
 
@@ -1420,7 +1421,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
 			var cmd = input.JavaOptions;
 			if (!string.IsNullOrEmpty(input.JarPath))
 			{
-				cmd += " -jar " + PathHelper.ExpandEnvironmentVariables(input.JarPath);
+				cmd += " -jar " + PathHelper.ExpandEnvironmentVariables(input.JarPath, true);
 			}
 			if (!string.IsNullOrEmpty(input.EkmUrl))
 			{

@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Linq;
 using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.GeneralUtilities;
 
@@ -142,7 +142,7 @@ namespace Melmedex.Rsm.Web.Data.Results
                 IsLinux = config.IsLinux,
                 ClusterType = config.ClusterType.ToString(),
                 FileTransferOption = config.FileTransferOption.ToString(),
-                StagingDirectory = config.FileTransferOption==Melmedex.Rsm.ManagementUtilities.FileTransferOption.RSM_Client_to_staging_directory
+                StagingDirectory = config.FileTransferOption==Melmedex.Rsm.ManagementUtilities.FileTransferOption.NativeOS
                 ? config.NetworkStagingDirectory : config.StagingDirectory,
                 LocalScratchDirectory = config.LocalScratchDirectory,
                 UseSshForLinuxMpi = config.UseSshForLinuxMpi,
@@ -173,12 +173,12 @@ namespace Melmedex.Rsm.Web.Data.Results
             jmClusterConfig.FileTransferOption = (Melmedex.Rsm.ManagementUtilities.FileTransferOption)Enum.Parse(typeof(Melmedex.Rsm.ManagementUtilities.FileTransferOption), webCc.FileTransferOption);
             // The single web StagingDirectory fills a different field depending on the transfer
             // option, which mirrors the selection in JobManagementToWeb.
-            if (jmClusterConfig.FileTransferOption == Melmedex.Rsm.ManagementUtilities.FileTransferOption.RSM_Client_to_staging_directory)
+            if (jmClusterConfig.FileTransferOption == Melmedex.Rsm.ManagementUtilities.FileTransferOption.NativeOS)
             {
                 jmClusterConfig.NetworkStagingDirectory = webCc.StagingDirectory;
             }
-            else if (jmClusterConfig.FileTransferOption == Melmedex.Rsm.ManagementUtilities.FileTransferOption.RSM_Client_to_native_cluster_client_to_staging_directory ||
-                     jmClusterConfig.FileTransferOption == Melmedex.Rsm.ManagementUtilities.FileTransferOption.RSM_Client_to_native_cluster_staging_directory)
+            else if (jmClusterConfig.FileTransferOption == Melmedex.Rsm.ManagementUtilities.FileTransferOption.NativeRsm ||
+                     jmClusterConfig.FileTransferOption == Melmedex.Rsm.ManagementUtilities.FileTransferOption.External)
             {
                 jmClusterConfig.StagingDirectory = webCc.StagingDirectory;
             }

@@ -1,5 +1,5 @@
 using System;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Web.XmlRpc;
 
 namespace Melmedex.Rsm.Web.Portal.XmlRpc

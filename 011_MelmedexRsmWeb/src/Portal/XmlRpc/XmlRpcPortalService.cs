@@ -4,7 +4,7 @@ using System.Runtime.Remoting;
 using System.Threading;
 using Melmedex.Rsm.EkmPortal;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Web.Core;
 using Melmedex.Rsm.Web.Data;

@@ -3,7 +3,7 @@ using CookComputing.XmlRpc;
 using Melmedex.Rsm.EkmPortal;
 using Melmedex.Rsm.UPUtilities;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Web.Core;
 using Melmedex.Rsm.Web.Data.Inputs;
@@ -52,7 +52,7 @@ namespace Melmedex.Rsm.Web.Portal.XmlRpc
 
             // Both a success outcome and a proxy URL are needed, since the URL is used next to
             // reach the proxy.
-            if(wProxyResult.Outcome != ResultOutcome.Success || string.IsNullOrEmpty(wProxyResult.Data.ProxyUrl))
+            if(wProxyResult.Outcome != ServiceCallOutcome.Success || string.IsNullOrEmpty(wProxyResult.Data.ProxyUrl))
             {
                 throw new InvalidOperationException("Proxy was not launched. Check cached password.");
             }
@@ -67,9 +67,9 @@ namespace Melmedex.Rsm.Web.Portal.XmlRpc
 
             // Versions must match exactly; any difference is rejected, not only a known
             // incompatible one.
-            if(wVersion.Data.Version != VersionInfo.Version)
+            if(wVersion.Data.Version != ApplicationConfiguration.VersionInfo.Version)
             {
-                throw new InvalidOperationException(SystemMessage.Format("Proxy version {0} may not be compatible with client version {1}", wVersion.Data.Version.ToString(), VersionInfo.Version));
+                throw new InvalidOperationException(SystemMessage.Format("Proxy version {0} may not be compatible with client version {1}", wVersion.Data.Version.ToString(), ApplicationConfiguration.VersionInfo.Version));
             }
 
             // The token issued by the launched proxy authorises all later calls made through this
