@@ -498,13 +498,13 @@ namespace Melmedex.Rsm.Web.XmlRpc
 			foreach (var fileSearchDefinition in submitData.Inputs)
 			{
 				fileHandlingDefinition.AddSearchDefinition(
-					new Utilities.FileSearchDefinition(fileSearchDefinition.SearchPattern, FileTransferDirection.Client2Server, fileSearchDefinition.Tag));
+					new Utilities.FileSearchDefinition(fileSearchDefinition.SearchPattern, FileTransferDirection.Upload, fileSearchDefinition.Tag));
 			}
 
 			foreach (var fileSearchDefinition in submitData.Outputs)
 			{
 				fileHandlingDefinition.AddSearchDefinition(
-					new Utilities.FileSearchDefinition(fileSearchDefinition.SearchPattern, FileTransferDirection.Server2Client, fileSearchDefinition.Tag));
+					new Utilities.FileSearchDefinition(fileSearchDefinition.SearchPattern, FileTransferDirection.Download, fileSearchDefinition.Tag));
 			}
 
 			ManagementUtilities.Jobs.JobDefinition jobDefinition =
@@ -825,7 +825,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
 			LogXmlRpcCall("FinalizeJob {0}", jobId.RealId);
 
 			var finalizeData = Serializer.Deserialize<FinalizeData>(serializedFinalizeData);
-			var statusResult = new ManagementUtilities.Jobs.StatusResult(true, ConvertWebStatusToJobStatus(finalizeData.JobStatus));
+			var statusResult = new ManagementUtilities.Jobs.StatusResult(true, ConvertWebStatusToJobStatus(finalizeData.JobStatus), false);
 			var batchAsync = FinalizeClient.FinalizeAsync(jobId, statusResult);
 			AddCancellableCall(uniqueCallId, batchAsync);
 			// waits for the completion of the operation
@@ -989,6 +989,17 @@ namespace Melmedex.Rsm.Web.XmlRpc
 			}
 		}
 		
+		private Tuple<WebResult, ObscureMethod> PerformDiagnosticOperationEx(string diagnosticOperationType, string diagnosticOperationData)
+		{
+			var name = Serializer.DeserializeAny<DiagnosticOperationNames>(diagnosticOperationType, out ObscureMethod methodUsed);
+
+			LogXmlRpcCall("PerformDiagnosticOperation {0}", name);
+
+			// No diagnostic operation is defined, so every requested one is reported as unsupported.
+			return new Tuple<WebResult, ObscureMethod>(
+				WebResult.CreateFailure(Message.Format("Unsupported diagnostic operation {0}", name)), methodUsed);
+		}
+
 		private static WebResult<IGetCachedAccountsResult> GetCachedAccountsEx()
 		{
 			var cachedAccounts = new List<CachedAccount>();

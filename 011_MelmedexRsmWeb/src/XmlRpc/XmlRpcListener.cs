@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Melmedex.Rsm.Utilities;
 using CookComputing.XmlRpc;
 using LogService = Melmedex.Rsm.Utilities.LogService;
+using Locale = Melmedex.Rsm.Utilities.Locale;
 
 namespace Melmedex.Rsm.Web.XmlRpc {
 	public abstract class XmlRpcListener : XmlRpcHttpServerProtocol, IDisposable {
