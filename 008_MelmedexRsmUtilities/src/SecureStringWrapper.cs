@@ -47,11 +47,6 @@ namespace Melmedex.Rsm.Utilities
         }
 
         #region Constructors
-        public SecureStringWrapper()
-            : this(false)
-        {
-        }
-
         public SecureStringWrapper(bool forceCustomImplementation)
         {
             _baseSecureString = null;
@@ -162,12 +157,11 @@ namespace Melmedex.Rsm.Utilities
         }
 
         /// <summary>
-        /// Fills this instance from plain text (a null text gives an empty value) and makes it
-        /// read-only.
+        /// Fills this instance from plain text and makes it read-only.
         /// </summary>
-        public SecureStringWrapper FromString(string text)
+        public SecureStringWrapper FromString(string data)
         {
-            return FromChars((text ?? string.Empty).ToCharArray());
+            return FromChars(data.ToCharArray());
         }
 
         /// <summary>
