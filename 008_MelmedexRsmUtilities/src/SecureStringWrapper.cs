@@ -157,11 +157,11 @@ namespace Melmedex.Rsm.Utilities
         }
 
         /// <summary>
-        /// Fills this instance from plain text and makes it read-only.
+        /// Fills this instance from plain text (null gives an empty value) and makes it read-only.
         /// </summary>
         public SecureStringWrapper FromString(string data)
         {
-            return FromChars(data.ToCharArray());
+            return FromChars((data ?? string.Empty).ToCharArray());
         }
 
         /// <summary>

@@ -138,7 +138,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
                 ProxyLaunchData parameters = Serializer.Deserialize<ProxyLaunchData>(proxyLaunchData);
                 // The plain-text password from the request is wrapped before it goes to the
                 // launcher.
-                SecureStringWrapper securePwd = new SecureStringWrapper().FromString(parameters.Password);
+                SecureStringWrapper securePwd = new SecureStringWrapper(false).FromString(parameters.Password);
 
                 return LaunchProxy(parameters.Account, securePwd, parameters.Token).Serialize();
             }
@@ -164,7 +164,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
             try
             {
                 ServoLaunchData parameters = Serializer.Deserialize<ServoLaunchData>(servoLaunchData);
-                SecureStringWrapper securePwd = new SecureStringWrapper().FromString(parameters.Password);
+                SecureStringWrapper securePwd = new SecureStringWrapper(false).FromString(parameters.Password);
 
                 // The proxy is launched, or reused, before any servo request; its URL is what the
                 // servo call is sent to.
