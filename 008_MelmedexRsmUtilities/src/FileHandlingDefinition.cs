@@ -40,12 +40,6 @@ namespace Melmedex.Rsm.Utilities
 
         public bool AutomaticOutputs { get; set; }
 
-        /// <summary>
-        /// Whether the initial contents of the client directory are recorded when the job runs
-        /// in it (no file transfer).
-        /// </summary>
-        public bool SnapshotInitialDirectoryContents { get; set; }
-
         public ReadOnlyCollection<string> SearchPatternsForNormalInputFiles => GetSearchPatterns("normal", FileTransferDirection.Upload);
         public ReadOnlyCollection<string> SearchPatternsForCancelInputFiles => GetSearchPatterns("cancel", FileTransferDirection.Upload);
         public ReadOnlyCollection<string> SearchPatternsForExcludedInputFiles => GetSearchPatterns("exclude", FileTransferDirection.Upload);
@@ -130,8 +124,6 @@ namespace Melmedex.Rsm.Utilities
             if (attribute != null) AutomaticInputs = bool.Parse(attribute.Value);
             attribute = xmlNode.Attributes?["automaticOutputs"];
             if (attribute != null) AutomaticOutputs = bool.Parse(attribute.Value);
-            attribute = xmlNode.Attributes?["snapshotInitialDirectoryContents"];
-            if (attribute != null) SnapshotInitialDirectoryContents = bool.Parse(attribute.Value);
             foreach (XmlNode node in xmlNode.SelectNodes("file"))
             {
                 var direction = (FileTransferDirection)Enum.Parse(typeof(FileTransferDirection), node.Attributes["direction"].Value);
@@ -145,7 +137,6 @@ namespace Melmedex.Rsm.Utilities
             xml.WriteAttributeString("version", "1");
             xml.WriteAttributeString("automaticInputs", AutomaticInputs.ToString(CultureInfo.InvariantCulture));
             xml.WriteAttributeString("automaticOutputs", AutomaticOutputs.ToString(CultureInfo.InvariantCulture));
-            xml.WriteAttributeString("snapshotInitialDirectoryContents", SnapshotInitialDirectoryContents.ToString(CultureInfo.InvariantCulture));
             foreach (var pattern in _patterns)
             {
                 xml.WriteStartElement("file");

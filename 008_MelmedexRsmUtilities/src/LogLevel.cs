@@ -22,8 +22,6 @@ namespace Melmedex.Rsm.Utilities
         Info = INFO,
         Warning = WARN,
         Warn = WARN,
-        Error = ERROR,
-        Debug1 = DEBUG,
-        VerboseError = ERROR
+        Error = ERROR
     }
 }

@@ -46,9 +46,6 @@ namespace Melmedex.Rsm.Utilities.Logging
         RSM_HPC_WARN = Warning,
         RSM_HPC_ERROR = Error,
         RSM_HPC_OUTPUT = Normal,
-        // Names used by the portal service (011).
-        FileTransfer = FileHandling,
-        Client = Normal,
 
         All_DevDebug = All | DevDebug,
 

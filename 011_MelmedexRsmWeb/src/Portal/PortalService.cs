@@ -232,7 +232,7 @@ namespace Melmedex.Rsm.Web.Portal
             }
             catch (Exception exception)
             {
-                LogService.Log(LogLevel.VerboseError, Diagnostics.FullExceptionTrace(exception));
+                LogService.Log(LogLevel.Error, Diagnostics.FullExceptionTrace(exception));
                 return WebResult.CreateException<string>(SystemMessage.Format("Job Create failure due to exception."), exception);
             }
             var wrCreateJob = Serializer.DeserializeWebResult<string>(createJobResult);
@@ -338,12 +338,12 @@ namespace Melmedex.Rsm.Web.Portal
                     IEnumerable<string> logMessages = new List<string> { Message.Format("Client directory is shared with Portal.  File Upload not required") };
                     // When no files are copied, this log entry is the only file-transfer record
                     // the portal job gets.
-                    _rawService.AddLogMessages(webJobId.JobSpaceId, webJobId.ServiceId, (int)LogMessageType.FileTransfer, Serializer.SerializeCollection(logMessages));
+                    _rawService.AddLogMessages(webJobId.JobSpaceId, webJobId.ServiceId, (int)LogMessageType.FileHandling, Serializer.SerializeCollection(logMessages));
                 }
             }
             catch (Exception exception)
             {
-                LogService.Log(LogLevel.VerboseError, Diagnostics.FullExceptionTrace(exception));
+                LogService.Log(LogLevel.Error, Diagnostics.FullExceptionTrace(exception));
                 return WebResult.CreateException<string>(SystemMessage.Format("Submit failure due to exception during file upload."), exception);
             }
             finally
@@ -380,7 +380,7 @@ namespace Melmedex.Rsm.Web.Portal
             }
             catch (Exception exception)
             {
-                LogService.Log(LogLevel.VerboseError, Diagnostics.FullExceptionTrace(exception));
+                LogService.Log(LogLevel.Error, Diagnostics.FullExceptionTrace(exception));
                 return WebResult.CreateException<string>(SystemMessage.Format("Submit failure due to exception."), exception);
             }
 
@@ -584,7 +584,7 @@ namespace Melmedex.Rsm.Web.Portal
                 if (!releaseData.Immediate)
                 {
                     IEnumerable<string> logMessages = new List<string> { "Releasing Job Space" };
-                    _rawService.AddLogMessages(webJobId.JobSpaceId, webJobId.ServiceId, (int)LogMessageType.Client, Serializer.SerializeCollection(logMessages));
+                    _rawService.AddLogMessages(webJobId.JobSpaceId, webJobId.ServiceId, (int)LogMessageType.Normal, Serializer.SerializeCollection(logMessages));
                 }
                 _rawService.ReleaseJobSpace(webJobId.JobSpaceId);
             }
@@ -798,7 +798,7 @@ namespace Melmedex.Rsm.Web.Portal
                 String fileNamesShownToUser = localFiles.Select(Path.GetFileName).Aggregate((a, b) => a + ", " + b);
                 IEnumerable<string> logMessages = new List<string> { Message.Format("Uploading files to Portal: {0}", fileNamesShownToUser) };
 
-                _rawService.AddLogMessages(psJobId.JobSpaceId, psJobId.ServiceId, (int)LogMessageType.FileTransfer, Serializer.SerializeCollection(logMessages));
+                _rawService.AddLogMessages(psJobId.JobSpaceId, psJobId.ServiceId, (int)LogMessageType.FileHandling, Serializer.SerializeCollection(logMessages));
 
             }
             
@@ -830,7 +830,7 @@ namespace Melmedex.Rsm.Web.Portal
             String fileNamesShownToUser = downloadableFiles.Select(Path.GetFileName).Aggregate((a, b) => a + ", " + b);
             IEnumerable<string> logMessages = new List<string> { Message.Format("Downloading files from Portal: {0}", fileNamesShownToUser) };
             
-            _rawService.AddLogMessages(jobSpaceId, serviceId, (int)LogMessageType.FileTransfer, Serializer.SerializeCollection(logMessages));
+            _rawService.AddLogMessages(jobSpaceId, serviceId, (int)LogMessageType.FileHandling, Serializer.SerializeCollection(logMessages));
   
             foreach (string portalFile in downloadableFiles)
             {
@@ -842,7 +842,7 @@ namespace Melmedex.Rsm.Web.Portal
                 // downloaded.
                 if (!IsInsideDirectory(clientDirectory, localFile))
                 {
-                    LogService.Log(LogLevel.VerboseError, SystemMessage.Format("Skipping download of file outside the client directory: {0}", portalFile));
+                    LogService.Log(LogLevel.Error, SystemMessage.Format("Skipping download of file outside the client directory: {0}", portalFile));
                     continue;
                 }
                 _rawService.DownloadFile(jobSpaceId, portalFile, localFile, cancelHandle);

@@ -606,7 +606,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
 				}
 				catch (ManagementUtilities.Jobs.JobNotFoundException ex)
 				{
-					LogXmlRpcCall(LogLevel.Debug1, "Job {0} was not found", ex.JobId);
+					LogXmlRpcCall(LogLevel.Debug, "Job {0} was not found", ex.JobId);
 				}
 
 				var id = new WebJobId(result.Item1.PersistableId, jobDefinition?.ClientDataStore);
@@ -1464,13 +1464,13 @@ namespace Melmedex.Rsm.Web.XmlRpc
 
 		internal static void LogXmlRpcCall(string format, params object[] args)
 		{
-			LogXmlRpcCall(LogLevel.Debug1, format, args);
+			LogXmlRpcCall(LogLevel.Debug, format, args);
 		}
 
 		internal static void LogXmlRpcCall(LogLevel level, string format, params object[] args)
 		{
 			// Debug level uses debug build configuration
-			if (level == LogLevel.Debug1 && !ApplicationConfiguration.EnableDevelopmentFunctionality) return;
+			if (level == LogLevel.Debug && !ApplicationConfiguration.EnableDevelopmentFunctionality) return;
 
 			LogService.Log(level, string.Format(CultureInfo.InvariantCulture, "[XMLRPC] " + format, args));
 		}
