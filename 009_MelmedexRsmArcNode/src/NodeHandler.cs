@@ -22,6 +22,7 @@ using Melmedex.Rsm.Utilities.Credentials;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.Logon;
 using Melmedex.Rsm.Utilities.ProcessUtils;
+using MessageIntent = Melmedex.Rsm.Arc.Core.MessageIntent;
 
 namespace Melmedex.Rsm.Arc.Node
 {
@@ -67,22 +68,22 @@ namespace Melmedex.Rsm.Arc.Node
 
             switch (rawData.Last())
             {
-                case (byte) MessageIntent.ClusterJobSubmit:
+                case (byte) MessageIntent.SubmitJobToSlave:
                     var secureJob = rawData.ConstructObjectFromRawData<CredentialEntityInfo<JobEntry>>();
                     if (!secureJob.Credentials.TryChangeEncryptionFromTransportToLocalMachine(
                         dataGatherer.CryptographicStoreName, dataGatherer.EncryptedAesKeyBytes, _userLevelEncryptionAvailable))
                     {
-                        stream.ReturnMessageToStreamCallingCommand("failed_to_decrypt_data", (byte) MessageIntent.ReturnClusterJobSubmit);
+                        stream.ReturnMessageToStreamCallingCommand("failed_to_decrypt_data", (byte) MessageIntent.SubmittedJobFromSlave);
                         return;
                     }
                     SubmitAndMonitorJob(secureJob, stream, databaseInteractors.Item1, databaseInteractors.Item2, slaveInfo);
                     break;
-                case (byte) MessageIntent.SignalJobKill:
+                case (byte) MessageIntent.KillJobToSlave:
                     var signalKillJob = rawData.ConstructObjectFromRawData<CredentialEntityInfo<ProcessRequest>>();
                     if (!signalKillJob.Credentials.TryChangeEncryptionFromTransportToLocalMachine(
                         dataGatherer.CryptographicStoreName, dataGatherer.EncryptedAesKeyBytes, _userLevelEncryptionAvailable))
                     {
-                        stream.ReturnMessageToStreamCallingCommand(new ConvertibleString("Credentials could not be decrypted."), (byte) MessageIntent.ReturnSignalJobKill, "failed_to_decrypt_data");
+                        stream.ReturnMessageToStreamCallingCommand(new ConvertibleString("Credentials could not be decrypted."), (byte) MessageIntent.KilledJobFromSlave, "failed_to_decrypt_data");
                         return;
                     }
                     var killSucceeded = SignalKillJob(signalKillJob, databaseInteractors.Item1, slaveInfo, out ex);
@@ -90,35 +91,35 @@ namespace Melmedex.Rsm.Arc.Node
                     var killReturn = killSucceeded
                         ? new ConvertibleString(signalKillJob.InternalObject.JobNumber.ToString(CultureInfo.InvariantCulture))
                         : new ConvertibleString(ex.ToFullStackTrace());
-                    stream.ReturnMessageToStreamCallingCommand(killReturn, (byte) MessageIntent.ReturnSignalJobKill, killResponse);
+                    stream.ReturnMessageToStreamCallingCommand(killReturn, (byte) MessageIntent.KilledJobFromSlave, killResponse);
                     databaseInteractors.Item1.Save();
                     break;
-                case (byte)MessageIntent.LoadClusterJob:
+                case (byte)MessageIntent.SubmitResourceRequestToSlave:
                     var jobLoad = rawData.ConstructObjectFromRawData<JobEntry>();
                     TryLoadRequestedResources(stream, jobLoad, databaseInteractors.Item1, databaseInteractors.Item2);
                     break;
-                case (byte)MessageIntent.UnloadClusterJob:
+                case (byte)MessageIntent.SubmitResourceUnloadToSlave:
                     var jobUnload = rawData.ConstructObjectFromRawData<JobEntry>();
                     TryUnLoadRequestedJob(stream, jobUnload, databaseInteractors.Item1, databaseInteractors.Item2);
                     break;
-                case (byte) MessageIntent.SetClusterInformation:
+                case (byte) MessageIntent.SetSlaveInfoToSlave:
                     slaveInfo = rawData.ConstructObjectFromRawData<SlaveNodeConfigInfo>();
-                    var trySetInfo = _slaveNodeDatabase.TrySetSlaveNodeConfigInfo(slaveInfo, ref ex);
+                    var trySetInfo = _slaveNodeDatabase.TrySetSlaveNodeConfigInfo(slaveInfo, out ex);
                     stream.ReturnMessageToStreamCallingCommand(new ConvertibleString(Core.Utilities.GetHostName()),
-                        (byte) MessageIntent.ReturnSetClusterInformation, trySetInfo ? "no_response" : "remote_operation_failed");
+                        (byte) MessageIntent.SetSlaveInfoFromSlave, trySetInfo ? "no_response" : "remote_operation_failed");
                     break;
-                case (byte) MessageIntent.GetClusterInformation:
+                case (byte) MessageIntent.GetSlaveInfoToSlave:
                     rawData.ConstructObjectFromRawData<ConvertibleString>();
                     var tryGet = _slaveNodeDatabase.TryGetSlaveNodeConfigInfo(out slaveInfo, out ex);
-                    stream.ReturnMessageToStreamCallingCommand(slaveInfo, (byte) MessageIntent.ReturnGetClusterInformation,
+                    stream.ReturnMessageToStreamCallingCommand(slaveInfo, (byte) MessageIntent.GetSlaveInfoFromSlave,
                         tryGet ? "no_response" : "remote_operation_failed");
                     break;
-                case (byte) MessageIntent.ProcessLaunch:
+                case (byte) MessageIntent.LaunchSecondaryProcessToSlave:
                     var secureLaunch = rawData.ConstructObjectFromRawData<CredentialEntityInfo<ProcessRequest>>();
                     if (!secureLaunch.Credentials.TryChangeEncryptionFromTransportToLocalMachine(
                         dataGatherer.CryptographicStoreName, dataGatherer.EncryptedAesKeyBytes, _userLevelEncryptionAvailable))
                     {
-                        stream.ReturnMessageToStreamCallingCommand("failed_to_decrypt_data", (byte)MessageIntent.ReturnProcessLaunch);
+                        stream.ReturnMessageToStreamCallingCommand("failed_to_decrypt_data", (byte)MessageIntent.LaunchSecondaryProcessFromSlave);
                         return;
                     }
                     SubmitSecondaryProcessWithJob(secureLaunch, stream, databaseInteractors.Item1, slaveInfo);
@@ -143,32 +144,32 @@ namespace Melmedex.Rsm.Arc.Node
         {
             if (jobDatabase.TryGetJobByNumber(processInfo.JobNumber, out var job))
             {
-                if (job.Status != JobStatus.complete && jobDatabase.TryUpdateJobStatus(processInfo.JobNumber, JobStatus.complete, job.ErrorMessage))
+                if (job.Status != JobStatus.History && jobDatabase.TryUpdateJobStatus(processInfo.JobNumber, JobStatus.History, job.ErrorMessage))
                 {
                     RemoveLoadFromDatabase(loadDatabase, job);
                     stream.ReturnMessageToStreamCallingCommand((ConvertibleString)processInfo.JobNumber.ToString(CultureInfo.InvariantCulture),
-                        (byte)MessageIntent.ReturnUnloadClusterJob, "success");
+                        (byte)MessageIntent.SubmittedResourceUnloadFromSlave, "success");
                     return;
                 }
-                if (job.Status == JobStatus.complete)
+                if (job.Status == JobStatus.History)
                 {
                     var alreadyUnloadedMessage = SystemMessage.Format("Attempting to Unload a job that was already unloaded. Job {0}: Status {1}",
                         processInfo.JobNumber, job.Status);
                     LogService.Warn(alreadyUnloadedMessage);
-                    stream.ReturnMessageToStreamCallingCommand(new ConvertibleString(alreadyUnloadedMessage), (byte)MessageIntent.ReturnUnloadClusterJob,
+                    stream.ReturnMessageToStreamCallingCommand(new ConvertibleString(alreadyUnloadedMessage), (byte)MessageIntent.SubmittedResourceUnloadFromSlave,
                         "operation_already_completed");
                     return;
                 }
                 var statusFailedMessage = SystemMessage.Format("Attempting to Unload a job that failed to update its status to history. Job {0}: Status {1}",
                     processInfo.JobNumber, job.Status);
                 LogService.Error(statusFailedMessage);
-                stream.ReturnMessageToStreamCallingCommand(new ConvertibleString(statusFailedMessage), (byte)MessageIntent.ReturnUnloadClusterJob,
+                stream.ReturnMessageToStreamCallingCommand(new ConvertibleString(statusFailedMessage), (byte)MessageIntent.SubmittedResourceUnloadFromSlave,
                     "remote_operation_failed");
                 return;
             }
             var missingJobMessage = SystemMessage.Format("Attempting to Unload a job that failed to be retrieved. Job {0}", processInfo.JobNumber);
             LogService.Error(missingJobMessage);
-            stream.ReturnMessageToStreamCallingCommand(new ConvertibleString(missingJobMessage), (byte)MessageIntent.ReturnUnloadClusterJob,
+            stream.ReturnMessageToStreamCallingCommand(new ConvertibleString(missingJobMessage), (byte)MessageIntent.SubmittedResourceUnloadFromSlave,
                 "remote_operation_failed");
         }
 
@@ -181,12 +182,12 @@ namespace Melmedex.Rsm.Arc.Node
         /// <param name="loadDatabase"></param>
         private static void TryLoadRequestedResources(Stream stream, JobEntry job, IExtendedJobDatabaseInteractor jobDatabase, ILoadDatabaseInteractor loadDatabase)
         {
-            if (!TryToAddJobToLoadDatabaseAndCommunicateOnFailure(stream, MessageIntent.ReturnLoadClusterJob, loadDatabase, job))
+            if (!TryToAddJobToLoadDatabaseAndCommunicateOnFailure(stream, MessageIntent.SubmittedResourceRequestFromSlave, loadDatabase, job))
             {
                 return;
             }
             var loadedJob = new CredentialEntityInfo<JobEntry>(new PasswordEntry("NotUsed", job.UserName, new byte[0], MachineScope.NotApplicable), job);
-            AddJobToSlaveDatabaseAndCommunicate(stream, MessageIntent.ReturnLoadClusterJob, JobStatus.loaded, loadedJob, jobDatabase);
+            AddJobToSlaveDatabaseAndCommunicate(stream, MessageIntent.SubmittedResourceRequestFromSlave, JobStatus.ResourcesHeld, loadedJob, jobDatabase);
         }
 
         private static void RemoveLoadFromDatabase(IExtendedLoadDatabaseInteractor loadDatabase, IJobEntry job)
@@ -233,7 +234,7 @@ namespace Melmedex.Rsm.Arc.Node
             lock (GetLockObjectForJobId(request.JobNumber))
             {
                 if (jobDatabase.TryGetJobByNumber(request.JobNumber, out var job)
-                    && jobDatabase.TryUpdateJobStatus(request.JobNumber, JobStatus.cancelling))
+                    && jobDatabase.TryUpdateJobStatus(request.JobNumber, JobStatus.Cancelled, null))
                 {
                     try
                     {
@@ -257,7 +258,7 @@ namespace Melmedex.Rsm.Arc.Node
                                     && credentials.UserNameAsLaunched == IdentityHelper.CurrentIdentity)
                                 {
                                     var operationRunner = DefaultExternalOperationRunnerFactory.DefaultInstance
-                                        .CreateExternalOperationRunner(ExternalOperationType.command);
+                                        .CreateExternalOperationRunner(ExternalOperationType.Process);
                                     var application = killCommandExe.Item1;
                                     var arguments = killCommandExe.Item2.ToString("\"{0}\"");
                                     var operationData = new ExternalCommandData($"{"Job_Kill"}:{job.JobNumber}", application, arguments);
@@ -376,13 +377,13 @@ namespace Melmedex.Rsm.Arc.Node
             }
             catch (InvalidCredentialException e)
             {
-                stream.ReturnMessageToStreamCallingCommand((ConvertibleString)e.Message, (byte)MessageIntent.ReturnProcessLaunch, "improper_password_platform");
+                stream.ReturnMessageToStreamCallingCommand((ConvertibleString)e.Message, (byte)MessageIntent.LaunchSecondaryProcessFromSlave, "improper_password_platform");
                 return;
             }
 
             if (!jobDatabase.TryGetJobByNumber(request.JobNumber, out var job))
             {
-                stream.ReturnMessageToStreamCallingCommand((ConvertibleString) "Arcluanch can only be used to launch processes on machines which were assigned through ARC_NODES", (byte)MessageIntent.ReturnProcessLaunch,
+                stream.ReturnMessageToStreamCallingCommand((ConvertibleString) "Arcluanch can only be used to launch processes on machines which were assigned through ARC_NODES", (byte)MessageIntent.LaunchSecondaryProcessFromSlave,
                     "requested_operation_missing_job");
                 return;
             }
@@ -404,20 +405,20 @@ namespace Melmedex.Rsm.Arc.Node
                         if (job.JobStopEvent.WaitOne(0))
                         {
                             stream.ReturnMessageToStreamCallingCommand((ConvertibleString) "Failed trying use arc launch on an already canceled job",
-                                (byte)MessageIntent.ReturnProcessLaunch, "requested_operation_on_cancelled_job");
+                                (byte)MessageIntent.LaunchSecondaryProcessFromSlave, "requested_operation_on_cancelled_job");
                             return;
                         }
 
                         if (!TryLoginAndStartLinuxProcess(request, credentials, commandArgumentsWithApplicationRooted.Item1, commandArgumentsWithApplicationRooted.Item2,
                             true, out commandExpectProcessLaunch, out var processResultsTemp))
                         {
-                            stream.ReturnMessageToStreamCallingCommand((ConvertibleString)request.ErrorMessage, (byte)MessageIntent.ReturnProcessLaunch, "remote_operation_failed");
+                            stream.ReturnMessageToStreamCallingCommand((ConvertibleString)request.ErrorMessage, (byte)MessageIntent.LaunchSecondaryProcessFromSlave, "remote_operation_failed");
                             return;
                         }
                         processResults = new DummyExternalOperationResults(processResultsTemp);
-                        processId = commandExpectProcessLaunch.ProcessID;
+                        processId = commandExpectProcessLaunch.Process.Id;
                         jobDatabase.AddProcessIdToJob(job.JobNumber, request.MachineName, processId);
-                        stream.ReturnMessageToStreamCallingCommand((ConvertibleString)(processId.ToString(CultureInfo.InvariantCulture) + "/\\/\\/" + request.MachineName), (byte)MessageIntent.ReturnProcessLaunch, "success");
+                        stream.ReturnMessageToStreamCallingCommand((ConvertibleString)(processId.ToString(CultureInfo.InvariantCulture) + "/\\/\\/" + request.MachineName), (byte)MessageIntent.LaunchSecondaryProcessFromSlave, "success");
                     }
 
                     var stdOutAndErrorUserPaths = GetServiceUserPathsBasedOnVisibility(stdOutAndErrorPaths, request);
@@ -432,20 +433,20 @@ namespace Melmedex.Rsm.Arc.Node
                     {
                         if (job.JobStopEvent.WaitOne(0))
                         {
-                            stream.ReturnMessageToStreamCallingCommand("requested_operation_on_cancelled_job", (byte)MessageIntent.ReturnProcessLaunch);
+                            stream.ReturnMessageToStreamCallingCommand("requested_operation_on_cancelled_job", (byte)MessageIntent.LaunchSecondaryProcessFromSlave);
                             return;
                         }
 
                         if (!TryLoginAndStartWindowsProcess(request, credentials, commandArgumentsWithApplicationRooted, true,
                             out commandLineCommand, out var processResultsTemp))
                         {
-                            stream.ReturnMessageToStreamCallingCommand((ConvertibleString)request.ErrorMessage, (byte)MessageIntent.ReturnProcessLaunch, "remote_operation_failed");
+                            stream.ReturnMessageToStreamCallingCommand((ConvertibleString)request.ErrorMessage, (byte)MessageIntent.LaunchSecondaryProcessFromSlave, "remote_operation_failed");
                             return;
                         }
                         processResults = new DummyExternalOperationResults(processResultsTemp);
                         processId = commandLineCommand.Process.Id;
                         jobDatabase.AddProcessIdToJob(job.JobNumber, request.MachineName, processId);
-                        stream.ReturnMessageToStreamCallingCommand((ConvertibleString)(processId.ToString(CultureInfo.InvariantCulture) + "/\\/\\/" + request.MachineName), (byte)MessageIntent.ReturnProcessLaunch, "success");
+                        stream.ReturnMessageToStreamCallingCommand((ConvertibleString)(processId.ToString(CultureInfo.InvariantCulture) + "/\\/\\/" + request.MachineName), (byte)MessageIntent.LaunchSecondaryProcessFromSlave, "success");
                     }
 
                     WaitForProcessToFinishOrBeCancelled(job, commandLineCommand, stdOutAndErrorPaths, request, jobKillHandle, processResults);
@@ -454,7 +455,7 @@ namespace Melmedex.Rsm.Arc.Node
             catch (Exception ex)
             {
                 request.ErrorMessage = Diagnostics.FullExceptionTrace(ex);
-                stream.ReturnMessageToStreamCallingCommand((ConvertibleString)request.ErrorMessage, (byte)MessageIntent.ReturnProcessLaunch, "remote_operation_failed");
+                stream.ReturnMessageToStreamCallingCommand((ConvertibleString)request.ErrorMessage, (byte)MessageIntent.LaunchSecondaryProcessFromSlave, "remote_operation_failed");
             }
             finally
             {
@@ -479,7 +480,7 @@ namespace Melmedex.Rsm.Arc.Node
             TryWriteStandardOutputAndErrorToAFile(command, stdOutAndErrorUserPaths, processRequest);
             if (command.Process.ExitCode != 0)
             {
-                if (stopHandle.CancelRequested || job.Status == JobStatus.cancelling)
+                if (stopHandle.CancelRequested || job.Status == JobStatus.Cancelled)
                 {
                     results.WasKilled = true;
                     return;
@@ -529,14 +530,14 @@ namespace Melmedex.Rsm.Arc.Node
             }
             catch (InvalidCredentialException e)
             {
-                stream.ReturnMessageToStreamCallingCommand("improper_password_platform", (byte)MessageIntent.ReturnClusterJobSubmit);
+                stream.ReturnMessageToStreamCallingCommand("improper_password_platform", (byte)MessageIntent.SubmittedJobFromSlave);
                 return;
             }
-            if (!TryToAddJobToLoadDatabaseAndCommunicateOnFailure(stream, MessageIntent.ReturnClusterJobSubmit, loadDatabase, submittedJob))
+            if (!TryToAddJobToLoadDatabaseAndCommunicateOnFailure(stream, MessageIntent.SubmittedJobFromSlave, loadDatabase, submittedJob))
             {
                 return;
             }
-            AddJobToSlaveDatabaseAndCommunicate(stream, MessageIntent.ReturnClusterJobSubmit, JobStatus.submitted, secureJob, jobDatabase);
+            AddJobToSlaveDatabaseAndCommunicate(stream, MessageIntent.SubmittedJobFromSlave, JobStatus.Submitted, secureJob, jobDatabase);
 
             IExternalOperationResults results = null;
             JobKillHandle jobKillHandleToSave = null;
@@ -559,7 +560,7 @@ namespace Melmedex.Rsm.Arc.Node
             }
             catch (Exception ex)
             {
-                submittedJob.Status = JobStatus.abort;
+                submittedJob.Status = JobStatus.CouldntStart;
                 submittedJob.ErrorMessage = Diagnostics.FullExceptionTrace(ex);
             }
             finally
@@ -584,34 +585,34 @@ namespace Melmedex.Rsm.Arc.Node
         {
             RemoveLoadFromDatabase(loadDatabase, job);
 
-            if (jobDatabase.TryGetJobStatus(job.JobNumber, out var status) && status == JobStatus.cancelling)
+            if (jobDatabase.TryGetJobStatus(job.JobNumber, out var status) && status == JobStatus.Cancelled)
             {
-                job.Status = JobStatus.cancelled;
+                job.Status = JobStatus.Cancelled;
                 jobDatabase.TryUpdateJobStatus(job.JobNumber, job.Status, "Cancelled");
                 return;
             }
             if (opeResults == null)
             {
-                job.Status = JobStatus.abort;
+                job.Status = JobStatus.CouldntStart;
             }
             else if (!opeResults.WasStarted)
             {
-                job.Status = JobStatus.abort;
+                job.Status = JobStatus.CouldntStart;
             }
             else if (opeResults.WasKilled)
             {
-                job.Status = JobStatus.cancelled;
+                job.Status = JobStatus.Cancelled;
             }
             else if (opeResults.Failed)
             {
-                job.Status = JobStatus.failed;
+                job.Status = JobStatus.Failed;
                 TryGetErrorOutputAndAddToJobErrors(job);
             }
             else
             {
-                job.Status = JobStatus.finished;
+                job.Status = JobStatus.Finished;
             }
-            jobDatabase.TryUpdateJobStatus(job.JobNumber, job.Status, job.Status == JobStatus.cancelled ? "Cancelled" : job.ErrorMessage);
+            jobDatabase.TryUpdateJobStatus(job.JobNumber, job.Status, job.Status == JobStatus.Cancelled ? "Cancelled" : job.ErrorMessage);
         }
 
         /// <summary>
@@ -648,8 +649,8 @@ namespace Melmedex.Rsm.Arc.Node
                         }
                         results = new DummyExternalOperationResults(processResults);
                         jobDatabase.AddProcessIdToJob(job.JobNumber, job.MasterNode, commandLineCommand.Process.Id);
-                        jobDatabase.TryUpdateJobStatus(job.JobNumber, JobStatus.running, "");
-                        job.Status = JobStatus.running;
+                        jobDatabase.TryUpdateJobStatus(job.JobNumber, JobStatus.Running, "");
+                        job.Status = JobStatus.Running;
                     }
                     PushStatusToMaster(job, slaveNodeConfig, false, jobDatabase); // Push status
 
@@ -690,7 +691,7 @@ namespace Melmedex.Rsm.Arc.Node
             var failMessage = string.Empty;
             var runner =
                 DefaultExternalOperationRunnerFactory.DefaultInstance.CreateExternalOperationRunner(
-                    ExternalOperationType.command);
+                    ExternalOperationType.Process);
             var operationData = new ExternalCommandData($"{"Job"}:{job.JobNumber}", applicationAndArguments.Item1,
                 applicationAndArguments.Item2.ToString("{0}"));
             var callback = new ProcessCallback(stdOutAndErrorPaths.Item1, stdOutAndErrorPaths.Item2);
@@ -893,8 +894,8 @@ namespace Melmedex.Rsm.Arc.Node
             IExternalOperationWaitHandle waitHandle)
         {
             jobDatabase.AddProcessIdToJob(job.JobNumber, job.MasterNode, ((ExternalCommandWaitHandle)waitHandle).ProcessId);
-            jobDatabase.TryUpdateJobStatus(job.JobNumber, JobStatus.running, "");
-            job.Status = JobStatus.running;
+            jobDatabase.TryUpdateJobStatus(job.JobNumber, JobStatus.Running, "");
+            job.Status = JobStatus.Running;
             PushStatusToMaster(job, slaveNodeConfig, false, jobDatabase); // Push status
             jobDatabase.Save();
         }
@@ -924,7 +925,7 @@ namespace Melmedex.Rsm.Arc.Node
                     {
                         var runner =
                             DefaultExternalOperationRunnerFactory.DefaultInstance.CreateExternalOperationRunner(
-                                ExternalOperationType.command);
+                                ExternalOperationType.Process);
                         string application, arguments;
                         if (applicationAndArguments.Item1.Contains(".sh"))
                         {
@@ -952,10 +953,10 @@ namespace Melmedex.Rsm.Arc.Node
                         results = new DummyExternalOperationResults(processResults);
                     }
                     LogService.Info("Getting process Id");
-                    var processId = useExternalRunner ? ((ExternalCommandWaitHandle)handle).ProcessId : commandExpectProcessLaunch.ProcessID;
+                    var processId = useExternalRunner ? ((ExternalCommandWaitHandle)handle).ProcessId : commandExpectProcessLaunch.Process.Id;
                     jobDatabase.AddProcessIdToJob(job.JobNumber, job.MasterNode, processId);
-                    jobDatabase.TryUpdateJobStatus(job.JobNumber, JobStatus.running, "");
-                    job.Status = JobStatus.running;
+                    jobDatabase.TryUpdateJobStatus(job.JobNumber, JobStatus.Running, "");
+                    job.Status = JobStatus.Running;
                 }
                 PushStatusToMaster(job, slaveNodeConfig, false, jobDatabase); // Push status
                 if (useExternalRunner)
@@ -1067,7 +1068,7 @@ namespace Melmedex.Rsm.Arc.Node
             }
             if (process.ExitCode != 0)
             {
-                if (stopHandle.CancelRequested || job.Status == JobStatus.cancelling)
+                if (stopHandle.CancelRequested || job.Status == JobStatus.Cancelled)
                 {
                     results.WasKilled = true;
                     return;
@@ -1166,8 +1167,8 @@ namespace Melmedex.Rsm.Arc.Node
         {
             if (commandExpect != null)
             {
-                TryWriteFileFromCommandExpectProcessOutputSource(commandExpect, stdOutAndErrorPaths.Item1, CommandExpectProcess.OutputSource.output, job);
-                TryWriteFileFromCommandExpectProcessOutputSource(commandExpect, stdOutAndErrorPaths.Item2, CommandExpectProcess.OutputSource.error, job);
+                TryWriteFileFromCommandExpectProcessOutputSource(commandExpect, stdOutAndErrorPaths.Item1, CommandExpectProcess.OutputSource.Stdout, job);
+                TryWriteFileFromCommandExpectProcessOutputSource(commandExpect, stdOutAndErrorPaths.Item2, CommandExpectProcess.OutputSource.Stderr, job);
             }
             else
             {
@@ -1184,7 +1185,7 @@ namespace Melmedex.Rsm.Arc.Node
                 if (cachedCommandExpect.Count > 0)
                 {
                     File.WriteAllLines(filename, cachedCommandExpect);
-                    if (source == CommandExpectProcess.OutputSource.error)
+                    if (source == CommandExpectProcess.OutputSource.Stderr)
                     {
                         foreach (var line in cachedCommandExpect.Where(x => !String.IsNullOrWhiteSpace(x)))
                         {
@@ -1281,7 +1282,7 @@ namespace Melmedex.Rsm.Arc.Node
                 (failedJob, exception, machineName, operationName, description) =>
                     Core.Utilities.OnLoggedCommunicationFailure(failedJob, exception, machineName, operationName, description, "master"));
             bool pushBackSuccess = pushRemoteJobSystem.SendObjectToRemoteMachine(slaveNodeConfig.MasterMachineName,
-                slaveNodeConfig.MasterCommunicationPortNumber, job, (byte)MessageIntent.RequestJobUpdateOnMaster, (byte)MessageIntent.ReturnJobUpdateOnMaster,
+                slaveNodeConfig.MasterCommunicationPortNumber, job, (byte)MessageIntent.SlaveUpdateJobStatus, (byte)MessageIntent.SlaveUpdatedJobStatus,
                 "PushStatusToMaster", $"job #{job.JobNumber} status update");
             if (finalStatus)
             {
@@ -1291,13 +1292,13 @@ namespace Melmedex.Rsm.Arc.Node
                     Thread.Sleep(60000);
                     retryPush++;
                     pushBackSuccess = pushRemoteJobSystem.SendObjectToRemoteMachine(slaveNodeConfig.MasterMachineName,
-                        slaveNodeConfig.MasterCommunicationPortNumber, job, (byte) MessageIntent.RequestJobUpdateOnMaster,
-                        (byte) MessageIntent.ReturnJobUpdateOnMaster,
+                        slaveNodeConfig.MasterCommunicationPortNumber, job, (byte) MessageIntent.SlaveUpdateJobStatus,
+                        (byte) MessageIntent.SlaveUpdatedJobStatus,
                         "PushStatusToMaster", $"retry job #{job.JobNumber} status update");
                 }
                 if (pushBackSuccess)
                 {
-                    jobDatabase.TryUpdateJobStatus(job.JobNumber, JobStatus.complete);
+                    jobDatabase.TryUpdateJobStatus(job.JobNumber, JobStatus.History, null);
                 }
             }
             jobDatabase.Save();
@@ -1309,8 +1310,8 @@ namespace Melmedex.Rsm.Arc.Node
                 (failedJob, exception, machineName, operationName, description) =>
                     Core.Utilities.OnLoggedCommunicationFailure(failedJob, exception, machineName, operationName, description, "master"));
             var pushBackSuccess = pushRemoteSystem.SendObjectToRemoteMachine(slaveNodeConfig.MasterMachineName,
-                slaveNodeConfig.MasterCommunicationPortNumber, associatedJob, (byte)MessageIntent.RequestJobUpdateOnMaster,
-                (byte)MessageIntent.ReturnJobUpdateOnMaster, "PushProcessStatusToMaster",
+                slaveNodeConfig.MasterCommunicationPortNumber, associatedJob, (byte)MessageIntent.SlaveUpdateJobStatus,
+                (byte)MessageIntent.SlaveUpdatedJobStatus, "PushProcessStatusToMaster",
                 $"job #{associatedJob.JobNumber} update subprocess status");
         }
 

@@ -13,6 +13,7 @@ using Melmedex.Rsm.Utilities.Locale;
 using System.Timers;
 using Melmedex.Rsm.Utilities.Databases;
 using Melmedex.Rsm.Utilities.Credentials;
+using MessageIntent = Melmedex.Rsm.Arc.Core.MessageIntent;
 
 namespace Melmedex.Rsm.Arc.Node
 {
@@ -56,7 +57,7 @@ namespace Melmedex.Rsm.Arc.Node
             LogService.Info(SystemMessage.Format("Node Manager started on: {0} as {1}", Core.Utilities.GetHostName(), IdentityHelper.CurrentIdentity));
 
             //determine and log the database directory
-            var databaseDirectory = ApplicationConfiguration.DetermineArcDatabaseDirectory(ConfigurationSettings.DatabaseDirectory, forceApplicationFolder: false, createIfDoesNotExist: true, versionString: ApplicationConfiguration.VersionInfo.VersionString);
+            var databaseDirectory = ApplicationConfiguration.DetermineArcDatabaseDirectory(ConfigurationSettings.DatabaseDirectory, forceUserSpecific: false, printLocation: false, version: ApplicationConfiguration.VersionInfo.VersionString);
             LogService.Info(SystemMessage.Format("Database directory determined as: {0}", databaseDirectory));
 
 
@@ -98,7 +99,7 @@ namespace Melmedex.Rsm.Arc.Node
             // The handlers are kept in fields so StopThreads can unsubscribe the exact same
             // delegate instances; a fresh lambda there would not match and would stay attached.
             _saveDatabaseDelegate = (source, e) => SaveDatabase();
-            _cleanDatabaseDelegate = (source, e) => _jobDatabase.Clean(ConfigurationSettings.DatabaseCleanupMinJobs, JobStatus.Complete);
+            _cleanDatabaseDelegate = (source, e) => _jobDatabase.Clean(ConfigurationSettings.DatabaseCleanupMinJobs, JobStatus.History);
             _updateLoadDatabaseDelegate = (source, e) => UpdateMasterLoad();
             _updateLostJobsDelegate = (source, e) => JobUpdateThread(_jobDatabase);
 
@@ -259,7 +260,7 @@ namespace Melmedex.Rsm.Arc.Node
 
             // Reads the load again instead of using localLoad, because the line above may just
             // have replaced it.
-            masterLoadCom.SendObjectToRemoteMachine(nodeConfig.MasterMachineName, nodeConfig.MasterCommunicationPortNumber, _loadDatabase.GetSlaveLoad(), (byte)OperationCode.RequestExecutionNodeLoadUpdate, (byte)ResponseCode.ExecutionNodeLoadUpdateSuccess, "UpdateMasterLoad", "update execution node load table");
+            masterLoadCom.SendObjectToRemoteMachine(nodeConfig.MasterMachineName, nodeConfig.MasterCommunicationPortNumber, _loadDatabase.GetSlaveLoad(), (byte)MessageIntent.SlaveUpdateLoad, (byte)MessageIntent.SlaveUpdatedLoad, "UpdateMasterLoad", "update execution node load table");
 
             _loadDatabase.Save();
         }
@@ -271,7 +272,7 @@ namespace Melmedex.Rsm.Arc.Node
             // time more than five minutes ago are reported to the master, and only on a successful
             // reply is the remote status set to Complete locally. A job with EndTime still at
             // DateTime.MinValue has not ended and is skipped.
-            var dbJobs = jobDatabase.GetJobsInState(new List<JobStatus> { JobStatus.ExitingPreStart, JobStatus.StartedPreStart, JobStatus.ExitingPostStart, JobStatus.StartedPostStart });
+            var dbJobs = jobDatabase.GetJobsInState(new List<JobStatus> { JobStatus.Finished, JobStatus.Failed, JobStatus.Cancelled, JobStatus.CouldntStart });
 
             //find jobs that have been completed, but we don't know for several minutes.  lets synch it up with master.
             var  staleCompletionJobs = dbJobs.Where(x =>
@@ -283,7 +284,7 @@ namespace Melmedex.Rsm.Arc.Node
                 LogService.Debug("Trying to repair job #{0} by updating its status with the master node.", job.InternalObject.JobNumber);
                 if (UpdateMasterJobs(job.InternalObject))
                 {
-                    jobDatabase.TryUpdateJobStatus(job.InternalObject.JobNumber, remoteJobStatus:JobStatus.Complete);
+                    jobDatabase.TryUpdateJobStatus(job.InternalObject.JobNumber, JobStatus.History, null);
                     LogService.Info("Successfully repaired job #{0}", job.InternalObject.JobNumber);
                 }
             }
@@ -292,23 +293,23 @@ namespace Melmedex.Rsm.Arc.Node
             // process. Each is flipped to ForcedStarting before being sent, so the master receives
             // the recoverable state; if the send fails the in-memory status goes back to Launching
             // so the next tick retries it.
-            var dbAssumedRunningJobs = jobDatabase.GetJobsInState(new List<JobStatus> { JobStatus.Launching });
+            var dbAssumedRunningJobs = jobDatabase.GetJobsInState(new List<JobStatus> { JobStatus.Running });
             {
                 var lostConnectionToRunningJobs = dbAssumedRunningJobs.Where(x => x.InternalObject.JobStopEvent == null);
 
                 //These jobs were launching, but we lost connection to the process because we missed the stop event
                 foreach (var badJob in lostConnectionToRunningJobs)
                 {
-                    badJob.InternalObject.Status = JobStatus.ForcedStarting;//set back to enum which allows us to recover
+                    badJob.InternalObject.Status = JobStatus.Lost;//set back to enum which allows us to recover
 
                     //update master job database 
                     if (!UpdateMasterJobs(badJob.InternalObject))
                     {
-                        badJob.InternalObject.Status = JobStatus.Launching;//set back to enum which allows us to retry
+                        badJob.InternalObject.Status = JobStatus.Running;//set back to enum which allows us to retry
                     } // otherwise an Error Message should have already been dumped in the UpdateMasterJobs function
                     else
                     {
-                        jobDatabase.TryUpdateJobStatus(badJob.InternalObject.JobNumber,JobStatus.ForcedStarting);
+                        jobDatabase.TryUpdateJobStatus(badJob.InternalObject.JobNumber,JobStatus.Lost, null);
                     }
                 }
                 // Saves once after both passes, so status changes from either loop are persisted
@@ -332,7 +333,7 @@ namespace Melmedex.Rsm.Arc.Node
 
             // Returns true only when the master answers with the job-update success code and
             // JobValidater accepts the reply.
-            return masterJobCom.SendObjectToRemoteMachine(nodeConfig.MasterMachineName, nodeConfig.MasterCommunicationPortNumber, job, (byte)OperationCode.RequestExecutionNodeUpdateJob, (byte)ResponseCode.ExecutionNodeJobUpdateSucceeded, "UpdateMasterJobs", "update execution node unlinked jobs");
+            return masterJobCom.SendObjectToRemoteMachine(nodeConfig.MasterMachineName, nodeConfig.MasterCommunicationPortNumber, job, (byte)MessageIntent.SlaveUpdateJobStatus, (byte)MessageIntent.SlaveUpdatedJobStatus, "UpdateMasterJobs", "update execution node unlinked jobs");
         }
 
         internal static bool LoadValidater(DataEntityPair<MachineResources> slaveLoad, ConvertibleString returnedText, string communicationResult)

@@ -561,7 +561,7 @@ namespace Melmedex.Rsm.Utilities.Communication
         /// <typeparam name="T">The Type to construct.</typeparam>
         /// <param name="data">The data, must include the PacketDataFinisher for Type T.</param>
         /// <returns>A Constructed Type of T</returns>
-        public static T ConstructObjectFromRawData<T>(IList<byte> data) where T : ITransferrableData<T>, new()
+        public static T ConstructObjectFromRawData<T>(this IList<byte> data) where T : ITransferrableData<T>, new()
         {
             //Now that we have finished this message and are sure there will be no more data, remove the terminating bytes so that our message can be properly read by the subclass.
             data.RemoveAt(data.Count - 1);
@@ -579,7 +579,7 @@ namespace Melmedex.Rsm.Utilities.Communication
         /// <param name="objectToReturn">The object to return</param>
         /// <param name="intent">The intent byte</param>
         /// <param name="communicationString">The communication String</param>
-        public static void ReturnMessageToStreamCallingCommand<T>(Stream stream, T objectToReturn, byte intent, string communicationString) where T : ITransferrableData<T>
+        public static void ReturnMessageToStreamCallingCommand<T>(this Stream stream, T objectToReturn, byte intent, string communicationString) where T : ITransferrableData<T>
         {
             var responseData = Encoding.UTF8.GetBytes(communicationString + "/\\?/?\\/" + (Encoding.UTF8.GetString(objectToReturn.ToPacketData(true).ToArray())));
             //Copy the result to a new buffer that contains the intent to return the object.
@@ -617,7 +617,7 @@ namespace Melmedex.Rsm.Utilities.Communication
         /// <param name="stream">The stream to return to.</param>
         /// <param name="simpleReturnString">The string request to return.</param>
         /// <param name="intent">The intent to return to the caller (only used if returning an object).</param>
-        public static void ReturnMessageToStreamCallingCommand(Stream stream, string simpleReturnString, byte intent)
+        public static void ReturnMessageToStreamCallingCommand(this Stream stream, string simpleReturnString, byte intent)
         {
             string failureString = "no_response";//if nothing else happens, we have a failure. 
             if (string.IsNullOrWhiteSpace(simpleReturnString))

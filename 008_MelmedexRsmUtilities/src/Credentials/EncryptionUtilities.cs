@@ -84,7 +84,7 @@ namespace Melmedex.Rsm.Utilities.Credentials
             }
         }
 
-        internal static SecureStringWrapper GetPassword(string userName, byte[] encryptedBytes, bool useUserLevelEncryption)
+        public static SecureStringWrapper GetPassword(string userName, byte[] encryptedBytes, bool useUserLevelEncryption)
         {
             byte[] encryptedData, hash, keyiv, encryptedAesKey, iv;
             // The parsed parts come back as (entropy, protected key, IV, MAC, ciphertext); the

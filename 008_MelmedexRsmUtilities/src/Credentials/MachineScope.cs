@@ -11,6 +11,9 @@ namespace Melmedex.Rsm.Utilities.Credentials
 
         AllLinuxMachines,
 
-        AllMachines
+        AllMachines,
+
+        // For an entry that carries no usable password, such as a job only loaded on this node.
+        NotApplicable
     }
 }

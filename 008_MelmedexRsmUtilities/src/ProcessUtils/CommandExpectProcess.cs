@@ -179,7 +179,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
         /// <summary>
         /// Gets every line the process has written to the given stream so far.
         /// </summary>
-        public IEnumerable<string> GetLinesFromCache(OutputSource source)
+        public List<string> GetLinesFromCache(OutputSource source)
         {
             string output;
             lock (_outputLock)

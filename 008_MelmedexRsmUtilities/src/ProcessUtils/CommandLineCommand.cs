@@ -96,6 +96,30 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
         }
 
         /// <summary>
+        /// Writes the standard output lines gathered so far to the file, replacing it when overwrite is true.
+        /// </summary>
+        public void WriteStdOut(string path, bool overwrite)
+        {
+            WriteLines(path, ReceivedStdOutMessages, overwrite);
+        }
+
+        /// <summary>
+        /// Writes the standard error lines gathered so far to the file, replacing it when overwrite is true.
+        /// </summary>
+        public void WriteStdErr(string path, bool overwrite)
+        {
+            WriteLines(path, ReceivedStdErrMessages, overwrite);
+        }
+
+        private static void WriteLines(string path, List<string> lines, bool overwrite)
+        {
+            string[] copy;
+            lock (lines) copy = lines.ToArray();
+            if (overwrite) System.IO.File.WriteAllLines(path, copy);
+            else System.IO.File.AppendAllLines(path, copy);
+        }
+
+        /// <summary>
         /// True once the process has ended and the runner watching it has finished.
         /// </summary>
         public override bool IsCommandDone()

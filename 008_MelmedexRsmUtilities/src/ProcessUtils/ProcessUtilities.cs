@@ -303,6 +303,43 @@ public static class ProcessUtilities
     }
 
     /// <summary>
+    /// The program and arguments that kill the given processes with all their descendants:
+    /// "taskkill.exe /T /F /PID id ..." on Windows, "kill -9 descendants... ids..." on Unix.
+    /// </summary>
+    public static Tuple<string, ConvertibleList> GetKillTreeCommandAndArguments(IEnumerable<int> processIds)
+    {
+        var arguments = new ConvertibleList();
+        if (Environment.OSVersion.Platform != PlatformID.Unix)
+        {
+            arguments.Add("/T");
+            arguments.Add("/F");
+            foreach (var id in processIds)
+            {
+                arguments.Add("/PID");
+                arguments.Add(id.ToString());
+            }
+            return new Tuple<string, ConvertibleList>("taskkill.exe", arguments);
+        }
+        arguments.Add("-9");
+        foreach (var id in processIds)
+        {
+            try
+            {
+                foreach (var child in GetChildProcessIds(Process.GetProcessById(id)))
+                {
+                    arguments.Add(child.ToString());
+                }
+            }
+            catch (ArgumentException)
+            {
+                // The process has already ended; kill then reports it as no such process.
+            }
+            arguments.Add(id.ToString());
+        }
+        return new Tuple<string, ConvertibleList>("kill", arguments);
+    }
+
+    /// <summary>
     /// Gets command-line arguments of a process
     /// </summary>
     public static ReadOnlyCollection<string>? GetProcessArguments(int processID)
