@@ -8,7 +8,7 @@ using Melmedex.Rsm.ManagementUtilities.Jobs;
 using Melmedex.Rsm.JobManagement.Client;
 using Melmedex.Rsm.JobManagement.Factories;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.PythonUtils;
 
@@ -68,7 +68,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                     var status = JobHistory.GetPersistedStatus(jobId);
                     // Undetermined jobs are not checked remotely either; their stored state is
                     // returned as is.
-                    if (_shallow || status.JobStatus == JobStatus.Undetermined)
+                    if (_shallow || status.JobStatus == JobStatus.Unknown)
                     {
                         // shallow get - don't make an additional remote call to check on the job.
                         results.Add(new Tuple<Id, IStatusResult>(jobId, status));
@@ -148,7 +148,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                     if (CancellationTokenSource.Token.IsCancellationRequested)
                         continue;
 
-                    IStatusAsyncResult statusAsyncResult = new StatusAsyncResult(id, JobHistory,
+                    var statusAsyncResult = new StatusAsyncResult(id, JobHistory,
                         _interactionFactory ?? new DefaultInteractionFactory(), new DefaultFileHandlerFactory());
                     statusAsyncResult.Start();
                     getStatusesResults.Add(new Tuple<Id, IStatusAsyncResult>(id, statusAsyncResult));
@@ -183,7 +183,7 @@ namespace Melmedex.Rsm.JobManagement.Core
         {
             JobNotFoundException ex;
             return new StatusResult(false,
-                aex.Contains<JobNotFoundException>(out ex) ? JobStatus.Undetermined : default(JobStatus), false);
+                aex.Contains<JobNotFoundException>(out ex) ? JobStatus.Unknown : default(JobStatus), false);
         }
 
         /// <summary>
