@@ -268,9 +268,9 @@ namespace Melmedex.Rsm.Arc.Node
         internal void JobUpdateThread(IJobDatabaseInteractor jobDatabase)
         {
             // Repairs jobs whose local state drifted from the master; runs on the lost-jobs timer.
-            // First pass: jobs in a pre/post-start exiting or started state that recorded an end
+            // First pass: ended jobs (finished, failed, cancelled, couldn't start) that recorded an end
             // time more than five minutes ago are reported to the master, and only on a successful
-            // reply is the remote status set to Complete locally. A job with EndTime still at
+            // reply is the job set to History locally. A job with EndTime still at
             // DateTime.MinValue has not ended and is skipped.
             var dbJobs = jobDatabase.GetJobsInState(new List<JobStatus> { JobStatus.Finished, JobStatus.Failed, JobStatus.Cancelled, JobStatus.CouldntStart });
 
@@ -289,9 +289,9 @@ namespace Melmedex.Rsm.Arc.Node
                 }
             }
 
-            // Second pass: Launching jobs with no JobStopEvent have lost their link to the
-            // process. Each is flipped to ForcedStarting before being sent, so the master receives
-            // the recoverable state; if the send fails the in-memory status goes back to Launching
+            // Second pass: Running jobs with no JobStopEvent have lost their link to the
+            // process. Each is flipped to Lost before being sent, so the master receives
+            // the recoverable state; if the send fails the in-memory status goes back to Running
             // so the next tick retries it.
             var dbAssumedRunningJobs = jobDatabase.GetJobsInState(new List<JobStatus> { JobStatus.Running });
             {
