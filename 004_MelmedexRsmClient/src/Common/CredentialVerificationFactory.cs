@@ -2,7 +2,7 @@ using System;
 using Melmedex.Rsm.CredentialManagement;
 using Melmedex.Rsm.JobManagement.Utilities;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Web.Portal;
 using Melmedex.Rsm.Web.XmlRpc;
 

@@ -6,7 +6,7 @@ namespace Melmedex.Rsm.Client.Common
     using Melmedex.Rsm.Client.Core.Advanced;
     using Melmedex.Rsm.Client.Core.Data.Runtime;
     using Melmedex.Rsm.Client.Portal.Data.Runtime;
-    using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+    using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 
     /// <summary>
     /// Chooses which of three factories builds a client (native, EKM portal or XML-RPC), driven by

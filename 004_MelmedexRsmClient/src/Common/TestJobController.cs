@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using Melmedex.Rsm.Client.CommandsXml;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 
 namespace Melmedex.Rsm.Client.Common

@@ -5,7 +5,6 @@ namespace Melmedex.Rsm.Client.Core
     using System.Linq;
     using System.Threading;
 
-    using Melmedex.Rsm.Client.Core.Data.Advanced;
     using Melmedex.Rsm.Client.Core.Data.Runtime;
     using Melmedex.Rsm.Client.Core.Data.Submission;
     using Melmedex.Rsm.GeneralUtilities;

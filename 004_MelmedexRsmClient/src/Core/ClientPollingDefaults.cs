@@ -1,6 +1,6 @@
 namespace Melmedex.Rsm.Client.Core
 {
-  using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+  using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 
   /// <summary>
   /// Holds three poll intervals in milliseconds. They are set once at construction and are

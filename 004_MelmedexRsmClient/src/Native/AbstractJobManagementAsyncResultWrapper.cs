@@ -48,6 +48,17 @@ namespace Melmedex.Rsm.Client.Native
     #region public methods
 
     /// <summary>
+    /// The wait handle of the wrapped job management result, set when it completes.
+    /// </summary>
+    public WaitHandle CompleteHandle
+    {
+      get
+      {
+        return _asyncResult.CompleteHandle;
+      }
+    }
+
+    /// <summary>
     /// Request that the in progress operation be canceled.  This method will return quickly but the canceled event
     /// may take awhile before occurring.
     /// </summary>

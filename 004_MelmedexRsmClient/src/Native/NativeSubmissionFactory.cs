@@ -51,6 +51,15 @@ namespace Melmedex.Rsm.Client.Native
         }
 
         /// <summary>
+        /// Gets a new submission client for the given job settings. The settings are not read on the
+        /// submission path, so the client is the same as that of <see cref="CreateSubmissionClient(IClientJobEventsListener)"/>.
+        /// </summary>
+        public override ISubmissionClientAdvanced CreateAdvancedSubmissionClient(JobSettings jobSettings, IClientJobEventsListener jobCallbacks)
+        {
+            return new NativeSubmissionClient(_jobManagementObjectFactory, jobCallbacks, ClientPollingDefaults);
+        }
+
+        /// <summary>
         /// Returns a submission client for testing purposes.
         /// </summary>
         /// <returns>the testing client</returns>

@@ -7,7 +7,7 @@ namespace Melmedex.Rsm.Client.Portal
     using Melmedex.Rsm.Client.Core;
     using Melmedex.Rsm.Client.Portal.Utilities;
     using Melmedex.Rsm.Utilities;
-    using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+    using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
     using Melmedex.Rsm.Web.Data.Inputs;
     using Melmedex.Rsm.Web.Data.Results;
     using Melmedex.Rsm.Web.Data.Results.Generic;

@@ -11,7 +11,7 @@ using Melmedex.Rsm.Client.Portal.Utilities;
 using Melmedex.Rsm.EkmPortal;
 using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Utilities.Locale;
-using Melmedex.Rsm.Utilities.SecureStringWrapper;
+using static Melmedex.Rsm.Utilities.SecureStringWrapper;
 using Melmedex.Rsm.Web.Core;
 using Melmedex.Rsm.Web.Data;
 using Melmedex.Rsm.Web.Data.Results.Generic;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Melmedex.Rsm.Client.Common;
 using Melmedex.Rsm.Client.Core;
-using Melmedex.Rsm.Client.Core.Advanced.FailureCauseAnalysis;
 using Melmedex.Rsm.Client.Core.Data;
 using Melmedex.Rsm.Client.Core.Data.Runtime;
 using Melmedex.Rsm.Client.Core.Data.Runtime.Advanced;

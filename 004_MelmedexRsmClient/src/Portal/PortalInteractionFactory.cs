@@ -111,7 +111,7 @@ namespace Melmedex.Rsm.Client.Portal
             return persistedId.ResumePersistableId();
         }
 
-        public override IJobInformation GetJobInformation(IPersistableId id)
+        public override Core.Data.Runtime.IJobInformation GetJobInformation(IPersistableId id)
         {
             var portalJobId = id as PortalJobId;
             if (portalJobId == null)

@@ -74,6 +74,15 @@ namespace Melmedex.Rsm.Client.Portal
 			return new PortalSubmissionClient(portalService, jobCallbacks, ClientPollingDefaults);
 		}
 
+		/// <summary>
+		/// The job settings are not read on the submission path, so the client is the same as that
+		/// of CreateSubmissionClient.
+		/// </summary>
+		public override ISubmissionClientAdvanced CreateAdvancedSubmissionClient(JobSettings jobSettings, IClientJobEventsListener jobCallbacks)
+		{
+			return (ISubmissionClientAdvanced)CreateSubmissionClient(jobCallbacks);
+		}
+
 		public override ITestingClient CreateTestingClient()
 		{
 			return new TestingClient(CreateCommandsXmlBasedSubmissionClient());

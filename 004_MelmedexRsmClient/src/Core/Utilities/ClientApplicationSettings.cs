@@ -1,4 +1,4 @@
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 
 namespace Melmedex.Rsm.Client.Core.Utilities
 {

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Threading;
 
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 
 namespace Melmedex.Rsm.Client.Core.Utilities
 {

@@ -11,7 +11,6 @@ namespace Melmedex.Rsm.Client.Core.Utilities
     using System.Xml;
 
     using Melmedex.Rsm.Client.CommandsXml;
-    using Melmedex.Rsm.Client.Core.Data.Advanced;
     using Melmedex.Rsm.Client.Core.Data.Runtime;
     using Melmedex.Rsm.Client.Core.Data.Runtime.Advanced;
     using Melmedex.Rsm.Client.Core.Data.Submission;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Melmedex.Rsm.Client.Common;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Logging;
 using Melmedex.Rsm.Client.Core;
 using Melmedex.Rsm.Client.Core.Advanced;
