@@ -5,7 +5,7 @@ namespace Melmedex.Rsm.Client.Core
     /// <summary>
     /// Submits jobs given as a destination, data and commands.
     /// </summary>
-    public interface ISubmissionClient
+    public interface ISubmissionClient : ICommandsXmlBasedSubmissionClient
     {
         ISubmissionAsyncResult SubmitAsync(JobDestinationDefinition destination, JobDataDefinition data, CommandDefinition command);
         ISubmissionAsyncResult SubmitAsync(JobDestinationDefinition destination, JobDataDefinition data, JobFileHandlingDefinition fileHandling, CommandDefinition command);

@@ -514,7 +514,7 @@ namespace Melmedex.Rsm.Client.Native
                 .Select(nativeJobId => nativeJobId.JobManagementJobId)
                 .ToList();
 
-            IIdsDictionaryAsyncResult<Melmedex.Rsm.ManagementUtilities.Jobs.JobStatusCollection> jmAsyncResult =
+            IGetStatusesAsyncResult jmAsyncResult =
                 runtimeClient.GetStatusesAsync(jmIds, shallow);
 
             return new NativeQueryStatusesAsyncResult(jmAsyncResult);

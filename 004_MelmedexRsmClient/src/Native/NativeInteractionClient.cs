@@ -85,7 +85,7 @@ namespace Melmedex.Rsm.Client.Native
         public override Core.IDownloadAsyncResult InquireByNameAsync(ReadOnlyCollection<string> names)
         {
             var nativeAsyncResult = _jobRuntimeClient.InquireAsync(_jobId.JobManagementJobId,
-                InquireType.ByFileName, names);
+                InquireType.ByName, names);
 
             return Native.Utilities.NativeUtilities.ToClientDownloadAsyncResult(
                 nativeAsyncResult, this, JobCallbacks);

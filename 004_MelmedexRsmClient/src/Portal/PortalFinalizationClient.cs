@@ -57,7 +57,7 @@ namespace Melmedex.Rsm.Client.Portal
         }
 
         /// <summary>
-        /// Only a SuccessfulWithData outcome counts as success. A null result or the
+        /// Only a Success outcome counts as success. A null result or the
         /// unknown-finalize placeholder counts as not successful.
         /// </summary>
         private static bool DetermineIfFinalizeWasSuccessful(IWebResult<IFinalizeResult> webFinalizeResult)
@@ -70,7 +70,7 @@ namespace Melmedex.Rsm.Client.Portal
             {
                 return false;
             }
-            return webFinalizeResult.Outcome == ServiceCallOutcome.SuccessfulWithData;
+            return webFinalizeResult.Outcome == ServiceCallOutcome.Success;
         }
 
         public override IFailureCauseAnalysis GenerateFailureCauseAnalysis()

@@ -117,7 +117,7 @@ namespace Melmedex.Rsm.Client.Portal
         public override void SaveTextLog(string outputFilePath, bool includeDebug, bool includeTimestamp, bool includeLineNumber)
         {
             var status = QueryStatusAndWait();
-            _portalService.SaveJobReport(_jobId, status, outputFilePath, JobReportType.PlainText, includeDebug, includeTimestamp, includeLineNumber);
+            _portalService.SaveJobReport(_jobId, status, outputFilePath, JobReportType.Text, includeDebug, includeTimestamp, includeLineNumber);
         }
 
         #endregion

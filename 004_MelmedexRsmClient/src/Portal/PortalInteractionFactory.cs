@@ -3,6 +3,7 @@ using Melmedex.Rsm.Client.Common;
 using Melmedex.Rsm.Client.Core;
 using Melmedex.Rsm.Client.Core.Advanced;
 using Melmedex.Rsm.Client.Core.Data.Runtime;
+using Melmedex.Rsm.Client.Core.Utilities;
 using Melmedex.Rsm.Client.Portal.Data.Runtime;
 using Melmedex.Rsm.Client.Portal.Utilities;
 using Melmedex.Rsm.Web.Data.Results;

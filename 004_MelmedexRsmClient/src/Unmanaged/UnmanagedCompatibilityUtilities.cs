@@ -133,9 +133,9 @@ namespace Melmedex.Rsm.Client.Unmanaged
         internal static String GeneratePrettyJobDetails(UnmanagedJobId unmanagedJobId, ClientArchitecture architecture, bool localize)
         {
             if (String.IsNullOrEmpty(unmanagedJobId.DestinationArgument1))
-                throw new ArgumentException(Locale.SystemMessage.Format("unmanagedJobId.DestinationArgument1 cannot be null"));
+                throw new ArgumentException(SystemMessage.Format("unmanagedJobId.DestinationArgument1 cannot be null"));
             var sb = new StringBuilder();
-            Func<string, string> loc = m => localize ? Locale.Message.Format(m) : Locale.SystemMessage.Format(m);
+            Func<string, string> loc = m => localize ? Message.Format(m) : SystemMessage.Format(m);
             switch (architecture)
             {
                 case ClientArchitecture.Native:
@@ -157,7 +157,7 @@ namespace Melmedex.Rsm.Client.Unmanaged
                     break;
                 case ClientArchitecture.Portal:
                     if (String.IsNullOrEmpty(unmanagedJobId.DestinationArgument2))
-                        throw new ArgumentException(Locale.SystemMessage.Format("unmanagedJobId.DestinationArgument2 cannot be null"));
+                        throw new ArgumentException(SystemMessage.Format("unmanagedJobId.DestinationArgument2 cannot be null"));
                     sb.Append(loc("Portal Connection: "));
                     sb.Append(unmanagedJobId.DestinationArgument1);
                     sb.Append("\n");

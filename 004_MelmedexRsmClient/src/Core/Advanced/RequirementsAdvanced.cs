@@ -26,7 +26,7 @@ namespace Melmedex.Rsm.Client.Core.Advanced
         /// </param>
         public PortalClientRequirements(Uri uri, string userName, SecureStringWrapper password, string workspace,
             string connectionName)
-            : this(uri, userName, null, workspace, connectionName)
+            : this(uri, userName, (string)null, workspace, connectionName)
         {
             SecurePassword = password;
             if (!SecurePassword.IsReadOnly)

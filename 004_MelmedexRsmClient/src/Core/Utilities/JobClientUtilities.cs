@@ -225,7 +225,7 @@ namespace Melmedex.Rsm.Client.Core.Utilities
             // to 0, so for example Memory -1 is written as 0.
             var commandsXmlFile = new CommandsXmlFile(
                 commands.CommandCollection[0].Name,
-                (commands.Wait ? SynchronousExecution.Synchronous : SynchronousExecution.Asynchronous),
+                (commands.Wait ? SynchronousExecution.WaitForCompletion : SynchronousExecution.DoNotWaitForCompletion),
                 (resources.Cores > 0) ? resources.Cores.ToString(CultureInfo.InvariantCulture) : String.Empty,
                 resources.DistributedModeRequested,
                 resources.ExclusiveNodeReservation,
@@ -381,7 +381,7 @@ namespace Melmedex.Rsm.Client.Core.Utilities
         {
             // Each message is wrapped in a LogMessage, then the list is materialised and made
             // read-only so the result no longer depends on the source enumeration.
-            var result = new GetLogResult(messages.Select(m => (ILogMessageAdvanced)new LogMessage(m)).ToList().AsReadOnly(), newState);
+            var result = new GetLogResult(messages.Select(m => (ILogMessageAdvanced)new Data.Runtime.Advanced.LogMessage(m)).ToList().AsReadOnly(), newState);
             return result;
         }
 

@@ -62,7 +62,7 @@ namespace Melmedex.Rsm.Client.Core.Utilities
             return persistableId.Substring(index + EndOfArchitectureToken.Length);
         }
 
-        internal static ClientArchitecture GetArchitecture(IPersistableId persistableId)
+        internal static ClientArchitecture GetArchitecture(this IPersistableId persistableId)
         {
             // The cast throws InvalidCastException for any IPersistableId that does not also
             // implement IPersistableIdInternal.

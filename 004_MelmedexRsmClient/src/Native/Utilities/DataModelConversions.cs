@@ -83,12 +83,12 @@ namespace Melmedex.Rsm.Client.Native.Utilities
         /// </summary>
         internal static FileSearchDefinition ToJobManagementFormAsInput(this JobFileDefinition fileDefinition)
         {
-            return fileDefinition.ToJobManagementForm(FileTransferDirection.Input);
+            return fileDefinition.ToJobManagementForm(FileTransferDirection.Upload);
         }
 
         internal static FileSearchDefinition ToJobManagementFormAsOutput(this JobFileDefinition fileDefinition)
         {
-            return fileDefinition.ToJobManagementForm(FileTransferDirection.Output);
+            return fileDefinition.ToJobManagementForm(FileTransferDirection.Download);
         }
 
         internal static FileSearchDefinition ToJobManagementForm(

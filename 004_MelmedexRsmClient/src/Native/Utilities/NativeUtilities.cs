@@ -82,7 +82,7 @@ namespace Melmedex.Rsm.Client.Native.Utilities
         /// the first whose type is exactly JobOperationException; a subclass does not match.
         /// Returns null when none is found.
         /// </summary>
-        internal static JobOperationException FindJobOperationException(AggregateException aggEx)
+        internal static JobOperationException FindJobOperationException(this AggregateException aggEx)
         {
             Exception innerEx = aggEx.InnerException;
 

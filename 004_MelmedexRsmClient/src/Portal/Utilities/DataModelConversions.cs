@@ -65,20 +65,20 @@ namespace Melmedex.Rsm.Client.Portal.Utilities
 
         /// <summary>
         /// Maps client flags to a portal job status, checked in the order pending, active,
-        /// terminal. A status matching none of them stays NotSubmitted, and a terminal status that
-        /// is not successful, failed or aborted also stays NotSubmitted.
+        /// terminal. A status matching none of them stays Unknown, and a terminal status that
+        /// is not successful, failed or aborted also stays Unknown.
         /// </summary>
         internal static FinalizeData ToFinalizeData(this IJobStatus clientJobStatus)
         {
-            var jobStatus = JobStatus.NotSubmitted;
+            var jobStatus = JobStatus.Unknown;
 
             if (clientJobStatus.Pending)
             {
-                jobStatus = JobStatus.Pending;
+                jobStatus = JobStatus.New;
             }
             else if (clientJobStatus.IsActive)
             {
-                jobStatus = JobStatus.Active;
+                jobStatus = JobStatus.Running;
             }
             else if (clientJobStatus.IsTerminal)
             {
@@ -92,7 +92,7 @@ namespace Melmedex.Rsm.Client.Portal.Utilities
                 }
                 else if (clientJobStatus.Aborted)
                 {
-                    jobStatus = JobStatus.Canceled;
+                    jobStatus = JobStatus.Aborted;
                 }
             }
 

@@ -46,7 +46,7 @@ namespace Melmedex.Rsm.Client.Portal.Utilities
 
             // Only HasException is turned into an exception; a plain failure outcome passes
             // through for the caller to check.
-            if (webResult.Outcome == ServiceCallOutcome.HasException)
+            if (webResult.Outcome == ServiceCallOutcome.Exception)
             {
                 // Because from client's perspective receiving "ServiceCallOutcome.HasException" means the job was aborted, then let's create the
                 // corresponding class of exception and wrap the previous exception into it. This means that when the client receives this form of
@@ -61,7 +61,7 @@ namespace Melmedex.Rsm.Client.Portal.Utilities
         /// The job is removed from the active submit cache before the release is sent, so it is
         /// dropped from the cache even when the release call fails.
         /// </summary>
-        internal static IWebResult ReleaseJob(IPortalService portalService, PortalJobId jobId, bool immediately,
+        internal static IWebResult ReleaseJob(this IPortalService portalService, PortalJobId jobId, bool immediately,
             bool finalizeWasSuccessful, IClientJobEventsListener jobCallbacks)
         {
             try
@@ -110,7 +110,7 @@ namespace Melmedex.Rsm.Client.Portal.Utilities
         /// Reconstructs a portal job Id from the given persistable id.
         /// </summary>
         /// <param name="persistableId">ID to be parsed.</param>
-        internal static PortalJobId ResumePersistableId(string persistableId)
+        internal static PortalJobId ResumePersistableId(this string persistableId)
         {
             // Null and empty are both reported as ArgumentNullException.
             if (string.IsNullOrEmpty(persistableId))
@@ -230,7 +230,7 @@ namespace Melmedex.Rsm.Client.Portal.Utilities
             return connName;
         }
 
-        internal static IEnumerable<ILogMessage> GetLog(IPortalService portalService, PortalJobId jobId,
+        internal static IEnumerable<ILogMessage> GetLog(this IPortalService portalService, PortalJobId jobId,
             GetLogResultState lastState, out GetLogResultState newState)
         {
             var inputs = DataModelConversions.ToPortalForm(lastState);
@@ -256,7 +256,7 @@ namespace Melmedex.Rsm.Client.Portal.Utilities
         /// <summary>
         /// Adds the given log messages (as paraphrased text only, not message catalog keys) to the logs on the portal.
         /// </summary>
-        internal static void AddLogMessages(IPortalService portalService, PortalJobId portalJobId,
+        internal static void AddLogMessages(this IPortalService portalService, PortalJobId portalJobId,
             LogMessageType msgType,
             IEnumerable<string> messages)
         {
@@ -265,7 +265,7 @@ namespace Melmedex.Rsm.Client.Portal.Utilities
             portalService.AddLogMessages(portalJobId.WebJobId, msgType, messages.ToList().AsReadOnly());
         }
 
-        internal static void SaveJobReport(IPortalService portalService, PortalJobId jobId, IJobStatus jobStatus,
+        internal static void SaveJobReport(this IPortalService portalService, PortalJobId jobId, IJobStatus jobStatus,
             string outputFilePath, JobReportType reportType, bool includeDebug, bool includeTimestamp,
             bool includeLineNumber)
         {
@@ -276,7 +276,7 @@ namespace Melmedex.Rsm.Client.Portal.Utilities
 
             // Log message retrieval
 
-            var inputs = new GetJobLogData(DateTime.MinValue);
+            var inputs = new GetJobLogData(DateTime.MinValue, 0, 0);
 
             var getJobLogResult = portalService.GetJobLog("", jobId.WebJobId, inputs);
 
@@ -326,7 +326,7 @@ namespace Melmedex.Rsm.Client.Portal.Utilities
         /// <summary>
         /// Every service handed out is wrapped so failures are logged and later calls reconnect.
         /// </summary>
-        internal static IPortalService CreateService(IPortalFactory portalFactory, PortalClientRequirements requirements)
+        internal static IPortalService CreateService(this IPortalFactory portalFactory, PortalClientRequirements requirements)
         {
             var connectionToken = OpenConnection(portalFactory, requirements);
             var realPortalService = portalFactory.CreateService(connectionToken);

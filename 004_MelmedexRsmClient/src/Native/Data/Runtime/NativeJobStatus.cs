@@ -19,7 +19,7 @@ namespace Melmedex.Rsm.Client.Native.Data.Runtime
         #region Public Overridden Helpers
         public bool Running
         {
-            get { return _statusResult.JobStatus == JobStatus.Executing; }
+            get { return _statusResult.JobStatus == JobStatus.Running; }
         }
 
         public bool Queued
@@ -29,7 +29,7 @@ namespace Melmedex.Rsm.Client.Native.Data.Runtime
 
         public bool Pending
         {
-            get { return _statusResult.JobStatus == JobStatus.Pending; }
+            get { return _statusResult.JobStatus == JobStatus.New; }
         }
 
         public bool RunningOrLaterState
@@ -57,7 +57,7 @@ namespace Melmedex.Rsm.Client.Native.Data.Runtime
         public bool IsActive
         {
             // An undefined status counts as active.
-            get { return _statusResult.IsJobActive || _statusResult.JobStatus == JobStatus.Undefined; }
+            get { return _statusResult.IsJobActive || _statusResult.JobStatus == JobStatus.Unknown; }
         }
 
         public bool Failed

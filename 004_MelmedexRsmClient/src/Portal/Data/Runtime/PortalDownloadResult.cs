@@ -109,7 +109,7 @@ namespace Melmedex.Rsm.Client.Portal.Data.Runtime
                     "Should never try to create a download result when the web result was cancelled");
             }
 
-            if (webResult.Outcome == ServiceCallOutcome.HasException)
+            if (webResult.Outcome == ServiceCallOutcome.Exception)
             {
                 throw new InvalidOperationException(
                     "Can't create a download result from a web result that encountered an exception");

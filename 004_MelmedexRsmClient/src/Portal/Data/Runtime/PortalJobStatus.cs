@@ -26,7 +26,7 @@ namespace Melmedex.Rsm.Client.Portal.Data.Runtime
 
         public bool Queued { get { return _jobStatus == JobStatus.Queued; } }
         
-        public bool Pending { get { return _jobStatus == JobStatus.Pending; } }
+        public bool Pending { get { return _jobStatus == JobStatus.New; } }
 
         /// <summary>
         /// Aborted already makes IsTerminal true, so listing it again changes nothing.
@@ -49,8 +49,7 @@ namespace Melmedex.Rsm.Client.Portal.Data.Runtime
                 // inactive and therefore terminal.
                 switch (_jobStatus)
                 {
-                    case JobStatus.Created:
-                    case JobStatus.Pending:
+                    case JobStatus.New:
                     case JobStatus.Queued:
                     case JobStatus.Running:
                         return true;
@@ -62,7 +61,7 @@ namespace Melmedex.Rsm.Client.Portal.Data.Runtime
 
         public bool Failed { get { return _jobStatus == JobStatus.Failed; } }
 
-        public bool Successful { get { return _jobStatus == JobStatus.FinishedSuccessfully; } }
+        public bool Successful { get { return _jobStatus == JobStatus.Finished; } }
 
         public bool Aborted { get { return _jobStatus == JobStatus.Aborted; } }
 
