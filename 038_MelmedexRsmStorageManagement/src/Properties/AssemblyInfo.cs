@@ -1,3 +1,4 @@
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("Melmedex.Rsm.Tests")]
+[assembly: InternalsVisibleTo("Melmedex.Rsm.Client")]
