@@ -22,15 +22,6 @@ namespace Melmedex.Rsm.Utilities
         None = NONE,
         Custom = CUSTOM,
         Portal = PORTAL,
-        XmlRpc = XMLRPC,
-        Lsf = LSF,
-        Pbs = PBS,
-        Sge = SGE,
-        Windows = MSCC,
-
-        // Cluster types that only the client's credential validation names.
-        Lsf9 = Null + 1,
-        GridMp,
-        AwsBatch
+        XmlRpc = XMLRPC
     }
 }

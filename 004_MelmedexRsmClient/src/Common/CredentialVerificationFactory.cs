@@ -27,14 +27,11 @@ namespace Melmedex.Rsm.Client.Common
 
             switch (type)
             {
-                case ClusterType.Lsf:
-                case ClusterType.Lsf9:
-                case ClusterType.Pbs:
-                case ClusterType.Sge:
-                case ClusterType.GridMp:
-                case ClusterType.AwsBatch:
+                case ClusterType.LSF:
+                case ClusterType.PBS:
+                case ClusterType.SGE:
                 case ClusterType.Azure:
-                case ClusterType.Windows:
+                case ClusterType.MSCC:
                 {
                     // A blank or whitespace setting means the default validator is used; any other
                     // value is taken as the name of a custom validator.
