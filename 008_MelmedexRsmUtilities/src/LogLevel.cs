@@ -20,6 +20,7 @@ namespace Melmedex.Rsm.Utilities
         Trace = DEBUG,
         Debug = DEBUG,
         Info = INFO,
+        Information = INFO,
         Warning = WARN,
         Warn = WARN,
         Error = ERROR
