@@ -10,7 +10,7 @@ using System.Linq;
 using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.ManagementUtilities.Jobs;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.Utilities.Logging;
 using Melmedex.Rsm.Utilities.PythonUtils;
@@ -39,14 +39,14 @@ namespace Melmedex.Rsm.JobManagement.Core
             CurrentJobId++;
             string submittedJobId = CurrentJobId.ToString(CultureInfo.InvariantCulture);
             AddMessage(Message.Format("Job submitted: <{0}>", submittedJobId));
-            SubmitResult result = new SubmitResult { Success = true, JobId = new Id(submittedJobId.Trim()) };
+            SubmitResult result = new SubmitResult(null) { Success = true, JobId = new Id(submittedJobId.Trim()) };
             // Every message gathered by this instance since it was created is copied, because the
             // collection is never cleared between calls.
             result.AddMessages(_msgs);
 
             // Copy input files to machine local storage for a JobManagement client transfer scenario:
             if (jobDefinition.ClusterConfiguration.FileTransferOption ==
-                FileTransferOption.JobManagementClientTransferAllowAdditional)
+                FileTransferOption.External)
             {
                 // The input patterns are reported back as already transferred only for the
                 // client-transfer option; other options report none.
@@ -61,7 +61,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             string workingDirectory = !string.IsNullOrEmpty(jobDefinition.RuntimeAlternateStagingDirectory)
                 ? jobDefinition.RuntimeAlternateStagingDirectory
                 : jobDefinition.RuntimeStagingDirectory;
-            workingDirectory = PathHelper.ExpandEnvironmentVariables(workingDirectory);
+            workingDirectory = PathHelper.ExpandEnvironmentVariables(workingDirectory, true);
             Console.WriteLine(Message.Format("Creating output files in {0}", workingDirectory));
 
             // A failure to create the placeholder files is only written to the console; the submit
@@ -83,11 +83,11 @@ namespace Melmedex.Rsm.JobManagement.Core
         public StatusResult Status(Id jobId, JobDefinition jobDefinition, System.Threading.WaitHandle cancelHandle)
         {
             StatusResult result = new StatusResult();
-            result.JobStatus = JobStatus.Undefined;
+            result.JobStatus = JobStatus.Unknown;
             // Loops until a defined status is drawn or the cancel handle is already signalled, so
             // a caller can receive Undefined only when the client cancelled on a draw that mapped
             // to no status.
-            while (result.JobStatus == JobStatus.Undefined)
+            while (result.JobStatus == JobStatus.Unknown)
             {
                 char n;
                 // A new generator is created on every pass, so draws made in quick succession can
@@ -136,7 +136,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                         break;
                     case 'D':
                     case 'd':
-                        result.JobStatus = JobStatus.Done;
+                        result.JobStatus = JobStatus.Finished;
                         break;
                     case 'F':
                     case 'f':
@@ -144,11 +144,11 @@ namespace Melmedex.Rsm.JobManagement.Core
                         break;
                     case 'C':
                     case 'c':
-                        result.JobStatus = JobStatus.Canceled;
+                        result.JobStatus = JobStatus.Aborted;
                         break;
                     case 'N':
                     case 'n':
-                        result.JobStatus = JobStatus.TransferWaiting;
+                        result.JobStatus = JobStatus.New;
                         break;
                     default:
                         Console.WriteLine(Message.Format("Incorrect key {0}", n));
@@ -202,7 +202,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 
             // Copy output files back from machine local storage for a JobManagement client transfer scenario:
             if (jobDefinition.ClusterConfiguration.FileTransferOption ==
-                FileTransferOption.JobManagementClientTransferAllowAdditional)
+                FileTransferOption.External)
             {
                 // Every requested spec is passed back as available only for the client-transfer
                 // option; otherwise the result lists no files.
@@ -254,14 +254,14 @@ namespace Melmedex.Rsm.JobManagement.Core
             List<string> files = new List<string>();
             // Copy output files back from machine local storage for a JobManagement client transfer scenario:
             if (jobDefinition.ClusterConfiguration.FileTransferOption ==
-                FileTransferOption.JobManagementClientTransferAllowAdditional)
+                FileTransferOption.External)
             {
                 // Same rule as Inquire: the specs are echoed back only for the client-transfer
                 // option.
                 files.AddRange(fileSpecs.ToList());
             }
 
-            FinalizeResult result = new FinalizeResult(files);
+            FinalizeResult result = new FinalizeResult(files, null);
 
             // Return a string indicating the results of the finalize operation.
 
@@ -327,7 +327,7 @@ namespace Melmedex.Rsm.JobManagement.Core
         {
             // The caller's format is given the prefix before formatting, so braces in a job id or
             // file name passed as the format itself would be read as placeholders.
-            _msgs.Add(new LogMessage(LogMessageType.General, LogMessageSource.Client, 0,
+            _msgs.Add(new LogMessage(LogMessageType.Normal, LogMessageSource.Client, 0,
                 string.Format(CultureInfo.InvariantCulture, "CLUSTER: " + format, args)));
         }
 
@@ -397,7 +397,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             }
 
             // Create mid-test output files:
-            outFiles = jobDefinition.FileHandlingDefinition.SearchPatternsForAllInquireFiles;
+            outFiles = jobDefinition.FileHandlingDefinition.GetSearchPatterns(jobDefinition.FileHandlingDefinition.InquireTags, FileTransferDirection.Download);
             foreach (string file in outFiles)
             {
                 // This code only supports single filenames, not filename with wildcards!
