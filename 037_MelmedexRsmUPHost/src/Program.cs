@@ -164,7 +164,9 @@ namespace Melmedex.Rsm.UPHost
                 {
                     hostController.StartXmlRpcListener(_xmlRpcApiPort);
                     hostController.Run();
-                    hostController.StopXmlRpcListener();
+                    // Run disconnects the remoted singleton, and Mono does not make a new one for the next
+                    // call as .NET does; the listener is a static of HostController, so a local instance stops it.
+                    new HostController().StopXmlRpcListener();
                 }
             }
             finally
