@@ -20,7 +20,6 @@ namespace Melmedex.Rsm.Utilities
         Trace = DEBUG,
         Debug = DEBUG,
         Info = INFO,
-        Information = INFO,
         Warning = WARN,
         Warn = WARN,
         Error = ERROR

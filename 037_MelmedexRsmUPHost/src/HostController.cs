@@ -167,18 +167,18 @@ namespace Melmedex.Rsm.UPHost
             // port zero means don't want to start it
             if (port == 0)
             {
-                LogService.Log(LogLevel.Information, "Proxy XmlRpc API not enabled.");
+                LogService.Log(LogLevel.Info, "Proxy XmlRpc API not enabled.");
                 return;
             }
 
-            LogService.Log(LogLevel.Information, "Starting Proxy XmlRpc API on port {0}...", port);
+            LogService.Log(LogLevel.Info, "Starting Proxy XmlRpc API on port {0}...", port);
 
             // create and start listener
             xmlRpcClientApi = new ProxyXmlRpc();
 
             if (xmlRpcClientApi.Start(port, false))
             {
-                LogService.Log(LogLevel.Information, "Proxy XmlRpc API started.");
+                LogService.Log(LogLevel.Info, "Proxy XmlRpc API started.");
                 return;
             }
 
@@ -195,14 +195,14 @@ namespace Melmedex.Rsm.UPHost
                 return;
             }
 
-            LogService.Log(LogLevel.Information, "Stopping Proxy XmlRpc API...");
+            LogService.Log(LogLevel.Info, "Stopping Proxy XmlRpc API...");
 
             // stop and dispose listener
             xmlRpcClientApi.Stop();
             xmlRpcClientApi.Dispose();
             xmlRpcClientApi = null;
 
-            LogService.Log(LogLevel.Information, "Proxy XmlRpc API stopped.");
+            LogService.Log(LogLevel.Info, "Proxy XmlRpc API stopped.");
         }
 
         public int XmlRpcListenerPort()

@@ -58,12 +58,12 @@ namespace Melmedex.Rsm.UPHost
 
             var timeout = TimeSpan.FromMinutes(ApplicationConfiguration.AppSettingsConfiguration.UserProxySettings.Get<double>("IdleTimeoutMinutes"));
             ProcessActivityTracker.IdleTimeout = timeout;
-            LogService.Log(LogLevel.Information, "Proxy Idle Timeout: {0}", timeout.ToString("g", CultureInfo.CurrentCulture));
+            LogService.Log(LogLevel.Info, "Proxy Idle Timeout: {0}", timeout.ToString("g", CultureInfo.CurrentCulture));
 
             try
             {
                 port = ConfigureRemotingTcp(port);
-                LogService.Log(LogLevel.Information, "     Port: {0}", port);
+                LogService.Log(LogLevel.Info, "     Port: {0}", port);
             }
             catch (Exception ex)
             {
@@ -73,7 +73,7 @@ namespace Melmedex.Rsm.UPHost
 
             try
             {
-                LogService.Log(LogLevel.Information, "     Port: {0}", port);
+                LogService.Log(LogLevel.Info, "     Port: {0}", port);
 
                 // make the connection string to this UserProxy (contains "USER=user1")
                 _portFileName = UserProxyHelper.MakePortFileName(_primaryAccount, IdentityHelper.CurrentIdentity);
@@ -83,7 +83,7 @@ namespace Melmedex.Rsm.UPHost
                     throw new NullReferenceException("MemoryMappedFile not created.");
                 }
 
-                LogService.Log(LogLevel.Information, "Created MemoryMappedFile named {0}", _portFileName);
+                LogService.Log(LogLevel.Info, "Created MemoryMappedFile named {0}", _portFileName);
 
                 /*
                  * If process received Elevated permissions 
@@ -106,7 +106,7 @@ namespace Melmedex.Rsm.UPHost
                         throw new NullReferenceException("Alternate MemoryMappedFile not created.");
                     }
 
-                    LogService.Log(LogLevel.Information, "Created Alternate MemoryMappedFile named {0}", _alternatePortFileName);
+                    LogService.Log(LogLevel.Info, "Created Alternate MemoryMappedFile named {0}", _alternatePortFileName);
                 }
 
             }
@@ -179,7 +179,7 @@ namespace Melmedex.Rsm.UPHost
                 }
             }
 
-            LogService.Log(LogLevel.Information, "Good Bye");
+            LogService.Log(LogLevel.Info, "Good Bye");
         }
 
         private static void StartServiceLog(string primaryAccount)
@@ -201,17 +201,17 @@ namespace Melmedex.Rsm.UPHost
             {
                 LogService.LogLevel = LogLevel.Debug;
             }
-            LogService.Log(LogLevel.Information, "UserProxy started as {0} on {1}", userName, Dns.GetHostName());
+            LogService.Log(LogLevel.Info, "UserProxy started as {0} on {1}", userName, Dns.GetHostName());
             if (PlatformHelper.IsOnMono)
             {
                 LogService.Log(LogLevel.Debug, "Running on Mono");
             }
-            LogService.Log(LogLevel.Information, "UserProxy started");
-            LogService.Log(LogLevel.Information, "     Version {0} [{1}]",
+            LogService.Log(LogLevel.Info, "UserProxy started");
+            LogService.Log(LogLevel.Info, "     Version {0} [{1}]",
                       ApplicationConfiguration.VersionInfo.Version.ToString(),
                       BuildDate.ToString("f")); // long date and short time
-            LogService.Log(LogLevel.Information, "     User: {0}", userName);
-            LogService.Log(LogLevel.Information, "     PID: {0}", pid);
+            LogService.Log(LogLevel.Info, "     User: {0}", userName);
+            LogService.Log(LogLevel.Info, "     PID: {0}", pid);
         }
 
 
@@ -229,10 +229,10 @@ namespace Melmedex.Rsm.UPHost
             }
 
             // user has defined a port range
-            LogService.Log(LogLevel.Information, "Port range defined: {0}-{1}", parsedPortRange[0], parsedPortRange[1]);
+            LogService.Log(LogLevel.Info, "Port range defined: {0}-{1}", parsedPortRange[0], parsedPortRange[1]);
             if (port != 0)
             {
-                LogService.Log(LogLevel.Information, "Ignoring -port {0} argument", port);
+                LogService.Log(LogLevel.Info, "Ignoring -port {0} argument", port);
             }
 
             bool newMutex;
