@@ -17,6 +17,9 @@ namespace Melmedex.Rsm.Utilities
         Azure,
         Undefined,
         Null,
+        // Cloud cluster types that only the console's create command names.
+        EKS,
+        ABS,
 
         // Mixed-case names used by callers; each is the same type as its upper-case name.
         None = NONE,
