@@ -9,5 +9,6 @@ namespace Melmedex.Rsm.Utilities
         Console,
         Service,
         WebService,
+        RSMLauncher,
     }
 }

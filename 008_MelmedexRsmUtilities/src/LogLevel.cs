@@ -22,6 +22,7 @@ namespace Melmedex.Rsm.Utilities
         Info = INFO,
         Warning = WARN,
         Warn = WARN,
-        Error = ERROR
+        Error = ERROR,
+        Fatal = FATAL
     }
 }

@@ -5,9 +5,10 @@ namespace Melmedex.Rsm.Launcher
     using System.Runtime.Remoting;
     using System.Threading;
     using Melmedex.Rsm.GeneralUtilities.FileSystem;
-
+    using Melmedex.Rsm.UPUtilities;
     using Melmedex.Rsm.Utilities;
     using Melmedex.Rsm.Utilities.Locale;
+    using Melmedex.Rsm.Web.XmlRpc;
 
     /// <summary>
     /// HostControler is a marshall by reference object that
@@ -19,6 +20,12 @@ namespace Melmedex.Rsm.Launcher
     public class HostController : MarshalByRefObject, IHostController
     {
         private static readonly AutoResetEvent StopEvent;
+
+        /// <summary>
+        /// The launcher's XML-RPC API while it runs: started by the launcher service from its settings
+        /// or through StartXmlRpcListener, stopped by the service or through StopXmlRpcListener.
+        /// </summary>
+        internal static LauncherXmlRpc XmlRpcApi;
 
         static HostController()
         {
@@ -101,6 +108,40 @@ namespace Melmedex.Rsm.Launcher
             {
             }
             return null;
+        }
+
+        public void StartXmlRpcListener(int port)
+        {
+            // port zero means don't want to start it
+            if (port == 0)
+            {
+                return;
+            }
+
+            var launcherXmlRpc = new LauncherXmlRpc();
+            if (launcherXmlRpc.Start(port, false))
+            {
+                XmlRpcApi = launcherXmlRpc;
+                return;
+            }
+
+            launcherXmlRpc.Dispose();
+        }
+
+        public void StopXmlRpcListener()
+        {
+            LauncherService.StopXmlRpcServer(XmlRpcApi);
+            XmlRpcApi = null;
+        }
+
+        public int XmlRpcListenerPort()
+        {
+            return XmlRpcApi == null || !XmlRpcApi.IsListening ? 0 : XmlRpcApi.Port;
+        }
+
+        public string Indentifier()
+        {
+            return ProxyVerifier.Identifier;
         }
     }
 }

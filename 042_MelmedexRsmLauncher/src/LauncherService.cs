@@ -20,7 +20,6 @@ namespace Melmedex.Rsm.Launcher
     {
         private readonly bool _realWindowsService;
         private IContainer components;
-        private LauncherXmlRpc _launcherXmlRpc;
 
         public LauncherService(bool realService = true)
         {
@@ -57,8 +56,7 @@ namespace Melmedex.Rsm.Launcher
                 case LogLevel.Fatal:
                     entryType = EventLogEntryType.Error;
                     break;
-                case LogLevel.Trace:
-                case LogLevel.Debug:
+                case LogLevel.Debug: // Trace is the same level
                     return;
                 default:
                     throw new ArgumentOutOfRangeException("level", level, null);
@@ -114,7 +112,7 @@ namespace Melmedex.Rsm.Launcher
             LogService.Log(LogLevel.Info, "Version: {0}, Build Date: {1}", ApplicationConfiguration.GetProductDisplayVersion() + " - " + GlobalProperties.Version, GlobalProperties.BuildDate);
             LogService.Log(LogLevel.Info, "Configuration Directory: {0}", GlobalProperties.ConfigurationDirectory);
 
-            _launcherXmlRpc = StartXmlRpcServer();
+            HostController.XmlRpcApi = StartXmlRpcServer();
 
             if ((PlatformHelper.IsOnMono) && (Environment.OSVersion.Platform != PlatformID.Unix))
             {
@@ -148,7 +146,8 @@ namespace Melmedex.Rsm.Launcher
 
         internal void NonServiceStop()
         {
-            StopXmlRpcServer(_launcherXmlRpc);
+            StopXmlRpcServer(HostController.XmlRpcApi);
+            HostController.XmlRpcApi = null;
             UserProxyHelper.StopAllUserProxies();
         }
 
@@ -202,7 +201,7 @@ namespace Melmedex.Rsm.Launcher
             return launcherXmlRpc;
         }
 
-        private static void StopXmlRpcServer(LauncherXmlRpc xmlrpc)
+        internal static void StopXmlRpcServer(LauncherXmlRpc xmlrpc)
         {
             if (xmlrpc != null)
             {

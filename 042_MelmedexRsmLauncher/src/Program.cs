@@ -11,7 +11,7 @@ namespace Melmedex.Rsm.Launcher
     {
         private static void Main(string[] args)
         {
-            ServiceLogHelper.StartServiceLog("LauncherService", "rsmlauncher");
+            ServiceLogHelper.StartServiceLog("LauncherService", "rsmlauncher", string.Empty);
 
             LogArguments(args);
 
