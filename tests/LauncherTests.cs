@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using CookComputing.XmlRpc;
+using Melmedex.Rsm.Launcher;
+using Melmedex.Rsm.ManagementUtilities;
+using Melmedex.Rsm.Utilities;
+using Melmedex.Rsm.Utilities.Remoting;
+using Melmedex.Rsm.Web.Core;
+using Melmedex.Rsm.Web.Data.Results;
+using Melmedex.Rsm.Web.XmlRpc;
+using Xunit;
+
+namespace Melmedex.Rsm.Tests
+{
+    public class LauncherTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "launcher" + Guid.NewGuid().ToString("N"));
+
+        public LauncherTests() { Directory.CreateDirectory(_root); }
+
+        public void Dispose() { try { Directory.Delete(_root, true); } catch (IOException) { } }
+
+        private static string Bin => Path.GetDirectoryName(typeof(HostController).Assembly.Location);
+
+        [Fact]
+        public void ConsoleStartAnswersXmlRpcAndStopsThroughHostController()
+        {
+            // The shipped settings with free ports for remoting and the XML-RPC API, the log in the temp folder.
+            int port = FreePort(), xmlRpcPort = FreePort();
+            string settingsDir = Path.Combine(_root, "settings", "v" + new VersionInfo().VersionString);
+            Directory.CreateDirectory(settingsDir);
+            string shipped = Bin;
+            while (!File.Exists(Path.Combine(shipped, "Config", "MisaLix.AppSettings.config"))) shipped = Path.GetDirectoryName(shipped);
+            var settings = XDocument.Load(Path.Combine(shipped, "Config", "MisaLix.AppSettings.config"));
+            var launcher = settings.Root.Elements("appSettings").Single(x => (string)x.Attribute("name") == "LauncherService");
+            void Set(string key, object value) => launcher.Elements("add").Single(x => (string)x.Attribute("key") == key).SetAttributeValue("value", value);
+            Set("Port", port);
+            Set("LauncherXmlRpcPort", xmlRpcPort);
+            Set("ServiceLogDirectory", _root);
+            settings.Save(Path.Combine(settingsDir, "MisaLix.AppSettings.config"));
+
+            // One cluster configuration with one queue in a configuration folder of its own.
+            string configRoot = Path.Combine(_root, "config");
+            var configs = new ConfigurationManager(AppSettingsConstants.GetConfigurationDirectoryByVersion(configRoot, new VersionInfo().VersionString));
+            Assert.True(configs.AddConfiguration(ConfigurationTools.CreateBasicLocalhostClusterConfiguration("cfg1", ClusterType.None, null)));
+            configs.AddQueue("q1", "cfg1", "local");
+            configs.Save();
+
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "MisaLix.Launcher.exe") + "\" -console")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.EnvironmentVariables["MELMEDEX_RSM_APPSETTINGS_DIR"] = Path.Combine(_root, "settings");
+            info.EnvironmentVariables[AppSettingsConstants.ConfigurationDirectoryOverrideVariable] = configRoot;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var process = Process.Start(info))
+            {
+                try
+                {
+                    var deadline = DateTime.Now.AddSeconds(30);
+                    while (!(Listening(port) && Listening(xmlRpcPort)) && DateTime.Now < deadline && !process.HasExited) Thread.Sleep(200);
+                    Assert.True(Listening(xmlRpcPort), "launcher does not listen on " + xmlRpcPort);
+
+                    var client = XmlRpcProxyGen.Create<ILauncherXmlRpcClient>();
+                    client.Url = LauncherXmlRpc.FormatServiceAddress("127.0.0.1", xmlRpcPort, false);
+                    client.XmlEncoding = Encoding.UTF8;
+                    Assert.Equal(ServiceCallOutcome.Success, Serializer.DeserializeWebResult(client.GetRsmVersion()).Outcome);
+                    var names = Serializer.DeserializeWebResult<List<string>>(client.GetClusterConfigurations());
+                    Assert.Contains("cfg1", names.Data);
+                    var queues = Serializer.DeserializeWebResult<List<QueueInformation>>(client.GetQueues("cfg1"));
+                    Assert.Equal("q1", queues.Data.Single().Name);
+                    // An unknown configuration comes back as a failure, not a fault.
+                    Assert.NotEqual(ServiceCallOutcome.Success, Serializer.DeserializeWebResult(client.GetQueues("none")).Outcome);
+
+                    // Stopped from outside through its HostController: it closes the API and ends.
+                    var host = RemotingUtilities.GetRemoteHost("localhost", port);
+                    Assert.Equal(HostType.RSMLauncher, host.Type);
+                    Assert.Equal(xmlRpcPort, host.XmlRpcListenerPort());
+                    Assert.Equal(HostStopResult.Success, RemotingUtilities.StopLauncher("localhost:" + port));
+                    Assert.True(process.WaitForExit(30000), "launcher did not end");
+                    Assert.True(process.ExitCode == 0, process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd());
+                    Assert.False(Listening(xmlRpcPort));
+                }
+                finally
+                {
+                    if (!process.HasExited) process.Kill();
+                }
+            }
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static bool Listening(int port)
+        {
+            try { using (new TcpClient("127.0.0.1", port)) return true; }
+            catch (SocketException) { return false; }
+        }
+    }
+}
