@@ -22,7 +22,6 @@ namespace Melmedex.Rsm.Utilities
         Info = INFO,
         Warning = WARN,
         Warn = WARN,
-        Error = ERROR,
-        Fatal = FATAL
+        Error = ERROR
     }
 }

@@ -53,7 +53,7 @@ namespace Melmedex.Rsm.Launcher
                     entryType = EventLogEntryType.Warning;
                     break;
                 case LogLevel.Error:
-                case LogLevel.Fatal:
+                case LogLevel.FATAL:
                     entryType = EventLogEntryType.Error;
                     break;
                 case LogLevel.Debug: // Trace is the same level
