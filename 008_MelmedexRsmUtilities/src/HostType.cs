@@ -9,6 +9,7 @@ namespace Melmedex.Rsm.Utilities
         Console,
         Service,
         WebService,
+        UserProxy,
         RSMLauncher,
     }
 }
