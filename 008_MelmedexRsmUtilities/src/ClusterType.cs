@@ -18,6 +18,12 @@ namespace Melmedex.Rsm.Utilities
         Undefined,
         Null,
 
+        // Cluster types that the configuration UI names (kept apart from the values above).
+        PbsCommercial = Null + 16,
+        Plugin,
+        Ssh,
+        Slurm,
+
         // Mixed-case names used by callers; each is the same type as its upper-case name.
         None = NONE,
         Custom = CUSTOM,

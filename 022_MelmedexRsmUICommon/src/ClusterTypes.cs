@@ -105,7 +105,7 @@ namespace Melmedex.Rsm.UI.Common
 				case SGE:
 					return ClusterType.SGE;
 				case HPC:
-					return ClusterType.Win_HPC;
+					return ClusterType.MSCC;
 
 				case ARC:
 					return ClusterType.ARC;

@@ -3,6 +3,7 @@ using Melmedex.UI.Toolkit;
 using System;
 using Melmedex.Rsm.UI.Common.ClusterConfig;
 using Melmedex.Rsm.Utilities;
+using Locale = Melmedex.Rsm.Utilities.Locale;
 using ClientApi = Melmedex.Rsm.Client.Core;
 
 namespace Melmedex.Rsm.UI.Common

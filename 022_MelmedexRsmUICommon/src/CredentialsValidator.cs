@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Threading;
 using Melmedex.Rsm.Utilities;
+using Locale = Melmedex.Rsm.Utilities.Locale;
 
 namespace Melmedex.Rsm.UI.Common
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using Melmedex.Rsm.UI.Common.UiSpecific;
 using Melmedex.UI.Toolkit;
 using Melmedex.UI.Toolkit.Drawing;
 using Melmedex.Rsm.Utilities.Locale;

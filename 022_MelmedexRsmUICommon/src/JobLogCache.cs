@@ -6,29 +6,6 @@ using Melmedex.Rsm.Utilities.Logging;
 namespace Melmedex.Rsm.UI.Common
 {
     /// <summary>
-    /// Abstraction of log cache. 
-    /// </summary>
-    interface IJobLogCache
-    {
-        // Complete list of log messages.
-        IEnumerable<ILogMessage> LogMessages { get; }
-
-        /// The ID of the last job that contributed log messages.
-        string JobId { get; }
-
-        /// The last known log count returned from server.
-        int LogCount { get; }
-
-        /// Set cached messages and log count.
-        void SetLogMessages(ReadOnlyCollection<ILogMessage> messages, ViewedJobId jobId, int currentCount);
-        /// <summary>
-        /// The ViewedJobId overload adds currentCount to the stored count, whereas the string
-        /// overload recounts the merged messages.
-        /// </summary>
-        void AppendLogMessages(ReadOnlyCollection<ILogMessage> messages, ViewedJobId jobId, int currentCount);
-    }
-
-    /// <summary>
     /// Central cache for job log messages.
     /// Note: All client code *must* use property LogMessages as an enumerator (of type IEnumerator).
     /// </summary>

@@ -1,6 +1,6 @@
 using System;
 using System.Text;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.UI.Toolkit;
 using Melmedex.UI.Toolkit.Drawing;
 

@@ -2,7 +2,7 @@ using System;
 using Melmedex.Rsm.Client.Core;
 using Melmedex.Rsm.Client.Core.Advanced;
 using Melmedex.Rsm.Client.Core.Data.Runtime;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 
 namespace Melmedex.Rsm.UI.Common
 {

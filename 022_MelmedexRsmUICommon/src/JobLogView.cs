@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Melmedex.Rsm.Client.Core;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Logging;
 using Melmedex.UI.Toolkit;
 using Melmedex.UI.Toolkit.Drawing;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Melmedex.Rsm.Utilities;
+using Locale = Melmedex.Rsm.Utilities.Locale;
 using Melmedex.Rsm.ManagementUtilities;
 
 namespace Melmedex.Rsm.UI.Common.ClusterConfig

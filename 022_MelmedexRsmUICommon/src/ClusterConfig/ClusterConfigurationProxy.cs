@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 
 namespace Melmedex.Rsm.UI.Common.ClusterConfig
 {
@@ -284,12 +284,12 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
             get
             {
                 FileTransferOption option = ClusterConfigurationInfo.ClusterConfiguration.FileTransferOption;
-                // KeepFilesInStagingDirectory only makes sense with the external protocol. Without
-                // it the option is shown as ExternalFileTransfer, while the stored value stays
+                // External only makes sense with the external protocol. Without
+                // it the option is shown as NativeRsm, while the stored value stays
                 // unchanged until CommitToClusterConfig.
-                if (option == FileTransferOption.KeepFilesInStagingDirectory && !UseExternalProtocol)
+                if (option == FileTransferOption.External && !UseExternalProtocol)
                 {
-                    return FileTransferOption.ExternalFileTransfer;
+                    return FileTransferOption.NativeRsm;
                 }
                 return option;
             }
@@ -602,7 +602,7 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
                         // field, and any others are not loaded into it.
                         RemoteSharePath = config.DirectoryMappings[0];
                     }
-                    if (config.FileTransferOption == FileTransferOption.RemoteFileTransfer)
+                    if (config.FileTransferOption == FileTransferOption.NativeOS)
                     {
                         NetworkStagingDirectory = config.NetworkStagingDirectory;
                     }
@@ -664,8 +664,8 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
 
         private void PostprocessFileTransferOption(ClusterConfiguration config)
         {
-            bool hasStagingDir = config.FileTransferOption == FileTransferOption.ExternalFileTransfer ||
-                                 config.FileTransferOption == FileTransferOption.RemoteFileTransfer;
+            bool hasStagingDir = config.FileTransferOption == FileTransferOption.NativeRsm ||
+                                 config.FileTransferOption == FileTransferOption.NativeOS;
 
             config.UseSshForLinuxMpi = UseSshForLinuxMpi;
 
@@ -690,13 +690,13 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
                     if (NetworkUtilities.IsLocalhost(SubmitHost))
                     {
                         // With a localhost submit host, any staging option is stored as
-                        // RemoteFileTransfer using the network staging directory.
-                        config.FileTransferOption = FileTransferOption.RemoteFileTransfer;
+                        // NativeOS using the network staging directory.
+                        config.FileTransferOption = FileTransferOption.NativeOS;
                         config.NetworkStagingDirectory = NetworkStagingDirectory;
                     }
                     else
                     {
-                        if (config.FileTransferOption == FileTransferOption.RemoteFileTransfer)
+                        if (config.FileTransferOption == FileTransferOption.NativeOS)
                         {
                             config.NetworkStagingDirectory = NetworkStagingDirectory;
                         }
@@ -705,8 +705,8 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
                             config.StagingDirectory = StagingDirectory;
                         }
                         // Share mappings are written only for non-Windows submit hosts, and only
-                        // when the option is not ExternalFileTransfer.
-                        if (config.SubmitHostPlatform != CommandPlatform.Windows && config.FileTransferOption != FileTransferOption.ExternalFileTransfer)
+                        // when the option is not NativeRsm.
+                        if (config.SubmitHostPlatform != CommandPlatform.Windows && config.FileTransferOption != FileTransferOption.NativeRsm)
                         {
                             if (String.IsNullOrEmpty(RemoteSharePath))
                             {
@@ -735,7 +735,7 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
                 // standard external transfer
                 //-------------------------------
 
-                if (config.FileTransferOption == FileTransferOption.KeepFilesInStagingDirectory)
+                if (config.FileTransferOption == FileTransferOption.External)
                 {
                     if (String.IsNullOrEmpty(StagingDirectory))
                     {
@@ -759,8 +759,8 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
                         }
                         config.NetworkStagingDirectory = NetworkStagingDirectory;
                         // With the external protocol, any transfer other than None or Keep is
-                        // normalised to RemoteFileTransfer.
-                        config.FileTransferOption = FileTransferOption.RemoteFileTransfer;
+                        // normalised to NativeOS.
+                        config.FileTransferOption = FileTransferOption.NativeOS;
                     }
                 }
             }

@@ -1,7 +1,7 @@
 using Melmedex.Rsm.Client;
 using Melmedex.Rsm.Client.Core;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.UI.Toolkit;
 using Melmedex.UI.Toolkit.JobView;
 using System;

@@ -8,7 +8,7 @@ using Melmedex.Rsm.Client.Core.Advanced;
 using Melmedex.Rsm.Client.Core.Data.Runtime;
 using Melmedex.Rsm.Client.Core.Data.Runtime.Advanced;
 using Melmedex.Rsm.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 using Melmedex.Rsm.Utilities.Logging;
 using Console = System.Console;
 

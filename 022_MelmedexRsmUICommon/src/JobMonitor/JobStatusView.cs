@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Melmedex.Rsm.Client.Core;
-using Melmedex.Rsm.UI.Common.GridControl;
 using Melmedex.Rsm.Utilities.Locale;
 using System.Threading;
 using Melmedex.UI.Toolkit;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Melmedex.Rsm.UI.Common.GridControl;
 using Melmedex.UI.Toolkit;
 using Melmedex.Rsm.Utilities.Locale;
 

@@ -17,7 +17,6 @@ using Melmedex.Utilities;
 using Melmedex.Rsm.Client;
 
 using Melmedex.Rsm.CredentialManagement;
-using Melmedex.Rsm.CredentialManagement.CacheService;
 using Melmedex.Rsm.ManagementUtilities;
 
 namespace Melmedex.Rsm.UI.Common.Panels

@@ -1,6 +1,6 @@
 using Melmedex.UI.Toolkit;
 using Melmedex.UI.Toolkit.Drawing;
-using Color = Melmedex.UI.Toolkit.Drawing.Color;
+using Color = Melmedex.Utilities.Color;
 
 namespace Melmedex.Rsm.UI.Common.Panels
 {
