@@ -22,7 +22,8 @@ using Message = Melmedex.Rsm.Utilities.Locale.Message;
 using PasswordEntry = Melmedex.Rsm.Utilities.Credentials.PasswordEntry;
 using ProcessUtilities = Melmedex.Rsm.Utilities.ProcessUtils.ProcessUtilities;
 using PlatformHelper = Melmedex.Rsm.Utilities.PlatformHelper;
-using XmlRpcUtilities = Melmedex.Rsm.Web.Core.XmlRpcUtilities;
+using XmlRpcUtilities = Melmedex.Rsm.Web.XmlRpc.XmlRpcUtilities;
+using IFinalizeResult = Melmedex.Rsm.Web.Data.Results.IFinalizeResult;
 using IPasswordCache = Melmedex.Rsm.CredentialManagement.IBasicCredentialCache;
 using PasswordCacheFactory = Melmedex.Rsm.CredentialManagement.CredentialCacheFactory;
 
@@ -37,9 +38,9 @@ namespace Melmedex.Rsm.Web.XmlRpc
 		private const string ServiceName = "UserProxy";
 
 		internal static bool TokenVerification =
-			ApplicationConfiguration.AppSettingsConfiguration.LauncherServiceSettings.TryGet("TokenVerification", defaultValueIfNotFound: true);
+			ApplicationConfiguration.AppSettingsConfiguration.LauncherServiceSettings.TryGet("TokenVerification", defaultValue: true);
 
-		internal static string PortalMessagePrefix = ApplicationConfiguration.AppSettingsConfiguration.LauncherServiceSettings.TryGet("ProxyXmlRpcLogMessagePrefix", defaultValueIfNotFound: (string)null);
+		internal static string PortalMessagePrefix = ApplicationConfiguration.AppSettingsConfiguration.LauncherServiceSettings.TryGet("ProxyXmlRpcLogMessagePrefix", defaultValue: (string)null);
 
 		private JobSubmitClient _submitClient;
 		private JobRuntimeClient _runtimeClient;
@@ -497,13 +498,13 @@ namespace Melmedex.Rsm.Web.XmlRpc
 			foreach (var fileSearchDefinition in submitData.Inputs)
 			{
 				fileHandlingDefinition.AddSearchDefinition(
-					new Utilities.FileSearchDefinition(fileSearchDefinition.SearchPattern, FileTransferDirection.Client2Server, fileSearchDefinition.Tag));
+					new Utilities.FileSearchDefinition(fileSearchDefinition.SearchPattern, FileTransferDirection.Upload, fileSearchDefinition.Tag));
 			}
 
 			foreach (var fileSearchDefinition in submitData.Outputs)
 			{
 				fileHandlingDefinition.AddSearchDefinition(
-					new Utilities.FileSearchDefinition(fileSearchDefinition.SearchPattern, FileTransferDirection.Server2Client, fileSearchDefinition.Tag));
+					new Utilities.FileSearchDefinition(fileSearchDefinition.SearchPattern, FileTransferDirection.Download, fileSearchDefinition.Tag));
 			}
 
 			ManagementUtilities.Jobs.JobDefinition jobDefinition =
@@ -605,7 +606,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
 				}
 				catch (ManagementUtilities.Jobs.JobNotFoundException ex)
 				{
-					LogXmlRpcCall(LogLevel.Debug1, "Job {0} was not found", ex.JobId);
+					LogXmlRpcCall(LogLevel.Debug, "Job {0} was not found", ex.JobId);
 				}
 
 				var id = new WebJobId(result.Item1.PersistableId, jobDefinition?.ClientDataStore);
@@ -824,7 +825,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
 			LogXmlRpcCall("FinalizeJob {0}", jobId.RealId);
 
 			var finalizeData = Serializer.Deserialize<FinalizeData>(serializedFinalizeData);
-			var statusResult = new ManagementUtilities.Jobs.StatusResult(true, ConvertWebStatusToJobStatus(finalizeData.JobStatus));
+			var statusResult = new ManagementUtilities.Jobs.StatusResult(true, ConvertWebStatusToJobStatus(finalizeData.JobStatus), false);
 			var batchAsync = FinalizeClient.FinalizeAsync(jobId, statusResult);
 			AddCancellableCall(uniqueCallId, batchAsync);
 			// waits for the completion of the operation
@@ -955,8 +956,8 @@ namespace Melmedex.Rsm.Web.XmlRpc
 			string arguments = BuildServoCommandArgs(input);
 			var javaPath =
 				Environment.OSVersion.Platform == PlatformID.Unix ? 
-					PathHelper.ExpandEnvironmentVariables(input.JavaPathLinux) : 
-					PathHelper.ExpandEnvironmentVariables(input.JavaPathWindows);
+					PathHelper.ExpandEnvironmentVariables(input.JavaPathLinux, true) : 
+					PathHelper.ExpandEnvironmentVariables(input.JavaPathWindows, true);
 
 			LogXmlRpcCall(LogLevel.Info, Utilities.Locale.SystemMessage.Format("Starting process {0} {1} as {2}...", javaPath, arguments, currentIdentity));
 
@@ -988,6 +989,17 @@ namespace Melmedex.Rsm.Web.XmlRpc
 			}
 		}
 		
+		private Tuple<WebResult, ObscureMethod> PerformDiagnosticOperationEx(string diagnosticOperationType, string diagnosticOperationData)
+		{
+			var name = Serializer.DeserializeAny<DiagnosticOperationNames>(diagnosticOperationType, out ObscureMethod methodUsed);
+
+			LogXmlRpcCall("PerformDiagnosticOperation {0}", name);
+
+			// No diagnostic operation is defined, so every requested one is reported as unsupported.
+			return new Tuple<WebResult, ObscureMethod>(
+				WebResult.CreateFailure(Message.Format("Unsupported diagnostic operation {0}", name)), methodUsed);
+		}
+
 		private static WebResult<IGetCachedAccountsResult> GetCachedAccountsEx()
 		{
 			var cachedAccounts = new List<CachedAccount>();
@@ -1420,7 +1432,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
 			var cmd = input.JavaOptions;
 			if (!string.IsNullOrEmpty(input.JarPath))
 			{
-				cmd += " -jar " + PathHelper.ExpandEnvironmentVariables(input.JarPath);
+				cmd += " -jar " + PathHelper.ExpandEnvironmentVariables(input.JarPath, true);
 			}
 			if (!string.IsNullOrEmpty(input.EkmUrl))
 			{
@@ -1452,13 +1464,13 @@ namespace Melmedex.Rsm.Web.XmlRpc
 
 		internal static void LogXmlRpcCall(string format, params object[] args)
 		{
-			LogXmlRpcCall(LogLevel.Debug1, format, args);
+			LogXmlRpcCall(LogLevel.Debug, format, args);
 		}
 
 		internal static void LogXmlRpcCall(LogLevel level, string format, params object[] args)
 		{
 			// Debug level uses debug build configuration
-			if (level == LogLevel.Debug1 && !ApplicationConfiguration.EnableDevelopmentFunctionality) return;
+			if (level == LogLevel.Debug && !ApplicationConfiguration.EnableDevelopmentFunctionality) return;
 
 			LogService.Log(level, string.Format(CultureInfo.InvariantCulture, "[XMLRPC] " + format, args));
 		}
