@@ -320,7 +320,7 @@ namespace Melmedex.Rsm.UI.Common
                     if ((((msg.Type & LogMessageType.ProcessingInformation) == 0) && ((msg.Type & LogMessageType.SolverMessage) == 0)) || showDebug)
                     {
                         // skip file transfer messages when not desired
-                        if (!showFile || ((msg.Type & LogMessageType.File) != 0))
+                        if (!showFile || ((msg.Type & LogMessageType.FileHandling) != 0))
                         {
                             row++;
                             if (row > lastRow)
@@ -364,7 +364,7 @@ namespace Melmedex.Rsm.UI.Common
                                     {
                                         color = Palette.Orange;
                                     }
-                                    else if ((msg.Type & LogMessageType.File) != 0)
+                                    else if ((msg.Type & LogMessageType.FileHandling) != 0)
                                     {
                                         color = Palette.Purple;
                                     }

@@ -70,7 +70,7 @@ namespace Melmedex.Rsm.UI.Common
         public QuickHelpPanel(Label label, string quickHelpIdOrSection)
         {
             label.Alignment = Alignment.Left;
-            Size size = UiHelper.TextSize(label.Text, label.Font, Alignment.BaselineLeft);
+            Size size = UiHelper.TextSize(label.Text, label.Font);
             InitializeComponent(label, size, quickHelpIdOrSection);
         }
 

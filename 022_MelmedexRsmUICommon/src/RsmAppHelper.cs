@@ -350,7 +350,7 @@ namespace Melmedex.Rsm.UI.Common
             // not running. The stale file is left in place.
             bool gotPID = Int32.TryParse(processIdString, out processId);
             if (!gotPID)
-                LogService.Log(LogLevel.Alert, "Int32.TryParse could not parse '{0}' to an int.\n", processIdString);
+                LogService.Log(LogLevel.Warning, "Int32.TryParse could not parse '{0}' to an int.\n", processIdString);
             else
             {
                 try

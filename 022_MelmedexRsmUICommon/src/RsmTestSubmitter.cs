@@ -84,9 +84,10 @@ namespace Melmedex.Rsm.UI.Common
 
               var fileHandler =
                 new TestFileHandler(
-                  bigFileSizeInBytes > 0 ? TestJobFileSize.Big : TestJobFileSize.Small,
-                  TestJobFileCreationFlags.CreateAll,
-                  TestJobFileFiltering.None);
+                  bigFileSizeInBytes > 0 ? TestJobFileSize.Large : TestJobFileSize.Small,
+                  TestJobFileCreationFlags.UseSubdirectory | TestJobFileCreationFlags.HasCapitalization |
+                  TestJobFileCreationFlags.HasSpaces | TestJobFileCreationFlags.HasSpecialCharacters | TestJobFileCreationFlags.IsBinary,
+                  TestJobFileFiltering.Automatic);
 
               var jobController =
                 new TestJobController(
@@ -97,8 +98,8 @@ namespace Melmedex.Rsm.UI.Common
                   TestJobAction.None,
                   TestJobActionTiming.None,
                   cleanClientDirectory
-                    ? TestJobCleanupOption.CheckCleanup
-                    : TestJobCleanupOption.NoCleanup);
+                    ? TestJobCleanupOption.Always
+                    : TestJobCleanupOption.Never);
 
               testResult = mockTestingClient.BasicTestAsync(
                 jobDestination.ConfiguredQueue,
@@ -144,7 +145,7 @@ namespace Melmedex.Rsm.UI.Common
               // state update, even if that status is not yet terminal.
               if (testResult.WaitForCompletion(
                 pollingDefaults.MonitorMillisecondsPollFrequency,
-                ref abandoned))
+                out abandoned))
               {
                 complete = true;
               }

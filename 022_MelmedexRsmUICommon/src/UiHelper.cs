@@ -93,7 +93,7 @@ namespace Melmedex.Rsm.UI.Common
         /// <param name="msgType">Messagebox type (Information, Error, Warning, etc.).</param>
         /// <param name="buttons">Messagebox buttons.</param>
         internal static void ShowMessageBox(
-            Window wnd, string msg, string caption, MessageBoxType msgType, MessageBoxButtons buttons)
+            Window wnd, string msg, string caption, MessageBoxType msgType, MessageBoxButtons buttons = MessageBoxButtons.OK)
         {
             // Falls back to the application window, and shows nothing when that is missing too.
             if (wnd == null)
@@ -130,7 +130,7 @@ namespace Melmedex.Rsm.UI.Common
         /// <param name="msgType">Messagebox type (Information, Error, Warning, etc.).</param>
         /// <param name="buttons">Messagebox buttons.</param>
         internal static void ShowMessageBox(
-            Dialog dlg, string msg, string caption, MessageBoxType msgType, MessageBoxButtons buttons)
+            Dialog dlg, string msg, string caption, MessageBoxType msgType, MessageBoxButtons buttons = MessageBoxButtons.OK)
         {
             // A null dialog sends the call through the window overload, which handles the
             // app-window fallback.

@@ -21,6 +21,7 @@ namespace Melmedex.Rsm.Utilities.Logging
         ClusterOperations =   512,
         RsmFramework =       1024,
         User =               2048,
+        Portal =             4096,
 
         // Other names of the sources above.
         ClusterOperation = ClusterOperations,

@@ -26,6 +26,9 @@ namespace Melmedex.Rsm.Utilities.Logging
         Special =     512,
         OperationError = 1024 | Error,
         MajorInfo =  2048,
+        // Kinds the job log view colours apart and shows only with its debug messages.
+        ProcessingInformation = 4096,
+        SolverMessage = 8192,
 
         Debug =     32768,
         DevDebug = 983040,

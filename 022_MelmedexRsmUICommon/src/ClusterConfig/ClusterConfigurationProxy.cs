@@ -42,7 +42,7 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
         {
             switch (clusterType)
             {
-                case ClusterType.Windows:
+                case ClusterType.MSCC:
                     return CommandPlatform.Windows;
                 case ClusterType.None:
                 case ClusterType.Custom:
@@ -506,7 +506,7 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
                 LocalScratchPartialUncPath = config.GetNativeSetting(HpcScratchUnc);
             }
 
-            if (ClusterType == ClusterType.Sge)
+            if (ClusterType == ClusterType.SGE)
             {
                 SgeDistributedPe = config.GetNativeSetting(SgePeDistributed);
                 SgeSharedMemoryPe = config.GetNativeSetting(SgePeShared);
@@ -530,7 +530,7 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
                 // The HPC scratch UNC setting is written for Windows clusters, and for Custom or
                 // Plugin clusters whose submit host is Windows. Otherwise any old value is
                 // removed.
-                bool useHpcSetting = (ClusterType == ClusterType.Windows);
+                bool useHpcSetting = (ClusterType == ClusterType.MSCC);
 
                 if (!useHpcSetting && IsAnyPlatformClusterType)
                 {
@@ -558,7 +558,7 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
 
             // The SGE parallel environment settings exist only for SGE clusters. They are removed
             // for every other type so a type change leaves no stale entries.
-            if (ClusterType == ClusterType.Sge)
+            if (ClusterType == ClusterType.SGE)
             {
                 if (String.IsNullOrEmpty(SgeDistributedPe))
                 {
@@ -773,19 +773,19 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
             ClusterIndex = 0;
             switch (ClusterType)
             {
-                case ClusterType.Lsf:
+                case ClusterType.LSF:
                     ClusterIndex = 2;
                     break;
-                case ClusterType.Pbs:
+                case ClusterType.PBS:
                     ClusterIndex = 3;
                     break;
                 case ClusterType.PbsCommercial:
                     ClusterIndex = 4;
                     break;
-                case ClusterType.Sge:
+                case ClusterType.SGE:
                     ClusterIndex = 5;
                     break;
-                case ClusterType.Windows:
+                case ClusterType.MSCC:
                     ClusterIndex = 1;
                     break;
                 case ClusterType.Plugin:

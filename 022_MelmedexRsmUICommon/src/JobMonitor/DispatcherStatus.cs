@@ -7,6 +7,7 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
     {
         Unavailable,
         Available,
+        Available_NoQueue,
         Unknown
     }
 }
