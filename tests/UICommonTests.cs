@@ -1,0 +1,105 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Melmedex.Rsm.UI.Common;
+using Melmedex.Rsm.Utilities.Logging;
+using Melmedex.UI.Toolkit;
+using Xunit;
+
+namespace Melmedex.Rsm.Tests
+{
+    public class UICommonTests
+    {
+        // Quick help read from the shipped Config/Language/en-us/rsm_quickhelp.xml: a help id gives its
+        // section's text, an unknown id the "no help" section with the id, plain text stays as it is.
+        [Fact]
+        public void QuickHelpLooksUpSectionsOfTheShippedHelpFile()
+        {
+            QuickHelp.Load();
+            Assert.Contains("Save Job Report", QuickHelp.GetHelpText(QuickHelp.FormHelpId("rsm_saveout")));
+            string missing = QuickHelp.GetHelpText("qh:no_such_section");
+            Assert.Contains("Help not available", missing);
+            Assert.Contains("[ no_such_section ]", missing);
+            Assert.Equal("plain words", QuickHelp.GetHelpText("plain words", false));
+            Assert.Null(QuickHelp.GetHelpText("plain words"));
+            Assert.Equal(QuickHelp.HelpNotAvailable, QuickHelp.GetHelpText(QuickHelp.UnknownSection));
+        }
+
+        // Single instance: with the marker of a running monitor (a process named as the monitor's
+        // program) written, a second monitor start asks it to relaunch (a request file that the running
+        // one deletes); unanswered, it is refused; once that process is gone the start is free.
+        [Fact]
+        public void SecondMonitorStartAsksTheRunningOneToRelaunch()
+        {
+            string program = Path.Combine(Path.GetTempPath(), "MisaLix.JobMonitor");
+            File.Copy("/bin/sleep", program, true);
+            var monitor = Process.Start(program, "60");
+            RsmAppHelper.CreateRsmUiMutex(monitor.Id, new[] { "-monitor" }, false);
+            try
+            {
+                string request = RsmAppHelper.GetMarkerFilePath("relaunch", false);
+                var running = new Thread(() =>
+                {
+                    for (int i = 0; i < 40 && !File.Exists(request); i++) Thread.Sleep(100);
+                    File.Delete(request);
+                });
+                running.Start();
+                Assert.Equal(string.Empty, RsmAppHelper.IsRsmApplicationRunning(UiAppMode.RsmMonitor, false));
+                running.Join();
+                Assert.False(File.Exists(request));
+
+                Environment.SetEnvironmentVariable("MISALIX_DISABLERELAUNCH", "1");
+                Assert.Contains("already running", RsmAppHelper.IsRsmApplicationRunning(UiAppMode.RsmMonitor, false));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MISALIX_DISABLERELAUNCH", null);
+                monitor.Kill();
+                monitor.WaitForExit();
+            }
+            Assert.Null(RsmAppHelper.IsRsmApplicationRunning(UiAppMode.RsmMonitor, false));
+            Assert.False(File.Exists(RsmAppHelper.GetMarkerFilePath("pid", false)));
+        }
+
+        // The status bar shows the newest message, falls back to the one below when it is disposed,
+        // and calls back on the first message and when the last one goes.
+        [Fact]
+        public void StatusBarStacksMessages()
+        {
+            Application.Initialize();
+            var window = new Window();
+            int added = 0, cleared = 0;
+            StatusBarManager.InitializeStatusBar(window, () => added++, () => cleared++);
+            var label = window.StatusBar.Items[0];
+
+            var refreshing = StatusBarManager.AddMessage("list", "Refreshing job list...");
+            var querying = StatusBarManager.AddMessage("queue", "Querying queue properties...");
+            Assert.Equal("Querying queue properties...", label.Text);
+            querying.Dispose();
+            Assert.Equal("Refreshing job list...", label.Text);
+            refreshing.Dispose();
+            Assert.Equal(1, added);
+            Assert.Equal(1, cleared);
+            Assert.NotEqual("Refreshing job list...", label.Text);
+            window.Close();
+        }
+
+        // The job log cache keeps one job's messages: appends for another job are dropped, the
+        // server-count form adds the new count, the plain form recounts.
+        [Fact]
+        public void JobLogCacheKeepsOneJobsMessages()
+        {
+            ILogMessage[] Messages(int n) => Enumerable.Range(0, n).Select(i => (ILogMessage)new LogMessage(LogMessageType.Normal, LogMessageSource.Job, i, DateTime.Now, "m" + i)).ToArray();
+            var cache = new JobLogCache();
+            cache.SetLogMessages(new ReadOnlyCollection<ILogMessage>(Messages(3)), "job1");
+            cache.AppendLogMessages(new ReadOnlyCollection<ILogMessage>(Messages(2)), "job2");
+            Assert.Equal(3, cache.LogCount);
+            cache.AppendLogMessages(new ReadOnlyCollection<ILogMessage>(Messages(2)), "job1");
+            Assert.Equal(5, cache.LogCount);
+            Assert.Equal(new[] { "m0", "m1", "m2", "m0", "m1" }, cache.LogMessages.Select(m => m.Message));
+        }
+    }
+}
