@@ -266,7 +266,7 @@ namespace Melmedex.Rsm.ManagementUtilities
             }
 
             // Undefined leaves the platform at ClusterConfiguration's own default.
-            if (platform != CommandPlatform.Undefined)
+            if (platform != CommandPlatform.Unknown)
             {
                 cc.SubmitHostPlatform = platform;
             }

@@ -520,7 +520,7 @@ namespace Melmedex.Rsm.RsmConsole
         private Int32 ExecuteCreateFullConfiguration(string clusterTypeArg, ClusterType type)
         {
             FileTransferOption transferType = FileTransferOption.None;
-            CommandPlatform platform = CommandPlatform.None;
+            CommandPlatform platform = CommandPlatform.Unknown;
 
             string csName = null;
             string clusterQueue = null;
@@ -693,7 +693,7 @@ namespace Melmedex.Rsm.RsmConsole
                 throw new ArgumentException("Cluster Queue not provided");
             }
 
-            if (platform == CommandPlatform.None)
+            if (platform == CommandPlatform.Unknown)
             {
                 throw new ArgumentException("Submit host platform required.");
             }

@@ -49,7 +49,7 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
                 case ClusterType.Plugin:
                 case ClusterType.Slurm:
                 case ClusterType.Ssh:
-                    return CommandPlatform.Default;
+                    return CommandPlatform.Unknown;
                 default:
                     return CommandPlatform.Linux;
             }
@@ -885,7 +885,7 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
 
             // Default means there is no specific suggestion, so the proxy's current
             // SubmitHostPlatform is kept. This applies to Custom, Plugin, Slurm, Ssh and None.
-            return ((submitHostPlatform == CommandPlatform.Default) ? SubmitHostPlatform : submitHostPlatform);
+            return ((submitHostPlatform == CommandPlatform.Unknown) ? SubmitHostPlatform : submitHostPlatform);
         }
     }
 }
