@@ -1,5 +1,6 @@
 namespace Melmedex.Rsm.TestingClient
 {
+    using Melmedex.Rsm.Arc.Core;
     using Melmedex.Rsm.Client.Common;
     using Melmedex.Rsm.Client.Core;
     using Melmedex.Rsm.GeneralUtilities;
@@ -373,7 +374,7 @@ namespace Melmedex.Rsm.TestingClient
                     foreach (var action in Standard5)
                     {
                         TestJobController controller1 = new TestJobController(numCore, action.Item3, inputCreate, inputCreate,
-                        action.Item1, action.Item2, TestJobCleanupOption.ClearFolder);
+                        action.Item1, action.Item2, TestJobCleanupOption.Always);
                         jobsToRun.Add(new Tuple<string, string, TestJobController>(queue, clientDirectory, controller1));
                     }
                     if (!allFilter)
@@ -389,7 +390,7 @@ namespace Melmedex.Rsm.TestingClient
                     foreach (var action in Cancel3)
                     {
                         TestJobController controller2 = new TestJobController(numCore, action.Item3, inputCreate, inputCreate,
-                        action.Item1, action.Item2, TestJobCleanupOption.ClearFolder);
+                        action.Item1, action.Item2, TestJobCleanupOption.Always);
                         jobsToRun.Add(new Tuple<string, string, TestJobController>(queue, clientDirectory, controller2));
                     }
                 }
@@ -403,30 +404,30 @@ namespace Melmedex.Rsm.TestingClient
         static Program()
         {
             // Each entry is action, timing and mock solver exit code. The last entry repeats
-            // Success with exit code 7, which the exit code flag description says makes the job
+            // None with exit code 7, which the exit code flag description says makes the job
             // fail.
             Standard5 = new List<Tuple<TestJobAction, TestJobActionTiming, int>>
             {
-                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.Success, default(TestJobActionTiming), 0),
-                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.Fail, TestJobActionTiming.SolveComplete, 0),
-                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.CancelToFail, TestJobActionTiming.SolveComplete, 0),
-                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.Cancel, TestJobActionTiming.SolveComplete, 0),
-                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.Success, default(TestJobActionTiming), 7)
+                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.None, default(TestJobActionTiming), 0),
+                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.Inquire, TestJobActionTiming.AfterRunning, 0),
+                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.Abort, TestJobActionTiming.AfterRunning, 0),
+                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.Interrupt, TestJobActionTiming.AfterRunning, 0),
+                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.None, default(TestJobActionTiming), 7)
             };
-            // These entries cover CancelToFail at the Queued, Run and SolveStart timings. The
-            // SolveComplete timing is already covered by Standard5.
+            // These entries cover Abort at the DuringSubmit, AfterSubmit and AfterPending timings. The
+            // AfterRunning timing is already covered by Standard5.
             Cancel3 = new List<Tuple<TestJobAction, TestJobActionTiming, int>>
             {
-                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.CancelToFail, TestJobActionTiming.Queued, 0),
-                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.CancelToFail, TestJobActionTiming.Run, 0),
-                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.CancelToFail, TestJobActionTiming.SolveStart, 0)
+                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.Abort, TestJobActionTiming.DuringSubmit, 0),
+                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.Abort, TestJobActionTiming.AfterSubmit, 0),
+                new Tuple<TestJobAction, TestJobActionTiming, int>(TestJobAction.Abort, TestJobActionTiming.AfterPending, 0)
             };
             // Used both in the usage text and as the first word of the reproduce command line
             // printed by WriteMessage.
             ExecutableName = PlatformHelper.IsOnWindows ? "SydeTor.exe" : "rsmtestingclient";
             List<CommandLineFlag> flags1 = new List<CommandLineFlag>();
             flags1.Add(new CommandLineFlag(QueueFlag, "RSMQueue", true, "Any valid RSM queue name",
-                "", typeof(List<string>), ','));
+                "", typeof(List<string>), ',', null));
             // Comma-separated lists default to a single entry, so omitting a list flag yields one
             // job along that dimension rather than none.
             flags1.Add(new CommandLineFlag(CoresFlag, "numCores", false,
@@ -444,11 +445,11 @@ namespace Melmedex.Rsm.TestingClient
             ArgumentLists[0] = new List<CommandLineFlag>
         {
             new CommandLineFlag(GroupFlag, "groupName", true, "Basic | BasicAllFilters | CancelAllTiming | CancelAllTimingAllFilter",
-                "Pre-defined test group name", typeof(string))
+                "Pre-defined test group name", typeof(string), null, null)
         };
             var flags2 = new List<CommandLineFlag>();
             flags2.Add(new CommandLineFlag(ActionFlag, "jobAction", true, string.Join(" | ", Enum.GetNames(typeof(TestJobAction))),
-                "The special action to be performed for this job", typeof(TestJobAction), default(char?), TestJobAction.Success));
+                "The special action to be performed for this job", typeof(TestJobAction), default(char?), TestJobAction.None));
             flags2.Add(new CommandLineFlag(TimingFlag, "actionTiming", true, string.Join(" | ", Enum.GetNames(typeof(TestJobActionTiming))),
                 "The timing of the defined action", typeof(TestJobActionTiming), default(char?), default(TestJobActionTiming)));
             // The description gives 0 to 255. Values are parsed as ints here with no range check
@@ -456,15 +457,15 @@ namespace Melmedex.Rsm.TestingClient
             flags2.Add(new CommandLineFlag(ExitcodeFlag, "exitCode", false, "Number from 0 to 255",
                 "Exitcode for the mocksolver, job will fail when this is non-zero", typeof(List<int>), ',', new List<object> { 0 }));
             flags2.Add(new CommandLineFlag(CleanupFlag, "cleanup", false, string.Join(" | ", Enum.GetNames(typeof(TestJobCleanupOption))),
-                "The cleanup option for the job", typeof(TestJobCleanupOption), default(char?), TestJobCleanupOption.ClearFolder));
+                "The cleanup option for the job", typeof(TestJobCleanupOption), default(char?), TestJobCleanupOption.Always));
             flags2.Add(new CommandLineFlag(InputFileSizeFlag, "inputFileSize", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileSize))),
                 "The size of input files used for testing", typeof(List<TestJobFileSize>), ',', new List<object> { TestJobFileSize.Small }));
             flags2.Add(new CommandLineFlag(OutputFileSizeFlag, "outputFileSize", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileSize))),
                 "The size of output files used for testing", typeof(List<TestJobFileSize>), ',', new List<object> { TestJobFileSize.Small }));
             flags2.Add(new CommandLineFlag(InputFileFilterFlag, "inputFileFilter", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileFiltering))),
-                "The filter type used for transferring input files", typeof(List<TestJobFileFiltering>), ',', new List<object> { TestJobFileFiltering.None }));
+                "The filter type used for transferring input files", typeof(List<TestJobFileFiltering>), ',', new List<object> { TestJobFileFiltering.Automatic }));
             flags2.Add(new CommandLineFlag(OutputFileFilterFlag, "outputFileFilter", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileFiltering))),
-                "The filter type used for transferring output files", typeof(List<TestJobFileFiltering>), ',', new List<object> { TestJobFileFiltering.None }));
+                "The filter type used for transferring output files", typeof(List<TestJobFileFiltering>), ',', new List<object> { TestJobFileFiltering.Automatic }));
             flags2.Add(new CommandLineFlag(InputFileCreationFlag, "inputFileCreation", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileCreationFlags))),
                 "The flags that can be combined to create testing input files", typeof(List<TestJobFileCreationFlags>), ',', new List<object> { TestJobFileCreationFlags.None }));
             flags2.Add(new CommandLineFlag(OutputFileCreationFlag, "outputFileCreation", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileCreationFlags))),
