@@ -6,6 +6,8 @@
 # stderr live file names, then lists each ended by "done": input patterns, cancel input patterns,
 # output patterns, excluded patterns, environment name/value pairs; then the name of the install
 # root variable and the low disk space warning limit.
+# The commands see the staging folder as RSM_SHARE_STAGING_DIRECTORY and the local scratch folder
+# (blank without one) as RSM_LOCAL_SCRATCH_DIRECTORY.
 # Writes into the staging folder: stdout.live/stderr.live (the commands' output),
 # exitcodeCommands.rsmout (each command's exit code, "notRun" for those not run) and
 # exitcode.rsmout (the job's exit code), and exits with that code.
@@ -63,6 +65,8 @@ def main(control_file):
             os.makedirs(workdir)
         for name in matching(staging, inputs, excludes):
             shutil.copy2(os.path.join(staging, name), workdir)
+    environment['RSM_SHARE_STAGING_DIRECTORY'] = staging
+    environment['RSM_LOCAL_SCRATCH_DIRECTORY'] = workdir if workdir != staging else ''
 
     codes = []
     with open(os.path.join(staging, stdout_live), 'a') as out, open(os.path.join(staging, stderr_live), 'a') as err:
