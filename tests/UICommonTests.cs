@@ -34,7 +34,8 @@ namespace Melmedex.Rsm.Tests
         [Fact]
         public void SecondMonitorStartAsksTheRunningOneToRelaunch()
         {
-            string program = Path.Combine(Path.GetTempPath(), "MisaLix.JobMonitor");
+            string program = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "MisaLix.JobMonitor");
+            Directory.CreateDirectory(Path.GetDirectoryName(program));
             File.Copy("/bin/sleep", program, true);
             var monitor = Process.Start(program, "60");
             RsmAppHelper.CreateRsmUiMutex(monitor.Id, new[] { "-monitor" }, false);
