@@ -49,11 +49,14 @@ namespace Melmedex.Rsm.Tests
             return (jobs, load, queues);
         }
 
-        // mono <program> in bin/ with the settings of root/settings (see StartMaster).
-        internal static ProcessStartInfo Mono(string root, string program, string args)
+        // mono <program> in bin/ with the settings of root/settings (see StartMaster); asNobody: as the
+        // account "nobody" (uid/gid 65534, through setpriv) with its home in root/home.
+        internal static ProcessStartInfo Mono(string root, string program, string args, bool asNobody = false)
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, program) + "\" " + args)
+            string mono = "mono \"" + Path.Combine(Bin, program) + "\" " + args;
+            var info = new ProcessStartInfo(asNobody ? "setpriv" : "mono", asNobody ? "--reuid=65534 --regid=65534 --clear-groups " + mono : mono.Substring(5))
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            if (asNobody) info.EnvironmentVariables["HOME"] = Path.Combine(root, "home");
             info.EnvironmentVariables["MELMEDEX_RSM_APPSETTINGS_DIR"] = Path.Combine(root, "settings");
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             return info;
@@ -61,7 +64,7 @@ namespace Melmedex.Rsm.Tests
 
         // The console master on the shipped settings with the databases in root/db; the ports stay as
         // shipped. Returns once the command port listens.
-        internal static Process StartMaster(string root, out int commandPort)
+        internal static Process StartMaster(string root, out int commandPort, bool asNobody = false)
         {
             string settingsDir = Path.Combine(root, "settings", "v" + new VersionInfo().VersionString);
             Directory.CreateDirectory(settingsDir);
@@ -74,7 +77,7 @@ namespace Melmedex.Rsm.Tests
             settings.Save(Path.Combine(settingsDir, "MisaLix.AppSettings.config"));
             commandPort = int.Parse(Key("CommandCommunicationPort"));
 
-            var process = Process.Start(Mono(root, "ArcMasterService.exe", "-console"));
+            var process = Process.Start(Mono(root, "ArcMasterService.exe", "-console", asNobody));
             var deadline = DateTime.Now.AddSeconds(30);
             while (!Listening(commandPort) && DateTime.Now < deadline && !process.HasExited) Thread.Sleep(200);
             if (!Listening(commandPort)) { if (!process.HasExited) process.Kill(); process.Dispose(); }
