@@ -21,7 +21,7 @@ namespace Melmedex.Rsm.Tests
     {
         private static readonly string Install = CreateInstall();
 
-        private static string CreateInstall()
+        internal static string CreateInstall()
         {
             string install = Path.Combine(Path.GetTempPath(), "co_install_" + Guid.NewGuid().ToString("N"));
             string python = Path.Combine(install, PathHelper.GetCPythonPathUnderAwpRoot(CommandPlatform.Linux_x86_64));

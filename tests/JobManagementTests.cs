@@ -34,21 +34,33 @@ namespace Melmedex.Rsm.Tests
             File.Copy(Path.Combine(ApplicationConfiguration.RsmScriptsDirectoryPath, "ClusterJobs.py"), Path.Combine(install, "RSM", "Config", "scripts", "ClusterJobs.py"));
             Environment.SetEnvironmentVariable(ApplicationConfiguration.AwpRootEnvironmentVariableName, install);
 
-            _config = ConfigurationTools.CreateBasicLocalhostClusterConfiguration(_queue, ClusterType.CUSTOM, null);
-            _config.CustomKeyword = "LOCALHOST";
-            var manager = new ConfigurationManager();
-            manager.AddConfiguration(_config, true);
-            manager.AddQueue(_queue, _queue, "local");
-            manager.Save();
+            _config = AddLocalQueue(_queue);
             _history = new JobHistoryManager(Path.Combine(_root, "history"));
+        }
+
+        // A local cluster configuration (CUSTOM, keyword LOCALHOST) named as its queue, with that queue.
+        internal static ClusterConfiguration AddLocalQueue(string queue)
+        {
+            ClusterConfiguration config = ConfigurationTools.CreateBasicLocalhostClusterConfiguration(queue, ClusterType.CUSTOM, null);
+            config.CustomKeyword = "LOCALHOST";
+            var manager = new ConfigurationManager();
+            manager.AddConfiguration(config, true);
+            manager.AddQueue(queue, queue, "local");
+            manager.Save();
+            return config;
+        }
+
+        internal static void RemoveLocalQueue(string queue, ClusterConfiguration config)
+        {
+            var manager = new ConfigurationManager();
+            manager.RemoveQueue(queue);
+            manager.Save();
+            ConfigurationManager.DeleteConfiguration(config);
         }
 
         public void Dispose()
         {
-            var manager = new ConfigurationManager();
-            manager.RemoveQueue(_queue);
-            manager.Save();
-            ConfigurationManager.DeleteConfiguration(_config);
+            RemoveLocalQueue(_queue, _config);
             Directory.Delete(_root, true);
         }
 

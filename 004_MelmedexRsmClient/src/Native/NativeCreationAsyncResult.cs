@@ -65,7 +65,7 @@ namespace Melmedex.Rsm.Client.Native
         /// <inheritdoc/>
         protected override Core.IInteractionClient DoTaskOperation()
         {
-            // These flags decide in the finally block whether a failed or cancelled submission
+            // These flags decide in the finally block whether a successful or cancelled submission
             // complete event is still owed to the listener.
             var submitSucceeded = false;
             var submitCanceled = false;
@@ -93,10 +93,6 @@ namespace Melmedex.Rsm.Client.Native
 
                 newJobId = Native.Utilities.DataModelConversions.ToClientForm(submitResult.JobId);
                 newJob = new Native.NativeInteractionClient(newJobId, _jobManagementObjectFactory, _jobCallbacks, _clientPollingDefaults);
-
-                // Set only after the interaction client exists, so any throw before this reports
-                // the submission as failed or cancelled.
-                submitSucceeded = true;
             }
             // ReSharper disable once RedundantCatchClause
             catch (TaskCanceledException)
