@@ -126,10 +126,10 @@ namespace Melmedex.Rsm.Tests
             job.SaveTextLog(report, false, false, false);
             Assert.Contains("Job Name: solve", File.ReadAllText(report));
 
-            // The job manager inquires finished (or other terminal, unreleased) jobs only.
-            var inquired = (IDownloadResultAdvanced)job.InquireByNameAndWait("progress.txt");
-            Assert.True(inquired.Successful, Log(job));
-            Assert.Contains(inquired.FilesTransferred, f => f.EndsWith("progress.txt"));
+            // The job manager inquires finished (or other terminal, unreleased) jobs only; with no file transfer
+            // the named file stays in the client directory.
+            Assert.True(job.InquireByNameAndWait("progress.txt").Successful, Log(job));
+            Assert.Equal("partial\n", File.ReadAllText(Path.Combine(_dir, "progress.txt")));
         }
 
         [Fact]
