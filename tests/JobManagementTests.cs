@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security;
 using System.Threading;
 using Melmedex.Rsm.JobManagement.Client;
@@ -60,6 +61,7 @@ namespace Melmedex.Rsm.Tests
                 "<commands version=\"2\" name=\"job\"><command name=\"solve\"><application><app>/bin/sh</app></application>" +
                 "<arguments><arg>-c \"" + SecurityElement.Escape(command) + "\"</arg></arguments></command></commands>");
             var files = new FileHandlingDefinition();
+            files.AddSearchPattern(FileHandlingDefinition.NormalTag, FileTransferDirection.Upload, "commands.xml");
             foreach (string input in inputs)
             {
                 files.AddSearchPattern(FileHandlingDefinition.NormalTag, FileTransferDirection.Upload, input);
@@ -111,6 +113,51 @@ namespace Melmedex.Rsm.Tests
             Assert.Equal("one\ntwo\n", File.ReadAllText(Path.Combine(dir, "out.txt")));
             Assert.Contains(jobId, new JobHistoryManager(Path.Combine(_root, "history")).FinishedJobs);
             Assert.True(_history.IsJobFinalized(jobId));
+        }
+
+        // Shared-folder copy (NativeOS): inputs are copied to a unique directory under the staging directory.
+        private void UseNativeOSTransfer()
+        {
+            _config.FileTransferOption = FileTransferOption.NativeOS;
+            _config.NetworkStagingDirectory = Path.Combine(_root, "staging");
+            Directory.CreateDirectory(_config.NetworkStagingDirectory);
+            var manager = new ConfigurationManager();
+            manager.AddConfiguration(_config, true);
+            manager.Save();
+        }
+
+        // The upload matches the input list as search patterns, so a missing input is simply not
+        // copied: the submit succeeds and the job fails when it runs, reported through ClusterJobs.
+        [Fact]
+        public void JobWithMissingInputIsNotUploadedAndFailsWithItsExitCodeInTheLog()
+        {
+            UseNativeOSTransfer();
+            Id jobId = CreateJob("cat a.txt > out.txt", "a.txt");
+
+            ISubmitResult submitted = Submit(jobId);
+            Assert.True(submitted.Success);
+            Assert.Equal(new[] { "commands.xml" }, submitted.FilesTransferred.Select(Path.GetFileName));
+            Assert.Equal(JobStatus.Failed, WaitWhileActive(new JobRuntimeClient { JobHistoryManager = _history }, jobId).JobStatus);
+            string log = string.Join("\n", _history.GetLog(jobId, new Melmedex.Rsm.ManagementUtilities.Log.LogState()).Messages.Select(m => m.Message));
+            Assert.Contains("Command Exit Code: 1", log);
+            Assert.Contains("a.txt: No such file", log);
+        }
+
+        [Fact]
+        public void JobWithTwoInputsThroughNativeOSTransferFinishesAndItsOutputComesBack()
+        {
+            UseNativeOSTransfer();
+            Id jobId = CreateJob("cat a.txt b.txt > out.txt", "a.txt", "b.txt");
+            string dir = _history.GetJobDefinition(jobId).ClientDirectory;
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "one\n");
+            File.WriteAllText(Path.Combine(dir, "b.txt"), "two\n");
+
+            Assert.True(Submit(jobId).Success);
+            var runtime = new JobRuntimeClient { JobHistoryManager = _history };
+            IStatusResult status = WaitWhileActive(runtime, jobId);
+            Assert.Equal(JobStatus.Finished, status.JobStatus);
+            Assert.True(new JobFinalizeClient { JobHistoryManager = _history }.FinalizeAsync(jobId, status).WaitUntilDone().Success);
+            Assert.Equal("one\ntwo\n", File.ReadAllText(Path.Combine(dir, "out.txt")));
         }
 
         [Fact]
