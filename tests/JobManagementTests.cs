@@ -25,14 +25,7 @@ namespace Melmedex.Rsm.Tests
         public JobManagementTests()
         {
             Directory.CreateDirectory(_root);
-            string install = Path.Combine(_root, "install");
-            string python = Path.Combine(install, PathHelper.GetCPythonPathUnderAwpRoot(CommandPlatform.Linux_x86_64));
-            Directory.CreateDirectory(Path.GetDirectoryName(python));
-            File.WriteAllText(python, "#!/bin/sh\nexec python3 \"$@\"\n");
-            Process.Start("chmod", "+x " + python).WaitForExit();
-            Directory.CreateDirectory(Path.Combine(install, "RSM", "Config", "scripts"));
-            File.Copy(Path.Combine(ApplicationConfiguration.RsmScriptsDirectoryPath, "ClusterJobs.py"), Path.Combine(install, "RSM", "Config", "scripts", "ClusterJobs.py"));
-            Environment.SetEnvironmentVariable(ApplicationConfiguration.AwpRootEnvironmentVariableName, install);
+            Environment.SetEnvironmentVariable(ApplicationConfiguration.AwpRootEnvironmentVariableName, CreateLocalInstall(_root));
 
             _config = ConfigurationTools.CreateBasicLocalhostClusterConfiguration(_queue, ClusterType.CUSTOM, null);
             _config.CustomKeyword = "LOCALHOST";
@@ -52,13 +45,32 @@ namespace Melmedex.Rsm.Tests
             Directory.Delete(_root, true);
         }
 
+        /// <summary>An install folder (for the AWP root variable) whose python runs python3, with the shipped ClusterJobs.py.</summary>
+        internal static string CreateLocalInstall(string root)
+        {
+            string install = Path.Combine(root, "install");
+            string python = Path.Combine(install, PathHelper.GetCPythonPathUnderAwpRoot(CommandPlatform.Linux_x86_64));
+            Directory.CreateDirectory(Path.GetDirectoryName(python));
+            File.WriteAllText(python, "#!/bin/sh\nexec python3 \"$@\"\n");
+            Process.Start("chmod", "+x " + python).WaitForExit();
+            Directory.CreateDirectory(Path.Combine(install, "RSM", "Config", "scripts"));
+            File.Copy(Path.Combine(ApplicationConfiguration.RsmScriptsDirectoryPath, "ClusterJobs.py"), Path.Combine(install, "RSM", "Config", "scripts", "ClusterJobs.py"));
+            return install;
+        }
+
+        /// <summary>A commands.xml in dir that runs the shell command given.</summary>
+        internal static void WriteCommands(string dir, string command)
+        {
+            File.WriteAllText(Path.Combine(dir, "commands.xml"),
+                "<commands version=\"2\" name=\"job\"><command name=\"solve\"><application><app>/bin/sh</app></application>" +
+                "<arguments><arg>-c \"" + SecurityElement.Escape(command) + "\"</arg></arguments></command></commands>");
+        }
+
         private Id CreateJob(string command, params string[] inputs)
         {
             string dir = Path.Combine(_root, "job_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "commands.xml"),
-                "<commands version=\"2\" name=\"job\"><command name=\"solve\"><application><app>/bin/sh</app></application>" +
-                "<arguments><arg>-c \"" + SecurityElement.Escape(command) + "\"</arg></arguments></command></commands>");
+            WriteCommands(dir, command);
             var files = new FileHandlingDefinition();
             foreach (string input in inputs)
             {

@@ -28,24 +28,15 @@ namespace Melmedex.Rsm.Tests
 
         public void Dispose() { try { Directory.Delete(_root, true); } catch (IOException) { } }
 
-        private static string Bin => Path.GetDirectoryName(typeof(HostController).Assembly.Location);
+        internal static string Bin => Path.GetDirectoryName(typeof(HostController).Assembly.Location);
 
         [Fact]
         public void ConsoleStartAnswersXmlRpcAndStopsThroughHostController()
         {
             // The shipped settings with free ports for remoting and the XML-RPC API, the log in the temp folder.
             int port = FreePort(), xmlRpcPort = FreePort();
-            string settingsDir = Path.Combine(_root, "settings", "v" + new VersionInfo().VersionString);
-            Directory.CreateDirectory(settingsDir);
-            string shipped = Bin;
-            while (!File.Exists(Path.Combine(shipped, "Config", "MisaLix.AppSettings.config"))) shipped = Path.GetDirectoryName(shipped);
-            var settings = XDocument.Load(Path.Combine(shipped, "Config", "MisaLix.AppSettings.config"));
-            var launcher = settings.Root.Elements("appSettings").Single(x => (string)x.Attribute("name") == "LauncherService");
-            void Set(string key, object value) => launcher.Elements("add").Single(x => (string)x.Attribute("key") == key).SetAttributeValue("value", value);
-            Set("Port", port);
-            Set("LauncherXmlRpcPort", xmlRpcPort);
-            Set("ServiceLogDirectory", _root);
-            settings.Save(Path.Combine(settingsDir, "MisaLix.AppSettings.config"));
+            string settings = WriteSettings(_root, ("LauncherService", "Port", port), ("LauncherService", "LauncherXmlRpcPort", xmlRpcPort),
+                ("LauncherService", "ServiceLogDirectory", _root));
 
             // One cluster configuration with one queue in a configuration folder of its own.
             string configRoot = Path.Combine(_root, "config");
@@ -54,22 +45,13 @@ namespace Melmedex.Rsm.Tests
             configs.AddQueue("q1", "cfg1", "local");
             configs.Save();
 
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "MisaLix.Launcher.exe") + "\" -console")
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            info.EnvironmentVariables["MELMEDEX_RSM_APPSETTINGS_DIR"] = Path.Combine(_root, "settings");
-            info.EnvironmentVariables[AppSettingsConstants.ConfigurationDirectoryOverrideVariable] = configRoot;
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var process = Process.Start(info))
+            using (var process = StartLauncher(port, xmlRpcPort, new Dictionary<string, string> {
+                ["MELMEDEX_RSM_APPSETTINGS_DIR"] = settings, [AppSettingsConstants.ConfigurationDirectoryOverrideVariable] = configRoot }))
             {
                 try
                 {
-                    var deadline = DateTime.Now.AddSeconds(30);
-                    while (!(Listening(port) && Listening(xmlRpcPort)) && DateTime.Now < deadline && !process.HasExited) Thread.Sleep(200);
                     Assert.True(Listening(xmlRpcPort), "launcher does not listen on " + xmlRpcPort);
-
-                    var client = XmlRpcProxyGen.Create<ILauncherXmlRpcClient>();
-                    client.Url = LauncherXmlRpc.FormatServiceAddress("127.0.0.1", xmlRpcPort, false);
-                    client.XmlEncoding = Encoding.UTF8;
+                    var client = LauncherClient(xmlRpcPort);
                     Assert.Equal(ServiceCallOutcome.Success, Serializer.DeserializeWebResult(client.GetRsmVersion()).Outcome);
                     var names = Serializer.DeserializeWebResult<List<string>>(client.GetClusterConfigurations());
                     Assert.Contains("cfg1", names.Data);
@@ -94,7 +76,46 @@ namespace Melmedex.Rsm.Tests
             }
         }
 
-        private static int FreePort()
+        /// <summary>The shipped settings with the given (section, key, value) changes, saved in a settings folder under root
+        /// for MELMEDEX_RSM_APPSETTINGS_DIR, which is returned.</summary>
+        internal static string WriteSettings(string root, params (string Section, string Key, object Value)[] values)
+        {
+            string settingsRoot = Path.Combine(root, "settings"), settingsDir = Path.Combine(settingsRoot, "v" + new VersionInfo().VersionString);
+            Directory.CreateDirectory(settingsDir);
+            string shipped = Bin;
+            while (!File.Exists(Path.Combine(shipped, "Config", "MisaLix.AppSettings.config"))) shipped = Path.GetDirectoryName(shipped);
+            var settings = XDocument.Load(Path.Combine(shipped, "Config", "MisaLix.AppSettings.config"));
+            foreach (var (section, key, value) in values)
+            {
+                settings.Root.Elements("appSettings").Single(x => (string)x.Attribute("name") == section)
+                    .Elements("add").Single(x => (string)x.Attribute("key") == key).SetAttributeValue("value", value);
+            }
+            settings.Save(Path.Combine(settingsDir, "MisaLix.AppSettings.config"));
+            return settingsRoot;
+        }
+
+        /// <summary>Starts MisaLix.Launcher.exe -console with the environment given and waits until both its ports listen.</summary>
+        internal static Process StartLauncher(int port, int xmlRpcPort, IDictionary<string, string> environment)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "MisaLix.Launcher.exe") + "\" -console")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var variable in environment) info.EnvironmentVariables[variable.Key] = variable.Value;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            var process = Process.Start(info);
+            var deadline = DateTime.Now.AddSeconds(30);
+            while (!(Listening(port) && Listening(xmlRpcPort)) && DateTime.Now < deadline && !process.HasExited) Thread.Sleep(200);
+            return process;
+        }
+
+        internal static ILauncherXmlRpcClient LauncherClient(int xmlRpcPort)
+        {
+            var client = XmlRpcProxyGen.Create<ILauncherXmlRpcClient>();
+            client.Url = LauncherXmlRpc.FormatServiceAddress("127.0.0.1", xmlRpcPort, false);
+            client.XmlEncoding = Encoding.UTF8;
+            return client;
+        }
+
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -103,7 +124,7 @@ namespace Melmedex.Rsm.Tests
             return port;
         }
 
-        private static bool Listening(int port)
+        internal static bool Listening(int port)
         {
             try { using (new TcpClient("127.0.0.1", port)) return true; }
             catch (SocketException) { return false; }

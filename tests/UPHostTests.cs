@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -13,6 +14,21 @@ namespace Melmedex.Rsm.Tests
 {
     public class UPHostTests
     {
+        /// <summary>Starts the host through its script with the environment given and waits until it publishes its port file.</summary>
+        internal static Process StartHost(string primary, int xmlRpcPort, IDictionary<string, string> environment)
+        {
+            var script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "Config", "tools", "linux", "rsmuserproxy");
+            var info = new ProcessStartInfo(script, UserProxyHelper.FormatUserProxyLaunchArgs(0, primary, xmlRpcPort)) { UseShellExecute = false };
+            foreach (var variable in environment) info.EnvironmentVariables[variable.Key] = variable.Value;
+            var process = Process.Start(info);
+            var portFile = UserProxyHelper.MakePortFileName(primary, IdentityHelper.CurrentIdentity);
+            for (int i = 0; i < 100 && MemoryMappedFileWrapper.GetPortAndPid(portFile).Item1 == 0; i++)
+            {
+                Thread.Sleep(300);
+            }
+            return process;
+        }
+
         // The host (bin/MisaLix.UPHost.exe) is started through the shipped Config/tools/linux/rsmuserproxy with the
         // launcher's arguments (the launcher itself refuses to start it as root); a primary account of
         // the test's own keeps its port file apart. The launcher then finds it through that file.
@@ -21,16 +37,9 @@ namespace Melmedex.Rsm.Tests
         {
             const string primary = "uphosttest";
             int xmlRpcPort = NetworkHelper.FindAvailablePort(9260, 9299);
-            var script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "Config", "tools", "linux", "rsmuserproxy");
-            var process = Process.Start(new ProcessStartInfo(script, UserProxyHelper.FormatUserProxyLaunchArgs(0, primary, xmlRpcPort)) { UseShellExecute = false });
+            var process = StartHost(primary, xmlRpcPort, new Dictionary<string, string>());
             try
             {
-                var portFile = UserProxyHelper.MakePortFileName(primary, IdentityHelper.CurrentIdentity);
-                for (int i = 0; i < 100 && MemoryMappedFileWrapper.GetPortAndPid(portFile).Item1 == 0; i++)
-                {
-                    Thread.Sleep(300);
-                }
-
                 using (var launcher = new ProxyLauncher(primary, IdentityHelper.CurrentIdentity))
                 {
                     var launched = launcher.LaunchProxyProcess(xmlRpcPort);

@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Web.Script.Serialization;
+using CookComputing.XmlRpc;
+using Melmedex.Rsm.ManagementUtilities;
+using Melmedex.Rsm.UPUtilities;
+using Melmedex.Rsm.Utilities;
+using Melmedex.Rsm.Utilities.Remoting;
+using Melmedex.Rsm.Web.Core;
+using Melmedex.Rsm.Web.Data.Inputs;
+using Melmedex.Rsm.Web.Data.Results;
+using Melmedex.Rsm.Web.XmlRpc;
+using Xunit;
+using FileSearchDefinition = Melmedex.Rsm.Web.Data.Inputs.FileSearchDefinition;
+using JobStatus = Melmedex.Rsm.Web.Data.Results.JobStatus;
+
+namespace Melmedex.Rsm.Tests
+{
+    /// <summary>The launcher (-console) and a user proxy host (started by its script) sharing temp settings, configuration,
+    /// job history and an install with the local cluster type's python; the proxy's token comes from its port file's host.</summary>
+    public sealed class WebFixture : IDisposable
+    {
+        private const string Primary = "webtest";
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "web011_" + Guid.NewGuid().ToString("N"));
+        public readonly ILauncherXmlRpcClient Launcher;
+        public readonly IProxyXmlRpcClient Proxy;
+        public readonly string Token;
+        private readonly int _port;
+        private readonly Process _launcher, _host;
+        private readonly ProxyLauncher _proxyLauncher = new ProxyLauncher(Primary, IdentityHelper.CurrentIdentity);
+
+        public WebFixture()
+        {
+            Directory.CreateDirectory(Root);
+            _port = LauncherTests.FreePort();
+            int launcherXmlRpc = LauncherTests.FreePort(), proxyXmlRpc = LauncherTests.FreePort();
+            string configRoot = Path.Combine(Root, "config");
+            var environment = new Dictionary<string, string>
+            {
+                ["MELMEDEX_RSM_APPSETTINGS_DIR"] = LauncherTests.WriteSettings(Root, ("LauncherService", "Port", _port),
+                    ("LauncherService", "LauncherXmlRpcPort", launcherXmlRpc), ("LauncherService", "ServiceLogDirectory", Root),
+                    ("UserProxy", "ServiceLogDirectory", Root), ("JobManagement", "ClientPasswordCachingDirectory", Path.Combine(Root, "passwords"))),
+                [AppSettingsConstants.ConfigurationDirectoryOverrideVariable] = configRoot,
+                [AppSettingsConstants.JobHistoryDirectoryOverrideVariable] = Path.Combine(Root, "history"),
+                [ApplicationConfiguration.AwpRootEnvironmentVariableName] = JobManagementTests.CreateLocalInstall(Root),
+            };
+            // The local cluster type (CUSTOM, keyword LOCALHOST): the web configuration carries no keyword to make one with.
+            var configs = new ConfigurationManager(AppSettingsConstants.GetConfigurationDirectoryByVersion(configRoot, new VersionInfo().VersionString));
+            var local = ConfigurationTools.CreateBasicLocalhostClusterConfiguration("local", ClusterType.CUSTOM, null);
+            local.CustomKeyword = "LOCALHOST";
+            configs.AddConfiguration(local);
+            configs.Save();
+
+            _launcher = LauncherTests.StartLauncher(_port, launcherXmlRpc, environment);
+            _host = UPHostTests.StartHost(Primary, proxyXmlRpc, environment);
+            Token = _proxyLauncher.LaunchProxyProcess(proxyXmlRpc).Item1;
+            Launcher = LauncherTests.LauncherClient(launcherXmlRpc);
+            Proxy = XmlRpcProxyGen.Create<IProxyXmlRpcClient>();
+            Proxy.Url = ProxyXmlRpc.FormatServiceAddress("127.0.0.1", proxyXmlRpc, false);
+            Proxy.XmlEncoding = Encoding.UTF8;
+        }
+
+        public void Dispose()
+        {
+            try { RemotingUtilities.StopLauncher("localhost:" + _port); } catch (Exception) { }
+            try { _proxyLauncher.ShutdownProxy(); } catch (Exception) { }
+            _proxyLauncher.Dispose();
+            foreach (var process in new[] { _launcher, _host })
+            {
+                if (!process.WaitForExit(30000)) process.Kill();
+                process.Dispose();
+            }
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+    }
+
+    public class WebTests : IClassFixture<WebFixture>
+    {
+        private readonly WebFixture _f;
+
+        public WebTests(WebFixture fixture) { _f = fixture; }
+
+        private static ServiceCallOutcome Outcome(string result) => Serializer.DeserializeWebResult(result).Outcome;
+
+        [Fact]
+        public void ProxyApiConfiguresQueueAndRunsJobWhoseOutputComesBack()
+        {
+            var proxy = _f.Proxy;
+            // A configuration, a queue and credentials set through the proxy's API: the launcher then lists them.
+            var web = Serializer.DeserializeWebResult<WebClusterConfiguration>(proxy.GetClusterConfiguration("local")).Data;
+            web.Name = "web";
+            web.ClusterType = "SGE";
+            Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.AddOrUpdateClusterConfiguration(web.Serialize())));
+            Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.AddOrUpdateConfiguredQueue("lq", "local", "local")));
+            Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.CacheCredentials("webuser", "secret", new JavaScriptSerializer().Serialize(new[] { "web" }))));
+            Assert.Contains("web", Serializer.DeserializeWebResult<List<string>>(_f.Launcher.GetClusterConfigurations()).Data);
+            Assert.Equal("lq", Serializer.DeserializeWebResult<List<QueueInformation>>(_f.Launcher.GetQueues("local")).Data.Single().Name);
+            var accounts = Serializer.DeserializeWebResult<GetCachedAccountsResult>(proxy.GetCachedAccounts()).Data.Accounts;
+            Assert.Contains("web", accounts.Single(account => account.Name == "webuser").Destinations);
+
+            // A job with one input and one output on that queue: created, submitted, finished, finalized, released.
+            string dir = Path.Combine(_f.Root, "job");
+            Directory.CreateDirectory(dir);
+            JobManagementTests.WriteCommands(dir, "tr a-z A-Z < in.txt > out.txt");
+            File.WriteAllText(Path.Combine(dir, "in.txt"), "hello\n");
+            var submitData = new RsmSubmitData { ClientDirectory = dir, DisplayName = "web", JobName = "web", JobType = "generic",
+                CommandsXmlFileName = "commands.xml", ConfiguredQueue = "lq" };
+            submitData.Inputs.Add(new FileSearchDefinition("in.txt"));
+            submitData.Outputs.Add(new FileSearchDefinition("out.txt"));
+            string submit = submitData.Serialize();
+            var created = Serializer.DeserializeWebResult<string>(proxy.CreateJob(_f.Token, submit));
+            Assert.Equal(ServiceCallOutcome.Success, created.Outcome);
+            string jobId = created.Data;
+            Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.SubmitJob(_f.Token, Guid.NewGuid().ToString(), jobId, submit)));
+            var watch = Stopwatch.StartNew();
+            JobState state;
+            while ((state = Serializer.DeserializeWebResult<JobState>(proxy.GetJobStatus(_f.Token, Guid.NewGuid().ToString(), jobId)).Data).JobStatus < JobStatus.Finished
+                   && watch.Elapsed < TimeSpan.FromSeconds(60))
+            {
+                Thread.Sleep(300);
+            }
+            Assert.Equal(JobStatus.Finished, state.JobStatus);
+            string log = proxy.GetJobLog(_f.Token, Guid.NewGuid().ToString(), jobId, new GetJobLogData().Serialize());
+            Assert.Equal(ServiceCallOutcome.Success, Outcome(log));
+            Console.WriteLine(log);
+
+            var finalized = Serializer.DeserializeWebResult<FinalizeResult>(proxy.FinalizeJob(_f.Token, Guid.NewGuid().ToString(), jobId, new FinalizeData(JobStatus.Finished).Serialize()));
+            Assert.Equal(ServiceCallOutcome.Success, finalized.Outcome);
+            Assert.Equal("HELLO\n", File.ReadAllText(Path.Combine(dir, "out.txt")));
+            Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.ReleaseJob(_f.Token, Guid.NewGuid().ToString(), jobId, new ReleaseData(true, true).Serialize())));
+        }
+
+        [Fact]
+        public void WrongCredentialsAndUnknownJobGetTheCodesFailureResults()
+        {
+            var submit = new RsmSubmitData { ConfiguredQueue = "none" }.Serialize();
+            var refused = Serializer.DeserializeWebResult<string>(_f.Proxy.CreateJob("not-the-token", submit));
+            Assert.Equal(ServiceCallOutcome.SecurityException, refused.Outcome);
+            Assert.Contains("Security token is invalid", refused.FailureMessage);
+            Assert.Contains("Security token is empty", Serializer.DeserializeWebResult(_f.Proxy.GetJobs("")).FailureMessage);
+
+            var unknown = Serializer.DeserializeWebResult<JobState>(_f.Proxy.GetJobStatus(_f.Token, Guid.NewGuid().ToString(), "no-such-job"));
+            Assert.Equal(ServiceCallOutcome.Failure, unknown.Outcome);
+
+            // The launcher refuses to start a proxy as root, whatever the password.
+            var launch = Serializer.DeserializeWebResult<ProxyLaunchResult>(_f.Launcher.LaunchProxy(new ProxyLaunchData("root", "wrong", null).Serialize()));
+            Assert.NotEqual(ServiceCallOutcome.Success, launch.Outcome);
+            Assert.Contains("cannot run as root", launch.FailureMessage);
+        }
+    }
+}
