@@ -127,7 +127,7 @@ namespace Melmedex.Rsm.Tests
             Assert.Equal(JobStatus.Finished, state.JobStatus);
             string log = proxy.GetJobLog(_f.Token, Guid.NewGuid().ToString(), jobId, new GetJobLogData().Serialize());
             Assert.Equal(ServiceCallOutcome.Success, Outcome(log));
-            Console.WriteLine(log);
+            Assert.Contains("running: /bin/sh -c", log);
 
             var finalized = Serializer.DeserializeWebResult<FinalizeResult>(proxy.FinalizeJob(_f.Token, Guid.NewGuid().ToString(), jobId, new FinalizeData(JobStatus.Finished).Serialize()));
             Assert.Equal(ServiceCallOutcome.Success, finalized.Outcome);
@@ -144,8 +144,12 @@ namespace Melmedex.Rsm.Tests
             Assert.Contains("Security token is invalid", refused.FailureMessage);
             Assert.Contains("Security token is empty", Serializer.DeserializeWebResult(_f.Proxy.GetJobs("")).FailureMessage);
 
-            var unknown = Serializer.DeserializeWebResult<JobState>(_f.Proxy.GetJobStatus(_f.Token, Guid.NewGuid().ToString(), "no-such-job"));
+            // A well-formed id of no job, and a malformed one.
+            var unknown = Serializer.DeserializeWebResult(_f.Proxy.GetJobInformation(_f.Token, new Id(Guid.NewGuid().ToString("N")).PersistableId));
             Assert.Equal(ServiceCallOutcome.Failure, unknown.Outcome);
+            Assert.Equal("Job was not found", unknown.FailureMessage);
+            var malformed = Serializer.DeserializeWebResult(_f.Proxy.GetJobLog(_f.Token, Guid.NewGuid().ToString(), "no-such-job", new GetJobLogData().Serialize()));
+            Assert.Equal(ServiceCallOutcome.Exception, malformed.Outcome);
 
             // The launcher refuses to start a proxy as root, whatever the password.
             var launch = Serializer.DeserializeWebResult<ProxyLaunchResult>(_f.Launcher.LaunchProxy(new ProxyLaunchData("root", "wrong", null).Serialize()));
