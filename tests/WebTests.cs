@@ -151,10 +151,12 @@ namespace Melmedex.Rsm.Tests
             var malformed = Serializer.DeserializeWebResult(_f.Proxy.GetJobLog(_f.Token, Guid.NewGuid().ToString(), "no-such-job", new GetJobLogData().Serialize()));
             Assert.Equal(ServiceCallOutcome.Exception, malformed.Outcome);
 
-            // The launcher refuses to start a proxy as root, whatever the password.
+            // The launcher refuses to start a proxy as root; with one already running for root (port files are machine-wide)
+            // it checks the password instead, and that fails too.
+            bool rootProxyRunning = MemoryMappedFileWrapper.GetPortAndPid(UserProxyHelper.MakePortFileName("root", "root")).Item1 != 0;
             var launch = Serializer.DeserializeWebResult<ProxyLaunchResult>(_f.Launcher.LaunchProxy(new ProxyLaunchData("root", "wrong", null).Serialize()));
             Assert.NotEqual(ServiceCallOutcome.Success, launch.Outcome);
-            Assert.Contains("cannot run as root", launch.FailureMessage);
+            if (!rootProxyRunning) Assert.Contains("UserProxy cannot run as root", launch.FailureMessage);
         }
     }
 }
