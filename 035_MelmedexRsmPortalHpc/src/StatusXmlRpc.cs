@@ -66,7 +66,7 @@ namespace Melmedex.Rsm.PortalHpc
                 case JobStatus.Failed:
                     Console.WriteLine("<Failed>");
                     break;
-                case JobStatus.Cancelled:
+                case JobStatus.Aborted:
                     Console.WriteLine("<Cancelled>");
                     break;
                 case JobStatus.Queued:
@@ -82,7 +82,7 @@ namespace Melmedex.Rsm.PortalHpc
             // For view-connector staging, xmlrpcHelper.rsm must exist: its first line is the
             // remote staging location and its second is the storage ID.
             string remoteStagingInfoPath = Path.Combine(Environment.CurrentDirectory, "xmlrpcHelper.rsm");
-            if (clusterConfiguration.FileTransferOption == FileTransferOption.UseViewConnector)
+            if (clusterConfiguration.FileTransferOption == FileTransferOption.External)
             {
                 // A missing helper file throws FileNotFoundException out of the operation.
                 StreamReader streamReader = File.OpenText(remoteStagingInfoPath);
@@ -109,7 +109,7 @@ namespace Melmedex.Rsm.PortalHpc
                 fileHandlingDefinition.AddSearchDefinition("stderr.live", FileTransferDirection.Download, "normal");
                 // Exit results are fetched only once the job has ended; while it runs only the
                 // live stdout and stderr logs are pulled.
-                if (webResult.Data.JobStatus == JobStatus.Cancelled || webResult.Data.JobStatus == JobStatus.Failed || webResult.Data.JobStatus == JobStatus.Finished)
+                if (webResult.Data.JobStatus == JobStatus.Aborted || webResult.Data.JobStatus == JobStatus.Failed || webResult.Data.JobStatus == JobStatus.Finished)
                 {
                     Console.WriteLine("Downloading backend job exit results...");
                     fileHandlingDefinition.AddSearchDefinition("exitcode.rsmout", FileTransferDirection.Download, "normal");
@@ -145,13 +145,13 @@ namespace Melmedex.Rsm.PortalHpc
             }
             // Non-terminal states stop here with 0, so the helper file is kept for the next status
             // poll.
-            if (webResult.Data.JobStatus != JobStatus.Cancelled && webResult.Data.JobStatus != JobStatus.Failed && webResult.Data.JobStatus != JobStatus.Finished)
+            if (webResult.Data.JobStatus != JobStatus.Aborted && webResult.Data.JobStatus != JobStatus.Failed && webResult.Data.JobStatus != JobStatus.Finished)
             {
                 return 0;
             }
             // Deleted only once the job has ended, since later polls no longer need it.
             File.Delete(remoteStagingInfoPath);
-            var getJobReportData = new GetJobReportData(Logging.JobReportType.Html, true, true, true);
+            var getJobReportData = new GetJobReportData(Utilities.Logging.JobReportType.Html, true, true, true);
             string jobReportResult = xmlRpcProxy.GetJobReport(Token, JobId, getJobReportData.Serialize());
             IWebResult<string> reportWebResult = Serializer.DeserializeWebResult<string>(jobReportResult);
             // A failed report request is logged but not treated as failure; the report file is
@@ -176,7 +176,7 @@ namespace Melmedex.Rsm.PortalHpc
             }
             // Finalizing applies only to view-connector staging; other options end once the report
             // is saved.
-            if (clusterConfiguration.FileTransferOption != FileTransferOption.UseViewConnector)
+            if (clusterConfiguration.FileTransferOption != FileTransferOption.External)
             {
                 return 0;
             }

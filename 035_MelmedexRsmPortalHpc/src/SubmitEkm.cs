@@ -1,6 +1,5 @@
 using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Web.Data;
-using Melmedex.Rsm.PortalHpcEkm;
 
 namespace Melmedex.Rsm.PortalHpc
 {

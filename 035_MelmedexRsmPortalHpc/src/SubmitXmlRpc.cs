@@ -106,13 +106,13 @@ namespace Melmedex.Rsm.PortalHpc
         /// </summary>
         private static string DetermineBackendDirectory(string clientDirectory, ClusterConfiguration clusterCfg)
         {
-            if (clusterCfg.FileTransferOption == FileTransferOption.NotApplicable)
+            if (clusterCfg.FileTransferOption == FileTransferOption.None)
             {
                 Console.WriteLine("No file transfer configured");
                 return clientDirectory;
             }
 
-            if (clusterCfg.DirectoryMappings.Count == 0 && clusterCfg.FileTransferOption == FileTransferOption.SharedNetwork)
+            if (clusterCfg.DirectoryMappings.Count == 0 && clusterCfg.FileTransferOption == FileTransferOption.NativeOS)
             {
                 Console.WriteLine("Remote staging same as local client directory: {0}", clientDirectory);
                 return clientDirectory;
@@ -121,7 +121,7 @@ namespace Melmedex.Rsm.PortalHpc
             // Copy mode without mappings needs the file xmlrpcHelper.rsm in the client directory;
             // its first line is taken as the remote staging path. A missing file throws, and an
             // empty file yields null.
-            if (clusterCfg.DirectoryMappings.Count == 0 && clusterCfg.FileTransferOption == FileTransferOption.CopyFiles)
+            if (clusterCfg.DirectoryMappings.Count == 0 && clusterCfg.FileTransferOption == FileTransferOption.NativeRsm)
             {
                 // The remote staging directory is read from the helper file in the client directory
                 using (StreamReader sr = File.OpenText(Path.Combine(clientDirectory, "xmlrpcHelper.rsm")))
