@@ -10,5 +10,6 @@ namespace Melmedex.Rsm.Utilities
         Service,
         WebService,
         UserProxy,
+        RSMLauncher,
     }
 }
