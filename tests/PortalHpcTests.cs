@@ -99,7 +99,8 @@ namespace Melmedex.Rsm.Tests
             {
                 try
                 {
-                    for (int i = 0; i < 100 && !(Listening(_launcherXmlRpcPort) && Listening(_proxyXmlRpcPort)); i++) Thread.Sleep(300);
+                    string portFile = UserProxyHelper.MakePortFileName(primary, primary);
+                    for (int i = 0; i < 100 && !(Listening(_launcherXmlRpcPort) && Listening(_proxyXmlRpcPort) && MemoryMappedFileWrapper.GetPortAndPid(portFile).Item1 != 0); i++) Thread.Sleep(300);
                     // The tool reads the account for the RSM queue's configuration from the password cache.
                     var api = XmlRpcProxyGen.Create<IProxyXmlRpcClient>();
                     api.Url = ProxyXmlRpc.FormatServiceAddress("127.0.0.1", _proxyXmlRpcPort, false);
@@ -113,8 +114,8 @@ namespace Melmedex.Rsm.Tests
                     string dir = Path.Combine(_root, "job1");
                     string id = Submit(dir, "echo solved > out.txt");
                     string status = "";
-                    for (int i = 0; i < 30 && !status.Contains("<Finished>") && !status.Contains("<Failed>"); i++) status = Status(id);
-                    Assert.Contains("<Finished>", status);
+                    for (int i = 0; i < 8 && !status.Contains("<Finished>") && !status.Contains("<Failed>"); i++) status = Status(id);
+                    Assert.True(status.Contains("<Finished>"), status);
                     Assert.Equal("solved", File.ReadAllText(Path.Combine(dir, "out.txt")).Trim());
                     Assert.Equal(0, Tool("release", "-xmlrpc", "-url", "http://127.0.0.1:" + _launcherXmlRpcPort, "-id", id, "-rq", "portalq").Item1);
 
