@@ -94,7 +94,7 @@ namespace Melmedex.Rsm.Tests
             }
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -103,7 +103,7 @@ namespace Melmedex.Rsm.Tests
             return port;
         }
 
-        private static bool Listening(int port)
+        internal static bool Listening(int port)
         {
             try { using (new TcpClient("127.0.0.1", port)) return true; }
             catch (SocketException) { return false; }

@@ -2,7 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
+using Melmedex.Rsm.Client.Core;
+using Melmedex.Rsm.Client.Core.Data.Submission;
+using Melmedex.Rsm.Client.Core.Events;
+using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.Utilities;
 using Xunit;
 
@@ -10,6 +15,7 @@ namespace Melmedex.Rsm.Tests
 {
     // rsm.exe as started from bin/, with its settings file (MELMEDEX_RSM_APPSETTINGS_DIR/v<version>)
     // a copy of the shipped one whose configuration and password directories are in a temp folder.
+    [Collection("ClusterIntegration")]
     public class RsmConsoleTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "rsmconsole" + Guid.NewGuid().ToString("N"));
@@ -35,7 +41,8 @@ namespace Melmedex.Rsm.Tests
         }
 
         // Runs rsm.exe; asUser runs it as "nobody" (as root) on a terminal (script), which the password prompt reads.
-        private (int code, string output) Rsm(string args, bool asUser = false, string password = null)
+        // testSettings false keeps this process's settings (and so its configurations and job history).
+        private (int code, string output) Rsm(string args, bool asUser = false, string password = null, bool testSettings = true)
         {
             string rsm = "\"mono '" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rsm.exe") + "' " + args + "\"";
             ProcessStartInfo info = asUser
@@ -45,8 +52,12 @@ namespace Melmedex.Rsm.Tests
             info.UseShellExecute = false;
             info.RedirectStandardOutput = info.RedirectStandardError = info.RedirectStandardInput = true;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            info.EnvironmentVariables["HOME"] = _root;
-            info.EnvironmentVariables["MELMEDEX_RSM_APPSETTINGS_DIR"] = Path.Combine(_root, "settings");
+            info.EnvironmentVariables["PATH"] = Path.Combine(_root, "bin") + ":" + info.EnvironmentVariables["PATH"];
+            if (testSettings)
+            {
+                info.EnvironmentVariables["HOME"] = _root;
+                info.EnvironmentVariables["MELMEDEX_RSM_APPSETTINGS_DIR"] = Path.Combine(_root, "settings");
+            }
             using (var process = Process.Start(info))
             {
                 Task<string> error = process.StandardError.ReadToEndAsync();
@@ -140,6 +151,125 @@ namespace Melmedex.Rsm.Tests
             Assert.Contains("Cluster Queue not provided", noQueue.output);
 
             Assert.Contains("Version option must be specified.", Rsm("migration settings").output);
+        }
+
+        [Fact]
+        public void JobStatusFollowsAClientSubmittedJobToItsEndReportsItAndCancelAbortsAnother()
+        {
+            // rsm job has no submit: jobs go in through the client (native, in-process job manager) to a local queue,
+            // and rsm reads the same configurations and job history (this process's settings).
+            Environment.SetEnvironmentVariable(ApplicationConfiguration.AwpRootEnvironmentVariableName, ClusterOperationsTests.CreateInstall());
+            string queue = "rsm029q_" + Guid.NewGuid().ToString("N");
+            ClusterConfiguration config = JobManagementTests.AddLocalQueue(queue);
+            string Submit(string name, string command)
+            {
+                string dir = Directory.CreateDirectory(Path.Combine(_root, name)).FullName;
+                File.WriteAllText(Path.Combine(dir, "GenericJob.xml"),
+                    "<jobTemplate><inputs><file>a.txt</file><file>b.txt</file></inputs><outputs><file>out.txt</file></outputs></jobTemplate>");
+                File.WriteAllText(Path.Combine(dir, "a.txt"), "one\n");
+                File.WriteAllText(Path.Combine(dir, "b.txt"), "two\n");
+                IInteractionClient job = SubmissionFactory.CreateAuto(Requirements.CreateRsm()).CreateSubmissionClient(new ClientJobEvents())
+                    .SubmitAndWait(new JobDestinationDefinition(queue), new JobDataDefinition(name, "generic", dir),
+                        new JobFileHandlingDefinition(false, false), new CommandDefinition("solve", "cmd.exe", "/bin/sh", "-c \"" + command + "\""));
+                File.WriteAllText(Path.Combine(_root, name + ".jobId"), job.PersistableId.ToPersistableFormat());
+                return job.PersistableId.ToPersistableFormat();
+            }
+            string Status(string id)
+            {
+                string[] lines = Rsm("job status", testSettings: false).output.Split('\n').Select(line => line.Trim()).ToArray();
+                return lines[Array.IndexOf(lines, id) + 1];
+            }
+            try
+            {
+                string finished = Submit("finished", "sleep 2; cat a.txt b.txt > out.txt");
+                string cancelled = Submit("cancelled", "sleep 60; echo late > out.txt");
+                Assert.Contains(finished, Rsm("job list", testSettings: false).output);
+                var deadline = DateTime.Now.AddSeconds(60);
+                while (Status(finished) != "Status: Finished" && DateTime.Now < deadline) Thread.Sleep(500);
+                Assert.Equal("Status: Finished", Status(finished));
+                Assert.Equal("one\ntwo\n", File.ReadAllText(Path.Combine(_root, "finished", "out.txt")));
+
+                var report = Rsm("job report -file " + Path.Combine(_root, "finished.jobId") + " -format Text -saveTo " + Path.Combine(_root, "reports"), testSettings: false);
+                Assert.Equal(0, report.code);
+                Assert.Contains("Job Name: finished", File.ReadAllText(Path.Combine(_root, "reports", "finished.txt")));
+
+                var cancel = Rsm("job cancel -file " + Path.Combine(_root, "cancelled.jobId") + " -wait -timeout 60000", testSettings: false);
+                Assert.Equal(0, cancel.code);
+                Assert.Equal("Status: Aborted", Status(cancelled));
+                Assert.False(File.Exists(Path.Combine(_root, "cancelled", "out.txt")));
+            }
+            finally
+            {
+                JobManagementTests.RemoveLocalQueue(queue, config);
+            }
+        }
+
+        [Fact]
+        public void StopLauncherStopsALauncherRunningOnTheConfiguredPort()
+        {
+            int port = LauncherTests.FreePort(), xmlRpcPort = LauncherTests.FreePort();
+            File.WriteAllText(_settingsFile, File.ReadAllText(_settingsFile).Replace("key=\"Port\" value=\"9160\"", "key=\"Port\" value=\"" + port + "\"")
+                .Replace("key=\"LauncherXmlRpcPort\" value=\"9161\"", "key=\"LauncherXmlRpcPort\" value=\"" + xmlRpcPort + "\""));
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MisaLix.Launcher.exe") + "\" -console")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["HOME"] = _root;
+            info.EnvironmentVariables["MELMEDEX_RSM_APPSETTINGS_DIR"] = Path.Combine(_root, "settings");
+            using (var launcher = Process.Start(info))
+            {
+                try
+                {
+                    var deadline = DateTime.Now.AddSeconds(30);
+                    while (!LauncherTests.Listening(port) && DateTime.Now < deadline && !launcher.HasExited) Thread.Sleep(200);
+                    var stop = Rsm("-stop launcher");
+                    Assert.Contains("Stop request sent to RSM Launcher on localhost:" + port, stop.output);
+                    Assert.True(launcher.WaitForExit(30000), "launcher did not end");
+                    Assert.Equal(0, launcher.ExitCode);
+                    Assert.False(LauncherTests.Listening(xmlRpcPort));
+                }
+                finally
+                {
+                    if (!launcher.HasExited) launcher.Kill();
+                }
+            }
+            Assert.Contains("ERROR: Host not running, or could not be reached.", Rsm("-stop launcher").output);
+        }
+
+        [Fact]
+        public void XmlRpcShowsAndAddsUrlReservationsThroughNetsh()
+        {
+            // netsh is a Windows tool and the command has no other branch: a script in its place prints netsh's listing.
+            string netsh = Path.Combine(Directory.CreateDirectory(Path.Combine(_root, "bin")).FullName, "netsh");
+            File.WriteAllText(netsh, "#!/bin/sh\necho \"netsh $*\" >&2\ncat <<EOF\n" +
+                "    Reserved URL            : http://+:9300/UserProxy/\n        User: Everyone\n\n" +
+                "    Reserved URL            : http://+:80/Temporary_Listen_Addresses/\nEOF\n");
+            Process.Start("chmod", "+x \"" + netsh + "\"").WaitForExit();
+
+            var ports = Rsm("xmlrpc show -portsOnly");
+            Assert.Equal(0, ports.code);
+            Assert.Equal("9300", ports.output.Split('\n').First(line => !line.Contains("[INFO]")).Trim());
+            var added = Rsm("xmlrpc add -port 9301 -user bob -https");
+            Assert.Contains("netsh http add urlacl url=\"https://+:9301/UserProxy\" user=\"bob\"", added.output);
+
+            var noPort = Rsm("xmlrpc del");
+            Assert.Equal(1, noPort.code);
+            Assert.Contains("Port number not provided", noPort.output);
+        }
+
+        [Fact]
+        public void PortalOpenAddsAPortalConfigurationForTheUrlAndRefusesOtherConfigurations()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "pw"));
+            Process.Start("chmod", "-R a+rwX \"" + _root + "\"").WaitForExit();
+            // The configuration is added; opening the connection needs the portal's client library, which is not installed.
+            var opened = Rsm("portal open -u http://127.0.0.1:9 -w ws1 -a me", true, "secret");
+            Assert.Equal(1, opened.code);
+            Assert.Contains("The expected EKM dll does not exist", opened.output);
+            Assert.Contains("    ws1 @ 127.0.0.1:9", Rsm("config list").output);
+
+            var other = Rsm("portal open -cn localhost");
+            Assert.Equal(1, other.code);
+            Assert.Contains("Configured Queue needs to belong to a portal configuration.", other.output);
         }
     }
 }
