@@ -195,7 +195,8 @@ namespace Melmedex.Rsm.Tests
 
                 var cancel = Rsm("job cancel -file " + Path.Combine(_root, "cancelled.jobId") + " -wait -timeout 60000", testSettings: false);
                 Assert.Equal(0, cancel.code);
-                Assert.Equal("Status: Aborted", Status(cancelled));
+                // The job manager records an abort (as opposed to an interrupt) as Failed.
+                Assert.Equal("Status: Failed", Status(cancelled));
                 Assert.False(File.Exists(Path.Combine(_root, "cancelled", "out.txt")));
             }
             finally
