@@ -76,7 +76,6 @@ namespace Melmedex.Rsm.Tests
             }
         }
 
-<<<<<<< HEAD
         /// <summary>The shipped settings with the given (section, key, value) changes, saved in a settings folder under root
         /// for MELMEDEX_RSM_APPSETTINGS_DIR, which is returned.</summary>
         internal static string WriteSettings(string root, params (string Section, string Key, object Value)[] values)
@@ -116,8 +115,6 @@ namespace Melmedex.Rsm.Tests
             return client;
         }
 
-=======
->>>>>>> p029b
         internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
