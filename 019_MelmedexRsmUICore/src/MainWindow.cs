@@ -144,7 +144,7 @@ namespace Melmedex.Rsm.UI.Core
 
             // With RefreshRate None the interval is left unset, and StartTimer and StopTimer do
             // nothing.
-            if (SingleInstance.Settings.RefreshRate != RefreshRate.None)
+            if (SingleInstance.Settings.RefreshRate != RefreshRate.Paused)
                 RefreshTimer.Interval = (int) SingleInstance.Settings.RefreshSpeed.TotalMilliseconds;
         }
 
@@ -368,13 +368,13 @@ namespace Melmedex.Rsm.UI.Core
 
         public void StopTimer()
         {
-            if (SingleInstance.Settings.RefreshRate != RefreshRate.None)
+            if (SingleInstance.Settings.RefreshRate != RefreshRate.Paused)
                 RefreshTimer.Stop();
         }
 
         public void StartTimer()
         {
-            if (SingleInstance.Settings.RefreshRate != RefreshRate.None)
+            if (SingleInstance.Settings.RefreshRate != RefreshRate.Paused)
                 RefreshTimer.Start();
         }
     }

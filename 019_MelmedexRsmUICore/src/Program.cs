@@ -33,7 +33,7 @@ namespace Melmedex.Rsm.UI.Core
         public static void SubMain(string[] args, bool configMode = true)
         {
             // Process the arguments
-            UiToolkitMode toolkitMode = UiToolkitMode.Toolkit;
+            UiToolkitMode toolkitMode = UiToolkitMode.AutoDetermine;
             bool trayMode = false;
             foreach (string arg in args)
             {
@@ -42,16 +42,16 @@ namespace Melmedex.Rsm.UI.Core
                 if (string.Compare(arg, "/tray", true) == 0 || string.Compare(arg, "-tray", true) == 0)
                     trayMode = true;
                 else if (string.Compare(arg, "-qt", true) == 0)
-                    toolkitMode = UiToolkitMode.Qt;
+                    toolkitMode = UiToolkitMode.SuggestQt;
                 else if (string.Compare(arg, "-native", true) == 0)
-                    toolkitMode = UiToolkitMode.Native;
+                    toolkitMode = UiToolkitMode.SuggestNative;
             }
 
-            // Example: configMode false with -tray gives TrayWithMonitor; configMode true without
-            // it gives Config.
-            UiAppMode appMode = configMode ? UiAppMode.Config : UiAppMode.Monitor;
+            // Example: configMode false with -tray gives RsmMonitorTray; configMode true without
+            // it gives RsmConfig.
+            UiAppMode appMode = configMode ? UiAppMode.RsmConfig : UiAppMode.RsmMonitor;
             if (trayMode)
-                appMode = configMode ? UiAppMode.Tray : UiAppMode.TrayWithMonitor;
+                appMode = configMode ? UiAppMode.RsmConfigTray : UiAppMode.RsmMonitorTray;
 
             // Starts the application, setting it up base on the UI Mode requested
             if (!RsmAppHelper.StartApplication(appMode, toolkitMode))

@@ -37,5 +37,10 @@ namespace Melmedex.Rsm.UI.Core
 		/// A refresh triggered by a selection of a different dispatcher.
 		/// </summary>
 		OnDispatcherChange,
+
+		/// <summary>
+		/// A refresh triggered by resuming the update speed from Paused.
+		/// </summary>
+		OnRefreshSpeed,
 	}
 }

@@ -9,7 +9,8 @@ namespace Melmedex.Rsm.UI.Common
     internal enum TreeNodeState
     {
         None = 0,
+        Disabled = None,
         Enabled = 1 << 0,
-        Reserved = 1 << 1
+        Local = 1 << 1
     }
 }

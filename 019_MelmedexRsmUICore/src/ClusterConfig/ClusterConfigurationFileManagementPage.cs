@@ -77,7 +77,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 
 			// Same Windows HPC test as DetermineScratchTextPanelIdx, so the share path is required
 			// exactly when its box is shown.
-			bool isWindowsHpc = (Owner.ClusterProxy.ClusterIndex == (int)SubmitterCluster.WindowsHpc);
+			bool isWindowsHpc = (Owner.ClusterProxy.ClusterIndex == ClusterTypes.HPC);
 			if (!isWindowsHpc && Owner.ClusterProxy.IsAnyPlatformClusterIndex)
 			{
 				isWindowsHpc = (CommandPlatform.Windows == ClusterConfigurationGeneralPage.ShownSubmitHostPlatform(Owner.ClusterProxy));
@@ -285,7 +285,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 			var extraPanelSizes = GetTransferExtraPanelSizes(panelIdx);
 			var quickHelpInserts = GetTransferQuickHelpInserts(panelIdx);
 			var radioPanel = ClusterConfigurationPropertiesPanel.UseRadioGroupBox
-				? new RadioButtonPanel(new Melmedex.UI.Toolkit.GroupBox(headerText), transferRadioLabels, callback, extraPanelSizes, quickHelpInserts, RadioButtonAlignment.BottomRight, 30)
+				? new RadioButtonPanel(new Melmedex.UI.Toolkit.GroupBox(headerText), transferRadioLabels, callback, extraPanelSizes, quickHelpInserts, RadioButtonAlignment.Bottom, 30)
 				: new RadioButtonPanel(headerText, transferRadioLabels, callback, extraPanelSizes, quickHelpInserts);
 			_transferRadioPanels[(int)panelIdx] = radioPanel;
 
@@ -380,7 +380,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 				extraPanelSizes.Add(1, textPanel.PanelSize);
 			}
 			var radioPanel = ClusterConfigurationPropertiesPanel.UseRadioGroupBox
-				? new RadioButtonPanel(new Melmedex.UI.Toolkit.GroupBox(LocalClusterSideManagement), transferRadioLabels, ScratchRadioPanelToggled, extraPanelSizes, null, RadioButtonAlignment.BottomRight, 20)
+				? new RadioButtonPanel(new Melmedex.UI.Toolkit.GroupBox(LocalClusterSideManagement), transferRadioLabels, ScratchRadioPanelToggled, extraPanelSizes, null, RadioButtonAlignment.Bottom, 20)
 				: new RadioButtonPanel(LocalClusterSideManagement, transferRadioLabels, ScratchRadioPanelToggled, extraPanelSizes);
 			scratchRadioPanelHeight = GetRadioPanelHeight(radioPanel);
 			_scratchRadioPanels[pidx] = radioPanel;
@@ -913,16 +913,16 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 		/// <summary>
 		/// Maps the proxy's settings to one of the ten parent layouts. Order matters: localhost is
 		/// checked before the external protocol, and the external protocol before the submit host
-		/// platform. Example: an SSH setup with FileTransferOption.Native gives Idx8NativeOsSsh,
+		/// platform. Example: an SSH setup with FileTransferOption.NativeRsm gives Idx8NativeOsSsh,
 		/// and with None gives Idx9NoneSsh.
 		/// </summary>
 		private ParentPanelIdx DetermineParentPanelIdx()
 		{
-			// Both Native and OptimizedNative count as a transfer here; they are told apart only
+			// Both NativeRsm and NativeOS count as a transfer here; they are told apart only
 			// in the last step, for setups that are neither localhost nor SSH.
 			var isLocalTransfer =
-				(Owner.ClusterProxy.FileTransferOption == FileTransferOption.Native) ||
-				(Owner.ClusterProxy.FileTransferOption == FileTransferOption.OptimizedNative);
+				(Owner.ClusterProxy.FileTransferOption == FileTransferOption.NativeRsm) ||
+				(Owner.ClusterProxy.FileTransferOption == FileTransferOption.NativeOS);
 			if (Rsm.GeneralUtilities.NetworkUtilities.IsLocalhost(Owner.ClusterProxy.SubmitHost))
 			{
 				return (isLocalTransfer ? ParentPanelIdx.Idx1NativeOsLoc : ParentPanelIdx.Idx0NoneLocal);
@@ -934,15 +934,15 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 				{
 					return ParentPanelIdx.Idx8NativeOsSsh;
 				}
-				// Any option other than Scp, including None, gives the no-transfer SSH layout.
-				return ((Owner.ClusterProxy.FileTransferOption != FileTransferOption.Scp) ? ParentPanelIdx.Idx9NoneSsh : ParentPanelIdx.Idx7ExternalSsh);
+				// Any option other than External, including None, gives the no-transfer SSH layout.
+				return ((Owner.ClusterProxy.FileTransferOption != FileTransferOption.External) ? ParentPanelIdx.Idx9NoneSsh : ParentPanelIdx.Idx7ExternalSsh);
 			}
 			var submitHostPlatform = ClusterConfigurationGeneralPage.ShownSubmitHostPlatform(Owner.ClusterProxy);
 			if (!isLocalTransfer)
 			{
 				return ((submitHostPlatform != CommandPlatform.Linux) ? ParentPanelIdx.Idx5NoneWin : ParentPanelIdx.Idx6NoneLin);
 			}
-			if (Owner.ClusterProxy.FileTransferOption == FileTransferOption.Native)
+			if (Owner.ClusterProxy.FileTransferOption == FileTransferOption.NativeRsm)
 			{
 				return ParentPanelIdx.Idx2NativeRsm;
 			}
@@ -968,7 +968,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 				_scratchTextToShow = ScratchTextPanelIdx.Idx1RemClusScratch;
 				return;
 			}
-			var isWindowsHpc = (Owner.ClusterProxy.ClusterIndex == (int)SubmitterCluster.WindowsHpc);
+			var isWindowsHpc = (Owner.ClusterProxy.ClusterIndex == ClusterTypes.HPC);
 			if (!isWindowsHpc &&
 				Owner.ClusterProxy.IsAnyPlatformClusterIndex)
 			{
@@ -982,8 +982,8 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 		#region UI callback methods
 
 		/// <summary>
-		/// Radio 0 maps to an option that depends on the layout (None, Native or Scp), radio 1
-		/// always to OptimizedNative, and any other index to None. UpdateFields then runs again,
+		/// Radio 0 maps to an option that depends on the layout (None, NativeRsm or External), radio 1
+		/// always to NativeOS, and any other index to None. UpdateFields then runs again,
 		/// because the new option can choose a different parent layout.
 		/// </summary>
 		private void TransferRadioPanelToggled(int radioButtonIndex, FileTransferOption zeroIndexOption)
@@ -995,7 +995,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 					Owner.ClusterProxy.FileTransferOption = zeroIndexOption;
 					break;
 				case 1:
-					Owner.ClusterProxy.FileTransferOption = FileTransferOption.OptimizedNative;
+					Owner.ClusterProxy.FileTransferOption = FileTransferOption.NativeOS;
 					break;
 				default:
 					Owner.ClusterProxy.FileTransferOption = FileTransferOption.None;
@@ -1011,12 +1011,12 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 
 		private void RemTransferRadioPanelToggled(int radioButtonIndex)
 		{
-			TransferRadioPanelToggled(radioButtonIndex, FileTransferOption.Native);
+			TransferRadioPanelToggled(radioButtonIndex, FileTransferOption.NativeRsm);
 		}
 
 		private void SshTransferRadioPanelToggled(int radioButtonIndex)
 		{
-			TransferRadioPanelToggled(radioButtonIndex, FileTransferOption.Scp);
+			TransferRadioPanelToggled(radioButtonIndex, FileTransferOption.External);
 		}
 
 		private void ScratchRadioPanelToggled(int radioButtonIndex)
@@ -1525,7 +1525,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 
 		private static string GetDiagramInsert(ParentPanelIdx panelIdx)
 		{
-			return Rsm.UI.Common.QuickHelp.GetImageInsert("RSM-Diagram-" + GetDiagramNameSuffix(panelIdx), centered: true);
+			return Rsm.UI.Common.QuickHelp.GetImageInsert("RSM-Diagram-" + GetDiagramNameSuffix(panelIdx), center: true);
 		}
 
 		private static string GetDiagramNameSuffix(ParentPanelIdx panelIdx)

@@ -696,7 +696,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
             VerticalAlignment quickHelpAlignment = VerticalAlignment.Top;
             if (ClusterConfigurationPropertiesPanel.UseRadioGroupBox)
             {
-                quickHelpAlignment = VerticalAlignment.Center;
+                quickHelpAlignment = VerticalAlignment.Middle;
             }
             TableLayoutPanel wrappedRadioGroup = UiHelper.CreateWrappingQuickHelpPanel(radioButtonPanel.RadioControl, radioButtonPanel.RadioPanelSize, _clusterCommunicationQuickHelpText, quickHelpAlignment);
 
@@ -1173,7 +1173,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                     VerticalAlignment quickHelpAlignment = VerticalAlignment.Top;
                     if (ClusterConfigurationPropertiesPanel.UseRadioGroupBox)
                     {
-                        quickHelpAlignment = VerticalAlignment.Center;
+                        quickHelpAlignment = VerticalAlignment.Middle;
                     }
                     _clusterControl = UiHelper.CreateWrappingQuickHelpPanel(_clusterControl,
                         new Drawing.Size(200, panelHeightSum), QuickHelpText, quickHelpAlignment);

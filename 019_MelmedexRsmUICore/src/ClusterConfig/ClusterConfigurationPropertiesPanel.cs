@@ -109,7 +109,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                 }
                 else if (clusterProxy.DirtyQueue)
                 {
-                    errorMessage = confGetter.SaveCofiguredQueues(clusterProxy.GetQueues(onlyDirty: true));
+                    errorMessage = confGetter.SaveCofiguredQueues(clusterProxy.GetQueues(allQueues: true));
                 }
             }
 

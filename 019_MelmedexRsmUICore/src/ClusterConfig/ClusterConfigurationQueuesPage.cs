@@ -7,9 +7,7 @@ using Melmedex.Rsm.Client.Core;
 using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.UI.Common;
 using Melmedex.Rsm.UI.Common.ClusterConfig;
-using Melmedex.Rsm.UI.Common.DiagnosticReporting;
 using Melmedex.Rsm.UI.Common.Panels;
-using Melmedex.Rsm.UI.Common.Window;
 using Melmedex.Rsm.UI.Core.Panels;
 using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Utilities.Logging;
@@ -21,6 +19,7 @@ using EventArgs = Melmedex.UI.Toolkit.EventArgs;
 using Point = Melmedex.UI.Toolkit.Drawing.Point;
 using Size = Melmedex.UI.Toolkit.Drawing.Size;
 using Window = Melmedex.UI.Toolkit.Window;
+using Locale = Melmedex.Rsm.Utilities.Locale;
 
 namespace Melmedex.Rsm.UI.Core.ClusterConfig
 {
@@ -984,7 +983,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
         {
             errMsg = null;
             // A Direct cluster is not queried. It always yields the single queue name "default".
-            if (clusterConfig.ClusterType == ClusterType.Direct)
+            if (clusterConfig.ClusterType == ClusterType.None)
             {
                 // "default" is a hardcoded and reserved cluster queue in the back-end
                 return new List<string> { "default" };
@@ -1305,7 +1304,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                     ConfigurationTester.DestinationInfo destinationInfo = new ConfigurationTester.DestinationInfo(configQueue, owner.SubmitHost);
                     if (configurationTester.Destination.IsMatching(destinationInfo))
                     {
-                        status = configurationTester.GetTestStatus(ref viewLogEnabled);
+                        status = configurationTester.GetTestStatus(out viewLogEnabled);
                     }
                 }
 
@@ -2048,7 +2047,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                     ConfigurationTester tester;
                     if (testers.TryGetValue(queue.OriginalName, out tester))
                     {
-                        jobStatus = tester.GetRunningTestStatus(ref viewLogEnabled, ref testIsRunning);
+                        jobStatus = tester.GetRunningTestStatus(out viewLogEnabled, out testIsRunning);
                     }
 
                     // A test still running only updates its status and keeps its Abort button. It

@@ -808,7 +808,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                                        Message.Format("Loading Cluster Configurations...")))
             {
                 AsyncConfigurationGetter.Instance.SynchronizeConfigurationManager();
-                CofigurationTree.SelectTreeNode(TreeNodeType.Guide);
+                CofigurationTree.SelectTreeNode(TreeNodeType.ClusterConfigurations);
 
                 CheckConfigurationLoaded(true);
 

@@ -12,6 +12,7 @@ using Melmedex.Rsm.Utilities;
 using Environment = System.Environment;
 using Color = Melmedex.Utilities.Color;
 using TreeNode = Melmedex.UI.Toolkit.TreeNode;
+using Locale = Melmedex.Rsm.Utilities.Locale;
 
 namespace Melmedex.Rsm.UI.Core.ClusterConfig
 {
@@ -1659,7 +1660,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                     ClusterConfiguration clusterConfiguration = new ClusterConfiguration(configName)
                     {
                         SubmitHost = " ",
-                        ClusterType = ClusterType.Unknown,
+                        ClusterType = ClusterType.Undefined,
                         FileTransferOption = FileTransferOption.None,
                         DeleteStagingDirectory = true
                     };

@@ -81,7 +81,7 @@ namespace Melmedex.Rsm.UI.Core.JobMonitor
       var node = Nodes.FirstOrDefault(n => n.Text.StartsWith(nodeText));
       if (node == null)
       {
-        node = new TreeNode(this) { Name = nodeText, Text = nodeText, Tag = new TreeNodeTag(TreeNodeType.DispatcherNode, nodeText, dispatcherInfo) };
+        node = new TreeNode(this) { Name = nodeText, Text = nodeText, Tag = new TreeNodeTag(TreeNodeType.Dispatcher, nodeText, dispatcherInfo) };
         Nodes.Add(node);
       }
       else

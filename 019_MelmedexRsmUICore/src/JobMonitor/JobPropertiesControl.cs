@@ -5,7 +5,7 @@ using Melmedex.Rsm.Utilities.Locale;
 using Melmedex.UI.Toolkit;
 using Melmedex.UI.Toolkit.Drawing;
 using Melmedex.Utilities;
-using Melmedex.Rsm.Utilities.ApplicationConfiguration;
+using static Melmedex.Rsm.Utilities.ApplicationConfiguration;
 
 namespace Melmedex.Rsm.UI.Core.JobMonitor
 {
@@ -48,13 +48,13 @@ namespace Melmedex.Rsm.UI.Core.JobMonitor
     {
       switch (MonitorMainWindow.Instance.FilterIndex)
       {
-        case 0: return JobStateFilter.None;
-        case 1: return JobStateFilter.Failed;
-        case 2: return JobStateFilter.New;
-        case 3: return JobStateFilter.Running;
-        case 4: return JobStateFilter.Queued;
-        case 5: return JobStateFilter.Finished;
-        default: return JobStateFilter.None;
+        case 0: return JobStateFilter.AllJobs;
+        case 1: return JobStateFilter.CompletedJobs;
+        case 2: return JobStateFilter.RunningJobs;
+        case 3: return JobStateFilter.QueuedJobs;
+        case 4: return JobStateFilter.FailedJobs;
+        case 5: return JobStateFilter.CancelledJobs;
+        default: return JobStateFilter.AllJobs;
       }
     }
 

@@ -5,13 +5,14 @@ using Melmedex.UI.Toolkit;
 using Melmedex.UI.Toolkit.Drawing;
 using Melmedex.Rsm.UI.Common;
 using Melmedex.Rsm.UI.Common.JobMonitor;
-using Settings = Melmedex.Rsm.UI.Common.SingleInstance;
 using Melmedex.Rsm.Utilities;
 using Locale = Melmedex.Rsm.Utilities.Locale.Message;
 using EventArgs = Melmedex.UI.Toolkit.EventArgs;
 
 namespace Melmedex.Rsm.UI.Core.JobMonitor
 {
+	using Settings = Melmedex.Rsm.UI.Common.SingleInstance;
+
 	/// <summary>
 	/// Main job monitor window. The constructor is private, so instances come only from
 	/// CreateMainWindow, and the latest one is published through Instance.
@@ -64,7 +65,7 @@ namespace Melmedex.Rsm.UI.Core.JobMonitor
             // toolbar combo box instead, which selects the node in the tree.
             _verticalSplitContainer.Panel1Collapsed = true;
             
-            _asyncInformationGetter = new AsyncInfoGetter(AsyncGetterMode.LifeCycleOnly);
+            _asyncInformationGetter = new AsyncInfoGetter(AsyncGetterMode.NativeOnly);
 
             _dispatcherTree.ParentForm = this;
         }
@@ -335,7 +336,7 @@ namespace Melmedex.Rsm.UI.Core.JobMonitor
 
             // With any automatic refresh rate, the normal refresh continues. The rest of this
             // method applies only to the manual-refresh-only setting.
-            if (Settings.Settings.RefreshRate != RefreshRate.OnUserRefreshOnly)
+            if (Settings.Settings.RefreshRate != RefreshRate.Paused)
                 return false;
             // In manual-only mode, every refresh except a destination change is suppressed by
             // returning true.

@@ -316,7 +316,7 @@ namespace Melmedex.Rsm.UI.Core.Panels
             {
                 case AdvancedTestType.Basic:
                     return Message.Format("Basic");
-                case AdvancedTestType.BigFileTransfer:
+                case AdvancedTestType.FileTransfer:
                     return Message.Format("Big File Transfer");
                 default:
                     return null;

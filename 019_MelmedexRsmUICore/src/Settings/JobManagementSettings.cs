@@ -509,7 +509,7 @@ namespace Melmedex.Rsm.UI.Core.Settings
 
 		private void LoadSettings()
 		{
-			ReadOnly = ClusterConfig.AsyncConfigurationGetter.Instance.IsConfigurationReadOnly();
+			ReadOnly = Common.ClusterConfig.AsyncConfigurationGetter.Instance.IsConfigurationReadOnly();
 
 			foreach (JobState jobState in ApplicableJobStates)
 			{
