@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Melmedex.Rsm.Client.Common;
 using Melmedex.Rsm.Client.Core;
-using Melmedex.Rsm.Client.Core.Advanced.FailureCauseAnalysis;
 using Melmedex.Rsm.Client.Core.Data;
 using Melmedex.Rsm.Client.Core.Data.Runtime;
 using Melmedex.Rsm.Client.Core.Data.Runtime.Advanced;
@@ -58,7 +57,7 @@ namespace Melmedex.Rsm.Client.Portal
         }
 
         /// <summary>
-        /// Only a SuccessfulWithData outcome counts as success. A null result or the
+        /// Only a Success outcome counts as success. A null result or the
         /// unknown-finalize placeholder counts as not successful.
         /// </summary>
         private static bool DetermineIfFinalizeWasSuccessful(IWebResult<IFinalizeResult> webFinalizeResult)
@@ -71,7 +70,7 @@ namespace Melmedex.Rsm.Client.Portal
             {
                 return false;
             }
-            return webFinalizeResult.Outcome == ServiceCallOutcome.SuccessfulWithData;
+            return webFinalizeResult.Outcome == ServiceCallOutcome.Success;
         }
 
         public override IFailureCauseAnalysis GenerateFailureCauseAnalysis()
