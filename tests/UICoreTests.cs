@@ -1,0 +1,67 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Melmedex.Rsm.UI.Core.Settings;
+using Melmedex.Rsm.Utilities;
+using Xunit;
+
+namespace Melmedex.Rsm.Tests
+{
+    // The window programs (026 cluster configuration, 013 job monitor) over 019's Program.SubMain,
+    // each run with its own HOME so its settings and marker file stay in the temp folder.
+    public class UICoreTests : IDisposable
+    {
+        private readonly string _home = Path.Combine(Path.GetTempPath(), "uicore" + Guid.NewGuid().ToString("N"));
+        private readonly string _settings;
+
+        public UICoreTests()
+        {
+            _settings = Path.Combine(_home, ".melmedex", "v" + new VersionInfo().VersionString);
+            Directory.CreateDirectory(_settings);
+        }
+
+        public void Dispose() { try { Directory.Delete(_home, true); } catch (IOException) { } }
+
+        private static string Bin => Path.GetDirectoryName(typeof(Melmedex.Rsm.UI.Core.Program).Assembly.Location);
+
+        private Process Start(string program, string args = "")
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, program) + "\" " + args)
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.EnvironmentVariables["HOME"] = _home;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(info);
+        }
+
+        // Started, the program writes its marker (pid and command line) and keeps its window up.
+        private Process StartUntilMarker(string program, string marker)
+        {
+            var process = Start(program);
+            string path = Path.Combine(_settings, marker + new VersionInfo().VersionString + ".pid");
+            for (int i = 0; i < 300 && !File.Exists(path) && !process.HasExited; i++) Thread.Sleep(100);
+            Thread.Sleep(3000);
+            if (process.HasExited || !File.Exists(path))
+                Assert.Fail(program + " closed or wrote no marker: " + process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd());
+            Assert.Contains(process.Id.ToString(), File.ReadAllText(path));
+            return process;
+        }
+
+        [Theory]
+        [InlineData("MisaLix.ClusterConfig.exe", "RsmClusterConfig")]
+        [InlineData("MisaLix.JobMonitor.exe", "RsmJobMonitor")]
+        public void WindowProgramOpensItsMainWindow(string program, string marker)
+        {
+            using (var process = StartUntilMarker(program, marker))
+                process.Kill();
+        }
+
+        [Fact]
+        public void CleanupPeriodRendersAndRejectsNegativeOrUnparsedSpans()
+        {
+            Assert.Equal("1 days, 12 hours, 0 minutes, 0 seconds", JobManagementSettingsProxy.TimeSpanAsLocalizedString("1.12:00:00"));
+            Assert.Null(JobManagementSettingsProxy.TimeSpanAsLocalizedString("-01:00:00"));
+            Assert.Null(JobManagementSettingsProxy.TimeSpanAsLocalizedString("soon"));
+        }
+    }
+}
