@@ -78,14 +78,16 @@ namespace Melmedex.Rsm.Tests
             }
         }
 
+        // Exit codes of a tool that did its work: 0, or 134 where Mono aborted in its thread shutdown afterwards.
+        private static readonly int[] Done = { 0, 134 };
+
         private string Submit(string dir, string command)
         {
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "commands.xml"), "<commands version=\"2\" name=\"job\"><command name=\"solve\"><application><app>/bin/sh</app></application>"
                 + "<arguments><arg>-c \"" + command + "\"</arg></arguments></command></commands>");
             var submitted = Tool("submit", "-xmlrpc", "-url", "http://127.0.0.1:" + _launcherXmlRpcPort, "-dir", dir, "-queue", "portalq", "-rq", "portalq", "-jobname", "solve");
-            // Mono at times aborts (exit 134, an assertion in its thread shutdown) after the tool has printed the id.
-            Assert.True(submitted.Item1 == 0 || (submitted.Item1 == 134 && submitted.Item2.Contains("RSM_HPC_JOBID=")), submitted.Item2);
+            Assert.True(Array.IndexOf(Done, submitted.Item1) >= 0 && submitted.Item2.Contains("RSM_HPC_JOBID="), submitted.Item2);
             return Regex.Match(submitted.Item2, "^RSM_HPC_JOBID=(.*)$", RegexOptions.Multiline).Groups[1].Value.TrimEnd('\r');
         }
 
@@ -118,10 +120,10 @@ namespace Melmedex.Rsm.Tests
                     for (int i = 0; i < 8 && !status.Contains("<Finished>") && !status.Contains("<Failed>"); i++) status = Status(id);
                     Assert.True(status.Contains("<Finished>"), status);
                     Assert.Equal("solved", File.ReadAllText(Path.Combine(dir, "out.txt")).Trim());
-                    Assert.Equal(0, Tool("release", "-xmlrpc", "-url", "http://127.0.0.1:" + _launcherXmlRpcPort, "-id", id, "-rq", "portalq").Item1);
+                    Assert.Contains(Tool("release", "-xmlrpc", "-url", "http://127.0.0.1:" + _launcherXmlRpcPort, "-id", id, "-rq", "portalq").Item1, Done);
 
                     id = Submit(Path.Combine(_root, "job2"), "sleep 60; echo late > out.txt");
-                    Assert.Equal(0, Tool("cancel", "-xmlrpc", "-url", "http://127.0.0.1:" + _launcherXmlRpcPort, "-id", id, "-rq", "portalq").Item1);
+                    Assert.Contains(Tool("cancel", "-xmlrpc", "-url", "http://127.0.0.1:" + _launcherXmlRpcPort, "-id", id, "-rq", "portalq").Item1, Done);
                     Assert.Contains("<Failed>", Status(id));
                     Assert.False(File.Exists(Path.Combine(_root, "job2", "out.txt")));
                 }
