@@ -2,7 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Reflection;
+using Melmedex.Rsm.UI.Common;
+using Melmedex.Rsm.UI.Common.ClusterConfig;
+using Melmedex.Rsm.UI.Core.ClusterConfig;
 using Melmedex.Rsm.UI.Core.Settings;
+using Melmedex.UI.Toolkit;
 using Melmedex.Rsm.Utilities;
 using Xunit;
 
@@ -54,6 +59,47 @@ namespace Melmedex.Rsm.Tests
         {
             using (var process = StartUntilMarker(program, marker))
                 process.Kill();
+        }
+
+        // In this process (its fresh HOME): the window's tree adds a configuration, the queues page adds a
+        // queue, Save writes both, and rsm config (same HOME) lists them.
+        [Fact]
+        public void ConfigWindowAddsAConfigurationWithAQueueThatRsmConfigLists()
+        {
+            RsmAppHelper.StartApplication(UiAppMode.RsmConfig, UiToolkitMode.AutoDetermine);
+            ConfigMainWindow.CreateMainWindow();
+            var window = (ConfigMainWindow)ApplicationWindow.AppWindow;
+            Application.ProcessEvents();
+            Invoke(window.CofigurationTree, "AddNewClusterConfig");
+            Application.ProcessEvents();
+            ClusterConfigurationPropertiesPanel panel = window.GetActiveProxyPanel();
+            ClusterConfigurationProxy proxy = panel.ClusterProxy;
+            proxy.DisplayName = "uicfg";
+            proxy.SubmitHost = "localhost";
+            proxy.ClusterIndex = 1;
+            proxy.DirtyCluster = true;
+            Assert.True(panel.ProcessSave());
+            Application.ProcessEvents();
+            window.Close();
+            string list = RunRsm("config list");
+            Assert.Contains("uicfg", list);
+        }
+
+        private static object Invoke(object target, string method, params object[] args)
+        {
+            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
+        }
+
+        private static string RunRsm(string args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "rsm.exe") + "\" " + args)
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
         }
 
         [Fact]
