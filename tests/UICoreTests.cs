@@ -66,9 +66,7 @@ namespace Melmedex.Rsm.Tests
         [Fact]
         public void ConfigWindowAddsAConfigurationWithAQueueThatRsmConfigLists()
         {
-            RsmAppHelper.StartApplication(UiAppMode.RsmConfig, UiToolkitMode.AutoDetermine);
-            ConfigMainWindow.CreateMainWindow();
-            var window = (ConfigMainWindow)ApplicationWindow.AppWindow;
+            ConfigMainWindow window = ConfigWindow.Value;
             Application.ProcessEvents();
             Invoke(window.CofigurationTree, "AddNewClusterConfig");
             Application.ProcessEvents();
@@ -77,17 +75,55 @@ namespace Melmedex.Rsm.Tests
             proxy.DisplayName = "uicfg";
             proxy.SubmitHost = "localhost";
             proxy.ClusterIndex = 1;
+            object queuesPage = ((System.Collections.IList)Field(panel, "_configurationPages"))[2];
+            Invoke(queuesPage, "InvokeActionByName", Field(queuesPage, "_addQueueActionName"));
+            var queue = Assert.Single(proxy.GetQueues()).ConfigurationQueue;
+            queue.ClusterQueueName = "local";
             proxy.DirtyCluster = true;
             Assert.True(panel.ProcessSave());
             Application.ProcessEvents();
-            window.Close();
             string list = RunRsm("config list");
             Assert.Contains("uicfg", list);
+            Assert.Contains(queue.Name, list);
         }
+
+        // The general page's own messages (shown in the toolkit's MessageBox by AreFieldsValid) for a blank
+        // name and for the name of another configuration.
+        [Fact]
+        public void ConfigWindowRejectsBlankOrDuplicateConfigurationName()
+        {
+            ConfigMainWindow window = ConfigWindow.Value;
+            Invoke(window.CofigurationTree, "AddNewClusterConfig");
+            string first = window.GetActiveProxyPanel().ClusterProxy.DisplayName;
+            Invoke(window.CofigurationTree, "AddNewClusterConfig");
+            ClusterConfigurationPropertiesPanel panel = window.GetActiveProxyPanel();
+            object generalPage = ((System.Collections.IList)Field(panel, "_configurationPages"))[0];
+            var validate = generalPage.GetType().GetMethod("ValidateFields", BindingFlags.Instance | BindingFlags.NonPublic,
+                null, new[] { typeof(string).MakeByRefType(), typeof(bool), typeof(bool) }, null);
+            panel.ClusterProxy.DisplayName = " ";
+            Assert.Equal("Invalid Cluster Configuration Name. It cannot be blank.",
+                Assert.Single((System.Collections.Generic.List<string>)validate.Invoke(generalPage, new object[] { null, false, true })));
+            panel.ClusterProxy.DisplayName = first;
+            Assert.Equal("Cluster Configuration Name '" + first + "' already exists. It has to be unique.",
+                Assert.Single((System.Collections.Generic.List<string>)validate.Invoke(generalPage, new object[] { null, false, true })));
+        }
+
+        // One configuration window for this process's tests (the toolkit keeps one application window).
+        private static readonly Lazy<ConfigMainWindow> ConfigWindow = new Lazy<ConfigMainWindow>(() =>
+        {
+            RsmAppHelper.StartApplication(UiAppMode.RsmConfig, UiToolkitMode.AutoDetermine);
+            ConfigMainWindow.CreateMainWindow();
+            return (ConfigMainWindow)ApplicationWindow.AppWindow;
+        });
 
         private static object Invoke(object target, string method, params object[] args)
         {
             return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
+        }
+
+        private static object Field(object target, string name)
+        {
+            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).GetValue(target);
         }
 
         private static string RunRsm(string args)
