@@ -40,9 +40,9 @@ namespace Melmedex.Rsm.Tests
         }
 
         // Started, the program writes its marker (pid and command line) and keeps its window up.
-        private Process StartUntilMarker(string program, string marker)
+        private Process StartUntilMarker(string program, string marker, string args = "")
         {
-            var process = Start(program);
+            var process = Start(program, args);
             string path = Path.Combine(_settings, marker + new VersionInfo().VersionString + ".pid");
             for (int i = 0; i < 300 && !File.Exists(path) && !process.HasExited; i++) Thread.Sleep(100);
             Thread.Sleep(3000);
@@ -55,9 +55,10 @@ namespace Melmedex.Rsm.Tests
         [Theory]
         [InlineData("MisaLix.ClusterConfig.exe", "RsmClusterConfig")]
         [InlineData("MisaLix.JobMonitor.exe", "RsmJobMonitor")]
-        public void WindowProgramOpensItsMainWindow(string program, string marker)
+        [InlineData("MisaLix.ClusterConfig.exe", "RsmClusterConfig", "-tray")]
+        public void WindowProgramOpensItsMainWindow(string program, string marker, string args = "")
         {
-            using (var process = StartUntilMarker(program, marker))
+            using (var process = StartUntilMarker(program, marker, args))
                 process.Kill();
         }
 
