@@ -74,7 +74,8 @@ namespace Melmedex.Rsm.Tests
             var window = new Window();
             int added = 0, cleared = 0;
             StatusBarManager.InitializeStatusBar(window, () => added++, () => cleared++);
-            var label = window.StatusBar.Items[0];
+            // The one label sits in the first owner's status bar (another test's window may own it).
+            var label = (StatusBarLabel)typeof(StatusBarManager).GetField("_statusBarLabel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
 
             var refreshing = StatusBarManager.AddMessage("list", "Refreshing job list...");
             var querying = StatusBarManager.AddMessage("queue", "Querying queue properties...");

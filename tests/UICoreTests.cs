@@ -23,7 +23,6 @@ namespace Melmedex.Rsm.Tests
         public UICoreTests()
         {
             _settings = Path.Combine(_home, ".melmedex", "v" + new VersionInfo().VersionString);
-            Directory.CreateDirectory(_settings);
         }
 
         public void Dispose() { try { Directory.Delete(_home, true); } catch (IOException) { } }

@@ -400,6 +400,7 @@ namespace Melmedex.Rsm.UI.Common
                 return;            
 
             string mutexPath = GetMutexPath(targetRsmConfig);
+            Directory.CreateDirectory(Path.GetDirectoryName(mutexPath));
             // Overwrites any existing marker. The PID must stay on the first line because
             // IsConfigAppRunning reads it back from there.
             using (StreamWriter writer = new StreamWriter(mutexPath))
