@@ -146,4 +146,64 @@ namespace Melmedex.Rsm.Tests
             Assert.Null(JobManagementSettingsProxy.TimeSpanAsLocalizedString("soon"));
         }
     }
+
+    // A finished job of a local queue (set up as ClientTests does) saved through the job report dialog:
+    // the dialog, shown modally, gets a path and its Save button is pressed from a toolkit timer.
+    [Collection("ClusterIntegration")]
+    public class UICoreJobReportTests : IDisposable
+    {
+        private readonly string _queue = "uirep_" + Guid.NewGuid().ToString("N");
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "uirep_" + Guid.NewGuid().ToString("N"));
+        private readonly Melmedex.Rsm.ManagementUtilities.ClusterConfiguration _config;
+
+        public UICoreJobReportTests()
+        {
+            Environment.SetEnvironmentVariable(ApplicationConfiguration.AwpRootEnvironmentVariableName, ClusterOperationsTests.CreateInstall());
+            _config = JobManagementTests.AddLocalQueue(_queue);
+            Directory.CreateDirectory(_dir);
+            File.WriteAllText(Path.Combine(_dir, "GenericJob.xml"), "<jobTemplate><inputs/><outputs/></jobTemplate>");
+        }
+
+        public void Dispose()
+        {
+            JobManagementTests.RemoveLocalQueue(_queue, _config);
+            Directory.Delete(_dir, true);
+        }
+
+        [Fact]
+        public void SavingAJobReportWritesTheFile()
+        {
+            var client = Melmedex.Rsm.Client.Core.SubmissionFactory.CreateAuto(Melmedex.Rsm.Client.Core.Requirements.CreateRsm())
+                .CreateSubmissionClient(new Melmedex.Rsm.Client.Core.Events.ClientJobEvents());
+            var job = (Melmedex.Rsm.Client.Core.Advanced.IInteractionClientAdvanced)client.SubmitAndWait(
+                new Melmedex.Rsm.Client.Core.Data.Submission.JobDestinationDefinition(_queue),
+                new Melmedex.Rsm.Client.Core.Data.Submission.JobDataDefinition("uireport", "generic", _dir),
+                new Melmedex.Rsm.Client.Core.Data.Submission.JobFileHandlingDefinition(false, false),
+                new Melmedex.Rsm.Client.Core.Data.Submission.CommandDefinition("solve", "cmd.exe", "/bin/sh", "-c \"echo done\""));
+            Assert.True(job.WaitForCompletion().Successful);
+
+            Application.Initialize();
+            SingleInstance.LoadSettings(false);
+            string report = Path.Combine(_dir, "report.txt");
+            var dialog = (SaveJobReportDialog)typeof(SaveJobReportDialog).GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic,
+                null, new[] { typeof(Window) }, null).Invoke(new object[] { null });
+            var timer = new Melmedex.UI.Toolkit.Timer { Interval = 500 };
+            timer.Tick += (s, e) =>
+            {
+                timer.Stop();
+                ((TextBox)Field(dialog, "_logFilePathTextBox")).Text = report;
+                ((Button)Field(dialog, "_saveButton")).PerformClick();
+            };
+            timer.Start();
+            typeof(SaveJobReportDialog).GetMethod("PromptSaveReport", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { job, dialog });
+            timer.Dispose();
+            Assert.Contains("Job Name: uireport", File.ReadAllText(report));
+        }
+
+        private static object Field(object target, string name)
+        {
+            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+        }
+    }
 }
