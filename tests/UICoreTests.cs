@@ -2,7 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Reflection;
+using Melmedex.Rsm.UI.Common;
+using Melmedex.Rsm.UI.Common.ClusterConfig;
+using Melmedex.Rsm.UI.Core.ClusterConfig;
 using Melmedex.Rsm.UI.Core.Settings;
+using Melmedex.UI.Toolkit;
 using Melmedex.Rsm.Utilities;
 using Xunit;
 
@@ -18,7 +23,6 @@ namespace Melmedex.Rsm.Tests
         public UICoreTests()
         {
             _settings = Path.Combine(_home, ".melmedex", "v" + new VersionInfo().VersionString);
-            Directory.CreateDirectory(_settings);
         }
 
         public void Dispose() { try { Directory.Delete(_home, true); } catch (IOException) { } }
@@ -35,9 +39,9 @@ namespace Melmedex.Rsm.Tests
         }
 
         // Started, the program writes its marker (pid and command line) and keeps its window up.
-        private Process StartUntilMarker(string program, string marker)
+        private Process StartUntilMarker(string program, string marker, string args = "")
         {
-            var process = Start(program);
+            var process = Start(program, args);
             string path = Path.Combine(_settings, marker + new VersionInfo().VersionString + ".pid");
             for (int i = 0; i < 300 && !File.Exists(path) && !process.HasExited; i++) Thread.Sleep(100);
             Thread.Sleep(3000);
@@ -50,10 +54,88 @@ namespace Melmedex.Rsm.Tests
         [Theory]
         [InlineData("MisaLix.ClusterConfig.exe", "RsmClusterConfig")]
         [InlineData("MisaLix.JobMonitor.exe", "RsmJobMonitor")]
-        public void WindowProgramOpensItsMainWindow(string program, string marker)
+        [InlineData("MisaLix.ClusterConfig.exe", "RsmClusterConfig", "-tray")]
+        public void WindowProgramOpensItsMainWindow(string program, string marker, string args = "")
         {
-            using (var process = StartUntilMarker(program, marker))
+            using (var process = StartUntilMarker(program, marker, args))
                 process.Kill();
+        }
+
+        // In this process (its fresh HOME): the window's tree adds a configuration, the queues page adds a
+        // queue, Save writes both, and rsm config (same HOME) lists them.
+        [Fact]
+        public void ConfigWindowAddsAConfigurationWithAQueueThatRsmConfigLists()
+        {
+            ConfigMainWindow window = ConfigWindow.Value;
+            Application.ProcessEvents();
+            Invoke(window.CofigurationTree, "AddNewClusterConfig");
+            Application.ProcessEvents();
+            ClusterConfigurationPropertiesPanel panel = window.GetActiveProxyPanel();
+            ClusterConfigurationProxy proxy = panel.ClusterProxy;
+            proxy.DisplayName = "uicfg";
+            proxy.SubmitHost = "localhost";
+            proxy.ClusterIndex = 1;
+            object queuesPage = ((System.Collections.IList)Field(panel, "_configurationPages"))[2];
+            Invoke(queuesPage, "InvokeActionByName", Field(queuesPage, "_addQueueActionName"));
+            var queue = Assert.Single(proxy.GetQueues()).ConfigurationQueue;
+            queue.ClusterQueueName = "local";
+            proxy.DirtyCluster = true;
+            Assert.True(panel.ProcessSave());
+            Application.ProcessEvents();
+            string list = RunRsm("config list");
+            Assert.Contains("uicfg", list);
+            Assert.Contains(queue.Name, list);
+        }
+
+        // The general page's own messages (shown in the toolkit's MessageBox by AreFieldsValid) for a blank
+        // name and for the name of another configuration.
+        [Fact]
+        public void ConfigWindowRejectsBlankOrDuplicateConfigurationName()
+        {
+            ConfigMainWindow window = ConfigWindow.Value;
+            Invoke(window.CofigurationTree, "AddNewClusterConfig");
+            string first = window.GetActiveProxyPanel().ClusterProxy.DisplayName;
+            Invoke(window.CofigurationTree, "AddNewClusterConfig");
+            ClusterConfigurationPropertiesPanel panel = window.GetActiveProxyPanel();
+            object generalPage = ((System.Collections.IList)Field(panel, "_configurationPages"))[0];
+            var validate = generalPage.GetType().GetMethod("ValidateFields", BindingFlags.Instance | BindingFlags.NonPublic,
+                null, new[] { typeof(string).MakeByRefType(), typeof(bool), typeof(bool) }, null);
+            panel.ClusterProxy.DisplayName = " ";
+            Assert.Equal("Invalid Cluster Configuration Name. It cannot be blank.",
+                Assert.Single((System.Collections.Generic.List<string>)validate.Invoke(generalPage, new object[] { null, false, true })));
+            panel.ClusterProxy.DisplayName = first;
+            Assert.Equal("Cluster Configuration Name '" + first + "' already exists. It has to be unique.",
+                Assert.Single((System.Collections.Generic.List<string>)validate.Invoke(generalPage, new object[] { null, false, true })));
+        }
+
+        // One configuration window for this process's tests (the toolkit keeps one application window).
+        private static readonly Lazy<ConfigMainWindow> ConfigWindow = new Lazy<ConfigMainWindow>(() =>
+        {
+            RsmAppHelper.StartApplication(UiAppMode.RsmConfig, UiToolkitMode.AutoDetermine);
+            ConfigMainWindow.CreateMainWindow();
+            return (ConfigMainWindow)ApplicationWindow.AppWindow;
+        });
+
+        private static object Invoke(object target, string method, params object[] args)
+        {
+            return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
+        }
+
+        private static object Field(object target, string name)
+        {
+            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).GetValue(target);
+        }
+
+        private static string RunRsm(string args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "rsm.exe") + "\" " + args)
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
         }
 
         [Fact]
@@ -62,6 +144,66 @@ namespace Melmedex.Rsm.Tests
             Assert.Equal("1 days, 12 hours, 0 minutes, 0 seconds", JobManagementSettingsProxy.TimeSpanAsLocalizedString("1.12:00:00"));
             Assert.Null(JobManagementSettingsProxy.TimeSpanAsLocalizedString("-01:00:00"));
             Assert.Null(JobManagementSettingsProxy.TimeSpanAsLocalizedString("soon"));
+        }
+    }
+
+    // A finished job of a local queue (set up as ClientTests does) saved through the job report dialog:
+    // the dialog, shown modally, gets a path and its Save button is pressed from a toolkit timer.
+    [Collection("ClusterIntegration")]
+    public class UICoreJobReportTests : IDisposable
+    {
+        private readonly string _queue = "uirep_" + Guid.NewGuid().ToString("N");
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "uirep_" + Guid.NewGuid().ToString("N"));
+        private readonly Melmedex.Rsm.ManagementUtilities.ClusterConfiguration _config;
+
+        public UICoreJobReportTests()
+        {
+            Environment.SetEnvironmentVariable(ApplicationConfiguration.AwpRootEnvironmentVariableName, ClusterOperationsTests.CreateInstall());
+            _config = JobManagementTests.AddLocalQueue(_queue);
+            Directory.CreateDirectory(_dir);
+            File.WriteAllText(Path.Combine(_dir, "GenericJob.xml"), "<jobTemplate><inputs/><outputs/></jobTemplate>");
+        }
+
+        public void Dispose()
+        {
+            JobManagementTests.RemoveLocalQueue(_queue, _config);
+            Directory.Delete(_dir, true);
+        }
+
+        [Fact]
+        public void SavingAJobReportWritesTheFile()
+        {
+            var client = Melmedex.Rsm.Client.Core.SubmissionFactory.CreateAuto(Melmedex.Rsm.Client.Core.Requirements.CreateRsm())
+                .CreateSubmissionClient(new Melmedex.Rsm.Client.Core.Events.ClientJobEvents());
+            var job = (Melmedex.Rsm.Client.Core.Advanced.IInteractionClientAdvanced)client.SubmitAndWait(
+                new Melmedex.Rsm.Client.Core.Data.Submission.JobDestinationDefinition(_queue),
+                new Melmedex.Rsm.Client.Core.Data.Submission.JobDataDefinition("uireport", "generic", _dir),
+                new Melmedex.Rsm.Client.Core.Data.Submission.JobFileHandlingDefinition(false, false),
+                new Melmedex.Rsm.Client.Core.Data.Submission.CommandDefinition("solve", "cmd.exe", "/bin/sh", "-c \"echo done\""));
+            Assert.True(job.WaitForCompletion().Successful);
+
+            Application.Initialize();
+            SingleInstance.LoadSettings(false);
+            string report = Path.Combine(_dir, "report.txt");
+            var dialog = (SaveJobReportDialog)typeof(SaveJobReportDialog).GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic,
+                null, new[] { typeof(Window) }, null).Invoke(new object[] { null });
+            var timer = new Melmedex.UI.Toolkit.Timer { Interval = 500 };
+            timer.Tick += (s, e) =>
+            {
+                timer.Stop();
+                ((TextBox)Field(dialog, "_logFilePathTextBox")).Text = report;
+                ((Button)Field(dialog, "_saveButton")).PerformClick();
+            };
+            timer.Start();
+            typeof(SaveJobReportDialog).GetMethod("PromptSaveReport", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { job, dialog });
+            timer.Dispose();
+            Assert.Contains("Job Name: uireport", File.ReadAllText(report));
+        }
+
+        private static object Field(object target, string name)
+        {
+            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
         }
     }
 }
