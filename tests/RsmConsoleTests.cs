@@ -183,8 +183,10 @@ namespace Melmedex.Rsm.Tests
             {
                 string finished = Submit("finished", "sleep 2; cat a.txt b.txt > out.txt");
                 string cancelled = Submit("cancelled", "sleep 60; echo late > out.txt");
-                Assert.Contains(finished, Rsm("job list", testSettings: false).output);
+                // The job history reaches the file rsm reads a little after the submit.
                 var deadline = DateTime.Now.AddSeconds(60);
+                while (!Rsm("job list", testSettings: false).output.Contains(finished) && DateTime.Now < deadline) Thread.Sleep(500);
+                Assert.Contains(finished, Rsm("job list", testSettings: false).output);
                 while (Status(finished) != "Status: Finished" && DateTime.Now < deadline) Thread.Sleep(500);
                 Assert.Equal("Status: Finished", Status(finished));
                 Assert.Equal("one\ntwo\n", File.ReadAllText(Path.Combine(_root, "finished", "out.txt")));

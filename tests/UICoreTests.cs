@@ -198,6 +198,7 @@ namespace Melmedex.Rsm.Tests
             typeof(SaveJobReportDialog).GetMethod("PromptSaveReport", BindingFlags.NonPublic | BindingFlags.Static)
                 .Invoke(null, new object[] { job, dialog });
             timer.Dispose();
+            for (int i = 0; i < 100 && !File.Exists(report); i++) Thread.Sleep(200);
             Assert.Contains("Job Name: uireport", File.ReadAllText(report));
         }
 
