@@ -170,18 +170,23 @@ namespace Melmedex.Rsm.Tests
             Directory.Delete(_dir, true);
         }
 
-        [Fact]
-        public void SavingAJobReportWritesTheFile()
+        private Melmedex.Rsm.Client.Core.Advanced.IInteractionClientAdvanced SubmitFinishedJob(string name)
         {
             var client = Melmedex.Rsm.Client.Core.SubmissionFactory.CreateAuto(Melmedex.Rsm.Client.Core.Requirements.CreateRsm())
                 .CreateSubmissionClient(new Melmedex.Rsm.Client.Core.Events.ClientJobEvents());
             var job = (Melmedex.Rsm.Client.Core.Advanced.IInteractionClientAdvanced)client.SubmitAndWait(
                 new Melmedex.Rsm.Client.Core.Data.Submission.JobDestinationDefinition(_queue),
-                new Melmedex.Rsm.Client.Core.Data.Submission.JobDataDefinition("uireport", "generic", _dir),
+                new Melmedex.Rsm.Client.Core.Data.Submission.JobDataDefinition(name, "generic", _dir),
                 new Melmedex.Rsm.Client.Core.Data.Submission.JobFileHandlingDefinition(false, false),
                 new Melmedex.Rsm.Client.Core.Data.Submission.CommandDefinition("solve", "cmd.exe", "/bin/sh", "-c \"echo done\""));
             Assert.True(job.WaitForCompletion().Successful);
+            return job;
+        }
 
+        [Fact]
+        public void SavingAJobReportWritesTheFile()
+        {
+            var job = SubmitFinishedJob("uireport");
             Application.Initialize();
             SingleInstance.LoadSettings(false);
             string report = Path.Combine(_dir, "report.txt");
@@ -200,6 +205,21 @@ namespace Melmedex.Rsm.Tests
             timer.Dispose();
             for (int i = 0; i < 100 && !File.Exists(report); i++) Thread.Sleep(200);
             Assert.Contains("Job Name: uireport", File.ReadAllText(report));
+        }
+
+        // The job monitor window, refreshed, lists the finished job of the job history.
+        [Fact]
+        public void MonitorWindowListsTheFinishedJob()
+        {
+            SubmitFinishedJob("uimonitor");
+            Application.Initialize();
+            Melmedex.Rsm.UI.Core.JobMonitor.MonitorMainWindow.CreateMainWindow();
+            var window = Melmedex.Rsm.UI.Core.JobMonitor.MonitorMainWindow.Instance;
+            Application.ProcessEvents();
+            window.GetType().GetMethod("ProcessRefresh", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(window, new object[] { Melmedex.Rsm.UI.Core.RefreshFormOption.OnRefreshNow });
+            var items = (System.Collections.Generic.List<Melmedex.Rsm.UI.Common.JobMonitor.JobViewItem>)Field(Field(window.JobProperties.JobListView, "_gridView"), "_sortedJobViewItems");
+            Assert.Equal(JobState.Finished, Assert.Single(items, i => i.Tag.JobName == "uimonitor").Tag.Status);
         }
 
         private static object Field(object target, string name)
