@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Reflection;
 using Melmedex.Rsm.ManagementUtilities;
@@ -110,14 +111,14 @@ namespace Melmedex.Rsm.Tests
         }
 
         // One configuration window for this process's tests (the toolkit keeps one application window).
-        private static readonly Lazy<ConfigMainWindow> ConfigWindow = new Lazy<ConfigMainWindow>(() =>
+        internal static readonly Lazy<ConfigMainWindow> ConfigWindow = new Lazy<ConfigMainWindow>(() =>
         {
             RsmAppHelper.StartApplication(UiAppMode.RsmConfig, UiToolkitMode.AutoDetermine);
             ConfigMainWindow.CreateMainWindow();
             return (ConfigMainWindow)ApplicationWindow.AppWindow;
         });
 
-        private static object Invoke(object target, string method, params object[] args)
+        internal static object Invoke(object target, string method, params object[] args)
         {
             return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
         }
@@ -177,14 +178,20 @@ namespace Melmedex.Rsm.Tests
 
         private Melmedex.Rsm.Client.Core.Advanced.IInteractionClientAdvanced SubmitFinishedJob(string name)
         {
+            var job = SubmitJob(name, "-c \"echo done\"");
+            Assert.True(job.WaitForCompletion().Successful);
+            return job;
+        }
+
+        private Melmedex.Rsm.Client.Core.Advanced.IInteractionClientAdvanced SubmitJob(string name, string arguments)
+        {
             var client = Melmedex.Rsm.Client.Core.SubmissionFactory.CreateAuto(Melmedex.Rsm.Client.Core.Requirements.CreateRsm())
                 .CreateSubmissionClient(new Melmedex.Rsm.Client.Core.Events.ClientJobEvents());
             var job = (Melmedex.Rsm.Client.Core.Advanced.IInteractionClientAdvanced)client.SubmitAndWait(
                 new Melmedex.Rsm.Client.Core.Data.Submission.JobDestinationDefinition(_queue),
                 new Melmedex.Rsm.Client.Core.Data.Submission.JobDataDefinition(name, "generic", _dir),
                 new Melmedex.Rsm.Client.Core.Data.Submission.JobFileHandlingDefinition(false, false),
-                new Melmedex.Rsm.Client.Core.Data.Submission.CommandDefinition("solve", "cmd.exe", "/bin/sh", "-c \"echo done\""));
-            Assert.True(job.WaitForCompletion().Successful);
+                new Melmedex.Rsm.Client.Core.Data.Submission.CommandDefinition("solve", "cmd.exe", "/bin/sh", arguments));
             return job;
         }
 
@@ -227,9 +234,89 @@ namespace Melmedex.Rsm.Tests
             Assert.Equal(JobState.Finished, Assert.Single(items, i => i.Tag.JobName == "uimonitor").Tag.Status);
         }
 
+        // A running job selected in the job monitor window shows its log below the list, and the list's
+        // Abort menu item stops it.
+        [Fact]
+        public void MonitorWindowShowsARunningJobsLogAndAbortsIt()
+        {
+            var job = SubmitJob("uiabort", "-c \"echo started; sleep 120\"");
+            Application.Initialize();
+            Melmedex.Rsm.UI.Core.JobMonitor.MonitorMainWindow.CreateMainWindow();
+            var window = Melmedex.Rsm.UI.Core.JobMonitor.MonitorMainWindow.Instance;
+            var list = window.JobProperties.JobListView;
+            var grid = (GridView)Field(list, "_gridView");
+            Func<Melmedex.Rsm.UI.Common.JobMonitor.JobViewItemTag> tag = () =>
+            {
+                window.GetType().GetMethod("ProcessRefresh", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(window, new object[] { Melmedex.Rsm.UI.Core.RefreshFormOption.OnRefreshNow });
+                Application.ProcessEvents();
+                return grid.Rows.Select(r => r.Tag).OfType<Melmedex.Rsm.UI.Common.JobMonitor.JobViewItemTag>().SingleOrDefault(t => t.JobName == "uiabort");
+            };
+            for (int i = 0; i < 60 && tag()?.Status != JobState.Running; i++) Thread.Sleep(500);
+            var running = tag();
+            grid.GetType().GetMethod("SetRowSelected", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(grid, new object[] { grid.Rows.TakeWhile(r => r.Tag != running).Count(), true });
+            Application.ProcessEvents();
+            Assert.Equal("uiabort", list.SingleSelectedJobTag()?.JobName);
+            Assert.NotEqual(0, ((GridView)Field(window.JobProperties.JobLogView, "_gridView")).Rows.Count);
+            list.GetType().BaseType.GetMethod("item_MenuItemClick_Cancel", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(list, new[] { Field(list, "_immediateCancelMenuItem"), null });
+            Assert.False(job.WaitForCompletion().Successful);
+            // The job manager records an abort (as opposed to an interrupt) as Failed.
+            for (int i = 0; i < 60 && tag().Status != JobState.Failed; i++) Thread.Sleep(500);
+            Assert.Equal(JobState.Failed, tag().Status);
+        }
+
+        // The configuration window's tree: the queue's Advanced Test dialog (a client directory typed and Submit
+        // pressed from a toolkit timer) runs the queue's test job, and the queues page's status button shows the result.
+        [Fact]
+        public void AdvancedTestDialogRunsTheQueuesTestJob()
+        {
+            ConfigMainWindow window = UICoreTests.ConfigWindow.Value;
+            // The job template is looked for under the user's folder first: from tests/bin, the install's
+            // Config/xml (the last place, which must exist) is not found.
+            string templates = Directory.CreateDirectory(Path.Combine(ApplicationConfiguration.MelmedexApplicationDataDirectoryPath, "RSM", "Templates")).FullName;
+            File.WriteAllText(Path.Combine(templates, "SERVERTESTJob.xml"), "<jobTemplate><inputs/><outputs/></jobTemplate>");
+            var tree = window.CofigurationTree;
+            tree.PopulateConfigurationTreeNodes();
+            Func<TreeNodeCollection, System.Collections.Generic.IEnumerable<TreeNode>> all = null;
+            all = nodes => nodes.SelectMany(n => new[] { n }.Concat(all(n.Nodes)));
+            tree.SelectNodes(new[] { all(tree.Nodes).First(n => n.Tag is TreeNodeTag tag && tag.Type == TreeNodeType.ConfiguredQueue && tag.Name == _queue) });
+            Application.ProcessEvents();
+            var timer = new Melmedex.UI.Toolkit.Timer { Interval = 500 };
+            timer.Tick += (s, e) =>
+            {
+                var dialog = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Select(f => f.Tag).OfType<Melmedex.Rsm.UI.Core.AdvancedTestDialog>().FirstOrDefault();
+                if (dialog == null) return;
+                timer.Stop();
+                object panel = Field(dialog, "_testPanel"), directories = Field(panel, "_clientDirectoryComboBox");
+                ((System.Windows.Forms.ComboBox)Field(directories, "NativeCombo")).Text = _dir;
+                UICoreTests.Invoke(directories, "RaiseEditFinalized");
+                ((Button)Field(panel, "_testButton")).PerformClick();
+            };
+            timer.Start();
+            UICoreTests.Invoke(tree, "StartSelectedQueueTest", true);
+            timer.Dispose();
+            object queuesPage = ((System.Collections.IList)Field(window.GetActiveProxyPanel(), "_configurationPages"))[2];
+            var grid = (GridView)Field(queuesPage, "_gridView");
+            Func<string> status = () =>
+            {
+                ((Melmedex.Rsm.UI.Core.ClusterConfig.ClusterConfigurationPropertiesPage)queuesPage).RefreshFields(false);
+                Application.ProcessEvents();
+                var buttons = ((GridViewButtonCell)grid.Cells[0, (int)Field(queuesPage, "_testStatusIdx")]).Buttons;
+                return buttons[buttons.Count > 1 ? 1 : 0].ToolTipText;
+            };
+            for (int i = 0; i < 240 && status() != "Test Succeeded" && status() != "Test Failed"; i++) Thread.Sleep(500);
+            Assert.Equal("Test Succeeded", status());
+        }
+
         private static object Field(object target, string name)
         {
-            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+            for (var type = target.GetType(); ; type = type.BaseType)
+            {
+                var field = type.GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic);
+                if (field != null) return field.GetValue(target);
+            }
         }
     }
 }

@@ -428,7 +428,10 @@ namespace Melmedex.UI.Toolkit
             var g = _view.Grid;
             while (g.Columns.Count <= column) _view.Columns.Add("");
             while (g.Rows.Count <= row) g.Rows.Add();
-            g.Rows[row].Cells[column] = cell.Native;
+            // Removed and inserted rather than set: Mono's cell indexer inserts without replacing.
+            var cells = g.Rows[row].Cells;
+            if (column < cells.Count) cells.RemoveAt(column);
+            cells.Insert(column, cell.Native);
             g.InvalidateCell(cell.Native);
         }
     }

@@ -142,7 +142,7 @@ namespace Melmedex.UI.Toolkit
 
         public void Add(Control control, int row, int column) { Add(control, row, column, 1, 1); }
 
-        /// <summary>Puts the control at row, column, spanning rowSpan rows and columnSpan columns.</summary>
+        /// <summary>Puts the control at row, column (in place of the one there), spanning rowSpan rows and columnSpan columns.</summary>
         public void Add(Control control, int row, int column, int rowSpan, int columnSpan)
         {
             var table = _panel.Table;
@@ -153,6 +153,9 @@ namespace Melmedex.UI.Toolkit
             native.Dock = SWF.DockStyle.Fill;
             if (row >= table.RowCount) table.RowCount = row + 1;
             if (column >= table.ColumnCount) table.ColumnCount = column + 1;
+            // A control put where another stands takes its place (a wizard shows its next page so).
+            var existing = table.GetControlFromPosition(column, row);
+            if (existing != null && existing != native) table.Controls.Remove(existing);
             table.Controls.Add(native, column, row);
             table.SetRowSpan(native, Math.Max(1, rowSpan));
             table.SetColumnSpan(native, Math.Max(1, columnSpan));

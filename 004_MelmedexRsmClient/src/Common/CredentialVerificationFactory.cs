@@ -30,6 +30,9 @@ namespace Melmedex.Rsm.Client.Common
                 case ClusterType.LSF:
                 case ClusterType.PBS:
                 case ClusterType.SGE:
+                case ClusterType.TORQUE:
+                case ClusterType.CUSTOM:
+                case ClusterType.ARC:
                 case ClusterType.Azure:
                 case ClusterType.MSCC:
                 {
