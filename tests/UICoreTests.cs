@@ -278,6 +278,8 @@ namespace Melmedex.Rsm.Tests
             string templates = Directory.CreateDirectory(Path.Combine(ApplicationConfiguration.MelmedexApplicationDataDirectoryPath, "RSM", "Templates")).FullName;
             File.WriteAllText(Path.Combine(templates, "SERVERTESTJob.xml"), "<jobTemplate><inputs/><outputs/></jobTemplate>");
             var tree = window.CofigurationTree;
+            // The window's configurations, loaded before this test's queue was added, are read again (View > Refresh).
+            UICoreTests.Invoke(window, "viewRefreshMenuItem_MenuItemClick", null, null);
             tree.PopulateConfigurationTreeNodes();
             Func<TreeNodeCollection, System.Collections.Generic.IEnumerable<TreeNode>> all = null;
             all = nodes => nodes.SelectMany(n => new[] { n }.Concat(all(n.Nodes)));
