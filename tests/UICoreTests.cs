@@ -123,9 +123,13 @@ namespace Melmedex.Rsm.Tests
             return target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(target, args);
         }
 
-        private static object Field(object target, string name)
+        internal static object Field(object target, string name)
         {
-            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).GetValue(target);
+            for (var type = target.GetType(); ; type = type.BaseType)
+            {
+                var field = type.GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic);
+                if (field != null) return field.GetValue(target);
+            }
         }
 
         private static string RunRsm(string args)
@@ -208,8 +212,8 @@ namespace Melmedex.Rsm.Tests
             timer.Tick += (s, e) =>
             {
                 timer.Stop();
-                ((TextBox)Field(dialog, "_logFilePathTextBox")).Text = report;
-                ((Button)Field(dialog, "_saveButton")).PerformClick();
+                ((TextBox)UICoreTests.Field(dialog, "_logFilePathTextBox")).Text = report;
+                ((Button)UICoreTests.Field(dialog, "_saveButton")).PerformClick();
             };
             timer.Start();
             typeof(SaveJobReportDialog).GetMethod("PromptSaveReport", BindingFlags.NonPublic | BindingFlags.Static)
@@ -230,7 +234,7 @@ namespace Melmedex.Rsm.Tests
             Application.ProcessEvents();
             window.GetType().GetMethod("ProcessRefresh", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(window, new object[] { Melmedex.Rsm.UI.Core.RefreshFormOption.OnRefreshNow });
-            var items = (System.Collections.Generic.List<Melmedex.Rsm.UI.Common.JobMonitor.JobViewItem>)Field(Field(window.JobProperties.JobListView, "_gridView"), "_sortedJobViewItems");
+            var items = (System.Collections.Generic.List<Melmedex.Rsm.UI.Common.JobMonitor.JobViewItem>)UICoreTests.Field(UICoreTests.Field(window.JobProperties.JobListView, "_gridView"), "_sortedJobViewItems");
             Assert.Equal(JobState.Finished, Assert.Single(items, i => i.Tag.JobName == "uimonitor").Tag.Status);
         }
 
@@ -244,7 +248,7 @@ namespace Melmedex.Rsm.Tests
             Melmedex.Rsm.UI.Core.JobMonitor.MonitorMainWindow.CreateMainWindow();
             var window = Melmedex.Rsm.UI.Core.JobMonitor.MonitorMainWindow.Instance;
             var list = window.JobProperties.JobListView;
-            var grid = (GridView)Field(list, "_gridView");
+            var grid = (GridView)UICoreTests.Field(list, "_gridView");
             Func<Melmedex.Rsm.UI.Common.JobMonitor.JobViewItemTag> tag = () =>
             {
                 window.GetType().GetMethod("ProcessRefresh", BindingFlags.Instance | BindingFlags.NonPublic)
@@ -258,9 +262,9 @@ namespace Melmedex.Rsm.Tests
                 .Invoke(grid, new object[] { grid.Rows.TakeWhile(r => r.Tag != running).Count(), true });
             Application.ProcessEvents();
             Assert.Equal("uiabort", list.SingleSelectedJobTag()?.JobName);
-            Assert.NotEqual(0, ((GridView)Field(window.JobProperties.JobLogView, "_gridView")).Rows.Count);
+            Assert.NotEqual(0, ((GridView)UICoreTests.Field(window.JobProperties.JobLogView, "_gridView")).Rows.Count);
             list.GetType().BaseType.GetMethod("item_MenuItemClick_Cancel", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(list, new[] { Field(list, "_immediateCancelMenuItem"), null });
+                .Invoke(list, new[] { UICoreTests.Field(list, "_immediateCancelMenuItem"), null });
             Assert.False(job.WaitForCompletion().Successful);
             // The job manager records an abort (as opposed to an interrupt) as Failed.
             for (int i = 0; i < 60 && tag().Status != JobState.Failed; i++) Thread.Sleep(500);
@@ -291,34 +295,25 @@ namespace Melmedex.Rsm.Tests
                 var dialog = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Select(f => f.Tag).OfType<Melmedex.Rsm.UI.Core.AdvancedTestDialog>().FirstOrDefault();
                 if (dialog == null) return;
                 timer.Stop();
-                object panel = Field(dialog, "_testPanel"), directories = Field(panel, "_clientDirectoryComboBox");
-                ((System.Windows.Forms.ComboBox)Field(directories, "NativeCombo")).Text = _dir;
+                object panel = UICoreTests.Field(dialog, "_testPanel"), directories = UICoreTests.Field(panel, "_clientDirectoryComboBox");
+                ((System.Windows.Forms.ComboBox)UICoreTests.Field(directories, "NativeCombo")).Text = _dir;
                 UICoreTests.Invoke(directories, "RaiseEditFinalized");
-                ((Button)Field(panel, "_testButton")).PerformClick();
+                ((Button)UICoreTests.Field(panel, "_testButton")).PerformClick();
             };
             timer.Start();
             UICoreTests.Invoke(tree, "StartSelectedQueueTest", true);
             timer.Dispose();
-            object queuesPage = ((System.Collections.IList)Field(window.GetActiveProxyPanel(), "_configurationPages"))[2];
-            var grid = (GridView)Field(queuesPage, "_gridView");
+            object queuesPage = ((System.Collections.IList)UICoreTests.Field(window.GetActiveProxyPanel(), "_configurationPages"))[2];
+            var grid = (GridView)UICoreTests.Field(queuesPage, "_gridView");
             Func<string> status = () =>
             {
                 ((Melmedex.Rsm.UI.Core.ClusterConfig.ClusterConfigurationPropertiesPage)queuesPage).RefreshFields(false);
                 Application.ProcessEvents();
-                var buttons = ((GridViewButtonCell)grid.Cells[0, (int)Field(queuesPage, "_testStatusIdx")]).Buttons;
+                var buttons = ((GridViewButtonCell)grid.Cells[0, (int)UICoreTests.Field(queuesPage, "_testStatusIdx")]).Buttons;
                 return buttons[buttons.Count > 1 ? 1 : 0].ToolTipText;
             };
             for (int i = 0; i < 240 && status() != "Test Succeeded" && status() != "Test Failed"; i++) Thread.Sleep(500);
             Assert.Equal("Test Succeeded", status());
-        }
-
-        private static object Field(object target, string name)
-        {
-            for (var type = target.GetType(); ; type = type.BaseType)
-            {
-                var field = type.GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic);
-                if (field != null) return field.GetValue(target);
-            }
         }
     }
 }
