@@ -92,7 +92,7 @@ namespace Melmedex.Rsm.Utilities
                 if (processes == null || processes.Length == 0)
                 {
                     var processesMono = Process.GetProcessesByName("mono");
-                    var processesMonoBoehm = Process.GetProcessesByName("mono-boehm");
+                    var processesMonoBoehm = Process.GetProcessesByName("mono-boehm").Concat(Process.GetProcessesByName("mono-sgen")).ToArray();
 
                     if (processesMono != null)
                     {
@@ -442,9 +442,9 @@ namespace Melmedex.Rsm.Utilities
 
                 // There can be a case where the mono process takes another name. 
                 string[] pieces = name.Split(new char[] { Path.DirectorySeparatorChar });
-                // A name whose last piece is not "mono" is returned as is; only a mono host is
-                // resolved to its managed program.
-                if (pieces.Length > 0 && pieces[pieces.Length - 1] != "mono") return name;
+                // A name whose last piece is not "mono" (or "mono-sgen") is returned as is; only a mono
+                // host is resolved to its managed program.
+                if (pieces.Length > 0 && pieces[pieces.Length - 1] != "mono" && pieces[pieces.Length - 1] != "mono-sgen") return name;
                 try
                 {
                     var args = ProcessUtilities.GetProcessArguments(process.Id);
