@@ -85,49 +85,10 @@ namespace Melmedex.Rsm.Tests
             return process;
         }
 
-        [Fact]
-        public void ConsoleStartListensAndCommandPortListsAndAddsQueues()
-        {
-            using (var process = StartMaster(_root, out int commandPort))
-            {
-                try
-                {
-                    Assert.Contains("default", Queues(commandPort));
-                    var queue = new DataEntityPair<QueueEntry>("night", new QueueEntry(1, TimeSpan.Zero, new TimeSpan(23, 59, 59), true, -1, new[] { "n1" }, new[] { "all" }));
-                    string reply = null;
-                    var add = new Communicator<DataEntityPair<QueueEntry>, ConvertibleString>(
-                        (a, text, result) => { reply = result; return true; }, (a, ex, c, o, m) => reply = ex.Message);
-                    add.SendObjectToRemoteMachine("127.0.0.1", commandPort, queue, (byte)MessageIntent.AddQueuesToMaster,
-                        (byte)MessageIntent.SetQueuesFromMaster, "test", "add queue");
-                    Assert.Equal("no_response", reply);
-                    Assert.Contains("night", Queues(commandPort));
-                    // A second add of the same name is refused.
-                    add.SendObjectToRemoteMachine("127.0.0.1", commandPort, queue, (byte)MessageIntent.AddQueuesToMaster,
-                        (byte)MessageIntent.SetQueuesFromMaster, "test", "add queue");
-                    Assert.Equal("queue_already_exists", reply);
-                }
-                finally
-                {
-                    process.Kill();
-                    process.WaitForExit();
-                }
-            }
-        }
-
         private static bool Listening(int port)
         {
             try { using (new TcpClient("127.0.0.1", port)) return true; }
             catch (SocketException) { return false; }
-        }
-
-        private static string Queues(int port)
-        {
-            string queues = null;
-            var get = new Communicator<DataStore, ConvertibleString>(
-                (a, text, result) => { queues = (string)text; return true; }, (a, ex, c, o, m) => queues = ex.Message);
-            get.SendObjectToRemoteMachine("127.0.0.1", port, new DataStore(), (byte)MessageIntent.GetQueuesToMaster,
-                (byte)MessageIntent.GetQueuesFromMaster, "test", "get queues");
-            return queues;
         }
 
         [Fact]

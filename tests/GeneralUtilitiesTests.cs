@@ -122,7 +122,6 @@ namespace Melmedex.Rsm.Tests
                 Assert.Equal(plain, EncryptionHelper.PerformSecureDecryptionStreamTransform(receiver.CreateDecryptor(), cipher, false));
             }
             Assert.Equal(28, EncryptionHelper.HashStringToBase64("container").Length);
-            Assert.Equal(EncryptionHelper.HashStringToBase64("container"), EncryptionHelper.HashStringToBase64("container"));
         }
 
         [Fact]

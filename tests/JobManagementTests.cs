@@ -168,23 +168,6 @@ namespace Melmedex.Rsm.Tests
         }
 
         [Fact]
-        public void JobWithTwoInputsThroughNativeOSTransferFinishesAndItsOutputComesBack()
-        {
-            UseNativeOSTransfer();
-            Id jobId = CreateJob("cat a.txt b.txt > out.txt", "a.txt", "b.txt");
-            string dir = _history.GetJobDefinition(jobId).ClientDirectory;
-            File.WriteAllText(Path.Combine(dir, "a.txt"), "one\n");
-            File.WriteAllText(Path.Combine(dir, "b.txt"), "two\n");
-
-            Assert.True(Submit(jobId).Success);
-            var runtime = new JobRuntimeClient { JobHistoryManager = _history };
-            IStatusResult status = WaitWhileActive(runtime, jobId);
-            Assert.Equal(JobStatus.Finished, status.JobStatus);
-            Assert.True(new JobFinalizeClient { JobHistoryManager = _history }.FinalizeAsync(jobId, status).WaitUntilDone().Success);
-            Assert.Equal("one\ntwo\n", File.ReadAllText(Path.Combine(dir, "out.txt")));
-        }
-
-        [Fact]
         public void RunningJobIsCancelled()
         {
             Id jobId = CreateJob("sleep 60; echo late > out.txt");

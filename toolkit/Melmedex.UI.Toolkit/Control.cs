@@ -176,8 +176,6 @@ namespace Melmedex.UI.Toolkit
 
         public virtual Size Size { get { return Size.From(Native.Size); } set { Native.Size = value.ToNative(); } }
         public Size ClientSize { get { return Size.From(Native.ClientSize); } set { Native.ClientSize = value.ToNative(); } }
-        public Size MinimumSize { get { return Size.From(Native.MinimumSize); } set { Native.MinimumSize = value.ToNative(); } }
-        public Size MaximumSize { get { return Size.From(Native.MaximumSize); } set { Native.MaximumSize = value.ToNative(); } }
         public int Width { get { return Native.Width; } set { Native.Width = value; } }
         public int Height { get { return Native.Height; } set { Native.Height = value; } }
         public virtual Point Location { get { return Point.From(Native.Location); } set { Native.Location = value.ToNative(); } }
@@ -188,7 +186,6 @@ namespace Melmedex.UI.Toolkit
         public bool Focused { get { return Native.Focused || Native.ContainsFocus; } }
         public IntPtr Handle { get { return Native.Handle; } }
         public bool InvokeRequired { get { return Native.IsHandleCreated && Native.InvokeRequired; } }
-        public bool HasFocus { get { return Native.Focused; } }
         public bool AllowDrop { get { return Native.AllowDrop; } set { Native.AllowDrop = value; } }
 
         /// <summary>The toolkit control that contains this one.</summary>
@@ -212,7 +209,6 @@ namespace Melmedex.UI.Toolkit
         public void ResumeLayout() { Native.ResumeLayout(true); }
         public virtual void Refresh() { Native.Refresh(); }
         public void Focus() { Native.Focus(); }
-        public void SetFocus() { Native.Focus(); }
 
         /// <summary>Runs the action on the control's thread, without waiting.</summary>
         public void BeginInvoke(Action action)

@@ -31,7 +31,6 @@ namespace Melmedex.UI.Toolkit
             set { _image = value; NativeLabel.Image = value != null ? value.Native : null; }
         }
 
-        public bool WordWrap { get; set; }
 
         public BorderStyle BorderStyle
         {
@@ -192,7 +191,6 @@ namespace Melmedex.UI.Toolkit
         }
         public SWF.ComboBox.ObjectCollection Items { get { return NativeCombo.Items; } }
         public int SelectedIndex { get { return NativeCombo.SelectedIndex; } set { NativeCombo.SelectedIndex = value; } }
-        public object SelectedItem { get { return NativeCombo.SelectedItem; } set { NativeCombo.SelectedItem = value; } }
     }
 
     /// <summary>A framed box with a title holding one control.</summary>

@@ -160,7 +160,6 @@ namespace Melmedex.Utilities
         public int Red { get { return _r; } }
         public int Green { get { return _g; } }
         public int Blue { get { return _b; } }
-        public int Alpha { get { return _a; } }
         public float RedF { get { return _r / 255f; } }
         public float GreenF { get { return _g / 255f; } }
         public float BlueF { get { return _b / 255f; } }
