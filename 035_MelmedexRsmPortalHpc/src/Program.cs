@@ -125,6 +125,15 @@ namespace Melmedex.Rsm.PortalHpc
 
         private static void PrintUsage()
         {
+            Console.WriteLine("\nUsage: Melmedex.Rsm.PortalHpc.exe submit|status|cancel|release|queues [-xmlrpc] [arguments]");
+            Console.WriteLine("   Where:");
+            Console.WriteLine("      submit -url URL -dir directory -queue queue -rq queue [-jobname name] [-jobtype type]: Submit a job.");
+            Console.WriteLine("      status -url URL -id jobId -rq queue: Job status.");
+            Console.WriteLine("      cancel -url URL -id jobId -rq queue: Cancel a job.");
+            Console.WriteLine("      release -url URL -id jobId -rq queue [-immediate]: Release a job.");
+            Console.WriteLine("      queues -url URL: List the queues.");
+            Console.WriteLine("      -xmlrpc: XML-RPC mode (default: EKM portal mode); URL localhost runs in-process.");
+            Console.WriteLine("   {operator} -h: Usage of an operator.");
         }
     }
 }

@@ -305,6 +305,11 @@ namespace Melmedex.Rsm.UPHost
 
         private static void PrintUsage()
         {
+            Console.WriteLine("\nUsage: MisaLix.UPHost.exe [-port port] [-primary account] [-xmlrpc port]");
+            Console.WriteLine("   Where:");
+            Console.WriteLine("      -port port: Remoting port, ignored when UserProxy/PortRange is set.");
+            Console.WriteLine("      -primary account: Primary account, default the current user.");
+            Console.WriteLine("      -xmlrpc port: Also serve the XML-RPC API on this port.");
         }
 
         private static void PrintException(string message, Exception ex)
