@@ -191,7 +191,7 @@ namespace Melmedex.Rsm.Tests
                 Assert.Equal("Status: Finished", Status(finished));
                 Assert.Equal("one\ntwo\n", File.ReadAllText(Path.Combine(_root, "finished", "out.txt")));
 
-                var report = Rsm("job report -file " + Path.Combine(_root, "finished.jobId") + " -format Text -saveTo " + Path.Combine(_root, "reports"), testSettings: false);
+                var report = Rsm("job report -file " + Path.Combine(_root, "finished.jobId") + " -format txt -saveTo " + Path.Combine(_root, "reports"), testSettings: false);
                 Assert.Equal(0, report.code);
                 Assert.Contains("Job Name: finished", File.ReadAllText(Path.Combine(_root, "reports", "finished.txt")));
 

@@ -439,13 +439,12 @@ namespace Melmedex.Rsm.RsmConsole
                         throw new ArgumentException("report format is not specified");
                     }
                     string format = Args[++i];
-                    // Only "Html" and "Text" are accepted, in any case; the usage text lists
-                    // "txt", which this check rejects.
+                    // "Html", "Text" and the usage's "txt" are accepted, in any case.
                     if (format.Equals("Html", StringComparison.InvariantCultureIgnoreCase))
                     {
                         _reportFormat = JobReportType.Html;
                     }
-                    else if (format.Equals("Text", StringComparison.InvariantCultureIgnoreCase))
+                    else if (format.Equals("Text", StringComparison.InvariantCultureIgnoreCase) || format.Equals("txt", StringComparison.InvariantCultureIgnoreCase))
                     {
                         _reportFormat = JobReportType.Text;
                     }
