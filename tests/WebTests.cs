@@ -158,5 +158,13 @@ namespace Melmedex.Rsm.Tests
             Assert.NotEqual(ServiceCallOutcome.Success, launch.Outcome);
             if (!rootProxyRunning) Assert.Contains("UserProxy cannot run as root", launch.FailureMessage);
         }
+
+        [Fact]
+        public void StatusOfAnUnknownJobIsNotFound()
+        {
+            var status = Serializer.DeserializeWebResult<JobState>(_f.Proxy.GetJobStatus(_f.Token, Guid.NewGuid().ToString(), new Id(Guid.NewGuid().ToString("N")).PersistableId));
+            Assert.Equal(ServiceCallOutcome.Success, status.Outcome);
+            Assert.Equal(JobStatus.NotFound, status.Data.JobStatus);
+        }
     }
 }

@@ -330,6 +330,11 @@ namespace Melmedex.Rsm.JobManagement.Core
                     ProtectedJobDefinition = JobHistory.GetJobDefinition(JobId);
                 }
             }
+            catch (FileNotFoundException e) when (PersistedStatus?.JobStatus == JobStatus.NotFound)
+            {
+                // The history holds neither status nor definition of the job: it is unknown (or already removed).
+                throw new JobNotFoundException(JobId, e.Message, e);
+            }
             catch (FileNotFoundException)
             {
                 //this seems to occur when both job manager and RsmLauncher are trying to end a job.
