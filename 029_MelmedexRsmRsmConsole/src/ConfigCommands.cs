@@ -686,7 +686,7 @@ namespace Melmedex.Rsm.RsmConsole
                 return 0;
             }
 
-            // ARC and MSHPC may omit the cluster queue and then get "Local"; every other type must
+            // ARC and MSHPC may omit the cluster queue and then get "local"; every other type must
             // supply one.
             if ((type != ClusterType.MSCC) && (type != ClusterType.ARC) && String.IsNullOrEmpty(clusterQueue))
             {
@@ -700,7 +700,7 @@ namespace Melmedex.Rsm.RsmConsole
 
             if (String.IsNullOrEmpty(clusterQueue))
             {
-                clusterQueue = "Local";
+                clusterQueue = ConfigurationTools.DefaultClusterQueueName;
             }
 
             // With no -rq, the RSM queue shares the cluster queue's name. For example, "-cq long"
