@@ -130,9 +130,9 @@ namespace Melmedex.Rsm.ManagementUtilities
         /// <returns></returns>
         public static ClusterConfiguration CreateDefaultLocalhostClusterConfiguration()
         {
-            // ClusterType.None with no scratch directory; the submit host is the literal name
-            // "localhost".
-            return CreateBasicLocalhostClusterConfiguration(DefaultClusterConfigurationName, ClusterType.None, null);
+            // The built-in cluster (ARC) with no scratch directory; the submit host is the literal
+            // name "localhost".
+            return CreateBasicLocalhostClusterConfiguration(DefaultClusterConfigurationName, ClusterType.ARC, null);
         }
 
         /// <summary>

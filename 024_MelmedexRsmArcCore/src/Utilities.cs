@@ -555,8 +555,8 @@ namespace Melmedex.Rsm.Arc.Core
 
         public static string GetArcRootDirectory()
         {
-            // Order of precedence: ARC_ROOT, then <AWP root>/RSM/ARC, then the parent of this
-            // assembly's folder.
+            // Order of precedence: ARC_ROOT, then <AWP root>/RSM/ARC, then the ARC folder beside
+            // this assembly's folder (its bin is a link to that folder, which Mono resolves).
             var arcRootEnvPath = Environment.GetEnvironmentVariable("ARC_ROOT");
             if (!string.IsNullOrWhiteSpace(arcRootEnvPath))
             {
@@ -570,7 +570,7 @@ namespace Melmedex.Rsm.Arc.Core
                 return arcRootPath;
             }
 
-            var path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "..");
+            var path = Path.GetFullPath(Path.Combine(PathHelper.ArcBinDirectory, ".."));
             return path;
         }
 
