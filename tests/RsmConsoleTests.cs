@@ -81,7 +81,7 @@ namespace Melmedex.Rsm.Tests
         {
             var created = Rsm("config create ARC -name mycluster -rq fast -p lin");
             Assert.Equal(0, created.code);
-            Assert.Contains("fast [mycluster, Local]", created.output);
+            Assert.Contains("fast [mycluster, local]", created.output);
             Assert.Equal(0, Rsm("config create queue -n slow -cc mycluster -cq night").code);
 
             var list = Rsm("config list");

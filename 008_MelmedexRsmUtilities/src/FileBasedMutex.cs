@@ -22,11 +22,12 @@ namespace Melmedex.Rsm.Utilities
 
         /// <summary>
         /// The lock file of a mutex tied to a directory lies in the temporary folder, named after the
-        /// mutex and the directory, so that the directory itself gets no extra file.
+        /// mutex and the directory, so that the directory itself gets no extra file. Each account has its
+        /// own lock folder (as a named mutex belongs to its session), which no other account makes unwritable.
         /// </summary>
         public FileBasedMutex(bool tryToOwnInitially, string name, string directory, out bool isOwnedInitially)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "RsmMutex");
+            string folder = Path.Combine(Path.GetTempPath(), "RsmMutex_" + Environment.UserName);
             Directory.CreateDirectory(folder);
             string fileName = directory == null ? name
                 : name + "_" + ((uint)Path.GetFullPath(directory).ToUpperInvariant().GetHashCode()).ToString("X8");
