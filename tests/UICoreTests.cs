@@ -110,6 +110,33 @@ namespace Melmedex.Rsm.Tests
                 Assert.Single((System.Collections.Generic.List<string>)validate.Invoke(generalPage, new object[] { null, false, true })));
         }
 
+        // A second start of a window program has the running one come forward and exits; the marker stays the first one's.
+        [Fact]
+        public void SecondStartOfAWindowProgramLeavesTheFirstOne()
+        {
+            using (var first = StartUntilMarker("MisaLix.JobMonitor.exe", "RsmJobMonitor"))
+            {
+                using (var second = Start("MisaLix.JobMonitor.exe"))
+                    Assert.True(second.WaitForExit(30000), "the second start opened another window");
+                Assert.Contains(first.Id.ToString(), File.ReadAllText(Path.Combine(_settings, "RsmJobMonitor" + new VersionInfo().VersionString + ".pid")));
+                first.Kill();
+            }
+        }
+
+        // Real input on the test's display (xdotool), then the windows handle their events.
+        internal static void XDo(string args)
+        {
+            using (var process = Process.Start("xdotool", args)) process.WaitForExit();
+            for (int i = 0; i < 10; i++) { Application.ProcessEvents(); Thread.Sleep(50); }
+        }
+
+        // The xdotool move to a point of a toolkit control.
+        internal static string At(Control control, int x, int y)
+        {
+            var p = ((System.Windows.Forms.Control)Field(control, "Native")).PointToScreen(new System.Drawing.Point(x, y));
+            return "mousemove " + p.X + " " + p.Y;
+        }
+
         // One configuration window for this process's tests (the toolkit keeps one application window).
         internal static readonly Lazy<ConfigMainWindow> ConfigWindow = new Lazy<ConfigMainWindow>(() =>
         {
@@ -223,19 +250,40 @@ namespace Melmedex.Rsm.Tests
             Assert.Contains("Job Name: uireport", File.ReadAllText(report));
         }
 
-        // The job monitor window, refreshed, lists the finished job of the job history.
-        [Fact]
-        public void MonitorWindowListsTheFinishedJob()
+        // The job monitor window, refreshed after a finished job of the given name.
+        private Melmedex.Rsm.UI.Core.JobMonitor.MonitorMainWindow MonitorAfterFinishedJob(string name)
         {
-            SubmitFinishedJob("uimonitor");
+            SubmitFinishedJob(name);
             Application.Initialize();
             Melmedex.Rsm.UI.Core.JobMonitor.MonitorMainWindow.CreateMainWindow();
             var window = Melmedex.Rsm.UI.Core.JobMonitor.MonitorMainWindow.Instance;
             Application.ProcessEvents();
             window.GetType().GetMethod("ProcessRefresh", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(window, new object[] { Melmedex.Rsm.UI.Core.RefreshFormOption.OnRefreshNow });
+            return window;
+        }
+
+        // The job monitor window, refreshed, lists the finished job of the job history.
+        [Fact]
+        public void MonitorWindowListsTheFinishedJob()
+        {
+            var window = MonitorAfterFinishedJob("uimonitor");
             var items = (System.Collections.Generic.List<Melmedex.Rsm.UI.Common.JobMonitor.JobViewItem>)UICoreTests.Field(UICoreTests.Field(window.JobProperties.JobListView, "_gridView"), "_sortedJobViewItems");
             Assert.Equal(JobState.Finished, Assert.Single(items, i => i.Tag.JobName == "uimonitor").Tag.Status);
+        }
+
+        // A job clicked (real mouse) in the job monitor window's list is selected whole and shows its log below.
+        [Fact]
+        public void MonitorWindowShowsTheLogOfAClickedJob()
+        {
+            var window = MonitorAfterFinishedJob("uiclick");
+            window.Show();
+            var grid = (GridView)UICoreTests.Field(window.JobProperties.JobListView, "_gridView");
+            int row = grid.Rows.TakeWhile(r => (r.Tag as Melmedex.Rsm.UI.Common.JobMonitor.JobViewItemTag)?.JobName != "uiclick").Count();
+            var cell = ((System.Windows.Forms.DataGridView)UICoreTests.Field(grid, "Native")).GetCellDisplayRectangle(0, row, false);
+            UICoreTests.XDo(UICoreTests.At(grid, cell.X + 5, cell.Y + 5) + " click 1");
+            Assert.Equal("uiclick", window.JobProperties.JobListView.SingleSelectedJobTag()?.JobName);
+            Assert.NotEqual(0, ((GridView)UICoreTests.Field(window.JobProperties.JobLogView, "_gridView")).Rows.Count);
         }
 
         // A running job selected in the job monitor window shows its log below the list, and the list's

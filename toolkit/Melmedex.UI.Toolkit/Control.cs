@@ -115,9 +115,13 @@ namespace Melmedex.UI.Toolkit
         {
             Native = native;
             Native.Tag = this;
-            Native.MouseDown += (s, e) => OnMouseDown(new MouseEventArgs(Native, e));
-            Native.MouseUp += (s, e) => OnMouseUp(new MouseEventArgs(Native, e));
-            Native.KeyDown += (s, e) => OnKeyDown(new KeyEventArgs(e));
+            // A grid view's native grid calls these itself, around its own handling (GridView.NativeGrid).
+            if (!(native is GridView.NativeGrid))
+            {
+                Native.MouseDown += (s, e) => OnMouseDown(new MouseEventArgs(Native, e));
+                Native.MouseUp += (s, e) => OnMouseUp(new MouseEventArgs(Native, e));
+                Native.KeyDown += (s, e) => OnKeyDown(new KeyEventArgs(e));
+            }
             Native.SizeChanged += (s, e) => { var h = SizeChanged; if (h != null) h(this, new SizeChangedEventArgs()); };
             Native.LocationChanged += (s, e) => { var h = LocationChanged; if (h != null) h(this, new LocationChangedEventArgs()); };
             Native.EnabledChanged += (s, e) => ProcessEnabledChanged();

@@ -458,9 +458,10 @@ namespace Melmedex.UI.Toolkit
     {
         internal readonly SWF.DataGridView Grid;
         private int _updateDepth;
+        private object _editedValue;
         private GridViewHeaderStyle _headerStyle = GridViewHeaderStyle.Standard;
 
-        public GridView() : base(new SWF.DataGridView
+        public GridView() : base(new NativeGrid
         {
             AllowUserToAddRows = false,
             AllowUserToDeleteRows = false,
@@ -493,7 +494,8 @@ namespace Melmedex.UI.Toolkit
                 if (h != null) h(this, new GridViewCellMouseClickEventArgs(Cells[e.RowIndex, e.ColumnIndex], CellMouse(e)));
             };
             Grid.ColumnHeaderMouseClick += (s, e) => OnColumnHeaderCellClick(new GridViewColumnHeaderCellClickEventArgs(Columns[e.ColumnIndex], CellMouse(e)));
-            Grid.CellParsing += Grid_CellParsing;
+            Grid.CellBeginEdit += (s, e) => _editedValue = Grid[e.ColumnIndex, e.RowIndex].Value;
+            Grid.CellEndEdit += Grid_CellEndEdit;
             Grid.Scroll += (s, e) =>
             {
                 var h = Scrolled;
@@ -510,18 +512,40 @@ namespace Melmedex.UI.Toolkit
             return new MouseEventArgs(MouseEventArgs.ToButton(e.Button), local, MapToGlobal(local));
         }
 
-        private void Grid_CellParsing(object sender, SWF.DataGridViewCellParsingEventArgs e)
+        // An edit is reported once it is committed (Mono raises no CellParsing); a cancelled one gets its old value back.
+        private void Grid_CellEndEdit(object sender, SWF.DataGridViewCellEventArgs e)
         {
             var cell = Cells[e.RowIndex, e.ColumnIndex];
-            var args = new GridViewCellEditEventArgs(cell, e.Value);
+            if (Equals(cell.Native.Value, _editedValue)) return;
+            var args = new GridViewCellEditEventArgs(cell, cell.Native.Value);
             var h = AfterCellEdit;
             if (h != null) h(this, args);
-            if (args.CancelEdit)
-            {
-                e.Value = cell.Native.Value;
-                e.ParsingApplied = true;
-            }
+            if (args.CancelEdit) cell.Native.Value = _editedValue;
         }
+
+        /// <summary>
+        /// The native grid. The toolkit's mouse and key handlers come first; the grid's own handling
+        /// (current cell, selection, keys) runs where they call the base handler, as overriding views expect.
+        /// </summary>
+        internal sealed class NativeGrid : SWF.DataGridView
+        {
+            private Action _own;
+            protected override void OnMouseDown(SWF.MouseEventArgs e) { Route(() => base.OnMouseDown(e), v => v.OnMouseDown(new MouseEventArgs(this, e))); }
+            protected override void OnMouseUp(SWF.MouseEventArgs e) { Route(() => base.OnMouseUp(e), v => v.OnMouseUp(new MouseEventArgs(this, e))); }
+            protected override void OnKeyDown(SWF.KeyEventArgs e) { Route(() => { if (!e.Handled) base.OnKeyDown(e); }, v => v.OnKeyDown(new KeyEventArgs(e))); }
+            private void Route(Action own, Action<GridView> toolkit)
+            {
+                var outer = _own;
+                _own = own;
+                try { toolkit((GridView)Tag); } finally { _own = outer; }
+            }
+            /// <summary>Runs the grid's own handling of the input being handled, once.</summary>
+            internal void RunOwn() { var own = _own; _own = null; if (own != null) own(); }
+        }
+
+        protected override void OnMouseDown(MouseEventArgs e) { ((NativeGrid)Grid).RunOwn(); base.OnMouseDown(e); }
+        protected override void OnMouseUp(MouseEventArgs e) { ((NativeGrid)Grid).RunOwn(); base.OnMouseUp(e); }
+        protected override void OnKeyDown(KeyEventArgs e) { ((NativeGrid)Grid).RunOwn(); base.OnKeyDown(e); }
 
         internal static GridViewCell Wrap(SWF.DataGridViewCell native)
         {

@@ -10,12 +10,12 @@ namespace Melmedex.UI.Toolkit
     /// <summary>How a table row or column is sized; several names stand for the same kind.</summary>
     public enum TableLayoutSizeType
     {
-        /// <summary>A fixed size in pixels.</summary>
-        Absolute = 0, AbsoluteInPixels = 0, Constant = 0, Fixed = 0, Pixel = 0,
+        /// <summary>A fixed size in pixels (Percentage too: its users give it pixels).</summary>
+        Absolute = 0, AbsoluteInPixels = 0, Constant = 0, Fixed = 0, Pixel = 0, Percentage = 0,
         /// <summary>Sized to the content.</summary>
         AutoSize = 1, Automatic = 1, Content = 1, Estimated = 1,
         /// <summary>A share of the room left, weighted by the value.</summary>
-        Percent = 2, Percentage = 2, Relative = 2, Weighted = 2, ScaleWithRemainder = 2, Fill = 2, FillSize = 2, Stretch = 2,
+        Percent = 2, Relative = 2, Weighted = 2, ScaleWithRemainder = 2, Fill = 2, FillSize = 2, Stretch = 2,
     }
 
     /// <summary>A grid of rows and columns, each control in one cell (or a span of cells).</summary>

@@ -70,7 +70,7 @@ namespace Melmedex.UI.Toolkit
         protected virtual void OnBeforeClose(WindowCloseEventArgs args) { var h = BeforeClose; if (h != null) h(this, args); }
         protected virtual void OnShown(EventArgs args) { var h = Shown; if (h != null) h(this, args); }
 
-        public virtual void Show() { Form.Show(); if (Form.WindowState == SWF.FormWindowState.Minimized) { } Form.Activate(); }
+        public virtual void Show() { Form.Show(); if (Form.WindowState == SWF.FormWindowState.Minimized) Form.WindowState = SWF.FormWindowState.Normal; Form.BringToFront(); Form.Activate(); }
         public void Hide() { Form.Hide(); }
         public void Close() { Form.Close(); }
 
