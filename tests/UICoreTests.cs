@@ -110,6 +110,18 @@ namespace Melmedex.Rsm.Tests
                 Assert.Single((System.Collections.Generic.List<string>)validate.Invoke(generalPage, new object[] { null, false, true })));
         }
 
+        // The Cluster page's Name and Submit host rows get the height the page gives them: their labels show whole.
+        [Fact]
+        public void ConfigWindowClusterPageShowsItsNameAndSubmitHostLabels()
+        {
+            ConfigMainWindow window = ConfigWindow.Value;
+            Invoke(window.CofigurationTree, "AddNewClusterConfig");
+            Application.ProcessEvents();
+            object generalPage = ((System.Collections.IList)Field(window.GetActiveProxyPanel(), "_configurationPages"))[0];
+            foreach (var label in new[] { "_displayNameLabel", "_submitHostLabel" }.Select(n => (System.Windows.Forms.Control)Field(Field(generalPage, n), "Native")))
+                Assert.True(label.Height >= label.PreferredSize.Height, label.Text + ": " + label.Height);
+        }
+
         // A second start of a window program has the running one come forward and exits; the marker stays the first one's.
         [Fact]
         public void SecondStartOfAWindowProgramLeavesTheFirstOne()
