@@ -106,6 +106,8 @@ namespace Melmedex.Rsm.Tests
             IConfiguredQueue queue = services.GetConfiguredQueues(false).Single(q => q.Name == _queue);
             Assert.Equal("local", queue.QueueName);
             Assert.Equal(_queue, queue.ClusterConfigurationName);
+            // The queue import of the configuration window: the cluster's queues through its getAllQueues command.
+            Assert.Equal(new[] { "local" }, services.GetClusterQueues(_queue));
 
             // The services add configurations (XML-RPC, portal) but no queues.
             string name = "cl004x_" + Guid.NewGuid().ToString("N");
