@@ -28,6 +28,30 @@ namespace Melmedex.Rsm.Tests
             Assert.Equal(QuickHelp.HelpNotAvailable, QuickHelp.GetHelpText(QuickHelp.UnknownSection));
         }
 
+        // An entry typed (real mouse and keyboard, xdotool) into the new-entry row of an inline edit grid, the edit ended by a
+        // click on the row header, reaches its callback, and the grid ends the edit without a fault.
+        [Fact]
+        public void TypedEntryOfAnInlineEditGridReachesItsCallback()
+        {
+            Application.Initialize();
+            string typed = null, error = null;
+            UnhandledExceptionHandler onError = ex => error = ex.Message;
+            Application.UnhandledException += onError;
+            var grid = new InlineEditGridView("Path", (text, row) => typed = text);
+            grid.Initialize();
+            var window = new Window { Text = "inline edit", Size = new Melmedex.UI.Toolkit.Drawing.Size(400, 300) };
+            window.SetControl(grid);
+            window.Show();
+            Application.ProcessEvents();
+            var cell = ((System.Windows.Forms.DataGridView)UICoreTests.Field(grid, "Native")).GetCellDisplayRectangle(0, 0, false);
+            UICoreTests.XDo(UICoreTests.At(grid, cell.X + 5, cell.Y + 5) + " click --repeat 2 1");
+            UICoreTests.XDo("type typedpath");
+            UICoreTests.XDo("key Return " + UICoreTests.At(grid, 10, cell.Y + 5) + " click 1");
+            window.Close();
+            Application.UnhandledException -= onError;
+            Assert.True(typed == "typedpath" && error == null, typed + " / " + error);
+        }
+
         // Single instance: with the marker of a running monitor (a process named as the monitor's
         // program) written, a second monitor start asks it to relaunch (a request file that the running
         // one deletes); unanswered, it is refused; once that process is gone the start is free.

@@ -512,15 +512,20 @@ namespace Melmedex.UI.Toolkit
             return new MouseEventArgs(MouseEventArgs.ToButton(e.Button), local, MapToGlobal(local));
         }
 
-        // An edit is reported once it is committed (Mono raises no CellParsing); a cancelled one gets its old value back.
+        // An edit is reported once it is committed (Mono raises no CellParsing), after the grid has ended it, so that
+        // handlers may change the rows; a cancelled one gets its old value back.
         private void Grid_CellEndEdit(object sender, SWF.DataGridViewCellEventArgs e)
         {
             var cell = Cells[e.RowIndex, e.ColumnIndex];
-            if (Equals(cell.Native.Value, _editedValue)) return;
-            var args = new GridViewCellEditEventArgs(cell, cell.Native.Value);
-            var h = AfterCellEdit;
-            if (h != null) h(this, args);
-            if (args.CancelEdit) cell.Native.Value = _editedValue;
+            object old = _editedValue;
+            if (Equals(cell.Native.Value, old)) return;
+            Grid.BeginInvoke((Action)(() =>
+            {
+                var args = new GridViewCellEditEventArgs(cell, cell.Native.Value);
+                var h = AfterCellEdit;
+                if (h != null) h(this, args);
+                if (args.CancelEdit) cell.Native.Value = old;
+            }));
         }
 
         /// <summary>
