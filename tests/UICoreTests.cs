@@ -175,10 +175,7 @@ namespace Melmedex.Rsm.Tests
         {
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "rsm.exe") + "\" " + args)
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            // The HOME this process's configuration folder ($HOME/.melmedex/v<version>/RSM) was cached under;
-            // another test class may have moved HOME since.
-            string configurations = AppSettingsConstants.ConfigurationDirectory;
-            info.EnvironmentVariables["HOME"] = configurations.Substring(0, configurations.IndexOf(Path.DirectorySeparatorChar + ".melmedex" + Path.DirectorySeparatorChar));
+            info.EnvironmentVariables["HOME"] = TestEnvironment.ConfigurationHome;
             using (var process = Process.Start(info))
             {
                 string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
