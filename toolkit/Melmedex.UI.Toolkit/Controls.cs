@@ -31,7 +31,6 @@ namespace Melmedex.UI.Toolkit
             set { _image = value; NativeLabel.Image = value != null ? value.Native : null; }
         }
 
-
         public BorderStyle BorderStyle
         {
             get { return NativeLabel.BorderStyle == SWF.BorderStyle.None ? BorderStyle.None : NativeLabel.BorderStyle == SWF.BorderStyle.Fixed3D ? BorderStyle.ThreeDSunken : BorderStyle.FixedSingle; }
