@@ -68,7 +68,7 @@ namespace Melmedex.Rsm.Tests
         [Fact]
         public void ConfigWindowAddsAConfigurationWithAQueueThatRsmConfigLists()
         {
-            ConfigMainWindow window = ConfigWindow.Value;
+            ConfigMainWindow window = ConfigWindow;
             Application.ProcessEvents();
             Invoke(window.CofigurationTree, "AddNewClusterConfig");
             Application.ProcessEvents();
@@ -94,7 +94,7 @@ namespace Melmedex.Rsm.Tests
         [Fact]
         public void ConfigWindowRejectsBlankOrDuplicateConfigurationName()
         {
-            ConfigMainWindow window = ConfigWindow.Value;
+            ConfigMainWindow window = ConfigWindow;
             Invoke(window.CofigurationTree, "AddNewClusterConfig");
             string first = window.GetActiveProxyPanel().ClusterProxy.DisplayName;
             Invoke(window.CofigurationTree, "AddNewClusterConfig");
@@ -114,7 +114,7 @@ namespace Melmedex.Rsm.Tests
         [Fact]
         public void ConfigWindowClusterPageShowsItsNameAndSubmitHostLabels()
         {
-            ConfigMainWindow window = ConfigWindow.Value;
+            ConfigMainWindow window = ConfigWindow;
             Invoke(window.CofigurationTree, "AddNewClusterConfig");
             Application.ProcessEvents();
             object generalPage = ((System.Collections.IList)Field(window.GetActiveProxyPanel(), "_configurationPages"))[0];
@@ -150,12 +150,25 @@ namespace Melmedex.Rsm.Tests
         }
 
         // One configuration window for this process's tests (the toolkit keeps one application window).
-        internal static readonly Lazy<ConfigMainWindow> ConfigWindow = new Lazy<ConfigMainWindow>(() =>
+        private static readonly Lazy<ConfigMainWindow> ConfigWindowOnce = new Lazy<ConfigMainWindow>(() =>
         {
             RsmAppHelper.StartApplication(UiAppMode.RsmConfig, UiToolkitMode.AutoDetermine);
             ConfigMainWindow.CreateMainWindow();
             return (ConfigMainWindow)ApplicationWindow.AppWindow;
         });
+
+        // A program has one main window, but a job monitor window made since in this process took the status bar's
+        // callbacks: they go back to the configuration window, and a refresh left pending by that is ended.
+        internal static ConfigMainWindow ConfigWindow
+        {
+            get
+            {
+                ConfigMainWindow window = ConfigWindowOnce.Value;
+                StatusBarManager.InitializeStatusBar(window, window.AddStatusBarMessageCallback, window.ClearStatusBarMessageCallback);
+                window.ClearStatusBarMessageCallback();
+                return window;
+            }
+        }
 
         internal static object Invoke(object target, string method, params object[] args)
         {
@@ -333,7 +346,7 @@ namespace Melmedex.Rsm.Tests
         [Fact]
         public void AdvancedTestDialogRunsTheQueuesTestJob()
         {
-            ConfigMainWindow window = UICoreTests.ConfigWindow.Value;
+            ConfigMainWindow window = UICoreTests.ConfigWindow;
             // The job template is looked for under the user's folder first: from tests/bin, the install's
             // Config/xml (the last place, which must exist) is not found.
             string templates = Directory.CreateDirectory(Path.Combine(ApplicationConfiguration.MelmedexApplicationDataDirectoryPath, "RSM", "Templates")).FullName;
