@@ -36,7 +36,8 @@ namespace Melmedex.Rsm.Tests
                 var reloaded = new QueueManager(file, false);
                 Assert.Equal(new[] { "default", "local", "q1" }, reloaded.GetAllQueues().Select(q => q.Key).OrderBy(k => k));
                 Assert.True(reloaded.TryGetAllQueuesList(out string list));
-                Assert.Contains("q1/\\/\\/Active/\\/\\/5/\\/\\/01:00:00/\\/\\/20:00:00/\\/\\/3/\\/\\/node1/\\/\\/alice", list);
+                // Active or Closed by the time of day (the window is 01:00 to 20:00).
+                Assert.Contains("q1/\\/\\/" + entry.Status + "/\\/\\/5/\\/\\/01:00:00/\\/\\/20:00:00/\\/\\/3/\\/\\/node1/\\/\\/alice", list);
 
                 Assert.True(reloaded.TryRemoveQueue("q1", out _));
                 Assert.DoesNotContain(reloaded.GetAllQueues(), q => q.Key == "q1");
