@@ -349,6 +349,12 @@ namespace Melmedex.Rsm.Utilities.Communication
 
          streamDataBuilder.Bytes.Clear();
 
+         // A request that comes before the first key pair is made (seconds under Mono) waits for it: the sender can't
+         // use an empty key, and its failed encryption clears the credentials it was sending.
+         while (_publicKey.Length == 0 && !_stopUpdateEncryptionEvent.WaitOne(100))
+         {
+         }
+
          byte[] publicKeyRequest;
          lock (_publicKeyUpdateLock)
          {
