@@ -58,10 +58,6 @@ namespace Melmedex.Rsm.Tests
                 info.EnvironmentVariables["HOME"] = _root;
                 info.EnvironmentVariables["MELMEDEX_RSM_APPSETTINGS_DIR"] = Path.Combine(_root, "settings");
             }
-            else
-            {
-                info.EnvironmentVariables["HOME"] = TestEnvironment.ConfigurationHome;
-            }
             using (var process = Process.Start(info))
             {
                 Task<string> error = process.StandardError.ReadToEndAsync();

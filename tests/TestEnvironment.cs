@@ -24,16 +24,5 @@ namespace Melmedex.Rsm.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         }
-
-        // The HOME this process's configuration folder ($HOME/.melmedex/v<version>/RSM) was cached under, for a program
-        // that must see this process's configurations: another test class may have moved HOME since.
-        internal static string ConfigurationHome
-        {
-            get
-            {
-                string configurations = Melmedex.Rsm.ManagementUtilities.AppSettingsConstants.ConfigurationDirectory;
-                return configurations.Substring(0, configurations.IndexOf(Path.DirectorySeparatorChar + ".melmedex" + Path.DirectorySeparatorChar));
-            }
-        }
     }
 }

@@ -188,7 +188,6 @@ namespace Melmedex.Rsm.Tests
         {
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "rsm.exe") + "\" " + args)
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            info.EnvironmentVariables["HOME"] = TestEnvironment.ConfigurationHome;
             using (var process = Process.Start(info))
             {
                 string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();

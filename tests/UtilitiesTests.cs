@@ -18,8 +18,7 @@ namespace Melmedex.Rsm.Tests
 {
     public class UtilitiesTests
     {
-        // The settings file (MELMEDEX_RSM_APPSETTINGS_DIR: the shipped Config file plus test sections) and the
-        // user data folder ($HOME/.melmedex/v<version>) lie under one temp root.
+        // The settings file (MELMEDEX_RSM_APPSETTINGS_DIR: the shipped Config file plus test sections) lies under a temp root.
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "rsmutil" + Guid.NewGuid().ToString("N"));
         private static readonly string Version = new VersionInfo().VersionString;
         private static readonly string Installed = ApplicationSettingsConfiguration.ApplicationSettingsFilePath(Version, true);
@@ -35,7 +34,6 @@ namespace Melmedex.Rsm.Tests
                     "Level=WARN", "Ratio=1.5") +
                 Section("UtilitiesTestOff", "ServiceLogEnabled=false", "ServiceLogDirectory=") + "</configuration>"));
             Environment.SetEnvironmentVariable(ApplicationSettingsConfiguration.LocationOverrideVariableName, Root);
-            Environment.SetEnvironmentVariable("HOME", Root);
             // Loaded once per process (maybe already from the installed file): the test sections are merged in.
             ApplicationConfiguration.AppSettingsConfiguration.Combine(new ApplicationSettingsConfiguration(SettingsFile));
         }
@@ -61,7 +59,7 @@ namespace Melmedex.Rsm.Tests
             Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => test.Get<int>("Missing"));
             Assert.Throws<FormatException>(() => test.Get<int>("Ratio"));
             Assert.Null(settings.GetSection("global"));
-            Assert.Equal(Path.Combine(Root, ".melmedex", "v" + Version), ApplicationConfiguration.MelmedexApplicationDataDirectoryPath);
+            Assert.Equal(Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".melmedex", "v" + Version), ApplicationConfiguration.MelmedexApplicationDataDirectoryPath);
 
             // A user file named by MELMEDEX_RSM_APPSETTINGS_USERFILE overrides values on first section read.
             string user = Path.Combine(Root, "user.config");
