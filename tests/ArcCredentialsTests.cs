@@ -29,7 +29,9 @@ namespace Melmedex.Rsm.Tests
                 Run("chpasswd", "", user + ":Arc-pw-1");
                 Process.Start("chmod", "-R 777 " + root).WaitForExit();
                 master = ArcMasterTests.StartMaster(root, out _);
-                node = Process.Start(ArcMasterTests.Mono(root, "ArcNodeService.exe", "-clean"));
+                var nodeInfo = ArcMasterTests.Mono(root, "ArcNodeService.exe", "-clean");
+                nodeInfo.EnvironmentVariables["ARC_ROOT"] = Arc;  // its jobs source ARC/tools/linx64/arc_env_profile
+                node = Process.Start(nodeInfo);
                 foreach (var process in new[] { master, node })
                 {
                     process.OutputDataReceived += (s, e) => { lock (Log) Log.AppendLine(e.Data); };
@@ -40,17 +42,19 @@ namespace Melmedex.Rsm.Tests
                 // root's "/usr/bin/mono …" services by name, start its own and send no password).
                 string settings = Path.Combine(root, "settings", "v" + new VersionInfo().VersionString, "MisaLix.AppSettings.config");
                 File.WriteAllText(settings, File.ReadAllText(settings).Replace("\"AutoStartServicesAsUser\" value=\"true\"", "\"AutoStartServicesAsUser\" value=\"false\""));
-                File.WriteAllText(Path.Combine(work, "sub.sh"), "id -un\n");
-                File.WriteAllText(Path.Combine(work, "job.sh"), "id -un > who.txt\nmono '" + Arc + "/bin/arclaunch.exe' ${ARC_NODES%%:*} " + work + "/sub.sh\n");
+                File.WriteAllText(Path.Combine(work, "sub.sh"), "id -un\necho suberror >&2\n");
+                File.WriteAllText(Path.Combine(work, "job.sh"), "id -un > who.txt\nmono '" + Arc + "/bin/arclaunch.exe' ${ARC_NODES%%:*} " + work + "/sub.sh\necho jobdone\n");
                 Process.Start("chmod", "-R 777 " + work).WaitForExit();
 
                 Assert.True(Run("setpriv", As(user, Arc + "/tools/linx64/arccredentials -c"), "Arc-pw-1", root, user) == 0, Log.ToString());
                 Assert.True(Run("setpriv", As(user, "env RSM_HPC_VERSION=" + new VersionInfo().VersionString + " mono " + Arc + "/bin/arcsubmit.exe job.sh"), null, root, user) == 0, Log.ToString());
-                string sub = null;
-                for (var watch = Stopwatch.StartNew(); sub == null && watch.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(500))
-                    sub = Directory.GetFiles(work, "*_arclaunch_*.Output").Select(File.ReadAllText).FirstOrDefault(text => text != "");
-                lock (Log) Assert.True(sub == user + "\n" && File.Exists(Path.Combine(work, "who.txt")) && File.ReadAllText(Path.Combine(work, "who.txt")) == user + "\n",
-                    "master exited: " + master.HasExited + ", node exited: " + node.HasExited + "\n" + Log);
+                // The job's and the sub job's output and error files hold what their scripts wrote (not su's password prompt).
+                Func<string, string> text = pattern => string.Concat(Directory.GetFiles(work, pattern).Select(File.ReadAllText));
+                for (var watch = Stopwatch.StartNew(); !text("?.Output").Contains("jobdone") && watch.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(500)) { }
+                Thread.Sleep(2000);  // the node writes its own output of the job after the job ends
+                lock (Log) Assert.True(text("*_arclaunch_*.Output") == user + "\n" && text("who.txt") == user + "\n" && text("?.Error") == ""
+                    && text("*_arclaunch_*.Error") == "suberror\n", "master exited: " + master.HasExited + ", node exited: " + node.HasExited + ", files: "
+                    + string.Join(" | ", Directory.GetFiles(work).Select(f => Path.GetFileName(f) + ": " + File.ReadAllText(f))) + "\n" + Log);
             }
             finally
             {

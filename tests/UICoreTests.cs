@@ -110,7 +110,8 @@ namespace Melmedex.Rsm.Tests
                 Assert.Single((System.Collections.Generic.List<string>)validate.Invoke(generalPage, new object[] { null, false, true })));
         }
 
-        // The Cluster page's Name and Submit host rows get the height the page gives them: their labels show whole.
+        // The Cluster page's Name and Submit host rows get the height the page gives them: their labels show whole;
+        // localhost typed (real keys) as Submit host shows the quick help popup with its whole text.
         [Fact]
         public void ConfigWindowClusterPageShowsItsNameAndSubmitHostLabels()
         {
@@ -120,6 +121,17 @@ namespace Melmedex.Rsm.Tests
             object generalPage = ((System.Collections.IList)Field(window.GetActiveProxyPanel(), "_configurationPages"))[0];
             foreach (var label in new[] { "_displayNameLabel", "_submitHostLabel" }.Select(n => (System.Windows.Forms.Control)Field(Field(generalPage, n), "Native")))
                 Assert.True(label.Height >= label.PreferredSize.Height, label.Text + ": " + label.Height);
+            window.Show();
+            XDo(At((Control)Field(generalPage, "_submitHostTextBox"), 5, 5) + " click 1 type localhost");
+            var popup = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Last(f => f.Controls.OfType<System.Windows.Forms.LinkLabel>().Any());
+            var help = popup.Controls.OfType<System.Windows.Forms.LinkLabel>().Single();
+            string shown = help.Text + ": " + help.Size + " in " + popup.ClientSize;
+            bool whole;
+            using (var graphics = help.CreateGraphics())
+                whole = graphics.MeasureString(help.Text, help.Font, help.Width).Height <= help.Height && help.Bottom <= popup.ClientSize.Height;
+            popup.Close();
+            window.ActiveProxy.Dirty = false;  // the typed host stays unapplied: no question when the next test moves on
+            Assert.True(whole, shown);
         }
 
         // A second start of a window program has the running one come forward and exits; the marker stays the first one's.

@@ -261,10 +261,14 @@ namespace Melmedex.UI.Toolkit
             var text = HtmlText.ToPlain(html ?? "", links);
             var popup = new SWF.Form
             {
-                FormBorderStyle = SWF.FormBorderStyle.FixedToolWindow, ShowInTaskbar = false, StartPosition = SWF.FormStartPosition.Manual,
-                ControlBox = false, Text = "", AutoSize = true, AutoSizeMode = SWF.AutoSizeMode.GrowAndShrink, BackColor = SD.SystemColors.Info,
+                FormBorderStyle = SWF.FormBorderStyle.None, ShowInTaskbar = false, StartPosition = SWF.FormStartPosition.Manual,
+                ControlBox = false, Text = "", BackColor = SD.SystemColors.Info,
             };
-            var label = new SWF.LinkLabel { Text = text, AutoSize = true, MaximumSize = new SD.Size(400, 0), Padding = new SWF.Padding(6) };
+            // Mono grows neither an auto-sized label to its wrapped text nor a tool window to its client size (its caption
+            // takes client rows), and a link label's padding clips its text: the text is measured at 400 pixels' width.
+            var label = new SWF.LinkLabel { Text = text, Location = new SD.Point(6, 6) };
+            label.Size = SWF.TextRenderer.MeasureText(text, label.Font, new SD.Size(400 - 12, int.MaxValue), SWF.TextFormatFlags.WordBreak);
+            popup.ClientSize = new SD.Size(label.Width + 12, label.Height + 12);
             label.Links.Clear();
             foreach (var link in links)
             {

@@ -33,7 +33,8 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
         /// <summary>The output consumed by the last Expect, up to and including its match.</summary>
         private string _lastExpectOutput = string.Empty;
 
-        /// <summary>Everything received, kept per stream for GetLinesFromCache.</summary>
+        /// <summary>What was received since the last match (what came before it, such as a logon's
+        /// password prompt, is the dialogue, not the program's output), kept per stream for GetLinesFromCache.</summary>
         private readonly StringBuilder _stdoutCache = new StringBuilder();
         private readonly StringBuilder _stderrCache = new StringBuilder();
 
@@ -135,6 +136,8 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                         var end = best.Index + best.Length;
                         _lastExpectOutput = text.Substring(0, end);
                         _unmatched.Remove(0, end);
+                        _stdoutCache.Clear();
+                        _stderrCache.Clear();
                         return bestIndex;
                     }
 
@@ -177,7 +180,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
         }
 
         /// <summary>
-        /// Gets every line the process has written to the given stream so far.
+        /// Gets every line the process has written to the given stream since the last match.
         /// </summary>
         public List<string> GetLinesFromCache(OutputSource source)
         {
