@@ -65,8 +65,9 @@ namespace Melmedex.Rsm.Tests
                     Assert.Equal(HostType.RSMLauncher, host.Type);
                     Assert.Equal(xmlRpcPort, host.XmlRpcListenerPort());
                     Assert.Equal(HostStopResult.Success, RemotingUtilities.StopLauncher("localhost:" + port));
-                    Assert.True(process.WaitForExit(30000), "launcher did not end");
-                    Assert.True(process.ExitCode == 0, process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd());
+                    bool ended = process.WaitForExit(30000);
+                    if (!ended) process.Kill();
+                    Assert.True(ended && process.ExitCode == 0, (ended ? "" : "launcher did not end: ") + process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd());
                     Assert.False(Listening(xmlRpcPort));
                 }
                 finally

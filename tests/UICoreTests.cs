@@ -131,6 +131,7 @@ namespace Melmedex.Rsm.Tests
                 whole = graphics.MeasureString(help.Text, help.Font, help.Width).Height <= help.Height && help.Bottom <= popup.ClientSize.Height;
             popup.Close();
             window.ActiveProxy.Dirty = false;  // the typed host stays unapplied: no question when the next test moves on
+            window.Hide();
             Assert.True(whole, shown);
         }
 
