@@ -70,7 +70,7 @@ namespace Melmedex.Rsm.Tests
 
         // Runs a program (for the account: its home, and the settings folder under root), gives
         // it the input and returns its exit code.
-        private static int Run(string program, string args, string input, string root = null, string user = null)
+        internal static int Run(string program, string args, string input, string root = null, string user = null)
         {
             var info = new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             if (root != null)

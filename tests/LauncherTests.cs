@@ -95,10 +95,10 @@ namespace Melmedex.Rsm.Tests
             return settingsRoot;
         }
 
-        /// <summary>Starts MisaLix.Launcher.exe -console with the environment given and waits until both its ports listen.</summary>
-        internal static Process StartLauncher(int port, int xmlRpcPort, IDictionary<string, string> environment)
+        /// <summary>Starts MisaLix.Launcher.exe -console (of the build or of the bin folder given) with the environment given and waits until both its ports listen.</summary>
+        internal static Process StartLauncher(int port, int xmlRpcPort, IDictionary<string, string> environment, string bin = null)
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "MisaLix.Launcher.exe") + "\" -console")
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(bin ?? Bin, "MisaLix.Launcher.exe") + "\" -console")
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var variable in environment) info.EnvironmentVariables[variable.Key] = variable.Value;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";

@@ -29,7 +29,8 @@ namespace Melmedex.Rsm.Tests
         }
 
         // An entry typed (real mouse and keyboard, xdotool) into the new-entry row of an inline edit grid, the edit ended by a
-        // click on the row header, reaches its callback, and the grid ends the edit without a fault.
+        // click on the row header, reaches its callback, and the grid ends the edit without a fault. Its window closed, a
+        // hidden main window (as in the tray) stays open.
         [Fact]
         public void TypedEntryOfAnInlineEditGridReachesItsCallback()
         {
@@ -39,6 +40,8 @@ namespace Melmedex.Rsm.Tests
             Application.UnhandledException += onError;
             var grid = new InlineEditGridView("Path", (text, row) => typed = text);
             grid.Initialize();
+            var main = UICoreTests.ConfigWindow;
+            main.Hide();
             var window = new Window { Text = "inline edit", Size = new Melmedex.UI.Toolkit.Drawing.Size(400, 300) };
             window.SetControl(grid);
             window.Show();
@@ -50,6 +53,7 @@ namespace Melmedex.Rsm.Tests
             window.Close();
             Application.UnhandledException -= onError;
             Assert.True(typed == "typedpath" && error == null, typed + " / " + error);
+            Assert.False(((System.Windows.Forms.Form)UICoreTests.Field(main, "Form")).IsDisposed);
         }
 
         // Single instance: with the marker of a running monitor (a process named as the monitor's

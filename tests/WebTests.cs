@@ -21,15 +21,15 @@ using JobStatus = Melmedex.Rsm.Web.Data.Results.JobStatus;
 
 namespace Melmedex.Rsm.Tests
 {
-    /// <summary>The launcher (-console) and a user proxy host (started by its script) sharing temp settings, configuration,
-    /// job history and an install with the local cluster type's python; the proxy's token comes from its port file's host.</summary>
+    /// <summary>The launcher (-console, of a v182 install made as the README makes one) and a user proxy host (started by its
+    /// script) sharing temp settings, configuration, job history and that install; the proxy's token comes from its port file's host.</summary>
     public sealed class WebFixture : IDisposable
     {
         private const string Primary = "webtest";
         public readonly string Root = Path.Combine(Path.GetTempPath(), "web011_" + Guid.NewGuid().ToString("N"));
         public readonly ILauncherXmlRpcClient Launcher;
         public readonly IProxyXmlRpcClient Proxy;
-        public readonly string Token;
+        public readonly string Token, Install;
         private readonly int _port;
         private readonly Process _launcher, _host;
         private readonly ProxyLauncher _proxyLauncher = new ProxyLauncher(Primary, IdentityHelper.CurrentIdentity);
@@ -37,6 +37,7 @@ namespace Melmedex.Rsm.Tests
         public WebFixture()
         {
             Directory.CreateDirectory(Root);
+            Install = TestingClientTests.CreateInstall(Root);
             _port = LauncherTests.FreePort();
             int launcherXmlRpc = LauncherTests.FreePort(), proxyXmlRpc = LauncherTests.FreePort();
             string configRoot = Path.Combine(Root, "config");
@@ -47,7 +48,7 @@ namespace Melmedex.Rsm.Tests
                     ("UserProxy", "ServiceLogDirectory", Root), ("JobManagement", "ClientPasswordCachingDirectory", Path.Combine(Root, "passwords"))),
                 [AppSettingsConstants.ConfigurationDirectoryOverrideVariable] = configRoot,
                 [AppSettingsConstants.JobHistoryDirectoryOverrideVariable] = Path.Combine(Root, "history"),
-                [ApplicationConfiguration.AwpRootEnvironmentVariableName] = JobManagementTests.CreateLocalInstall(Root),
+                [ApplicationConfiguration.AwpRootEnvironmentVariableName] = Install,
             };
             // The local cluster type (CUSTOM, keyword LOCALHOST): the web configuration carries no keyword to make one with.
             var configs = new ConfigurationManager(AppSettingsConstants.GetConfigurationDirectoryByVersion(configRoot, new VersionInfo().VersionString));
@@ -56,7 +57,7 @@ namespace Melmedex.Rsm.Tests
             configs.AddConfiguration(local);
             configs.Save();
 
-            _launcher = LauncherTests.StartLauncher(_port, launcherXmlRpc, environment);
+            _launcher = LauncherTests.StartLauncher(_port, launcherXmlRpc, environment, Path.Combine(Install, "RSM", "bin"));
             _host = UPHostTests.StartHost(Primary, proxyXmlRpc, environment);
             Token = _proxyLauncher.LaunchProxyProcess(proxyXmlRpc).Item1;
             Launcher = LauncherTests.LauncherClient(launcherXmlRpc);
@@ -103,9 +104,45 @@ namespace Melmedex.Rsm.Tests
             var accounts = Serializer.DeserializeWebResult<GetCachedAccountsResult>(proxy.GetCachedAccounts()).Data.Accounts;
             Assert.Contains("web", accounts.Single(account => account.Name == "webuser").Destinations);
 
-            // A job with one input and one output on that queue: created, submitted, finished, finalized, released.
-            string dir = Path.Combine(_f.Root, "job");
+            RunJob(proxy, _f.Token, Path.Combine(_f.Root, "job"));
+
+            // As root, the launcher hands a proxy (started by the install's script through sudo and su) to an ordinary account
+            // with a password: a local configuration of the account's and a queue added through that proxy run its job.
+            if (Environment.UserName != "root") return;
+            string user = "web" + Guid.NewGuid().ToString("N").Substring(0, 8), home = "/home/" + user;
+            ArcCredentialsTests.Run("useradd", "-m -s /bin/bash " + user, null);
+            try
+            {
+                ArcCredentialsTests.Run("chpasswd", "", user + ":Web-pw-1");
+                var configs = new ConfigurationManager(Path.Combine(home, ".melmedex", "v" + new VersionInfo().VersionString, "RSM"));
+                var local = ConfigurationTools.CreateBasicLocalhostClusterConfiguration("local", ClusterType.CUSTOM, null);
+                local.CustomKeyword = "LOCALHOST";
+                configs.AddConfiguration(local);
+                configs.Save();
+                ArcCredentialsTests.Run("chown", "-R " + user + " " + home, null);
+                var launch = Serializer.DeserializeWebResult<ProxyLaunchResult>(_f.Launcher.LaunchProxy(new ProxyLaunchData(user, "Web-pw-1", null).Serialize()));
+                Assert.True(launch.Outcome == ServiceCallOutcome.Success, launch.FailureMessage);
+                var account = XmlRpcProxyGen.Create<IProxyXmlRpcClient>();
+                account.Url = ProxyXmlRpc.FormatServiceAddress("127.0.0.1", new Uri(launch.Data.ProxyUrl).Port, false);
+                account.XmlEncoding = Encoding.UTF8;
+                string added = account.AddOrUpdateConfiguredQueue("lq", "local", "local");
+                Assert.True(Outcome(added) == ServiceCallOutcome.Success, added);
+                RunJob(account, launch.Data.Token, Path.Combine(_f.Root, "accountjob"));
+                using (var owner = Process.Start(new ProcessStartInfo("stat", "-c %U " + Path.Combine(_f.Root, "accountjob", "out.txt")) { UseShellExecute = false, RedirectStandardOutput = true }))
+                    Assert.Equal(user, owner.StandardOutput.ReadToEnd().Trim());
+            }
+            finally
+            {
+                ArcCredentialsTests.Run("pkill", "-u " + user, null);
+                ArcCredentialsTests.Run("userdel", "-r -f " + user, null);
+            }
+        }
+
+        // A job with one input and one output on the queue lq of the proxy: created, submitted, finished, finalized, released.
+        private void RunJob(IProxyXmlRpcClient proxy, string token, string dir)
+        {
             Directory.CreateDirectory(dir);
+            ArcCredentialsTests.Run("chmod", "a+rwx " + dir, null);
             JobManagementTests.WriteCommands(dir, "tr a-z A-Z < in.txt > out.txt");
             File.WriteAllText(Path.Combine(dir, "in.txt"), "hello\n");
             var submitData = new RsmSubmitData { ClientDirectory = dir, DisplayName = "web", JobName = "web", JobType = "generic",
@@ -113,26 +150,26 @@ namespace Melmedex.Rsm.Tests
             submitData.Inputs.Add(new FileSearchDefinition("in.txt"));
             submitData.Outputs.Add(new FileSearchDefinition("out.txt"));
             string submit = submitData.Serialize();
-            var created = Serializer.DeserializeWebResult<string>(proxy.CreateJob(_f.Token, submit));
+            var created = Serializer.DeserializeWebResult<string>(proxy.CreateJob(token, submit));
             Assert.Equal(ServiceCallOutcome.Success, created.Outcome);
             string jobId = created.Data;
-            Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.SubmitJob(_f.Token, Guid.NewGuid().ToString(), jobId, submit)));
+            Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.SubmitJob(token, Guid.NewGuid().ToString(), jobId, submit)));
             var watch = Stopwatch.StartNew();
             JobState state;
-            while ((state = Serializer.DeserializeWebResult<JobState>(proxy.GetJobStatus(_f.Token, Guid.NewGuid().ToString(), jobId)).Data).JobStatus < JobStatus.Finished
+            while ((state = Serializer.DeserializeWebResult<JobState>(proxy.GetJobStatus(token, Guid.NewGuid().ToString(), jobId)).Data).JobStatus < JobStatus.Finished
                    && watch.Elapsed < TimeSpan.FromSeconds(60))
             {
                 Thread.Sleep(300);
             }
             Assert.Equal(JobStatus.Finished, state.JobStatus);
-            string log = proxy.GetJobLog(_f.Token, Guid.NewGuid().ToString(), jobId, new GetJobLogData().Serialize());
+            string log = proxy.GetJobLog(token, Guid.NewGuid().ToString(), jobId, new GetJobLogData().Serialize());
             Assert.Equal(ServiceCallOutcome.Success, Outcome(log));
             Assert.Contains("running: /bin/sh -c", log);
 
-            var finalized = Serializer.DeserializeWebResult<FinalizeResult>(proxy.FinalizeJob(_f.Token, Guid.NewGuid().ToString(), jobId, new FinalizeData(JobStatus.Finished).Serialize()));
+            var finalized = Serializer.DeserializeWebResult<FinalizeResult>(proxy.FinalizeJob(token, Guid.NewGuid().ToString(), jobId, new FinalizeData(JobStatus.Finished).Serialize()));
             Assert.Equal(ServiceCallOutcome.Success, finalized.Outcome);
             Assert.Equal("HELLO\n", File.ReadAllText(Path.Combine(dir, "out.txt")));
-            Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.ReleaseJob(_f.Token, Guid.NewGuid().ToString(), jobId, new ReleaseData(true, true).Serialize())));
+            Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.ReleaseJob(token, Guid.NewGuid().ToString(), jobId, new ReleaseData(true, true).Serialize())));
         }
 
         [Fact]

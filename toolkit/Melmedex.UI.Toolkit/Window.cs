@@ -57,8 +57,9 @@ namespace Melmedex.UI.Toolkit
 
         internal virtual void OnClosed()
         {
-            // The message loop ends with the last toolkit window that is still shown.
-            if (!SWF.Application.OpenForms.Cast<SWF.Form>().Any(f => f != Form && f.Tag is Window && f.Visible)
+            // The message loop ends with the last toolkit window that is still open (ending it closes the thread's windows,
+            // a hidden one too).
+            if (!SWF.Application.OpenForms.Cast<SWF.Form>().Any(f => f != Form && f.Tag is Window)
                 && !(this is Dialog))
                 SWF.Application.ExitThread();
         }
