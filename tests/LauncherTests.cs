@@ -60,13 +60,19 @@ namespace Melmedex.Rsm.Tests
                     // An unknown configuration comes back as a failure, not a fault.
                     Assert.NotEqual(ServiceCallOutcome.Success, Serializer.DeserializeWebResult(client.GetQueues("none")).Outcome);
 
-                    // Stopped from outside through its HostController: it closes the API and ends.
+                    // Stopped from outside through its HostController: it closes the API and ends, also while a
+                    // request is being read (a client has sent part of it).
+                    var slow = new TcpClient("127.0.0.1", xmlRpcPort);
+                    byte[] part = Encoding.ASCII.GetBytes("POST /LauncherService/ HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: 200\r\n\r\n<?xml");
+                    slow.GetStream().Write(part, 0, part.Length);
+                    Thread.Sleep(1000);
                     var host = RemotingUtilities.GetRemoteHost("localhost", port);
                     Assert.Equal(HostType.RSMLauncher, host.Type);
                     Assert.Equal(xmlRpcPort, host.XmlRpcListenerPort());
                     Assert.Equal(HostStopResult.Success, RemotingUtilities.StopLauncher("localhost:" + port));
                     bool ended = process.WaitForExit(30000);
                     if (!ended) process.Kill();
+                    slow.Close();
                     Assert.True(ended && process.ExitCode == 0, (ended ? "" : "launcher did not end: ") + process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd());
                     Assert.False(Listening(xmlRpcPort));
                 }

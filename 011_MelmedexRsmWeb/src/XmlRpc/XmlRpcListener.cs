@@ -22,6 +22,7 @@ namespace Melmedex.Rsm.Web.XmlRpc {
 		private Task _listenerTask;
 		private HttpListener _listener;
 		private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
+		private int _pendingContexts;
 
 		protected abstract string ServiceIdentifier();
 		protected abstract string FormatServicePrefix(string machine, int port, bool secure);
@@ -105,27 +106,29 @@ namespace Melmedex.Rsm.Web.XmlRpc {
 			LogService.Log(LogLevel.Info, "Processing XmlRpc requests...");
 			// Each pending BeginGetContext holds one slot, so at most MaxConcurrentRequests
 			// requests are waited on or processed at once.
-			using (var maxRequests = new Semaphore(MaxConcurrentRequests, MaxConcurrentRequests)) {
-				var requestCount = 0;
-				while (true) {
-					// Index 0 is a free request slot and index 1 is cancellation; WaitAny returns
-					// the lowest signalled index, so free slots are served before stopping.
-					var handles = new WaitHandle[] { maxRequests, _cancellationTokenSource.Token.WaitHandle };
-					var index = WaitHandle.WaitAny(handles);
-					if (index == 1) {
-						// Passes MaxConcurrentRequests as the count of contexts that may still be
-						// pending on the listener.
-						ClearRequests(new Uri(FormatServicePrefix("localhost", Port, Secure)), MaxConcurrentRequests);
-						break; // time to stop processing requests
-					}
-					// The id travels in the async state but is not read by the callback.
-					var nextId = ++requestCount;
-					_listener.BeginGetContext(ProcessRequestCallback, new Tuple<HttpListener, Semaphore, int>(_listener, maxRequests, nextId));
+			// Not disposed: a request still being processed when the loop ends releases its slot afterwards.
+			var maxRequests = new Semaphore(MaxConcurrentRequests, MaxConcurrentRequests);
+			var requestCount = 0;
+			while (true) {
+				// Index 0 is a free request slot and index 1 is cancellation; WaitAny returns
+				// the lowest signalled index, so free slots are served before stopping.
+				var handles = new WaitHandle[] { maxRequests, _cancellationTokenSource.Token.WaitHandle };
+				var index = WaitHandle.WaitAny(handles);
+				if (index == 1) {
+					// One request for each context still pending on the listener (a request being processed holds a
+					// slot but no context: a request more would wait for an answer that never comes).
+					ClearRequests(new Uri(FormatServicePrefix("localhost", Port, Secure)), Volatile.Read(ref _pendingContexts));
+					break; // time to stop processing requests
 				}
+				// The id travels in the async state but is not read by the callback.
+				var nextId = ++requestCount;
+				Interlocked.Increment(ref _pendingContexts);
+				_listener.BeginGetContext(ProcessRequestCallback, new Tuple<HttpListener, Semaphore, int>(_listener, maxRequests, nextId));
 			}
 		}
 
 		private void ProcessRequestCallback(IAsyncResult result) {
+			Interlocked.Decrement(ref _pendingContexts);
 			Semaphore semaphore = null;
 			try {
 				// The semaphore is taken from the state so the slot is released even when
