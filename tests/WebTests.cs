@@ -50,12 +50,7 @@ namespace Melmedex.Rsm.Tests
                 [AppSettingsConstants.JobHistoryDirectoryOverrideVariable] = Path.Combine(Root, "history"),
                 [ApplicationConfiguration.AwpRootEnvironmentVariableName] = Install,
             };
-            // The local cluster type (CUSTOM, keyword LOCALHOST): the web configuration carries no keyword to make one with.
-            var configs = new ConfigurationManager(AppSettingsConstants.GetConfigurationDirectoryByVersion(configRoot, new VersionInfo().VersionString));
-            var local = ConfigurationTools.CreateBasicLocalhostClusterConfiguration("local", ClusterType.CUSTOM, null);
-            local.CustomKeyword = "LOCALHOST";
-            configs.AddConfiguration(local);
-            configs.Save();
+            AddLocalConfiguration(AppSettingsConstants.GetConfigurationDirectoryByVersion(configRoot, new VersionInfo().VersionString));
 
             _launcher = LauncherTests.StartLauncher(_port, launcherXmlRpc, environment, Path.Combine(Install, "RSM", "bin"));
             _host = UPHostTests.StartHost(Primary, proxyXmlRpc, environment);
@@ -64,6 +59,17 @@ namespace Melmedex.Rsm.Tests
             Proxy = XmlRpcProxyGen.Create<IProxyXmlRpcClient>();
             Proxy.Url = ProxyXmlRpc.FormatServiceAddress("127.0.0.1", proxyXmlRpc, false);
             Proxy.XmlEncoding = Encoding.UTF8;
+        }
+
+        // The local cluster type (CUSTOM, keyword LOCALHOST) as "local" in a configuration folder: the web configuration
+        // carries no keyword to make one with.
+        internal static void AddLocalConfiguration(string directory)
+        {
+            var configs = new ConfigurationManager(directory);
+            var local = ConfigurationTools.CreateBasicLocalhostClusterConfiguration("local", ClusterType.CUSTOM, null);
+            local.CustomKeyword = "LOCALHOST";
+            configs.AddConfiguration(local);
+            configs.Save();
         }
 
         public void Dispose()
@@ -114,11 +120,7 @@ namespace Melmedex.Rsm.Tests
             try
             {
                 ArcCredentialsTests.Run("chpasswd", "", user + ":Web-pw-1");
-                var configs = new ConfigurationManager(Path.Combine(home, ".melmedex", "v" + new VersionInfo().VersionString, "RSM"));
-                var local = ConfigurationTools.CreateBasicLocalhostClusterConfiguration("local", ClusterType.CUSTOM, null);
-                local.CustomKeyword = "LOCALHOST";
-                configs.AddConfiguration(local);
-                configs.Save();
+                WebFixture.AddLocalConfiguration(Path.Combine(home, ".melmedex", "v" + new VersionInfo().VersionString, "RSM"));
                 ArcCredentialsTests.Run("chown", "-R " + user + " " + home, null);
                 var launch = Serializer.DeserializeWebResult<ProxyLaunchResult>(_f.Launcher.LaunchProxy(new ProxyLaunchData(user, "Web-pw-1", null).Serialize()));
                 Assert.True(launch.Outcome == ServiceCallOutcome.Success, launch.FailureMessage);
