@@ -62,6 +62,9 @@ namespace Melmedex.Rsm.Tests
         [Fact]
         public void SecondMonitorStartAsksTheRunningOneToRelaunch()
         {
+            // A monitor window that another test made in this process would take the request itself and,
+            // half a second later, come forward over the next test's window: its request watcher stops.
+            RsmRequestWatcher.Stop();
             string program = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "MisaLix.JobMonitor");
             Directory.CreateDirectory(Path.GetDirectoryName(program));
             File.Copy("/bin/sleep", program, true);
