@@ -7,6 +7,10 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using CookComputing.XmlRpc;
+using Melmedex.Rsm.Client.Core;
+using Melmedex.Rsm.Client.Core.Advanced;
+using Melmedex.Rsm.Client.Core.Data.Submission;
+using Melmedex.Rsm.Client.Core.Events;
 using Melmedex.Rsm.Launcher;
 using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.UPUtilities;
@@ -67,10 +71,12 @@ namespace Melmedex.Rsm.Tests
             return Process.Start(info);
         }
 
-        private Tuple<int, string> Tool(params string[] args)
+        private Tuple<int, string> Tool(params string[] args) => Run("Melmedex.Rsm.PortalHpc.exe", args);
+
+        private Tuple<int, string> Run(string program, params string[] args)
         {
             var quoted = Array.ConvertAll(args, a => "\"" + a.Replace("\"", "\\\"") + "\"");
-            using (var process = Start("mono", "\"" + Path.Combine(Bin, "Melmedex.Rsm.PortalHpc.exe") + "\" " + string.Join(" ", quoted), true))
+            using (var process = Start("mono", "\"" + Path.Combine(Bin, program) + "\" " + string.Join(" ", quoted), true))
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
@@ -126,6 +132,19 @@ namespace Melmedex.Rsm.Tests
                     Assert.Contains(Tool("cancel", "-xmlrpc", "-url", "http://127.0.0.1:" + _launcherXmlRpcPort, "-id", id, "-rq", "portalq").Item1, Done);
                     Assert.Contains("<Failed>", Status(id));
                     Assert.False(File.Exists(Path.Combine(_root, "job2", "out.txt")));
+
+                    // rsm's XML-RPC architecture lists the jobs that the client library put in the proxy, not the portal tool's.
+                    string clientDir = Directory.CreateDirectory(Path.Combine(_root, "job3")).FullName;
+                    File.WriteAllText(Path.Combine(clientDir, "GenericJob.xml"), "<jobTemplate><outputs><file>out.txt</file></outputs></jobTemplate>");
+                    var job = (IInteractionClientAdvanced)SubmissionFactory.CreateAuto(RequirementsAdvanced.CreateXmlRpc("http://127.0.0.1:" + _launcherXmlRpcPort + "/LauncherService/", primary))
+                        .CreateSubmissionClient(new ClientJobEvents()).SubmitAndWait(new JobDestinationDefinition("portalq"), new JobDataDefinition("client", "generic", clientDir),
+                            new JobFileHandlingDefinition(false, false), new CommandDefinition("solve", "cmd.exe", "/bin/sh", "-c \"echo client > out.txt\""));
+                    Assert.True(job.WaitForCompletion().Successful);
+                    var listed = Run("rsm.exe", "job", "list", "-arch", "XmlRpc");
+                    Assert.True(Array.IndexOf(Done, listed.Item1) >= 0 && listed.Item2.Contains(job.PersistableId.ToPersistableFormat()), listed.Item2);
+                    Assert.Contains("Status: Finished", Run("rsm.exe", "job", "status", "-arch", "XmlRpc").Item2);
+                    Assert.Contains(Run("rsm.exe", "job", "deleteAll", "-arch", "XmlRpc").Item1, Done);
+                    Assert.Contains("No jobs found.", Run("rsm.exe", "job", "list", "-arch", "XmlRpc").Item2);
                 }
                 finally
                 {

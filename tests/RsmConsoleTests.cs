@@ -122,6 +122,10 @@ namespace Melmedex.Rsm.Tests
             var list = Rsm("creds list", true);
             Assert.Contains("resolve to these destinations:", list.output);
             Assert.Contains("    localhost", list.output);
+            // The queue's entry: the password cache keeps it under the queue's cluster configuration.
+            var forQueue = Rsm("creds list -rq Local", true);
+            Assert.Equal(0, forQueue.code);
+            Assert.Contains("Credentials cached for Cluster Configuration localhost as:", forQueue.output);
 
             Assert.Equal(0, Rsm("creds clear -a " + (Environment.UserName == "root" ? "nobody" : Environment.UserName), true).code);
             Assert.Contains("No credentials cached.", Rsm("creds list", true).output);

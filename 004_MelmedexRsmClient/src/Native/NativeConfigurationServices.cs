@@ -351,7 +351,11 @@ namespace Melmedex.Rsm.Client.Native
                 throw new ArgumentNullException("destination");
             }
 
-            ClusterConfiguration cluster = ConfigurationManager.GetClusterConfigFromQueueName(destination);
+            ClusterConfiguration cluster;
+            if (!ConfigurationManager.TryGetConfiguration(destination, out cluster))
+            {
+                throw new ArgumentException(Message.Format("Cluster configuration {0} not found.", destination));
+            }
             // Portal connections keep no per-destination cache entries readable here, so the
             // request is refused instead of returning an empty list.
             if (cluster.ClusterType == ClusterType.Portal)

@@ -703,7 +703,7 @@ namespace Melmedex.Rsm.Web.Portal
                 return wrJobs;
             }
 
-            var converted = wrJobs.Data.Select(ConvertRawWebJobIdToPortalWebJobId).Cast<IWebJobId>().ToList();
+            var converted = wrJobs.Data.Select(ConvertRawWebJobIdToPortalWebJobId).Where(jobId => jobId != null).Cast<IWebJobId>().ToList();
             return WebResult.Create(converted.AsReadOnly());
         }
         #endregion diagnostic methods
