@@ -612,6 +612,7 @@ namespace Melmedex.Rsm.ManagementUtilities
             // The tag is optional and defaults to false when absent.
             DeleteStagingDirectory = deleteDirectoryNode != null && Boolean.Parse(deleteDirectoryNode.InnerText);
 
+            _clusterSettings.Clear();
             var nodes = xmlNode.SelectNodes("nativeSetting");
             if (nodes != null)
                 foreach (XmlNode node in nodes)
@@ -621,20 +622,19 @@ namespace Melmedex.Rsm.ManagementUtilities
                     {
                         var settingName = node.Attributes["name"].InnerText.Trim();
                         var settingValue = node.InnerText.Trim();
-                        // Dictionary.Add throws on a setting name that is already present. This
-                        // happens if the file holds the same name twice, or if this object already
-                        // holds settings, because existing settings are not cleared before
-                        // loading.
-                        _clusterSettings.Add(settingName, settingValue);
+                        // Existing settings are cleared before loading. A name repeated in the
+                        // file keeps its last value.
+                        _clusterSettings[settingName] = settingValue;
                     }
                 }
 
+            _directoryMappings.Clear();
             nodes = xmlNode.SelectNodes("directoryMapping");
             if (nodes != null)
                 foreach (XmlNode node in nodes)
                 {
-                    // Mappings are appended, not replaced. Loading into an object that already has
-                    // mappings keeps the old ones, and it can also keep duplicates.
+                    // Existing mappings are cleared before loading. Duplicates within the file
+                    // are kept.
                     _directoryMappings.Add(node.InnerText.Trim());
                 }
 
