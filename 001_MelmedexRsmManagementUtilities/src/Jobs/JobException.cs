@@ -26,7 +26,8 @@ namespace Melmedex.Rsm.ManagementUtilities.Jobs
             if (info != null)
             {
                 // A missing "jobId" entry makes GetValue throw SerializationException.
-                JobId = Id.CreateFromPersistedId(info.GetValue("jobId", typeof(string)) as string);
+                string persistedId = info.GetValue("jobId", typeof(string)) as string;
+                JobId = persistedId == null ? null : Id.CreateFromPersistedId(persistedId);
             }
         }
         public Id JobId { get; private set; }
@@ -37,9 +38,8 @@ namespace Melmedex.Rsm.ManagementUtilities.Jobs
 
             if (info != null)
             {
-                // Throws NullReferenceException when JobId is null, as it is for the constructors
-                // that take no Id.
-                info.AddValue("jobId", JobId.ToString());
+                // JobId is null for the constructors that take no Id; a null entry is stored then.
+                info.AddValue("jobId", JobId == null ? null : JobId.ToString());
             }
         }
     }
