@@ -213,6 +213,7 @@ namespace Melmedex.Rsm.ManagementUtilities.Log
         }
     }
 
+    [Serializable]
     public class LogState
     {
         public LogState()
