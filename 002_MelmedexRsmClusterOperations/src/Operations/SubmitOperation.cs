@@ -88,9 +88,9 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
             // SubmitJob returns null without submitting when the handle is already killed or
             // stopping.
             JobId = SubmitJob(logger, jobInfo, handle);
-            // A kill together with no job ID counts as a cancel, and this return skips removing
-            // the directory identifier; a kill that still produced an ID falls through to success.
-            if ((handle.HasBeenKilled) && (string.IsNullOrWhiteSpace(JobId)))
+            // A kill or stop together with no job ID counts as a cancel, and this return skips removing
+            // the directory identifier; a kill or stop that still produced an ID falls through to success.
+            if ((handle.HasBeenKilled || handle.ShouldStop) && (string.IsNullOrWhiteSpace(JobId)))
             {
                 return ClusterOperationResult.Cancelled;
             }
