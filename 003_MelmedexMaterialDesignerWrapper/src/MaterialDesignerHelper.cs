@@ -10,6 +10,7 @@ using System.Collections.Specialized;
 using Melmedex.MaterialDesigner.Connector;
 using System.IO;
 using System.Runtime.Remoting.Channels.Ipc;
+using System.Security.Principal;
 
 namespace Melmedex.MaterialDesigner.Wrapper
 {
@@ -73,6 +74,7 @@ namespace Melmedex.MaterialDesigner.Wrapper
             ListDictionary properties = new ListDictionary();
             properties["name"] = "Workbench add-in (MD)";
             properties["portName"] = Guid.NewGuid().ToString();
+            properties["authorizedGroup"] = WindowsIdentity.GetCurrent().Name;
 
             IChannel channel = new SCIPC.IpcChannel(properties, clientProvider, serverProvider);
             ChannelServices.RegisterChannel(channel, false);
