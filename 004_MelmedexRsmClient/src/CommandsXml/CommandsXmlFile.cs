@@ -430,9 +430,19 @@ namespace Melmedex.Rsm.Client.CommandsXml
 		/// <inheritdoc/>
 		public override int GetHashCode()
 		{
-			return _applications.GetHashCode() + _arguments.GetHashCode() + _environmentVariables.GetHashCode() + _cores.GetHashCode() + _jobName.GetHashCode()
+			return GetListHashCode(_applications) + GetListHashCode(_arguments) + GetListHashCode(_environmentVariables) + _cores.GetHashCode() + _jobName.GetHashCode()
 					+ _sync.GetHashCode() + _redirect.GetHashCode() + _distributed.GetHashCode() + _exclusive.GetHashCode() + _memoryPerCore.GetHashCode()
 					+ _allowLocalScratchOnWindows.GetHashCode();
+		}
+
+		private static int GetListHashCode<T>(List<T> items)
+		{
+			int hash = items.Count;
+			foreach (T item in items)
+			{
+				hash = unchecked(hash * 31 + (item == null ? 0 : item.GetHashCode()));
+			}
+			return hash;
 		}
 
 		internal string SaveToDirectory(string workingDirectory, string commandsXmlFileName)
