@@ -289,11 +289,11 @@ namespace Melmedex.Rsm.Client.Common
 		}
 
 		/// <summary>
-		/// The password argument is not passed on; CacheCredentials receives null.
+		/// The password argument is passed on to CacheCredentials.
 		/// </summary>
 		public virtual void CacheCredentialsWithClusterConfigurations(IEnumerable<string> configurations, string accountName, SecureStringWrapper password)
 		{
-			CacheCredentials(configurations, accountName, null);
+			CacheCredentials(configurations, accountName, password);
 		}
 
 		public virtual bool ValidateCredentialsWithClusterConfiguration(string clusterConfigurationName, bool launchUserProxy, bool clearIfInvalid)
