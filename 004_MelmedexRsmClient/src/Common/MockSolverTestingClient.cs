@@ -369,7 +369,7 @@ namespace Melmedex.Rsm.Client.Common
                                 false));
                         jobFilesToDownload.Add(
                             new JobFileDefinition(
-                                inputFileHandler.GetGlobFromName(null, MockSolverExitCodeFileExpected, false),
+                                outputFileHandler.GetGlobFromName(null, MockSolverExitCodeFileExpected, false),
                                 MockSolverTestingClient.FailureFileTag));
                         jobFilesToDownload.Add(
                             new JobFileDefinition(
@@ -422,10 +422,10 @@ namespace Melmedex.Rsm.Client.Common
                 GetAdditionalFileSizeNumbers(outputFileHandler, out int small, out int medium, out int large);
                 if (medium > 0 || large > 0)
                 {
-                    int temp = 1;
+                    int temp = 0;
 
                     // ReSharper disable once PossibleMultipleEnumeration
-                    while (temp < (medium > 0 ? medium : large))
+                    while (temp < jobController.NumberOfCores)
                     {
                         jobFilesToDownload.Add(
                             new JobFileDefinition(
@@ -2200,9 +2200,9 @@ namespace Melmedex.Rsm.Client.Common
             string messageFormatted = message;
             string prefix = addPrefix ? SystemMessage.Format("[{0}]", DateTime.Now.ToString("MM/dd/yy HH:mm:ss", CultureInfo.InvariantCulture)) : string.Empty;
             string errorString = error ? "++ERROR++" : string.Empty;
-            // The assembled text is run through Format once more, so braces in the message or its
-            // arguments must be format-safe.
-            messageFormatted = SystemMessage.Format(prefix + indentation + errorString + messageFormatted);
+            // The assembled text is not formatted again, so braces in the message or its
+            // arguments are kept as they are.
+            messageFormatted = prefix + indentation + errorString + messageFormatted;
             if (error)
             {
                 result.Messages.Add(messageFormatted);
