@@ -49,31 +49,35 @@ namespace Melmedex.Rsm.Client.Common
 
         internal static void ClearAll()
         {
+            var toDispose = new List<IMonitorHandle>();
             lock (_lock)
             {
                 foreach (var monitors in _activeMonitors.Values)
                 {
-                    foreach (var monitor in monitors)
-                    {
-                        // Dispose reaches RemoveMonitor, which takes the same lock again; Monitor
-                        // locks are re-entrant on one thread, so this does not deadlock.
-                        monitor.Dispose();
-                    }
+                    toDispose.AddRange(monitors);
                 }
 
-                // Clears whatever RemoveMonitor left behind, so the dictionary is empty
-                // afterwards.
+                // Empties the dictionary before the monitors are disposed.
                 _activeMonitors.Clear();
+            }
+
+            foreach (var monitor in toDispose)
+            {
+                // Disposed outside the lock, since Dispose waits for the poll task whose cleanup
+                // takes the lock.
+                monitor.Dispose();
             }
         }
 
-        private static void RemoveMonitor(IPersistableId jobId)
+        private static void RemoveMonitor(IPersistableId jobId, IMonitorHandle monitor)
         {
             lock (_lock)
             {
-                // Removes the whole list for the id, including other monitors still polling that
-                // job.
-                _activeMonitors.Remove(jobId);
+                List<IMonitorHandle> listForItem;
+                if (_activeMonitors.TryGetValue(jobId, out listForItem) && listForItem.Remove(monitor) && listForItem.Count == 0)
+                {
+                    _activeMonitors.Remove(jobId);
+                }
             }
         }
 
@@ -135,7 +139,15 @@ namespace Melmedex.Rsm.Client.Common
             {
                 if (!_disposed)
                 {
-                    StopPolling();
+                    try
+                    {
+                        StopPolling();
+                    }
+                    catch (AggregateException)
+                    {
+                        // The poll task already logged its own failure.
+                    }
+
                     _stopPollingComplete.Close();
                     _requestStopPolling.Close();
                     _monitorTask.Dispose();
@@ -249,7 +261,7 @@ namespace Melmedex.Rsm.Client.Common
                     _publicStopCalled = !stoppingFromTaskThread;
 
                     // Make sure we always clean up.
-                    RemoveMonitor(PersistableId);
+                    RemoveMonitor(PersistableId, this);
                     _stopPollingComplete.Set();
                 }
             }
