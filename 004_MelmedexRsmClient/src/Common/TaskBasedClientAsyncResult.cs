@@ -144,11 +144,14 @@ namespace Melmedex.Rsm.Client.Common
         protected Task<TTaskResult> BeginTask()
         {
             // The token is given to the task start; a cancel issued before the task starts can
-            // leave it cancelled without running the wrapper, and then CompleteHandle is never
-            // set.
+            // leave it cancelled without running the wrapper, so a continuation sets
+            // CompleteHandle in that case.
             Task<TTaskResult> task = TaskUtilities.StartTask(
                 DoTaskOperationWrapper,
                 _cancelleationTokenSource.Token);
+
+            // A task cancelled before it starts never runs the wrapper, so signal completion here.
+            task.ContinueWith(t => _completeEvent.Set(), TaskContinuationOptions.OnlyOnCanceled);
 
             return task;
         }
@@ -161,12 +164,17 @@ namespace Melmedex.Rsm.Client.Common
             {
                 return DoTaskOperation();
             }
+            catch (OperationCanceledException)
+            {
+                errorEncountered = true;
+                throw;
+            }
             catch (Exception ex)
             {
                 errorEncountered = true;
                 var msg = ex.MessagesToString();
-                // Every operation failure reaches waiters as a JobClientException carrying the
-                // flattened messages.
+                // Every other operation failure reaches waiters as a JobClientException carrying
+                // the flattened messages.
                 throw new JobClientException(msg, ex);
             }
             finally
