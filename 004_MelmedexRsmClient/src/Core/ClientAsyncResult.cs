@@ -150,12 +150,12 @@ namespace Melmedex.Rsm.Client.Core
         {
             var handleArray = asyncResultCollection.Select(ar => ar.CompleteHandle).ToArray();
             var index = WaitHandle.WaitAny(handleArray, millisecondsTimeout);
-            // A timeout returns WaitTimeout (258), which is not negative, so this branch never
-            // catches a timeout; the index is then used directly in the lookup below.
-            if (index < 0)
+            // A timeout returns WaitTimeout (258), which is mapped to -1 here; otherwise the
+            // index is used directly in the lookup below.
+            if (index == WaitHandle.WaitTimeout)
             {
                 result = default(TResult);
-                return index;
+                return -1;
             }
 
             result = asyncResultCollection[index].WaitForCompletion();
