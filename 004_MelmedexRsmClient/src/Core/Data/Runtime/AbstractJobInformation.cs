@@ -40,10 +40,9 @@ namespace Melmedex.Rsm.Client.Core.Data.Runtime
         /// method is called, an exception will occur.
         /// </para>
         /// </summary>
-        public IPersistableId Id
+        public virtual IPersistableId Id
         {
-            // Id is not virtual, so reading it through this class always throws
-            // NotSupportedException. A derived class cannot override it, only hide it.
+            // This throws unless overridden.
             get { throw new NotSupportedException(); }
         }
 
