@@ -68,11 +68,11 @@ namespace Melmedex.Rsm.Client.Core.Data.Submission
         {
             get
             {
-                // The property throws instead of returning false, so callers must not query it on
-                // the cluster-and-queue form. It returns true otherwise.
+                // The property returns false for the cluster-and-queue form. It returns true
+                // otherwise.
                 if (string.IsNullOrEmpty(ConfiguredQueue))
                 {
-                    throw new NotSupportedException("JobDestinationDefinition in legacy form");
+                    return false;
                 }
                 return true;
             }
