@@ -64,8 +64,8 @@ namespace Melmedex.Rsm.Client.Native
     /// </summary>
     public void Cancel()
     {
-      // Cancel blocks in the same way as CancelAndWait because both call the same method.
-      _asyncResult.CancelAndWait();
+      // Cancel only requests cancellation and returns without waiting for it to complete.
+      _asyncResult.Cancel();
     }
 
     /// <summary>
