@@ -25,7 +25,7 @@ namespace Melmedex.Rsm.Client.Native.Data.Runtime
                                       ReadOnlyCollection<string> filesTransferred)
         {
             // Allowed states: not started; started and in progress; or complete, with either
-            // outcome. A failed start is made with complete true, which trips the third check.
+            // outcome. A failed start is made as not started, with complete false.
             if (successful && !complete)
                 throw new ArgumentException("Contradictory values: successful but not complete.");
             if (successful && !startedSuccessfully)
@@ -57,7 +57,7 @@ namespace Melmedex.Rsm.Client.Native.Data.Runtime
         #region Static methods to create Instances from JMApi download objects
         internal static IDownloadResult CreateFailedToStartResults()
         {
-            return new NativeDownloadResult(false, true, false, new List<String>().AsReadOnly());
+            return new NativeDownloadResult(false, false, false, new List<String>().AsReadOnly());
         }
 
         internal static IDownloadResult CreateInProgressResults()
