@@ -336,9 +336,9 @@ namespace Melmedex.Rsm.Client.Native
             IJobRuntimeClient jobInformationClient = _jobManagementObjectFactory.RuntimeCreator();
             JobDefinition jobDefinition = jobInformationClient.GetJobDefinition(nativeJobId.JobManagementJobId);
 
-            // Goes through the queue-name overload with clearIfInvalid false, so validating by job
+            // Goes through the cluster-configuration overload with clearIfInvalid false, so validating by job
             // never removes cached credentials.
-            return ValidateCredentials(jobDefinition.Queue.ClusterConfigurationName, true, false);
+            return ValidateCredentialsWithClusterConfiguration(jobDefinition.Queue.ClusterConfigurationName, true, false);
         }
         
         public override ReadOnlyCollection<string> GetCredentialsForDestination(string destination)
