@@ -169,6 +169,7 @@ namespace Melmedex.Rsm.Client.Native
             // The operation task is disposed only on an explicit dispose, and only the first time.
             if (disposing && !_disposed)
             {
+                ((System.IAsyncResult)_asyncOperationTask).AsyncWaitHandle.WaitOne();
                 _asyncOperationTask.Dispose();
             }
             // Set even when finalizing, so a later explicit dispose does not touch the task.
