@@ -187,6 +187,8 @@ namespace Melmedex.Rsm.Client.Native
             catch (Exception exception)
             {
                 Common.Logging.LogException(exception);
+                // Waiters on DownloadStarted are released; DownloadStartedSuccessfully tells them whether it began.
+                _downloadStarted.Set();
                 // Listeners always receive a complete event even on failure, with no files, a
                 // success flag of false and the current download result.
                 Common.EventFiringHelper.FireDownloadCompleteInTheBackground(_jobCallbacks, () =>
