@@ -167,6 +167,11 @@ namespace Melmedex.Rsm.Client.Native
                 {
                     callbackFiredForCompleteSubmission = true;
                 }
+                else if (ClientApplicationSettings.FireSubmissionCompleteAfterClusterSubmission)
+                {
+                    callbackWasFired = true;
+                    _jobCallbacks.JobSubmissionComplete(new JobSubmissionCompleteEventArgs(nativeJobId, interactionClient, false, false));
+                }
 
                 throw;
             }
@@ -229,6 +234,8 @@ namespace Melmedex.Rsm.Client.Native
             // still disposed on every call.
             if (disposing && !_disposed)
             {
+                // A task can only be disposed once it has finished, so wait for it first.
+                ((IAsyncResult)_asyncOperationTask).AsyncWaitHandle.WaitOne();
                 _asyncOperationTask.Dispose();
             }
             _disposed = true;
