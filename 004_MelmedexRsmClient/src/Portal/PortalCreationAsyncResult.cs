@@ -126,11 +126,18 @@ namespace Melmedex.Rsm.Client.Portal
             catch (AggregateException ae)
             {
                 // Only an aggregate containing task cancellation counts as cancelled; any other
-                // aggregate is reported by the finally block as successful, because the general
-                // Exception handler below does not catch it.
+                // aggregate is reported here as a failure, because the general Exception handler
+                // below does not catch it.
                 if (ae.ContainsTaskCancellation())
                 {
                     cancelled = true;
+                }
+                else
+                {
+                    calledJobSubmissionComplete = true;
+                    _jobCallbacks.JobSubmissionComplete(new JobSubmissionCompleteEventArgs(jobId, interactionClient, false,
+                        false));
+                    Logging.LogException(ae);
                 }
                 throw;
             }
