@@ -69,8 +69,8 @@ namespace Melmedex.Rsm.Client.Portal
         {
             try
             {
-                // Set before the inquire call, so the flag stays true even when the call later
-                // throws, and the failure event reports it that way.
+                // Set before the inquire call; cleared again if the call later throws, so the
+                // failure event reports it that way.
                 _downloadedStartedSuccessfully = true;
                 _downloadStarted.Set();
                 var result = _portalServiceInquireFunc(UniqueCallId, CancellationTokenSource.Token.WaitHandle);
@@ -99,6 +99,7 @@ namespace Melmedex.Rsm.Client.Portal
             catch (Exception ex)
             {
                 Logging.LogException(ex);
+                _downloadedStartedSuccessfully = false;
                 EventFiringHelper.FireInquireCompleteInTheBackground(_jobCallbacks,
                     () =>
                         new JobInquireCompleteEventArgs(_interactionClient.PersistableId, _interactionClient,
