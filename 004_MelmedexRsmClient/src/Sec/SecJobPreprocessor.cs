@@ -55,7 +55,7 @@ namespace Melmedex.Rsm.Client.Sec
             bool alreadyUsingSec;
             var resultingJobdefinition = ProcessSecConversion(jobDefinition, options, out converted, out alreadyUsingSec);
 
-            if (alreadyUsingSec && options.AddStandardSecJobDataToJobsThatAlreadyUseSec)
+            if (converted || (alreadyUsingSec && options.AddStandardSecJobDataToJobsThatAlreadyUseSec))
                 return AddStandardInformation(resultingJobdefinition);
             else
                 return resultingJobdefinition;
