@@ -103,9 +103,9 @@ namespace Melmedex.Rsm.Client.Unmanaged
             if (status.Aborted) return "Cancelled";
             if (status.Successful) return "Finished";
             if (status.Failed) return "Failed";
-            // A terminal status that matched none of the outcomes above is reported as "Waiting",
-            // not as finished.
-            if (status.IsTerminal) return "Waiting";
+            // A terminal status that matched none of the outcomes above is reported as "Finished",
+            // not as waiting.
+            if (status.IsTerminal) return "Finished";
             if (status.IsActive) return "Running";
             return "Unknown state";
         }
