@@ -229,11 +229,9 @@ namespace Melmedex.RSM.MockSolver
                         mpiRoot = Environment.GetEnvironmentVariable("I_MPI_ROOT");
                         if (string.IsNullOrWhiteSpace(mpiRoot))
                         {
-                            // The IBM folder path is built first and the Intel path is then
-                            // appended under it, so Intel MPI is looked for inside the IBM linx64
-                            // folder.
-                            mpiRoot = Path.Combine(_executableDirectory, "..", "..", "commonfiles", "MPI", "IBM",
-                                IbmMpiVersionDirectory, "linx64");
+                            // The install folder two levels above the executable directory is
+                            // taken first and the Intel path is then appended under it.
+                            mpiRoot = Path.Combine(_executableDirectory, "..", "..");
                             //using the 5.1.3.223 release of Intel Mpi.
                             mpiRoot = Path.Combine(mpiRoot, "commonfiles", "MPI", "Intel", IntelMpiVersionDirectory,
                                 "linx64");
@@ -327,9 +325,8 @@ namespace Melmedex.RSM.MockSolver
             argumentList.Add(_version ?? "000");
             argumentList.Add(_environmentVariableName ?? "None");
             argumentList.Add(_communicationIterationCount.ToString(CultureInfo.InvariantCulture));
-            // The shared directory is the only setting here with no "None" fallback, so it can be
-            // null when -sharedDir was not given.
-            argumentList.Add(_sharedDirectory);
+            // The shared directory is sent as "None" when -sharedDir was not given.
+            argumentList.Add(_sharedDirectory ?? "None");
             argumentList.Add(_scratchDirectory ?? "None");
             argumentList.Add(_defaultExitCode.ToString(CultureInfo.InvariantCulture));
             argumentList.Add(_sleepTimeBeforeExit.ToString(CultureInfo.InvariantCulture));
