@@ -22,23 +22,35 @@ namespace Melmedex.Rsm.Utilities
 
         public ReadOnlyDictionary<string, string> Settings
         {
-            // Wraps the live dictionary without copying it, so later changes show through this
-            // view and it is read without the lock.
-            get { return new ReadOnlyDictionary<string, string>(_settings); }
+            // Wraps a copy of the dictionary taken under the lock, so later changes do not show
+            // through this view.
+            get
+            {
+                lock (_lockObject)
+                {
+                    return new ReadOnlyDictionary<string, string>(new Dictionary<string, string>(_settings));
+                }
+            }
         }
 
         /// <summary>
         /// Values from the other set overwrite equal keys here; keys only in this set are kept. The
-        /// other set is read without taking its lock.
+        /// other set is copied under its own lock before being applied here.
         /// </summary>
         public void Combine(ApplicationSettings other)
         {
             if (other == null) 
                 throw new ArgumentNullException("other");
 
+            List<KeyValuePair<string, string>> otherSettings;
+            lock (other._lockObject)
+            {
+                otherSettings = new List<KeyValuePair<string, string>>(other._settings);
+            }
+
             lock (_lockObject)
             {
-                foreach (KeyValuePair<string, string> setting in other._settings)
+                foreach (KeyValuePair<string, string> setting in otherSettings)
                 {
                     _settings[setting.Key] = setting.Value;
                 }
