@@ -1,6 +1,7 @@
 #region Using Directives
 
 using System;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 
 #endregion
@@ -47,6 +48,9 @@ namespace Melmedex.Rsm.Utilities
             #endregion
 
             Thread bgThread = null;
+            // 0 while the call runs, 1 once it has returned, 2 once the caller has claimed the
+            // abort; whichever side moves it away from 0 first decides the outcome.
+            int state = 0;
             using (ManualResetEvent bgThreadInitEvent = new ManualResetEvent(false))
             {
                 // The wrapper records which thread runs the call so that thread can be aborted on
@@ -55,7 +59,25 @@ namespace Melmedex.Rsm.Utilities
                 {
                     bgThread = Thread.CurrentThread;
                     bgThreadInitEvent.Set();
-                    return func(a1, a2, a3, a4);
+                    TResult result = default(TResult);
+                    ExceptionDispatchInfo error = null;
+                    try
+                    {
+                        result = func(a1, a2, a3, a4);
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ExceptionDispatchInfo.Capture(ex);
+                    }
+                    // Once the caller has claimed the abort, this pool thread must not go back to
+                    // the pool before the abort lands. The wait is outside any catch or finally,
+                    // where the abort would be held back.
+                    if (Interlocked.CompareExchange(ref state, 1, 0) == 2)
+                    {
+                        Thread.Sleep(Timeout.Infinite);
+                    }
+                    error?.Throw();
+                    return result;
                 };
                 // An empty callback is enough; the result is collected through EndInvoke or
                 // dropped on timeout.
@@ -66,8 +88,12 @@ namespace Melmedex.Rsm.Utilities
                     // Waiting here makes sure bgThread has been assigned before Abort is called,
                     // since the timeout can expire before the worker has started.
                     bgThreadInitEvent.WaitOne();
-                    bgThread.Abort();
-                    throw new TimeoutException(Locale.Message.Format("Function failed to complete with the given timeout!"));
+                    // A call that returned just after the timeout keeps its result.
+                    if (Interlocked.CompareExchange(ref state, 2, 0) == 0)
+                    {
+                        bgThread.Abort();
+                        throw new TimeoutException(Locale.Message.Format("Function failed to complete with the given timeout!"));
+                    }
                 }
                 // EndInvoke rethrows any exception thrown by the delegate on the calling thread.
                 return function.EndInvoke(invokeResult);
