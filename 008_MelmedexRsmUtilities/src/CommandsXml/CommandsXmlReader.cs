@@ -190,7 +190,7 @@ namespace Melmedex.Rsm.Utilities.CommandsXml
                 if (sharedRuntime != null)
                 {
                     foreach (var setting in ReadCommandXml1(command, sharedRuntime))
-                        groupEnv.Add(setting.Key, setting.Value);
+                        groupEnv[setting.Key] = setting.Value;
                 }
                 else
                 {
@@ -204,7 +204,7 @@ namespace Melmedex.Rsm.Utilities.CommandsXml
                         throw new InvalidOperationException(Message.Format("No command found for Windows"));
 
                     foreach (var entry in ReadCommandXml1(command, resolvedRuntime))
-                        groupEnv.Add(entry.Key, entry.Value);
+                        groupEnv[entry.Key] = entry.Value;
                 }
 
                 commands.Add(command);
