@@ -24,6 +24,7 @@ namespace Melmedex.Rsm.Utilities.Communication
         /// </summary>
         public static void ObtainPortLock(int portNumber)
         {
+            Tuple<object, ManualResetEvent> entry;
             lock (LockObject)
             {
                 // The first caller for a port only registers it and does not wait; each later
@@ -33,14 +34,15 @@ namespace Melmedex.Rsm.Utilities.Communication
                     PortLocks.Add(portNumber, new Tuple<object, ManualResetEvent>(new object(), new ManualResetEvent(false)));
                     return; // if there can't be a collision, we're good.
                 }
+                entry = PortLocks[portNumber];
             }
 
             // The per-port object admits one waiter at a time, and the event is reset right after
             // the wake so each release frees exactly one caller.
-            lock (PortLocks[portNumber].Item1)
+            lock (entry.Item1)
             {
-                PortLocks[portNumber].Item2.WaitOne();
-                PortLocks[portNumber].Item2.Reset();   //only one collision at a time 
+                entry.Item2.WaitOne();
+                entry.Item2.Reset();   //only one collision at a time 
             }
         }
 
@@ -50,13 +52,16 @@ namespace Melmedex.Rsm.Utilities.Communication
         /// </summary>
         public static void ReleasePortLock(int portNumber)
         {
-            // Read without LockObject, so it may run while ObtainPortLock is adding an entry. A
+            // Read under LockObject, so it cannot run while ObtainPortLock is adding an entry. A
             // release for a port that was never obtained throws.
-            if(PortLocks.ContainsKey(portNumber))
-                PortLocks[portNumber].Item2.Set();
-            else
+            lock (LockObject)
             {
-                throw new InvalidOperationException("Cannot release a port lock that doesn't exist!");
+                if(PortLocks.ContainsKey(portNumber))
+                    PortLocks[portNumber].Item2.Set();
+                else
+                {
+                    throw new InvalidOperationException("Cannot release a port lock that doesn't exist!");
+                }
             }
         }
     }
