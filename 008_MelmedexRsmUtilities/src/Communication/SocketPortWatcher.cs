@@ -214,6 +214,7 @@ namespace Melmedex.Rsm.Utilities.Communication
 
       private void HandleConnection(IAsyncResult ar, T1 interactionObject, IPacketDataHandler<T1> operationHandler)
       {
+         AppDomain.CurrentDomain.UnhandledException -= Utilities.CurrentDomain_UnhandledException;
          AppDomain.CurrentDomain.UnhandledException += Utilities.CurrentDomain_UnhandledException;
 
          Socket listener = null;
@@ -329,6 +330,10 @@ namespace Melmedex.Rsm.Utilities.Communication
             LogService.Error("======================== NULL REFERENCE EXCEPTION SHOULD NEVER HAPPEN IN HANDLE CONNECTION ==========================");
             LogService.Error(ex.ToFullStackTrace());
             throw;
+         }
+         finally
+         {
+            connection.Close();
          }
       }
 
