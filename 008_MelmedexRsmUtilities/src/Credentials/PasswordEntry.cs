@@ -252,12 +252,11 @@ namespace Melmedex.Rsm.Utilities.Credentials
         /// </summary>
         public void SetDummyEntry()
         {
-            // The current process identity replaces both user names, and only one name slot is
-            // kept. The user name and the password lists can then differ in length if the entry
-            // was dual.
+            // The current process identity replaces every user name, and the number of name slots
+            // is kept so the user name and the password lists stay the same length.
             _dummyEntry = true;
             UserNameAsLaunched = IdentityHelper.CurrentIdentity;
-            UserName = new ReadOnlyCollection<StringBuilder>(new List<StringBuilder> { new StringBuilder(IdentityHelper.CurrentIdentity) });
+            UserName = new ReadOnlyCollection<StringBuilder>(UserName.Select(s => new StringBuilder(IdentityHelper.CurrentIdentity)).ToList());
         }
 
         /// <summary>
@@ -315,8 +314,8 @@ namespace Melmedex.Rsm.Utilities.Credentials
             {
                 for (int i = 0; i < iterations; i++)
                 {
-                    // Clearing the shared marker array here wipes it in place, so this must stay
-                    // the last use of the marker in this call.
+                    // Each slot holds its own copy of the marker, so clearing it here leaves the
+                    // shared marker intact.
                     EncryptionHelper.SecureClear(TransportEncryptedPassword[i]);
                     LogService.Info("Got encrypted data from local machine.");
                 }
@@ -417,13 +416,13 @@ namespace Melmedex.Rsm.Utilities.Credentials
         {
             // If the data was encrypted for transport on self (same process, lets not waste time double encrypting).
             var iterations = _dualEntries ? 2 : 1;
-            // The marker array itself is shared, not copied. The empty key that is returned is the
+            // Each slot gets its own copy of the marker. The empty key that is returned is the
             // signal that no real transport encryption took place.
             if (otherPartyCanReadLocalEncryption || DummyEntry)
             {
                 for (int i = 0; i < iterations; i++)
                 {
-                    TransportEncryptedPassword[i] = LocalTransportBytes;
+                    TransportEncryptedPassword[i] = (byte[])LocalTransportBytes.Clone();
                 }
                 return new List<byte>();//If on same process, return an empty key in transport. 
             }
