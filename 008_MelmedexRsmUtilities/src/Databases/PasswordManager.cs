@@ -442,12 +442,14 @@ namespace Melmedex.Rsm.Utilities.Databases
             }
             foreach (string destination in destinationList)
             {
-                // Entries emptied here are not removed, so an entry can be left with no
+                // Entries emptied here are removed, so no entry is left with no
                 // destinations.
-                IEnumerable<PasswordEntry> entriesWhichContainDestination = Database.Where(x => x.Destinations.Contains(destination, StringComparer.InvariantCultureIgnoreCase));
+                IEnumerable<PasswordEntry> entriesWhichContainDestination = Database.Where(x => x.Destinations.Contains(destination, StringComparer.InvariantCultureIgnoreCase)).ToList();
                 foreach (PasswordEntry pe in entriesWhichContainDestination)
                 {
                     pe.Destinations.RemoveAll(x => x.Equals(destination, StringComparison.InvariantCultureIgnoreCase));
+                    if (pe.Destinations.Count == 0)
+                        Database.Remove(pe);
                 }
             }
             return mergedDestinations;
