@@ -307,7 +307,7 @@ namespace Melmedex.Rsm.Utilities
 				}
 				// Framework frames are always skipped: "System" and its child namespaces, but not
 				// names such as "SystemX".
-				if (currentNamespace == "System" || currentNamespace.StartsWith("System."))
+				if (currentNamespace == "System" || (currentNamespace != null && currentNamespace.StartsWith("System.")))
 				{
 					interestingFrame = false;
 				}
