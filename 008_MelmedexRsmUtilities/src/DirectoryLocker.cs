@@ -70,12 +70,14 @@ namespace Melmedex.Rsm.Utilities
 
 			// Make or obtain another lock object based on provided directory name. Note that two locks can have
 			// the same actual directory, so we convert that to full path name before using as a lock object.
+			object directoryLockObject;
 			lock (DictionaryLocker)
 			{
 				if (!DirectoryLockObjects.ContainsKey(_directory))
 				{
 					DirectoryLockObjects.AddWithErrorMessages(_directory, new object());
 				}
+				directoryLockObject = DirectoryLockObjects[_directory];
 			}
 
 			// Lock on that object directly via Monitor.Enter. We lock on object rather than the string because object is
@@ -85,7 +87,7 @@ namespace Melmedex.Rsm.Utilities
 				// The in-process monitor is taken before the cross-process mutex, so only one
 				// thread per process waits on the file mutex. A monitor belongs to its thread:
 				// Dispose must run on the constructing thread or Monitor.Exit throws.
-				Monitor.Enter(DirectoryLockObjects[_directory], ref _hasLock);
+				Monitor.Enter(directoryLockObject, ref _hasLock);
 
 				// Log the exceptional case where the directory lock object has thrown an exception. 
 				if (!_hasLock)
@@ -99,17 +101,31 @@ namespace Melmedex.Rsm.Utilities
 			// with the semaphore that are difficult to reproduce because they involved multiple processes with multiple threads all running clean up
 			// methods.  So we are switching to a File Based Mutex as these prove to be much more deterministic.
 			bool sharedFileCreated;
-			_directoryMutex = new FileBasedMutex(true, DirectoryMutexName, _directory, out sharedFileCreated);
-			// Creating the shared file already grants the lock. Otherwise the wait is retried
-			// every 2 seconds with no overall timeout, so the constructor can block indefinitely.
-			bool hasLock = sharedFileCreated;
-			while (!hasLock)
+			try
 			{
-				hasLock = _directoryMutex.WaitOne(2000);
-				if (!hasLock)
+				_directoryMutex = new FileBasedMutex(true, DirectoryMutexName, _directory, out sharedFileCreated);
+				// Creating the shared file already grants the lock. Otherwise the wait is retried
+				// every 2 seconds with no overall timeout, so the constructor can block indefinitely.
+				bool hasLock = sharedFileCreated;
+				while (!hasLock)
 				{
-					LogService.Debug("Waiting on '{0}' DirectoryMutex..... {1}.", description, directoryName);
+					hasLock = _directoryMutex.WaitOne(2000);
+					if (!hasLock)
+					{
+						LogService.Debug("Waiting on '{0}' DirectoryMutex..... {1}.", description, directoryName);
+					}
 				}
+			}
+			catch
+			{
+				if (_directoryMutex != null)
+				{
+					_directoryMutex.Dispose();
+					_directoryMutex = null;
+				}
+				Monitor.Exit(directoryLockObject);
+				_hasLock = false;
+				throw;
 			}
 		}
 
@@ -139,7 +155,12 @@ namespace Melmedex.Rsm.Utilities
 				// If we acquired a _lock for objects (in addition to the _directoryMutex), release it for other thread (and process) use
 				if (_hasLock)
 				{
-					Monitor.Exit(DirectoryLockObjects[_directory]);
+					object directoryLockObject;
+					lock (DictionaryLocker)
+					{
+						directoryLockObject = DirectoryLockObjects[_directory];
+					}
+					Monitor.Exit(directoryLockObject);
 					_hasLock = false; 
 				}
 
