@@ -286,7 +286,7 @@ namespace Melmedex.Rsm.Utilities
                                 _previousSeekPosition = fs.Length - _maxBytesToRead;
                                 trimmed = true;
                             }
-                            _previousSeekPosition = (int)fs.Seek(_previousSeekPosition, SeekOrigin.Begin);
+                            _previousSeekPosition = fs.Seek(_previousSeekPosition, SeekOrigin.Begin);
                             count = fs.Read(buffer, 0, _maxBytesToRead);
                             isStreamRead = true;
                         }
