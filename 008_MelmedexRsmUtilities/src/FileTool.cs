@@ -46,7 +46,7 @@ namespace Melmedex.Rsm.Utilities
             long readLength = 0;
             long writeLength = 0;
 
-            fs = new FileStream(fileName, FileMode.Open);
+            fs = new FileStream(fileName, FileMode.Open, FileAccess.Read);
             BinaryReader r = new BinaryReader(fs);
             fileLength = fs.Length;
 
@@ -76,7 +76,7 @@ namespace Melmedex.Rsm.Utilities
                     // Each read is cut down to the smaller of what is left in the file, what is
                     // left in the chunk, and the chunk size. With a 256 KB buffer and 100 KB
                     // chunks, every read is 100 KB.
-                    if (fileLength - readLength < Math.Min(bufferLength, chunkSizeBytes))
+                    if (fileLength - readLength < Math.Min(bufferLength, chunkSizeBytes - writeLength))
                     {
                         bufferLength = fileLength - readLength;
                         data = new byte[bufferLength];
