@@ -122,8 +122,12 @@ namespace Melmedex.Rsm.Utilities
                 // WaitAny allows at most 64 handles, so breakHandles can hold no more than 63.
                 int ret = WaitHandle.WaitAny(handles, millisecondsTimeout);
                 // WaitAny does not return negative values; a timeout comes back as
-                // WaitHandle.WaitTimeout (258), so it lands in the break-handle branch below as
-                // index 257.
+                // WaitHandle.WaitTimeout (258) and is reported with that value as the index.
+                if (ret == WaitHandle.WaitTimeout)
+                {
+                    index = WaitHandle.WaitTimeout; // the wait timed out
+                    return false;
+                }
                 if (ret < 0)
                 {
                     index = ret; // error code
