@@ -772,18 +772,19 @@ namespace Melmedex.Rsm.Utilities
                 }
                 // Token type available http://msdn.microsoft.com/en-us/library/bb530718(v=vs.85).aspx
                 elevationType = (NativeMethods.TokenElevationType)Marshal.ReadInt32(tokenInformation);
-                // Only TokenElevationTypeFull returns true; Default (UAC not in use), Limited and
+                // Only TokenElevationTypeLimited returns true; Default (UAC not in use), Full and
                 // unknown values all return false.
                 switch (elevationType)
                 {
                     // This means you are not using UAC
                     case NativeMethods.TokenElevationType.TokenElevationTypeDefault:
                         return false;
-                    // Elevated privileges are applied (using admin credentials), hence true. the reverse is not true - a user with admin privileges
+                    // Elevated privileges are applied (using admin credentials), hence false. the reverse is not true - a user with admin privileges
                     // logging into Windows XP, in that case lets check if the user is on admin list 
                     case NativeMethods.TokenElevationType.TokenElevationTypeFull:
-                        return true;
+                        return false;
                     case NativeMethods.TokenElevationType.TokenElevationTypeLimited:
+                        return true;
                     default:
                         return false;
                 }
