@@ -68,7 +68,14 @@ namespace Melmedex.Rsm.Utilities
         /// <param name="notUsedStateVariable">The timer state (unused).</param>
         private void TimerCallback(object notUsedStateVariable)
         {
-            _stopEvent.Set();
+            try
+            {
+                _stopEvent.Set();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The handle was disposed while this callback was queued; nothing is left to signal.
+            }
         }
     }
 }
