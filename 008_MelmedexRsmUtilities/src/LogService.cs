@@ -32,6 +32,13 @@ namespace Melmedex.Rsm.Utilities
         private static bool _enabled = true;
 
         /// <summary>
+        /// Set while a logging failure is being reported on this thread, so a failure of that
+        /// report is not reported again.
+        /// </summary>
+        [ThreadStatic]
+        private static bool _reportingFailure;
+
+        /// <summary>
         /// Flag which specifies if the log service is started.
         /// </summary>
         [SuppressMessage("Microsoft.Design", "CA1065:DoNotRaiseExceptionsInUnexpectedLocations")]
@@ -214,14 +221,22 @@ namespace Melmedex.Rsm.Utilities
                 //Fail silently, but log if possible
                 try
                 {
-                    // The nested call reaches this handler again only if it also fails, and the
-                    // inner catch then absorbs that failure, so a logging fault never escapes to
-                    // the caller.
-                    if (msg != null)
+                    // The failure is reported once through a nested call; if that report fails
+                    // too, the flag stops it from being reported again, so a logging fault never
+                    // escapes to the caller.
+                    if (msg != null && !_reportingFailure)
                     {
-                        // The report is written at ERROR, so it is dropped when the configured
-                        // level is above ERROR.
-                        Log(LogLevel.ERROR, Message.Format("Error logging message: {0}, \n{1}", msg, exc.Message));
+                        _reportingFailure = true;
+                        try
+                        {
+                            // The report is written at ERROR, so it is dropped when the configured
+                            // level is above ERROR.
+                            Log(LogLevel.ERROR, Message.Format("Error logging message: {0}, \n{1}", msg, exc.Message));
+                        }
+                        finally
+                        {
+                            _reportingFailure = false;
+                        }
                     }
                 }
                 catch
