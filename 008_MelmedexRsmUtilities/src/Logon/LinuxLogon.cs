@@ -140,7 +140,11 @@ namespace Melmedex.Rsm.Utilities.Logon
                 return false;
 
             // groups returns the list of group name the specific user belongs to
-            return groupsCommand.ReceivedStdOutMessages[0].Contains(groupName);
+            var groupsLine = groupsCommand.ReceivedStdOutMessages[0];
+            var separatorIndex = groupsLine.IndexOf(" : ", StringComparison.Ordinal);
+            if (separatorIndex >= 0)
+                groupsLine = groupsLine.Substring(separatorIndex + 3);
+            return groupsLine.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).Contains(groupName);
         }
 
         /// <summary>
@@ -603,6 +607,8 @@ namespace Melmedex.Rsm.Utilities.Logon
                 var proc = GetRunAsProcess(cmd, arguments, user, credentials, WorkingDirectory, true, environment,
                     stdOutAndErrPaths, checkSpecialPasswordPrompt: false, shell: shell, profilesToSource: profilesToSource))
             {
+                // Zero waits without a time limit (see ManagedProcess.WaitForExit), so the exit
+                // code below is read after the process has ended.
                 proc.Process.WaitForExit(0);
                 return proc.ExitCode;
             }
