@@ -236,7 +236,7 @@ namespace Melmedex.Rsm.Utilities
                     LogService.Log(LogLevel.ERROR,e.StackTrace);
                     if (e.InnerException != null)
                     {
-                        LogService.Log(LogLevel.ERROR,SystemMessage.Format("InnerException accessing MemoryMappedFile: {0}"), e.InnerException.Message);
+                        LogService.Log(LogLevel.ERROR,SystemMessage.Format("InnerException accessing MemoryMappedFile: {0}", e.InnerException.Message));
                         LogService.Log(LogLevel.ERROR,e.InnerException.StackTrace);
                     }
                 }
