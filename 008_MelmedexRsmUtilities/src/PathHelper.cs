@@ -322,11 +322,11 @@ namespace Melmedex.Rsm.Utilities
     /// </summary>
     public static bool IsPathUnderDirectory(string path, string directory)
     {
-      string fullDirectoryPath = Path.GetFullPath(directory);
+      string fullDirectoryPath = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
       string fullPath = Path.GetFullPath(path);
-      // A prefix test without a separator check means C:\data2 counts as under C:\data; the
+      // The prefix must end at a separator, so C:\data2 does not count as under C:\data; the
       // comparison also depends on case.
-      return fullPath.StartsWith(fullDirectoryPath);
+      return fullPath == fullDirectoryPath || fullPath.StartsWith(fullDirectoryPath + Path.DirectorySeparatorChar);
     }
 
     /// <summary>
@@ -436,9 +436,8 @@ namespace Melmedex.Rsm.Utilities
         Environment.SetEnvironmentVariable(IronPythonHomeEnvironmentVariableName, rsmIronPythonRootDir, EnvironmentVariableTarget.Process);
       }
 
-      // When RSM_PYTHON_HOME was already set, rsmCPythonRootDir is still the CPython root without
-      // the version and platform parts, so the exe path built here falls under that root and not
-      // under the outer home.
+      // The exe path is built under the home in effect, whether set above or supplied from outside.
+      rsmCPythonRootDir = Environment.GetEnvironmentVariable(PythonHomeEnvironmentVariableName);
       if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(PythonExeEnvironmentVariableName)))
       {
         var rsmPythonExe = Environment.OSVersion.Platform == PlatformID.Unix 
@@ -593,10 +592,9 @@ namespace Melmedex.Rsm.Utilities
         {
           // this might end in a trailing \ (when in root), and that will mess up GetDirectoryName
           currentDirectory = TrimTrailingPathSeparator(currentDirectory);
-          // This cuts off the last path segment by hand. Once the top folder under the root has
-          // been cut, the result can lose its trailing separator, and the root test above then no
-          // longer matches it.
-          currentDirectory = currentDirectory.Substring(0, currentDirectory.LastIndexOf(Path.DirectorySeparatorChar.ToString()));
+          // This moves to the parent directory; the root keeps its trailing separator, so the root
+          // test above matches it.
+          currentDirectory = Path.GetDirectoryName(currentDirectory);
           numLevels--;
         }
         else
@@ -646,10 +644,12 @@ namespace Melmedex.Rsm.Utilities
         }
 
         DirectoryInfo fullPathRoot = new DirectoryInfo(Path.GetPathRoot(fullPath));
-        // The drive is matched by exact root name and must be ready, so a path whose root is not
-        // in the drive list makes the method return false.
+        // The ready drive with the longest root containing the path is chosen, so a path with no
+        // such drive makes the method return false.
         DriveInfo driveInfo = DriveInfo.GetDrives()
-          .FirstOrDefault(x => x.IsReady && x.RootDirectory.FullName == fullPathRoot.FullName);
+          .Where(x => x.IsReady && IsPathUnderDirectory(fullPath, x.RootDirectory.FullName))
+          .OrderByDescending(x => x.RootDirectory.FullName.Length)
+          .FirstOrDefault();
 
         if (driveInfo != null)
         {
@@ -770,8 +770,8 @@ namespace Melmedex.Rsm.Utilities
 
       networkPath = TrimTrailingPathSeparator(networkPath);
       // Only the last segment of networkPath is kept. Example: M:\stage\job1\ with /cluster gives
-      // /cluster/job1, joined with the local platform's separator.
-      return Path.Combine(mappingPath, Path.GetFileName(networkPath));
+      // /cluster/job1, joined with '/'.
+      return UnixPath.Combine(mappingPath, Path.GetFileName(networkPath));
     }
 
 
@@ -1349,8 +1349,8 @@ namespace Melmedex.Rsm.Utilities
       string[] splitParts = sharedClusterDirectory.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
 
       //if we see: ["cluster_shared_directory"] we return result irrespective.
-      //if we see ["/cluster_shared_directory"], we start at index 1
-      for (int i = 1; i < splitParts.Length; ++i)
+      //if we see "/cluster_shared_directory", the empty leading part is already removed, so we start at index 0
+      for (int i = 0; i < splitParts.Length; ++i)
       {
         partialUncPath = Path.Combine(partialUncPath, splitParts[i]);
       }
