@@ -46,6 +46,9 @@ namespace Melmedex.Rsm.Utilities
         public static bool ProcessIsRunningFromThisInstall(int processId, string installDirectory)
         {
             if (string.IsNullOrEmpty(installDirectory)) throw new ArgumentNullException("installDirectory");
+            // The prefix must end at a separator, so a sibling folder whose name begins with the
+            // install path does not match.
+            installDirectory = installDirectory.TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
 
             //Can not perform on this platform using OSDepedent.GetRunningProcess
             if (Environment.OSVersion.Platform == PlatformID.Unix)
@@ -62,8 +65,8 @@ namespace Melmedex.Rsm.Utilities
                     return false;
                 }
 
-                // The match is a case-insensitive prefix test, so a sibling folder whose name
-                // begins with the install path also matches.
+                // The match is a case-insensitive prefix test of the first argument, the assembly
+                // path under mono.
                 return args.Count > 0 && args[0] != null && args[0].StartsWith(installDirectory, StringComparison.InvariantCultureIgnoreCase);
             }
 
@@ -73,9 +76,17 @@ namespace Melmedex.Rsm.Utilities
                 return false;
             }
 
-            // MainModule can throw for processes this one may not inspect; that exception is not
-            // caught here.
-            string filename = process.MainModule.FileName;
+            // MainModule can throw for processes this one may not inspect; such a process counts
+            // as not from this install.
+            string filename;
+            try
+            {
+                filename = process.MainModule.FileName;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
             return filename.StartsWith(installDirectory, StringComparison.InvariantCultureIgnoreCase);
         }
 
@@ -238,9 +249,14 @@ namespace Melmedex.Rsm.Utilities
                 if (result)
                 {
                     var tokenUser = (NativeMethods.TokenUser)Marshal.PtrToStructure(buffer, typeof(NativeMethods.TokenUser));
-                    // The SID pointer refers into the buffer, which the finally block frees, so it
-                    // is only usable until this method returns.
-                    sid = tokenUser.User.Sid;
+                    // The SID is copied out of the buffer, which the finally block frees; the
+                    // caller releases the copy with Marshal.FreeHGlobal.
+                    var source = tokenUser.User.Sid;
+                    var sidLength = 8 + 4 * Marshal.ReadByte(source, 1);
+                    var sidBytes = new byte[sidLength];
+                    Marshal.Copy(source, sidBytes, 0, sidLength);
+                    sid = Marshal.AllocHGlobal(sidLength);
+                    Marshal.Copy(sidBytes, 0, sid, sidLength);
                 }
                 return result;
             }
@@ -266,6 +282,7 @@ namespace Melmedex.Rsm.Utilities
                 if (GetSidFromProcessHandle(process.Handle, out sid))
                 {
                     NativeMethods.ConvertSidToStringSid(sid, ref stringSecurityId);
+                    Marshal.FreeHGlobal(sid);
                 }
 
                 // "Unknown" is returned for any failure, including a process that exited between
@@ -339,6 +356,7 @@ namespace Melmedex.Rsm.Utilities
                     if (GetSidFromProcessHandle(process.Handle, out sid))
                     {
                         NativeMethods.ConvertSidToStringSid(sid, ref stringSid);
+                        Marshal.FreeHGlobal(sid);
                     }
 
                     // When no SID was obtained the string stays empty, the constructor throws, and
@@ -380,9 +398,10 @@ namespace Melmedex.Rsm.Utilities
                         errors = proc.StandardError.ReadToEnd();
                     });
 
-                    // Output is read only after exit, so a very large listing could fill the pipe
-                    // before ps finishes.
-                    proc.WaitForExit();
+                    worker.Start();
+
+                    // Output is read before waiting for exit, while the worker drains the error
+                    // stream, so neither pipe can fill and block ps.
 
                     while (!proc.StandardOutput.EndOfStream)
                     {
@@ -405,6 +424,13 @@ namespace Melmedex.Rsm.Utilities
                                 LogService.Log(LogLevel.DEBUG, "Found process " + pid);
                             }
                         }
+                    }
+
+                    proc.WaitForExit();
+                    worker.Join();
+                    if (!string.IsNullOrEmpty(errors))
+                    {
+                        LogService.Log(LogLevel.ERROR, errors);
                     }
 
                     while (!proc.StandardError.EndOfStream)
