@@ -17,7 +17,7 @@ public class AsyncPerformanceCounterLibrary : MarshalByRefObject
             var substr = processInstanceName.Substring(0, processName.Length);
             if (substr.CompareTo(processName) == 0)
             {
-                if (substr.Length == processName.Length) return true;
+                if (processInstanceName.Length == processName.Length) return true;
                 if (processInstanceName[processName.Length].CompareTo('#') == 0)
                     return true;
             }
