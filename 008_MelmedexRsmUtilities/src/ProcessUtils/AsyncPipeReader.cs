@@ -123,6 +123,7 @@ internal class AsyncPipeReader : IDisposable
         // HPC.
         Thread.Sleep(500);
 
+        doneReadingEvent.Reset();
         inputSubmittedEvent.Set();
 
         // doneReadingEvent will block and return when readOutput has completed
@@ -211,6 +212,14 @@ internal class AsyncPipeReader : IDisposable
         }
 
         str = ReadStd(stderr, 4096);
+        if (str != null && sb.Length > 0)
+        {
+            // Text still held from stdout is delivered as stdout before stderr data uses sb.
+            lock (stdoutQueue)
+                stdoutQueue.Enqueue(sb.ToString());
+            sb.Length = 0;
+            FlushMessageQueue(stdoutQueue);
+        }
         while (str != null)
         {
             read = true;
