@@ -244,11 +244,14 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                     throw new NullReferenceException();
                 }
             }
+            catch (AlreadyRunningException)
+            {
+                return false;
+            }
             catch (Exception)
             {
-                // Any start failure, including AlreadyRunningException, ends in FailedMiserably,
-                // so a second Start on a running monitor also overwrites Running with
-                // FailedMiserably.
+                // Any other start failure ends in FailedMiserably; a second Start on a running
+                // monitor leaves the Running state as it is.
                 monitorState = MonitorState.FailedMiserably;
                 return false;
             }
@@ -440,8 +443,11 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             lock (this)
             {
                 cancelFlag = MonitorCancelation.CanceledByUser;
-                // No null check: called before Start or after the event is closed, this throws.
-                runSleepEvent.Set();
+                // The event is only signaled while running, when it is always open.
+                if (runSleepEvent != null && IsRunning())
+                {
+                    runSleepEvent.Set();
+                }
             }
         }
 
