@@ -533,11 +533,14 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             //killing parent would also kill spawned..
             if (_spawnedProcessId > 0)
             {
-                // GetProcessById throws if the spawned process has already exited, and in that
-                // case the tree kill below does not run.
-                var barPro = Process.GetProcessById(_spawnedProcessId);
-                barPro.Kill();
-                barPro.WaitForExit();
+                // The lookup returns null if the spawned process has already exited, and in that
+                // case only the tree kill below runs.
+                var barPro = GetProcessById(_spawnedProcessId);
+                if (barPro != null)
+                {
+                    barPro.Kill();
+                    barPro.WaitForExit();
+                }
             }
 
             // Always runs after the spawned process is handled, so the wrapped process and any
