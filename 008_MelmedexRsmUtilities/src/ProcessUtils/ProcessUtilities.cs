@@ -61,6 +61,7 @@ public static class ProcessUtilities
                 if (_scanner == null)
                 {
                     _scanner = new Thread(new ThreadStart(ScanProcs));
+                    _scanner.IsBackground = true;
                     _scanner.Start();
                 }
             }
@@ -459,7 +460,7 @@ public static class ProcessUtilities
             {
                 foreach (string arg in args)
                 {
-                    if (!string.IsNullOrEmpty(arg) && arg.Contains(directory))
+                    if (!string.IsNullOrEmpty(arg) && ArgumentContainsDirectory(arg, directory))
                     {
                         return true;
                     }
@@ -475,6 +476,25 @@ public static class ProcessUtilities
         }
 
         // default false
+        return false;
+    }
+
+    private static bool ArgumentContainsDirectory(string arg, string directory)
+    {
+        if (directory.Length == 0 || directory.EndsWith("/") || directory.EndsWith("\\"))
+        {
+            return arg.Contains(directory);
+        }
+        int index = arg.IndexOf(directory, StringComparison.Ordinal);
+        while (index >= 0)
+        {
+            int end = index + directory.Length;
+            if (end == arg.Length || arg[end] == '/' || arg[end] == '\\')
+            {
+                return true;
+            }
+            index = arg.IndexOf(directory, index + 1, StringComparison.Ordinal);
+        }
         return false;
     }
 
@@ -589,7 +609,7 @@ public static class ProcessUtilities
         Process? p = System.Diagnostics.Process.Start(new ProcessStartInfo("/usr/bin/env", daemonArguments.GetQuotedStringForArgumentsWithSpaces("'"))
         {
             //the working directory
-            WorkingDirectory = ApplicationConfiguration.WriteableDataDirectoryPath,
+            WorkingDirectory = workingDirectory,
             RedirectStandardError = false,
             RedirectStandardOutput = false,
             RedirectStandardInput = false,
@@ -689,8 +709,10 @@ public static class ProcessUtilities
             }
             else
             {
-                // On Windows the comparison is exact and case sensitive, including the extension.
-                return process.MainModule.ModuleName == name;
+                // On Windows the comparison ignores case, and the extension is optional.
+                string moduleName = process.MainModule.ModuleName;
+                return string.Equals(moduleName, name, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(System.IO.Path.GetFileNameWithoutExtension(moduleName), name, StringComparison.OrdinalIgnoreCase);
             }
         }
         catch (ArgumentOutOfRangeException)
