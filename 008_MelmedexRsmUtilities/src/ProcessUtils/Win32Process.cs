@@ -179,7 +179,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                 }
                 process.processInfo = new NativeMethods.ProcessInformation();
                 process.processStartInfo = win32psi;
-                string fullCommandline = psi.FileName;
+                string fullCommandline = (psi.FileName.Contains(" ") && !psi.FileName.StartsWith("\"")) ? "\"" + psi.FileName + "\"" : psi.FileName;
                 if (!String.IsNullOrEmpty(psi.Arguments))
                 {
                     fullCommandline += " " + psi.Arguments;
@@ -204,7 +204,8 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                 // true.
                 IDictionary<string, string> newEnvironmentDictionary = GetDictionaryFromEnvironmentBlock(newEnvironment);
                 EnvironmentVariableUtilities.AddDictionaryToDictionary(newEnvironmentDictionary, additionalEnvironment, overwriteEnvironment);
-                Marshal.FreeHGlobal(newEnvironment);
+                NativeMethods.DestroyEnvironmentBlock(newEnvironment);
+                newEnvironment = IntPtr.Zero;
                 // The rebuilt block is sorted and Unicode, which matches
                 // CREATE_UNICODE_ENVIRONMENT in the flags.
                 newEnvironment = CreateNewUnicodeEnvironmentBlock(newEnvironmentDictionary);
@@ -230,7 +231,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                                                          false,
                                                          (uint) flags,
                                                          process.pEnvironment,
-                                                         null,
+                                                         (psi.WorkingDirectory == String.Empty ? null : psi.WorkingDirectory),
                                                          ref si,
                                                          ref process.processInfo);
                 }
@@ -379,15 +380,15 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                  This is a no-op in the original .NET implementation. We have
                  replicated it here in the finally clause to consolidate the code.
                 */
-                if (psi.RedirectStandardInput && !process.startupInfo.hStdInput.IsInvalid)
+                if (psi.RedirectStandardInput && process.startupInfo.hStdInput != null && !process.startupInfo.hStdInput.IsInvalid)
                 {
                     process.startupInfo.hStdInput.Close();
                 }
-                if (psi.RedirectStandardOutput && !process.startupInfo.hStdOutput.IsInvalid)
+                if (psi.RedirectStandardOutput && process.startupInfo.hStdOutput != null && !process.startupInfo.hStdOutput.IsInvalid)
                 {
                     process.startupInfo.hStdOutput.Close();
                 }
-                if (psi.RedirectStandardError && !process.startupInfo.hStdError.IsInvalid)
+                if (psi.RedirectStandardError && process.startupInfo.hStdError != null && !process.startupInfo.hStdError.IsInvalid)
                 {
                     process.startupInfo.hStdError.Close();
                 }
@@ -399,18 +400,18 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                  should be shown, otherwise they have 0 or NULL value depending on whether
                  the use is asking for redirection or simply creating process with RSM.
                 */
-                if (psi.RedirectStandardInput && !process.hWriteStdIn.IsInvalid)
+                if (psi.RedirectStandardInput && process.hWriteStdIn != null && !process.hWriteStdIn.IsInvalid)
                 {
                     process.standardInput = new StreamWriter(new FileStream(process.hWriteStdIn, FileAccess.Write, 4096, false),
                             Console.InputEncoding, 4096);
                     process.standardInput.AutoFlush = true;
                 }
-                if (psi.RedirectStandardOutput && !process.hReadStdOut.IsInvalid)
+                if (psi.RedirectStandardOutput && process.hReadStdOut != null && !process.hReadStdOut.IsInvalid)
                 {
                     Encoding enc = (psi.StandardOutputEncoding != null) ? psi.StandardOutputEncoding : Console.OutputEncoding;
                     process.standardOutput = new StreamReader(new FileStream(process.hReadStdOut, FileAccess.Read, 4096, false), enc, true, 4096);
                 }
-                if (psi.RedirectStandardError && !process.hReadStdErr.IsInvalid)
+                if (psi.RedirectStandardError && process.hReadStdErr != null && !process.hReadStdErr.IsInvalid)
                 {
                     Encoding enc = (psi.StandardErrorEncoding != null) ? psi.StandardErrorEncoding : Console.OutputEncoding;
                     process.standardError = new StreamReader(new FileStream(process.hReadStdErr, FileAccess.Read, 4096, false), enc, true, 4096);
@@ -527,7 +528,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             {
                 // Without redirection, the child shares this process's own standard output handle.
                 // No copy is made.
-                startupInfo.hStdOutput = new SafeFileHandle(NativeMethods.GetStdHandle(NativeMethods.STD_OUTPUT_HANDLE), true);
+                startupInfo.hStdOutput = new SafeFileHandle(NativeMethods.GetStdHandle(NativeMethods.STD_OUTPUT_HANDLE), false);
             }
 
             SafeFileHandle hStdErrWrite = null;
@@ -541,7 +542,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             }
             else /* DO not open a pipe if we are not asked to */
             {
-                startupInfo.hStdError = new SafeFileHandle(NativeMethods.GetStdHandle(NativeMethods.STD_ERROR_HANDLE), true);
+                startupInfo.hStdError = new SafeFileHandle(NativeMethods.GetStdHandle(NativeMethods.STD_ERROR_HANDLE), false);
             }
 
             SafeFileHandle hStdInWriteTmp = null;
@@ -557,7 +558,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             }
             else /* DO not open a pipe if we are not asked to */
             {
-                startupInfo.hStdInput = new SafeFileHandle(NativeMethods.GetStdHandle(NativeMethods.STD_INPUT_HANDLE), true);
+                startupInfo.hStdInput = new SafeFileHandle(NativeMethods.GetStdHandle(NativeMethods.STD_INPUT_HANDLE), false);
             }
             return startupInfo;
         }
@@ -573,7 +574,8 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             string s = Marshal.PtrToStringUni(ptr);
             do
             {
-                string[] pair = s.Split('=');
+                int sep = s.IndexOf('=', Math.Min(1, s.Length));
+                string[] pair = sep > 0 ? new string[] { s.Substring(0, sep), s.Substring(sep + 1) } : new string[] { s };
                 if (pair.Length == 2)
                 {
                     envDictionary.Add(pair[0], pair[1]);
