@@ -198,7 +198,14 @@ namespace Melmedex.Rsm.Utilities.PythonUtils
                 {
                     // Escapes are undone with the .NET regex rules, which largely overlap
                     // Python's.
-                    input = Regex.Unescape(input);
+                    try
+                    {
+                        input = Regex.Unescape(input);
+                    }
+                    catch (System.ArgumentException ex)
+                    {
+                        throw new System.FormatException(ex.Message, ex);
+                    }
                 }
             }
             return input;
