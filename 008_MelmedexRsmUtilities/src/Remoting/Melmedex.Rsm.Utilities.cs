@@ -684,9 +684,9 @@ namespace Melmedex.Rsm.Utilities.Remoting
                 IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
                 TcpConnectionInformation[] tcpConnInfoArray = ipGlobalProperties.GetActiveTcpConnections();
 
-                foreach (TcpConnectionInformation tcpInfo in tcpConnInfoArray)
+                foreach (int usedPort in tcpConnInfoArray.Select(c => c.LocalEndPoint.Port).Concat(ipGlobalProperties.GetActiveTcpListeners().Select(l => l.Port)))
                 {
-                    if (tcpInfo.LocalEndPoint.Port == _dynamicPort)
+                    if (usedPort == _dynamicPort)
                     {
                         if (_dynamicPort >= 65535)
                         {
