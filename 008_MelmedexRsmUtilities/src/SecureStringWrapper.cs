@@ -579,9 +579,21 @@ namespace Melmedex.Rsm.Utilities
                     _baseSecureString.Dispose();
                 CleanAllDataEncryptors();
                 CleanAllDataVariables();
+                if (_containerName != null)
+                    DeleteKeyContainer();
             }
 
             _disposed = true;
+        }
+
+        private void DeleteKeyContainer()
+        {
+            // Reopens this instance's container with persistence turned off, so disposing the
+            // encryptor removes the stored key.
+            CspParameters cryptographicStore = EncryptionHelper.GetCryptographicStore(_containerName, IdentityHelper.IsCurrentIdentitySystemAccount);
+            AsymmetricEncryptor containerEncryptor = EncryptionAlgorithmFactory.CreateAsymmetric(cryptographicStore);
+            containerEncryptor.PersistKeyInCryptographicStore = false;
+            containerEncryptor.Dispose();
         }
 
         ~SecureStringWrapper()
