@@ -162,8 +162,11 @@ namespace Melmedex.Rsm.Utilities
                 TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
                 //try to restart, in two pieces so that we can do two waits, one for each piece
-                service.Stop();
-                service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                if (service.Status != ServiceControllerStatus.Stopped)
+                {
+                    service.Stop();
+                    service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                }
                 int end = Environment.TickCount;
 
                 //update the timeout with remaining time, ensuring that the time spent stopping is accounted for.
