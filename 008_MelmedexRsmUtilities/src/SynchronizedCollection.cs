@@ -220,8 +220,16 @@ namespace Melmedex.Rsm.Utilities
         /// <returns>True in case of equality.</returns>
         protected bool Equals(SynchronizedCollection<T> other)
         {
-            // Compares elements in order without taking either lock.
-            return ItemsList.SequenceEqual(other.ItemsList);
+            // Compares elements in order, copying the other collection under its lock first.
+            T[] otherItems;
+            lock (other._syncroot)
+            {
+                otherItems = other._items.ToArray();
+            }
+            lock (_syncroot)
+            {
+                return _items.SequenceEqual(otherItems);
+            }
         }
 
         /// <summary>
@@ -230,9 +238,20 @@ namespace Melmedex.Rsm.Utilities
         /// <returns>The hashcode. </returns>
         public override int GetHashCode()
         {
-            // The hash comes from the identity of the internal list and lock object, so two
-            // collections that are Equals usually have different hash codes.
-            return ( _items != null ? _items.GetHashCode() : 0 ) * 397 ^ ( _syncroot != null ? _syncroot.GetHashCode() : 0 );
+            // The hash comes from the elements in order, so two collections that are Equals
+            // have the same hash code.
+            lock (_syncroot)
+            {
+                unchecked
+                {
+                    int hash = 0;
+                    foreach (var item in _items)
+                    {
+                        hash = hash * 397 ^ EqualityComparer<T>.Default.GetHashCode(item);
+                    }
+                    return hash;
+                }
+            }
         }
 
         /// <summary>
