@@ -54,6 +54,7 @@ namespace Melmedex.Rsm.Utilities.Unix
         {
             string drive, folder, file, oldExt;
             SplitPath(path, out drive, out folder, out file, out oldExt);
+            if (!string.IsNullOrEmpty(extension) && extension[0] != '.') extension = "." + extension;
             // The drive is not part of the result, and the extension replaces the old one, dot
             // included. Example: "a/b.txt" with ".log" gives "a/b.log".
             return folder + file + extension;
