@@ -155,7 +155,7 @@ namespace Melmedex.Rsm.Utilities
             {
                     using (StreamReader sr = new StreamReader(releaseInfoPath))
             {
-                        productInternalVersion = sr.ReadLine();
+                        productInternalVersion = sr.ReadLine() ?? string.Empty;
                         // A dot goes before the last character, so "192" becomes "19.2". A line of
                         // two characters or fewer is left unchanged and usually fails to parse.
                         if (productInternalVersion.Length > 2)
