@@ -731,7 +731,7 @@ namespace Melmedex.Rsm.Arc.Node
             }
             finally
             {
-                job.ErrorMessage = failMessage;
+                job.ErrorMessage += failMessage;
             }
             return results2;
         }
