@@ -205,9 +205,10 @@ namespace Melmedex.Rsm.Web.Data.Results
             jmClusterConfig.ClearNativeSettings();
             foreach (var nativeSetting in webCc.NativeSettings)
             {
-                // "a=b" splits into a key and a value. Because empty parts are removed, "=b" and
-                // "a=" each give one word, and "a=b=c" gives three, so all of these throw.
-                var words = nativeSetting.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                // "a=b" splits at the first '=' into a key and a value, so "a=b=c" keeps "b=c" as
+                // the value; a setting without '=' throws here, and an empty key or value ("=b",
+                // "a=") is rejected by AddOrUpdateNativeSetting.
+                var words = nativeSetting.Split(new[] { '=' }, 2);
                 if (words.Length != 2)
                 {
                     throw new ArgumentException(SystemMessage.Format("Bad format for NativeSetting: {0}", nativeSetting));
