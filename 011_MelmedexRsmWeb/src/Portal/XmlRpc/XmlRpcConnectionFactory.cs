@@ -65,7 +65,7 @@ namespace Melmedex.Rsm.Web.Portal.XmlRpc
         public override IConnection Open(Uri uri, string userName, string password, string workspace, string connectionName, bool closeExisting)
         {
             // You get a random connection name from EkmConnectionDialog, so this fixes that to a predictable name.
-            var newConnectionName = string.Format(CultureInfo.InvariantCulture, "{0}{1}{2}", connectionName, ConnectionNameDetailDelimiter, userName);
+            var newConnectionName = string.Format(CultureInfo.InvariantCulture, "{0}{1}{2}", uri.OriginalString, ConnectionNameDetailDelimiter, userName);
             var connection = new XmlRpcConnection(uri, userName, workspace, newConnectionName);
             // TryAdd keeps the first connection under a given name, so when the same name is
             // reopened the one returned is not the one stored.
