@@ -71,11 +71,13 @@ namespace Melmedex.Rsm.Web.XmlRpc
             proxy.Url = proxyLaunchResult.Data.ProxyUrl;
             proxy.XmlEncoding = Encoding.UTF8;
 
-            // This call proves the credentials work for queries. Its outcome is not checked, so
-            // only an exception prevents a true result.
+            // This call proves the credentials work for queries. An unsuccessful outcome or
+            // missing data gives false.
             result = proxy.GetClusterConfigurationsWithInformation();
 
             IWebResult<List<ClusterConfigurationInformation>> getConfigsResult = Serializer.DeserializeWebResult<List<ClusterConfigurationInformation>>(result);
+            if (!getConfigsResult.Successful() || getConfigsResult.Data == null)
+                return false;
             // remove the entry we're about to Save if it's in the list
             List<string> configurations = getConfigsResult.Data.Select(ccInfo => ccInfo.Name).ToList();
             configurations.Remove(clusterConfigName);
