@@ -141,9 +141,8 @@ namespace Melmedex.Rsm.Web.XmlRpc {
 			} catch (Exception exception) {
 				LogService.Log(LogLevel.Error, "{0} processing XmlRpc request: {1}", exception.GetType().ToString(), exception.Message);
 				LogService.Log(LogLevel.Error, exception.FullExceptionTrace());
-				// Rethrowing from a callback on a thread-pool thread is unhandled there, after the
-				// finally has released the slot.
-				throw;
+				// The exception is logged and not rethrown, since nothing on the thread-pool thread
+				// would handle it; the finally still releases the slot.
 			} finally {
 				// because of the async polling pattern, a semaphore is needed in order to 
 				// have the ProcessRequestCallback require the same semaphore as the BeginGetContext.
@@ -164,8 +163,14 @@ namespace Melmedex.Rsm.Web.XmlRpc {
 			} catch (Exception exception) {
 				LogService.Log(LogLevel.Error, "{0} generating XmlRpc response: {1}", exception.GetType().ToString(), exception.Message);
 				LogService.Log(LogLevel.Error, exception.FullExceptionTrace());
-				requestContext.Response.StatusCode = (int) HttpStatusCode.InternalServerError;
-				requestContext.Response.StatusDescription = exception.Message;
+				try {
+					requestContext.Response.StatusCode = (int) HttpStatusCode.InternalServerError;
+					requestContext.Response.StatusDescription = exception.Message;
+				} catch (Exception statusException) {
+					LogService.Log(LogLevel.Error, "{0} setting XmlRpc error status: {1}", statusException.GetType().ToString(), statusException.Message);
+				} finally {
+					requestContext.Response.Close();
+				}
 			}
 		}
 
