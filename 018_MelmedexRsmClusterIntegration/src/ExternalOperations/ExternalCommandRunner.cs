@@ -167,7 +167,9 @@ namespace Melmedex.Rsm.ClusterIntegration.ExternalOperations
             // when using the ProcessWindowStyle.Hidden combined with an extended stack size (in
             // external task monitoring or post process monitoring process), the launched process
             // appears to be launched as a 64-bit process, while still launching the 32-bit mpiexec.
-            string batchScriptToRun = Path.Combine(workingDirectory, SystemMessage.Format("arcScript{0}.cmd", variables["ARC_JOBID"] ?? ""));
+            string arcJobId;
+            variables.TryGetValue("ARC_JOBID", out arcJobId);
+            string batchScriptToRun = Path.Combine(workingDirectory, SystemMessage.Format("arcScript{0}.cmd", arcJobId ?? ""));
 
             var processStartInfo = new ProcessStartInfo(batchScriptToRun)
             {
