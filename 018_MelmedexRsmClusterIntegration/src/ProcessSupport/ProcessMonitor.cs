@@ -145,8 +145,8 @@ namespace Melmedex.Rsm.ClusterIntegration.ProcessSupport
       {
         Tuple<String, String> variableMap = ProcessOutputUtilities.ParseVariableDefinitionLine(e.Data);
 
-        // A key defined twice makes Add throw inside the event handler.
-        _outputVariables.Add(variableMap.Item1, variableMap.Item2);
+        // A key defined twice keeps its latest value.
+        _outputVariables[variableMap.Item1] = variableMap.Item2;
 
         if (_filterOutputVariableDefinitions)
         {
