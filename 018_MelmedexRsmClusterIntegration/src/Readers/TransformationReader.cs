@@ -506,8 +506,7 @@ namespace Melmedex.Rsm.ClusterIntegration.Readers
             reader.Read();
 
             reader.Read();
-            // Properties stays null when the element is absent, and then both defaults are kept
-            // and scope stays None.
+            // Properties stays null when the element is absent, and then both defaults are used.
             IDictionary<string, string> properties = null;
             if (reader.NodeType == XmlNodeType.Element && reader.Name == "properties")
             {
@@ -551,8 +550,8 @@ namespace Melmedex.Rsm.ClusterIntegration.Readers
                 // Set the default
                 if (scope == RemapScope.None)
                 {
-                    // Only reached when properties exist, so a verbose remap without a properties
-                    // element keeps RemapScope.None instead of this default.
+                    // Only reached when properties exist; a verbose remap without a properties
+                    // element gets the same default below.
                     scope = RemapScope.EntirePostTransformedArguments;
                 }
 
@@ -562,6 +561,10 @@ namespace Melmedex.Rsm.ClusterIntegration.Readers
                     // on the dictionary returned by ReadPropertiesElement.
                     isPath = Boolean.Parse(remapProperty);
                 }
+            }
+            else
+            {
+                scope = RemapScope.EntirePostTransformedArguments;
             }
 
             // The properties child is optional, so the reader may still be on newValue's sibling
