@@ -213,7 +213,7 @@ internal ITopLevelCommandResults Run(IJobHandle jobHandle, string workingDirecto
 	if (!shouldHaltExecution || _topLevelCommand.PostCommands.Any(x => x.AlwaysRun)) {
 		// Run the post commands
 		var postRunVariableOutputDirectory = new VariableDictionary(initialVariablesForPreAndPostOperations);
-		var postResultsExceptForHaltExecution = RunExternalOperationCollection(jobHandle, _topLevelCommand.PostCommands, workingDirectory, preAndPostOperationTransformationChain.ChainData, postRunVariableOutputDirectory);
+		var postResultsExceptForHaltExecution = RunExternalOperationCollection(jobHandle, _topLevelCommand.PostCommands, workingDirectory, preAndPostOperationTransformationChain.ChainData, postRunVariableOutputDirectory, shouldHaltExecution);
 		shouldHaltExecution = postResultsExceptForHaltExecution.Item1;
 		postRunOperationResults = postResultsExceptForHaltExecution.Item2;
 		initialVariablesForPreAndPostOperations = postResultsExceptForHaltExecution.Item3;
@@ -365,8 +365,11 @@ private static void UpdateVariableDictionaryWithAdditionsOnly(IDictionary<string
 /// <param name="variables">For the output variables.</param>
 /// <returns>Item1 = ShouldHaltExecution, Item2 = Results of running the operation, Item3 = output variables</returns>
 private Tuple<bool, IEnumerable<IExternalOperationResults>, IDictionary<string, VariableValue>> RunExternalOperationCollection(IJobHandle jobHandle, IEnumerable<IExternalOperationData> operationDataCollection, string workingDirectory, IEnumerable<IExternalOperationTransformationData> transformationDatas, IDictionary<string, VariableValue> variables) {
+	return RunExternalOperationCollection(jobHandle, operationDataCollection, workingDirectory, transformationDatas, variables, false);
+}
+
+private Tuple<bool, IEnumerable<IExternalOperationResults>, IDictionary<string, VariableValue>> RunExternalOperationCollection(IJobHandle jobHandle, IEnumerable<IExternalOperationData> operationDataCollection, string workingDirectory, IEnumerable<IExternalOperationTransformationData> transformationDatas, IDictionary<string, VariableValue> variables, bool shouldHaltExecution) {
 	var results = new List<IExternalOperationResults>();
-	var shouldHaltExecution = false;
 	List<IExternalOperationTransformationData> externalCommandDatas = transformationDatas.ToList();
 
 	// Each operation receives the variables as left by the previous one; a halted operation
