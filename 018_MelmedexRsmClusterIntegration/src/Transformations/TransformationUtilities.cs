@@ -111,7 +111,7 @@ namespace Melmedex.Rsm.ClusterIntegration.Transformations
 			// Item1 is the pre and post chain and Item2 is the primary chain; this is the reverse
 			// of the constructor's parameter order, so the constructor is called with them swapped
 			// to match.
-			return new TopLevelCommandTransformationData(prePostAndPrimaryChainData.Item1, prePostAndPrimaryChainData.Item2);
+			return new TopLevelCommandTransformationData(prePostAndPrimaryChainData.Item2, prePostAndPrimaryChainData.Item1);
 		}
 
 		/// <summary>
