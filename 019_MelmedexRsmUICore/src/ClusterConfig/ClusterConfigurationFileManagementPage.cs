@@ -83,7 +83,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 				isWindowsHpc = (CommandPlatform.Windows == ClusterConfigurationGeneralPage.ShownSubmitHostPlatform(Owner.ClusterProxy));
 			}
 
-			if (isWindowsHpc && String.IsNullOrWhiteSpace(Owner.ClusterProxy.LocalScratchPartialUncPath))
+			if (isWindowsHpc && !Owner.ClusterProxy.UseExternalProtocol && String.IsNullOrWhiteSpace(Owner.ClusterProxy.LocalScratchPartialUncPath))
 			{
 				invalidEntries.Add(Message.Format("Invalid Share path for local scratch.  It cannot be blank."));
 			}
