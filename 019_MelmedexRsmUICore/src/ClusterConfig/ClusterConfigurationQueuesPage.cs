@@ -2132,7 +2132,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                     if (clusterQueueCell == null)
                         return;
 
-                    if (!queue.IsReserved)
+                    if (!queue.IsReserved && !queue.Imported)
                     {
                         clusterQueueCell.ReadOnly = !_fieldsAccessible;
                         SetCellBackColor(clusterQueueCell, baseState);
