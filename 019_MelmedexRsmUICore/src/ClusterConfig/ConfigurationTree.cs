@@ -777,8 +777,8 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                 // Dummy parameters that are not used by this delegate.
                 treeView_SelectionChanged(nodeToSelect, null);
             }
-            // Both paths end with the section node selected, whatever node was passed in.
-            _selectedNode = _clusterConfigurationsNode;
+            // Both paths end with the passed-in node selected.
+            _selectedNode = nodeToSelect;
             SelectNodes(new[] { _selectedNode });
         }
 
