@@ -66,7 +66,7 @@ namespace Melmedex.Rsm.UI.Core.JobMonitor
       }
 
       // If the user hasn't selected a node of their choice yet then default to the first node.
-      if (SelectedNodes.Count() == 0)
+      if (SelectedNodes.Count() == 0 && Nodes.Any())
       {
         SelectNodes(new[] { Nodes[0] });
         ProcessSelectionChanged();
@@ -76,9 +76,8 @@ namespace Melmedex.Rsm.UI.Core.JobMonitor
     private void PopulateTreeFromDispatcherInformation(DispatcherInformation dispatcherInfo)
     {
       var nodeText = dispatcherInfo.DispatcherName;
-      // Matches by prefix, so a dispatcher whose name begins with another's name can update that
-      // node instead of getting its own.
-      var node = Nodes.FirstOrDefault(n => n.Text.StartsWith(nodeText));
+      // Matches the exact dispatcher name, so each dispatcher keeps its own node.
+      var node = Nodes.FirstOrDefault(n => n.Text.Equals(nodeText, StringComparison.Ordinal));
       if (node == null)
       {
         node = new TreeNode(this) { Name = nodeText, Text = nodeText, Tag = new TreeNodeTag(TreeNodeType.Dispatcher, nodeText, dispatcherInfo) };
@@ -96,7 +95,7 @@ namespace Melmedex.Rsm.UI.Core.JobMonitor
 
     internal void SetSelectedNode(string nodeText)
     {
-      // Exact ordinal match here, unlike the prefix match used when populating.
+      // Exact ordinal match here, as used when populating.
       var node = Nodes.FirstOrDefault(n => n.Text.Equals(nodeText, StringComparison.Ordinal));
       if(node == null)
       {
