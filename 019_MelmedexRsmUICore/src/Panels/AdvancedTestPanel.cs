@@ -159,10 +159,10 @@ namespace Melmedex.Rsm.UI.Core.Panels
             }
             else
             {
-                // A new directory goes to the end of the combo items, so its index is the old list
-                // count. The selection handler is detached so that selecting it does not call back
-                // into this method.
-                var itemPos = TestClientDirectoryList.Count;
+                // A new directory goes to the end of the combo items, so its index is the number of
+                // items already in the combo. The selection handler is detached so that selecting it
+                // does not call back into this method.
+                var itemPos = _clientDirectoryComboBox.Count;
                 _clientDirectoryComboBox.SelectionChanged -= testClientDirectory_SelectionChanged;
                 _clientDirectoryComboBox.AddItem(clientDir);
                 _clientDirectoryComboBox.SelectedIndex = itemPos;
