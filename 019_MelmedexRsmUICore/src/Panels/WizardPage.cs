@@ -252,8 +252,6 @@ namespace Melmedex.Rsm.UI.Core.Panels
                 _headerHeight = neededHeight;
             }
 
-            _headerHeight = 48;
-
             TableLayoutPanel layout = new TableLayoutPanel();
             layout.Columns.Add(TableLayoutSizeType.Percent, 100);
             layout.Columns.Add(TableLayoutSizeType.Percent, 100);
