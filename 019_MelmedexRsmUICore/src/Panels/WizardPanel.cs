@@ -341,6 +341,12 @@ namespace Melmedex.Rsm.UI.Core.Panels
             _helpButton = new Toolkit.Button( _buttonLabels[ WizardButtons.Help ] );
             _helpButton.Click += helpButton_Click;
 
+            if( includeCancelButton )
+            {
+                _cancelButton = new Toolkit.Button( _buttonLabels[ WizardButtons.Cancel ] );
+                _cancelButton.Click += cancelButton_Click;
+            }
+
 
             var saveButtonPanelSize = InitializeSaveButtonPanel();
 
@@ -371,6 +377,12 @@ namespace Melmedex.Rsm.UI.Core.Panels
             _buttonPanel.Columns.Add( TableLayoutSizeType.AutoSize, _buttonWidth );
             ++column;
 
+            if( _cancelButton != null )
+            {
+                _buttonPanel.Columns.Add( TableLayoutSizeType.AutoSize, _buttonWidth );
+                ++column;
+            }
+
             _buttonPanel.Columns.Add( TableLayoutSizeType.Percent, 50 );
 
             if( _showSaveButton )
@@ -385,6 +397,8 @@ namespace Melmedex.Rsm.UI.Core.Panels
             int buttonRow = 0;
             _buttonPanel.Controls.Add( _backButton, 1, ++buttonRow );
             _buttonPanel.Controls.Add( _nextButton, 1, ++buttonRow );
+            if( _cancelButton != null )
+                _buttonPanel.Controls.Add( _cancelButton, 1, ++buttonRow );
             _buttonPanel.Rows.Add( TableLayoutSizeType.Percent, 50 );
 
             if( _showSaveButton )
@@ -452,7 +466,8 @@ namespace Melmedex.Rsm.UI.Core.Panels
             set
             {
                 _isHelpButtonVisible = value;
-                _helpButton.Visible = _isHelpButtonVisible;
+                if( _helpButton != null )
+                    _helpButton.Visible = _isHelpButtonVisible;
             }
         }
 
@@ -926,6 +941,8 @@ namespace Melmedex.Rsm.UI.Core.Panels
                     _wizardPagesStackTop = stackIndex;
                     break;
                 }
+
+                _wizardPagesStackTop = stackIndex - 1;
             }
 
             // When the scan finds no lower entry, top ends at -1 and the page goes into slot 0.
