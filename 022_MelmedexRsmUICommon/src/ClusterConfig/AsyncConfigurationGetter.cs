@@ -279,6 +279,7 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
 
         public string SaveCofiguredQueues(IEnumerable<ConfiguredQueueInformation> queuesInformations)
         {
+            string addError = null;
             lock (_lock)
             {
                 if (_configurationManager == null)
@@ -332,8 +333,9 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
                         AddToAvailableQueues(queue.Name);
                         anything = true;
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        addError = ex.Message;
                     }
                 }
 
@@ -351,7 +353,7 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
                     }
                 }
             }
-            return null;
+            return addError;
         }
 
         public string DeleteCofiguredQueues(IEnumerable<ConfiguredQueueInformation> queuesToRemove)
