@@ -112,6 +112,8 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
             catch (Exception ex)
             {
                 Console.WriteLine("Exception submitting test:\n{0}", ex.Message);
+                if (interactor == this)
+                    UpdateJobState(JobState.Failed);
             }
         }
 
