@@ -397,8 +397,8 @@ namespace Melmedex.Rsm.UI.Common
         {
             string userName = null;
             // In account mode and add-account mode _destinationText is null and no lookup is made.
-            // The combo box mode ("") queries with a null Destination at this point, because the
-            // combo box has not been built yet.
+            // The combo box mode ("") queries with the first configuration, which the combo box
+            // has already preselected as Destination at this point.
             if (_destinationText != null)
             {
                 try
@@ -635,10 +635,11 @@ namespace Melmedex.Rsm.UI.Common
                         if (_rowHeight < h)
                             _rowHeight = h;
                         // The combo box is assumed to have at least one configuration. The first
-                        // one is selected before the handler is attached, so Destination is not
-                        // set from it at this point.
+                        // one is selected before the handler is attached, so Destination is set
+                        // from it here.
                         _destinationComboBox.SelectedIndex = 0;
                         _destinationComboBox.SelectionChanged += DestinationComboBox_SelectionChanged;
+                        Destination = _destinationComboBox.SelectedText;
                     }
                 }
             }
@@ -1239,8 +1240,8 @@ namespace Melmedex.Rsm.UI.Common
 
         private void DestinationComboBox_SelectionChanged(object sender, ComboBoxSelectionChangedEventArgs args)
         {
-            // Only combo box changes update Destination. Until the user picks, Destination keeps
-            // its constructor value.
+            // Combo box changes update Destination. Until the user picks, Destination keeps
+            // the initially selected configuration.
             Destination = _destinationComboBox.SelectedText;
         }
 
