@@ -53,7 +53,7 @@ namespace Melmedex.Rsm.UI.Common
                 {
                     // Failures while sending QUIT are ignored so that the stream is still closed
                     // and the status reset.
-                    WriteMessageToStream("QUIT");
+                    _clientStream.WriteLine("QUIT:");
                 }
             }
             catch (Exception)
@@ -95,7 +95,18 @@ namespace Melmedex.Rsm.UI.Common
                 Monitor.Enter(_lock);
                 if (_helpStatus != HelpStatus.Connected)
                 {
-                    if (!StartHelp())
+                    // StartHelp takes the lock itself, so it is released here to keep it held once.
+                    bool started;
+                    Monitor.Exit(_lock);
+                    try
+                    {
+                        started = StartHelp();
+                    }
+                    finally
+                    {
+                        Monitor.Enter(_lock);
+                    }
+                    if (!started)
                     {
                         return;
                     }
@@ -272,6 +283,7 @@ namespace Melmedex.Rsm.UI.Common
                 }
                 if (_helpStatus == HelpStatus.Aborted)
                 {
+                    _helpStatus = HelpStatus.Disconnected;
                     return false;
                 }
             }
@@ -483,8 +495,8 @@ namespace Melmedex.Rsm.UI.Common
 
         static HelpProvider()
         {
-            // The id is all zeros, so every instance in every process shares the same session id.
-            HelpSessionId = Guid.Empty.ToString("N").ToUpperInvariant();
+            // The id is generated once per process, so each process has its own session id.
+            HelpSessionId = Guid.NewGuid().ToString("N").ToUpperInvariant();
         }
 
         #endregion
