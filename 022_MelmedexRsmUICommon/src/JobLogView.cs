@@ -46,6 +46,7 @@ namespace Melmedex.Rsm.UI.Common
         private bool _hasExceptionMessage;
         private bool _isLocatingJob;
         private volatile bool _cannotLocateJob;
+        private volatile string _locatingJobId;
 
         static JobLogView()
         {
@@ -219,7 +220,7 @@ namespace Melmedex.Rsm.UI.Common
                     // The log could not be retrieved. Could mean that the job is no longer present
                     // in the database, or that it is still being submitted.
                     // Display a message and try to locate the job asynchronously.
-                    CreateErrorLog(DetermineNoLogMessage(jobId, _cannotLocateJob));
+                    CreateErrorLog(DetermineNoLogMessage(jobId, _cannotLocateJob && _locatingJobId == jobId));
                     TryLocateJobAsync(jobId);
                     return;
                 }
@@ -275,8 +276,8 @@ namespace Melmedex.Rsm.UI.Common
             var color = _baseColor;
             var row = AppendErrorLog("Exception: ", exception.Message, font, color, 0);
             row = AppendErrorLog("Source: ", exception.Source, font, color, row);
-            // TargetSite can be null for some exceptions, and ToString would then throw here.
-            row = AppendErrorLog("TargetSite: ", exception.TargetSite.ToString(), font, color, row);
+            // TargetSite can be null for some exceptions, so it is only converted when present.
+            row = AppendErrorLog("TargetSite: ", exception.TargetSite != null ? exception.TargetSite.ToString() : null, font, color, row);
             row = AppendErrorLog("StackTrace: ", exception.StackTrace, font, color, row);
             _gridView.CheckAndResizeColumns();
             _gridView.ResumeLayout();
@@ -574,15 +575,17 @@ namespace Melmedex.Rsm.UI.Common
         }
 
         /// <summary>
-        /// Runs at most once per JobLogView, because _isLocatingJob is never reset. Any failure in
+        /// Runs at most once per job id in a row, tracked by _locatingJobId. Any failure in
         /// the status query also counts as "cannot locate".
         /// </summary>
         private void TryLocateJobAsync(string jobId)
         {
-            if (_isLocatingJob)
+            if (_isLocatingJob && _locatingJobId == jobId)
                 return;
 
             _isLocatingJob = true;
+            _locatingJobId = jobId;
+            _cannotLocateJob = false;
             if (String.IsNullOrEmpty(jobId))
             {
                 // With no job id there is nothing to query, so the job is treated as not found
@@ -602,7 +605,7 @@ namespace Melmedex.Rsm.UI.Common
                                                   // If any returned status does not exist, the job is
                                                   // treated as deleted. The next poll then shows the
                                                   // "deleted" message.
-                                                  if (statusTuples.Any(jobStatus => !jobStatus.Item2.Exists))
+                                                  if (statusTuples.Any(jobStatus => !jobStatus.Item2.Exists) && _locatingJobId == jobId)
                                                   {
                                                       _cannotLocateJob = true;
                                                   }
@@ -610,7 +613,7 @@ namespace Melmedex.Rsm.UI.Common
                                           };
             locateJobWorker.RunWorkerCompleted += (sender, eventArg) =>
                                                       {
-                                                          if (eventArg.Error != null)
+                                                          if (eventArg.Error != null && _locatingJobId == jobId)
                                                           {
                                                               _cannotLocateJob = true;
                                                           }
