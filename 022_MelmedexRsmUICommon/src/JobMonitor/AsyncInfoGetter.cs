@@ -122,12 +122,14 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
 					_asyncPortalLogThread = null;
 					_asyncPortalGetter.AsyncThread.Abort();
 					_asyncPortalGetter = null;
+					StartAsyncPortalGetterThread();
 				}
 
 				if (_asyncNativeGetter != null)
 				{
 					_asyncNativeGetter.AsyncThread.Abort();
 					_asyncNativeGetter = null;
+					StartAsyncNativeGetterThread();
 				}
 
 				_customSolveManagers.Clear();
