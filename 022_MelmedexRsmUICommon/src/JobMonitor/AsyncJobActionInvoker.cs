@@ -66,6 +66,7 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
     {
       // Copied so later changes to the caller's list do not change the reported pending IDs.
       _jobIds = new List<string>(jobIds).AsReadOnly();
+      _status = AsyncJobActionStatus.Running;
       InvokeActionAsync(progressCallback, jobIds);
     }
 
