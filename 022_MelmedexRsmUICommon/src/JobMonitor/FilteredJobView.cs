@@ -49,6 +49,9 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
         {
             // Stopped before base.Dispose so background getters do not call back into controls
             // that are being torn down.
+            _isStopping = true;
+            _refreshTimer.Stop();
+            _refreshTimer.Tick -= refreshTimer_Tick;
             _filter.StopInformationGetter();
             base.Dispose();
         }
