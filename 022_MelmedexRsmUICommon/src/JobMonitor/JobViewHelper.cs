@@ -160,8 +160,8 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
 		// Eg: RSM My_Cluster Configuration
 		public static string ComposeNativeDestination(string clusterConfiguration)
 		{
-		    // The native sub-index is never set and stays 0, so only the prefix "RSM " is returned
-		    // and the configuration name is dropped.
+		    // The native sub-index is the native prefix length, so it is above zero and the
+		    // configuration name is appended.
 		    return NativeDestination + (_nativeDestinationSubIndex > 0 ? clusterConfiguration : "");
 		}
 
@@ -190,8 +190,8 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
 
 		public static string GetNativeDisplayName(string jobDestination)
 		{
-			// With a sub-index of 0 the whole destination is returned, prefix included.
-			return jobDestination.Substring(_nativeDestinationSubIndex);
+			// Cuts off the native prefix by length; an empty (default native) destination stays empty.
+			return jobDestination.Substring(Math.Min(_nativeDestinationSubIndex, jobDestination.Length));
 		}
 
 		/// <summary>
@@ -367,7 +367,7 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
 			// The sub-index is fixed here from the localized prefix plus the separator, e.g.
 			// "Portal " gives 7.
 			PortalDestination += ComposeDestConj; _portalDestinationSubIndex = PortalDestination.Length;
-			NativeDestination += ComposeDestConj;
+			NativeDestination += ComposeDestConj; _nativeDestinationSubIndex = NativeDestination.Length;
 		}
 	}
 }
