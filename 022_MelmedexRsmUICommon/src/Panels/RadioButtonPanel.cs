@@ -309,7 +309,7 @@ namespace Melmedex.Rsm.UI.Common.Panels
         /// </summary>
         public void RepopulatePanel()
         {
-            if (_headerLabelPanel != null) _radioPanel.Controls.Add(_headerLabelPanel, 0, 0);
+            if (_headerLabelPanel != null) _radioPanel.Controls.Add(_headerLabelPanel, 0, 0, 1, 4);
             for (var radioButtonIndex = 0; radioButtonIndex < _radioButtons.Count; ++radioButtonIndex)
             {
                 _radioPanel.Controls.Add(_radioButtons[radioButtonIndex], _radioRow + radioButtonIndex * 2, 1, 1,
