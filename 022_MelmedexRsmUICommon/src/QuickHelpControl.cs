@@ -128,7 +128,7 @@ namespace Melmedex.Rsm.UI.Common
         {
             if (_anchoringParent != null)
             {
-                Point pt = _anchoringParent.Location;
+                Point pt = Point.Empty;
                 pt = new Point(pt.X + _anchoringParent.Width / 2,pt.Y );
                 QuickHelp.Show(quickHelpText, _anchoringParent,pt,_linkClickedDelegate);
             }
