@@ -229,10 +229,9 @@ namespace Melmedex.Rsm.UI.Common
             // Unix directories
             string binDir = Path.Combine(PathHelper.RSMConfigDirectory, "tools");
             binDir = Path.Combine(binDir, "linux");
-            // On Unix every mode other than RsmMonitor, including RsmMonitorTray, launches the
-            // config script. This differs from the Windows branch, where RsmMonitorTray selects
-            // the monitor.
-            string executable = uiMode == UiAppMode.RsmMonitor ? "rsmjobmonitor" : "rsmclusterconfig";
+            // On Unix RsmMonitor and RsmMonitorTray launch the monitor script, and every other
+            // mode launches the config script.
+            string executable = uiMode == UiAppMode.RsmMonitor || uiMode == UiAppMode.RsmMonitorTray ? "rsmjobmonitor" : "rsmclusterconfig";
             return Path.Combine(binDir, executable);
         }
 
@@ -585,9 +584,9 @@ namespace Melmedex.Rsm.UI.Common
             {
                 pid = System.Diagnostics.Process.GetCurrentProcess().Id;
                 cmdLineArgs = System.Environment.GetCommandLineArgs();
-                // RsmMonitorTray is grouped with config here, so its pid file goes to the config
-                // path.
-                bool isRsmConfigLaunch = uiMode != UiAppMode.RsmMonitor;
+                // RsmMonitorTray is grouped with the monitor here, so its pid file goes to the
+                // monitor path.
+                bool isRsmConfigLaunch = uiMode != UiAppMode.RsmMonitor && uiMode != UiAppMode.RsmMonitorTray;
                 // A failure to write the marker is logged but does not stop startup. Without the
                 // marker, later launches will not detect this instance.
                 CreateRsmUiMutex(pid, cmdLineArgs, isRsmConfigLaunch);
