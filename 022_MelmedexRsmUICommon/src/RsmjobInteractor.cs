@@ -6,7 +6,7 @@ using Melmedex.Rsm.Client.Core;
 namespace Melmedex.Rsm.UI.Common
 {
     /// <summary>
-    /// Holds what a test or job run needs to be cancelled. A cancellation token takes priority over
+    /// Holds what a test or job run needs to be cancelled. A cancellation token is cancelled in addition to
     /// aborting through the interaction client.
     /// </summary>
     public class RsmJobInteractor
@@ -46,18 +46,17 @@ namespace Melmedex.Rsm.UI.Common
         public bool AbortJob()
         {
             // See if we are doing a new test connection (file submit)
-            // If so, just cancel the request
+            // If so, cancel the request
             if (CancellationTokenSource != null)
             {
-                // When a token source exists, only the token is cancelled and the interaction
-                // client is never asked to abort.
+                // When a token source exists, the token is cancelled and the interaction
+                // client is also asked to abort if one is set.
                 CancellationTokenSource.Cancel();
-                return true;
             }
 
             // See if we're able to aborting the job via the job id
             if (InteractionClient == null)
-                return false;
+                return CancellationTokenSource != null;
 
             // Async fire-and-forget the abort
             InteractionClient.AbortAsync();
