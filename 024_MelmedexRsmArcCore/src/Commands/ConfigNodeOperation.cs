@@ -114,8 +114,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                     {
                         // Only the first -r that parses fixes each limit, so memory from "-r m:4gb
                         // -r m:8gb" stays at 4 GB. A negative parsed value means the resource was
-                        // not given: the limit becomes -1 bytes and later -r options can no longer
-                        // set it.
+                        // not given: the limit keeps the node's current value.
                         if (!_memorySet)
                         {
                             _memorySet = parsedMemoryResource >= 0;
@@ -126,8 +125,8 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                             }
                             else
                             {
-                                _maxMemory = -1;
-                                _memoryUnits = DataUnits.Byte;
+                                _maxMemory = currConfigInfo.BaseResources.TotalMemory;
+                                _memoryUnits = currConfigInfo.BaseResources.MemoryUnit;
                             }
                         }
                         if (!_diskSet)
@@ -140,8 +139,8 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                             }
                             else
                             {
-                                _maxDisk = -1;
-                                _diskUnits = DataUnits.Byte;
+                                _maxDisk = currConfigInfo.BaseResources.TotalDisk;
+                                _diskUnits = currConfigInfo.BaseResources.DiskUnit;
                             }
                         }
                     }
