@@ -46,11 +46,14 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             // Args[1] is the sub-command and Args[2] the queue name, so at least three arguments
             // are required. Only the exact word ADD adds a queue, while any sub-command starting
             // with REM or MOD counts, so "remove" and "modify" may be shortened. A sub-command
-            // matching none of the three leaves all three flags false and falls through to the
-            // modify path in ExecuteOperation.
+            // matching none of the three is rejected.
             _addQueue = Args[1].ToUpperInvariant().Equals("ADD");
             _removeQueue = Args[1].ToUpperInvariant().StartsWith("REM");
             _modifyQueue = Args[1].ToUpperInvariant().StartsWith("MOD");
+            if (!_addQueue && !_removeQueue && !_modifyQueue)
+            {
+                throw new ArgumentException(SystemMessage.Format("Unknown sub-command '{0}'", Args[1]));
+            }
             // A leading dash means a switch took the place of the queue name, so it is rejected
             // here before it can be used as a name.
             if (Args[2].StartsWith("-"))
@@ -312,9 +315,9 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                 string[] lines = returnedText.Split(new string[] { "/\\/\\/" }, StringSplitOptions.RemoveEmptyEntries);
                 int i = 0;
 
-                // The do-while runs at least once, so an empty reply would index lines[0] and
-                // throw. This loop depends on the server always returning at least one full row.
-                do
+                // Rows are printed only while a full group of fields remains, so a reply with no
+                // queues (the master then sends "no_response" as the text) prints no rows.
+                while (i + Utilities.QueueFieldHeaders.Length <= lines.Length)
                 {
                     for (int j = 0; j < Utilities.QueueFieldHeaders.Length; ++j)
                     {
@@ -331,12 +334,11 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                             queueData = new DataEntityPair<QueueEntry>(data.Data,
                                 new QueueEntry(priority, startTime, endTime, enabled, jobs, machines, users));
                         }
-                        // The index i advances once per column, so a reply that is not a whole
-                        // number of rows runs past the end of the array.
+                        // The index i advances once per column.
                         System.Console.Write(GeneralUtilities.CommandLineUtilities.PadCentered(lines[i++], Utilities.QueueFieldWidths[j], 1, j >= 5, true));
                     }
                     System.Console.WriteLine("");
-                } while (i < lines.Length);
+                }
 
                 System.Console.WriteLine("\n");
                 return true;
