@@ -203,9 +203,9 @@ namespace Melmedex.Rsm.Arc.Core.Commands
         var stars = resultParts.Any("*".Contains);
 
         int j = 0;
-        // The do-while writes at least one row, so an empty reply throws on resultParts[0], and a
-        // field count that is not a multiple of the header count overruns the array.
-        do
+        // Rows are written only while a full group of fields remains; an empty reply writes no
+        // rows and a trailing partial group is skipped.
+        while (j + Utilities.QueueFieldHeaders.Length <= resultParts.Length)
         {
           for (int i = 0; i < Utilities.QueueFieldHeaders.Length; i++)
           {
@@ -214,7 +214,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             Console.Write(CommandLineUtilities.PadCentered(resultParts[j++], Utilities.QueueFieldWidths[i], 1, i >= 6, true));
           }
           Console.WriteLine("");
-        } while (j < resultParts.Length);
+        }
 
         Console.WriteLine();
         if (stars)
