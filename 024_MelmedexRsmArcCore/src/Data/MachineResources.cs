@@ -210,8 +210,8 @@ namespace Melmedex.Rsm.Arc.Core.Data
 
             if (a.ExecutionUnitMode != b.ExecutionUnitMode)
                 throw new InvalidOperationException("Multiple Execution units are not allowed in a single instance");
-            // Throws DivideByZeroException when b has no execution units but still fits.
-            int maxJobsExec = a.ExecutionUnitCount/b.ExecutionUnitCount;
+            // A request with no execution units does not limit the count by cores.
+            int maxJobsExec = b.ExecutionUnitCount > 0 ? a.ExecutionUnitCount/b.ExecutionUnitCount : int.MaxValue;
 
             return Math.Min(Math.Min(maxJobsDisk, maxJobsMem), maxJobsExec);
         }
