@@ -41,22 +41,25 @@ namespace Melmedex.Rsm.Arc.Core.Managers
 		}
 		public bool AddClusterJobLoad(IEnumerable<DataEntityPair<MachineResources>> load)
 		{
+			var applied = new List<DataEntityPair<MachineResources>>();
 			foreach (var pair in load)
 			{
-				// Pairs already applied stay subtracted if a later pair returns false or throws,
-				// so a failed call can leave the database partly loaded.
+				// Pairs already applied are restored if a later pair returns false, but stay
+				// subtracted if a later pair throws, so a thrown call can leave the database partly loaded.
 				var databaseEntry = Database.FirstOrDefault(x => Utilities.MachinesAreTheSame(pair.Key, x.Key));
 				if (databaseEntry != null)
 				{
 					try
 					{
 						databaseEntry.Data -= pair.Data;
+						applied.Add(pair);
 						continue;
 					}
 					catch (InvalidOperationException)
 					{
 						// An InvalidOperationException from the subtraction is reported as false
 						// rather than passed on to the caller.
+						RemoveClusterJobLoad(applied);
 						return false;
 					}
 				}
