@@ -270,6 +270,10 @@ namespace Melmedex.Rsm.Arc.Core
             var resources = arg.Split(new[] { ':', ',' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < resources.Length; i++)
             {
+                if (i + 1 >= resources.Length)
+                {
+                    return false;
+                }
                 switch (resources[i].ToLower(CultureInfo.InvariantCulture).Trim().Substring(0, 1))
                 {
                     case "m":
@@ -406,12 +410,13 @@ namespace Melmedex.Rsm.Arc.Core
                     //  m1 is a name, m2 is an IpAddress
                     return GetAllMachineListingsFromDnsCache(machine1).Item2.Contains(ip2);
                 }
-                // The address side is looked up and its aliases are compared with the name,
-                // ignoring case.
+                // The name's addresses are checked for the address first; only then is the address
+                // side looked up and its aliases compared with the name, ignoring case.
                 if (IPAddress.TryParse(machine1, out ip1) && !IPAddress.TryParse(machine2, out ip2))
                 {
                     //  m1 is an IpAddress, m2 is a name
-                    return GetAllMachineListingsFromDnsCache(machine1).Item1.Contains(machine2, StringComparer.InvariantCultureIgnoreCase);
+                    return GetAllMachineListingsFromDnsCache(machine2).Item2.Contains(ip1) ||
+                           GetAllMachineListingsFromDnsCache(machine1).Item1.Contains(machine2, StringComparer.InvariantCultureIgnoreCase);
                 }
                 // Two different names are never resolved, so they count as different even when
                 // both point to the same host.
@@ -807,6 +812,8 @@ namespace Melmedex.Rsm.Arc.Core
 
                     if (mutexAlreadyExists)
                     {
+                        try
+                        {
                         //check if master service is running
                         var masterProcess = ProcessHelper.GetProcessesByName("ArcMasterService");
                         // After the 2-second pause, the check is repeated so that a master just
@@ -880,6 +887,11 @@ namespace Melmedex.Rsm.Arc.Core
                                 nodeStarted = true;
                             }
                         }
+                        }
+                        finally
+                        {
+                            somethingMutex.ReleaseMutex();
+                        }
 
                     }
                 }
@@ -918,6 +930,8 @@ namespace Melmedex.Rsm.Arc.Core
 
                 if (mutexAlreadyExists)
                 {
+                    try
+                    {
                     // check if master service is running with the correct user
                     Console.WriteLine("Checking if master service is running as {0}", username);
                     var processes = ProcessHelper.ProcessesByNameAndUser("ArcMasterService", null, username, false);
@@ -933,6 +947,11 @@ namespace Melmedex.Rsm.Arc.Core
                     if (ProcessHelper.GetRsmProcessByName("ArcMasterService").Any())
                     {
                         return true;
+                    }
+                    }
+                    finally
+                    {
+                        somethingMutex.ReleaseMutex();
                     }
                 }
                 return false;
