@@ -97,10 +97,9 @@ namespace Melmedex.Rsm.GeneralUtilities
                 }
             }
 
-            // Any Start requirement throws here, whatever its position value, so the Start check
-            // below is never reached. For AfterDelimiter a missing or negative offset is rejected;
-            // 0 means the first argument after the delimiter.
-            if (positionRequirement == PositionRequirement.Start || (positionRequirement == PositionRequirement.AfterDelimiter && (!positionValue.HasValue || positionValue.Value < 0)))
+            // For Start and AfterDelimiter a missing or negative offset is rejected; 0 means the
+            // first argument, or the first argument after the delimiter.
+            if ((positionRequirement == PositionRequirement.Start || positionRequirement == PositionRequirement.AfterDelimiter) && (!positionValue.HasValue || positionValue.Value < 0))
             {
                 throw new ArgumentException("Position value must be 0 or positive when using PositionRequirement.Start or AfterDelimiter");
             }
@@ -180,10 +179,9 @@ namespace Melmedex.Rsm.GeneralUtilities
 
             this.ValueType = valueType;
 
-            // This throws when the type is Nullable<T> and the default is null, which is the one
-            // kind of value type that can hold null; a non-nullable value type such as int with a
-            // null default passes, as does a null ValueType only if it is not reached here.
-            if (defaultValue == null && valueType.IsGenericType && (this.ValueType.GetGenericTypeDefinition() == typeof(Nullable<>)))
+            // This throws when the default is null for a value type that is not Nullable<T>, such
+            // as int; Nullable<T> and reference types may have a null default.
+            if (defaultValue == null && valueType.IsValueType && Nullable.GetUnderlyingType(valueType) == null)
             {
                 throw new InvalidOperationException("Can not set null default for a non nullable type");
             }
@@ -237,7 +235,7 @@ namespace Melmedex.Rsm.GeneralUtilities
             }
 
             // Same Nullable<T> check as in the constructor without a parsing function.
-            if (defaultValue == null && valueType.IsGenericType && (this.ValueType.GetGenericTypeDefinition() == typeof(Nullable<>)))
+            if (defaultValue == null && valueType.IsValueType && Nullable.GetUnderlyingType(valueType) == null)
             {
                 throw new InvalidOperationException("Can not set null default for a non nullable type");
             }
@@ -605,12 +603,12 @@ namespace Melmedex.Rsm.GeneralUtilities
             // are we testing against a short flag.
             if (!string.IsNullOrWhiteSpace(this.ShortFlag))
             {
-                // Any prefix of Flag at least one character shorter than ShortFlag is accepted as
-                // an abbreviation. For Flag "--file" and ShortFlag "--f" the loop accepts "--",
+                // Any prefix of Flag at least as long as ShortFlag is accepted as an
+                // abbreviation. For Flag "--file" and ShortFlag "--f" the loop accepts
                 // "--f", "--fi" and "--fil", the full flag having matched above.
                 if (this.Flag.StartsWith(this.ShortFlag, StringComparison.OrdinalIgnoreCase))
                 {
-                    for (int i = this.ShortFlag.Length - 1; i < this.Flag.Length; i++)
+                    for (int i = this.ShortFlag.Length; i < this.Flag.Length; i++)
                     {
                         if (commandLineFlag.Equals(this.Flag.Substring(0, i), StringComparison.OrdinalIgnoreCase))
                         {
