@@ -59,7 +59,7 @@ namespace Melmedex.Rsm.GeneralUtilities.Encryption
         /// Gets the maximum plaintext size that can be encrypted. 
         /// This is (RSA key size)-(size of overhead to format encrypted data)
         /// </summary>
-        public static int MaximumPlaintextToEncrypt => (KeySize - 384) / 8 + 7;
+        public static int MaximumPlaintextToEncrypt => (KeySize - 384) / 8 + 6;
 
         /// <summary>
         /// Gets or sets a value indicating whether to persist this encryption in the crypto cache.
