@@ -435,7 +435,10 @@ namespace Melmedex.Rsm.GeneralUtilities.Encryption
                     }
                 }
                 // The result is that we cannot clear strings as they are immutable
-                arrayToClear.Clear();
+                if (!(arrayToClear is Array))
+                {
+                    arrayToClear.Clear();
+                }
             }
         }
         #endregion
