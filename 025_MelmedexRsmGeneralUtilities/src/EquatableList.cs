@@ -32,14 +32,13 @@ namespace Melmedex.Rsm.GeneralUtilities
         {
             if (other == null) return false;
 
-            // Lists of different length are unequal before any sorting is done.
+            // Lists of different length are unequal before any element is compared.
             if (Count != other.Count) return false;
 
-            this.Sort();
-            // Both lists are sorted in place, so comparing reorders the caller's list and the
-            // other list, and T must be comparable or Sort throws.
-            other.Sort();
-            return this.SequenceEqual(other);
+            // Elements are matched against a copy of the other list, so neither list is reordered
+            // and T need not be comparable.
+            var remaining = new List<T>(other);
+            return this.All(t => remaining.Remove(t));
         }
     }
 }
