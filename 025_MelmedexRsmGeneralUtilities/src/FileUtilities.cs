@@ -183,8 +183,15 @@ namespace Melmedex.Rsm.GeneralUtilities
                 // Surrounding double quotes are stripped because environment values can hold a
                 // quoted path.
                 string dirTrimmed = dir.Trim(new char[] { '"' });
-                if (!IsReadOnly(dirTrimmed))
-                    return dirTrimmed;
+                try
+                {
+                    if (!IsReadOnly(dirTrimmed))
+                        return dirTrimmed;
+                }
+                catch (IOException)
+                {
+                    // A missing or unreachable candidate is skipped.
+                }
             }
             // Null when no candidate is writable.
             return null;
