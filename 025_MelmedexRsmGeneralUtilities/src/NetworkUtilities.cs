@@ -197,11 +197,12 @@ namespace Melmedex.Rsm.GeneralUtilities
             }
 
             // The hostname could be a URL containing the real host
-            if (IsUrl(hostName))
+            Uri uri;
+            if (IsUrl(hostName) && Uri.TryCreate(hostName, UriKind.Absolute, out uri))
             {
-                // Recurses on the URL's host; new Uri throws for a string starting with "http"
-                // that is not a valid URI, and that exception is outside the try below.
-                return TryIsLocalMachine(new Uri(hostName).Host, out isLocalMachine);
+                // Recurses on the URL's host; a string starting with "http" that is not a valid
+                // URI is checked as a plain host name below.
+                return TryIsLocalMachine(uri.Host, out isLocalMachine);
             }
 
             try
