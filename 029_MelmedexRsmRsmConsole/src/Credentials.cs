@@ -174,6 +174,21 @@ namespace Melmedex.Rsm.RsmConsole
     {
       // With -all and no -a, _account is still null here because the current identity is filled in
       // only for cache and list.
+      if (_allAccounts)
+      {
+        var configurationServices = ConfigurationServicesAdvanced.CreateNative() as IConfigurationServicesAdvanced;
+        if (configurationServices == null)
+        {
+          throw new InvalidOperationException("ConfigurationServices not created");
+        }
+        var credentialCache = CredentialCacheFactory.GetCredentialCache();
+        foreach (var account in configurationServices.GetCachedAccounts().Keys.ToList())
+        {
+          Console.WriteLine(SystemMessage.Format("Removing credentials cached for {0}", account));
+          credentialCache.RemoveAllPasswordEntriesForAccount(account);
+        }
+        return 0;
+      }
       Console.WriteLine(SystemMessage.Format("Removing credentials cached for {0}", _account));
       CredentialCacheFactory.GetCredentialCache().RemoveAllPasswordEntriesForAccount(_account);
       return 0;
