@@ -83,9 +83,11 @@ namespace Melmedex.Rsm.JobManagement.Client
 
         private void OnJobsChanged(EventArgs e)
         {
+            EventHandler<EventArgs> handler = JobsChanged;
+            if (handler == null) return;
             try
             {
-                JobsChanged(this, e);
+                handler(this, e);
             }
             catch (Exception ex)
             {
