@@ -95,7 +95,8 @@ namespace Melmedex.Rsm.JobManagement.Client
         {
             try
             {
-                LogChanged(this, e);
+                EventHandler<EventArgs> handler = LogChanged;
+                if (handler != null) handler(this, e);
             }
             catch (Exception ex)
             {
