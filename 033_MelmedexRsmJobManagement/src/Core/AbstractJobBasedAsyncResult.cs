@@ -173,11 +173,12 @@ namespace Melmedex.Rsm.JobManagement.Core
             var ar = direction == FileTransferDirection.Upload ? sm.UploadStorageAsync(id, JobDefinition.ClientDirectory, fd, AddLogMessages) :
                                                                 sm.DownloadStorageAsync(id, JobDefinition.ClientDirectory, fd, AddLogMessages);
             IStorageTransferResult result;
-            // The wait ends early if the operation is cancelled; result is still read right after
-            // it.
+            // The wait ends early if the operation is cancelled, leaving result null.
             ar.WaitUntilDone(CancellationTokenSource.Token.WaitHandle, out result);
             log = sm.GetLog(id, log.State);
             Utilities.Utilities.UpdateJobLog(JobHistory, JobId, log.Messages);
+            if (result == null)
+                return new TransferResult(null);
             return new TransferResult(result.Success, result.FilesTransferred);
         }
 
@@ -241,6 +242,7 @@ namespace Melmedex.Rsm.JobManagement.Core
         protected sealed override TResult TaskOperation()
         {
             bool acquired = false;
+            bool added = false;
             IMutex mutex = null;
             try
             {
@@ -251,10 +253,11 @@ namespace Melmedex.Rsm.JobManagement.Core
                     if (ShouldRejectOperation)
                     {
                         // A rejected operation still goes through the finally block, so
-                        // RemoveOperation and SetComplete run even though AddOperation did not.
+                        // SetComplete runs; RemoveOperation is skipped since AddOperation did not run.
                         return DoRejectOperation();
                     }
                     AddOperation();
+                    added = true;
                 }
                 bool createdMutex = false;
                 if (ShouldLockOutOtherOperations)
@@ -287,7 +290,8 @@ namespace Melmedex.Rsm.JobManagement.Core
             {
                 // Order matters: the operation is unregistered and marked complete before the job
                 // mutex is released.
-                RemoveOperation();
+                if (added)
+                    RemoveOperation();
                 SetComplete();
                 if (mutex != null)
                 {
