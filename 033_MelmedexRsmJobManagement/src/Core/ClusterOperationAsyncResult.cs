@@ -102,7 +102,8 @@ namespace Melmedex.Rsm.JobManagement.Core
                 result = new ClusterOperationResult(clusterResult.OutputData)
                              {
                                  JobId = InternalJobId,
-                                 Success = clusterResult.Success
+                                 Success = clusterResult.Success,
+                                 Cancelled = resultStatus == JobStatus.Aborted
                              };
                 result.AddMessages(clusterResult.LogMessages);
                 // The job history is updated only after the runner has been disposed and the
