@@ -156,8 +156,8 @@ namespace Melmedex.Rsm.JobManagement.Core
             // We call GetMatchingFiles before we do the transfer as the destination may get deleted after the files are transferred
             var matchingFiles = GetMatchingFiles(direction, package, DestinationMachine, RemotePort);
 
-            // Transfer messages go to AddLogMessages, which forwards them only to the optional
-            // callback and does not add them to this handler's own message list.
+            // Transfer messages go to AddLogMessages, which adds them to this handler's own
+            // message list and forwards them to the optional callback.
             var result = StorageManagement.Utilities.TransferFiles(transferManager, package, 1000, AddLogMessages, cancelHandle);
             if (result.Item1 != TransferError.NoError)
             {
@@ -430,7 +430,11 @@ namespace Melmedex.Rsm.JobManagement.Core
             {
                 throw new ArgumentNullException("messages");
             }
-            // Without a callback, transfer messages are dropped after the null check.
+            // Transfer messages are stored here and also forwarded to the optional callback.
+            foreach (var message in messages)
+            {
+                AddLogMessage(message);
+            }
             if (_messagesCallback != null)
             {
                 _messagesCallback(messages);
