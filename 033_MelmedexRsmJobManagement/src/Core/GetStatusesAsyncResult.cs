@@ -61,6 +61,8 @@ namespace Melmedex.Rsm.JobManagement.Core
             var compressedResults = new List<Tuple<Id, IClusterResult>>();
             var clusterConfigurationNames = new List<string>();
             var jobDefinitions = new List<JobDefinition>();
+            var jobClusterNames = new Dictionary<Id, string>();
+            var clusterNameByCmdId = new Dictionary<Id, string>();
             try
             {
                 foreach (Id jobId in jobIdsCopy)
@@ -78,6 +80,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                         JobDefinition jobDefinition = JobHistory.GetJobDefinition(jobId);
                         if (jobDefinition != null)
                         {
+                            jobClusterNames[jobId] = jobDefinition.ClusterConfigurationName;
                             // Only the first job definition per cluster configuration name is
                             // kept, so each cluster gets exactly one getAllStatus call however
                             // many of its jobs are queried.
@@ -110,6 +113,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                                 _interactionFactory ?? new DefaultInteractionFactory(),
                                 "getAllStatus");
 
+                            clusterNameByCmdId[newCmdId] = jobDefinition.ClusterConfigurationName;
                             clusterOperations.Add(new Tuple<Id, IClusterOperationAsyncResult>(newCmdId, getStatusResult));
                             getStatusResult.Start();
                         }
@@ -123,7 +127,11 @@ namespace Melmedex.Rsm.JobManagement.Core
                             {
                                 // The accumulated results are passed in so a job already resolved
                                 // (from stored state or an earlier cluster) is not added twice.
-                                results.AddRange(ParseAllStatusResultsAndDeduplicate(resultPair.Item2, jobIdsCopy, results));
+                                string clusterName;
+                                if (!clusterNameByCmdId.TryGetValue(resultPair.Item1, out clusterName))
+                                    continue;
+                                var clusterJobIds = jobIdsCopy.Where(id => jobClusterNames.ContainsKey(id) && jobClusterNames[id] == clusterName).ToList();
+                                results.AddRange(ParseAllStatusResultsAndDeduplicate(resultPair.Item2, clusterJobIds, results));
                             }
                         }
                     }
@@ -266,7 +274,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                 {
                     // A job already resolved elsewhere is skipped, so each id appears at most once
                     // in the final results.
-                    if (!resultsToIgnore.Select(x => x.Item1.RealId).Contains(historyIdCmdId.RealId))
+                    if (!resultsToIgnore.Select(x => x.Item1).Contains(historyIdCmdId))
                     {
                         JobStatus jobstatus;
                         // Status names parse case-insensitively. An unrecognised name still counts
