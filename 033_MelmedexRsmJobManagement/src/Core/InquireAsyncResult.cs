@@ -89,9 +89,9 @@ namespace Melmedex.Rsm.JobManagement.Core
                 return false;
             }
 
-            // Goes ahead only for a finished job, or for a terminal job that has not been
+            // Goes ahead only for a running job, or for a terminal job that has not been
             // released. A released job has nothing left to fetch.
-            if ((PersistedStatus.JobStatus == JobStatus.Finished) || (PersistedStatus.IsJobTerminal && !PersistedStatus.IsJobReleased))
+            if ((PersistedStatus.JobStatus == JobStatus.Running) || (PersistedStatus.IsJobTerminal && !PersistedStatus.IsJobReleased))
             {
                 return true;
             }
