@@ -15,5 +15,16 @@ namespace Melmedex.Rsm.JobManagement.Core
             // other must not be null, or this throws a NullReferenceException.
             return (other.Item1 == Item1) && (other.Item2 == Item2);
         }
+
+        public override bool Equals(object obj)
+        {
+            JobOperation other = obj as JobOperation;
+            return other != null && Equals(other);
+        }
+
+        public override int GetHashCode()
+        {
+            return (Item1.GetHashCode() * 397) ^ (Item2 != null ? Item2.GetHashCode() : 0);
+        }
     }
 }
