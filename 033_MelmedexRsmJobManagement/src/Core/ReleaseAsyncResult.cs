@@ -129,6 +129,13 @@ namespace Melmedex.Rsm.JobManagement.Core
                         abortRequest.WaitUntilDone(CancellationTokenSource.Token.WaitHandle, out terminateResult);
                     }
 
+                    if (terminateResult == null)
+                    {
+                        result.Cancelled = true;
+                        Utilities.Utilities.UpdateJobLog(JobHistory, JobId, result.LogMessages);
+                        return result;
+                    }
+
                     result.Success = terminateResult.Success;
                     result.AddMessages(terminateResult.LogMessages);
 
