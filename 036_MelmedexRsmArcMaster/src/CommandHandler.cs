@@ -32,6 +32,7 @@ namespace Melmedex.Rsm.Arc.Master
 
         public override void PerformOperationBasedOnStreamData(StreamPacketInfo dataGatherer, Tuple<IExtendedJobDatabaseInteractor, IExtendedLoadDatabaseInteractor, IQueueDatabaseInteractor> databaseInteractors)
         {
+            AppDomain.CurrentDomain.UnhandledException -= ArcUtilities.CurrentDomain_UnhandledException;
             AppDomain.CurrentDomain.UnhandledException += ArcUtilities.CurrentDomain_UnhandledException;
 
             var dataByteList = dataGatherer.Bytes;
