@@ -98,7 +98,14 @@ namespace Melmedex.Rsm.Arc.Master
         {
             LogService.Debug(SystemMessage.Format("Rolling back Resources for job {0} on {1}", jobEntry.JobNumber, machineToNotify.Key));
             new Communicator<JobEntry, ConvertibleString>(
-                (entry, returnedText, commString) => Validater(entry, returnedText, commString, machineToNotify.Key, "failed submission resource rollback"),
+                (entry, returnedText, commString) =>
+                {
+                    // A rollback reply is only logged; the job keeps the status it already has.
+                    var previousStatus = entry.Status;
+                    bool confirmed = Validater(entry, returnedText, commString, machineToNotify.Key, "failed submission resource rollback");
+                    entry.Status = previousStatus;
+                    return confirmed;
+                },
                 OnCommunicationFailure
             ).SendObjectToRemoteMachine(machineToNotify.Key, ConfigurationSettings.MasterToSlavePort, jobEntry, (byte)MessageIntent.SubmitResourceUnloadToSlave,
                 (byte)MessageIntent.SubmittedResourceUnloadFromSlave, "job submittor", "failed submission resource rollback");
