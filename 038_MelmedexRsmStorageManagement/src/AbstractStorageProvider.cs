@@ -126,11 +126,14 @@ namespace Melmedex.Rsm.StorageManagement
             // Messages are pushed to the requestor in batches once the count exceeds the
             // configured buffer size; with the default of 2 the callback fires on the third
             // message. With no callback the collection only grows until read.
-            _messages.Add(message);
-            if (_addMessagesCallback != null && _messages.Count > _transferMessageBufferSize)
+            lock (_messages)
             {
-                _addMessagesCallback(_messages);
-                _messages.Clear();
+                _messages.Add(message);
+                if (_addMessagesCallback != null && _messages.Count > _transferMessageBufferSize)
+                {
+                    _addMessagesCallback(_messages);
+                    _messages.Clear();
+                }
             }
         }
 
@@ -377,7 +380,10 @@ namespace Melmedex.Rsm.StorageManagement
         public List<ILogMessage> MessagesFrom(int startFrom)
         {
             // Throws if startFrom is negative or greater than the message count.
-            return _messages.GetRange(startFrom, _messages.Count - startFrom);
+            lock (_messages)
+            {
+                return _messages.GetRange(startFrom, _messages.Count - startFrom);
+            }
         }
 
         /// <summary>
@@ -387,9 +393,12 @@ namespace Melmedex.Rsm.StorageManagement
         public List<ILogMessage> GetMessagesAndClear()
         {
             // Copies before clearing so the returned list is unaffected by the clear.
-            List<ILogMessage> messages = _messages.GetRange(0, _messages.Count);
-            _messages.Clear();
-            return messages;
+            lock (_messages)
+            {
+                List<ILogMessage> messages = _messages.GetRange(0, _messages.Count);
+                _messages.Clear();
+                return messages;
+            }
         }
 
         /// <summary>
