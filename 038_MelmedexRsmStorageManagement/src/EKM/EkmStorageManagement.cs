@@ -143,13 +143,14 @@ namespace Melmedex.Rsm.StorageManagement.EKM
 
       // Create package
       TransferPackage package = new TransferPackage(TransferDirection.Undefined, GetArchitecture());
+      package.Target = new TransferTarget(GetArchitecture(), userName, urlStr, 0);
       package.Files = new List<string> { "*" };
       package.RemotePath = storageId;
 
       // Create provider
       var provider = StorageProviderFactory.CreateStorageProvider(999, package, null, null);
-      // The "*" pattern returns every file in the storage. The package target is left unset here,
-      // unlike in Release and Transfer.
+      // The "*" pattern returns every file in the storage. The package target is set here,
+      // as in Release and Transfer.
       var list = provider.FindMatchingFiles(package); 
 
       // Get files
