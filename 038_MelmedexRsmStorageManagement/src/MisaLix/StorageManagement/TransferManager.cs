@@ -641,11 +641,21 @@ namespace Melmedex.Rsm.StorageManagement
                 _completeTransfers.Add(id, _currentTransfer);
                 _currentTransfer = null;
 
-                if (_transferQueue.Count > 0)
+                while (_currentTransfer == null && _transferQueue.Count > 0)
                 {
                     _currentTransfer = _transferQueue.Dequeue();
-                    // If the next Start throws, it stays current and the rest of the queue waits.
-                    _currentTransfer.Start();
+                    // If the next Start throws, it is moved to the complete list (Start has marked it
+                    // finished with its error) and the following queued one is tried.
+                    try
+                    {
+                        _currentTransfer.Start();
+                    }
+                    catch (Exception ex)
+                    {
+                        LogService.Log(LogLevel.Error, "TransferClient.OnTransferDone: {0}", ex.Message);
+                        _completeTransfers.Add(_currentTransfer.Id, _currentTransfer);
+                        _currentTransfer = null;
+                    }
                 }
             }
         }
