@@ -220,8 +220,7 @@ namespace Melmedex.Rsm.StorageManagement.SSH
         /// <param name="location">Identifier of the storage to delete.</param>
         public override void DeleteStorage(string location)
         {
-            // The location argument is not read; the directory deleted is the remote path of the
-            // current package.
+            // The directory deleted is the one named by the location argument.
             string keyPath = Environment.GetEnvironmentVariable("KEYPATH");
             if (string.IsNullOrEmpty(keyPath))
             {
@@ -249,7 +248,7 @@ namespace Melmedex.Rsm.StorageManagement.SSH
                 _package.Target.Account,
                 _package.Machine,
                 _package.LocalPath,
-                _package.RemotePath,
+                location,
                 keyPath );
 
             // do it
@@ -303,6 +302,8 @@ namespace Melmedex.Rsm.StorageManagement.SSH
             }
 
             IDictionary<string, string> environment = new Dictionary<string, string>();
+            environment.Add("RSM_HPC_FILELIST", FileNameListToStringFormat(packageToMatch.Files));
+            environment.Add("RSM_HPC_FILEEXCLUDE", FileNameListToStringFormat(packageToMatch.Exclusions));
 
             // the platform where we will execute CLI commands is
             // in _package.Target.Account and _package.Machine
@@ -320,13 +321,13 @@ namespace Melmedex.Rsm.StorageManagement.SSH
                 _package.Target.Account,
                 _package.Machine,
                 _package.LocalPath,
-                _package.RemotePath,
+                packageToMatch.RemotePath,
                 keyPath );
 
             // do it
             ClusterOps ops = new ClusterOps();
-            // The remote listing uses the account, machine and remote path of this provider's own
-            // package, not those of packageToMatch; only its direction is read.
+            // The remote listing uses the account and machine of this provider's own package, with
+            // the remote path, file names and exclusions of packageToMatch.
             var ret = ops.RunGenericOperation(
                 cluster,
                 this,
