@@ -60,9 +60,8 @@ namespace Melmedex.Rsm.StorageManagement
                 HistoryManager.CreateHistory(id, clusterConfig);
                 HistoryManager.UpdateLog(id, (IEnumerable<ILogMessage>)creationResult.LogMessages);
 
-                // Success is reported as true whenever no exception was thrown, whatever
-                // creationResult said.
-                return new StorageCreationResult(true, id);
+                // Success is reported only when the back end reports success and returned a storage id.
+                return new StorageCreationResult(creationResult.Success && id.FullyDefined, id);
             }
             catch (Exception Ex)
             {
