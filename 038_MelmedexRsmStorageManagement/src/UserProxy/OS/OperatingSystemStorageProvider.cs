@@ -371,7 +371,21 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
          FileInfo targetFileInfo = new FileInfo(remoteFilepath);
          // The cancel event lets a long copy stop partway through, which leaves a partial target
          // file.
-         FileCopyUnmanaged.CopyFile(new FileInfo(localFilePath), targetFileInfo, _package.Volatile, _cancelEvent);
+         try
+         {
+            FileCopyUnmanaged.CopyFile(new FileInfo(localFilePath), targetFileInfo, _package.Volatile, _cancelEvent);
+         }
+         catch
+         {
+            File.Delete(remoteFilepath);
+            throw;
+         }
+         long targetLength = targetFileInfo.Length;
+         if (targetLength != new FileInfo(localFilePath).Length)
+         {
+            File.Delete(remoteFilepath);
+            return targetLength;
+         }
 
          // if desired, track uploaded files..certain files must always upload since the receiving side
          // dos not track files and thus always does an overwrite of the local files on the client side.
@@ -632,6 +646,10 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
             if (_artificialTransferDelayMs > 0)
                Thread.Sleep(TimeSpan.FromMilliseconds(_artificialTransferDelayMs));
             return bytesDownloaded;
+         }
+         catch (FileNotFoundException)
+         {
+            return -1; // file not found
          }
          catch (Exception ex)
          {
