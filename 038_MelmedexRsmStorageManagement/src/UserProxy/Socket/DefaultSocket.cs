@@ -125,7 +125,16 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                     // Not sure whether the Close() logic is still required, but need to be careful in changing this
                     // From https://learn.microsoft.com/en-us/dotnet/api/system.net.sockets.socket.shutdown?view=netframework-4.0
                     // Remarks: Successive calls to the Shutdown method will throw an exception
-                    _socket.Shutdown(SocketShutdown.Both);
+                    try
+                    {
+                        _socket.Shutdown(SocketShutdown.Both);
+                    }
+                    catch (SocketException)
+                    {
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
                     // Shutdown runs before Close so both directions are ended before the handle is
                     // released. Shutdown is called only once, because _disposed stops a second
                     // pass.
