@@ -148,7 +148,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy
                     LogMessageType.Information,
                     LogMessageSource.UserProxy,
                     0,
-                    string.Format(CultureInfo.CurrentCulture,
+                    string.Format(CultureInfo.CurrentCulture, "{0}",
                         SystemMessage.Format("Files to be downloaded from {0}:", 
                             package.RemotePath))));
 
