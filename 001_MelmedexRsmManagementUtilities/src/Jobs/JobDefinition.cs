@@ -418,6 +418,7 @@ namespace Melmedex.Rsm.ManagementUtilities.Jobs
             }
 
             // Environment
+            _environment.Clear();
             var environmentNodes = xmlNode.SelectNodes("environment");
             if (environmentNodes != null)
             {
@@ -427,11 +428,10 @@ namespace Melmedex.Rsm.ManagementUtilities.Jobs
                     {
                         string name = envNode.Attributes["name"].InnerText;
                         string value = envNode.InnerText;
-                        // Dictionary.Add throws on a repeated name or on a name already present,
-                        // so reading into a definition that already holds variables can fail.
-                        // Empty values are kept here although AddOrUpdateEnvironmentVariable would
-                        // drop them.
-                        _environment.Add(name, value);
+                        // Existing variables are cleared before loading, and a name repeated in
+                        // the file keeps its last value. Empty values are kept here although
+                        // AddOrUpdateEnvironmentVariable would drop them.
+                        _environment[name] = value;
                     }
                 }
             }
