@@ -34,6 +34,8 @@ namespace Melmedex.Rsm.Client.Common
             // Run may never have been called, so the task can still be null here.
             if (!_disposed && _asyncOperationTask != null)
             {
+                // A task can only be disposed once it has finished, so wait for it first.
+                ((IAsyncResult)_asyncOperationTask).AsyncWaitHandle.WaitOne();
                 _asyncOperationTask.Dispose();
             }
 
