@@ -58,7 +58,12 @@ namespace Melmedex.Rsm.Utilities
                 {
                     LoadConfiguration();
                 }
-                return new ReadOnlyDictionary<string, ApplicationSettings>(_appSettingSections);
+                // A copy taken under the lock, so a Combine on another thread cannot change the
+                // dictionary while the caller enumerates it.
+                lock (_lockObject)
+                {
+                    return new ReadOnlyDictionary<string, ApplicationSettings>(new Dictionary<string, ApplicationSettings>(_appSettingSections));
+                }
             }
         }
 
@@ -115,17 +120,24 @@ namespace Melmedex.Rsm.Utilities
             if (other._appSettingSections == null)
                 other.LoadConfiguration();
 
+            // The other's sections are copied under its own lock before being applied here.
+            List<KeyValuePair<string, ApplicationSettings>> otherSections;
+            lock (other._lockObject)
+            {
+                otherSections = new List<KeyValuePair<string, ApplicationSettings>>(other._appSettingSections);
+            }
+
             lock (_lockObject)
             {
-                foreach (KeyValuePair<string, ApplicationSettings> othersection in other._appSettingSections)
+                foreach (KeyValuePair<string, ApplicationSettings> othersection in otherSections)
                 {
                     // Shared keys merge value by value with the other's value winning; sections
                     // only in the other are added by reference, so later changes to either object
                     // reach both.
                     if (_appSettingSections.ContainsKey(othersection.Key))
-                        _appSettingSections[othersection.Key].Combine(other._appSettingSections[othersection.Key]);
+                        _appSettingSections[othersection.Key].Combine(othersection.Value);
                     else
-                        _appSettingSections[othersection.Key] = other._appSettingSections[othersection.Key];
+                        _appSettingSections[othersection.Key] = othersection.Value;
                 }
             }
         }
