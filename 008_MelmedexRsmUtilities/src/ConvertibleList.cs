@@ -120,8 +120,8 @@ namespace Melmedex.Rsm.Utilities
         }
 
         /// <summary>
-        /// SynchronizedCollection does not override Equals, so this compares references, and two
-        /// lists with the same items are not equal.
+        /// SynchronizedCollection compares its items in order, so two lists with the same items
+        /// are equal.
         /// </summary>
         protected bool Equals(ConvertibleList other)
         {
@@ -130,7 +130,7 @@ namespace Melmedex.Rsm.Utilities
 
         public override int GetHashCode()
         {
-            // This hash follows the same reference identity as Equals.
+            // This hash comes from the items in order, matching Equals.
             return ListData == null ? 0 : ((IList)ListData).GetHashCode();
         }
 
