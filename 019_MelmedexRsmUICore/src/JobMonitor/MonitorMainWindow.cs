@@ -190,9 +190,10 @@ namespace Melmedex.Rsm.UI.Core.JobMonitor
                 _jobDestinationComboBox.AddItem(df.DispatcherName);
             }
             // SelectedIndex 0 is set before the handler is attached, so the initial selection does
-            // not trigger a tree selection. With no destinations the list is empty and index 0 has
-            // no item.
-            _jobDestinationComboBox.SelectedIndex = 0;
+            // not trigger a tree selection. With no destinations the list is empty and nothing is
+            // selected.
+            if (_jobDestinationComboBox.Count > 0)
+                _jobDestinationComboBox.SelectedIndex = 0;
             // The handler is attached here rather than when the combo box is created, so the items
             // added above and the default selection raise no events.
             _jobDestinationComboBox.SelectionChanged += jobDestinationComboBox_CurrentSelectionChanged;
