@@ -235,7 +235,7 @@ namespace Melmedex.Rsm.StorageManagement
         if (resultLength > 0)
         {
           messageCallback(new LogMessage(LogMessageType.Information, LogMessageSource.Client, 0,
-            string.Format(CultureInfo.CurrentCulture, SystemMessage.Format("Compressed file {0} {1}% in {2:#.##} sec",
+            string.Format(CultureInfo.CurrentCulture, "{0}", SystemMessage.Format("Compressed file {0} {1}% in {2:#.##} sec",
             Path.GetFileName(localFilePath), resultLength, (DateTime.Now - start).TotalSeconds))));
 
           // The original write time is copied onto the compressed file so that the upload list's
