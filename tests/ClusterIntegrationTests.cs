@@ -23,6 +23,7 @@ namespace Melmedex.Rsm.Tests
     {
         // A cluster type's commands file: the submit runs a shell process, then parses its output
         // with an IronPython script.
+        // A variable that the process defines twice keeps its last value.
         private const string CommandsXml = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <jobCommands version=""3"" name=""Test Cluster Commands"">
   <environment>
@@ -33,7 +34,7 @@ namespace Melmedex.Rsm.Tests
       <application><app>/bin/sh</app></application>
       <arguments>
         <arg>-c</arg>
-        <arg>""echo %GREETING% %RSM_HPC_COMMAND%; echo !RSM_DEFINE RSM_HPC_OUTPUT_JOBID=42; exit %EXIT_CODE%""</arg>
+        <arg>""echo %GREETING% %RSM_HPC_COMMAND%; echo !RSM_DEFINE RSM_HPC_OUTPUT_JOBID=41; echo !RSM_DEFINE RSM_HPC_OUTPUT_JOBID=42; exit %EXIT_CODE%""</arg>
       </arguments>
       <outputs><variableName>RSM_HPC_OUTPUT_JOBID</variableName></outputs>
     </primaryCommand>

@@ -129,6 +129,10 @@ namespace Melmedex.Rsm.Tests
 
             Assert.Equal(0, Rsm("creds clear -a " + (Environment.UserName == "root" ? "nobody" : Environment.UserName), true).code);
             Assert.Contains("No credentials cached.", Rsm("creds list", true).output);
+            // -all clears every account's entries.
+            Assert.Equal(0, Rsm("creds cache -rq Local", true, "secret").code);
+            Assert.Equal(0, Rsm("creds clear -all", true).code);
+            Assert.Contains("No credentials cached.", Rsm("creds list", true).output);
         }
 
         [Fact]

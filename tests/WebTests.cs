@@ -102,10 +102,12 @@ namespace Melmedex.Rsm.Tests
             var web = Serializer.DeserializeWebResult<WebClusterConfiguration>(proxy.GetClusterConfiguration("local")).Data;
             web.Name = "web";
             web.ClusterType = "SGE";
+            web.NativeSettings = new[] { "opts=-l h_vmem=4G" };
             Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.AddOrUpdateClusterConfiguration(web.Serialize())));
             Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.AddOrUpdateConfiguredQueue("lq", "local", "local")));
             Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.CacheCredentials("webuser", "secret", new JavaScriptSerializer().Serialize(new[] { "web" }))));
             Assert.Contains("web", Serializer.DeserializeWebResult<List<string>>(_f.Launcher.GetClusterConfigurations()).Data);
+            Assert.Contains("opts=-l h_vmem=4G", Serializer.DeserializeWebResult<WebClusterConfiguration>(proxy.GetClusterConfiguration("web")).Data.NativeSettings);
             Assert.Equal("lq", Serializer.DeserializeWebResult<List<QueueInformation>>(_f.Launcher.GetQueues("local")).Data.Single().Name);
             var accounts = Serializer.DeserializeWebResult<GetCachedAccountsResult>(proxy.GetCachedAccounts()).Data.Accounts;
             Assert.Contains("web", accounts.Single(account => account.Name == "webuser").Destinations);
