@@ -500,10 +500,10 @@ namespace Melmedex.Rsm.ManagementUtilities
             ClusterType = (ClusterType)Enum.Parse(typeof(ClusterType), typeNode.InnerText);
 
             // The keyword tag is optional. When it is absent, the current CustomKeyword is kept.
-            var nodeNode = xmlNode.SelectSingleNode("keyword");
-            if (nodeNode != null)
+            var keywordNode = xmlNode.SelectSingleNode("keyword");
+            if (keywordNode != null)
             {
-                CustomKeyword = nodeNode.InnerText.Trim();
+                CustomKeyword = keywordNode.InnerText.Trim();
             }
 
             var machineNode = xmlNode.SelectSingleNode("machine");
@@ -802,10 +802,10 @@ namespace Melmedex.Rsm.ManagementUtilities
             // compared case-sensitively.
             foreach (var entry in other._clusterSettings)
             {
-                string otherValue;
-                if (!_clusterSettings.TryGetValue(entry.Key, out otherValue))
+                string thisValue;
+                if (!_clusterSettings.TryGetValue(entry.Key, out thisValue))
                     return false;
-                if (otherValue != entry.Value)
+                if (thisValue != entry.Value)
                     return false;
             }
 

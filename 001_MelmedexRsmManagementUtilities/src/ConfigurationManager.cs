@@ -430,8 +430,7 @@ namespace Melmedex.Rsm.ManagementUtilities
         /// <returns></returns>
         public static ClusterConfiguration CreateConfiguration(string name)
         {
-            var cc = new ClusterConfiguration(name);
-            return cc;
+            return new ClusterConfiguration(name);
         }
 
         /// <summary>

@@ -265,7 +265,7 @@ namespace Melmedex.Rsm.ManagementUtilities
                 cc.RemoteAccount = sshAccount;
             }
 
-            // Undefined leaves the platform at ClusterConfiguration's own default.
+            // Unknown leaves the platform at ClusterConfiguration's own default.
             if (platform != CommandPlatform.Unknown)
             {
                 cc.SubmitHostPlatform = platform;

@@ -109,8 +109,8 @@ namespace Melmedex.Rsm.ManagementUtilities
         /// </summary>
         public int CompareTo(Object other)
         {
-            Id o = (Id)other;
-            return String.Compare(InternalId, o.InternalId, StringComparison.Ordinal);
+            Id otherId = (Id)other;
+            return String.Compare(InternalId, otherId.InternalId, StringComparison.Ordinal);
         }
         public override bool Equals(object obj)
         {
@@ -244,7 +244,7 @@ namespace Melmedex.Rsm.ManagementUtilities
             {
                 throw new XmlException(Message.Format("timestamp tag not found"));
             }
-            DateTime buffer;
+            DateTime parsedTimestamp;
             // The format has a 12-hour clock and no fractions, for example "Monday, March 04, 2024
             // 01:05:09 PM". It must match the one used in ToXmlWriter or saved Ids will not parse
             // back.
@@ -252,13 +252,13 @@ namespace Melmedex.Rsm.ManagementUtilities
                 "dddd, MMMM dd, yyyy hh:mm:ss tt",
                 new CultureInfo("en-US", true),
                 DateTimeStyles.None,
-                out buffer))
+                out parsedTimestamp))
             {
                 throw new XmlException(Message.Format("timestamp could not be parsed"));
             }
             // The parsed value is tagged as UTC without any conversion, because ToXmlWriter writes
             // the UTC timestamp as it is.
-            Timestamp = new DateTime(buffer.Ticks, DateTimeKind.Utc);
+            Timestamp = new DateTime(parsedTimestamp.Ticks, DateTimeKind.Utc);
         }
 
         public override void ToXmlWriter(XmlTextWriter xml)

@@ -276,8 +276,8 @@ namespace Melmedex.Rsm.ManagementUtilities {
             get {
                 lock (LockObject) {
                     if (string.IsNullOrEmpty(_configurationDirectory)) {
-                        // The resolved path is cached only once it exists or can be created.
-                        // Otherwise the next read tries to resolve it again.
+                        // The resolved path is cached even when it does not exist and cannot be
+                        // created; such a path falls back to the default below on each read.
                         _configurationDirectory = GetConfigurationDirectoryByVersion(
                             GlobalProperties.GetAppSetting<string>(ConfigurationDirectorySetting),new VersionInfo().VersionString);
                         // Test whether this is a directory we can write to

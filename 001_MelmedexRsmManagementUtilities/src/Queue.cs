@@ -249,8 +249,8 @@ namespace Melmedex.Rsm.ManagementUtilities
         }
         public int CompareTo(Object other)
         {
-            Queue o = (Queue)other;
-            return String.Compare(Name, o.Name, StringComparison.Ordinal);
+            Queue otherQueue = (Queue)other;
+            return String.Compare(Name, otherQueue.Name, StringComparison.Ordinal);
         }
         public override bool Equals(object obj)
         {

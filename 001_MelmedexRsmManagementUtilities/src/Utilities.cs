@@ -356,7 +356,7 @@ namespace Melmedex.Rsm.ManagementUtilities
                 // convert encrypted blob to array to transport
                 packetDataForLauncher = encryptedBlobForLauncher.ToArray();
                 // dump password entry object into GPB, encrypt with launcher public key, and set to pass across
-                encryptedBlobForProxy = ((AbstractPacketDataHandler<PasswordEntry>)passwordEntry).ToPacketData(true);
+                encryptedBlobForProxy = passwordEntry.ToPacketData(true);
                 // convert encrypted blob to array to transport
                 packetDataForProxy = encryptedBlobForProxy.ToArray();
 

@@ -27,7 +27,7 @@ namespace Melmedex.Rsm.ManagementUtilities.Ekm
             {
                 foreach (var type in ekmApiProviderAssembly.GetTypes())
                 {
-                    Type t;
+                    Type implementedInterface;
                     // Types whose Assembly is a different assembly are skipped, so interface
                     // implementations from anywhere else are never picked.
                     if (type.Assembly != ekmApiProviderAssembly)
@@ -36,15 +36,15 @@ namespace Melmedex.Rsm.ManagementUtilities.Ekm
                     }
                     // A type that implements both interfaces counts only as the raw service type.
                     // When several types match, the last one enumerated wins.
-                    t = type.GetInterface(rawServiceInterfaceTypeName);
-                    if (t != null)
+                    implementedInterface = type.GetInterface(rawServiceInterfaceTypeName);
+                    if (implementedInterface != null)
                     {
                         rawServiceType = type;
                     }
                     else
                     {
-                        t = type.GetInterface(connectionFactoryInterfaceTypeName);
-                        if (t != null)
+                        implementedInterface = type.GetInterface(connectionFactoryInterfaceTypeName);
+                        if (implementedInterface != null)
                         {
                             connectionFactoryType = type;
                         }
