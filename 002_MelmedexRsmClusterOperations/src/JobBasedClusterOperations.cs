@@ -59,8 +59,7 @@ namespace Melmedex.Rsm.ClusterOperations
                                              FileSearchPatterns = fileSearchPatterns
                                          })
             {
-                var returnresult = script.Execute(logger, jobInfo, handle);
-                return returnresult;
+                return script.Execute(logger, jobInfo, handle);
             }
         }
 
@@ -74,8 +73,7 @@ namespace Melmedex.Rsm.ClusterOperations
                     var script = new InterruptOperation(_clusterInstanceCreator, jobInfo, logger, _behaviors,
                                                         _behaviors.IsDistributedAllowed()))
                 {
-                    var returnresult = script.Execute(logger, jobInfo, handle);
-                    return returnresult;
+                    return script.Execute(logger, jobInfo, handle);
                 }
             }
             var cancelResult = Cancel(jobInfo, logger, handle);
@@ -147,8 +145,7 @@ namespace Melmedex.Rsm.ClusterOperations
             using (
                 var script = new CancelOperation(_clusterInstanceCreator, jobInfo, logger, _behaviors, _behaviors.IsDistributedAllowed()))
             {
-                var returnresult = script.Execute(logger, jobInfo, handle);
-                return returnresult;
+                return script.Execute(logger, jobInfo, handle);
             }
         }
 
@@ -240,13 +237,13 @@ namespace Melmedex.Rsm.ClusterOperations
         /// </summary>
         private static void LogMessagesAndUpdatePositionFile(IClusterOperationsLogger logger, string stdOutLiveFilePath, string stdErrLiveFilePath, long previousOutputLength, long previousErrorLength, FileStream fs)
         {
-            var successfull = GetNewLiveLogMessages(logger, stdOutLiveFilePath, stdErrLiveFilePath, previousOutputLength, previousErrorLength);
+            var newPositions = GetNewLiveLogMessages(logger, stdOutLiveFilePath, stdErrLiveFilePath, previousOutputLength, previousErrorLength);
             using (var sw = new StreamWriter(fs))
             {
                 // Two lines are written, stdout offset then stderr offset, in invariant culture.
                 // GetMessagesAndUpdatePositionFile reads them back in the same order.
-                sw.WriteLine(successfull.Item1.ToString(CultureInfo.InvariantCulture));
-                sw.WriteLine(successfull.Item2.ToString(CultureInfo.InvariantCulture));
+                sw.WriteLine(newPositions.Item1.ToString(CultureInfo.InvariantCulture));
+                sw.WriteLine(newPositions.Item2.ToString(CultureInfo.InvariantCulture));
                 sw.Flush();
             }
         }
@@ -345,19 +342,19 @@ namespace Melmedex.Rsm.ClusterOperations
             try
             {
                 logger.AddMessage(LogMessageType.Debug, LogMessageSource.Cluster, 30000, Melmedex.Rsm.Utilities.Locale.SystemMessage.Format("Cluster execution nodes system time test ..."));
-                var test = Path.Combine(workingDirectory, "test.out");
-                var test2 = Path.Combine(workingDirectory, "tEsT.in");
+                var testOutputPath = Path.Combine(workingDirectory, "test.out");
+                var testInputPath = Path.Combine(workingDirectory, "tEsT.in");
                 // The check is skipped silently unless both files exist.
-                if (File.Exists(test2) && File.Exists(test))
+                if (File.Exists(testInputPath) && File.Exists(testOutputPath))
                 {
-                    var time = File.GetLastWriteTime(test2);
-                    var time2 = File.GetLastWriteTime(test);
-                    logger.AddMessage(LogMessageType.Debug, LogMessageSource.Cluster, 30000, "tEsT.in file: " + time);
-                    logger.AddMessage(LogMessageType.Debug, LogMessageSource.Cluster, 30000, "test.out file: " + time2);
+                    var inputWriteTime = File.GetLastWriteTime(testInputPath);
+                    var outputWriteTime = File.GetLastWriteTime(testOutputPath);
+                    logger.AddMessage(LogMessageType.Debug, LogMessageSource.Cluster, 30000, "tEsT.in file: " + inputWriteTime);
+                    logger.AddMessage(LogMessageType.Debug, LogMessageSource.Cluster, 30000, "test.out file: " + outputWriteTime);
                     // An input file that is the same age as or newer than the output means the
                     // execution node's clock is behind this host. That can stop timestamp-based
                     // download of changed files.
-                    if (time >= time2)
+                    if (inputWriteTime >= outputWriteTime)
                     {
                         logger.AddMessage(LogMessageType.Caution, LogMessageSource.Cluster, 30000, Melmedex.Rsm.Utilities.Locale.Message.Format("Warning: Test output file has timestamp that is earlier than test input file timestamp. Please make sure job execution node system clock is in sync with head node! This may affect RSMs ability to automatically download job files."));
                     }

@@ -22,7 +22,7 @@ namespace Melmedex.Rsm.ClusterOperations
         internal const string RsmQueueVariableName = "RSM_QUEUE_NAME";
         internal const string RsmConfiguredQueueVariableName = "RSM_CONFIGUREDQUEUE_NAME";
         internal const string RsmComputeServerMachineVariableName = "RSM_COMPUTE_SERVER_MACHINE_NAME";
-        internal const string RsmJobAccountNameVariableName = "RSM_HPC_JOBNAME";
+        internal const string RsmJobNameVariableName = "RSM_HPC_JOBNAME";
         public const string ArcRootVariableName = "ARC_ROOT";
 
         public const string TransferSshDirectorySharedVariableName = "RSM_HPC_OUTPUT_DIRECTORY_SHARED";

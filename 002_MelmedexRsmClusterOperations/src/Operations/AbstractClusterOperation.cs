@@ -166,14 +166,13 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
         internal void CreateAndSetupDirectClusterInstance(ClusterInfo jobInfo, IDictionary<string, VariableValue> environment, ITopLevelCommandCallbacks callback)
         {
             // The given callback is passed on as is; the caller passes itself.
-            var caller = callback;
 
             // Check to see if the remote platform is windows, this is needed when we check the staging mode and the scratch directory
-            var isRemotePlatformWindows = ((int)CommandsXmlReader.GetFinalPlatform(jobInfo.FinalPlatform) & 2) != 0;
+            var isRemotePlatformWindows = (CommandsXmlReader.GetFinalPlatform(jobInfo.FinalPlatform) & CommandPlatform.Windows) != 0;
 
             // Kept on the instance so Dispose can release it; calling this again replaces the
             // earlier cluster without disposing it.
-            Cluster = CreateDirectClusterInstance(_clusterInstanceCreator, _logger, jobInfo, environment, isRemotePlatformWindows, caller);
+            Cluster = CreateDirectClusterInstance(_clusterInstanceCreator, _logger, jobInfo, environment, isRemotePlatformWindows, callback);
         }
 
         /// <summary>

@@ -336,9 +336,7 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
             // Customized variables are merged after the standard RSM_ variables, so with the
             // overwrite flag set they can replace them.
             EnvironmentVariableUtilities.AddDictionaryToDictionary(environmentVariables, customizedVariables, true);
-            Func<KeyValuePair<string, string>, string> first = pair => pair.Key;
-            Func<KeyValuePair<string, string>, VariableValue> second = pair => new VariableValue(pair.Value, true);
-            environment = environmentVariables.ToDictionary(first, second);
+            environment = environmentVariables.ToDictionary(pair => pair.Key, pair => new VariableValue(pair.Value, true));
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
             // Upload Cancel files
             var filePatternsToUpload = jobInfo.FileDefinition.SearchPatternsForCancelInputFiles;
             CommandExitStatus uploadStatus;
-            IDictionary<string, string> failedCopies;
+            IDictionary<string, string> commandVariables;
             const string UploadOpName = "CANCEL";
             // A failed upload only produces a warning; cancelling still goes ahead.
             if (ClusterOperationUtilities.TryUploadFileNameCollection(
@@ -63,7 +63,7 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
                 this,
                 jobInfo.RemoteDirectoryIsShared,
                 out uploadStatus,
-                out failedCopies))
+                out commandVariables))
             {
                 if (uploadStatus != CommandExitStatus.Success && uploadStatus != CommandExitStatus.NotRequired)
                 {

@@ -42,7 +42,7 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
             LogFinalStdOutAndStdErrFiles(logger, jobInfo.WorkingDirectory);
 
             CommandExitStatus downloadStatus;
-            IDictionary<string, string> failedCollections;
+            IDictionary<string, string> commandVariables;
             const string DownloadOperationName = "OUTPUTS";
 
             // When the download call returns false, no status is checked and the operation still
@@ -60,7 +60,7 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
                 this,
                 jobInfo.RemoteDirectoryIsShared,
                 out downloadStatus,
-                out failedCollections))
+                out commandVariables))
             {
                 CommandExitCodes = GetCommandExitCodesFromClusterJobs(logger, jobInfo, handle);
 
@@ -103,9 +103,7 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
             var maximumTimeToWaitForExitCode = AppSettingsConfiguration.JobScriptSettings.Get<int>("WaitForExitCodeTimeout");
             // Waits up to the configured WaitForExitCodeTimeout while reading and parsing the exit
             // codes file.
-            var codesReceived = ClusterOperationUtilities.ReadAndParseExitCodeCommandsFromFile(logger, handle, jobInfo.WorkingDirectory, maximumTimeToWaitForExitCode, 7);
-
-            return codesReceived;
+            return ClusterOperationUtilities.ReadAndParseExitCodeCommandsFromFile(logger, handle, jobInfo.WorkingDirectory, maximumTimeToWaitForExitCode, 7);
         }
 
         private static void CleanUpLocalRsmInternalFiles(IClusterOperationsLogger logger, string workingDirectory)
@@ -135,7 +133,7 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
 
             CommandExitStatus downloadStatus;
             const string InquireOpName = "INQUIRE";
-            IDictionary<string, string> failedCollections;
+            IDictionary<string, string> commandVariables;
             // Passes a null exclusion pattern, so none of these four files are filtered out. Only
             // an outright Failure is logged; other statuses pass silently.
             if (ClusterOperationUtilities.TryDownloadFileNameCollection(
@@ -151,7 +149,7 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
                     this,
                     dontTransfer,
                     out downloadStatus,
-                    out failedCollections))
+                    out commandVariables))
             {
                 if (downloadStatus == CommandExitStatus.Failure)
                 {

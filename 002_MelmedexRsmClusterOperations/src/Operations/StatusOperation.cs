@@ -118,21 +118,21 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
             // exit code is read.
             DownloadLiveStdioAndExitcodeForRemoteJob(Cluster, logger, handle, jobInfo.DirectoryIdentifier, jobInfo.WorkingDirectory, ShowOutput, jobInfo.RemoteDirectoryIsShared);
             int resultExitcodeTimeout = 1;
-            int resultExitcodeFixedPause = 1;
-            // Only Finished waits for the configured exit-code timeout, with a fixed pause of 7.
+            int resultExitcodeRetries = 1;
+            // Only Finished waits for the configured exit-code timeout, with 7 retries.
             // Other terminal states use 1 and 1, so they do not stall.
             if (DeterminedStatus == ClusterStatus.Finished)
             {
                 resultExitcodeTimeout = AppSettingsConfiguration.JobScriptSettings.Get<int>("WaitForExitCodeTimeout");
-                resultExitcodeFixedPause = 7;
+                resultExitcodeRetries = 7;
             }
-            DeterminedStatus = ClusterOperationUtilities.ReadAndParseExitCodeFromFile(logger, handle, DeterminedStatus, jobInfo.WorkingDirectory, ValidateExitCode, resultExitcodeTimeout, resultExitcodeFixedPause, true);
+            DeterminedStatus = ClusterOperationUtilities.ReadAndParseExitCodeFromFile(logger, handle, DeterminedStatus, jobInfo.WorkingDirectory, ValidateExitCode, resultExitcodeTimeout, resultExitcodeRetries, true);
             return ClusterOperationResult.Success;
         }
 
         /// <summary>
         /// This is a fallback when status output is unusable. It passes the current
-        /// DeterminedStatus in and uses a short timeout of 1 with no pause.
+        /// DeterminedStatus in and uses a short timeout of 1 with no retries.
         /// </summary>
         private ClusterStatus TryDetermineStatusFromExitCodeFileIfExists(IClusterOperationsLogger logger, ClusterJobInfo jobInfo, IJobHandle handle, bool failOnNotFound)
         {

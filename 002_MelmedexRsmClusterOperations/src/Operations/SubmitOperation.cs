@@ -398,18 +398,17 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
                     logger.AddMessage(LogMessageType.Verbose, LogMessageSource.System, 60000, Message.Format("Job will run locally on each node in: {0}", localScratchLine));
                 }
                 // Local scratch UNC, or NOUNC if there is none.
-                var emptyLocalScratchUnc = (usingLocalScratch && !string.IsNullOrWhiteSpace(localScratchUnc)) ? localScratchUnc : "NOUNC";
-                sw.WriteLine(emptyLocalScratchUnc);
-                if (!emptyLocalScratchUnc.Equals("NOUNC"))
+                var localScratchUncLine = (usingLocalScratch && !string.IsNullOrWhiteSpace(localScratchUnc)) ? localScratchUnc : "NOUNC";
+                sw.WriteLine(localScratchUncLine);
+                if (!localScratchUncLine.Equals("NOUNC"))
                 {
-                    logger.AddMessage(LogMessageType.Verbose, LogMessageSource.System, 60000, Message.Format("Job will run locally on each node using the UNC: {0}", emptyLocalScratchUnc));
+                    logger.AddMessage(LogMessageType.Verbose, LogMessageSource.System, 60000, Message.Format("Job will run locally on each node using the UNC: {0}", localScratchUncLine));
                 }
 
                 //Staging directory, where the submission was run.
                 sw.WriteLine(clusterStaging);
                 sw.WriteLine(jobInfo.ShouldCleanupDirectories ? "true" : "false");
-                bool useSsh = jobInfo.ShouldUseSshForMpi;
-                sw.WriteLine(useSsh ? "SSH" : "RSH");
+                sw.WriteLine(jobInfo.ShouldUseSshForMpi ? "SSH" : "RSH");
                 //Write the name for the live log file
                 sw.WriteLine(string.IsNullOrEmpty(jobCommands.LiveLogFileName) ? "NOLIVELOGFILE" : jobCommands.LiveLogFileName);
 
@@ -564,9 +563,9 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
             // RSM-only platform variables are expanded first, then the command group's
             // environment, so values from the group environment cannot introduce RSM-only
             // variables to be expanded.
-            var os = PlatformHelper.GetRsmPlatforms(commandGroup.Platform);
+            var rsmPlatforms = PlatformHelper.GetRsmPlatforms(commandGroup.Platform);
             IDictionary<string, string> rsmOnlyEnvironment = new Dictionary<string, string>();
-            foreach (var item in os)
+            foreach (var item in rsmPlatforms)
             {
                 // Add throws ArgumentException if GetRsmPlatforms yields the same key twice.
                 rsmOnlyEnvironment.Add(item);
@@ -797,10 +796,10 @@ namespace Melmedex.Rsm.ClusterOperations.Operations
             CommandExitStatus commandStatus;
             IDictionary<string, string> specialVariables;
             // Returns without acting when TryUploadFileNameCollection reports false.
-            bool returnedTrue = ClusterOperationUtilities.TryUploadFileNameCollection(
+            bool transferAttempted = ClusterOperationUtilities.TryUploadFileNameCollection(
                 Cluster, handle, fileNames, UploadExclusions, "INPUTS",
                 DirectoryId, WorkingDirectory, true, null, this, false, out commandStatus, out specialVariables);
-            if (returnedTrue)
+            if (transferAttempted)
             {
                 switch (commandStatus)
                 {
