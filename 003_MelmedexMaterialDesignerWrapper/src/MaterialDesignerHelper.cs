@@ -51,11 +51,11 @@ namespace Melmedex.MaterialDesigner.Wrapper
                 var awpRoot = Environment.GetEnvironmentVariable("AWP_ROOT182");
                 if (awpRoot != null)
                 {
-                    var scFoundationPath = Path.Combine(Path.Combine(awpRoot, @"scdm\Addins\MaterialDesigner", name.Name)) + ".dll";
-                    if (File.Exists(scFoundationPath))
+                    var addInPath = Path.Combine(Path.Combine(awpRoot, @"scdm\Addins\MaterialDesigner", name.Name)) + ".dll";
+                    if (File.Exists(addInPath))
                     {
-                        Trace.WriteLine("Loading from " + scFoundationPath);
-                        return Assembly.LoadFrom(scFoundationPath);
+                        Trace.WriteLine("Loading from " + addInPath);
+                        return Assembly.LoadFrom(addInPath);
                     }
                 }
             }
