@@ -133,19 +133,19 @@ namespace Melmedex.Rsm.Client.CommandsXml
 
             // Filters are compared in order, so the same codes listed in a different order are not
             // equal.
-            var enum1 = envVar.platformFilters.GetEnumerator();
-            var enum2 = this.platformFilters.GetEnumerator();
+            var otherEnumerator = envVar.platformFilters.GetEnumerator();
+            var thisEnumerator = this.platformFilters.GetEnumerator();
 
-            while (enum1.MoveNext() && enum2.MoveNext())
-                if (!enum1.Current.Equals(enum2.Current, System.StringComparison.Ordinal))
+            while (otherEnumerator.MoveNext() && thisEnumerator.MoveNext())
+                if (!otherEnumerator.Current.Equals(thisEnumerator.Current, System.StringComparison.Ordinal))
                     return false;
 
 
-            enum1 = envVar.keywordFilters.GetEnumerator();
-            enum2 = this.keywordFilters.GetEnumerator();
+            otherEnumerator = envVar.keywordFilters.GetEnumerator();
+            thisEnumerator = this.keywordFilters.GetEnumerator();
 
-            while (enum1.MoveNext() && enum2.MoveNext())
-                if (!enum1.Current.Equals(enum2.Current, System.StringComparison.Ordinal))
+            while (otherEnumerator.MoveNext() && thisEnumerator.MoveNext())
+                if (!otherEnumerator.Current.Equals(thisEnumerator.Current, System.StringComparison.Ordinal))
                     return false;
 
             return true;
@@ -172,9 +172,7 @@ namespace Melmedex.Rsm.Client.CommandsXml
             XAttribute platfotmAttribute = platformFilters.Count > 0 ? new XAttribute("platform", PlatformFiltersAsString) : null;
             XAttribute keywordAttribute = keywordFilters.Count > 0 ? new XAttribute("keyword", KeywordFiltersAsString) : null;
             
-            var xElement = new XElement("env", new XAttribute("name", Name), platfotmAttribute, keywordAttribute, Value);
-            
-            return xElement;
+            return new XElement("env", new XAttribute("name", Name), platfotmAttribute, keywordAttribute, Value);
         }
     }
 }

@@ -110,8 +110,8 @@ namespace Melmedex.Rsm.Client.CommandsXml
 
         private IEnumerable<XElement> CreateElementsWhenUsingPythonDirectly()
         {
-            var secInputWriterPathWindows = "\"" + SecUtilities.SecInputWriterPath(true) + "\"";
-            var secInputWriterPathLinux = "\"" + SecUtilities.SecInputWriterPath(false) + "\"";
+            var secInputWriterPathLinux = "\"" + SecUtilities.SecInputWriterPath(true) + "\"";
+            var secInputWriterPathWindows = "\"" + SecUtilities.SecInputWriterPath(false) + "\"";
 
             var secCommand = new XElement("command",
                                       new XAttribute("name", JobName),
@@ -128,7 +128,7 @@ namespace Melmedex.Rsm.Client.CommandsXml
                                               new XAttribute("name", "WriteInput-Application"),
                                               Redirect.NoRedirect.ToXElement(),
                                               new XElement("application", GetPythonApplications().Select(application => application.ToXElement())),
-                                              new XElement("arguments", GetApplicationInputWriteArguments(Applications, secInputWriterPathLinux, secInputWriterPathWindows).Select(argument => argument.ToXElement())));
+                                              new XElement("arguments", GetApplicationInputWriteArguments(Applications, secInputWriterPathWindows, secInputWriterPathLinux).Select(argument => argument.ToXElement())));
                 }
             }
             else
@@ -148,7 +148,7 @@ namespace Melmedex.Rsm.Client.CommandsXml
                                               new XAttribute("name", "WriteInput-Arguments"),
                                               Redirect.NoRedirect.ToXElement(),
                                               new XElement("application", GetPythonApplications().Select(application => application.ToXElement())),
-                                              new XElement("arguments", GetArgumentsInputWriteArguments(Arguments, secInputWriterPathLinux).Select(argument => argument.ToXElement())));
+                                              new XElement("arguments", GetArgumentsInputWriteArguments(Arguments, secInputWriterPathWindows).Select(argument => argument.ToXElement())));
                 }
             }
             else

@@ -676,9 +676,9 @@ namespace Melmedex.Rsm.Client.Common
             var handles = new[] {breakHandle};
             // The break index is discarded because a single handle gives no choice to report;
             // callers of this overload only see true or false.
-            int removeMe;
+            int ignoredBreakIndex;
             return WaitForCompletion(millisecondsPollFrequency, millisecondsTimeout, handles, out finalStatus,
-                                                       out removeMe);
+                                                       out ignoredBreakIndex);
         }
 
         /// <summary>

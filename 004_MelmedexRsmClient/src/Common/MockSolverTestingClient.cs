@@ -422,20 +422,20 @@ namespace Melmedex.Rsm.Client.Common
                 GetAdditionalFileSizeNumbers(outputFileHandler, out int small, out int medium, out int large);
                 if (medium > 0 || large > 0)
                 {
-                    int temp = 0;
+                    int coreIndex = 0;
 
                     // ReSharper disable once PossibleMultipleEnumeration
-                    while (temp < jobController.NumberOfCores)
+                    while (coreIndex < jobController.NumberOfCores)
                     {
                         jobFilesToDownload.Add(
                             new JobFileDefinition(
                                 outputFileHandler.GetGlobFromName(
                                     string.Empty,
                                     MockSolverTestingClient.BaseOutputLargeFileName + SystemMessage
-                                        .Format(OutputLargeFileAppendedFormat, temp),
+                                        .Format(OutputLargeFileAppendedFormat, coreIndex),
                                     false),
                                 MockSolverTestingClient.NormalFileTag));
-                        temp++;
+                        coreIndex++;
                     }
                 }
             }
@@ -846,33 +846,33 @@ namespace Melmedex.Rsm.Client.Common
 
         private static string DetermineFinalInputSubdirectory(TestFileHandler inputFileHandler)
         {
-            string finalject = null;
+            string finalSubdirectory = null;
 
             if (inputFileHandler.OtherFlags.HasFlag(TestJobFileCreationFlags.UseSubdirectory))
             {
                 // ReSharper disable once StringLiteralTypo
-                finalject = inputFileHandler.MangleBaseNameWithOptions(
+                finalSubdirectory = inputFileHandler.MangleBaseNameWithOptions(
                     MockSolverTestingClient.BaseInputSubdirName1,
                     null);
             }
 
-            return finalject;
+            return finalSubdirectory;
         }
 
         private static string DetermineFinalOutputSubdirectory(TestFileHandler outputFileHandler)
         {
-            string finalject = null;
+            string finalSubdirectory = null;
 
             // ReSharper disable once InvertIf
             if (outputFileHandler.OtherFlags.HasFlag(TestJobFileCreationFlags.UseSubdirectory))
             {
                 // ReSharper disable once StringLiteralTypo
-                finalject = outputFileHandler.MangleBaseNameWithOptions(
+                finalSubdirectory = outputFileHandler.MangleBaseNameWithOptions(
                     MockSolverTestingClient.BaseOutputSubdirectory,
                     null);
             }
 
-            return finalject;
+            return finalSubdirectory;
         }
 
         private static List<JobFileDefinition> CreateFilesForInputFileTransferTesting(
@@ -1241,7 +1241,7 @@ namespace Melmedex.Rsm.Client.Common
 
             // Stays true only when there was neither a transfer file nor an interrupt file to
             // remove, and is used only to log that fact.
-            bool extraCleanup = true;
+            bool nothingToCleanUp = true;
             foreach (KeyValuePair<TestJobFileSize, int> kvp in controller.InputFileHandler.FileDictionary)
             {
                 switch (kvp.Key)
@@ -1249,7 +1249,7 @@ namespace Melmedex.Rsm.Client.Common
                     case TestJobFileSize.Small:
                         if (kvp.Value > 1)
                         {
-                            extraCleanup = false;
+                            nothingToCleanUp = false;
                             for (int i = 1; i <= kvp.Value; i++)
                             {
                                 string fullPath = Path.Combine(
@@ -1271,7 +1271,7 @@ namespace Melmedex.Rsm.Client.Common
                     case TestJobFileSize.Large:
                         if (kvp.Value > 0)
                         {
-                            extraCleanup = false;
+                            nothingToCleanUp = false;
                             for (int i = 1; i <= kvp.Value; i++)
                             {
                                 string fullPath = Path.Combine(
@@ -1296,7 +1296,7 @@ namespace Melmedex.Rsm.Client.Common
 
             if (controller.RuntimeOption == TestJobAction.Inquire)
             {
-                extraCleanup = false;
+                nothingToCleanUp = false;
                 string fullPath = GetFullPathOfFileWithSubdirAndMangling(
                     clientDirectory,
                     MockSolverTestingClient.BaseInputSubdirName1,
@@ -1313,7 +1313,7 @@ namespace Melmedex.Rsm.Client.Common
             }
             else if (controller.RuntimeOption == TestJobAction.Interrupt)
             {
-                extraCleanup = false;
+                nothingToCleanUp = false;
                 string fullPath = GetFullPathOfFileWithSubdirAndMangling(
                     clientDirectory,
                     MockSolverTestingClient.BaseInputSubdirName1,
@@ -1329,7 +1329,7 @@ namespace Melmedex.Rsm.Client.Common
                 TryDeleteFile(fullPath, controller);
             }
 
-            if (extraCleanup)
+            if (nothingToCleanUp)
             {
                 WriteMessage(
                     controller,

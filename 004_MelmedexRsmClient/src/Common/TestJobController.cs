@@ -152,23 +152,23 @@ namespace Melmedex.Rsm.Client.Common
         {
             get
             {
-                int z1;
-                int m1;
-                int l1;
+                int inSmall;
+                int inMedium;
+                int inLarge;
 
-                // Only the medium and large counts are used; the zero count is read but not part
+                // Only the medium and large counts are used; the small count is read but not part
                 // of the name.
                 MockSolverTestingClient.GetAdditionalFileSizeNumbers(
-                    InputFileHandler, out z1, out m1, out l1);
-                int z2;
-                int m2;
-                int l2;
+                    InputFileHandler, out inSmall, out inMedium, out inLarge);
+                int outSmall;
+                int outMedium;
+                int outLarge;
                 MockSolverTestingClient.GetAdditionalFileSizeNumbers(
-                    OutputFileHandler, out z2, out m2, out l2);
-                // Large wins over medium, and anything else is small. For example l1 = 0 and m1 =
-                // 2 gives "Medium".
-                var inputFileSize = l1 > 0 ? "Large" : (m1 > 0 ? "Medium" : "Small");
-                var outputFileSize = l2 > 0 ? "Large" : (m2 > 0 ? "Medium" : "Small");
+                    OutputFileHandler, out outSmall, out outMedium, out outLarge);
+                // Large wins over medium, and anything else is small. For example inLarge = 0 and
+                // inMedium = 2 gives "Medium".
+                var inputFileSize = inLarge > 0 ? "Large" : (inMedium > 0 ? "Medium" : "Small");
+                var outputFileSize = outLarge > 0 ? "Large" : (outMedium > 0 ? "Medium" : "Small");
                 // The name holds every option that tells the tests apart, so two controllers with
                 // the same options get the same name.
                 return SystemMessage.Format("Test {0}, {1}, ExitCode={2}, Cores={3}, InputOptions={4}, {5}, {6}, OutputOptions={7}, {8}, {9}",

@@ -22,7 +22,7 @@ namespace Melmedex.Rsm.Client.Common
         private readonly ISubmissionAsyncResult _submissionAsyncResult;
         /// <summary>
         /// This is written by the submission wait on the task thread and read by PersistableId on
-        /// other threads. The event at 727 orders those accesses.
+        /// other threads. The submission complete event orders those accesses.
         /// </summary>
         private IInteractionClient _interactionClient;
         private readonly TestJobController _jobController;
@@ -345,7 +345,7 @@ namespace Melmedex.Rsm.Client.Common
                 // point.
                 CurrentJobStatus = ((IInteractionClientAdvanced)_interactionClient).WaitForRunning();
 
-                // RSM-21529/036031: After the job starts running, we want to do the AfterRunningTime operation, and here is
+                // After the job starts running, we want to do the AfterRunningTime operation, and here is
                 // where the client waits for that much time after it starts running and then proceeds.
                 // We always do at least one AfterRunningTime style option (even AfterPending is covered by performing it 
                 // first, which happens above).
@@ -370,7 +370,7 @@ namespace Melmedex.Rsm.Client.Common
                         appropriateClientflagPollTime = TimeSpan.FromMilliseconds(defaults.InteractionClientWaitForCompletionMillisecondsPollFrequency);
                     }
 
-                    // note this code means in 036031/RSM-2952 when runtime cancel is done, we will attempt to sync up with the cancel state, but may not be able to sync with the limited timings here in the hammer/test client and our coarse timings given it polls for the timings. The test still is considered a success based on our analysis (the cancel command may be seen by the test as a failure in it's own right). This could be better but we recommend RSM-35990 or RSM-4840 parallel commands as the solution to knowing when the cancel is actually complete.
+                    // note this code means when runtime cancel is done, we will attempt to sync up with the cancel state, but may not be able to sync with the limited timings here in the hammer/test client and our coarse timings given it polls for the timings. The test still is considered a success based on our analysis (the cancel command may be seen by the test as a failure in it's own right). This could be better but we recommend parallel commands as the solution to knowing when the cancel is actually complete.
                     // the else is there to prevent the server cancel etc. from factoring into the test so that it can fail; again Parallel Command support would fix this I think.
                     
                     // don't sleep if it hasn't been marked as complete/terminal, else we lose the last ms after the job is complete/9.8ms more of time
@@ -417,11 +417,10 @@ namespace Melmedex.Rsm.Client.Common
             IFinalizationClient testFinalizationClient = null;
 
             // Note - nested try, etc depends on our Intermediate cleanup, before finalization having occurred (or at least the
-            // 36031 code for it, which was moved post 2.2 to earlier in the tool; in case finalization isn't done it needs to work
-            // as is detailed in that defect)
+            // code for it, which was moved post 2.2 to earlier in the tool; in case finalization isn't done it needs to work)
             //
             // Critical to this is the ManualRest event, and out manual tracking of when the job and/or the client finish operations
-            // exchanged for external cancel relating elements on the client runtime (RSM-1625).
+            // exchanged for external cancel relating elements on the client runtime.
             try
             {
                 // Finalization requested

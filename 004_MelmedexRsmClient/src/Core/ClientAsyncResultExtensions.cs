@@ -98,19 +98,19 @@ namespace Melmedex.Rsm.Client.Core
     public static bool WaitAllWithCompletion<TResult>(this IEnumerable<IClientAsyncResult<TResult>> asyncResults, System.TimeSpan timeout, out IEnumerable<TResult> resultCollection)
     {
       ReadOnlyCollection<TResult> resultCollectionReadOnly;
-      var b = ClientAsyncResult.WaitAllWithCompletion(asyncResults.ToList().AsReadOnly(), timeout, out resultCollectionReadOnly);
+      var allCompleted = ClientAsyncResult.WaitAllWithCompletion(asyncResults.ToList().AsReadOnly(), timeout, out resultCollectionReadOnly);
       // An out parameter must be assigned before returning, so the read-only collection is exposed
       // as IEnumerable here.
       resultCollection = resultCollectionReadOnly;
-      return b;
+      return allCompleted;
     }
 
     public static bool WaitAllWithCompletion<TResult>(this IEnumerable<IClientAsyncResult<TResult>> asyncResults, int millisecondsTimeout, out IEnumerable<TResult> resultCollection)
     {
       ReadOnlyCollection<TResult> resultCollectionReadOnly;
-      var b = ClientAsyncResult.WaitAllWithCompletion(asyncResults.ToList().AsReadOnly(), millisecondsTimeout, out resultCollectionReadOnly);
+      var allCompleted = ClientAsyncResult.WaitAllWithCompletion(asyncResults.ToList().AsReadOnly(), millisecondsTimeout, out resultCollectionReadOnly);
       resultCollection = resultCollectionReadOnly;
-      return b;
+      return allCompleted;
     }
 
     /// <summary>

@@ -313,9 +313,8 @@ namespace Melmedex.Rsm.Client.Native
         public override bool ValidateCredentials(string persistedJobId)
         {
             var jobId = NativeUtilities.ResumePersistableId(persistedJobId, _jobManagementObjectFactory.RuntimeCreator());
-            // The cast picks the IPersistableId overload rather than calling this string overload
-            // again.
-            return ValidateCredentials((IPersistableId)jobId);
+            // This calls the IPersistableId overload rather than this string overload again.
+            return ValidateCredentials(jobId);
         }
         
         public override bool ValidateCredentials(IPersistableId jobId)

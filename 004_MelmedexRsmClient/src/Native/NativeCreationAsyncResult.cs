@@ -67,7 +67,7 @@ namespace Melmedex.Rsm.Client.Native
         {
             // These flags decide in the finally block whether a successful or cancelled submission
             // complete event is still owed to the listener.
-            var submitSucceeded = false;
+            var calledJobSubmissionComplete = false;
             var submitCanceled = false;
             Native.Data.Runtime.NativeJobId newJobId = null;
             Core.IInteractionClient newJob = null;
@@ -124,7 +124,7 @@ namespace Melmedex.Rsm.Client.Native
                     if (Core.Utilities.ClientApplicationSettings.FireSubmissionCompleteAfterClusterSubmission == false)
                     {
                         //don't fire the event after we lose connection AFTER JMS has accepted the SubmitAsync call
-                        submitSucceeded = true;
+                        calledJobSubmissionComplete = true;
                         _jobCallbacks.JobSubmissionComplete(new Core.Events.JobSubmissionCompleteEventArgs(newJobId, newJob, false, false));
                     }
                     throw new System.OperationCanceledException();
@@ -136,7 +136,7 @@ namespace Melmedex.Rsm.Client.Native
                 if (Core.Utilities.ClientApplicationSettings.FireSubmissionCompleteAfterClusterSubmission == false)
                 {
                     //don't fire the event after we lose connection AFTER JMS has accepted the SubmitAsync call
-                    submitSucceeded = true;
+                    calledJobSubmissionComplete = true;
                     _jobCallbacks.JobSubmissionComplete(new Core.Events.JobSubmissionCompleteEventArgs(newJobId, newJob, false, false));
                 }
                 throw;
@@ -144,8 +144,8 @@ namespace Melmedex.Rsm.Client.Native
             finally
             {
                 // Fires at most one completion event per submission: catch blocks that already
-                // fired one set submitSucceeded to stop this.
-                if (submitSucceeded == false && Core.Utilities.ClientApplicationSettings.FireSubmissionCompleteAfterClusterSubmission == false)
+                // fired one set calledJobSubmissionComplete to stop this.
+                if (calledJobSubmissionComplete == false && Core.Utilities.ClientApplicationSettings.FireSubmissionCompleteAfterClusterSubmission == false)
                 {
                     _jobCallbacks.JobSubmissionComplete(new Core.Events.JobSubmissionCompleteEventArgs(newJobId, newJob, !submitCanceled, submitCanceled));
                 }

@@ -67,7 +67,7 @@ namespace Melmedex.Rsm.Client.Native
         protected override IInteractionClient DoTaskOperation()
         {
             bool callbackWasFired = false;
-            bool callbackFiredForCompleteSubmission = false;
+            bool cancelled = false;
             NativeJobId nativeJobId = null;
             IInteractionClient interactionClient = null;
 
@@ -153,19 +153,19 @@ namespace Melmedex.Rsm.Client.Native
             }
             catch (TaskCanceledException)
             {
-                callbackFiredForCompleteSubmission = true;
+                cancelled = true;
                 throw;
             }
             catch (OperationCanceledException)
             {
-                callbackFiredForCompleteSubmission = true;
+                cancelled = true;
                 throw;
             }
             catch (AggregateException ex)
             {
                 if (ex.ContainsTaskCancellation())
                 {
-                    callbackFiredForCompleteSubmission = true;
+                    cancelled = true;
                 }
                 else if (ClientApplicationSettings.FireSubmissionCompleteAfterClusterSubmission)
                 {
@@ -216,7 +216,7 @@ namespace Melmedex.Rsm.Client.Native
                 // cancelled.
                 if (!callbackWasFired && ClientApplicationSettings.FireSubmissionCompleteAfterClusterSubmission)
                 {
-                    _jobCallbacks.JobSubmissionComplete(new JobSubmissionCompleteEventArgs(nativeJobId, interactionClient, !callbackFiredForCompleteSubmission, callbackFiredForCompleteSubmission));
+                    _jobCallbacks.JobSubmissionComplete(new JobSubmissionCompleteEventArgs(nativeJobId, interactionClient, !cancelled, cancelled));
                 }
             }
 

@@ -136,8 +136,8 @@ namespace Melmedex.Rsm.Client.Portal
         public override bool IsQueueEnabled(string clusterConfiguration, string queue)
         {
             AssertNotLimitedRequirements();
-            IQueueInformation q;
-            return TryGetQueue(clusterConfiguration, queue, out q) && q.Enabled;
+            IQueueInformation queueInfo;
+            return TryGetQueue(clusterConfiguration, queue, out queueInfo) && queueInfo.Enabled;
         }
 
         public override bool IsConfiguredQueueAvailable(string configuredQueue)
@@ -149,8 +149,8 @@ namespace Melmedex.Rsm.Client.Portal
         public override bool IsConfiguredQueueEnabled(string configuredQueue)
         {
             AssertNotLimitedRequirements();
-            IConfiguredQueue cq;
-            return TryGetConfiguredQueue(configuredQueue, out cq) && cq.Enabled;
+            IConfiguredQueue queueInfo;
+            return TryGetConfiguredQueue(configuredQueue, out queueInfo) && queueInfo.Enabled;
         }
 
         /// <summary>
@@ -222,12 +222,12 @@ namespace Melmedex.Rsm.Client.Portal
         /// </summary>
         protected override IEnumerable<string> DoGetPortalWorkspaceNames(string connectionName)
         {
-            ConnectionToken t = _portalFactory.OpenExistingConnection(connectionName, false);
-            if (t.Connection == null)
+            ConnectionToken connectionToken = _portalFactory.OpenExistingConnection(connectionName, false);
+            if (connectionToken.Connection == null)
             {
                 throw new InvalidOperationException(Message.Format("No existing open connection named {0}", connectionName));
             }
-            return t.Connection.Workspaces;
+            return connectionToken.Connection.Workspaces;
         }
 
         protected override IEnumerable<string> DoGetOpenPortalConnectionNames()
@@ -264,17 +264,17 @@ namespace Melmedex.Rsm.Client.Portal
             {
                 throw new InvalidOperationException(Message.Format("No password available to open connection"));
             }
-            ConnectionToken t = _portalFactory.OpenConnection(_requirements.Uri,
+            ConnectionToken connectionToken = _portalFactory.OpenConnection(_requirements.Uri,
                 _requirements.UserName,
                 password,
                 _requirements.Workspace,
                 _requirements.ConnectionName,
                 true);
-            if (t == null || t.Connection == null)
+            if (connectionToken == null || connectionToken.Connection == null)
             {
                 throw new JobClientException(Message.Format("Portal connection was not created"));
             }
-            return t.Connection;
+            return connectionToken.Connection;
         }
 
         /// <summary>

@@ -53,12 +53,12 @@ namespace Melmedex.Rsm.Client.Portal
 
             // Ask the portal for a job id to use - the second phase of the submit will use it & return the full interaction client
             var createJob = new PortalCreationAsyncResult(_portalService, rsmSubmitData, jobCallbacks, PollingDefaults).Start();
-            IInteractionClient temp = null;
+            IInteractionClient interactionClient = null;
             try
             {
                 // WaitForCompletion blocks until the creation phase ends. Its AggregateException
                 // is logged and unwrapped so callers see the underlying error.
-                temp = createJob.WaitForCompletion();
+                interactionClient = createJob.WaitForCompletion();
             }
             catch (AggregateException e)
             {
@@ -67,7 +67,7 @@ namespace Melmedex.Rsm.Client.Portal
             }
             // Rebuilding the id from its persisted form gives the WebJobId that the upload phase
             // needs.
-            var portalJobId = PortalUtilities.ResumePersistableId(temp.PersistableId.ToPersistableFormat());
+            var portalJobId = PortalUtilities.ResumePersistableId(interactionClient.PersistableId.ToPersistableFormat());
             JobIdUtilities.PersistJobIdToFileForTestbench(portalJobId, fullJobDefinition.Data.DisplayName, fullJobDefinition.Data.ClientDirectory);
 
             // ClientDirectory is set only after the creation phase, so only the upload phase
@@ -84,7 +84,7 @@ namespace Melmedex.Rsm.Client.Portal
             }
 
             // Register the submission in the ActiveSubmitCache and return the creation result
-            ActiveSubmitCache.GlobalActiveSubmitCache.Add(temp.PersistableId.ToPersistableFormat(), asyncResult);
+            ActiveSubmitCache.GlobalActiveSubmitCache.Add(interactionClient.PersistableId.ToPersistableFormat(), asyncResult);
             // The creation result is returned while the upload keeps running in the background.
             return createJob;
         }

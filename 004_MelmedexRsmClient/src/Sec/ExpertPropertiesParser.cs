@@ -100,8 +100,7 @@ namespace Melmedex.Rsm.Client.Sec
         /// </summary>
         internal static string[] GetModPair(string pair) 
         {
-            var tmp = pair.TrimStart(' ');
-            pair = tmp.TrimEnd(' ');
+            pair = pair.TrimStart(' ').TrimEnd(' ');
             
             // if there is a modifier with no value, set to "True"
             if (pair.IndexOf(ModifierKeyValueDelimiter, StringComparison.Ordinal) == -1) 
@@ -188,8 +187,7 @@ namespace Melmedex.Rsm.Client.Sec
 
         private static string[] GetPairGeneric(string pair, string delimiter) 
         {
-            var tmp = pair.TrimStart(' ');
-            pair = tmp.TrimEnd(' ');
+            pair = pair.TrimStart(' ').TrimEnd(' ');
             
             // split key and value
             var index = pair.IndexOf(delimiter, StringComparison.Ordinal);

@@ -363,10 +363,10 @@ namespace Melmedex.Rsm.Client.Sec
                 var pairsStringList = listValue.Select(
                         pair => new []{pair.Key, string.IsNullOrEmpty(pair.Value) ? pair.Value : pair.Value.Replace('\'', '\"')}); 
 
-                var tmpList = new List<string>();
+                var pairLines = new List<string>();
                 foreach (var pairsString in pairsStringList)
                 {
-                    tmpList.AddRange(pairsString);
+                    pairLines.AddRange(pairsString);
                 }
 
                 writeComponent = new[]
@@ -375,7 +375,7 @@ namespace Melmedex.Rsm.Client.Sec
                     entryType,
                     name,
                     "#pairs",
-                    string.Join(Environment.NewLine, tmpList.ToArray()),
+                    string.Join(Environment.NewLine, pairLines.ToArray()),
                     "#end",
                     Environment.NewLine // add extra line
                 };

@@ -232,9 +232,7 @@ namespace Melmedex.Rsm.Client.Sec
             var originalCommandsXmlFile = new CommandsXmlFile(windowsCommands.Name, windowsCommands.Cores,
                 windowsCommands.Distributed, windowsCommands.NodeExclusive, windowsCommands.Memory, applications,
                 arguments, environmentVariables);
-            var returnData = new CommandsXmlData(windowsCommands, linuxCommands, originalCommandsXmlFile);
-
-            return returnData;
+            return new CommandsXmlData(windowsCommands, linuxCommands, originalCommandsXmlFile);
         }
 
         /// <summary>

@@ -53,8 +53,7 @@ namespace Melmedex.Rsm.Client.Unmanaged
                 {
                     // The list is fully built before the reader is disposed, so returning it from
                     // inside the using blocks is valid.
-                    IEnumerable<string> collection = ReadSequenceOfCommonElements(xmlReader, "Item");
-                    return collection;
+                    return ReadSequenceOfCommonElements(xmlReader, "Item");
                 }
             }
         }
@@ -104,8 +103,7 @@ namespace Melmedex.Rsm.Client.Unmanaged
 
             // Only the message is carried into the returned exception. Type and Details are
             // checked for presence and then not used.
-            Exception exception = new InvalidOperationException(messageString);
-            return exception;
+            return new InvalidOperationException(messageString);
         }
 
         internal static string Serialize(IEnumerable<IConfiguredQueue> configuredQueues)
@@ -277,8 +275,7 @@ namespace Melmedex.Rsm.Client.Unmanaged
             xmlDocToPartiallyParse.XmlResolver = null;
 
             xmlDocToPartiallyParse.LoadXml(serializedFullJobDefinition);
-            XmlNode dataStoreNode = xmlDocToPartiallyParse.SelectSingleNode("JobDefinition/DataStore");
-            return dataStoreNode;
+            return xmlDocToPartiallyParse.SelectSingleNode("JobDefinition/DataStore");
         }
 
         internal static string SerializeWithoutSummary(UnmanagedJobId unmanagedJobId)

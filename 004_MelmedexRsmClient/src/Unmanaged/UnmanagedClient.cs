@@ -619,8 +619,7 @@ namespace Melmedex.Rsm.Client.Unmanaged
                 TraceCall("Begin");
                 try
                 {
-                    T result = func.Invoke();
-                    return result;
+                    return func.Invoke();
                 }
                 finally
                 {
@@ -699,8 +698,7 @@ namespace Melmedex.Rsm.Client.Unmanaged
             }
 
             IJobStatus jobStatus = interactionClient.QueryStatusAndWait();
-            string unmanagedJobStatus = UnmanagedCompatibilityUtilities.JobStatusToString(jobStatus);
-            return unmanagedJobStatus;
+            return UnmanagedCompatibilityUtilities.JobStatusToString(jobStatus);
         }
 
         private void InquireJobByTagEx(string jobId, string tag)

@@ -86,10 +86,10 @@ namespace Melmedex.Rsm.Client.Unmanaged
 
         public static String CreateSerializedUnmanagedJobId(ReadOnlyCollection<String> persistedJobIds)
         {
-            var interactionClient = InteractionFactory.CreateAuto();
+            var factory = InteractionFactory.CreateAuto();
             // Every string is parsed before any job lookup, so a malformed id throws before any
             // job information is read.
-            var jobIds = persistedJobIds.Select(id => interactionClient.ParseId(id)).ToList();
+            var jobIds = persistedJobIds.Select(id => factory.ParseId(id)).ToList();
             return CreateSerializedUnmanagedJobId(jobIds.AsReadOnly());
         }
 

@@ -25,8 +25,8 @@ namespace Melmedex.Rsm.Client.Core.Utilities
             // The log file name includes the identity and the process id, so separate processes
             // write separate files.
             string logFileRoot = string.Format(CultureInfo.InvariantCulture, "rsmclient_{0}_", identity);
-            string guidStr = "_" + pid;
-            ServiceLogHelper.StartServiceLog("Client", logFileRoot, guidStr, false, logPerformance);
+            string pidPart = "_" + pid;
+            ServiceLogHelper.StartServiceLog("Client", logFileRoot, pidPart, false, logPerformance);
         }
 
 
@@ -94,13 +94,13 @@ namespace Melmedex.Rsm.Client.Core.Utilities
             {
                 return false;
             }
-            int milliseconds = 0;
-            // The counter goes up once per one second wait, so it counts seconds even though it is
-            // named milliseconds. For example, a delay of 3 waits about 3 seconds.
+            int seconds = 0;
+            // The counter goes up once per one second wait, so it counts seconds. For example, a
+            // delay of 3 waits about 3 seconds.
             while (!cancelHandle.WaitOne(1000))
             {
-                ++milliseconds;
-                if (milliseconds >= delay)
+                ++seconds;
+                if (seconds >= delay)
                     return false;
             }
             // True only when the wait ended because of cancellation, which makes the caller throw.

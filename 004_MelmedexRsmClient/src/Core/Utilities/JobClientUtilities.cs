@@ -381,8 +381,7 @@ namespace Melmedex.Rsm.Client.Core.Utilities
         {
             // Each message is wrapped in a LogMessage, then the list is materialised and made
             // read-only so the result no longer depends on the source enumeration.
-            var result = new GetLogResult(messages.Select(m => (ILogMessageAdvanced)new Data.Runtime.Advanced.LogMessage(m)).ToList().AsReadOnly(), newState);
-            return result;
+            return new GetLogResult(messages.Select(m => new Data.Runtime.Advanced.LogMessage(m)).ToList().AsReadOnly(), newState);
         }
 
         internal static void SaveJobReport(string outputFilePath, JobReportType reportType, bool includeDebug, bool includeTimestamp, bool includeLineNumber, IEnumerable<ILogMessage> messages, string jobName, string queue, string clusterConfiguration, string owner, DateTime submitTime, IJobStatus jobStatus)

@@ -96,14 +96,14 @@ namespace Melmedex.Rsm.Client.Portal.Utilities
         internal static string CreatePersistableId(string webJobId, PortalArchitecture portalArchitecture,
             string connectionName)
         {
-            var part1 = JobIdUtilities.GetPersistableArchitecturePrefix(ClientArchitecture.Portal);
+            var prefix = JobIdUtilities.GetPersistableArchitecturePrefix(ClientArchitecture.Portal);
 
-            var part2 = CreatePortalSpecificPortionOfPersistableId(
+            var portalSpecificPortion = CreatePortalSpecificPortionOfPersistableId(
                 webJobId,
                 portalArchitecture,
                 connectionName);
 
-            return string.Format(CultureInfo.InvariantCulture, "{0}{1}", part1, part2);
+            return string.Format(CultureInfo.InvariantCulture, "{0}{1}", prefix, portalSpecificPortion);
         }
 
         /// <summary>

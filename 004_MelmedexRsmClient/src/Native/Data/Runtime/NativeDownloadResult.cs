@@ -45,7 +45,7 @@ namespace Melmedex.Rsm.Client.Native.Data.Runtime
         internal NativeDownloadResult(bool startedSuccessfully, IFinalizeResult finalizeResult)
             : this(startedSuccessfully, true, finalizeResult.Success, finalizeResult.FilesTransferred)
         {
-            // The base constructor has already run before this check, so a cancelled result still
+            // The chained constructor has already run before this check, so a cancelled result still
             // reads finalizeResult before it throws.
             if (finalizeResult.Cancelled)
             {
