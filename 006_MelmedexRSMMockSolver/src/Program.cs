@@ -378,8 +378,7 @@ namespace Melmedex.RSM.MockSolver
                 try
                 {
                     index++;
-                    var foundEnvironmentVariable = GetRequiredEnvironmentVariableOrThrow(env);
-                    return foundEnvironmentVariable;
+                    return GetRequiredEnvironmentVariableOrThrow(env);
                 }
                 catch (InvalidDataException)
                 {
