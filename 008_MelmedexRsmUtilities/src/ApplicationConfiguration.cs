@@ -240,10 +240,10 @@ namespace Melmedex.Rsm.Utilities
 
         public static string GetInstalledMelmedexLocale()
         {
-            string ansroot = AwpRootEnvironmentVariableValue;
+            string awpRoot = AwpRootEnvironmentVariableValue;
             // If AWP_ROOT is not set, the path is built relative to the current working directory.
-            if( ansroot == null ) ansroot = string.Empty;
-            string localfile = Path.Combine(ansroot, "commonfiles", "language", LocaleFileName);
+            if( awpRoot == null ) awpRoot = string.Empty;
+            string localfile = Path.Combine(awpRoot, "commonfiles", "language", LocaleFileName);
             return GetLocaleFromFile(localfile);
         }
 
@@ -739,23 +739,23 @@ namespace Melmedex.Rsm.Utilities
 
             private static string GetLocaleFromFile(string filename)
             {
-                string critLocale = string.Empty;
+                string locale = string.Empty;
                 try
                 {
                     TextReader tr = new StreamReader(filename);
-                    string localeEnv = tr.ReadLine();
+                    string firstLine = tr.ReadLine();
                     tr.Close();
                     // Only the first line is read, and the locale is whatever follows the first
                     // "=". A line without "=" makes halves[1] throw, which is caught, and the
                     // result is empty.
-                    string[] halves = localeEnv.Split(LocaleKeySep.ToCharArray());
-                    critLocale = halves[1];
+                    string[] halves = firstLine.Split(LocaleKeySep.ToCharArray());
+                    locale = halves[1];
                 }
                 catch (Exception)
                 {
                 }
 
-                return critLocale;
+                return locale;
             }
             private static string BuildUserLocaleFilePath()
             {

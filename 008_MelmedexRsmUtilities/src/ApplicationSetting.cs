@@ -113,11 +113,10 @@ namespace Melmedex.Rsm.Utilities
             // may already be written.
             foreach (var setting in settings)
             {
-                var currentSection = setting;
                 // Section and key lookups ignore case, while ApplicationSettingsConfiguration keys
                 // its dictionaries case-sensitively.
                 var section = (from e in rootElemets
-                                where e.Attribute("name").Value.Equals(currentSection.SectionName, StringComparison.OrdinalIgnoreCase)
+                                where e.Attribute("name").Value.Equals(setting.SectionName, StringComparison.OrdinalIgnoreCase)
                                 select e);
                 if (section.Any())
                 {

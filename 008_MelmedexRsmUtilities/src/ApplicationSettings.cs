@@ -215,8 +215,7 @@ namespace Melmedex.Rsm.Utilities
                 {
                     try
                     {
-                        object retValue = boolParser.Invoke(null, new object[] { textValue });
-                        return (T)retValue;
+                        return (T)boolParser.Invoke(null, new object[] { textValue });
                     }
                     catch (Exception ex)
                     {
@@ -230,8 +229,7 @@ namespace Melmedex.Rsm.Utilities
             {
                 try
                 {
-                    object retValue = parser.Invoke(null, new object[] { textValue, CultureInfo.InvariantCulture });
-                    return (T)retValue;
+                    return (T)parser.Invoke(null, new object[] { textValue, CultureInfo.InvariantCulture });
                 }
                 catch (Exception ex)
                 {
@@ -248,8 +246,7 @@ namespace Melmedex.Rsm.Utilities
             }
             // Errors from the constructor are not wrapped in FormatException, unlike the parse
             // paths.
-            object retValue2 = cinfo.Invoke(new object[] { textValue });
-            return (T)retValue2;
+            return (T)cinfo.Invoke(new object[] { textValue });
         }
 
         #endregion

@@ -79,8 +79,8 @@ namespace Melmedex.Rsm.Utilities
                 var userFile = Environment.GetEnvironmentVariable("MELMEDEX_RSM_APPSETTINGS_USERFILE");
                 if (!string.IsNullOrEmpty(userFile) && File.Exists(userFile))
                 {
-                    var migrateSettings = new ApplicationSettingsConfiguration(userFile);
-                    this.Combine(migrateSettings);
+                    var userSettings = new ApplicationSettingsConfiguration(userFile);
+                    this.Combine(userSettings);
                 }
             }
 
@@ -274,10 +274,10 @@ namespace Melmedex.Rsm.Utilities
             if (string.IsNullOrEmpty(directoryLocation))
             {
                 // Second priority is the AWP_ROOT<version> environment variable
-                string versionString2 = ("AWP_ROOT" + versionString).ToString();
+                string awpRootVariableName = "AWP_ROOT" + versionString;
                 // Falls back on the directory named by the AWP_ROOT variable for this version,
                 // e.g. "AWP_ROOT180" for version "180".
-                directoryLocation = DirectoryLocator.FindConfigDirectoryToFallbackOn(versionString2);
+                directoryLocation = DirectoryLocator.FindConfigDirectoryToFallbackOn(awpRootVariableName);
             }
 
             return directoryLocation;

@@ -37,8 +37,7 @@ namespace Melmedex.Rsm.Utilities
 			{
 				AddStackTraceForNonAggregateException(sb, exception);
 			}
-			string fullExceptionTrace = sb.ToString();
-			return fullExceptionTrace;
+			return sb.ToString();
 		}
 
 		/// <summary>
@@ -125,14 +124,14 @@ namespace Melmedex.Rsm.Utilities
 		private static void AddMessagesNonAggregateException(Exception exception, List<string> messages, int level)
 		{
 			// One dash per level, then a space: level 2 gives "-- " and level 0 gives no prefix.
-			var whiteSpace = "";
+			var prefix = "";
 			for (int i = 0; i < level; i++)
 			{
-				whiteSpace += "-";
+				prefix += "-";
 			}
-			if (whiteSpace.Length > 0)
+			if (prefix.Length > 0)
 			{
-				whiteSpace += " ";
+				prefix += " ";
 			}
 			for (var e = exception; e != null; e = e.InnerException)
 			{
@@ -149,7 +148,7 @@ namespace Melmedex.Rsm.Utilities
 					AddMessagesAggregateException(e as AggregateException, messages, ++level);
 					break;
 				}
-				messages.Add(whiteSpace + e.Message);
+				messages.Add(prefix + e.Message);
 			}
 		}
 

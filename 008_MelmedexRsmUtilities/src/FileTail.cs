@@ -302,11 +302,11 @@ namespace Melmedex.Rsm.Utilities
                         EventHandler<NewDataAvailableEventArgs> dataAvailable = MoreData;
                         if (dataAvailable != null)
                         {
-                            var temp = new byte[count];
-                            Buffer.BlockCopy(buffer, 0, temp, 0, count);
+                            var chunk = new byte[count];
+                            Buffer.BlockCopy(buffer, 0, chunk, 0, count);
                             // Each chunk is decoded on its own, so a multi-byte UTF-8 character
                             // split across a boundary comes out garbled.
-                            var data = Encoding.UTF8.GetString(temp);
+                            var data = Encoding.UTF8.GetString(chunk);
 
                             // The "..." prefix shows readers that data was skipped before this
                             // chunk.

@@ -36,10 +36,10 @@ namespace Melmedex.Rsm.Utilities
             string strFile = "";
             string strNewFile = "";
 
-            // a and b are the character codes of the two-letter suffix, starting at 'a' ('a' is
-            // 97, 'z' is 122), giving _aa, _ab, …, _az, _ba and so on.
-            int a = 97;
-            int b = 97;
+            // firstLetter and secondLetter are the character codes of the two-letter suffix,
+            // starting at 'a' ('a' is 97, 'z' is 122), giving _aa, _ab, …, _az, _ba and so on.
+            int firstLetter = 97;
+            int secondLetter = 97;
 
             long bufferLength = 0;
             long fileLength = 0;
@@ -65,7 +65,7 @@ namespace Melmedex.Rsm.Utilities
 
             while (readLength != fileLength)
             {
-                strNewFile = strFile + (char)(a) + (char)(b);
+                strNewFile = strFile + (char)(firstLetter) + (char)(secondLetter);
                 ws = new FileStream(strNewFile, FileMode.Create);
                 BinaryWriter writer = new BinaryWriter(ws);
 
@@ -109,19 +109,19 @@ namespace Melmedex.Rsm.Utilities
                 ws.Close();
 
                 // After 'z', the first letter moves on and the second starts again at 'a'.
-                if (b % 122 == 0)
+                if (secondLetter % 122 == 0)
                 {
-                    a++;
-                    b = 97;
+                    firstLetter++;
+                    secondLetter = 97;
                 }
                 else
                 {
-                    b++;
+                    secondLetter++;
                 }
 
                 // Once the first letter reaches 'z', splitting stops with false, leaving the
                 // chunks already written on disk. That allows at most 25×26 = 650 chunks.
-                if (a % 122 == 0)
+                if (firstLetter % 122 == 0)
                 {
                     r.Close();
                     fs.Close();

@@ -302,7 +302,7 @@ namespace Melmedex.Rsm.Utilities
             // strings that the passwd struct points into, so pw_name must be read before it is
             // freed.
             IntPtr pwd = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(NativeMethodsLinux.passwd)));
-            IntPtr a = Marshal.AllocHGlobal(1024);
+            IntPtr buffer = Marshal.AllocHGlobal(1024);
             IntPtr result = IntPtr.Zero;
 
             try
@@ -311,7 +311,7 @@ namespace Melmedex.Rsm.Utilities
                 uint euid = NativeMethodsLinux.geteuid();
                 // The lookup uses the effective uid, so a setuid process reports the account it
                 // runs as, not the one that launched it; uid is only logged.
-                int retVal = NativeMethodsLinux.getpwuid_r(euid, pwd, a, 1024, out result);
+                int retVal = NativeMethodsLinux.getpwuid_r(euid, pwd, buffer, 1024, out result);
                 // A zero return with a null result pointer (no entry for the uid) is not caught
                 // here.
                 if (retVal != 0)
@@ -330,7 +330,7 @@ namespace Melmedex.Rsm.Utilities
             finally
             {
                 Marshal.FreeHGlobal(pwd);
-                Marshal.FreeHGlobal(a);
+                Marshal.FreeHGlobal(buffer);
             }
             // Any failure, including a nonzero getpwuid_r return, is reported on the console and
             // yields the literal name "UNKNOWN" instead of throwing.

@@ -163,7 +163,7 @@ namespace Melmedex.Rsm.Utilities
                             {
                                 if (combineFirstLevelElements)
                                 {
-                                    IEnumerable<XElement> itemsNotToAdd;
+                                    IEnumerable<XElement> itemsToAdd;
 
                                     //Remove the identical children under the RootElement node.
                                     if (removeDuplicates)
@@ -171,15 +171,15 @@ namespace Melmedex.Rsm.Utilities
                                         // Duplicates are judged by element name and text value
                                         // through XElementComparer, so attributes are ignored.
                                         IEnumerable<XElement> duplicatedItems = childElement.Elements().Intersect(matchingRoot.Elements(), comparer);
-                                        itemsNotToAdd = childElement.Elements().Except(duplicatedItems);
+                                        itemsToAdd = childElement.Elements().Except(duplicatedItems);
                                     }
                                     else
                                     {
-                                        itemsNotToAdd = childElement.Elements();
+                                        itemsToAdd = childElement.Elements();
                                     }
 
                                     // append all the setting to
-                                    matchingRoot.Add(itemsNotToAdd);
+                                    matchingRoot.Add(itemsToAdd);
 
                                 }
                                 else

@@ -227,9 +227,7 @@ namespace Melmedex.Rsm.Utilities
     {
       get
       {
-        var basePath = RSMConfigDirectory;
-
-        return Path.Combine(basePath, "tools", Environment.OSVersion.Platform != PlatformID.Unix
+        return Path.Combine(RSMConfigDirectory, "tools", Environment.OSVersion.Platform != PlatformID.Unix
           ? "win"
           : "linux");
       }
@@ -673,8 +671,8 @@ namespace Melmedex.Rsm.Utilities
 
     /// <summary>
     /// Use this method when needing to convert a network path (drive not ending in : used by Windows) to a path on a remote server.
-    /// For example, M:\machine_shared_cluster_directory -> /machinearea/shared_cluster_directory. For more information on usage, see TFS 
-    /// item 169134. Only works on Windows, since it assumes \ path separators. An alternative implementation for Unix would be welcome.
+    /// For example, M:\machine_shared_cluster_directory -> /machinearea/shared_cluster_directory.
+    /// Only works on Windows, since it assumes \ path separators. An alternative implementation for Unix would be welcome.
     /// </summary>
     public static string MappedPathToRemotePath(string networkPath, string baseRemotePath)
     {
@@ -1215,9 +1213,9 @@ namespace Melmedex.Rsm.Utilities
       }
       // XOR clears the mask bits from the base permission. Example: mask 022 with execute bits
       // gives 777 ^ 022 = 755; without them the mask becomes 022 & 666 = 022 and 666 ^ 022 = 644.
-      int newMask = (basePermission ^ mask);
+      int permission = (basePermission ^ mask);
       // The result has no leading zero. Example: 493 is returned as "755".
-      return Convert.ToString(newMask, 8);
+      return Convert.ToString(permission, 8);
     }
 
     /// <summary>
@@ -1442,7 +1440,7 @@ namespace Melmedex.Rsm.Utilities
     /// <returns></returns>
     public static string DetermineDatabaseDirectory(string databaseDirectory, bool forceUserSpecific, string additionalDirectory)
     {
-      if (forceUserSpecific) //H-052009178
+      if (forceUserSpecific)
       {
         //user has specified special directory or identity is always in user directory, in this case the
         //dbDirectory is ignored
@@ -1547,7 +1545,7 @@ namespace Melmedex.Rsm.Utilities
     public static bool IsReadOnly(string location)
     {
       bool isRO = false;
-      bool deleted = true;
+      bool created = true;
       // The check uses the text of the attribute flags, so a directory is recognized by the word
       // "Directory" appearing among the flag names.
       string attributes = File.GetAttributes(location).ToString();
@@ -1562,9 +1560,9 @@ namespace Melmedex.Rsm.Utilities
         catch (UnauthorizedAccessException)
         {
           isRO = true;
-          deleted = false;
+          created = false;
         }
-        if (deleted)
+        if (created)
         {
           string dir = Path.Combine(location, "testReadOnlyDir");
           try

@@ -207,7 +207,7 @@ namespace Melmedex.Rsm.Utilities
         /// <summary>
         /// Gets the sid attached to the handle passed in.
         /// </summary>
-        private static bool GetSidFromProcessHandle(IntPtr pToken, out IntPtr sid)
+        private static bool GetSidFromProcessHandle(IntPtr processHandle, out IntPtr sid)
         {
             var dwDesiredAccess = NativeMethods.TOKEN_QUERY;
             var isSuccess = false;
@@ -218,7 +218,7 @@ namespace Melmedex.Rsm.Utilities
                 IntPtr hToken;
 
                 // Get the token for the process
-                if (NativeMethods.OpenProcessToken(pToken, dwDesiredAccess, out hToken))
+                if (NativeMethods.OpenProcessToken(processHandle, dwDesiredAccess, out hToken))
                 {
                     isSuccess = ProcessTokenToSid(hToken, out sid);
                     // The token handle is closed only after the SID has been read out of it.
@@ -361,8 +361,8 @@ namespace Melmedex.Rsm.Utilities
 
                     // When no SID was obtained the string stays empty, the constructor throws, and
                     // that process is logged and skipped.
-                    var sid2 = new SecurityIdentifier(stringSid);
-                    var generatedIdentity = sid2.Translate(typeof(NTAccount)).ToString();
+                    var securityIdentifier = new SecurityIdentifier(stringSid);
+                    var generatedIdentity = securityIdentifier.Translate(typeof(NTAccount)).ToString();
                     // The owner account is compared as a case-insensitive DOMAIN\name string.
                     if (string.Compare(generatedIdentity, identity, StringComparison.OrdinalIgnoreCase) == 0)
                     {
@@ -413,12 +413,12 @@ namespace Melmedex.Rsm.Utilities
                             //UID        PID  PPID  C STIME TTY          TIME CMD
                             // where appExeName="Melmedex.Rsm.NodeManager"
                             //user     25104     1  0 Dec29 ?        00:00:00 mono /opt/rsm/linx64/bin/Melmedex.Rsm.NodeManager.exe
-                            var found = outputline.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                            var columns = outputline.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
                             int pid;
                             // Column two of ps -f output is the pid; lines where it does not
                             // parse, such as the header, are skipped.
-                            if (int.TryParse(found[1], out pid))
+                            if (int.TryParse(columns[1], out pid))
                             {
                                 pids.Add(pid);
                                 LogService.Log(LogLevel.DEBUG, "Found process " + pid);
@@ -515,8 +515,7 @@ namespace Melmedex.Rsm.Utilities
                 startInfo.FileName = monoPath;
             }
             
-            Process childProcess = Process.Start(startInfo);
-            return childProcess;
+            return Process.Start(startInfo);
         }
 
 
@@ -526,11 +525,11 @@ namespace Melmedex.Rsm.Utilities
         /// </summary>
         public static Process StartUsingToolsScript(string startupScript, string arguments)
         {
-            var path = Environment.OSVersion.Platform == PlatformID.Unix ? "linux" : "win";
+            var platformFolder = Environment.OSVersion.Platform == PlatformID.Unix ? "linux" : "win";
             // The config folder is searched from the bin directory, up to the depth given by the
             // second argument.
             var toolsFolder =  PathHelper.LocateConfigFolder(PathHelper.RSMBinDirectory, 3);
-            startupScript = Path.Combine(toolsFolder, "tools", path, startupScript);
+            startupScript = Path.Combine(toolsFolder, "tools", platformFolder, startupScript);
          
             ProcessStartInfo psi = new ProcessStartInfo(startupScript, arguments);
             psi.CreateNoWindow = true;
@@ -777,8 +776,7 @@ namespace Melmedex.Rsm.Utilities
 
         public static int GetCurrentProcessID()
         {
-            var process = Process.GetCurrentProcess();
-            return process.Id;
+            return Process.GetCurrentProcess().Id;
         }
     }
 }

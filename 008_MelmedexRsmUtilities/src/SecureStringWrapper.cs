@@ -254,7 +254,7 @@ namespace Melmedex.Rsm.Utilities
 
             // don't use lock as we expect thread access is done from a single thread
             byte[] decryptedData = new byte[0];
-            byte[] decryptTransportEncrypted = new byte[0];
+            byte[] modifiedData = new byte[0];
             try
             {
                 // An empty buffer has never been encrypted, so decryption is skipped and the
@@ -264,7 +264,7 @@ namespace Melmedex.Rsm.Utilities
                     ICryptoTransform transform = _symmEncryptor.CreateDecryptor();
                     decryptedData = EncryptionHelper.PerformSecureDecryptionStreamTransform(transform, _encryptedData, true);
                 }
-                decryptTransportEncrypted = modificationDelegate(decryptedData);
+                modifiedData = modificationDelegate(decryptedData);
             }
             catch
             {
@@ -279,7 +279,7 @@ namespace Melmedex.Rsm.Utilities
             }
 
             // The delegate's output is encrypted only after the plaintext input has been cleared.
-            _encryptedData = EncryptionHelper.PerformCryptoStreamTransform(_symmEncryptor.CreateEncryptor(), decryptTransportEncrypted, true);
+            _encryptedData = EncryptionHelper.PerformCryptoStreamTransform(_symmEncryptor.CreateEncryptor(), modifiedData, true);
         }
 
         private static byte[] AddNewDataToUnencryptedData(byte[] decryptedBytes, char[] newData)

@@ -32,10 +32,10 @@ namespace Melmedex.Rsm.Utilities
                 }
 
                 //the service must have a start link in both /etc/rc.d/rc3.d and /etc/rc.d/rc5.d
-                string[] linuxInstallations = new[] { "3", "5" };
-                foreach(string linuxInstallationType in linuxInstallations)
+                string[] runlevels = new[] { "3", "5" };
+                foreach(string runlevel in runlevels)
                 {
-                    serviceScriptPath = "/etc/rc.d/rc" + linuxInstallationType + ".d";
+                    serviceScriptPath = "/etc/rc.d/rc" + runlevel + ".d";
                     // Start links are matched by the pattern S*name, which also accepts any file
                     // whose name ends with the service name.
                     string[] symlinks = Directory.GetFiles(serviceScriptPath, "S*" + serviceName, SearchOption.TopDirectoryOnly);

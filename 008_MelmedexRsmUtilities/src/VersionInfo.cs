@@ -52,8 +52,7 @@ namespace Melmedex.Rsm.Utilities
         {
             get
             {
-                var result = new Version(MajorVersion, MinorVersion, _rsmBuildVersion, 0);
-                return result;
+                return new Version(MajorVersion, MinorVersion, _rsmBuildVersion, 0);
             }
         }
 

@@ -41,10 +41,9 @@ namespace Melmedex.Rsm.Utilities
 
             foreach ( string fileToRegister in additionalFilesToRegister )
             {
-                    var fileNameFile = fileToRegister;
                     // Extra names are combined with the service directory, so a rooted name would
                     // replace that directory entirely.
-                    fileName = Path.Combine( directory, fileNameFile );
+                    fileName = Path.Combine( directory, fileToRegister );
                     AddWindowsFirewallRegistryKeys( fileName );
                 }
             }
@@ -58,8 +57,7 @@ namespace Melmedex.Rsm.Utilities
             RemoveWindowsFirewallRegistryKeys( fileName );
             foreach ( string fileToRemove in additionalFilesToRemove )
             {
-                    var fileNameFile = fileToRemove;
-                    fileName = Path.Combine( directory, fileNameFile );
+                    fileName = Path.Combine( directory, fileToRemove );
                     RemoveWindowsFirewallRegistryKeys( fileName );
                 }
             }

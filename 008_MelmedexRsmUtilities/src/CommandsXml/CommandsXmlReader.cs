@@ -248,7 +248,7 @@ namespace Melmedex.Rsm.Utilities.CommandsXml
                 }
             }
 
-            GenericCommands commandGroup = new GenericCommands()
+            return new GenericCommands()
                                             {
                                                 Name = groupName,
                                                 Cores = groupCores,
@@ -260,7 +260,6 @@ namespace Melmedex.Rsm.Utilities.CommandsXml
                                                 Platform = finalPlatform,
                                                 Commands = commands.AsReadOnly(),
                                             };
-            return commandGroup;
         }
 
         /// <summary>
@@ -323,7 +322,7 @@ namespace Melmedex.Rsm.Utilities.CommandsXml
             if (child != null)
                 liveLogFilename = child.InnerText;
 
-            GenericCommands commandGroup = new GenericCommands()
+            return new GenericCommands()
                                             {
                                                 Name = groupName,
                                                 Cores = groupCores,
@@ -338,7 +337,6 @@ namespace Melmedex.Rsm.Utilities.CommandsXml
                                                 Commands = commands
 
                                             };
-            return commandGroup;
         }
 
         private static ReadOnlyCollection<GenericCommand> CreateCommandsFromXml(XmlNode root, string keyword, CommandPlatform finalPlatform, IDictionary<string, string> environment)

@@ -297,9 +297,7 @@ namespace Melmedex.Rsm.Utilities.Communication
             }
 
             var returnObject = Utilities.ConstructObjectFromRawData<TReturn>(receivedInformation.Skip(messageIndex).ToList());
-            var testValue = _validator(objectToPass, returnObject, errorString);
-
-            return testValue;
+            return _validator(objectToPass, returnObject, errorString);
         }
 
         private static bool ValidateReturnMessage(IList<byte> data, byte expectedIntent)

@@ -11,22 +11,22 @@ namespace Melmedex.Rsm.Utilities.Communication
     {
         public static List<byte> RequestForAuthentication
         {
-            get { return new List<byte>(Encoding.UTF8.GetBytes("<<<AUTHREQUEST>>>")) { 1 }; }
+            get { return new List<byte>(Encoding.UTF8.GetBytes("<<<AUTHREQUEST>>>")) { (byte)MessageIntent.AuthenticationRequest }; }
         }
 
         public static List<byte> RequestForSymmetricKey
         {
-            get { return new List<byte>(Encoding.UTF8.GetBytes("<<<AUTHREQUESTKEY>>>")) { 2 }; }
+            get { return new List<byte>(Encoding.UTF8.GetBytes("<<<AUTHREQUESTKEY>>>")) { (byte)MessageIntent.AuthenticationKeyRequest }; }
         }
 
         public static List<byte> SymmetricKeyReturn
         {
-            get { return new List<byte>(Encoding.UTF8.GetBytes("<<<AUTHKEYRETURN>>>")) { 3 }; }
+            get { return new List<byte>(Encoding.UTF8.GetBytes("<<<AUTHKEYRETURN>>>")) { (byte)MessageIntent.AuthenticationKeyReturn }; }
         }
 
         public static List<byte> SymmetricKeyAccepted
         {
-            get { return new List<byte>(Encoding.UTF8.GetBytes("<<<AUTHFINISHED>>>")) { 4 }; }
+            get { return new List<byte>(Encoding.UTF8.GetBytes("<<<AUTHFINISHED>>>")) { (byte)MessageIntent.AuthenticationFinished }; }
         }
     }
 }

@@ -59,10 +59,10 @@ namespace Melmedex.Rsm.Utilities.Communication
                storeGuid = Guid.NewGuid();
                storeName = storeGuid.ToString("N", CultureInfo.InvariantCulture);
                cryptographicStoreParameters = EncryptionHelper.GetCryptographicStore(storeName, IdentityHelper.IsCurrentIdentitySystemAccount);
-               using (var publicPrivateKeyString = EncryptionAlgorithmFactory.CreateAsymmetric(cryptographicStoreParameters))
+               using (var keyPair = EncryptionAlgorithmFactory.CreateAsymmetric(cryptographicStoreParameters))
                {
-                  publicPrivateKeyString.PersistKeyInCryptographicStore = true;
-                  publicKey = publicPrivateKeyString.ToXmlStringBytes(false);
+                  keyPair.PersistKeyInCryptographicStore = true;
+                  publicKey = keyPair.ToXmlStringBytes(false);
                }
 
                lock (_publicKeyUpdateLock)
@@ -79,9 +79,9 @@ namespace Melmedex.Rsm.Utilities.Communication
                if (!string.IsNullOrWhiteSpace(_lastStoreName))
                {
                   var cryptographicStoreParametersLast = EncryptionHelper.GetCryptographicStore(_lastStoreName, IdentityHelper.IsCurrentIdentitySystemAccount);
-                  using (var privateKeyString = EncryptionAlgorithmFactory.CreateAsymmetric(cryptographicStoreParametersLast))
+                  using (var lastKeyPair = EncryptionAlgorithmFactory.CreateAsymmetric(cryptographicStoreParametersLast))
                   {
-                     privateKeyString.PersistKeyInCryptographicStore = false;
+                     lastKeyPair.PersistKeyInCryptographicStore = false;
                   }
                }
             }

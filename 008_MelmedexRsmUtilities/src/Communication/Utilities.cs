@@ -52,17 +52,17 @@ namespace Melmedex.Rsm.Utilities.Communication
             //Create the formatted headerstring
             string Headers = string.Empty;
             //Create an equals marks string for the length of the title fields
-            string Equals = string.Empty;
+            string equalsMarks = string.Empty;
             for (int i = 0; i < fieldHeaders.Count; i++)
             {
                 Headers += PadCentered(fieldHeaders[i], fieldWidths[i], fieldSeperationDistance, false, false);
-                Equals += new string('=', fieldSeperationDistance + fieldWidths[i]);
+                equalsMarks += new string('=', fieldSeperationDistance + fieldWidths[i]);
             }
 
             //Print out headers
             Console.WriteLine("\n");
             Console.WriteLine(Headers);
-            Console.WriteLine(Equals);
+            Console.WriteLine(equalsMarks);
             Console.WriteLine("");
         }
 
@@ -77,7 +77,7 @@ namespace Melmedex.Rsm.Utilities.Communication
         /// <returns></returns>
         public static string PadCentered(string input, int fieldWidth, int seperationWidth, bool cutToLength, bool removeAdditionalLines)
         {
-            string leftPadding = string.Empty;
+            string padded = string.Empty;
             if (removeAdditionalLines)
             {
                 input = input.Split(new[] {'\r', '\n'})[0];
@@ -90,27 +90,27 @@ namespace Melmedex.Rsm.Utilities.Communication
                 int left = extraChars/2;
                 int right = extraChars - left;
                 left = left + seperationWidth;
-                leftPadding = input.PadLeft(input.Length + left);
-                leftPadding = leftPadding.PadRight(leftPadding.Length + right);
+                padded = input.PadLeft(input.Length + left);
+                padded = padded.PadRight(padded.Length + right);
             }
             else if (extraChars == 0)
             {
-                leftPadding = input.PadLeft(input.Length + seperationWidth);
+                padded = input.PadLeft(input.Length + seperationWidth);
             }
             else if (extraChars < 0)
             {
                 if (cutToLength)
                 {
-                    leftPadding = input.Substring(0, fieldWidth);
-                    leftPadding = leftPadding.PadLeft(leftPadding.Length + seperationWidth);
+                    padded = input.Substring(0, fieldWidth);
+                    padded = padded.PadLeft(padded.Length + seperationWidth);
                 }
                 else
                 {
-                    leftPadding = input.PadLeft(input.Length + seperationWidth);
+                    padded = input.PadLeft(input.Length + seperationWidth);
                 }
             }
 
-            return leftPadding;
+            return padded;
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace Melmedex.Rsm.Utilities.Communication
         {
             ex = null;
             result = new T();
-            var memoryStream = new List<byte>();
+            var receivedBytes = new List<byte>();
             try
             {
                 var readBuffer = new byte[8192];
@@ -230,25 +230,25 @@ namespace Melmedex.Rsm.Utilities.Communication
                     }
                     var incompleteContentBuffer = new byte[actualRead];
                     Buffer.BlockCopy(readBuffer, 0, incompleteContentBuffer, 0, actualRead);
-                    memoryStream.AddRange(incompleteContentBuffer);
-                    result = finalizationCheck(memoryStream);
-                } while (memoryStream.Count == 0 || result.Equals(finalizationFailure));
+                    receivedBytes.AddRange(incompleteContentBuffer);
+                    result = finalizationCheck(receivedBytes);
+                } while (receivedBytes.Count == 0 || result.Equals(finalizationFailure));
             }
             catch (IOException iox)
             {
                 ex = iox;
                 LogService.Error(SystemMessage.Format("{0} could not be validated for object transfer. Ex: {1}", friendlyName, iox.ToFullStackTrace()));
                 var bytes = string.Empty;
-                foreach (var b in memoryStream)
+                foreach (var b in receivedBytes)
                 {
                     bytes += "|" + b;
                 }
 
                 LogService.Error("An Incomplete message was passed: {0}", bytes);
-                LogService.Error("An Incomplete message was passed: {0}", Encoding.UTF8.GetString(memoryStream.ToArray()));
+                LogService.Error("An Incomplete message was passed: {0}", Encoding.UTF8.GetString(receivedBytes.ToArray()));
             }
 
-            return memoryStream;
+            return receivedBytes;
         }
 
         /// <summary>
@@ -278,9 +278,7 @@ namespace Melmedex.Rsm.Utilities.Communication
                         }
                     }
                     //=================================================== Compute Mac, Encrypt Key==============
-                    byte[] encryptedWithMacAndDataProtectedKeyAndIv = GenerateMacAndEncryptAesKeyWithDpapi(userName, rijndael, encryptedData, useUserLevelEncryption);
-
-                    return encryptedWithMacAndDataProtectedKeyAndIv;
+                    return GenerateMacAndEncryptAesKeyWithDpapi(userName, rijndael, encryptedData, useUserLevelEncryption);
                 }
                 finally
                 {
@@ -349,10 +347,10 @@ namespace Melmedex.Rsm.Utilities.Communication
 
             int currentOffset = MetadataLength;
 
-            foreach (var i in new[] {macValue, dpapiEncryptedAesKey, dpapiIv, aesIv, encryptedData})
+            foreach (var part in new[] {macValue, dpapiEncryptedAesKey, dpapiIv, aesIv, encryptedData})
             {
-                i.CopyTo(toReturn, currentOffset);
-                currentOffset += i.Length;
+                part.CopyTo(toReturn, currentOffset);
+                currentOffset += part.Length;
             }
 
             return toReturn;
@@ -488,7 +486,7 @@ namespace Melmedex.Rsm.Utilities.Communication
             var macPasswordBytes = new byte[0];
             var calculatedHmac = new byte[0];
             var originalHmac = new byte[0];
-            var decryptedAesKey = new byte[0];
+            var protectedAesKey = new byte[0];
             var dpapiSalt = new byte[0];
             var encryptedAesKey = new byte[0];
 
@@ -514,10 +512,10 @@ namespace Melmedex.Rsm.Utilities.Communication
                     rng.GetBytes(dpapiSalt);
                 }
 
-                decryptedAesKey = DataProtectionWrapper.Protect(encryptedAesKey, dpapiSalt, useUserLevelEncryption);
+                protectedAesKey = DataProtectionWrapper.Protect(encryptedAesKey, dpapiSalt, useUserLevelEncryption);
                 encryptedAesKey.SecureClear();
 
-                toReturn = CreateEncryptedBytesFromIndividualParts(aesData, calculatedHmac, decryptedAesKey,
+                toReturn = CreateEncryptedBytesFromIndividualParts(aesData, calculatedHmac, protectedAesKey,
                                                                    dpapiSalt, dpapiIv);
             }
             finally
@@ -530,7 +528,7 @@ namespace Melmedex.Rsm.Utilities.Communication
                 dpapiSalt.SecureClear();
                 aesData.SecureClear();
                 dpapiIv.SecureClear();
-                decryptedAesKey.SecureClear();
+                protectedAesKey.SecureClear();
             }
 
             return toReturn;

@@ -51,7 +51,7 @@ namespace Melmedex.Rsm.Utilities.Compression
                 // do not compress
                 return false;
             }
-            if (((double) info.Length)/1000000.0 < threshold)
+            if (info.Length/1000000.0 < threshold)
             {
                 // do not compress
                 return false;

@@ -172,13 +172,13 @@ namespace Melmedex.Rsm.Utilities.Credentials
             // verifies for the same user name and the same symmetric key; renaming the user
             // invalidates stored records.
             byte[] nameBytes = Encoding.UTF8.GetBytes(userName);
-            byte[] salt = new byte[keyBytes.Length + nameBytes.Length];
+            byte[] hmacKey = new byte[keyBytes.Length + nameBytes.Length];
 
             try
             {
-                nameBytes.CopyTo(salt, 0);
-                keyBytes.CopyTo(salt, nameBytes.Length); 
-                using (HMACSHA512 algorithm = new HMACSHA512(salt))
+                nameBytes.CopyTo(hmacKey, 0);
+                keyBytes.CopyTo(hmacKey, nameBytes.Length); 
+                using (HMACSHA512 algorithm = new HMACSHA512(hmacKey))
                 {
                     return algorithm.ComputeHash(encryptedData, 0, encryptedData.Length);
                 }
@@ -187,7 +187,7 @@ namespace Melmedex.Rsm.Utilities.Credentials
             {
                 // The combined key material is wiped once the hash is computed, even if hashing
                 // throws.
-                EncryptionHelper.SecureClear(salt);
+                EncryptionHelper.SecureClear(hmacKey);
                 EncryptionHelper.SecureClear(nameBytes);
             }
 
@@ -228,34 +228,34 @@ namespace Melmedex.Rsm.Utilities.Credentials
             {
                 // Lengths are decoded in the same order FromShort wrote them; a buffer shorter
                 // than 8 bytes throws here and is reported as false by the catch.
-                var length1 = ToShort(encryptedBytes[0], encryptedBytes[1]);
-                var length2 = ToShort(encryptedBytes[2], encryptedBytes[3]);
-                var length3 = ToShort(encryptedBytes[4], encryptedBytes[5]);
-                var length4 = ToShort(encryptedBytes[6], encryptedBytes[7]);
+                var macLength = ToShort(encryptedBytes[0], encryptedBytes[1]);
+                var keyLength = ToShort(encryptedBytes[2], encryptedBytes[3]);
+                var dpapiIvLength = ToShort(encryptedBytes[4], encryptedBytes[5]);
+                var aesIvLength = ToShort(encryptedBytes[6], encryptedBytes[7]);
 
                 // Each index is the running sum of the preceding lengths, matching the copy order
                 // in CreateEncryptedBytesFromIndividualParts.
-                int idx2 = MetadataLength + length1;
-                int idx3 = MetadataLength + length1 + length2;
-                int idx4 = MetadataLength + length1 + length2 + length3;
-                int idx5 = MetadataLength + length1 + length2 + length3 + length4;
+                int keyOffset = MetadataLength + macLength;
+                int dpapiIvOffset = MetadataLength + macLength + keyLength;
+                int aesIvOffset = MetadataLength + macLength + keyLength + dpapiIvLength;
+                int passwordOffset = MetadataLength + macLength + keyLength + dpapiIvLength + aesIvLength;
 
                 // The out parameters are assigned in a different order from the call sites' names;
                 // callers must pass them positionally as (dpapiIv, dpapiEncryptedAesKey, aesIv,
                 // mac, ciphertext).
-                dpapiIv = new byte[length3];
-                dpapiEncryptedAesKey = new byte[length2];
-                aesIv = new byte[length4];
-                macHashToValidate = new byte[length1];
+                dpapiIv = new byte[dpapiIvLength];
+                dpapiEncryptedAesKey = new byte[keyLength];
+                aesIv = new byte[aesIvLength];
+                macHashToValidate = new byte[macLength];
                 // The ciphertext has no stored length; it is everything after the last metadata
                 // array, so a length field that overruns the buffer makes this size negative and
                 // throws.
-                aesEncryptedPassword = new byte[encryptedBytes.Length - idx5];
+                aesEncryptedPassword = new byte[encryptedBytes.Length - passwordOffset];
                 Buffer.BlockCopy(encryptedBytes, MetadataLength, macHashToValidate, 0, macHashToValidate.Length);
-                Buffer.BlockCopy(encryptedBytes, idx2, dpapiEncryptedAesKey, 0, dpapiEncryptedAesKey.Length);
-                Buffer.BlockCopy(encryptedBytes, idx3, dpapiIv, 0, dpapiIv.Length);
-                Buffer.BlockCopy(encryptedBytes, idx4, aesIv, 0, aesIv.Length);
-                Buffer.BlockCopy(encryptedBytes, idx5, aesEncryptedPassword, 0, aesEncryptedPassword.Length);
+                Buffer.BlockCopy(encryptedBytes, keyOffset, dpapiEncryptedAesKey, 0, dpapiEncryptedAesKey.Length);
+                Buffer.BlockCopy(encryptedBytes, dpapiIvOffset, dpapiIv, 0, dpapiIv.Length);
+                Buffer.BlockCopy(encryptedBytes, aesIvOffset, aesIv, 0, aesIv.Length);
+                Buffer.BlockCopy(encryptedBytes, passwordOffset, aesEncryptedPassword, 0, aesEncryptedPassword.Length);
             }
             catch (Exception)
             {
@@ -275,14 +275,14 @@ namespace Melmedex.Rsm.Utilities.Credentials
 
             byte[] encryptedKeyNonce = new byte[0];
             byte[] salt = new byte[0];
-            byte[] macKeyBytes = new byte[0];
+            byte[] macBytes = new byte[0];
             byte[] encryptedBytes;
             byte[] newEntropy = new byte[0];
             try
             {
                 // The MAC is computed over the ciphertext with the clear AES key before the key is
                 // protected and the algorithm is cleared in the finally block.
-                macKeyBytes = CalculateHMACSHA512(userName, aes.Key, encryptedData);
+                macBytes = CalculateHMACSHA512(userName, aes.Key, encryptedData);
 
                 // 16 fresh random bytes serve as DPAPI entropy for each record and are stored in
                 // the blob so the key can be unprotected later.
@@ -295,7 +295,7 @@ namespace Melmedex.Rsm.Utilities.Credentials
                 encryptedKeyNonce = DataProtectionWrapper.Protect(aes.Key, newEntropy, useUserLevelEncryption);
 
                 // Create a blob that contains the information we need
-                encryptedBytes = CreateEncryptedBytesFromIndividualParts(encryptedData, macKeyBytes, encryptedKeyNonce, newEntropy, aes.IV);
+                encryptedBytes = CreateEncryptedBytesFromIndividualParts(encryptedData, macBytes, encryptedKeyNonce, newEntropy, aes.IV);
             }
             finally
             {
@@ -303,7 +303,7 @@ namespace Melmedex.Rsm.Utilities.Credentials
                 // Clearing the algorithm here wipes its key and IV; the blob has already been
                 // built, so callers cannot reuse aes afterwards.
                 aes.Clear();
-                EncryptionHelper.SecureClear(macKeyBytes);
+                EncryptionHelper.SecureClear(macBytes);
                 EncryptionHelper.SecureClear(encryptedKeyNonce);
                 EncryptionHelper.SecureClear(newEntropy);
             }

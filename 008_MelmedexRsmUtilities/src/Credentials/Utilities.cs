@@ -38,8 +38,8 @@ namespace Melmedex.Rsm.Utilities.Credentials
         {
 
             // When throwOnFailure is false, the result is only reported and never enforced here.
-            var identity = EncryptionUtilities.CanUseUserLevelEncryption;
-            if(!identity)
+            var canEncrypt = EncryptionUtilities.CanUseUserLevelEncryption;
+            if(!canEncrypt)
             {
                 if(throwOnFailure)
                 {
@@ -47,7 +47,7 @@ namespace Melmedex.Rsm.Utilities.Credentials
                         Message.Format("{0} user is not allowed to cache a password", IdentityHelper.CurrentIdentity));
                 }
             }
-            return identity;
+            return canEncrypt;
         }
     }
 }

@@ -99,7 +99,7 @@ namespace Melmedex.Rsm.Utilities.Databases
             // The repair save must run after the lock is released because Save takes the same
             // lock; the flag carries the decision out of the lock.
             bool saveToPersistWorkingBackup = false;
-            lock ((object)_loadSaveLockObject)
+            lock (_loadSaveLockObject)
             {
                 // Load always starts from an empty collection so a reload never merges with stale
                 // entries.
@@ -176,7 +176,7 @@ namespace Melmedex.Rsm.Utilities.Databases
         /// </summary>
         void Save(bool makeBackupOfOriginal)
         {
-            lock ((object)_loadSaveLockObject)
+            lock (_loadSaveLockObject)
             {
                 if (File.Exists(FileName))
                 {

@@ -43,8 +43,7 @@ namespace Melmedex.Rsm.Utilities.Locale
                 return null;
             }
 
-            Assembly a = Assembly.LoadFrom(assemblyFullPath);
-            return a;
+            return Assembly.LoadFrom(assemblyFullPath);
         }
     }
 

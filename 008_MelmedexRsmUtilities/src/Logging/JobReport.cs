@@ -328,8 +328,7 @@ td.msgtext, td.msgtime {font-family: Courier New, monospace}
                     {
                         // Left-aligns the counter in a 7-wide field so the "|" separators line up
                         // for up to seven digits.
-                        string tmp = string.Format("    {0, -7}  |", counter);
-                        sw.Write(tmp);
+                        sw.Write(string.Format("    {0, -7}  |", counter));
                     }
 
                     if (ShowTimestamp)

@@ -304,7 +304,7 @@ namespace Melmedex.Rsm.Utilities.Logon
             SecureStringWrapper credentials, String workingDirectory, Boolean doRetry, IDictionary<string, string> environment,
             Tuple<string, string> stdOutAndErrPaths)
         {
-            var f = new ProcessSpawnDelegate((app, args, startDirectory, runAsUser, checkPrompt, env)
+            var spawnDelegate = new ProcessSpawnDelegate((app, args, startDirectory, runAsUser, checkPrompt, env)
                 => CommandExpectSpawnWrapper(app,
                 args,
                 startDirectory,
@@ -312,14 +312,14 @@ namespace Melmedex.Rsm.Utilities.Logon
                 checkPrompt, env,
                 credentials));
 
-            return GetRunAsProcessGeneric(application, arguments, user, f, workingDirectory, doRetry, environment, stdOutAndErrPaths, checkSpecialPasswordPrompt: false, shell: LinuxShellToUse, profilesToSource: ProfilePathsToSource.ToArray());
+            return GetRunAsProcessGeneric(application, arguments, user, spawnDelegate, workingDirectory, doRetry, environment, stdOutAndErrPaths, checkSpecialPasswordPrompt: false, shell: LinuxShellToUse, profilesToSource: ProfilePathsToSource.ToArray());
         }
 
         public CommandExpectProcess GetRunAsProcess(String application, ConvertibleList arguments, String user,
             PasswordEntry credentials, String workingDirectory, Boolean doRetry, IDictionary<string, string> environment,
             Tuple<string, string> stdOutAndErrPaths)
         {
-            var f = new ProcessSpawnDelegate((app, args, startDirectory, runAsUser, checkPrompt, env)
+            var spawnDelegate = new ProcessSpawnDelegate((app, args, startDirectory, runAsUser, checkPrompt, env)
                 => CommandExpectSpawnWrapper(app,
                 args,
                 startDirectory,
@@ -327,13 +327,13 @@ namespace Melmedex.Rsm.Utilities.Logon
                 checkPrompt, env,
                 credentials));
 
-            return GetRunAsProcessGeneric(application, arguments, user, f, workingDirectory, doRetry, environment, stdOutAndErrPaths, checkSpecialPasswordPrompt: false, shell: LinuxShellToUse, profilesToSource: ProfilePathsToSource.ToArray());
+            return GetRunAsProcessGeneric(application, arguments, user, spawnDelegate, workingDirectory, doRetry, environment, stdOutAndErrPaths, checkSpecialPasswordPrompt: false, shell: LinuxShellToUse, profilesToSource: ProfilePathsToSource.ToArray());
         }
 
         public static CommandExpectProcess GetRunAsProcess(String application, ConvertibleList arguments, String user,
             SecureStringWrapper credentials, String workingDirectory, Boolean doRetry, IDictionary<string, string> environment, Tuple<string, string> stdOutAndErrPaths, Boolean checkSpecialPasswordPrompt, string shell, string[] profilesToSource)
         {
-            var f = new ProcessSpawnDelegate((app, args, startDirectory, runAsUser, checkPrompt, env)
+            var spawnDelegate = new ProcessSpawnDelegate((app, args, startDirectory, runAsUser, checkPrompt, env)
                 => CommandExpectSpawnWrapper(app,
                 args,
                 startDirectory,
@@ -341,13 +341,13 @@ namespace Melmedex.Rsm.Utilities.Logon
                 checkPrompt, env,
                 credentials));
 
-            return GetRunAsProcessGeneric(application, arguments, user, f, workingDirectory, doRetry, environment, stdOutAndErrPaths, checkSpecialPasswordPrompt, shell, profilesToSource);
+            return GetRunAsProcessGeneric(application, arguments, user, spawnDelegate, workingDirectory, doRetry, environment, stdOutAndErrPaths, checkSpecialPasswordPrompt, shell, profilesToSource);
         }
 
         public static CommandExpectProcess GetRunAsProcess(String application, ConvertibleList arguments, String user,
             PasswordEntry credentials, String workingDirectory, Boolean doRetry, IDictionary<string, string> environment, Tuple<string, string> stdOutAndErrPaths, Boolean checkSpecialPasswordPrompt, string shell, string[] profilesToSource)
         {
-            var f = new ProcessSpawnDelegate((app, args, startDirectory, runAsUser, checkPrompt, env)
+            var spawnDelegate = new ProcessSpawnDelegate((app, args, startDirectory, runAsUser, checkPrompt, env)
                 => CommandExpectSpawnWrapper(app,
                 args,
                 startDirectory,
@@ -355,7 +355,7 @@ namespace Melmedex.Rsm.Utilities.Logon
                 checkPrompt, env,
                 credentials));
 
-            return GetRunAsProcessGeneric(application, arguments, user, f, workingDirectory, doRetry, environment, stdOutAndErrPaths, checkSpecialPasswordPrompt, shell, profilesToSource);
+            return GetRunAsProcessGeneric(application, arguments, user, spawnDelegate, workingDirectory, doRetry, environment, stdOutAndErrPaths, checkSpecialPasswordPrompt, shell, profilesToSource);
         }
 
         private static CommandExpectProcess CommandExpectSpawnWrapper(String application, String arguments,
@@ -532,31 +532,31 @@ namespace Melmedex.Rsm.Utilities.Logon
 
         private static string EscapeCharacters(int count)
         {
-            var sb = string.Empty;
+            var backslashes = string.Empty;
             for (int i = 0; i < count; i++)
             {
-                sb += "\\";
+                backslashes += "\\";
             }
 
-            return sb;
+            return backslashes;
         }
 
         internal static string RunEnvProfile(string[] envProfilePaths)
         {
-            var sb = string.Empty;
+            var sourceCommands = string.Empty;
             if (envProfilePaths == null || envProfilePaths.Length == 0)
-                return sb;
+                return sourceCommands;
             // check if paths are available and are not just empty spaces
             foreach (var envProfilePath in envProfilePaths)
             {
                 if (!String.IsNullOrWhiteSpace(envProfilePath))
                 {
-                    sb += "source ";
+                    sourceCommands += "source ";
                     var result = new ConvertibleList(envProfilePath).GetQuotedStringForArgumentsWithSpecialCharacters(SupportedSpecialCharactersThatRequireQuoting, EscapeCharacters(7) + "\"", EscapeDollarAndSingleQuoteAndSemiColon);
-                    sb += result + "; ";
+                    sourceCommands += result + "; ";
                 }
             }
-            return sb;
+            return sourceCommands;
         }
 
         internal static string GenerateEnvironmentString(IDictionary<string, string> environment, string shell)

@@ -96,8 +96,7 @@ public class AsyncPerformanceCounterLibrary : MarshalByRefObject
                 // the first matching instance. The caller disposes it.
                 if (processId < 0)
                 {
-                    var counter = new PerformanceCounter("Process", searchIdType, matchingInstances[0], true);
-                    return counter;
+                    return new PerformanceCounter("Process", searchIdType, matchingInstances[0], true);
                 }
 
                 PerformanceCounter pc;

@@ -640,10 +640,10 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                 // call kill on the process, keep going back until HasExited is true
                 try
                 {
-                    short intentSeconds = 0;
+                    short killAttempts = 0;
                     // The post-increment allows five attempts (counter 0 to 4), each followed by
                     // 500 ms, so the kill is retried for at most about 2.5 seconds.
-                    while (!processInterface.HasExited && intentSeconds++ <= 3)
+                    while (!processInterface.HasExited && killAttempts++ <= 3)
                     {
                         processInterface.Kill();
 

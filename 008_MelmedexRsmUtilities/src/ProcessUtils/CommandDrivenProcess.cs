@@ -32,7 +32,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
         /// <summary>
         /// Extra environment variables for the child process
         /// </summary>
-        private readonly Dictionary<string, string> _cpyEnv;
+        private readonly Dictionary<string, string> _environment;
 
         private readonly string _fileName = string.Empty;
 
@@ -60,7 +60,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             _fileName   = fileName;
             _arguments  = arguments;
             _workingDir = workingDir;
-            _cpyEnv     = new Dictionary<string, string>();
+            _environment = new Dictionary<string, string>();
         }
 
         #endregion  // Constructor
@@ -77,7 +77,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
         /// </summary>
         public Dictionary<string, string> EnvironmentVariables
         {
-            get { return _cpyEnv; }
+            get { return _environment; }
         }
 
         #endregion  // Properties
@@ -102,7 +102,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             
             // user wants us to send input to the process
             _process = ProcessManager.Start(_fileName, _arguments, _workingDir, RedirectionMode.AsyncRedirectionMode,
-                                            _cpyEnv, true, hToken);
+                                            _environment, true, hToken);
             if (_process == null)
             {
                 return false;

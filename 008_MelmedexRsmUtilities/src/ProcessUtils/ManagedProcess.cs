@@ -57,7 +57,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
         /// Get the exit code of the process.
         public int ExitCode => _process.ExitCode;
 
-        /// Get whether the process is still running.
+        /// Get whether the process has exited.
         /// Retrieved from the operating system.
         public bool HasCompleted
         {
@@ -535,11 +535,11 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             {
                 // The lookup returns null if the spawned process has already exited, and in that
                 // case only the tree kill below runs.
-                var barPro = GetProcessById(_spawnedProcessId);
-                if (barPro != null)
+                var spawnedProcess = GetProcessById(_spawnedProcessId);
+                if (spawnedProcess != null)
                 {
-                    barPro.Kill();
-                    barPro.WaitForExit();
+                    spawnedProcess.Kill();
+                    spawnedProcess.WaitForExit();
                 }
             }
 
@@ -649,18 +649,18 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
         /// <returns>The process if found.</returns>
         private static Process GetProcessById(int PID)
         {
-            Process rootProcess = null;
+            Process process = null;
             try
             {
                 // Throws for a PID that no longer exists; that case becomes null so the caller can
                 // skip waiting.
-                rootProcess = Process.GetProcessById(PID);
+                process = Process.GetProcessById(PID);
             }
             catch (Exception ex)
             {
                 System.Console.WriteLine("Process {0} not found: {1}",PID,ex.Message);
             }
-            return rootProcess;
+            return process;
         }
 
         /// <summary>

@@ -105,8 +105,6 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             }
             fileName = PathHelper.ExpandEnvironmentVariables(fileName, true);
 
-            IProcess newProcess = null;
-
             var startInfo = new ProcessStartInfo(fileName, arguments) { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = workingDirectory };
 
 
@@ -115,9 +113,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             // The environment is not merged into startInfo here; Win32Process.Start receives it
             // separately together with the overwrite flag.
             var win32StartInfo = new Win32ProcessStartInfo(startInfo) { RedirectionMode = redirect, hToken = processToken };
-            newProcess = Win32Process.Start(win32StartInfo, additionalEnvironment, overwriteEnvironment);
-
-            return newProcess;
+            return Win32Process.Start(win32StartInfo, additionalEnvironment, overwriteEnvironment);
         }
 
 
@@ -157,8 +153,6 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             }
             fileName = PathHelper.ExpandEnvironmentVariables(fileName, true);
 
-            IProcess newProcess = null;
-
             var startInfo = new ProcessStartInfo(fileName, arguments) { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = workingDirectory };
 
 
@@ -172,8 +166,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             // info.
             startInfo.LoadUserProfile = true;
             var process = new ManagedProcess();
-            newProcess = process.Start(startInfo, redirect);
-            return newProcess;
+            return process.Start(startInfo, redirect);
 
         }
 

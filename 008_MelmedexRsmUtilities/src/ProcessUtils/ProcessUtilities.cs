@@ -369,7 +369,7 @@ public static class ProcessUtilities
     /// <summary>
     /// Waits for a process and all of its decendents to exit
     /// </summary>
-    /// <param name="process">Process to kill</param>
+    /// <param name="process">Process to wait for</param>
     [PermissionSet(SecurityAction.Demand, Name="FullTrust")]
     public static void WaitForProcessTreeToExit(Process process)
     {
@@ -563,7 +563,7 @@ public static class ProcessUtilities
     {
         // The shell comes from the LinuxShellToUse setting; it is added after the variable
         // assignments so env runs it with those variables.
-        string app = ApplicationConfiguration.AppSettingsConfiguration.GlobalSettings.Get<string>("LinuxShellToUse");
+        string shell = ApplicationConfiguration.AppSettingsConfiguration.GlobalSettings.Get<string>("LinuxShellToUse");
 
         ConvertibleList argumentConversion = new ConvertibleList(arguments);
 
@@ -589,11 +589,11 @@ public static class ProcessUtilities
             }
         }
 
-        daemonArguments.Add(app);
+        daemonArguments.Add(shell);
 
         //Add an extra -l if we are doing a bash start, this makes sure that this process starts up as
         //an interactive process and behaves just as if the user was doing the work themselves
-        if (!app.Contains("csh"))
+        if (!shell.Contains("csh"))
         {
             daemonArguments.Add("-l");
         }

@@ -184,11 +184,11 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                 {
                     fullCommandline += " " + psi.Arguments;
                 }
-                StringBuilder fullCommandline1 = new StringBuilder(4096);
+                StringBuilder expandedCommandline = new StringBuilder(4096);
                 // Environment references in the command line are expanded against the token's user
                 // profile into a buffer of 4096 characters. The expanded text is what is launched.
                 // The unexpanded text appears in the CreateProcess error messages.
-                NativeMethods.ExpandEnvironmentStringsForUser(token, fullCommandline, fullCommandline1, 4096);
+                NativeMethods.ExpandEnvironmentStringsForUser(token, fullCommandline, expandedCommandline, 4096);
 
                 // DETACHED_PROCESS is always set in the flags above, so this is always false. The
                 // block is therefore built from the token's user profile without the current
@@ -225,7 +225,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                     }
                     NativeMethods.STARTUPINFO si = new NativeMethods.STARTUPINFO();
                     status = NativeMethods.CreateProcess(null,
-                                                         fullCommandline1.ToString(),
+                                                         expandedCommandline.ToString(),
                                                          ref saProcess,
                                                          ref saProcess,
                                                          false,
@@ -245,7 +245,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                     flags |= NativeMethods.CreateProcessFlags.CREATE_SUSPENDED;
                     status = NativeMethods.CreateProcessAsUser(token,
                                                                null,
-                                                               fullCommandline1.ToString(),
+                                                               expandedCommandline.ToString(),
                                                                ref saProcess,
                                                                ref saProcess,
                                                                true,
@@ -297,7 +297,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                         // falls back to killing the process tree through it.
                         process.dotNetProcess = Process.GetProcessById(process.processInfo.dwProcessId);
                         process.Kill();
-                        throw new Win32Exception(errorCode, errorMessage + " [" + fullCommandline1.ToString() + "] (QueryJobObject)");
+                        throw new Win32Exception(errorCode, errorMessage + " [" + expandedCommandline.ToString() + "] (QueryJobObject)");
                     }
 
                     NativeMethods._JOBOBJECT_EXTENDED_LIMIT_INFORMATION extendedInfoS =
@@ -323,7 +323,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
 
                         process.dotNetProcess = Process.GetProcessById(process.processInfo.dwProcessId);
                         process.Kill();
-                        throw new Win32Exception(errorCode, errorMessage + " [" + fullCommandline1.ToString() + "] (SetJobObject)");
+                        throw new Win32Exception(errorCode, errorMessage + " [" + expandedCommandline.ToString() + "] (SetJobObject)");
                     }
 
                     // If assignment fails, the process keeps running without a job. Kill then uses
@@ -348,7 +348,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
 
                         process.dotNetProcess = Process.GetProcessById(process.processInfo.dwProcessId);
                         process.Kill();
-                        throw new Win32Exception(errorCode, errorMessage + " [" + fullCommandline1.ToString() + "]");
+                        throw new Win32Exception(errorCode, errorMessage + " [" + expandedCommandline.ToString() + "]");
                     }
                 }
             }
@@ -472,11 +472,11 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
         /// </summary>
         static NativeMethods.SecurityAttributes CreateSecurityAttributes(bool inherit)
         {
-            NativeMethods.SecurityAttributes sa1 = new NativeMethods.SecurityAttributes();
-            sa1.bInheritHandle = inherit;
-            sa1.lpSecurityDescriptor = IntPtr.Zero;
-            sa1.dwLength = Marshal.SizeOf(sa1);
-            return sa1;
+            NativeMethods.SecurityAttributes securityAttributes = new NativeMethods.SecurityAttributes();
+            securityAttributes.bInheritHandle = inherit;
+            securityAttributes.lpSecurityDescriptor = IntPtr.Zero;
+            securityAttributes.dwLength = Marshal.SizeOf(securityAttributes);
+            return securityAttributes;
         }
         static NativeMethods.StartupInfo SetupStartupInfo(Win32Process process, ProcessStartInfo psi, ref NativeMethods.SecurityAttributes saProcess)
         {
@@ -485,8 +485,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
             // An empty desktop name lets the system choose the desktop for the new process.
             startupInfo.lpDesktop = "";
 
-            string friendlyProcessName = AppDomain.CurrentDomain.FriendlyName;
-            startupInfo.lpTitle = friendlyProcessName;
+            startupInfo.lpTitle = AppDomain.CurrentDomain.FriendlyName;
 
             startupInfo.dwX = 0;
             startupInfo.dwY = 0;
@@ -512,17 +511,17 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                 startupInfo.dwFlags |= NativeMethods.STARTF_USESHOWWINDOW;
             }
 
-            SafeFileHandle hStdOutWrite = null;
+            SafeFileHandle hStdOutReadTmp = null;
             if (psi.RedirectStandardOutput)
             {
                 startupInfo.dwFlags |= NativeMethods.STARTF_USESTDHANDLES;
                 // The child writes into startupInfo.hStdOutput. The parent's end is duplicated
                 // without inheritance, and the original inheritable end is closed so the child
                 // cannot inherit it.
-                NativeMethods.CreatePipe(out hStdOutWrite, out startupInfo.hStdOutput, ref saProcess, 0);
-                NativeMethods.DuplicateHandle(NativeMethods.GetCurrentProcess(), hStdOutWrite,
+                NativeMethods.CreatePipe(out hStdOutReadTmp, out startupInfo.hStdOutput, ref saProcess, 0);
+                NativeMethods.DuplicateHandle(NativeMethods.GetCurrentProcess(), hStdOutReadTmp,
                                               NativeMethods.GetCurrentProcess(), out process.hReadStdOut, 0, false, NativeMethods.DUPLICATE_SAME_ACCESS);
-                hStdOutWrite.Close();
+                hStdOutReadTmp.Close();
             }
             else /* DO not open a pipe if we are not asked to */
             {
@@ -531,14 +530,14 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                 startupInfo.hStdOutput = new SafeFileHandle(NativeMethods.GetStdHandle(NativeMethods.STD_OUTPUT_HANDLE), false);
             }
 
-            SafeFileHandle hStdErrWrite = null;
+            SafeFileHandle hStdErrReadTmp = null;
             if (psi.RedirectStandardError)
             {
                 startupInfo.dwFlags |= NativeMethods.STARTF_USESTDHANDLES;
-                NativeMethods.CreatePipe(out hStdErrWrite, out startupInfo.hStdError, ref saProcess, 0);
-                NativeMethods.DuplicateHandle(NativeMethods.GetCurrentProcess(), hStdErrWrite,
+                NativeMethods.CreatePipe(out hStdErrReadTmp, out startupInfo.hStdError, ref saProcess, 0);
+                NativeMethods.DuplicateHandle(NativeMethods.GetCurrentProcess(), hStdErrReadTmp,
                                               NativeMethods.GetCurrentProcess(), out process.hReadStdErr, 0, false, NativeMethods.DUPLICATE_SAME_ACCESS);
-                hStdErrWrite.Close();
+                hStdErrReadTmp.Close();
             }
             else /* DO not open a pipe if we are not asked to */
             {

@@ -156,8 +156,7 @@ namespace Melmedex.Rsm.Utilities.ProcessUtils
                             mo.Dispose();
                         }
                     }
-                    List<String> argList = ConvertibleList.CreateListOfArguments(cmdLine).ToList();
-                    return argList;
+                    return ConvertibleList.CreateListOfArguments(cmdLine).ToList();
                 }
             }
         }

@@ -53,7 +53,7 @@ namespace Melmedex.Rsm.Utilities.PythonUtils
             // step with what PythonList and PythonDictionary write.
             var pythonListType = new PythonList().TypeAttributeValue();
             var pythonDictionaryType = new PythonDictionary().TypeAttributeValue();
-            var pythonItemType = new PythonList().PythonItemXmlTag;
+            var pythonItemTag = new PythonList().PythonItemXmlTag;
 
             if (xmlNode.Name != TopLevelXmlTag)
             {
@@ -61,7 +61,7 @@ namespace Melmedex.Rsm.Utilities.PythonUtils
             }
 
             // Only direct children with the item tag are read; other child elements are ignored.
-            var chlidren = xmlNode.SelectNodes(pythonItemType);
+            var chlidren = xmlNode.SelectNodes(pythonItemTag);
 
             if (chlidren != null)
                 foreach (XmlNode child in chlidren)

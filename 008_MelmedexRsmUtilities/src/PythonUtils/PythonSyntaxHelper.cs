@@ -263,17 +263,17 @@ namespace Melmedex.Rsm.Utilities.PythonUtils
             var inEscape = false;
             char stringQuote = ' ';
 
-            foreach (var t in input)
+            foreach (var ch in input)
             {
                 // Check if we're in a quoted string
                 if (inString)
                 {
                     // Characters inside a string, quotes and backslashes included, are kept so the
                     // token stays a full literal.
-                    myBuilder.Append(t);
+                    myBuilder.Append(ch);
 
                     // Check if the quote has been escaped
-                    if (t == '\\')
+                    if (ch == '\\')
                     {
                         // If we're already in an escape, then this backslash should become text.
                         // This is for the case where we see 'foo\\' (escaped backslash at end.)
@@ -284,7 +284,7 @@ namespace Melmedex.Rsm.Utilities.PythonUtils
                         // Escape has just ended, so don't turn off inString
                         inEscape = false;
                     }
-                    else if (t == stringQuote)
+                    else if (ch == stringQuote)
                     {
                         inString = false;
                     }
@@ -292,7 +292,7 @@ namespace Melmedex.Rsm.Utilities.PythonUtils
                 }
                 // We're not in a string
 
-                if (t == ',')
+                if (ch == ',')
                 {
                     // Delimiter between elements
                     if (stack.Count == 0)
@@ -311,18 +311,18 @@ namespace Melmedex.Rsm.Utilities.PythonUtils
                     else
                     {
                         // Embedded comma, will be evaluated later
-                        myBuilder.Append(t);
+                        myBuilder.Append(ch);
                     }
                     continue;
                 }
 
-                myBuilder.Append(t);
-                switch (t)
+                myBuilder.Append(ch);
+                switch (ch)
                 {
                     case '"':
                     case '\'':
                         inString = true;
-                        stringQuote = t;
+                        stringQuote = ch;
                         break;
                     case '(':
                         stack.Push(TokenType.ParenPair);
@@ -384,16 +384,16 @@ namespace Melmedex.Rsm.Utilities.PythonUtils
             var stringQuote = ' ';
             var maxIndex = 0;
 
-            foreach (var t in input)
+            foreach (var ch in input)
             {
                 maxIndex++;
 
                 if (inString)
                 {
-                    key.Append(t);
+                    key.Append(ch);
 
                     // Check if the quote has been escaped
-                    if (t == '\\')
+                    if (ch == '\\')
                     {
                         inEscape = !inEscape;
                     }
@@ -402,14 +402,14 @@ namespace Melmedex.Rsm.Utilities.PythonUtils
                         // Escape has just ended, so don't turn off inString
                         inEscape = false;
                     }
-                    else if (t == stringQuote)
+                    else if (ch == stringQuote)
                     {
                         inString = false;
                     }
                     continue;
                 }
 
-                if (t == delimiter)
+                if (ch == delimiter)
                 {
                     // A delimiter as the last character leaves no value, so the pair is rejected
                     // below.
@@ -421,11 +421,11 @@ namespace Melmedex.Rsm.Utilities.PythonUtils
                     value = input.Substring(maxIndex).Trim();
                     break;
                 }
-                key.Append(t);
-                if (t == '\'' || t == '"')
+                key.Append(ch);
+                if (ch == '\'' || ch == '"')
                 {
                     inString = true;
-                    stringQuote = t;
+                    stringQuote = ch;
                 }
             }
             if (value == null)

@@ -249,8 +249,7 @@ namespace Melmedex.Rsm.Utilities.Remoting
                 return null;
             }
 
-            var mutex = new Mutex(true, appName);
-            return mutex;
+            return new Mutex(true, appName);
         }
 
         /// <summary>
@@ -674,11 +673,11 @@ namespace Melmedex.Rsm.Utilities.Remoting
             Random random = new Random();
             _dynamicPort = random.Next(49512, 65535);
 
-            bool notFound;
+            bool isAvailable;
             // loop to find available dynamic local port
             do
             {
-                notFound = true;
+                isAvailable = true;
 
                 // Evaluate current system tcpip network connections
                 IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
@@ -697,11 +696,11 @@ namespace Melmedex.Rsm.Utilities.Remoting
                             ++_dynamicPort;
                         }
 
-                        notFound = false;
+                        isAvailable = false;
                         break;
                     }
                 }
-            } while (!notFound);
+            } while (!isAvailable);
 
             return _dynamicPort++;
         }

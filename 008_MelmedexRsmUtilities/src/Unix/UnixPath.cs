@@ -131,66 +131,67 @@ namespace Melmedex.Rsm.Utilities.Unix
             if (path == null) return;
 
             int folderBegin = -1, folderEnd = -1, fileBegin = -1, extBegin = -1;
-            int s;
-            int f = 0;
-            int e = 0;
-            int d = 0;
+            int folderStart;
+            int partLength = 0;
+            int separatorLength = 0;
+            int position = 0;
             int length = path.Length;
 
             //find the slash positions from the end:
-            for (d = length - 1; d >= 0; d--)
+            for (position = length - 1; position >= 0; position--)
             {
                 // Index 0 is handled like a separator, so a path with no slash is read as a bare
                 // file name.
-                if (d == 0 || DirectorySeparatorChar == path[d])
+                if (position == 0 || DirectorySeparatorChar == path[position])
                 {
                     if (-1 == fileBegin)
                     {
-                        // e is 1 when the boundary is a slash, which keeps the slash out of the
-                        // file name.
-                        if (path[d] == DirectorySeparatorChar)
-                            e = 1;
+                        // separatorLength is 1 when the boundary is a slash, which keeps the
+                        // slash out of the file name.
+                        if (path[position] == DirectorySeparatorChar)
+                            separatorLength = 1;
                         else
-                            e = 0;
+                            separatorLength = 0;
                         if (fileName != null)
                         {
                             if (extBegin > -1)
                             {
-                                // The file name stops before the extension's dot; for "a/b.txt", d
-                                // is 1, extBegin is 3 and e is 1, so f is 1 and the name is "b".
-                                f = extBegin - d - e;
+                                // The file name stops before the extension's dot; for "a/b.txt",
+                                // position is 1, extBegin is 3 and separatorLength is 1, so
+                                // partLength is 1 and the name is "b".
+                                partLength = extBegin - position - separatorLength;
                             }
                             else
                             {
-                                f = length - d - e;
+                                partLength = length - position - separatorLength;
                             }
-                            fileName = path.Substring(e + d, f);
+                            fileName = path.Substring(separatorLength + position, partLength);
                         }
-                        fileBegin = e + d;
+                        fileBegin = separatorLength + position;
                     }
                 }
 
                 // Only the last dot before any slash counts, so "a.b/c" has no extension; a
                 // leading dot, as in ".rc", is read as the extension.
-                if ('.' == path[d] && -1 == extBegin && -1 == fileBegin)
+                if ('.' == path[position] && -1 == extBegin && -1 == fileBegin)
                 {
                     if (extension != null)
                     {
-                        extension = path.Substring(d);
+                        extension = path.Substring(position);
                     }
-                    extBegin = d;
+                    extBegin = position;
                 }
             }
 
             if (fileBegin != -1)
             {
                 // folderBegin is never set, so the folder always runs from index 0 to fileBegin.
-                s = (folderBegin > -1 ? 2 : 0);
-                f = (fileBegin > -1 ? fileBegin : 0) - s;
+                folderStart = (folderBegin > -1 ? 2 : 0);
+                partLength = (fileBegin > -1 ? fileBegin : 0) - folderStart;
                 folderEnd = (folderBegin > -1 ? 2 : 0);
                 if (folder != null)
                 {
-                    folder = path.Substring(folderEnd, f);
+                    folder = path.Substring(folderEnd, partLength);
                 }
             }
         }

@@ -380,7 +380,7 @@ namespace Melmedex.Rsm.Utilities.Remoting.Optimizer
                     {
                         // Each server cache does its own removal and reports how many entries it
                         // dropped; the counts are summed across servers.
-                        removedCount += serverCache.RemoveCachedDataLastUsedLaterThan(cacheReferenceMinimumDate);
+                        removedCount += serverCache.RemoveCachedDataLastUsedEarlierThan(cacheReferenceMinimumDate);
                     }
 
                     return removedCount;
@@ -780,12 +780,12 @@ namespace Melmedex.Rsm.Utilities.Remoting.Optimizer
             object remoteObject = null;
 
             bool shouldLogErrors = flags.HasFlag(GetRemoteObjectFlags.LogErrors);
-            GetRemoteObjectFlags fixedWithoutLogFlags = flags;
+            GetRemoteObjectFlags attemptFlags = flags;
             if (logFinalErrorOnly && shouldLogErrors)
             {
                 // With logFinalErrorOnly, logging is removed from every attempt but the last so
                 // transient failures during spin up stay out of the log.
-                fixedWithoutLogFlags = flags & ~GetRemoteObjectFlags.LogErrors;
+                attemptFlags = flags & ~GetRemoteObjectFlags.LogErrors;
             }
 
             while (failCounter < numberOfRetries)
@@ -799,12 +799,12 @@ namespace Melmedex.Rsm.Utilities.Remoting.Optimizer
                     {
                         // On the final attempt logging is restored; if numberOfRetries is 1 the
                         // only attempt logs.
-                        fixedWithoutLogFlags = flags | GetRemoteObjectFlags.LogErrors;
+                        attemptFlags = flags | GetRemoteObjectFlags.LogErrors;
                     }
                 }
 
                 bool wasSkipped;
-                remoteObject = RetrieveRemoteObjectWithCleaningSupport<TObject, TValidation>(server, port, serviceName, args, fixedWithoutLogFlags, remoteOperations, retrieveType, out wasSkipped);
+                remoteObject = RetrieveRemoteObjectWithCleaningSupport<TObject, TValidation>(server, port, serviceName, args, attemptFlags, remoteOperations, retrieveType, out wasSkipped);
 
                 if (remoteObject != null)
                 {

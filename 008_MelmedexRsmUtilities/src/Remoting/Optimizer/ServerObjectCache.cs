@@ -26,7 +26,7 @@ namespace Melmedex.Rsm.Utilities.Remoting.Optimizer
         private readonly ManualResetEvent _ownershipReleased =
              new ManualResetEvent(true);
         /// <summary>
-        /// Reset only while RemoveCachedDataLastUsedLaterThan runs, so no thread can take ownership
+        /// Reset only while RemoveCachedDataLastUsedEarlierThan runs, so no thread can take ownership
         /// or read the cache mid-removal.
         /// </summary>
         private readonly ManualResetEvent _okayToTryAndTakeOwnership =
@@ -207,7 +207,7 @@ namespace Melmedex.Rsm.Utilities.Remoting.Optimizer
         /// Removes entries whose LastAccess is strictly earlier than timestamp and returns how many
         /// were removed. It blocks until any current owner releases ownership.
         /// </summary>
-        internal int RemoveCachedDataLastUsedLaterThan(DateTime timestamp)
+        internal int RemoveCachedDataLastUsedEarlierThan(DateTime timestamp)
         {
             // We lock exclusive ownership first, to avoid grabbing a lock from a thread that would grab ownership after our
             // lock release but before we finish removing resources
