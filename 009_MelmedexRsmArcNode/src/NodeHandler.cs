@@ -269,7 +269,7 @@ namespace Melmedex.Rsm.Arc.Node
                                     if (results.Failed && ((IExternalCommandResults) results).Stderr.Any(errors=> errors.Contains("No such process")))
                                     {
                                         // If the process ids are no more running we are fine and can ignore the error
-                                        results = new DummyExternalOperationResults((IExternalOperationResults) results)
+                                        results = new DummyExternalOperationResults(results)
                                         {
                                             Failed = false, // It is fine if the process is not running anymore and was not killed.  It is not a failure, we just need to clean the database
                                             WasStarted = true,
@@ -695,7 +695,7 @@ namespace Melmedex.Rsm.Arc.Node
             var operationData = new ExternalCommandData($"{"Job"}:{job.JobNumber}", applicationAndArguments.Item1,
                 applicationAndArguments.Item2.ToString("{0}"));
             var callback = new ProcessCallback(stdOutAndErrorPaths.Item1, stdOutAndErrorPaths.Item2);
-            IExternalOperationResults results2 = null;
+            IExternalOperationResults asUserResults = null;
             try
             {
                 LogService.Info("Starting Job with Domain: {0} from {1}", credentials.GetUserNameForThisPlatform(), IdentityHelper.CurrentIdentity);
@@ -704,8 +704,8 @@ namespace Melmedex.Rsm.Arc.Node
                     return new DummyExternalOperationResults(){WasKilled = true,Failed = false,WasStarted = false};
                 }
                 Action<IExternalOperationWaitHandle> postJobSubmit = waitHandle => UpdateJobStatusRunning(jobDatabase, job, slaveNodeConfig, waitHandle);
-                results2 = RunWindowsProcessAsUserAndWait(job, credentials, stopHandle, runner, operationData, callback, postJobSubmit);
-                var errorResults = results2 as IExternalCommandResults;
+                asUserResults = RunWindowsProcessAsUserAndWait(job, credentials, stopHandle, runner, operationData, callback, postJobSubmit);
+                var errorResults = asUserResults as IExternalCommandResults;
                 if (errorResults != null && errorResults.WasStarted && !errorResults.WasKilled && errorResults.Failed)
                 {
                     job.ErrorMessage += "Exitcode: " + errorResults.ExitCode + "\r\n";
@@ -733,7 +733,7 @@ namespace Melmedex.Rsm.Arc.Node
             {
                 job.ErrorMessage += failMessage;
             }
-            return results2;
+            return asUserResults;
         }
 
         /// <summary>
@@ -1045,8 +1045,8 @@ namespace Melmedex.Rsm.Arc.Node
             string domain, userName;
             IdentityHelper.SplitIdentity(credentials.GetUserNameForThisPlatform(), out domain, out userName);
             LogService.Debug(SystemMessage.Format("Starting Process as {0}: {1}", credentials.GetUserNameForThisPlatform(), command));
-            var results2 = RootStdOutputAndErrorPaths(processData);
-            commandExpectProcess = logon.GetRunAsProcess(command, arguments, userName, credentials, processData.WorkingDirectory, true, processData.Environment.ToDictionary(), results2);
+            var stdOutAndErrorPaths = RootStdOutputAndErrorPaths(processData);
+            commandExpectProcess = logon.GetRunAsProcess(command, arguments, userName, credentials, processData.WorkingDirectory, true, processData.Environment.ToDictionary(), stdOutAndErrorPaths);
             if (commandExpectProcess.Process != null)
             {
                 results.WasStarted = true;
@@ -1279,8 +1279,8 @@ namespace Melmedex.Rsm.Arc.Node
         private static void PushStatusToMaster(JobEntry job, SlaveNodeConfigInfo slaveNodeConfig, bool finalStatus, IJobDatabaseInteractor jobDatabase)
         {
             var pushRemoteJobSystem = new Communicator<JobEntry, ConvertibleString>(StatusValidater,
-                (failedJob, exception, machineName, operationName, description) =>
-                    Core.Utilities.OnLoggedCommunicationFailure(failedJob, exception, machineName, operationName, description, "master"));
+                (failedJob, exception, commandName, operationName, machineName) =>
+                    Core.Utilities.OnLoggedCommunicationFailure(failedJob, exception, commandName, operationName, machineName, "master"));
             bool pushBackSuccess = pushRemoteJobSystem.SendObjectToRemoteMachine(slaveNodeConfig.MasterMachineName,
                 slaveNodeConfig.MasterCommunicationPortNumber, job, (byte)MessageIntent.SlaveUpdateJobStatus, (byte)MessageIntent.SlaveUpdatedJobStatus,
                 "PushStatusToMaster", $"job #{job.JobNumber} status update");
@@ -1307,8 +1307,8 @@ namespace Melmedex.Rsm.Arc.Node
         private static void PushProcessStatusToMaster(JobEntry associatedJob, SlaveNodeConfigInfo slaveNodeConfig)
         {
             var pushRemoteSystem = new Communicator<JobEntry, ConvertibleString>(ProcessValidater,
-                (failedJob, exception, machineName, operationName, description) =>
-                    Core.Utilities.OnLoggedCommunicationFailure(failedJob, exception, machineName, operationName, description, "master"));
+                (failedJob, exception, commandName, operationName, machineName) =>
+                    Core.Utilities.OnLoggedCommunicationFailure(failedJob, exception, commandName, operationName, machineName, "master"));
             var pushBackSuccess = pushRemoteSystem.SendObjectToRemoteMachine(slaveNodeConfig.MasterMachineName,
                 slaveNodeConfig.MasterCommunicationPortNumber, associatedJob, (byte)MessageIntent.SlaveUpdateJobStatus,
                 (byte)MessageIntent.SlaveUpdatedJobStatus, "PushProcessStatusToMaster",

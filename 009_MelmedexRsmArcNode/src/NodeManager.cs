@@ -256,7 +256,7 @@ namespace Melmedex.Rsm.Arc.Node
             } //else wait until a job finishes to fix this
 
             var masterLoadCom = new Communicator<DataEntityPair<MachineResources>, ConvertibleString>(
-                LoadValidater, (entityPair, exception, rawResult, machineName, portNumber) => Core.Utilities.OnLoggedCommunicationFailure(entityPair, exception, rawResult, machineName, portNumber, "master"));
+                LoadValidater, (entityPair, exception, commandName, operationName, machineName) => Core.Utilities.OnLoggedCommunicationFailure(entityPair, exception, commandName, operationName, machineName, "master"));
 
             // Reads the load again instead of using localLoad, because the line above may just
             // have replaced it.
@@ -329,7 +329,7 @@ namespace Melmedex.Rsm.Arc.Node
             }
 
             var masterJobCom = new Communicator<JobEntry, ConvertibleString>(
-                JobValidater, (entityPair, exception, rawResult, machineName, portNumber) => Core.Utilities.OnLoggedCommunicationFailure(entityPair, exception, rawResult, machineName, portNumber, "master"));
+                JobValidater, (entityPair, exception, commandName, operationName, machineName) => Core.Utilities.OnLoggedCommunicationFailure(entityPair, exception, commandName, operationName, machineName, "master"));
 
             // Returns true only when the master answers with the job-update success code and
             // JobValidater accepts the reply.
