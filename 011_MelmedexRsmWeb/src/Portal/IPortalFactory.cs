@@ -29,8 +29,8 @@ namespace Melmedex.Rsm.Web.Portal
         /// <returns>Returns ConnectionToken or throws an exception.</returns>
         ConnectionToken OpenExistingConnection(string existingConnectionName, bool closeExisting);
         /// <summary>
-        /// The callback receives the connection name before it is opened. A false return presumably
-        /// stops the open; the factory may disallow the callback.
+        /// The callback receives the connection name before it is opened. Its return value does not
+        /// stop the open; the factory may disallow the callback.
         /// </summary>
         ConnectionToken OpenExistingConnection(string existingConnectionName, bool closeExisting, Func<string, bool> aboutToOpenCallback);
 

@@ -129,8 +129,8 @@ namespace Melmedex.Rsm.Web.Portal
 
         public IWebResult<IWebVersionInfo> GetRsmVersion()
         {
-            string ret = _rawService.GetRsmVersion();
-            return Serializer.DeserializeWebResult<WebVersionInfo, IWebVersionInfo>(ret);
+            string result = _rawService.GetRsmVersion();
+            return Serializer.DeserializeWebResult<WebVersionInfo, IWebVersionInfo>(result);
         }
 
         public IWebResult<bool> CheckClientDirectoryVisibility(string clientDirectory)
@@ -283,7 +283,7 @@ namespace Melmedex.Rsm.Web.Portal
         public IWebResult<string> SubmitJob(string uniqueCallId, string portalServiceJobId, RsmSubmitData rsmSubmitData, Action uploadCompleteCallback, WaitHandle cancelHandle)
         {
             // The delegate is wrapped in a listener, so a null callback is allowed and ignored.
-            return ((IPortalService)this).SubmitJob(uniqueCallId, portalServiceJobId, rsmSubmitData, new ActionSubmitJobEventsListener(uploadCompleteCallback), cancelHandle);
+            return SubmitJob(uniqueCallId, portalServiceJobId, rsmSubmitData, new ActionSubmitJobEventsListener(uploadCompleteCallback), cancelHandle);
         }
 
         /// <summary>
@@ -435,7 +435,7 @@ namespace Melmedex.Rsm.Web.Portal
             // and stack trace.
             if (wrResult.Outcome != ServiceCallOutcome.Success)
             {
-                return new WebResult<ReadOnlyCollection<Tuple<IWebJobId, IJobState>>>(wrResult.Outcome, wrResult.FailureMessage, wrResult.StackTrace, (ReadOnlyCollection<Tuple<IWebJobId, IJobState>>)null);
+                return new WebResult<ReadOnlyCollection<Tuple<IWebJobId, IJobState>>>(wrResult.Outcome, wrResult.FailureMessage, wrResult.StackTrace, null);
             }
             // Entries without web data are dropped before conversion because the converter throws
             // on null WebData.
@@ -598,9 +598,8 @@ namespace Melmedex.Rsm.Web.Portal
         {
             PortalServiceJobId webJobId = Serializer.Deserialize<PortalServiceJobId>(jobId);
 
-            String jobSpaceIdString = _rawService.GetJobConclusionInformation(webJobId.JobSpaceId, Serializer.Obscure(webJobId.ServiceId));
-            var wrJobConclusionInformation = Serializer.DeserializeWebResult<JobConclusionInformation, IJobConclusionInformation>(jobSpaceIdString);
-            return wrJobConclusionInformation;
+            String jobConclusionInformationResult = _rawService.GetJobConclusionInformation(webJobId.JobSpaceId, Serializer.Obscure(webJobId.ServiceId));
+            return Serializer.DeserializeWebResult<JobConclusionInformation, IJobConclusionInformation>(jobConclusionInformationResult);
         }
 
         #endregion
@@ -740,9 +739,7 @@ namespace Melmedex.Rsm.Web.Portal
             // using only the data stored on the portal. That lets jobs listed from the portal be
             // used with every other method.
             string serviceWebJobId = new PortalServiceJobId(rawWebJobId.JobId, webSubmitData.JobSpaceId, webSubmitData.ClientDirectory, webSubmitData.PortalOverriddenClientDirectory, webSubmitData.CancelFiles, !webSubmitData.ClientDirectoryVisible).Serialize();
-            WebJobId serviceJobId = new WebJobId(serviceWebJobId, webSubmitData.PortalIdData);
-            
-            return serviceJobId;
+            return new WebJobId(serviceWebJobId, webSubmitData.PortalIdData);
         }
 
         private static IJobInformation ConvertRawJobInformationToPortalJobInformation(IJobInformation jobInformation)

@@ -95,8 +95,7 @@ namespace Melmedex.Rsm.Web.Portal {
         /// </summary>
         public IPortalService CreateService(ConnectionToken connectionToken) {
             var raw = _rawFactory.CreateService(connectionToken.Connection);
-            var portalService = new PortalService(raw, connectionToken, _architecture);
-            return portalService;
+            return new PortalService(raw, connectionToken, _architecture);
         }
 
     }

@@ -408,8 +408,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
             var configurationNames = new List<string>();
             configurationNames.AddRange(configurations.Select(config => config.Name));
 
-            var webResult = WebResult.Create(configurationNames);
-            return webResult;
+            return WebResult.Create(configurationNames);
         }
 
         internal static WebResult<WebClusterConfiguration> GetClusterConfigurationEx(string configurationStorageDirectory, string clusterConfigurationName)
@@ -426,8 +425,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
 
             var webConfiguration = WebClusterConfiguration.JobManagementToWeb(configuration);
 
-            var webResult = WebResult.Create(webConfiguration);
-            return webResult;
+            return WebResult.Create(webConfiguration);
         }
 
         internal static WebResult<List<ClusterConfigurationInformation>> GetClusterConfigurationsWithInformationEx(string configurationStorageDirectory)
@@ -447,9 +445,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
                 configurationInformations.Add(new ClusterConfigurationInformation(configuration.Name, associatedQueues));
             }
 
-            var webResult = WebResult.Create(configurationInformations);
-
-            return webResult;
+            return WebResult.Create(configurationInformations);
         }
 
         private WebResult<List<QueueInformation>> GetQueuesEx(string configurationName)
@@ -467,9 +463,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
 
             var queueInformations = queues.Where(queue => queue.ClusterConfigurationName == config.Name).Select(queue => new QueueInformation(queue.Name, queue.Enabled)).ToList();
 
-            var webResult = WebResult.Create(queueInformations);
-
-            return webResult;
+            return WebResult.Create(queueInformations);
         }
 
         internal static WebResult<List<ConfiguredQueue>> GetConfiguredQueuesEx(string configurationStorageDirectory)
@@ -480,9 +474,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
             // Only enabled queues are listed, so Enabled is always true in the returned items.
             var configuredQueues = queues.Where(queue => queue.Enabled).Select(queue => new ConfiguredQueue(queue.Name, queue.Enabled, queue.ClusterConfigurationName, queue.ClusterQueueName, queue.ClusterType)).ToList();
 
-            var webResult = WebResult.Create(configuredQueues);
-
-            return webResult;
+            return WebResult.Create(configuredQueues);
         }
 
         /// <summary>

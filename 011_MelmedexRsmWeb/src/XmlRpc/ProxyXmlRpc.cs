@@ -902,13 +902,12 @@ namespace Melmedex.Rsm.Web.XmlRpc
 
 			var info = FinalizeClient.FinalStatus(jobId);
 
-			var webResult = new JobConclusionInformation(ConvertJobStatusToWebStatus(info.FinalStatus), info.IsReleased, info.ExitCodes);
-			return WebResult.Create<IJobConclusionInformation>(webResult);
+			var conclusionInformation = new JobConclusionInformation(ConvertJobStatusToWebStatus(info.FinalStatus), info.IsReleased, info.ExitCodes);
+			return WebResult.Create<IJobConclusionInformation>(conclusionInformation);
 		}
 
 		private WebResult CancelCallEx(string uniqueCallId)
 		{
-			WebResult webResult;
 			ManagementUtilities.ICancellableAsyncResult result;
 			lock (_cancellableCalls)
 			{
@@ -917,8 +916,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
 					// We suppose that completed already.
 
 					_blockedCalls.Add(uniqueCallId);
-					webResult = WebResult.Create();
-					return webResult;
+					return WebResult.Create();
 				}
 			}
 			result.CancelAndWait();
@@ -1057,8 +1055,8 @@ namespace Melmedex.Rsm.Web.XmlRpc
 			string account;
 			SecureStringWrapper pwd;
 
-			bool creds = cache.TryGetCredentialsFromCache(config.Name, out account, out pwd);
-			if (!creds)
+			bool credentialsCached = cache.TryGetCredentialsFromCache(config.Name, out account, out pwd);
+			if (!credentialsCached)
 			{
 				LogService.Log(LogLevel.Error, Utilities.Locale.SystemMessage.Format(Utilities.Locale.SystemMessage.Format("Credentials not cached for destination: {0}", config.Name)));
 				return WebResult.Create(false);
@@ -1303,7 +1301,7 @@ namespace Melmedex.Rsm.Web.XmlRpc
 				return null;
 			}
 
-			JobInformation jobInformation = new JobInformation(
+			return new JobInformation(
 				new WebJobId(jobId.PersistableId, definition.ClientDataStore),
 				definition.DisplayName,
 				definition.RuntimeOwner,
@@ -1313,8 +1311,6 @@ namespace Melmedex.Rsm.Web.XmlRpc
 				definition.Queue.ClusterQueueName,
 				RuntimeClient.GetRealId(jobId),
 				definition.ClientDirectory);
-
-			return jobInformation;
 		}
 
 		private static void ValidateToken(string token)

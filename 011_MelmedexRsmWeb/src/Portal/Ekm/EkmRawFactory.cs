@@ -37,8 +37,7 @@ namespace Melmedex.Rsm.Web.Portal.Ekm
 
         private static string GetEkmConnectorPath()
         {
-            var path = Path.Combine(PathHelper.GetEkmConnectorPath, EkmApiProviderDllFileName);
-            return path;
+            return Path.Combine(PathHelper.GetEkmConnectorPath, EkmApiProviderDllFileName);
         }
 
         public bool AllowAboutToOpenExistingConnectionCallback
@@ -56,8 +55,7 @@ namespace Melmedex.Rsm.Web.Portal.Ekm
 
             // The service type must have a public constructor that takes the connection, or
             // CreateInstance throws.
-            var obj = Activator.CreateInstance(_rawServiceType, connection);
-            return (IPortalServiceRaw)obj;
+            return (IPortalServiceRaw)Activator.CreateInstance(_rawServiceType, connection);
         }
 
         public IPortalConnectionFactory CreateConnectionFactory()
@@ -66,8 +64,7 @@ namespace Melmedex.Rsm.Web.Portal.Ekm
             if (_connectionFactoryType == null)
                 throw new InvalidOperationException("Could not locate an implementation of IPortalConnectionFactory");
 
-            var obj = Activator.CreateInstance(_connectionFactoryType);
-            return (IPortalConnectionFactory)obj;
+            return (IPortalConnectionFactory)Activator.CreateInstance(_connectionFactoryType);
         }
 
         private void Initialize()
@@ -106,8 +103,7 @@ namespace Melmedex.Rsm.Web.Portal.Ekm
             if (!File.Exists(fullpath))
                 return null;
 
-            var asm = Assembly.LoadFrom(fullpath);
-            return asm;
+            return Assembly.LoadFrom(fullpath);
         }
 
         private static void FindEkmApiInterfaces(string ekmApiProviderDllFilePath, out Type rawServiceType, out Type connectionFactoryType)

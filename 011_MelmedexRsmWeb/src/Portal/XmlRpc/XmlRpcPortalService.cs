@@ -246,10 +246,10 @@ namespace Melmedex.Rsm.Web.Portal.XmlRpc
             string currentJobspaceId;
             if(ThrowDuringCreateJobSpace)throw new InvalidOperationException("Failed to CreateJobSpace");
 
-            var temp = Path.Combine(data.ClientDirectory, data.MarkerName);
-            if(!File.Exists(temp))
+            var markerFilePath = Path.Combine(data.ClientDirectory, data.MarkerName);
+            if(!File.Exists(markerFilePath))
             {
-                throw new InvalidOperationException(SystemMessage.Format("XmlRpc PortalService should always be able to see the client directory, but it could not find : {0}", temp));
+                throw new InvalidOperationException(SystemMessage.Format("XmlRpc PortalService should always be able to see the client directory, but it could not find : {0}", markerFilePath));
             }
 
             // With no test root the id stays null or empty, which marks the client directory as
