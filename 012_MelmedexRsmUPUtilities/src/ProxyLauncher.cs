@@ -60,8 +60,7 @@ namespace Melmedex.Rsm.UPUtilities
         {
             get
             {
-                VersionInfo vi = new VersionInfo();
-                return vi.Version;
+                return new VersionInfo().Version;
             }
         }
 
@@ -198,7 +197,7 @@ namespace Melmedex.Rsm.UPUtilities
                 upl.ClearMessages();
 
                 // Return the port on which the proxy host is listening
-                return new DataSet<string, int, int, bool>(upl.Identifier, (int)upl.Port, upl.XmlRpcPort, upl.FoundAlreadyRunning);
+                return new DataSet<string, int, int, bool>(upl.Identifier, upl.Port, upl.XmlRpcPort, upl.FoundAlreadyRunning);
             }
             catch (Exception ex)
             {

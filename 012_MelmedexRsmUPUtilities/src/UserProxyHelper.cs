@@ -216,10 +216,8 @@ namespace Melmedex.Rsm.UPUtilities
             }
 
             // check for a matching host running from this install
-            bool hostRunning = pids.Any(pid =>
+            return pids.Any(pid =>
                 ProcessHelper.ProcessIsRunningFromThisInstall(pid, Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location)));
-
-            return hostRunning;
         }
 
         internal delegate void AddMessageCallback(

@@ -340,14 +340,14 @@ namespace Melmedex.Rsm.UPUtilities
         }
 
         /// <summary>
-        /// Checks the UserProxyRou file and the UserProxy process to see if a proxy host is already running
+        /// Checks the MMF file and the UserProxy process to see if a proxy host is already running
         /// </summary>
         /// <returns>True if already running, false otherwise </returns>
         private bool AlreadyRunning(int xmlRpcPort)
         {
             // When the optimisation is on and the cached Pid is still alive, the shared port file
             // is not read again and the cached Port and Pid are trusted.
-            if (!_minimizeMmfAccess || !FirstPassRunningCheck(Port, Pid)) // attempt to avoid UserProxyRou access
+            if (!_minimizeMmfAccess || !FirstPassRunningCheck(Port, Pid)) // attempt to avoid MMF access
             {
                 int currentPort = Port;
                 var result = UserProxyHelper.GetRunningPortAndPid(PrimaryAccount, LogonAccount);
