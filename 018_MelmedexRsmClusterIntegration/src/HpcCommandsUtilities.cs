@@ -305,13 +305,12 @@ namespace Melmedex.Rsm.ClusterIntegration
 
         internal static IDictionary<string, VariableValue> GetJobSpecificEnvironmentVariables(TaskData taskData)
         {
-            var variables = new VariableDictionary()
+            return new VariableDictionary()
             {
                 {UserNameVariableName, taskData.User},
                 { WorkingDirectoryVariableName, taskData.WorkingDirectory },
                 { JobTypeVariableName, taskData.JobType},                
             };
-            return variables;
         }
 
         internal static IDictionary<string, VariableValue> GetNativeSettingsEnvironmentVariable(
@@ -320,11 +319,10 @@ namespace Melmedex.Rsm.ClusterIntegration
             // Expansion happens once here, so variables added later are not seen inside native
             // options.
             nativeSettings = ExpandVariablesAndEnvironmentVariables(nativeSettings, variablesDefinedSoFar);
-            var variables = new VariableDictionary()
+            return new VariableDictionary()
             {
                 {NativeOptionsVariableName, nativeSettings}
             };
-            return variables;
         }
 
         internal static IDictionary<string, VariableValue> GetOtherEnvironmentVariables(OtherData otherData)

@@ -131,12 +131,12 @@ namespace Melmedex.Rsm.ClusterIntegration
                 // The expanded path is only used for the config folder search; the
                 // RSM/Config/scripts check below uses the unexpanded path.
                 string expanded = Environment.ExpandEnvironmentVariables(localInstallDirectory);
-                string overrideDirectory = Path.Combine(localInstallDirectory, "RSM", "Config", "scripts");
+                string installScriptsDirectory = Path.Combine(localInstallDirectory, "RSM", "Config", "scripts");
                 // A scripts folder directly under the install directory is preferred to a config
                 // folder search.
-                if (Directory.Exists(overrideDirectory))
+                if (Directory.Exists(installScriptsDirectory))
                 {
-                    return overrideDirectory;
+                    return installScriptsDirectory;
                 }
 
                 // Searches from the install directory with a depth argument of 0.
@@ -148,12 +148,12 @@ namespace Melmedex.Rsm.ClusterIntegration
             }
             // Last resort: searches from the folder holding this assembly with a depth argument of
             // 4; throws if that finds nothing too.
-            var defaultOverrideDir = PathHelper.LocateConfigFolder(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), 4);
-            if (string.IsNullOrEmpty(defaultOverrideDir))
+            var defaultConfigFolder = PathHelper.LocateConfigFolder(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), 4);
+            if (string.IsNullOrEmpty(defaultConfigFolder))
             {
                 throw new DirectoryNotFoundException(Message.Format("Scripts Directory could not be found in: {0}", Assembly.GetExecutingAssembly().Location));
             }
-            return Path.Combine(defaultOverrideDir,"scripts");
+            return Path.Combine(defaultConfigFolder,"scripts");
         }
 
         private static string DetermineScriptsDirectory(bool isTargetPlatformWindows)

@@ -134,16 +134,16 @@ namespace Melmedex.Rsm.ClusterIntegration.ExternalOperations
                 completedProcessMonitor: _processMonitor);
         }
 
-        private static void KillProcessTree(Process processId)
+        private static void KillProcessTree(Process process)
         {
             try
             {
-                ProcessUtilities.KillProcessTree(processId);
+                ProcessUtilities.KillProcessTree(process);
             }
             catch (Exception e)
             {
                 // A failed kill is only logged, so that the results are still returned.
-                Console.WriteLine(SystemMessage.Format("Exception killing process id {0}: {1}", processId, Diagnostics.FullExceptionTrace(e)));
+                Console.WriteLine(SystemMessage.Format("Exception killing process id {0}: {1}", process, Diagnostics.FullExceptionTrace(e)));
             }
         }
 

@@ -168,8 +168,8 @@ internal ITopLevelCommandResults Run(IJobHandle jobHandle, string workingDirecto
 
 	// Run the pre run commands
 	TransformationChainData preAndPostOperationTransformationChain = _topLevelCommand.TransformationData.PreAndPostTransformationChain;
-	var preRunVariableOutputDirectory = new VariableDictionary(initialVariablesForPreAndPostOperations);
-	var preRunOperationResults = RunExternalOperationCollection(jobHandle, _topLevelCommand.PreCommands, workingDirectory, preAndPostOperationTransformationChain.ChainData, preRunVariableOutputDirectory);
+	var preRunVariableOutputDictionary = new VariableDictionary(initialVariablesForPreAndPostOperations);
+	var preRunOperationResults = RunExternalOperationCollection(jobHandle, _topLevelCommand.PreCommands, workingDirectory, preAndPostOperationTransformationChain.ChainData, preRunVariableOutputDictionary);
 
 	bool shouldHaltExecution = preRunOperationResults.Item1;
 
@@ -191,8 +191,8 @@ internal ITopLevelCommandResults Run(IJobHandle jobHandle, string workingDirecto
 		primaryOperationResults = CreateNotRanOperationResults();
 	} else {
 		primaryOperationTransformationChain = _topLevelCommand.TransformationData.PrimaryCommandTransformationChain;
-		var primaryRunVariableOutputDirectory = new VariableDictionary(initialVariablesForPrimaryOperations);
-		primaryRunResults = RunExternalOperationWithStateHandling(jobHandle, _topLevelCommand.PrimaryCommand, workingDirectory, primaryOperationTransformationChain.ChainData, primaryRunVariableOutputDirectory, lazyPrimaryOperationVariableDefinitions);
+		var primaryRunVariableOutputDictionary = new VariableDictionary(initialVariablesForPrimaryOperations);
+		primaryRunResults = RunExternalOperationWithStateHandling(jobHandle, _topLevelCommand.PrimaryCommand, workingDirectory, primaryOperationTransformationChain.ChainData, primaryRunVariableOutputDictionary, lazyPrimaryOperationVariableDefinitions);
 		shouldHaltExecution = primaryRunResults.Item1;
 		primaryOperationResults = primaryRunResults.Item2;
 
@@ -212,8 +212,8 @@ internal ITopLevelCommandResults Run(IJobHandle jobHandle, string workingDirecto
 	// the collection the non-always-run ones are still skipped once halted.
 	if (!shouldHaltExecution || _topLevelCommand.PostCommands.Any(x => x.AlwaysRun)) {
 		// Run the post commands
-		var postRunVariableOutputDirectory = new VariableDictionary(initialVariablesForPreAndPostOperations);
-		var postResultsExceptForHaltExecution = RunExternalOperationCollection(jobHandle, _topLevelCommand.PostCommands, workingDirectory, preAndPostOperationTransformationChain.ChainData, postRunVariableOutputDirectory, shouldHaltExecution);
+		var postRunVariableOutputDictionary = new VariableDictionary(initialVariablesForPreAndPostOperations);
+		var postResultsExceptForHaltExecution = RunExternalOperationCollection(jobHandle, _topLevelCommand.PostCommands, workingDirectory, preAndPostOperationTransformationChain.ChainData, postRunVariableOutputDictionary, shouldHaltExecution);
 		shouldHaltExecution = postResultsExceptForHaltExecution.Item1;
 		postRunOperationResults = postResultsExceptForHaltExecution.Item2;
 		initialVariablesForPreAndPostOperations = postResultsExceptForHaltExecution.Item3;
@@ -370,13 +370,13 @@ private Tuple<bool, IEnumerable<IExternalOperationResults>, IDictionary<string, 
 
 private Tuple<bool, IEnumerable<IExternalOperationResults>, IDictionary<string, VariableValue>> RunExternalOperationCollection(IJobHandle jobHandle, IEnumerable<IExternalOperationData> operationDataCollection, string workingDirectory, IEnumerable<IExternalOperationTransformationData> transformationDatas, IDictionary<string, VariableValue> variables, bool shouldHaltExecution) {
 	var results = new List<IExternalOperationResults>();
-	List<IExternalOperationTransformationData> externalCommandDatas = transformationDatas.ToList();
+	List<IExternalOperationTransformationData> transformationDataList = transformationDatas.ToList();
 
 	// Each operation receives the variables as left by the previous one; a halted operation
 	// contributes no outputs, so later always-run operations see only earlier successes.
 	foreach (IExternalOperationData operationData in operationDataCollection) {
 		if (!shouldHaltExecution || operationData.AlwaysRun) {
-			Tuple<bool, IExternalOperationResults, IDictionary<string, VariableValue>> operationResults = RunExternalOperationWithStateHandling(jobHandle, operationData, workingDirectory, externalCommandDatas, variables);
+			Tuple<bool, IExternalOperationResults, IDictionary<string, VariableValue>> operationResults = RunExternalOperationWithStateHandling(jobHandle, operationData, workingDirectory, transformationDataList, variables);
 			// The flag is overwritten, not accumulated: a successful always-run operation clears a
 			// halt, letting later ordinary operations run again.
 			shouldHaltExecution = operationResults.Item1;

@@ -107,9 +107,9 @@ namespace Melmedex.Rsm.ClusterIntegration.Variables
 
         public IConditionalSupport CloneWithExtendedVariables(IDictionary<string, VariableValue> additionalVariables)
         {
-            // The cast selects the constructor that merges key/value pairs under the overwrite
-            // rules, not the one that takes bare names.
-            return new ConditionalSupport(_variables, (IEnumerable<KeyValuePair<string, VariableValue>>)additionalVariables);
+            // This uses the constructor that merges key/value pairs under the overwrite rules, not
+            // the one that takes bare names.
+            return new ConditionalSupport(_variables, additionalVariables);
         }
 
         #endregion
