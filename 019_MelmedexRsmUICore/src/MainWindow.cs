@@ -142,7 +142,7 @@ namespace Melmedex.Rsm.UI.Core
 
             TopMost = SingleInstance.Settings.AlwaysOnTop;
 
-            // With RefreshRate None the interval is left unset, and StartTimer and StopTimer do
+            // With RefreshRate Paused the interval is left unset, and StartTimer and StopTimer do
             // nothing.
             if (SingleInstance.Settings.RefreshRate != RefreshRate.Paused)
                 RefreshTimer.Interval = (int) SingleInstance.Settings.RefreshSpeed.TotalMilliseconds;

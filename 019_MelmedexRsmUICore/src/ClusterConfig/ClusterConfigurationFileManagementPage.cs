@@ -228,11 +228,11 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 
 			// leave 16px side-space for visible border around panel in window
 			// could not find correct theme resource, so just using 16.
-			int initRow = 16;
-			_pagePanel.Columns.Add(TableLayoutSizeType.AutoSize, initRow);
+			int sideSpace = 16;
+			_pagePanel.Columns.Add(TableLayoutSizeType.AutoSize, sideSpace);
 			_pagePanel.Columns.Add(TableLayoutSizeType.Percent, 100);
-			_pagePanel.Columns.Add(TableLayoutSizeType.AutoSize, initRow);
-			_pagePanel.Rows.Add(TableLayoutSizeType.AutoSize, initRow);
+			_pagePanel.Columns.Add(TableLayoutSizeType.AutoSize, sideSpace);
+			_pagePanel.Rows.Add(TableLayoutSizeType.AutoSize, sideSpace);
 			_parentPanelRow = 1;
 			_pagePanel.Rows.Add(TableLayoutSizeType.Percent, 100);
 
@@ -241,7 +241,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 
 			// Set height of "child" panel to enable Dialog to size itself properly
 			var parentPanelsHeight = (_rowHeight + _maxTransferRadioPanelHeight);
-			Height = (parentPanelsHeight + initRow + _maxScratchRadioPanelHeight + 48);
+			Height = (parentPanelsHeight + sideSpace + _maxScratchRadioPanelHeight + 48);
 		}
 
 		/// <summary>
@@ -398,8 +398,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 			radioPanel.SetRadioButtonChecked(radioPanel.DefaultRadioIndex);
 
 			var vertAlignment = ClusterConfigurationPropertiesPanel.UseRadioGroupBox ? VerticalAlignment.Bottom : VerticalAlignment.Top;
-			var wrappedPanel = UiHelper.CreateWrappingQuickHelpPanel(radioPanel.RadioControl, radioPanel.RadioPanelSize, LocalQhScratchSection, vertAlignment);
-			return wrappedPanel;
+			return UiHelper.CreateWrappingQuickHelpPanel(radioPanel.RadioControl, radioPanel.RadioPanelSize, LocalQhScratchSection, vertAlignment);
 		}
 
 		/// <summary>
@@ -865,7 +864,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 
 		/// <summary>
 		/// The scratch layout is chosen before the panel is filled. A null result means the right
-		/// panel is already in the parent's scratch column.
+		/// panel is already in the parent's scratch row.
 		/// </summary>
 		private void UpdateScratchPanel(ParentPanelIdx panelIdx, Melmedex.UI.Toolkit.TableLayoutPanel parentPanel)
 		{
@@ -876,8 +875,8 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 				return;
 			}
 
-			int scratchPanelCol = 2;
-			parentPanel.Controls.Add(scratchPanel, scratchPanelCol, 0);
+			int scratchPanelRow = 2;
+			parentPanel.Controls.Add(scratchPanel, scratchPanelRow, 0);
 		}
 
 		/// <summary>
@@ -1119,7 +1118,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 		#region Helper methods
 
 		/// <summary>
-		/// Returns the panel to place in the parent's scratch column, or null when it is already
+		/// Returns the panel to place in the parent's scratch row, or null when it is already
 		/// placed there and nothing needs adding. The keep-staging check box panel is moved into
 		/// whichever scratch panel is returned, so it appears only once on the page.
 		/// </summary>

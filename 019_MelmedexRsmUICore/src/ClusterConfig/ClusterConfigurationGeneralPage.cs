@@ -153,7 +153,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
             }
             // Cluster type 7 requires a custom keyword, which is entered in that type's dedicated
             // panel.
-            if (this.Owner.ClusterProxy.ClusterIndex == 7)
+            if (this.Owner.ClusterProxy.ClusterIndex == ClusterTypes.CUSTOM)
             {
                 if (string.IsNullOrWhiteSpace(this.Owner.ClusterProxy.CustomKeyword))
                 {
@@ -163,7 +163,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                 }
             }
             // Cluster type 5 requires both PE names.
-            if (this.Owner.ClusterProxy.ClusterIndex == 5)
+            if (this.Owner.ClusterProxy.ClusterIndex == ClusterTypes.SGE)
             {
                 if (string.IsNullOrWhiteSpace(this.Owner.ClusterProxy.SgeSharedMemoryPe))
                 {
@@ -444,7 +444,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
         private void ProcessMachineNameChange(string newName, bool skipLocalMachineHeavyCheck = true)
         {
             OnClusterConfigurationChanged();
-            bool wasSubmitHostValueLocalHost = this.Owner.ClusterProxy.IsSubmitHostLocalMachine;
+            bool wasSubmitHostLocalMachine = this.Owner.ClusterProxy.IsSubmitHostLocalMachine;
             CommandPlatform wasSubmitHostPlatform = ShownSubmitHostPlatform(this.Owner.ClusterProxy);
             bool wasSubmitHostLocalHost = NetworkUtilities.IsLocalhost(this.Owner.ClusterProxy.SubmitHost);
             bool isLocalHost = false;
@@ -481,7 +481,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
             // platform actually flipped, so ordinary typing does not re-parent controls on every
             // keystroke.
             if (wasSubmitHostLocalHost != isLocalHost
-                    || wasSubmitHostValueLocalHost != this.Owner.ClusterProxy.IsSubmitHostLocalMachine
+                    || wasSubmitHostLocalMachine != this.Owner.ClusterProxy.IsSubmitHostLocalMachine
                     || wasSubmitHostPlatform != ClusterConfigurationGeneralPage.ShownSubmitHostPlatform(
                         this.Owner.ClusterProxy))
                 UpdateCommunicationGroupPanel(this._clusterTypePanel.SelectedClusterTypeIndex);
@@ -633,7 +633,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
             else
             {
                 // Cluster index 1 always forces the Windows platform, whatever the proxy holds.
-                if (proxy.ClusterIndex == 1)
+                if (proxy.ClusterIndex == ClusterTypes.HPC)
                     return 2;
                 else if (proxy.UseExternalProtocol)
                     // an external protocol implies a Linux submit host
@@ -721,8 +721,8 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                 switch (idx)
                 {
                     case 0:
-                    case 5:
-                    case 7:
+                    case ClusterTypes.SGE:
+                    case ClusterTypes.CUSTOM:
                         this._parentPanels[idx] = new ClusterInformationPanel(this, idx, topHeight, bottomHeight, this._rowHeight);
                         // Types 0, 5 and 7 each get a dedicated panel. Type 5 holds the PE names
                         // and type 7 holds the custom keyword, and their identifier equals their
@@ -1090,14 +1090,14 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                 this.Rows.Add(TableLayoutSizeType.Constant, 24);
 
                 this.Rows.Add(TableLayoutSizeType.FillSize, 100);
-                this.Rows.Add(TableLayoutSizeType.Constant, 8);
+                this.Rows.Add(TableLayoutSizeType.Constant, Padding);
             }
 
             private int CreateClusterControl(int clusterType, int topHeight, int bottomHeight, int rowHeight)
             {
                 string labelHeader = Message.Format("Cluster Configuration");
                 LabeledSeparatorPanel clusterLabel = ClusterConfigurationPropertiesPanel.UseRadioGroupBox ?
-                    (LabeledSeparatorPanel)null :
+                    null :
                     new LabeledSeparatorPanel(labelHeader);
                 int radioPanelIndent = RadioButtonPanel.RadioIndent;
                 // Without a group box a separator label sits above the content, so the indent is
@@ -1126,14 +1126,14 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                 TableLayoutPanel extrasPanel;
                 Control extrasGBPanel;
                 int altPanelHeight = 0;
-                if (clusterType == 7)
+                if (clusterType == ClusterTypes.CUSTOM)
                 {
                     // Only the custom type has this extra row, which holds the keyword box.
                     extrasPanel = InitializeCustomTypeKeywordPanel(out altPanelHeight);
                     ClusterInfoPanel.Rows.Add(TableLayoutSizeType.Constant, altPanelHeight);
                     ClusterInfoPanel.Controls.Add(extrasPanel, 2, 1);
                 }
-                else if (clusterType == 5)
+                else if (clusterType == ClusterTypes.SGE)
                 {
                     // Only type 5 gets the PE names panel.
                     extrasGBPanel = CreateSgePanel(out altPanelHeight);
@@ -1237,7 +1237,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                     textPlusBorderAndMargin = textPlusBorderAndMargin2;
 
                 int labelHeaderHeight = 24;
-                int sgeCol = 0;
+                int sgeRow = 0;
                 // The separator layout uses 2 pixels of half padding and the group box layout uses
                 // none. With 2, the first row is 3*4=12 high and the header height is the text
                 // height plus 20.
@@ -1258,19 +1258,19 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                     sgePanel.Rows.Add(TableLayoutSizeType.Percentage, gbGeneralSzie.Height - 4);
                     sgePanel.Controls.Add(gbGeneral, 1, 0, 1, 3);
                     sgePanel.Rows.Add(TableLayoutSizeType.Constant, halfPadding);
-                    sgeCol = 3;
+                    sgeRow = 3;
                     labelHeaderHeight = gbGeneralSzie.Height + 5 * (2 * halfPadding);
                 }
                 // The two fill rows always sum to 100. With half padding 2 they are 30 and 70,
                 // which shifts the entries downward below the header.
                 sgePanel.Rows.Add(TableLayoutSizeType.FillSize, 50 - 5 * (2 * halfPadding));
                 sgePanel.Rows.Add(TableLayoutSizeType.Percentage, textPlusBorderAndMargin);
-                sgePanel.Controls.Add(labelShared, ++sgeCol, 1);
-                sgePanel.Controls.Add(entryShared, sgeCol, 2);
+                sgePanel.Controls.Add(labelShared, ++sgeRow, 1);
+                sgePanel.Controls.Add(entryShared, sgeRow, 2);
 
                 sgePanel.Rows.Add(TableLayoutSizeType.Percentage, textPlusBorderAndMargin);
-                sgePanel.Controls.Add(labelDistributed, ++sgeCol, 1);
-                sgePanel.Controls.Add(entryDistributed, sgeCol, 2);
+                sgePanel.Controls.Add(labelDistributed, ++sgeRow, 1);
+                sgePanel.Controls.Add(entryDistributed, sgeRow, 2);
                 sgePanel.Rows.Add(TableLayoutSizeType.FillSize, 50 + 5 * (2 * halfPadding));
 
                 // For example, an entry height of 24 and a header of 24 give 2*(24+8)+24=88.

@@ -217,13 +217,13 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 
         public void InitializeConfigurationPages(string clusterConfigurationName, string configuredQueueName = null)
         {
-            var configurationManager = AsyncConfigurationGetter.Instance;
+            var configurationGetter = AsyncConfigurationGetter.Instance;
 
             if (configuredQueueName != null)
             {
                 // when editing configured queues, we use a different dictionary of pages
                 // Since we get pages based on cluster configuration name, just get that first
-                clusterConfigurationName = configurationManager.GetClusterConfigurationName(configuredQueueName);
+                clusterConfigurationName = configurationGetter.GetClusterConfigurationName(configuredQueueName);
                 // Editing a configured queue starts the wizard on the queues page. That is the
                 // third page added below, and 2 is its index when counting from zero.
                 ResetStartPage(2);
@@ -234,7 +234,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
             // unique name instead of a lookup.
             if(!string.IsNullOrWhiteSpace(clusterConfigurationName))
             {
-				clusterConfigurationInformation = configurationManager.GetClusterConfigurationInformation(clusterConfigurationName);
+				clusterConfigurationInformation = configurationGetter.GetClusterConfigurationInformation(clusterConfigurationName);
 			}
 			else
 			{
@@ -271,11 +271,11 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 
             // Configures the queues navigation panel
             // Link all pages to the main panel.
-            int cpt = 0;
+            int pageIndex = 0;
             // The index is read before the increment, so the page at index 0 is registered as
             // "Step1", index 1 as "Step2" and index 2 as "Step3".
-            while (cpt < _configurationPages.Count)
-                AddWizardPage(_configurationPages[cpt], string.Format("Step{0}", ++cpt));
+            while (pageIndex < _configurationPages.Count)
+                AddWizardPage(_configurationPages[pageIndex], string.Format("Step{0}", ++pageIndex));
 
             // We set the active navigation panel that happens to be the starting page.
             SetActivePage(GetStartPage());

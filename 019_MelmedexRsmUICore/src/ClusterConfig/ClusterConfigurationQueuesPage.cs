@@ -314,9 +314,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 
             foreach (TestAction action in actions)
             {
-                TestAction action0 = action;
-
-                switch (action0)
+                switch (action)
                 {
                     // None and Submit share the same label. The None state is told apart by the
                     // button's enabled colour, not by its text.
@@ -399,8 +397,8 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                 // The top test button exists only when this environment variable is set to a
                 // non-empty value. Otherwise an empty size is returned, _testButton stays null,
                 // and no column is added for it.
-                string enableAutSave = Environment.GetEnvironmentVariable("RSMUI_SHOWSTARTTESTBUTTON");
-                if (string.IsNullOrEmpty(enableAutSave))
+                string showStartTestButton = Environment.GetEnvironmentVariable("RSMUI_SHOWSTARTTESTBUTTON");
+                if (string.IsNullOrEmpty(showStartTestButton))
                 {
                     return Size.Empty;
                 }
@@ -1629,23 +1627,23 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
             if (testCell == null) 
                 return;
 
-            // The None action is treated as the enabled state of the button here. Callers pass
-            // None for disabled queues and dirty configurations.
-            bool enabled = testAction == TestAction.None;
+            // The None action makes the button read-only. Callers pass None for disabled queues
+            // and dirty configurations.
+            bool readOnly = testAction == TestAction.None;
             string text = TestActionNames[testAction];
 
             GridViewButton testButton = testCell.Buttons[0];
-            // If the text already matches and the enabled state differs from the requested one,
-            // the cell is left untouched.
-            if (testButton.Enabled != enabled && testButton.Text == text)
+            // If the text already matches and the button is already enabled or read-only as
+            // requested, the cell is left untouched.
+            if (testButton.Enabled != readOnly && testButton.Text == text)
             {
                 return;
             }
 
             testButton.Text = text;
-            if (testButton.Enabled == enabled)
+            if (testButton.Enabled == readOnly)
             {
-                UiHelper.SetGridViewButton(testButton, _submitTestButtonColor, testCell.BackColor, enabled);
+                UiHelper.SetGridViewButton(testButton, _submitTestButtonColor, testCell.BackColor, readOnly);
             }
 
             _gridView.Columns[_testActionIdx].AutoSizeMode = GridViewAutoSizeMode.Fill;
@@ -1660,10 +1658,10 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
         {
             GridViewButtonCell testCell = new GridViewButtonCell(null, TestActionNames[testAction]) { Font = _gridViewBaseFont, Tag = queue };
             GridViewButton button = testCell.Buttons[0];
-            bool enabled = testAction == TestAction.None;
+            bool readOnly = testAction == TestAction.None;
 
             SetCellBackColor(testCell, cellState);
-            UiHelper.SetGridViewButton(button, _submitTestButtonColor, testCell.BackColor, enabled);
+            UiHelper.SetGridViewButton(button, _submitTestButtonColor, testCell.BackColor, readOnly);
             button.Click += testActionButton_Click;
             _gridView.Cells.SetCell(row, _testActionIdx, testCell);
         }
@@ -2329,9 +2327,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
         private bool IsAutoSaveDisabled()
         {
             // The variable is read once per process and cached for every page.
-            bool value = (_noAutoSave ?? (_noAutoSave = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("RSMUI_ENABLEAUTOSAVE"))))??false;
-
-            return value;
+            return (_noAutoSave ?? (_noAutoSave = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("RSMUI_ENABLEAUTOSAVE"))))??false;
         }
         #endregion
 

@@ -350,11 +350,11 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
             {
                 // Records whether a proxy was active before the tree is repopulated, so a proxy
                 // lost by PopulateConfigurationTreeNodes shows up in the console.
-                var activeProxyLogged = ActiveProxy != null;
+                var hadActiveProxy = ActiveProxy != null;
 
                 CofigurationTree.PopulateConfigurationTreeNodes();
 
-                if(activeProxyLogged && ActiveProxy == null)
+                if(hadActiveProxy && ActiveProxy == null)
                 {
                     Console.WriteLine(@"* ActiveProxy nullified after tree populate");
                 }
@@ -491,9 +491,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                 return null;
             }
 
-            var activeProxyPanel = GetConfigurationPropertiesPanel();
-
-            return activeProxyPanel;
+            return GetConfigurationPropertiesPanel();
         }
         #endregion
 
@@ -675,8 +673,6 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
         private static string GenerateHtmlBody(
             string text, Control parentControl, int sizeFactor = 1)
         {
-            string htmlBody;
-
             var font = parentControl.Font;
             string fontFamily = font.FamilyName;
             float fontPointSize = font.PointSize;
@@ -689,9 +685,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
             string bodyTag = string.Format("<body style=\"{0}\">",
                                            defaultBackColorDefinition +
                                            defaultFontAttributes);
-            htmlBody = bodyTag + text + "</body>";
-
-            return htmlBody;
+            return bodyTag + text + "</body>";
         }
 
         /// <summary>
@@ -704,8 +698,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
             string greenHex = string.Format("{0:X2}", color.Green);
             string blueHex = string.Format("{0:X2}", color.Blue);
 
-            string hexRgbString = redHex + greenHex + blueHex;
-            return hexRgbString;
+            return redHex + greenHex + blueHex;
         }
         #region Form Control Event Handler
 

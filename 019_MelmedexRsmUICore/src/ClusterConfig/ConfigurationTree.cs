@@ -1665,7 +1665,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
                         DeleteStagingDirectory = true
                     };
                     ClusterConfigurationInformation clusterInfo =
-                        new ClusterConfigurationInformation(clusterConfiguration, (IEnumerable<Queue>)null)
+                        new ClusterConfigurationInformation(clusterConfiguration, null)
                         {
                             IsDuplicating = true
                         };

@@ -151,7 +151,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
         {
           MultiSelect = false,
           AllowDrop = false,   // Annoying without this, that window scrolls as you drag config information over it
-          NoWrapOnEditing = false, //357337 Don't want the row to shrink / goofy things happen
+          NoWrapOnEditing = false, // Don't want the row to shrink / goofy things happen
         };
 
       // Edited grid view cell has to have "Named" handling for functionality with mouse
@@ -350,8 +350,7 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
         var configGetter = AsyncConfigurationGetter.Instance;
         var configQueuesToSave = new List<ConfiguredQueueInformation> { _configQueueInfo };
 
-        var errorMsg = configGetter.SaveCofiguredQueues(configQueuesToSave);
-        return errorMsg;  // null means no error
+        return configGetter.SaveCofiguredQueues(configQueuesToSave);  // null means no error
       }
     }
 
@@ -406,26 +405,22 @@ namespace Melmedex.Rsm.UI.Core.ClusterConfig
 
     private static GridViewTextCell CreateGridViewTextCell(ConfiguredQueueInformation queue, string text, bool readOnly = false)
     {
-      var cell = new GridViewTextCell(text)
+      return new GridViewTextCell(text)
       {
         ReadOnly = readOnly,
         Tag = queue,
         TextAlignment = Alignment.MiddleLeft
       };
-
-      return cell;
     }
 
     private static GridViewCheckBoxCell CreateGridViewCheckBoxCell(ConfiguredQueueInformation queue, bool isChecked, bool readOnly = false)
     {
-      var cell = new GridViewCheckBoxCell
+      return new GridViewCheckBoxCell
         {
           ReadOnly = readOnly,
           Tag = queue,
           Checked = isChecked
         };
-
-      return cell;
     }
 
     /// <summary>

@@ -258,8 +258,7 @@ namespace Melmedex.Rsm.UI.Core.JobMonitor
 
         internal void EnableOrDisableRemoveButtons()
         {
-            bool remove = _jobPropertiesControl1.JobListView.CanDeleteSelectedJobs;
-            _removeButton.Enabled = remove;
+            _removeButton.Enabled = _jobPropertiesControl1.JobListView.CanDeleteSelectedJobs;
         }
 
 		/// <summary>

@@ -120,23 +120,23 @@ namespace Melmedex.Rsm.UI.Core.Panels
             Image tipImage = null;
             // Default bullet column width is 20; it becomes the image width plus 4 when a bullet
             // image is found.
-            var bulletPercent = 100 / 5; // first column contains bullet (if any), then the tip icon column (if any), then the labels
+            var bulletColumnWidth = 100 / 5; // first column contains bullet (if any), then the tip icon column (if any), then the labels
             var columnCount = 2;
-            var row1 = 0;
+            var labelColumn = 0;
             if (bulletIconName != null || tipIconName != null)
             {
                 var image = SingleInstance.GetImage(bulletIconName);
                 if (image != null)
                 {
                     bullet = new Label { Image = image, Alignment = Alignment.CenterLeft };
-                    // The column is absolute, so this value is used as pixels despite the name.
-                    bulletPercent = image.Size.Width + 4;
+                    // The column is absolute, so this value is used as pixels.
+                    bulletColumnWidth = image.Size.Width + 4;
                 }
                 else
                     bullet = new Label("●") { Alignment = Alignment.CenterLeft };
 
-                // Labels start on the second row once a bullet or tip is shown.
-                row1 = 1;
+                // Labels start in the second column once a bullet or tip is shown.
+                labelColumn = 1;
                 if (tipIconName != null)
                 {
                     tipImage = SingleInstance.GetImage(tipIconName);
@@ -148,14 +148,14 @@ namespace Melmedex.Rsm.UI.Core.Panels
                 }
             }
 
-            Columns.Add(TableLayoutSizeType.Absolute, bulletPercent);
+            Columns.Add(TableLayoutSizeType.Absolute, bulletColumnWidth);
             if (columnCount == 3)
                 Columns.Add(TableLayoutSizeType.Absolute, tipImage.Size.Width + 4);
             Columns.Add(TableLayoutSizeType.Percent, 100);
 
             InfoLabels = new Label[infoLines.Count];
             var panelHeight = 0;
-            var column = 0;
+            var row = 0;
             for (var i = 0; i < infoLines.Count; i++)
             {
                 var label = new Label(infoLines[i]) { Alignment = Alignment.CenterLeft };
@@ -176,34 +176,34 @@ namespace Melmedex.Rsm.UI.Core.Panels
                 // Add a Row sized to the text
                 Rows.Add(TableLayoutSizeType.AutoSize, textSize.Height);
                 // Labels span the remaining columns after the bullet column.
-                Controls.Add(label, column, row1, 1, columnCount - row1);
+                Controls.Add(label, row, labelColumn, 1, columnCount - labelColumn);
 
                 if (bullet != null)
                 {
-                    Controls.Add(bullet, column, 0);
+                    Controls.Add(bullet, row, 0);
                     // The bullet is placed only once, beside the first line.
                     bullet = null;
                     if (tipImage != null)
-                        row1++;
+                        labelColumn++;
 
                     // add an empty row for some space
                     Rows.Add(TableLayoutSizeType.Absolute, 2);
-                    column++;
+                    row++;
                 }
                 else if(tipImage != null)
                 {
                     var tipLabel = new Label { Image = tipImage, Alignment = Alignment.Center };
-                    Controls.Add(tipLabel, column, 1);
+                    Controls.Add(tipLabel, row, 1);
                 }
 
                 Rows.Add(TableLayoutSizeType.Absolute, 2);
                 // Tracks the height the info lines add, including each 2-pixel spacer row.
                 panelHeight += textSize.Height + 2;
-                column += 2;
+                row += 2;
             }
 
             if (bulletIconName != null && tipIconName != null)
-                row1 = 1;
+                labelColumn = 1;
 
             Rows.Add(TableLayoutSizeType.Absolute, 4);  // add the last row, height 4 for space
 
@@ -212,7 +212,7 @@ namespace Melmedex.Rsm.UI.Core.Panels
             var gridViewPanel = new TableLayoutPanel();     // and yet another nested panel with the headers and the grid view
             // The nested grid panel spans the same columns as the labels so it lines up under
             // them.
-            Controls.Add(gridViewPanel, column + 1, row1, 1, columnCount - row1);
+            Controls.Add(gridViewPanel, row + 1, labelColumn, 1, columnCount - labelColumn);
 
             // The grid panel is sized from the default size only; the info line height is added
             // afterwards so the grid row does not include it.

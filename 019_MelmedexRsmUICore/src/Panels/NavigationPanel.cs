@@ -274,8 +274,8 @@ namespace Melmedex.Rsm.UI.Core.Panels
             backPanel.Rows.Add(TableLayoutSizeType.Percent, 50);
             backPanel.Rows.Add(TableLayoutSizeType.Absolute, statusImageLength);
             backPanel.Rows.Add(TableLayoutSizeType.Percent, 50);
-            // Header spans the first three columns of the middle row; the status icon sits in the
-            // third row, second column.
+            // The header fills the second column across all three rows; the status icon sits in
+            // the middle row, third column.
             backPanel.Controls.Add(_navHeaderLabel, 0, 1, 3, 1);
             backPanel.Controls.Add(_navStatusLabel, 1, 2);
 

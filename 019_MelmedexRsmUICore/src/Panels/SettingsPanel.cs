@@ -39,9 +39,9 @@ namespace Melmedex.Rsm.UI.Core.Panels
             if (_selectedCategory == null || !_selectedCategory.Dirty)
                 return;
 
-            var message1 = _selectedCategory.Header;
+            var categoryHeader = _selectedCategory.Header;
             var result = MessageBox.Show(ParentForm,
-                Message.Format("Recent changes to '{0}' have not been applied.\n\nDo you want to save these changes?", message1),
+                Message.Format("Recent changes to '{0}' have not been applied.\n\nDo you want to save these changes?", categoryHeader),
                 Message.Format("Warning!"), MessageBoxType.Question, MessageBoxButtons.YesNo);
 
             if (result != DialogResult.Yes)
@@ -108,8 +108,7 @@ namespace Melmedex.Rsm.UI.Core.Panels
 
             _buttonPanel = new TableLayoutPanel();
             _buttonPanel.Columns.Add(Melmedex.UI.Toolkit.TableLayoutSizeType.Percent, 50);
-            var buttonWidth = buttonSize.Width;
-            _buttonPanel.Columns.Add(Melmedex.UI.Toolkit.TableLayoutSizeType.Absolute, buttonWidth);
+            _buttonPanel.Columns.Add(Melmedex.UI.Toolkit.TableLayoutSizeType.Absolute, buttonSize.Width);
             _buttonPanel.Columns.Add(Melmedex.UI.Toolkit.TableLayoutSizeType.Percent, 50);
             _buttonPanel.Rows.Add(Melmedex.UI.Toolkit.TableLayoutSizeType.Percent, 50);    // empty row that adjusts
             _buttonPanel.Rows.Add(Melmedex.UI.Toolkit.TableLayoutSizeType.Absolute, buttonSize.Height + 8);    // height of button + pad

@@ -327,10 +327,10 @@ namespace Melmedex.Rsm.UI.Core.Panels
         {
             // The longest label is picked so that every button can share one width and fit any
             // label.
-            string midLabel = "";
+            string longestLabel = "";
             foreach( var label in _buttonLabels.Values )
-                if( midLabel.Length < label.Length )
-                    midLabel = label;
+                if( longestLabel.Length < label.Length )
+                    longestLabel = label;
 
             _backButton = new Toolkit.Button( _buttonLabels[ WizardButtons.Back ] );
             _backButton.Click += backButton_Click;
@@ -350,18 +350,18 @@ namespace Melmedex.Rsm.UI.Core.Panels
 
             var saveButtonPanelSize = InitializeSaveButtonPanel();
 
-            var midTextSize = Drawing.Graphics.MeasureStringWithNonspecificGraphics( midLabel, _backButton.Font );
+            var longestLabelSize = Drawing.Graphics.MeasureStringWithNonspecificGraphics( longestLabel, _backButton.Font );
             // 16 pixels are added to the measured text width, with the default of 80 as the floor.
             // Example: text 50.7 wide becomes 66, so the width stays 80.
-            int midWidth = ( int ) midTextSize.Width + 16;
-            if( _buttonWidth < midWidth )
-                _buttonWidth = midWidth;
+            int longestLabelWidth = ( int ) longestLabelSize.Width + 16;
+            if( _buttonWidth < longestLabelWidth )
+                _buttonWidth = longestLabelWidth;
 
             // The height gets 8 pixels over the text height and is also raised to the save panel's
             // height, so all buttons share one row height.
-            int midHeight = ( int ) midTextSize.Height + 8;
-            if( _buttonHeight < midHeight )
-                _buttonHeight = midHeight;
+            int longestLabelHeight = ( int ) longestLabelSize.Height + 8;
+            if( _buttonHeight < longestLabelHeight )
+                _buttonHeight = longestLabelHeight;
 
             if( _buttonHeight < saveButtonPanelSize.Height )
                 _buttonHeight = saveButtonPanelSize.Height;
@@ -394,15 +394,15 @@ namespace Melmedex.Rsm.UI.Core.Panels
             _buttonPanel.Rows.Add( TableLayoutSizeType.Absolute, _buttonHeight );
 
             // Now add the buttons to the panel.
-            int buttonRow = 0;
-            _buttonPanel.Controls.Add( _backButton, 1, ++buttonRow );
-            _buttonPanel.Controls.Add( _nextButton, 1, ++buttonRow );
+            int buttonColumn = 0;
+            _buttonPanel.Controls.Add( _backButton, 1, ++buttonColumn );
+            _buttonPanel.Controls.Add( _nextButton, 1, ++buttonColumn );
             if( _cancelButton != null )
-                _buttonPanel.Controls.Add( _cancelButton, 1, ++buttonRow );
+                _buttonPanel.Controls.Add( _cancelButton, 1, ++buttonColumn );
             _buttonPanel.Rows.Add( TableLayoutSizeType.Percent, 50 );
 
             if( _showSaveButton )
-                _buttonPanel.Controls.Add( _saveButtonPanel.Panel, 0, buttonRow + 2, 3, 1 );
+                _buttonPanel.Controls.Add( _saveButtonPanel.Panel, 0, buttonColumn + 2, 3, 1 );
 
 
             // Example: with column = 2, 80-pixel buttons and no save panel, this gives
