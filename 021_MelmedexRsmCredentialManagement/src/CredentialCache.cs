@@ -73,8 +73,7 @@ namespace Melmedex.Rsm.CredentialManagement
 
         public void CacheCredentials(IEnumerable<string> cacheDestinations, string accountName, SecureStringWrapper password)
         {
-            var ss = password.ToSecureString();
-            _cache.CacheCredentials(cacheDestinations, accountName, ss);
+            _cache.CacheCredentials(cacheDestinations, accountName, password.ToSecureString());
         }
 
         public void RemoveAllPasswordEntriesForAccount(string accountName)
