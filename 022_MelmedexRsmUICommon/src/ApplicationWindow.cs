@@ -27,8 +27,7 @@ namespace Melmedex.Rsm.UI.Common
 
     public Exception StartRsmApplication(UiAppMode uiMode)
     {
-      UiToolkitMode uiMode2 = UiToolkitMode.AutoDetermine;
-      return RsmAppHelper.StartRsmApplication(uiMode, uiMode2, false);
+      return RsmAppHelper.StartRsmApplication(uiMode, UiToolkitMode.AutoDetermine, false);
     }
 
     #endregion

@@ -272,9 +272,7 @@ namespace Melmedex.Rsm.UI.Common
                 try
                 {
                     // Create a SecureString and fill it with Password characters
-                    var thePassword = Password;
-
-                    foreach (var ch in thePassword)
+                    foreach (var ch in Password)
                     {
                         password.AppendChar(ch);
                     }

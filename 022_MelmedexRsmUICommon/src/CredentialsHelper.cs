@@ -147,8 +147,7 @@ namespace Melmedex.Rsm.UI.Common
                 // advanced interface, the call below throws NullReferenceException and lands in
                 // the general catch, which returns true.
                 var cfgSrv = ClientApi.ConfigurationServices.CreateAuto(ClientApi.Advanced.RequirementsAdvanced.CreateNative()) as ClientApi.Advanced.IConfigurationServicesAdvanced;
-                var result = cfgSrv.ValidateCredentialsWithClusterConfiguration(clusterConfiguration, true, false);
-                return result;
+                return cfgSrv.ValidateCredentialsWithClusterConfiguration(clusterConfiguration, true, false);
             }
             catch (System.Security.SecurityException ex)
             {
@@ -176,7 +175,7 @@ namespace Melmedex.Rsm.UI.Common
 
         /// <summary>
         /// Should be used for the UI mode.
-        /// Without this parent window, creating <see cref="System.Threading.Timer"/> inside the <see cref="CredentialsHelper.ValidateCredentials"/> causes crash. Issue#94600
+        /// Without this parent window, creating <see cref="System.Threading.Timer"/> inside the <see cref="CredentialsHelper.ValidateCredentials"/> causes crash.
         /// </summary>
         public static void SetParent(Window parent)
         {

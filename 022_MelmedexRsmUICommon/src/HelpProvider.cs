@@ -424,12 +424,12 @@ namespace Melmedex.Rsm.UI.Common
                                     new StreamReader(new FileStream(_pidfilepath, FileMode.Open, FileAccess.Read,
                                         FileShare.ReadWrite)))
                             {
-                                string line1;
-                                while ((line1 = sr.ReadLine()) != null)
+                                string line;
+                                while ((line = sr.ReadLine()) != null)
                                 {
                                     // Each line is expected as "port:session". Lines with any
                                     // other number of colons are skipped.
-                                    var split = line1.Split(':');
+                                    var split = line.Split(':');
                                     if (split.Length == 2)
                                     {
                                         var sessionToken = split[1].Trim();
@@ -459,10 +459,10 @@ namespace Melmedex.Rsm.UI.Common
             private void ReadingComplete(IAsyncResult ar)
             {
                 var result = (AsyncResult)ar;
-                var state = (ReadPortDelegate)result.AsyncDelegate;
+                var readPort = (ReadPortDelegate)result.AsyncDelegate;
                 // EndInvoke must run before _reading is cleared, so that Port is set by the time
                 // DeterminePort sees reading has stopped.
-                _port = state.EndInvoke(ar);
+                _port = readPort.EndInvoke(ar);
                 _reading = false;
             }
 

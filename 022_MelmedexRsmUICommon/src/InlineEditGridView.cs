@@ -148,19 +148,19 @@ namespace Melmedex.Rsm.UI.Common
         {
             // Returns -1 when there is no callback, when the selection is not a single cell, or
             // when the inline-edit row is selected.
-            int nowRow = RowToDelete();
-            if (nowRow >= 0)
+            int row = RowToDelete();
+            if (row >= 0)
             {
                 try
                 {
                     // The callback runs before removal; if it throws, the row stays in place and
                     // the exception is only written to the console.
-                    _firstColumnTextChangedAtRow(null, nowRow);
-                    Rows.RemoveAt(nowRow);
+                    _firstColumnTextChangedAtRow(null, row);
+                    Rows.RemoveAt(row);
                 }
                 catch (Exception)
                 {
-                    Console.WriteLine(Message.Format("Exception thrown while deleting path at index {0}", nowRow));
+                    Console.WriteLine(Message.Format("Exception thrown while deleting path at index {0}", row));
                 }
             }
         }

@@ -320,7 +320,7 @@ namespace Melmedex.Rsm.UI.Common
                     // skip processing information or solver messages when not desired
                     if ((((msg.Type & LogMessageType.ProcessingInformation) == 0) && ((msg.Type & LogMessageType.SolverMessage) == 0)) || showDebug)
                     {
-                        // skip file transfer messages when not desired
+                        // skip all but file transfer messages when only those are desired
                         if (!showFile || ((msg.Type & LogMessageType.FileHandling) != 0))
                         {
                             row++;

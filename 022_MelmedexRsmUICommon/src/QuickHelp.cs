@@ -313,9 +313,8 @@ namespace Melmedex.Rsm.UI.Common
                 return string.Empty;
             }
 
-            XPathNavigator current = iter.Current;
            	// Value joins the text of all descendants of the first matching section.
-           	return current.Value;
+           	return iter.Current.Value;
 		}
 
         private static string ToHtmlHelpText(string helpText)

@@ -42,7 +42,7 @@ namespace Melmedex.Rsm.UI.Common
 
             if (control == null)
             {
-                return new Size(aWidth, aHeight);
+                return new Size(DefaultPanelWidth, DefaultPanelHeight);
             }
 
             return DeterminePanelSize(control,controlText);
@@ -54,8 +54,8 @@ namespace Melmedex.Rsm.UI.Common
         /// </summary>
         public static Size DeterminePanelSize(Control control, string controlText)
         {
-            int width = aWidth;
-            int height = aHeight;
+            int width = DefaultPanelWidth;
+            int height = DefaultPanelHeight;
             SizeF tsize = Graphics.MeasureStringWithNonspecificGraphics(controlText, control.Font);
             height = (int)tsize.Height + 8;
             width = (int)tsize.Width + 32 + height;
@@ -210,9 +210,9 @@ namespace Melmedex.Rsm.UI.Common
             if (_quickHelpIcon != null)
             {
                 side = _quickHelpIcon.GetSide();
-                if (side < aHeight)
+                if (side < DefaultPanelHeight)
                 {
-                    side = aHeight;
+                    side = DefaultPanelHeight;
                 }
                 Columns.Add(TableLayoutSizeType.Absolute, side);
             }
@@ -266,7 +266,7 @@ namespace Melmedex.Rsm.UI.Common
 
             ResumeLayout();
 
-            int minWidth = _controlSize.Width + side + aHeight;
+            int minWidth = _controlSize.Width + side + DefaultPanelHeight;
             if (_minWidth < minWidth)
             {
                 _minWidth = minWidth;
@@ -298,8 +298,8 @@ namespace Melmedex.Rsm.UI.Common
         private string _quickHelpId;
 
         // sizes (w,h) of quick help panel to use
-        private const int aWidth = 400;
-        private const int aHeight = 24;
+        private const int DefaultPanelWidth = 400;
+        private const int DefaultPanelHeight = 24;
 
         private static Label _measuringLabel;
         private static Button _measuringButton;

@@ -43,21 +43,19 @@ namespace Melmedex.Rsm.UI.Common
             EnableScrollEvents();
         }
 
-        internal GridViewRow AddRow(bool setResizable = true)
+        internal GridViewRow AddRow(bool setNotResizable = true)
         {
             var row = Rows.Add();
-            // The flag name says the row is set resizable, but when true the row is actually made
-            // non-resizable.
-            if (setResizable)
+            if (setNotResizable)
                 row.Resizable = false;
             RowSelectionStatus.Add(0);
             return row;
         }
 
-        internal GridViewRow InsertRowAt(int rowIndex, bool setResizable = true)
+        internal GridViewRow InsertRowAt(int rowIndex, bool setNotResizable = true)
         {
             var row = Rows.InsertAt(rowIndex);
-            if (setResizable)
+            if (setNotResizable)
                 row.Resizable = false;
             RowSelectionStatus.Insert(rowIndex, 0);
             return row;

@@ -139,8 +139,7 @@ namespace Melmedex.Rsm.UI.Common
             try
             {
                 // LoadFrom is used so that dependencies are probed next to the loaded file.
-                Assembly curAssembly = Assembly.LoadFrom(assemblyPath);
-                return curAssembly;
+                return Assembly.LoadFrom(assemblyPath);
             }
             catch (Exception ex) { Trace.WriteLineIf(true, ex.ToString()); }
 
@@ -189,7 +188,7 @@ namespace Melmedex.Rsm.UI.Common
 
         private static string GetProcessName(bool targetRsmConfig)
         {
-            // This must match the executable name of each tool. IsConfigAppRunning compares
+            // This must match the executable name of each tool. IsAppRunning compares
             // running process names against it as a prefix.
             return "MisaLix." + (targetRsmConfig ? TargetConfig : TargetMonitor);
         }
@@ -268,8 +267,8 @@ namespace Melmedex.Rsm.UI.Common
             // Check if either RSM configuration or RSM job monitor are running
             //
 
-            bool rsmConfigIsRunning = IsConfigAppRunning(true);
-            bool rsmMonitorIsRunning = IsConfigAppRunning(false);
+            bool rsmConfigIsRunning = IsAppRunning(true);
+            bool rsmMonitorIsRunning = IsAppRunning(false);
             if (rsmConfigIsRunning || rsmMonitorIsRunning)
             {
                 // if yes, check if we are trying to start the same application
@@ -321,9 +320,9 @@ namespace Melmedex.Rsm.UI.Common
         }
 
         /// <summary>
-        /// Despite its name, this checks either app: true means config, false means the monitor.
+        /// Checks either app: true means config, false means the monitor.
         /// </summary>
-        private static bool IsConfigAppRunning(bool targetRsmConfig)
+        private static bool IsAppRunning(bool targetRsmConfig)
         {
             string markerFile = GetMutexPath(targetRsmConfig);
 
@@ -347,8 +346,7 @@ namespace Melmedex.Rsm.UI.Common
             int processId;
             // If the file is empty or corrupt, the PID will not parse, so the app is treated as
             // not running. The stale file is left in place.
-            bool gotPID = Int32.TryParse(processIdString, out processId);
-            if (!gotPID)
+            if (!Int32.TryParse(processIdString, out processId))
                 LogService.Log(LogLevel.Warning, "Int32.TryParse could not parse '{0}' to an int.\n", processIdString);
             else
             {
@@ -401,7 +399,7 @@ namespace Melmedex.Rsm.UI.Common
             string mutexPath = GetMutexPath(targetRsmConfig);
             Directory.CreateDirectory(Path.GetDirectoryName(mutexPath));
             // Overwrites any existing marker. The PID must stay on the first line because
-            // IsConfigAppRunning reads it back from there.
+            // IsAppRunning reads it back from there.
             using (StreamWriter writer = new StreamWriter(mutexPath))
             {
                 writer.WriteLine(pid);
@@ -465,8 +463,7 @@ namespace Melmedex.Rsm.UI.Common
                     // counts as success and no new process is started.
                     if (string.IsNullOrEmpty(appHintMsg))
                         return null; // an app is already running and we're able to relaunch it
-                    Exception relaunchEx = new Exception(appHintMsg) { Source = "RSM" };
-                    return relaunchEx; // even if we can't relaunch the app, let the user know why
+                    return new Exception(appHintMsg) { Source = "RSM" }; // even if we can't relaunch the app, let the user know why
                 }
             }
             bool hideApp = uiMode == UiAppMode.RsmConfigTray || uiMode == UiAppMode.RsmMonitorTray;
@@ -572,8 +569,7 @@ namespace Melmedex.Rsm.UI.Common
 
         public static bool StartApplication(UiAppMode uiMode, UiToolkitMode appToolkitMode)
         {
-            bool isRsmUiRunning = IsRsmUiRunning(uiMode);
-            if (isRsmUiRunning)
+            if (IsRsmUiRunning(uiMode))
             {
                 return false;
             }

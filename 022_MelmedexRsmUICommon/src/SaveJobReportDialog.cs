@@ -346,20 +346,17 @@ namespace Melmedex.Rsm.UI.Common
         Message.Format("Include Line Numbering")
       };
 
-      var debugString = checkBoxStrings[0];
-      _includeDebugCheckbox = new CheckBox(debugString)
+      _includeDebugCheckbox = new CheckBox(checkBoxStrings[0])
       {
         IsChecked = true
       };
 
-      var timeStamp = checkBoxStrings[1];
-      _includeTimeStampCheckbox = new CheckBox(timeStamp)
+      _includeTimeStampCheckbox = new CheckBox(checkBoxStrings[1])
       {
         IsChecked = true
       };
 
-      var lineNumber = checkBoxStrings[2];
-      _includeLineNumberCheckbox = new CheckBox(lineNumber)
+      _includeLineNumberCheckbox = new CheckBox(checkBoxStrings[2])
       {
         IsChecked = true
       };

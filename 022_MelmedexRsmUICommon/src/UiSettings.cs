@@ -173,9 +173,9 @@ namespace Melmedex.Rsm.UI.Common
             // The value holding the application data root is named ...35, and the RSM subfolder
             // under it is named ...40.
             string melmedexAppDataDir35 = ApplicationConfiguration.MelmedexApplicationDataDirectoryPath;
-            string clientSettingsPath1 = Path.Combine(melmedexAppDataDir35, settingFileName);
+            string oldClientSettingsPath = Path.Combine(melmedexAppDataDir35, settingFileName);
             string melmedexAppDataDir40 = Path.Combine(melmedexAppDataDir35, "RSM");
-            string clientSettingsPath2 = Path.Combine(melmedexAppDataDir40, settingFileName);
+            string clientSettingsPath = Path.Combine(melmedexAppDataDir40, settingFileName);
 
             // If the folder cannot be created, the path is still returned and the later save then
             // fails.
@@ -195,9 +195,9 @@ namespace Melmedex.Rsm.UI.Common
             {
                 // A file in the old location is moved only when the new one is missing, so an
                 // existing new file is never overwritten.
-                if (File.Exists(clientSettingsPath1) && !File.Exists(clientSettingsPath2))
+                if (File.Exists(oldClientSettingsPath) && !File.Exists(clientSettingsPath))
                 {
-                    File.Move(clientSettingsPath1, clientSettingsPath2);
+                    File.Move(oldClientSettingsPath, clientSettingsPath);
                 }
             }
             catch (Exception)
@@ -206,7 +206,7 @@ namespace Melmedex.Rsm.UI.Common
                 // the defaults.
                 Console.WriteLine("Failed to move old {0} from APPDATA directory into APPDATA/RSM directory.", settingFileName);
             }
-            return clientSettingsPath2;
+            return clientSettingsPath;
         }
 
         public abstract void CopyNonBaseSettingsTo(UiSettings uiSettings);

@@ -347,9 +347,9 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
                     {
                         _configurationManager.SaveQueues();
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        return ex3.Message;
+                        return ex.Message;
                     }
                 }
             }
@@ -386,9 +386,9 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
                     {
                         _configurationManager.SaveQueues();
                     }
-                    catch (Exception ex3)
+                    catch (Exception ex)
                     {
-                        return ex3.Message;
+                        return ex.Message;
                     }
                 }
             }

@@ -181,7 +181,7 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
         {
             // A shallow copy: the clone shares the ExpandedClusterNodes and TestClientDirectories
             // lists with this object, so changing either list changes both.
-            return MemberwiseClone() as ClusterConfigSettings;
+            return MemberwiseClone();
         }
         #endregion
     }

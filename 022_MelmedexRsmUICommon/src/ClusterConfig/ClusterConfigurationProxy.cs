@@ -347,8 +347,7 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
             try
             {
                 CommitToClusterConfig();
-                ClusterConfiguration config = ClusterConfigurationInfo.ClusterConfiguration;
-                ClusterConfiguration.Validate(config, false);
+                ClusterConfiguration.Validate(ClusterConfigurationInfo.ClusterConfiguration, false);
             }
             catch (Exception ex)
             {
@@ -883,7 +882,7 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
                 submitHostPlatform = config == null ? SuggestSubmitHostPlatform(ClusterIndex) : SuggestSubmitHostPlatform(config.ClusterType);
             }
 
-            // Default means there is no specific suggestion, so the proxy's current
+            // Unknown means there is no specific suggestion, so the proxy's current
             // SubmitHostPlatform is kept. This applies to Custom, Plugin, Slurm, Ssh and None.
             return ((submitHostPlatform == CommandPlatform.Unknown) ? SubmitHostPlatform : submitHostPlatform);
         }

@@ -71,9 +71,7 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
     public static bool AreAsyncActionsPending(bool showMessage = false)
     {
       // showMessage is not used here.
-      bool pending = _instance != null && _instance.AreJobActionsPending();
-
-      return pending;
+      return _instance != null && _instance.AreJobActionsPending();
     }
 
     /// <summary>

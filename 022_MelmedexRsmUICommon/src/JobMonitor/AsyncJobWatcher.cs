@@ -73,9 +73,7 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
 
       IPersistableId jobId = InteractionFactory.CreateAuto().ParseId(watchedJobId);
       IClientRequirements requirements = Requirements.CreateAuto(jobId);
-      IInteractionClient client = InteractionFactory.CreateAuto(requirements).ResumeInteraction(jobId);
-
-      return client;
+      return InteractionFactory.CreateAuto(requirements).ResumeInteraction(jobId);
     }
 
     /// <summary>

@@ -492,8 +492,8 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
                 // still gets a non-zero width.
                 defaultText = locationLabel.Text + "XXXyyy";
             }
-            Drawing.Size dishWidth = GetTextSize(defaultText, locationComboBox.Font);
-            DestinationPanel = CreateComboBoxPanel(locationLabel, labelSize, locationComboBox, dishWidth, verticalLayout);
+            Drawing.Size comboBoxSize = GetTextSize(defaultText, locationComboBox.Font);
+            DestinationPanel = CreateComboBoxPanel(locationLabel, labelSize, locationComboBox, comboBoxSize, verticalLayout);
             _destinationsComboBox = locationComboBox;
             _destinationsComboBox.SelectionChanged += destinationsComboBox_SelectionChanged;
 
@@ -505,21 +505,21 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
             {
                 // Vertical layout stacks label over combo: width is the wider of the two and the
                 // heights are added.
-                if (destinationPanelWidth < dishWidth.Width)
+                if (destinationPanelWidth < comboBoxSize.Width)
                 {
-                    destinationPanelWidth = dishWidth.Width;
+                    destinationPanelWidth = comboBoxSize.Width;
                 }
-                destinationPanelHeight += dishWidth.Height;
+                destinationPanelHeight += comboBoxSize.Height;
             }
             else
             {
                 // Horizontal layout puts them side by side: widths are added and the height is the
                 // taller of the two.
-                if (destinationPanelHeight < dishWidth.Height)
+                if (destinationPanelHeight < comboBoxSize.Height)
                 {
-                    destinationPanelHeight = dishWidth.Height;
+                    destinationPanelHeight = comboBoxSize.Height;
                 }
-                destinationPanelWidth += dishWidth.Width;
+                destinationPanelWidth += comboBoxSize.Width;
             }
             // For example label 120x20 plus combo 150x24 laid out horizontally gives 302x40.
             return new Drawing.Size(destinationPanelWidth + 32, destinationPanelHeight + 16);

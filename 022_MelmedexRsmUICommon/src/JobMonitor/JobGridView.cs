@@ -109,8 +109,7 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
 		{
 			get
 			{
-				var tags = Rows.Where(gvRow => gvRow.Selected).Select(gvRow => gvRow.Tag as JobViewItemTag);
-				return tags;
+				return Rows.Where(gvRow => gvRow.Selected).Select(gvRow => gvRow.Tag as JobViewItemTag);
 			}
 		}
 

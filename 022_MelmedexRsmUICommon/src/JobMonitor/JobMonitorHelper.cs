@@ -40,8 +40,8 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
 			{
 				// A pending job that carries job information belongs to a submitting process and
 				// cannot be cancelled here.
-				var persisJobIdAdv = tag.PersistableJobId.JobInformation;
-				if (persisJobIdAdv != null)
+				var jobInformation = tag.PersistableJobId.JobInformation;
+				if (jobInformation != null)
 				{
 					noCancelMsg = Message.Format("Job in PendingInputs state can only be cancelled from the submitting process.");
 					return false;

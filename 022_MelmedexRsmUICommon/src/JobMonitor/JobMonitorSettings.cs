@@ -137,7 +137,7 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
 
 		public object Clone()
 		{
-			return MemberwiseClone() as JobMonitorSettings;
+			return MemberwiseClone();
 		}
 
 		#endregion ICloneable Members

@@ -81,7 +81,7 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
 			Text = title;
 
 			int heightOfButtonsPanel = InitializeButtonsPanel();
-			Size filteredJobViewId = _filteredJobView.InitializeComponent();
+			Size filterPanelSize = _filteredJobView.InitializeComponent();
 
 			// Main layout panel
 			TableLayoutPanel table = new TableLayoutPanel();
@@ -94,7 +94,7 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
 			if (_filteredJobView.FilterPanel != null)
 			{
 				// Insert filter panel in main layout panel
-				table.Rows.Add(TableLayoutSizeType.Absolute, filteredJobViewId.Height);
+				table.Rows.Add(TableLayoutSizeType.Absolute, filterPanelSize.Height);
 				table.Controls.Add(_filteredJobView.FilterPanel, mainLayoutRow, 1);
 				table.Rows.Add(TableLayoutSizeType.Absolute, Padding);
 				mainLayoutRow += 2;

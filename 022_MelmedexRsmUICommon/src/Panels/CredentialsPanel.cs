@@ -159,7 +159,7 @@ namespace Melmedex.Rsm.UI.Common.Panels
             return new List<Tuple<string, string>>
                        {
                            GetAddActionNameAndImagePair(),
-                           GetDuplicateActionNameAndImagePair(),
+                           GetChangeActionNameAndImagePair(),
                            GetDeleteActionNameAndImagePair()
                        };
         }
@@ -171,7 +171,7 @@ namespace Melmedex.Rsm.UI.Common.Panels
             return new Tuple<string, string>(_addActionName, _addActionImage + _actionImageSuffix);
         }
 
-        private Tuple<string, string> GetDuplicateActionNameAndImagePair()
+        private Tuple<string, string> GetChangeActionNameAndImagePair()
         {
             _changeActionName = Utilities.Locale.Message.Format("Change Password...");
             _changeActionImage = "RSM-ChangePassword";
@@ -353,10 +353,10 @@ namespace Melmedex.Rsm.UI.Common.Panels
             try
             {
                 IAdvancedCredentialCache cache = CredentialCacheFactory.GetCredentialCache();
-                var userNames = cache.GetAllMachineLevelPasswordEntries();
+                var passwordEntries = cache.GetAllMachineLevelPasswordEntries();
                 // The id and the name are added together to keep the two lists aligned index for
                 // index.
-                foreach (PasswordEntry account in userNames)
+                foreach (PasswordEntry account in passwordEntries)
                 {
                     _accountIds.Add(account.AccountId);
                     _accountsListBox.Items.Add(account.GetUserNameForThisPlatform());

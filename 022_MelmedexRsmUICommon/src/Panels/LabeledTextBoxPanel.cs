@@ -39,7 +39,7 @@ namespace Melmedex.Rsm.UI.Common.Panels
         /// <summary>
         /// Uses the default tip and bullet icons, which turns on the bullet-and-tip layout.
         /// </summary>
-        public LabeledTextBoxPanel(TextBoxPanel innerPanel, IList<string> infoLines, string tipIconName = "RSM-Tip-16x16", string bulletIconName = "RSM-PinPoint-16x16")
+        public LabeledTextBoxPanel(TextBoxPanel innerPanel, IList<string> infoLines, string tipIconName = DefaultTipIconName, string bulletIconName = DefaultBulletIconName)
         {
             InnerPanel = innerPanel;
             InitializePanel(infoLines,tipIconName,bulletIconName);
@@ -81,8 +81,8 @@ namespace Melmedex.Rsm.UI.Common.Panels
             Label bulletLabel = null;
             Image tipImage = null;
             int iconWidth = 20;
-            int rowSpan = 2;
-            int firstInfoLineRow = 0;
+            int columnCount = 2;
+            int firstInfoLineColumn = 0;
 
             if (tipIcon != null || bulletIcon != null)
             {
@@ -96,7 +96,7 @@ namespace Melmedex.Rsm.UI.Common.Panels
                 }
                 else bulletLabel = new Label("●"){Alignment=Alignment.MiddleLeft};
 
-                firstInfoLineRow = 1;
+                firstInfoLineColumn = 1;
 
                 if (tipIcon != null)
                 {
@@ -110,7 +110,7 @@ namespace Melmedex.Rsm.UI.Common.Panels
             {
                 int tipWidth = tipImage.Size.Width + 4;
                 _panel.Columns.Add(TableLayoutSizeType.Absolute, tipWidth);
-                rowSpan = 3;
+                columnCount = 3;
                 _innerPanelColSpan = 2;
             }
 
@@ -138,9 +138,8 @@ namespace Melmedex.Rsm.UI.Common.Panels
                     infoTextWidth = size.Width;
 
                 _panel.Rows.Add(TableLayoutSizeType.AutoSize,size.Height);
-                // Controls.Add here takes row then column, unlike the column-first layout calls in
-                // the other panels.
-                _panel.Controls.Add(label,row,firstInfoLineRow,1,rowSpan-firstInfoLineRow);
+                // Controls.Add takes row then column, as in the other panels.
+                _panel.Controls.Add(label,row,firstInfoLineColumn,1,columnCount-firstInfoLineColumn);
 
                 if (bulletLabel !=null)
                 {
@@ -149,7 +148,7 @@ namespace Melmedex.Rsm.UI.Common.Panels
                     _panel.Controls.Add(bulletLabel,row,0);
                     bulletLabel = null;
                     if (tipImage != null)
-                        ++firstInfoLineRow;
+                        ++firstInfoLineColumn;
                     _panel.Rows.Add(TableLayoutSizeType.Absolute, 2);
 
                     ++row;

@@ -65,18 +65,18 @@ namespace Melmedex.Rsm.UI.Common.Panels
 
             // Square side is the largest of 20 and the image's width and height, plus 12, so a
             // 20x20 image gives a 32x32 button.
-            var maxTextHeight = 20;
+            var buttonSide = 20;
             var imageSize = buttonImage.Size;
-            if (maxTextHeight < imageSize.Width) maxTextHeight = imageSize.Width;
-            if (maxTextHeight < imageSize.Height) maxTextHeight = imageSize.Height;
+            if (buttonSide < imageSize.Width) buttonSide = imageSize.Width;
+            if (buttonSide < imageSize.Height) buttonSide = imageSize.Height;
 
             // add some padding for the button image
-            maxTextHeight += 12;
+            buttonSide += 12;
 
             _saveIconButton = new Button(buttonImage) {ToolTipText = _buttonToolTipText};
             _saveIconButton.Click += saveButton_Click;
 
-            return new Size(maxTextHeight, maxTextHeight);
+            return new Size(buttonSide, buttonSide);
         }
 
         private Size InitializeSaveIconButtonAsTextButton()
