@@ -24,8 +24,7 @@ namespace Melmedex.Rsm.Arc.Core
                 return null;
             }
 
-            var assembly = Assembly.LoadFrom(assemblyPath);
-            return assembly;
+            return Assembly.LoadFrom(assemblyPath);
         }
 
         private static string GetRsmBinDirectory()

@@ -138,9 +138,8 @@ namespace Melmedex.Rsm.Arc.Core
 
             // Empty pieces are dropped. For example, "A::B:" gives ["A", "B"], or ["a", "b"] when
             // forceLowerCase is set.
-            var result = stringToConvert.Split(new[]
+            return stringToConvert.Split(new[]
             {':'}, StringSplitOptions.RemoveEmptyEntries).ToList();
-            return result;
         }
 
         /// <summary>
@@ -172,15 +171,15 @@ namespace Melmedex.Rsm.Arc.Core
         /// Check to see if a cached password exists
         /// </summary>
         /// <param name="pwDatabaseInteractor">The cache password database interactor</param>
-        /// <param name="serviceModeMain">The exitcode</param>
+        /// <param name="exitCode">The exitcode</param>
         /// <param name="printToConsoleOnError">Should it write to Console if error occurs?</param>
         /// <returns>true if password exists, otherwise false</returns>
         public static bool CheckForCachedPassword(IPasswordDatabaseInteractor pwDatabaseInteractor,
-            out int serviceModeMain, bool printToConsoleOnError)
+            out int exitCode, bool printToConsoleOnError)
         {
             // The exit code stays -1 when a password is found. It is set to 3 only when no entry
             // exists.
-            serviceModeMain = -1;
+            exitCode = -1;
             if (pwDatabaseInteractor.GetPasswordEntry() == null)
             {
                 if (printToConsoleOnError)
@@ -189,7 +188,7 @@ namespace Melmedex.Rsm.Arc.Core
                     Console.WriteLine(SystemMessage.Format(
                         "You must cache your password via {0} utility tool before submitting a job.", CacheCredentialsName));
                 }
-                serviceModeMain = 3;
+                exitCode = 3;
                 return false;
             }
             return true;
@@ -571,12 +570,10 @@ namespace Melmedex.Rsm.Arc.Core
             var awpRootEnv = ApplicationConfiguration.AwpRootEnvironmentVariableValue;
             if (!string.IsNullOrWhiteSpace(awpRootEnv))
             {
-                var arcRootPath = Path.Combine(awpRootEnv, "RSM", "ARC");
-                return arcRootPath;
+                return Path.Combine(awpRootEnv, "RSM", "ARC");
             }
 
-            var path = Path.GetFullPath(Path.Combine(PathHelper.ArcBinDirectory, ".."));
-            return path;
+            return Path.GetFullPath(Path.Combine(PathHelper.ArcBinDirectory, ".."));
         }
 
         /// <summary>
@@ -791,17 +788,17 @@ namespace Melmedex.Rsm.Arc.Core
                 var arcProductDir = PlatformHelper.IsOnMono
                     ? Path.Combine(GetArcRootDirectory(), "tools", "linx64")
                     : Path.Combine(GetArcRootDirectory(), "bin");
-                var mutexAlreadyExists = false;
+                var mutexOwned = false;
                 // The named mutex serialises auto-start across concurrent submitting processes.
                 // When another process holds it, this one waits up to 20 seconds. On timeout both
                 // service checks are skipped.
-                using (var somethingMutex = MutexFactory.CreateMutex(true, "arcSubmitMutex", out mutexAlreadyExists))
+                using (var autoStartMutex = MutexFactory.CreateMutex(true, "arcSubmitMutex", out mutexOwned))
                 {
-                    if (!mutexAlreadyExists)
+                    if (!mutexOwned)
                     {
-                        if (somethingMutex.WaitOne(20000))
+                        if (autoStartMutex.WaitOne(20000))
                         {
-                            mutexAlreadyExists = true;
+                            mutexOwned = true;
                         }
                         else
                         {
@@ -810,7 +807,7 @@ namespace Melmedex.Rsm.Arc.Core
                         }
                     }
 
-                    if (mutexAlreadyExists)
+                    if (mutexOwned)
                     {
                         try
                         {
@@ -890,7 +887,7 @@ namespace Melmedex.Rsm.Arc.Core
                         }
                         finally
                         {
-                            somethingMutex.ReleaseMutex();
+                            autoStartMutex.ReleaseMutex();
                         }
 
                     }
@@ -912,14 +909,14 @@ namespace Melmedex.Rsm.Arc.Core
         internal static bool CheckServiceIsRunningAsUser(string username)
         {
 
-            var mutexAlreadyExists = false;
-            using (var somethingMutex = MutexFactory.CreateMutex(true, "arcSubmitMutex", out mutexAlreadyExists))
+            var mutexOwned = false;
+            using (var autoStartMutex = MutexFactory.CreateMutex(true, "arcSubmitMutex", out mutexOwned))
             {
-                if (!mutexAlreadyExists)
+                if (!mutexOwned)
                 {
-                    if (somethingMutex.WaitOne(20000))
+                    if (autoStartMutex.WaitOne(20000))
                     {
-                        mutexAlreadyExists = true;
+                        mutexOwned = true;
                     }
                     else
                     {
@@ -928,7 +925,7 @@ namespace Melmedex.Rsm.Arc.Core
                     }
                 }
 
-                if (mutexAlreadyExists)
+                if (mutexOwned)
                 {
                     try
                     {
@@ -951,7 +948,7 @@ namespace Melmedex.Rsm.Arc.Core
                     }
                     finally
                     {
-                        somethingMutex.ReleaseMutex();
+                        autoStartMutex.ReleaseMutex();
                     }
                 }
                 return false;

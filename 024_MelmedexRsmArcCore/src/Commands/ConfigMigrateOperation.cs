@@ -166,8 +166,8 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                     Utilities.GetHostName(),
                     ConfigurationSettings.CommandPort,
                     new ConvertibleString(),
-                    47, 
-                    48,
+                    (byte)MessageIntent.GetDatabaseDirectoryToMaster,
+                    (byte)MessageIntent.GetDatabaseDirectoryFromMaster,
                     "migrate config",
                     "determine Database Directory"
                 )
@@ -213,9 +213,9 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             var queueManager = new QueueManager(GetDatabaseFilePath(oldDatabaseDirectory, "ConfigDatabaseName", prevSettings, _migrateVersion), false);
             Console.WriteLine();
             Console.WriteLine("Queues to be migrated:");
-            foreach (DataEntityPair<QueueEntry> queueEntryPath in queueManager.Database)
+            foreach (DataEntityPair<QueueEntry> queueEntryPair in queueManager.Database)
             {
-                Console.WriteLine("    {0}", queueEntryPath.Key);
+                Console.WriteLine("    {0}", queueEntryPair.Key);
             }
             Console.WriteLine();
 
@@ -235,23 +235,23 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             // queues are added in that case.
             foreach (string database in databaseSettings)
             {
-                string oldFilePath2 = GetDatabaseFilePath(oldDatabaseDirectory, database, prevSettings, _migrateVersion);
+                string oldDatabasePath = GetDatabaseFilePath(oldDatabaseDirectory, database, prevSettings, _migrateVersion);
                 string newFilePath = GetDatabaseFilePath(_currentDatabaseDirectory, database, currSettings, ApplicationConfiguration.VersionInfo.VersionString);
-                TryCopyFileWithMessages(oldFilePath2, newFilePath);
+                TryCopyFileWithMessages(oldDatabasePath, newFilePath);
             }
 
             // Each queue is sent separately. SetQueuesValidater returns true for every reply, so
             // only a communication failure stops the loop, and queues already sent stay added.
-            foreach (DataEntityPair<QueueEntry> queueEntryPath in queueManager.Database)
+            foreach (DataEntityPair<QueueEntry> queueEntryPair in queueManager.Database)
             {
                 var sendingCommunicator = new Communicator<DataEntityPair<QueueEntry>, ConvertibleString>(SetQueuesValidater, Utilities.OnCommandCommunicationFailure);
                 if (
                     !sendingCommunicator.SendObjectToRemoteMachine(
                         Utilities.GetHostName(),
                         ConfigurationSettings.CommandPort,
-                        queueEntryPath,
-                        37,      // add a queue to database
-                        40,
+                        queueEntryPair,
+                        (byte)MessageIntent.AddQueuesToMaster,      // add a queue to database
+                        (byte)MessageIntent.SetQueuesFromMaster,
                         "migrate config",
                         "add queue to database"
                     )

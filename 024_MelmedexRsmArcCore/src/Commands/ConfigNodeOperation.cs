@@ -222,14 +222,14 @@ namespace Melmedex.Rsm.Arc.Core.Commands
         {
             var slaveInfoRetuned = new SlaveNodeConfigInfo();
             var sendingString = new ConvertibleString(slaveName);
-            var communicator = new Communicator<ConvertibleString, SlaveNodeConfigInfo>((x, y, z) => GetSlaveValidater(x, y, z, displayText, out slaveInfoRetuned), Utilities.OnCommandCommunicationFailure);
+            var communicator = new Communicator<ConvertibleString, SlaveNodeConfigInfo>((sentName, returnedInfo, communicationResult) => GetSlaveValidater(sentName, returnedInfo, communicationResult, displayText, out slaveInfoRetuned), Utilities.OnCommandCommunicationFailure);
             bool success =
                 communicator.SendObjectToRemoteMachine(
                     slaveName,
                     ConfigurationSettings.MasterToSlavePort,
                     sendingString,
-                    43,        //Get slave properties
-                    44,
+                    (byte)MessageIntent.GetSlaveInfoToSlave,        //Get slave properties
+                    (byte)MessageIntent.GetSlaveInfoFromSlave,
                     "config node",
                     "get execution node Info"
                     );
@@ -240,17 +240,16 @@ namespace Melmedex.Rsm.Arc.Core.Commands
         private static bool SendSlaveInfoToSlaveForUpdate(string slaveName, SlaveNodeConfigInfo slaveInfo)
         {
             var communicator = new Communicator<SlaveNodeConfigInfo, ConvertibleString>(SetSlaveValidater, Utilities.OnCommandCommunicationFailure);
-            bool success =
+            return
                 communicator.SendObjectToRemoteMachine(
                     slaveName,
                     ConfigurationSettings.MasterToSlavePort,
                     slaveInfo,
-                    45,                // Set slave properties
-                    46,
+                    (byte)MessageIntent.SetSlaveInfoToSlave,                // Set slave properties
+                    (byte)MessageIntent.SetSlaveInfoFromSlave,
                     "config node",
                     "set execution node info"
                     );
-            return success;
         }
 
         #region Communicator Update Functions
@@ -263,7 +262,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
 
             // The title bar is printed even on failure, so an error message follows an empty
             // table.
-            CommandLineUtilities.PrintTitleBar(Utilities.SlaveFieldHeaders, Utilities.SlaveFieldWidths, 1);
+            CommandLineUtilities.PrintTitleBar(Utilities.SlaveFieldHeaders, Utilities.SlaveFieldWidths, Utilities.SlaveFieldSeperationDistance);
 
             if (!CommunicationStrings.IsFailureString(communicationResult))
             {
@@ -288,7 +287,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                 for (var i = 0; i < slaveInfoStrings.Length; i++)
                 {
                     if (slaveInfoStrings[i].Contains("*")) hasStarsToBePrinted = true;
-                    Console.Write(CommandLineUtilities.PadCentered(slaveInfoStrings[i], Utilities.SlaveFieldWidths[i], 1, false, false));
+                    Console.Write(CommandLineUtilities.PadCentered(slaveInfoStrings[i], Utilities.SlaveFieldWidths[i], Utilities.SlaveFieldSeperationDistance, false, false));
                 }
 
                 // Place cursor at next line

@@ -238,8 +238,8 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                 System.Console.WriteLine(ex.Message);
                 return 2;
             }
-            bool operationSuceeded2 = SendQueueToMasterForUpdate(qData, MessageIntent.ModQueuesToMaster);
-            if (operationSuceeded2)
+            bool modifySucceeded = SendQueueToMasterForUpdate(qData, MessageIntent.ModQueuesToMaster);
+            if (modifySucceeded)
             {
                 PrintQueueInformation("Current queues after modification:");
                 return 0;
@@ -305,7 +305,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             System.Console.WriteLine();
             System.Console.WriteLine(updateLineText);
 
-            GeneralUtilities.CommandLineUtilities.PrintTitleBar(Utilities.QueueFieldHeaders, Utilities.QueueFieldWidths, 1);
+            GeneralUtilities.CommandLineUtilities.PrintTitleBar(Utilities.QueueFieldHeaders, Utilities.QueueFieldWidths, Utilities.QueueFieldSeperationDistance);
 
             // If the command succeeded print the information. Else print error message.
             if (!CommunicationStrings.IsFailureString(communicationResult))
@@ -335,7 +335,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                                 new QueueEntry(priority, startTime, endTime, enabled, jobs, machines, users));
                         }
                         // The index i advances once per column.
-                        System.Console.Write(GeneralUtilities.CommandLineUtilities.PadCentered(lines[i++], Utilities.QueueFieldWidths[j], 1, j >= 5, true));
+                        System.Console.Write(GeneralUtilities.CommandLineUtilities.PadCentered(lines[i++], Utilities.QueueFieldWidths[j], Utilities.QueueFieldSeperationDistance, j >= 5, true));
                     }
                     System.Console.WriteLine("");
                 }

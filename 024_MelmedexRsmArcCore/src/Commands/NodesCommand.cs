@@ -200,7 +200,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
           return true;
         }
 
-        CommandLineUtilities.PrintDoubleTitleBar(Utilities.AdvancedSlaveFieldHeadersTop, Utilities.AdvancedSlaveFieldWidthsTop, Utilities.AdvancedSlaveFieldHeadersBottom, Utilities.AdvancedSlaveFieldWidthsBottom, 1);
+        CommandLineUtilities.PrintDoubleTitleBar(Utilities.AdvancedSlaveFieldHeadersTop, Utilities.AdvancedSlaveFieldWidthsTop, Utilities.AdvancedSlaveFieldHeadersBottom, Utilities.AdvancedSlaveFieldWidthsBottom, Utilities.AdvancedSlaveFieldSeperationDistance);
 
         var containsStars = false;
         foreach (var nodeKvPair in returnedNodeInfo.DictionaryData)
@@ -227,7 +227,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
               containsStars = true;
             }
             // Ignore the edge cases.  Just center everything
-            Console.Write(CommandLineUtilities.PadCentered(returnData[i], Utilities.AdvancedSlaveFieldWidthsBottom[i], 1, false, true));
+            Console.Write(CommandLineUtilities.PadCentered(returnData[i], Utilities.AdvancedSlaveFieldWidthsBottom[i], Utilities.AdvancedSlaveFieldSeperationDistance, false, true));
           }
           Console.WriteLine();
         }

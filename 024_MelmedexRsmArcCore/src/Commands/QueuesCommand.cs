@@ -199,7 +199,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
           return true;
         }
 
-        CommandLineUtilities.PrintTitleBar(Utilities.QueueFieldHeaders, Utilities.QueueFieldWidths, 1);
+        CommandLineUtilities.PrintTitleBar(Utilities.QueueFieldHeaders, Utilities.QueueFieldWidths, Utilities.QueueFieldSeperationDistance);
         var stars = resultParts.Any("*".Contains);
 
         int j = 0;
@@ -211,7 +211,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
           {
             // Columns from index 6 onward pass true for the fourth PadCentered argument, unlike
             // the first six.
-            Console.Write(CommandLineUtilities.PadCentered(resultParts[j++], Utilities.QueueFieldWidths[i], 1, i >= 6, true));
+            Console.Write(CommandLineUtilities.PadCentered(resultParts[j++], Utilities.QueueFieldWidths[i], Utilities.QueueFieldSeperationDistance, i >= 6, true));
           }
           Console.WriteLine("");
         }

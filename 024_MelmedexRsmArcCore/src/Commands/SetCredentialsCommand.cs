@@ -159,7 +159,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                 Console.WriteLine();
 
                 // The entry is stored under the resolved username with the scope chosen by the
-                // flag, which is Cluster by default.
+                // flag, which is AllMachines by default.
                 passwordDatabaseInteractor.AddPasswordEntry(username, encryptedPassword, scope);
 
                 passwordDatabaseInteractor.Save();
@@ -175,7 +175,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
         private static bool TryProcessArgs(string[] args, out string username, out string machine, out MachineScope scope)
         {
             machine = string.Empty;
-            // Defaults used when no flag is given: the current identity with Cluster scope.
+            // Defaults used when no flag is given: the current identity with AllMachines scope.
             username = IdentityHelper.CurrentIdentity;
             scope = MachineScope.AllMachines;
             // The first of -l, -w or -a wins. Any later one is reported and ignored. Its value is

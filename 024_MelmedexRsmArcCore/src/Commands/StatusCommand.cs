@@ -103,7 +103,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
         {
             // The title bar is printed before the result is checked, so it appears even for
             // "no_response" or an error.
-            CommandLineUtilities.PrintTitleBar(FieldHeaders, FieldWidths, 1);
+            CommandLineUtilities.PrintTitleBar(FieldHeaders, FieldWidths, FieldSeperationDistance);
 
             if (communicationResult == "success")
             {
@@ -120,7 +120,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                 {
                     for (int h = 0; h < FieldHeaders.Length; h++)
                     {
-                        Console.Write(CommandLineUtilities.PadCentered(splitString[i++], FieldWidths[h], 1, false, false));
+                        Console.Write(CommandLineUtilities.PadCentered(splitString[i++], FieldWidths[h], FieldSeperationDistance, false, false));
                     }
 
                     Console.WriteLine("");
@@ -171,11 +171,11 @@ namespace Melmedex.Rsm.Arc.Core.Commands
                 {
                     var job = new JobEntry(jobnum);
                     var com = new Communicator<JobEntry, ConvertibleString>(SingleJobValidater, Utilities.OnCommandCommunicationFailure);
-                    var r = com.SendObjectToRemoteMachine(Utilities.GetHostName(),
+                    var result = com.SendObjectToRemoteMachine(Utilities.GetHostName(),
                                                         ConfigurationSettings.CommandPort, job,
                                                         (byte)CommandTargets.Job,
                                                         (byte)JobCommands.JobStatus, "status", "get single job status");
-                    if (!r)
+                    if (!result)
                     {
                         return 2;
                     }

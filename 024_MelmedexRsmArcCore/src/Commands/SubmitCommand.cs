@@ -236,7 +236,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
             DataUnits memoryUnit;
             double memoryAmount;
 
-            bool success = Utilities.TryParseResources(resourceString, out diskUnit, out diskAmount, out memoryUnit, out memoryAmount);
+            bool success = Utilities.TryParseResources(resourceString, out memoryUnit, out memoryAmount, out diskUnit, out diskAmount);
             if (!success)
             {
                 // A resource string that cannot be parsed aborts submission with an exception
@@ -246,7 +246,7 @@ namespace Melmedex.Rsm.Arc.Core.Commands
 
             // Negative disk or memory amounts are clamped to 0 before building the resources, so
             // "d:-5mb" requests no disk.
-            return new MachineResources(executionUnitType, executionUnits, diskUnit, diskAmount > 0 ? diskAmount : 0, memoryUnit, memoryAmount > 0 ? memoryAmount : 0, exclusive);
+            return new MachineResources(executionUnitType, executionUnits, memoryUnit, memoryAmount > 0 ? memoryAmount : 0, diskUnit, diskAmount > 0 ? diskAmount : 0, exclusive);
         }
 
         private static bool CheckIfRunningUnderRsm(string commandLine)

@@ -438,9 +438,8 @@ namespace Melmedex.Rsm.Arc.Core.Data
             AliasName = entry.InnerText;
             entry = node.SelectSingleNode("command");
             CommandLine = entry.InnerText;
-            XmlNode entry1 = node.SelectSingleNode("arguments");
             // Fills the existing Arguments list in place instead of replacing it.
-            Arguments.ReadFromXml(entry1);
+            Arguments.ReadFromXml(node.SelectSingleNode("arguments"));
             entry = node.SelectSingleNode("workingDirectory");
             WorkingDirectory = entry.InnerText;
             entry = node.SelectSingleNode("outputFile");
@@ -472,13 +471,13 @@ namespace Melmedex.Rsm.Arc.Core.Data
 
             entry = node.SelectSingleNode("assignedResources");
             nodeList = entry.SelectNodes("resource");
-            List<DataEntityPair<MachineResources>> temp = new List<DataEntityPair<MachineResources>>();
+            List<DataEntityPair<MachineResources>> assignedResources = new List<DataEntityPair<MachineResources>>();
             if (nodeList != null)
                 foreach (XmlNode innerNode in nodeList)
                 {
-                    temp.Add(new DataEntityPair<MachineResources>().ReadFromXml(innerNode));
+                    assignedResources.Add(new DataEntityPair<MachineResources>().ReadFromXml(innerNode));
                 }
-            AssignedResources = temp.AsReadOnly();
+            AssignedResources = assignedResources.AsReadOnly();
 
             entry = node.SelectSingleNode("environment");
             // Fills the existing Environment dictionary in place.

@@ -172,7 +172,7 @@ namespace Melmedex.Rsm.Arc.Core.Data
             // Arguments and environment are written as nested elements so their own handlers can
             // read them back from the same node.
             writer.WriteStartElement( "arguments");
-            ((AbstractPacketDataHandler<ConvertibleList>)Arguments).WriteToXml(writer);
+            Arguments.WriteToXml(writer);
             writer.WriteEndElement();
             writer.WriteElementString( "workingDirectory", WorkingDirectory);
             writer.WriteElementString( "errorMessage", ErrorMessage);
@@ -197,7 +197,7 @@ namespace Melmedex.Rsm.Arc.Core.Data
             n = node.SelectSingleNode("command");
             CommandLine = n.InnerText;
             n = node.SelectSingleNode("arguments");
-            ((AbstractPacketDataHandler<ConvertibleList>)Arguments).ReadFromXml(n);
+            Arguments.ReadFromXml(n);
 
             //read optional data of which there is a default value
             n = node.SelectSingleNode("jobNumber");

@@ -143,10 +143,10 @@ namespace Melmedex.Rsm.Arc.Core.Data
             writer.WriteElementString("stopTime",this.StopTime.ToString("c",System.Globalization.CultureInfo.InvariantCulture));
             writer.WriteElementString("maxJobs", this.AllowedMaxNumberOfJobs.ToString(System.Globalization.CultureInfo.InvariantCulture));
             writer.WriteStartElement("allowedMachines");
-            ((AbstractPacketDataHandler<ConvertibleList>)new ConvertibleList(this.AllowedMachineList)).WriteToXml(writer, writeDisklessData);
+            new ConvertibleList(this.AllowedMachineList).WriteToXml(writer, writeDisklessData);
             writer.WriteEndElement();
             writer.WriteStartElement("allowedUsers");
-            ((AbstractPacketDataHandler<ConvertibleList>)new ConvertibleList(this.AllowedUserList)).WriteToXml(writer, writeDisklessData);
+            new ConvertibleList(this.AllowedUserList).WriteToXml(writer, writeDisklessData);
             writer.WriteEndElement();
             
         }
@@ -172,11 +172,11 @@ namespace Melmedex.Rsm.Arc.Core.Data
                 AllowedMaxNumberOfJobs = Int32.Parse(m.InnerText);
             m = node.SelectSingleNode("allowedMachines");
             // allowedMachines is required; a missing node fails inside ReadFromXml.
-            AllowedMachineList = (((AbstractPacketDataHandler<ConvertibleList>)new ConvertibleList()).ReadFromXml(m).ListData).ToList().AsReadOnly();
+            AllowedMachineList = new ConvertibleList().ReadFromXml(m).ListData.ToList().AsReadOnly();
             m = node.SelectSingleNode("allowedUsers");
             if (m!= null)
             {
-                AllowedUserList = (((AbstractPacketDataHandler<ConvertibleList>)new ConvertibleList()).ReadFromXml(m).ListData).ToList().AsReadOnly();
+                AllowedUserList = new ConvertibleList().ReadFromXml(m).ListData.ToList().AsReadOnly();
             }
 
             return this;

@@ -16,13 +16,11 @@ namespace Melmedex.Rsm.Arc.Core.Logon
             {
                 case PlatformID.Unix:
                 {
-                    var logon = new LinuxLogon();
-                    return logon;
+                    return new LinuxLogon();
                 }
                 default:
                 {
-                    var logon = new WindowsLogon();
-                    return logon;
+                    return new WindowsLogon();
                 }
             }
         }

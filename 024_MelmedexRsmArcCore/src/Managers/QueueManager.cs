@@ -37,11 +37,9 @@ namespace Melmedex.Rsm.Arc.Core.Managers
 		/// </summary>
 		protected override void AddDefaultDatabaseEntry()
 		{
-			string key = DefaultQueueName;
-			int data = 0;
 			DataEntityPair<QueueEntry> defaultQueue;
-			defaultQueue = new DataEntityPair<QueueEntry>(key,
-				new QueueEntry(data, DateTime.MinValue.TimeOfDay, DateTime.MaxValue.TimeOfDay, true, -1,
+			defaultQueue = new DataEntityPair<QueueEntry>(DefaultQueueName,
+				new QueueEntry(0, DateTime.MinValue.TimeOfDay, DateTime.MaxValue.TimeOfDay, true, -1,
 					new List<string> { Utilities.GetHostName() }, new List<string> { "all" }));
 			var localQueue = new DataEntityPair<QueueEntry>(LocalQueueName,
 				new QueueEntry(0, DateTime.MinValue.TimeOfDay, DateTime.MaxValue.TimeOfDay, true, -1,

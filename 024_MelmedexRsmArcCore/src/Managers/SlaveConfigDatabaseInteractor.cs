@@ -29,13 +29,13 @@ namespace Melmedex.Rsm.Arc.Core.Managers
 		/// </summary>
 		protected override void AddDefaultDatabaseEntry()
 		{
-			DataEntityPair<SlaveNodeConfigInfo> slaveConfigDriveInfo = new DataEntityPair<SlaveNodeConfigInfo>( Utilities.GetHostName(),
+			DataEntityPair<SlaveNodeConfigInfo> defaultSlaveConfig = new DataEntityPair<SlaveNodeConfigInfo>( Utilities.GetHostName(),
 			                                                                                                   new SlaveNodeConfigInfo() );
-			this.Database.Add( slaveConfigDriveInfo );
+			this.Database.Add( defaultSlaveConfig );
 		}
 
 		/// <summary>
-		/// Used for validation from the the slaveConfigDriveInfo database file
+		/// Used for validation from the slave config database file
 		/// </summary>
 		public bool ValidateSlaveUsage()
 		{
