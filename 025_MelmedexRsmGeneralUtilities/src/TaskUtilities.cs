@@ -10,8 +10,7 @@ namespace Melmedex.Rsm.GeneralUtilities
         {
             // Passing TaskScheduler.Default explicitly keeps the work on the thread pool even when
             // called from inside a task running on another scheduler.
-            var task = Task.Factory.StartNew(action, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
-            return task;
+            return Task.Factory.StartNew(action, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
         }
 
         public static Task<T> StartTask<T>(Func<T> func)
@@ -22,8 +21,7 @@ namespace Melmedex.Rsm.GeneralUtilities
         public static Task<T> StartTask<T>(Func<T> func, CancellationToken cancellationToken)
         {
             // A token already cancelled makes the task start cancelled without running func.
-            var task = Task.Factory.StartNew(func, cancellationToken, TaskCreationOptions.None, TaskScheduler.Default);
-            return task;
+            return Task.Factory.StartNew(func, cancellationToken, TaskCreationOptions.None, TaskScheduler.Default);
         }
     }
 }

@@ -117,13 +117,12 @@ namespace Melmedex.Rsm.GeneralUtilities.Encryption
         {
             try
             {
-                // The returned buffer is plaintext Key and IV despite the name; the caller owns
-                // wiping it.
-                var encryptedHandshakeData = new byte[symmetricAlgorithm.Key.Length + symmetricAlgorithm.IV.Length];
-                Buffer.BlockCopy(symmetricAlgorithm.Key, 0, encryptedHandshakeData, 0, symmetricAlgorithm.Key.Length);
-                Buffer.BlockCopy(symmetricAlgorithm.IV, 0, encryptedHandshakeData, symmetricAlgorithm.Key.Length, symmetricAlgorithm.IV.Length);
+                // The returned buffer is plaintext Key and IV; the caller owns wiping it.
+                var keyAndIVData = new byte[symmetricAlgorithm.Key.Length + symmetricAlgorithm.IV.Length];
+                Buffer.BlockCopy(symmetricAlgorithm.Key, 0, keyAndIVData, 0, symmetricAlgorithm.Key.Length);
+                Buffer.BlockCopy(symmetricAlgorithm.IV, 0, keyAndIVData, symmetricAlgorithm.Key.Length, symmetricAlgorithm.IV.Length);
 
-                return encryptedHandshakeData;
+                return keyAndIVData;
             }
             finally
             {
@@ -249,12 +248,11 @@ namespace Melmedex.Rsm.GeneralUtilities.Encryption
                 cryptoflags = cryptoflags | CspProviderFlags.UseMachineKeyStore;
             }
 
-            var cspParams = new CspParameters
+            return new CspParameters
                        {
                            KeyContainerName = cryptographicStoreName,
                            Flags = cryptoflags
                        };
-            return cspParams;
         }
 
         /// <summary>

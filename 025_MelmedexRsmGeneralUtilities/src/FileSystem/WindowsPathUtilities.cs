@@ -329,7 +329,7 @@ namespace Melmedex.Rsm.GeneralUtilities.FileSystem
             // Is this path valid for this machine?
             if (!Directory.Exists(path))
             {
-                // No. 12/23/2012. Bug 385820 After RSM runs a DB2DDEL command, the Job 
+                // No. 12/23/2012. After RSM runs a DB2DDEL command, the Job 
                 // Directory UNC path gets changed. This then can change either the Job 
                 // Command URL or the Extra Environment Variables CoreRoot variable 
                 // (which is used in the DB2 script).

@@ -38,10 +38,9 @@ namespace Melmedex.Rsm.GeneralUtilities.Strings
 
             string obscuredString = ObscureText(plaintext, method);
 
-            string returnText = string.Format(CultureInfo.InvariantCulture,
+            return string.Format(CultureInfo.InvariantCulture,
                                               "{0}{1}{2}{3}", ObscuredDataPrefix, method,
                                               EndOfObscureMethodMarker, obscuredString);
-            return returnText;
         }
 
         /// <summary>
@@ -72,8 +71,7 @@ namespace Melmedex.Rsm.GeneralUtilities.Strings
             }
 
             string textToUnobscure = UnpackObscuredText(text, out methodUsed);
-            string returnText = UnobscureText(textToUnobscure, methodUsed);
-            return returnText;
+            return UnobscureText(textToUnobscure, methodUsed);
         }
 
         private static string ObscureText(string plaintext, ObscureMethod method)

@@ -175,31 +175,31 @@ namespace Melmedex.Rsm.GeneralUtilities
                 }
 
                 //check to make sure that at least one of the required lists was satisfied
-                List<bool> allHaveAnUnsetRequiredArguments = new List<bool>();
+                List<bool> requiredArgumentsSetPerList = new List<bool>();
                 string errorString = string.Empty;
 
                 // Each alternative set adds true if all its required flags are set (and the loop
                 // stops there) or false plus its missing names, joined by "-OR-".
                 foreach(List<CommandLineFlag> flagList in additionalLineFlags)
                 {
-                    bool setAnyRequiredArguments = false;
+                    bool hasUnsetRequiredArgument = false;
 
                     foreach(CommandLineFlag flag in flagList)
                     {
                         if(flag.Required && !flag.Set)
                         {
-                            if(!setAnyRequiredArguments)
+                            if(!hasUnsetRequiredArgument)
                             {
-                                allHaveAnUnsetRequiredArguments.Add(false);
-                                setAnyRequiredArguments = true;
+                                requiredArgumentsSetPerList.Add(false);
+                                hasUnsetRequiredArgument = true;
                             }
                             errorString += $"\nA required argument was not defined: {(string.IsNullOrWhiteSpace(flag.Flag) ? flag.ValueName : flag.Flag)}";
                         }
                     }
 
-                    if(!setAnyRequiredArguments)
+                    if(!hasUnsetRequiredArgument)
                     {
-                        allHaveAnUnsetRequiredArguments.Add(true);
+                        requiredArgumentsSetPerList.Add(true);
                         break;
                     }
                     else
@@ -217,7 +217,7 @@ namespace Melmedex.Rsm.GeneralUtilities
                 if(additionalLineFlags.Length > 0)
                 {
                     // Fails only if every alternative set had at least one missing required flag.
-                    if(allHaveAnUnsetRequiredArguments.All(x => !x))
+                    if(requiredArgumentsSetPerList.All(x => !x))
                     {
                         throw new ArgumentException(errorString);
                     }
