@@ -261,8 +261,8 @@ namespace Melmedex.Rsm.TestingClient
 
         private static void PrintUsage()
         {
-            string commandLineBase = "SydeTor allows you to submit MockSolver server tests from the command line.";
-            CommandLineUtilities.PrintUsageGeneric(commandLineBase, ExecutableName,
+            string description = "SydeTor allows you to submit MockSolver server tests from the command line.";
+            CommandLineUtilities.PrintUsageGeneric(description, ExecutableName,
                 CommonUsageList, ArgumentLists);
         }
 
@@ -373,9 +373,9 @@ namespace Melmedex.Rsm.TestingClient
                 {
                     foreach (var action in Standard5)
                     {
-                        TestJobController controller1 = new TestJobController(numCore, action.Item3, inputCreate, inputCreate,
+                        TestJobController controller = new TestJobController(numCore, action.Item3, inputCreate, inputCreate,
                         action.Item1, action.Item2, TestJobCleanupOption.Always);
-                        jobsToRun.Add(new Tuple<string, string, TestJobController>(queue, clientDirectory, controller1));
+                        jobsToRun.Add(new Tuple<string, string, TestJobController>(queue, clientDirectory, controller));
                     }
                     if (!allFilter)
                     {
@@ -389,9 +389,9 @@ namespace Melmedex.Rsm.TestingClient
                 {
                     foreach (var action in Cancel3)
                     {
-                        TestJobController controller2 = new TestJobController(numCore, action.Item3, inputCreate, inputCreate,
+                        TestJobController controller = new TestJobController(numCore, action.Item3, inputCreate, inputCreate,
                         action.Item1, action.Item2, TestJobCleanupOption.Always);
-                        jobsToRun.Add(new Tuple<string, string, TestJobController>(queue, clientDirectory, controller2));
+                        jobsToRun.Add(new Tuple<string, string, TestJobController>(queue, clientDirectory, controller));
                     }
                 }
                 if (!allFilter)
@@ -425,19 +425,19 @@ namespace Melmedex.Rsm.TestingClient
             // Used both in the usage text and as the first word of the reproduce command line
             // printed by WriteMessage.
             ExecutableName = PlatformHelper.IsOnWindows ? "SydeTor.exe" : "rsmtestingclient";
-            List<CommandLineFlag> flags1 = new List<CommandLineFlag>();
-            flags1.Add(new CommandLineFlag(QueueFlag, "RSMQueue", true, "Any valid RSM queue name",
+            List<CommandLineFlag> commonFlags = new List<CommandLineFlag>();
+            commonFlags.Add(new CommandLineFlag(QueueFlag, "RSMQueue", true, "Any valid RSM queue name",
                 "", typeof(List<string>), ',', null));
             // Comma-separated lists default to a single entry, so omitting a list flag yields one
             // job along that dimension rather than none.
-            flags1.Add(new CommandLineFlag(CoresFlag, "numCores", false,
+            commonFlags.Add(new CommandLineFlag(CoresFlag, "numCores", false,
                 "Number of cores for each job", "", typeof(List<int>), ',', new List<object> { 1 }));
-            flags1.Add(new CommandLineFlag(ClientSleepFlag, "sleepTime", false,
+            commonFlags.Add(new CommandLineFlag(ClientSleepFlag, "sleepTime", false,
                 "Sleep time in milliseconds", "After the job performs its action, it will sleep for this time" +
                 " before calling status again and trying to finalize the job.", typeof(int), default(char?), 0));
-            flags1.Add(new CommandLineFlag(VerboseFlag, "Trigger output of additional debugging information"));
-            flags1.Add(new CommandLineFlag(PreviewFlag, "Force client to display jobs but not submit anything"));
-            CommonUsageList = flags1;
+            commonFlags.Add(new CommandLineFlag(VerboseFlag, "Trigger output of additional debugging information"));
+            commonFlags.Add(new CommandLineFlag(PreviewFlag, "Force client to display jobs but not submit anything"));
+            CommonUsageList = commonFlags;
             // Slot 0 holds the group form and slot 1 holds the explicit-option form.
             // CreateJobsFromFlags reads the group flag from slot 0 and every other job option from
             // slot 1 by these indexes.
@@ -447,30 +447,30 @@ namespace Melmedex.Rsm.TestingClient
             new CommandLineFlag(GroupFlag, "groupName", true, "Basic | BasicAllFilters | CancelAllTiming | CancelAllTimingAllFilter",
                 "Pre-defined test group name", typeof(string), null, null)
         };
-            var flags2 = new List<CommandLineFlag>();
-            flags2.Add(new CommandLineFlag(ActionFlag, "jobAction", true, string.Join(" | ", Enum.GetNames(typeof(TestJobAction))),
+            var jobOptionFlags = new List<CommandLineFlag>();
+            jobOptionFlags.Add(new CommandLineFlag(ActionFlag, "jobAction", true, string.Join(" | ", Enum.GetNames(typeof(TestJobAction))),
                 "The special action to be performed for this job", typeof(TestJobAction), default(char?), TestJobAction.None));
-            flags2.Add(new CommandLineFlag(TimingFlag, "actionTiming", true, string.Join(" | ", Enum.GetNames(typeof(TestJobActionTiming))),
+            jobOptionFlags.Add(new CommandLineFlag(TimingFlag, "actionTiming", true, string.Join(" | ", Enum.GetNames(typeof(TestJobActionTiming))),
                 "The timing of the defined action", typeof(TestJobActionTiming), default(char?), default(TestJobActionTiming)));
             // The description gives 0 to 255. Values are parsed as ints here with no range check
             // in this file.
-            flags2.Add(new CommandLineFlag(ExitcodeFlag, "exitCode", false, "Number from 0 to 255",
+            jobOptionFlags.Add(new CommandLineFlag(ExitcodeFlag, "exitCode", false, "Number from 0 to 255",
                 "Exitcode for the mocksolver, job will fail when this is non-zero", typeof(List<int>), ',', new List<object> { 0 }));
-            flags2.Add(new CommandLineFlag(CleanupFlag, "cleanup", false, string.Join(" | ", Enum.GetNames(typeof(TestJobCleanupOption))),
+            jobOptionFlags.Add(new CommandLineFlag(CleanupFlag, "cleanup", false, string.Join(" | ", Enum.GetNames(typeof(TestJobCleanupOption))),
                 "The cleanup option for the job", typeof(TestJobCleanupOption), default(char?), TestJobCleanupOption.Always));
-            flags2.Add(new CommandLineFlag(InputFileSizeFlag, "inputFileSize", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileSize))),
+            jobOptionFlags.Add(new CommandLineFlag(InputFileSizeFlag, "inputFileSize", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileSize))),
                 "The size of input files used for testing", typeof(List<TestJobFileSize>), ',', new List<object> { TestJobFileSize.Small }));
-            flags2.Add(new CommandLineFlag(OutputFileSizeFlag, "outputFileSize", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileSize))),
+            jobOptionFlags.Add(new CommandLineFlag(OutputFileSizeFlag, "outputFileSize", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileSize))),
                 "The size of output files used for testing", typeof(List<TestJobFileSize>), ',', new List<object> { TestJobFileSize.Small }));
-            flags2.Add(new CommandLineFlag(InputFileFilterFlag, "inputFileFilter", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileFiltering))),
+            jobOptionFlags.Add(new CommandLineFlag(InputFileFilterFlag, "inputFileFilter", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileFiltering))),
                 "The filter type used for transferring input files", typeof(List<TestJobFileFiltering>), ',', new List<object> { TestJobFileFiltering.Automatic }));
-            flags2.Add(new CommandLineFlag(OutputFileFilterFlag, "outputFileFilter", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileFiltering))),
+            jobOptionFlags.Add(new CommandLineFlag(OutputFileFilterFlag, "outputFileFilter", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileFiltering))),
                 "The filter type used for transferring output files", typeof(List<TestJobFileFiltering>), ',', new List<object> { TestJobFileFiltering.Automatic }));
-            flags2.Add(new CommandLineFlag(InputFileCreationFlag, "inputFileCreation", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileCreationFlags))),
+            jobOptionFlags.Add(new CommandLineFlag(InputFileCreationFlag, "inputFileCreation", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileCreationFlags))),
                 "The flags that can be combined to create testing input files", typeof(List<TestJobFileCreationFlags>), ',', new List<object> { TestJobFileCreationFlags.None }));
-            flags2.Add(new CommandLineFlag(OutputFileCreationFlag, "outputFileCreation", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileCreationFlags))),
+            jobOptionFlags.Add(new CommandLineFlag(OutputFileCreationFlag, "outputFileCreation", false, string.Join(" | ", Enum.GetNames(typeof(TestJobFileCreationFlags))),
                 "The flags that can be combined to create testing output files", typeof(List<TestJobFileCreationFlags>), ',', new List<object> { TestJobFileCreationFlags.None }));
-            ArgumentLists[1] = flags2;
+            ArgumentLists[1] = jobOptionFlags;
         }
     }
 }
