@@ -198,8 +198,7 @@ namespace Melmedex.Rsm.RsmConsole
     {
       var configuration = ConfigurationServicesAdvanced.CreateNative();
       // The queue is never empty here; validation without -rq is rejected during argument parsing.
-      var result = configuration.ValidateCredentials(_queue, _launchProxy, false);
-      if (result)
+      if (configuration.ValidateCredentials(_queue, _launchProxy, false))
       {
         Console.WriteLine(SystemMessage.Format("Credentials are valid for target Queue (or not needed)."));
         return 0;

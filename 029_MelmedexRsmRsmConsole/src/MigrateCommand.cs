@@ -202,18 +202,18 @@ namespace Melmedex.Rsm.RsmConsole
         // parse as a number.
         if (Args[i].StartsWith("-v"))
         {
-          int temp;
-          if (! int.TryParse(Args[i].Substring(2), out temp))
+          int versionNumber;
+          if (! int.TryParse(Args[i].Substring(2), out versionNumber))
           {
             throw new ArgumentException("Version option not in correct format (e.g. -v180)", Args[i]);
           }
           // Numbers of four digits or more pass this test and are rejected below, so accepted
           // values run 180 to 999. For example "-v0190" parses to 190 and becomes "190".
-          if (temp < 180)
+          if (versionNumber < 180)
           {
             throw new ArgumentException("Version 18.0 is oldest version supported.", Args[i]);
           }
-          _migrateVersion = temp.ToString();
+          _migrateVersion = versionNumber.ToString();
           if (_migrateVersion.Length != 3)
           {
             throw new ArgumentException("Version should be a 3 digit integer (ex. -v180)", Args[i]);

@@ -247,11 +247,10 @@ namespace Melmedex.Rsm.RsmConsole
           potentialName.Append(" - (Copy)");
         }
       }
-      var newConfiguration = new ClusterConfiguration(potentialName.ToString())
+      suggestedConfiguration = new ClusterConfiguration(potentialName.ToString())
       {
         ClusterType = ClusterType.Portal
       };
-      suggestedConfiguration = newConfiguration;
       if (!string.IsNullOrWhiteSpace(workspace))
       {
         suggestedConfiguration.AddOrUpdateNativeSetting("Workspace", workspace);

@@ -38,8 +38,8 @@ namespace Melmedex.Rsm.RsmConsole
 
       if (_usingXmlRpcOperator)
       {
-        var hpcCommands = new XmlRpcConfiguration(args);
-        return hpcCommands.Execute();
+        var xmlRpcCommands = new XmlRpcConfiguration(args);
+        return xmlRpcCommands.Execute();
       }
 
       if (_usingConfigOperator)

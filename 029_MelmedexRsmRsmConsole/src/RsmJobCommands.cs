@@ -941,11 +941,11 @@ namespace Melmedex.Rsm.RsmConsole
             }
             // One factory instance is used to resume every job in this command, rather than going
             // through IPersistableId.ResumeInteraction as the other commands do.
-            var i = InteractionFactory.CreateAuto();
+            var interactionFactory = InteractionFactory.CreateAuto();
             // The first job is resumed and released before the list is fetched again; the later
             // loop works from the second GetAllJobs result, so jobs that vanish after this first
             // release are not resumed a second time.
-            IInteractionClientAdvanced ica = (IInteractionClientAdvanced)i.ResumeInteraction(allJobs[0]);
+            IInteractionClientAdvanced ica = (IInteractionClientAdvanced)interactionFactory.ResumeInteraction(allJobs[0]);
             ica.ReleaseAndWait(true);
 
             // The list is re-read here because the release above may have changed which jobs the
@@ -954,7 +954,7 @@ namespace Melmedex.Rsm.RsmConsole
             allJobs = cfg.GetAllJobs();
             foreach (var jobId in allJobs)
             {
-                ica = (IInteractionClientAdvanced)i.ResumeInteraction(jobId);
+                ica = (IInteractionClientAdvanced)interactionFactory.ResumeInteraction(jobId);
                 ica.ReleaseAndWait(true);
             }
             return 0;
