@@ -27,8 +27,7 @@ namespace Melmedex.Rsm.JobManagement.Client
         /// </summary>
         public Id ResumeJobId(string persistedJobId)
         {
-            var id = Id.CreateFromPersistedId(persistedJobId);
-            return id;
+            return Id.CreateFromPersistedId(persistedJobId);
         }
 
         /// <exception cref="ArgumentException"><c>jobId</c> is <c>null</c> or has <c>RealId</c>.</exception>

@@ -80,18 +80,18 @@ namespace Melmedex.Rsm.JobManagement.Core
         {
             // Local interaction needs no proxy, so the port is 0 and the storage id is left
             // unchanged.
-            int keepAlivePort = ManagementUtilities.Utilities.UseLocalJobInteraction(JobDefinition.ClusterConfiguration.UseExternalProtocol, destinationMachine) ?
+            int userProxyPort = ManagementUtilities.Utilities.UseLocalJobInteraction(JobDefinition.ClusterConfiguration.UseExternalProtocol, destinationMachine) ?
                     0 :
                     ManagementUtilities.Utilities.GetUserProxyPort(JobId, JobHistory, JobDefinition.ClusterConfigurationName, JobDefinition.ClusterConfiguration.SubmitHost);
 
-            if (keepAlivePort != 0)
+            if (userProxyPort != 0)
             {
                 // Changes the shared job definition in place, so later transfers use the storage
                 // id tied to this port.
-                JobDefinition.StorageId = UpdateStorageId(JobDefinition.StorageId, keepAlivePort);
+                JobDefinition.StorageId = UpdateStorageId(JobDefinition.StorageId, userProxyPort);
             }
 
-            return keepAlivePort;
+            return userProxyPort;
         }
 
         private string UpdateStorageId(string storageId, int port)

@@ -176,8 +176,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 				case ClusterStatus.Unknown:
 					jobStatus = JobStatus.Unknown;
 					break;
-				// Any cluster status not listed above is reported as a transient failure rather
-				// than an unknown state.
+				// Any cluster status not listed above is reported as an unknown state.
 				default:
 					jobStatus = JobStatus.Unknown;
 					break;
@@ -736,7 +735,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 			string localScratchUncPath = string.Empty;
 			bool useLocalScratch = true;
 
-			// SWIRSM-44914: disable local scratch on windows cluster jobs.
+			// Disable local scratch on windows cluster jobs.
 			if (clusterConfig.ClusterType == ClusterType.MSCC)
 			{
 				useLocalScratch = commandGroup.AllowLocalScratchOnWindows;

@@ -71,9 +71,9 @@ namespace Melmedex.Rsm.JobManagement.Core
                 // Each message is copied field by field into a new LogMessage, so the stored list
                 // holds only LogMessage instances, which GetObjectData can write out with
                 // SaveToXml.
-                foreach (ILogMessage message1 in logMessages)
+                foreach (ILogMessage logMessage in logMessages)
                 {
-                    _messages.Add(new LogMessage(message1.Type, message1.Source, message1.Id, message1.Timestamp, message1.Message));
+                    _messages.Add(new LogMessage(logMessage.Type, logMessage.Source, logMessage.Id, logMessage.Timestamp, logMessage.Message));
                 }
             }
         }
@@ -116,9 +116,9 @@ namespace Melmedex.Rsm.JobManagement.Core
                 // the SaveToXml call used when serializing.
                 foreach (XmlNode node in nodeList)
                 {
-                    var message1 = new LogMessage();
-                    message1.LoadFromXml(node);
-                    _messages.Add(message1);
+                    var logMessage = new LogMessage();
+                    logMessage.LoadFromXml(node);
+                    _messages.Add(logMessage);
                 }
             }
 

@@ -29,10 +29,6 @@ namespace Melmedex.Rsm.JobManagement.Core
         {
         }
 
-	    /// <summary>
-	    /// AddLogMessage casts this collection to SynchronizedCollection&lt;ILogMessage&gt;, so
-	    /// MessageCollection must remain compatible with that cast.
-	    /// </summary>
 	    private readonly MessageCollection _messages = new MessageCollection();
 	    private readonly AddMessagesCallback _messagesCallback;
 
@@ -421,7 +417,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 
         private void AddLogMessage(ILogMessage logMessage)
         {
-            ((SynchronizedCollection<ILogMessage>)_messages).Add(logMessage);
+            _messages.Add(logMessage);
         }
 
         private void AddLogMessages(IEnumerable<ILogMessage> messages)

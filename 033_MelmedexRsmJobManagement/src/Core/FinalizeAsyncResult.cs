@@ -33,8 +33,8 @@ namespace Melmedex.Rsm.JobManagement.Core
             {
                 throw new ArgumentException(Message.Format("Job is not in Terminal state."));
             }
-            // The tag selects which file patterns are downloaded: Completed gives "normal",
-            // Cancelled gives "cancel", and every other terminal status gives "failure".
+            // The tag selects which file patterns are downloaded: Finished gives "normal",
+            // Aborted gives "cancel", and every other terminal status gives "failure".
             if (status.JobStatus == JobStatus.Finished)
             {
                 _tag = "normal";
@@ -92,7 +92,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                 var codes = new[] { GlobalProperties.SubmissionFailureExitCode};
                 result = new FinalizeResult(true, PersistedStatus.JobStatus, codes, null, _tag);
                 logs.Add(new LogMessage(LogMessageType.Information, LogMessageSource.Manager, 0, SystemMessage.Format("Finalize not required since submission failed or aborted.")));
-                // A job left in Submitting is first marked Failed, so its history shows a terminal
+                // A job left in New is first marked Failed, so its history shows a terminal
                 // state before it is finalized.
                 if (PersistedStatus.JobStatus == JobStatus.New)
                 {
@@ -111,7 +111,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                 return true;
             }
             logs.Add(PersistedStatus.JobStatus == JobStatus.NotFound
-                ? (ILogMessage)new LogMessage(LogMessageType.Information, LogMessageSource.Manager, 0, SystemMessage.Format("Job not found."))
+                ? new LogMessage(LogMessageType.Information, LogMessageSource.Manager, 0, SystemMessage.Format("Job not found."))
                 : new LogMessage(LogMessageType.Information, LogMessageSource.Manager, 0, SystemMessage.Format("Job not in state for finalize operation.")));
             Utilities.Utilities.UpdateJobLog(JobHistory, JobId, logs);
             result = new FinalizeResult(false, PersistedStatus.JobStatus, null, null, _tag);
@@ -140,17 +140,17 @@ namespace Melmedex.Rsm.JobManagement.Core
             {
                 var useStorageManagement = AppSettingsConfiguration.JobManagementSettings.TryGet("UseStorageManagement", false);
 
-                var hasCluster = ClusterConfiguration.IsFileTransferRequired(JobDefinition.ClusterConfiguration);
+                var transferRequired = ClusterConfiguration.IsFileTransferRequired(JobDefinition.ClusterConfiguration);
 
                 // With storage management on and asynchronous transfer, files are pulled even when
                 // the cluster configuration alone would not require it.
                 if (useStorageManagement && JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.None)
                 {
-                    hasCluster = true;
+                    transferRequired = true;
                 }
                 
                 ITransferResult transferResult = null;
-                if (hasCluster)
+                if (transferRequired)
                 {
                     var filePatterns = JobDefinition.FileHandlingDefinition.GetSearchPatterns(new List<string> { _tag }, FileTransferDirection.Download);
                     var excepts = JobDefinition.FileHandlingDefinition.GetSearchPatterns("exclude", FileTransferDirection.Download);
@@ -187,8 +187,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             }
             catch (Exception e)
             {
-                var ex = CreateOperationException(Message.Format("Exception while downloading files."), returnResult, e);
-                throw ex;
+                throw CreateOperationException(Message.Format("Exception while downloading files."), returnResult, e);
             }
         }
 
@@ -239,8 +238,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             catch (Exception e)
             {
                 result = new FinalizeResult(false, null, _tag);
-                var ex = CreateOperationException(Message.Format("Exception during cluster finalize."), result, e);
-                throw ex;
+                throw CreateOperationException(Message.Format("Exception during cluster finalize."), result, e);
             }
             // No result and no cancellation, so an unsuccessful result is returned.
             return result ?? new FinalizeResult(false, null, _tag);

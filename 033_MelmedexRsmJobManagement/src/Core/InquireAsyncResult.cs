@@ -45,8 +45,8 @@ namespace Melmedex.Rsm.JobManagement.Core
                 // The payload is the names or tags joined with no separator, so lists like
                 // "ab","c" and "a","bc" give the same payload and count as the same operation. An
                 // empty list gives null.
-                var prestring = _tagsOrNames.Aggregate<string, string>(null, (current, tagOrName) => current + tagOrName);
-                return new JobOperation(OperationType.Inquire, prestring, this);
+                var payload = _tagsOrNames.Aggregate<string, string>(null, (current, tagOrName) => current + tagOrName);
+                return new JobOperation(OperationType.Inquire, payload, this);
             }
         }
 
@@ -157,8 +157,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             }
             catch (Exception ex)
             {
-                var opEx = CreateOperationException(Message.Format("Exception during cluster inquire."), result, ex);
-                throw opEx;
+                throw CreateOperationException(Message.Format("Exception during cluster inquire."), result, ex);
             }
 
             #endregion
@@ -229,8 +228,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             }
             catch (Exception ex)
             {
-                var opEx = CreateOperationException(Message.Format("Exception during inquire file download."), result, ex);
-                throw opEx;
+                throw CreateOperationException(Message.Format("Exception during inquire file download."), result, ex);
             }
             #endregion
         }

@@ -36,8 +36,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 
             IClusterHandler clusterHandler = ClusterHandlerFactory.CreateClusterHandler(ClusterConfiguration.ClusterType);
             // The task's wait handle is passed so the handler can observe cancellation.
-            FinalizeResult result = clusterHandler.Finalize(JobId, JobDefinition, AsyncTask.WaitHandle, searchPatternList);
-            return result;
+            return clusterHandler.Finalize(JobId, JobDefinition, AsyncTask.WaitHandle, searchPatternList);
         }
     }
 }

@@ -34,8 +34,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             var searchPatternList = _type == InquireType.ByTag ? JobDefinition.FileHandlingDefinition.GetSearchPatterns(_tagsOrNames, Melmedex.Rsm.Utilities.FileTransferDirection.Download) : _tagsOrNames;
 
             IClusterHandler clusterHandler = ClusterHandlerFactory.CreateClusterHandler(ClusterConfiguration.ClusterType);
-            InquireResult result = clusterHandler.Inquire(JobId, JobDefinition, AsyncTask.WaitHandle, searchPatternList);
-            return result;
+            return clusterHandler.Inquire(JobId, JobDefinition, AsyncTask.WaitHandle, searchPatternList);
         }
     }
 }

@@ -31,8 +31,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             {
                 LogService.LogException(new InvalidOperationException(SystemMessage.Format("Cluster Job ID is empty`")));
             }
-            StatusResult result = clusterHandler.Status(JobId, JobDefinition, AsyncTask.WaitHandle);
-            return result;
+            return clusterHandler.Status(JobId, JobDefinition, AsyncTask.WaitHandle);
         }
     }
 }

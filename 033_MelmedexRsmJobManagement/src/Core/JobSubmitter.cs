@@ -25,8 +25,7 @@ namespace Melmedex.Rsm.JobManagement.Core
         {
             IClusterHandler clusterHandler = ClusterHandlerFactory.CreateClusterHandler(ClusterConfiguration.ClusterType);
             // The submit result comes from the cluster handler and is returned unchanged.
-            SubmitResult result = clusterHandler.Submit(JobDefinition, AsyncTask.WaitHandle);
-            return result;
+            return clusterHandler.Submit(JobDefinition, AsyncTask.WaitHandle);
         }
     }
 }

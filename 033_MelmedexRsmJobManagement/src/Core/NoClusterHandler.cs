@@ -89,7 +89,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             // to no status.
             while (result.JobStatus == JobStatus.Unknown)
             {
-                char n;
+                char statusKey;
                 // A new generator is created on every pass, so draws made in quick succession can
                 // share a time-based seed and repeat the same status.
                 Random random = new Random();                           //Assigning random values
@@ -100,13 +100,13 @@ namespace Melmedex.Rsm.JobManagement.Core
                 switch (i)
                 {
                     case 1:
-                        n = 'D';                             //Done
+                        statusKey = 'D';                     //Done
                         break;
                     case 2:
-                        n = 'F';                             //Failed
+                        statusKey = 'F';                     //Failed
                         break;
                     case 3:
-                        n = 'C';                             //Canceled
+                        statusKey = 'C';                     //Canceled
                         break;
                     case 4:
                     case 5:
@@ -114,17 +114,17 @@ namespace Melmedex.Rsm.JobManagement.Core
                     case 7:
                     case 8:
                     case 9:
-                        n = 'Q';                             //Queued
+                        statusKey = 'Q';                     //Queued
                         break;
                     case 20:
                         System.Threading.Thread.Sleep(3000); //Used for cancel
-                        n = 'x';                             //No operation
+                        statusKey = 'x';                     //No operation
                         break;
                     default:
-                        n = 'R';                             //Running
+                        statusKey = 'R';                     //Running
                         break;
                 }
-                switch (n)
+                switch (statusKey)
                 {
                     case 'Q':
                     case 'q':
@@ -151,7 +151,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                         result.JobStatus = JobStatus.New;
                         break;
                     default:
-                        Console.WriteLine(Message.Format("Incorrect key {0}", n));
+                        Console.WriteLine(Message.Format("Incorrect key {0}", statusKey));
                         break;
                 }
 

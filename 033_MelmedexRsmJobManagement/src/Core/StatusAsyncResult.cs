@@ -80,7 +80,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             }
 
             result = PersistedStatus;
-            // Failed and Submitting jobs return their persisted status without writing a log
+            // Failed and New jobs return their persisted status without writing a log
             // entry.
             if (PersistedStatus.JobStatus == JobStatus.Failed)
             {
@@ -92,7 +92,7 @@ namespace Melmedex.Rsm.JobManagement.Core
                 return false;
             }
 
-            // Submitting has already returned above, so only the last two messages can be chosen
+            // New has already returned above, so only the last two messages can be chosen
             // here.
             string reason = PersistedStatus.JobStatus == JobStatus.New ? SystemMessage.Format("Submission is not complete.") :
                 String.IsNullOrEmpty(JobId.RealId) ? SystemMessage.Format("Cluster Job ID is not set. Cannot query cluster.") :
@@ -151,8 +151,8 @@ namespace Melmedex.Rsm.JobManagement.Core
                 {
                     Utilities.Utilities.UpdateJobLog(JobHistory, JobId, result.LogMessages);
                     // On failure the messages are still logged, but the caller gets the persisted
-                    // status; the cast gives null if that status is not a StatusResult.
-                    result = PersistedStatus as StatusResult;
+                    // status.
+                    result = PersistedStatus;
                 }
 
 
@@ -161,9 +161,7 @@ namespace Melmedex.Rsm.JobManagement.Core
             {
                 if (!CatchAllStatusExceptions)
                 {
-                    var statusRequestException =
-                        CreateOperationException(Message.Format("Exception getting job status from cluster."), result, e);
-                    throw statusRequestException;
+                    throw CreateOperationException(Message.Format("Exception getting job status from cluster."), result, e);
                 }
 
                 result.AddMessage(new LogMessage(LogMessageType.Warning, LogMessageSource.Manager, 0,

@@ -367,7 +367,7 @@ namespace Melmedex.Rsm.JobManagement.Core
       string copyStagingDirectory = smc.PlatformDependentPath(JobDefinition.StorageId);
       JobDefinition.RuntimeSettings.StagingDirectory = copyStagingDirectory;
 
-      // NoTransferNoCopy overrides the storage path with the client directory. The storage path is
+      // The None option overrides the storage path with the client directory. The storage path is
       // still kept in copyStagingDirectory for the SSH copy case below.
       if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.None)
       {
@@ -536,7 +536,7 @@ namespace Melmedex.Rsm.JobManagement.Core
       // Do check for directory visibility.
       var uniqueId = Guid.NewGuid().ToString();
       
-      // NoTransferNoCopy needs no cluster staging directory. The client directory itself must be a
+      // The None option needs no cluster staging directory. The client directory itself must be a
       // network share that the submit host can see.
       if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.None)
       {
@@ -610,7 +610,7 @@ namespace Melmedex.Rsm.JobManagement.Core
 
         JobDefinition.RuntimeSettings.FileTransferDestinationMachine = Dns.GetHostName();
         // Any option other than NativeRsm at this point is recorded at runtime as
-        // XmlProxyWithWrite, whatever the configured value was.
+        // NativeOS, whatever the configured value was.
         JobDefinition.RuntimeSettings.FileTransferOption = FileTransferOption.NativeOS;
         IFileHandler fileHandler = FileHandlerFactory.CreateFileHandler(JobDefinition.ClientDirectory,
           JobDefinition.ClusterConfiguration.InternalStagingDirectory,
@@ -653,7 +653,7 @@ namespace Melmedex.Rsm.JobManagement.Core
       JobDefinition.RuntimeSettings.FileTransferOption = JobDefinition.ClusterConfiguration.FileTransferOption;
       JobDefinition.RuntimeSettings.FileTransferDestinationMachine = Dns.GetHostName();
 
-      // SshTransferCopyWithWrite leaves the staging directories unset here.
+      // The External option leaves the staging directories unset here.
       if (JobDefinition.ClusterConfiguration.FileTransferOption == FileTransferOption.External)
       {
         // Nothing to do
@@ -838,10 +838,10 @@ namespace Melmedex.Rsm.JobManagement.Core
 
     private ISubmitResult PerformClusterSubmit()
     {
-      var preferredClusterNodePort = GetUserProxyPort(JobDefinition.ClusterConfiguration.SubmitHost);
+      var userProxyPort = GetUserProxyPort(JobDefinition.ClusterConfiguration.SubmitHost);
 
       ISubmitResult results;
-      using (IOperationInteracter<ISubmitAsyncResult> interactor = _interactionFactory.CreateSubmitter(preferredClusterNodePort, JobId,
+      using (IOperationInteracter<ISubmitAsyncResult> interactor = _interactionFactory.CreateSubmitter(userProxyPort, JobId,
             JobDefinition, JobDefinition.ClusterConfiguration))
       {
         ISubmitAsyncResult submitResult = interactor.InvokeAsync();

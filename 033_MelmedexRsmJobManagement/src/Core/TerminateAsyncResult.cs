@@ -246,9 +246,8 @@ namespace Melmedex.Rsm.JobManagement.Core
             }
             catch (Exception ex)
             {
-                var exceptionToThrow = CreateOperationException(
+                throw CreateOperationException(
                     Message.Format("Exception during job abort."), result, ex);
-                throw exceptionToThrow;
             }
         }
 

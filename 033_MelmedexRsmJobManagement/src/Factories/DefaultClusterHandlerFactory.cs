@@ -8,6 +8,6 @@ namespace Melmedex.Rsm.JobManagement.Factories
         /// <summary>
         /// NoScheduler gets a NoClusterHandler; every other type gets the general handler.
         /// </summary>
-        public IClusterHandler CreateClusterHandler(ClusterType type) => type == ClusterType.NONE ? (IClusterHandler)new NoClusterHandler() : new ClusterHandler();
+        public IClusterHandler CreateClusterHandler(ClusterType type) => type == ClusterType.NONE ? new NoClusterHandler() : new ClusterHandler();
     }
 }
