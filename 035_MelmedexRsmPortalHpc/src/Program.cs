@@ -45,27 +45,27 @@ namespace Melmedex.Rsm.PortalHpc
             {
                 // "-xmlrpc" picks the XmlRpc class; without it the Ekm subclass is used, which
                 // adds no behaviour of its own.
-                IConsoleOperation operation = _xmlRpcMode ? (IConsoleOperation)new SubmitXmlRpc(args) : new SubmitEkm(args);
+                IConsoleOperation operation = _xmlRpcMode ? new SubmitXmlRpc(args) : new SubmitEkm(args);
                 return operation.Execute();
             }
             if (_statusOperator)
             {
-                IConsoleOperation operation = _xmlRpcMode ? (IConsoleOperation)new StatusXmlRpc(args) : new StatusEkm(args);
+                IConsoleOperation operation = _xmlRpcMode ? new StatusXmlRpc(args) : new StatusEkm(args);
                 return operation.Execute();
             }
             if (_cancelOperator)
             {
-                IConsoleOperation operation = _xmlRpcMode ? (IConsoleOperation)new CancelXmlRpc(args) : new CancelEkm(args);
+                IConsoleOperation operation = _xmlRpcMode ? new CancelXmlRpc(args) : new CancelEkm(args);
                 return operation.Execute();
             }
             if (_queuesOperator)
             {
-                IConsoleOperation operation = _xmlRpcMode ? (IConsoleOperation)new QueuesXmlRpc(args) : new QueuesEkm(args);
+                IConsoleOperation operation = _xmlRpcMode ? new QueuesXmlRpc(args) : new QueuesEkm(args);
                 return operation.Execute();
             }
             if (_releaseOperator)
             {
-                IConsoleOperation operation = _xmlRpcMode ? (IConsoleOperation)new ReleaseXmlRpc(args) : new ReleaseEkm(args);
+                IConsoleOperation operation = _xmlRpcMode ? new ReleaseXmlRpc(args) : new ReleaseEkm(args);
                 return operation.Execute();
             }
             // Reached only when no operator flag is set, which ProcessArgs prevents by throwing.
@@ -104,10 +104,9 @@ namespace Melmedex.Rsm.PortalHpc
             {
                 throw new ArgumentException("Unknown operator");
             }
-            string[] array = args;
             // "-xmlrpc" may appear anywhere, including first, but a first-position match would
             // already have failed as an unknown operator.
-            foreach (string value in array)
+            foreach (string value in args)
             {
                 if (value == "-xmlrpc")
                 {

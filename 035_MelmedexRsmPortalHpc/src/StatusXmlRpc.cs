@@ -89,8 +89,8 @@ namespace Melmedex.Rsm.PortalHpc
                 string storageId;
                 try
                 {
-                    string text = streamReader.ReadLine();
-                    Console.WriteLine("Remote staging: {0}", text);
+                    string remoteStaging = streamReader.ReadLine();
+                    Console.WriteLine("Remote staging: {0}", remoteStaging);
                     storageId = streamReader.ReadLine();
                     Console.WriteLine("Storage ID: {0}", storageId);
                 }
@@ -98,7 +98,7 @@ namespace Melmedex.Rsm.PortalHpc
                 {
                     if (streamReader != null)
                     {
-                        ((IDisposable)streamReader).Dispose();
+                        streamReader.Dispose();
                     }
                 }
                 var storageManagementClient = new StorageManagementClient();
@@ -171,7 +171,7 @@ namespace Melmedex.Rsm.PortalHpc
             {
                 if (streamWriter != null)
                 {
-                    ((IDisposable)streamWriter).Dispose();
+                    streamWriter.Dispose();
                 }
             }
             // Finalizing applies only to view-connector staging; other options end once the report
