@@ -14,6 +14,7 @@ using System.Linq;
 using System.Text;
 using CommunicationUtilities = Melmedex.Rsm.Utilities.Communication.Utilities;
 using ArcUtilities = Melmedex.Rsm.Arc.Core.Utilities;
+using MessageIntent = Melmedex.Rsm.Arc.Core.MessageIntent;
 
 namespace Melmedex.Rsm.Arc.Master
 {
@@ -51,42 +52,42 @@ namespace Melmedex.Rsm.Arc.Master
             var intent = dataByteList.Last();
             switch (intent)
             {
-                case 11:
-                    var credentialEntity11 = CommunicationUtilities.ConstructObjectFromRawData<CredentialEntityInfo<JobEntry>>(dataByteList);
-                    var success11 = credentialEntity11.Credentials.TryChangeEncryptionFromTransportToLocalMachine(dataGatherer.CryptographicStoreName, dataGatherer.EncryptedAesKeyBytes, _userLevelEncryptionAvailable);
-                    if (success11)
+                case (byte)MessageIntent.SubmitJobToMaster:
+                    var submitRequest = CommunicationUtilities.ConstructObjectFromRawData<CredentialEntityInfo<JobEntry>>(dataByteList);
+                    var submitDecrypted = submitRequest.Credentials.TryChangeEncryptionFromTransportToLocalMachine(dataGatherer.CryptographicStoreName, dataGatherer.EncryptedAesKeyBytes, _userLevelEncryptionAvailable);
+                    if (submitDecrypted)
                     {
-                        var result = SubmitNewJobToQueue(credentialEntity11.InternalObject, credentialEntity11.Credentials, databaseInteractors.Item1, databaseInteractors.Item3);
+                        var result = SubmitNewJobToQueue(submitRequest.InternalObject, submitRequest.Credentials, databaseInteractors.Item1, databaseInteractors.Item3);
 
                         var passthroughText =  result > 0 ? "success" :
                                                 result == 0 ? "invalid_queue_name" :
                                                 result == -1 ? "user_not_authorized_for_queue" :
                                                 "queue_disabled";
-                        CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, (ConvertibleString)result.ToString(CultureInfo.InvariantCulture), 12, passthroughText);
+                        CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, (ConvertibleString)result.ToString(CultureInfo.InvariantCulture), (byte)MessageIntent.SubmittedJobFromMaster, passthroughText);
                     }
                     else
                     {
-                        CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, "failed_to_decrypt_data", 12);
+                        CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, "failed_to_decrypt_data", (byte)MessageIntent.SubmittedJobFromMaster);
                     }
                     return;
-                case 15:
-                    var credentialEntity15 = CommunicationUtilities.ConstructObjectFromRawData<CredentialEntityInfo<ProcessRequest>>(dataByteList);
-                    var success15 = credentialEntity15.Credentials.TryChangeEncryptionFromTransportToLocalMachine(dataGatherer.CryptographicStoreName, dataGatherer.EncryptedAesKeyBytes, _userLevelEncryptionAvailable);
-                    if (success15)
+                case (byte)MessageIntent.CancelJobToMaster:
+                    var cancelRequest = CommunicationUtilities.ConstructObjectFromRawData<CredentialEntityInfo<ProcessRequest>>(dataByteList);
+                    var cancelDecrypted = cancelRequest.Credentials.TryChangeEncryptionFromTransportToLocalMachine(dataGatherer.CryptographicStoreName, dataGatherer.EncryptedAesKeyBytes, _userLevelEncryptionAvailable);
+                    if (cancelDecrypted)
                     {
-                        issuccessfulDbOp = CancelJob(credentialEntity15.InternalObject, credentialEntity15.Credentials, databaseInteractors.Item1, out dbEx);
+                        issuccessfulDbOp = CancelJob(cancelRequest.InternalObject, cancelRequest.Credentials, databaseInteractors.Item1, out dbEx);
 
-                        ConvertibleString s = issuccessfulDbOp ? new ConvertibleString(credentialEntity15.InternalObject.JobNumber.ToString(CultureInfo.InvariantCulture)) : new ConvertibleString(SystemMessage.Format("An error occurred trying to cancel the job. {0}", dbEx.ToFullStackTrace()));
+                        ConvertibleString cancelResponse = issuccessfulDbOp ? new ConvertibleString(cancelRequest.InternalObject.JobNumber.ToString(CultureInfo.InvariantCulture)) : new ConvertibleString(SystemMessage.Format("An error occurred trying to cancel the job. {0}", dbEx.ToFullStackTrace()));
                         queryOp = (issuccessfulDbOp) ? "success" : "remote_operation_failed";
-                        CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, s, 16, queryOp);
+                        CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, cancelResponse, (byte)MessageIntent.CanceledJobFromMaster, queryOp);
                     }
                     else
                     {
-                        CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, new ConvertibleString("Credentials could not be decrypted."), 16, "failed_to_decrypt_data");
+                        CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, new ConvertibleString("Credentials could not be decrypted."), (byte)MessageIntent.CanceledJobFromMaster, "failed_to_decrypt_data");
                     }
 
                     return;
-                case 13:
+                case (byte)MessageIntent.StatusJobToMaster:
                     //Get Job by id
                     var jobInfo = CommunicationUtilities.ConstructObjectFromRawData<JobEntry>(dataByteList);  //ConstructObjectFromRawData converts dataByteList to the given type
 
@@ -94,63 +95,63 @@ namespace Melmedex.Rsm.Arc.Master
                     queryOp = issuccessfulDbOp ? "success" : "remote_operation_failed";
 
                     responseString = issuccessfulDbOp ? new ConvertibleString(jobEntry.Status + "/\\/\\/" + jobEntry.ErrorMessage) : new ConvertibleString(SystemMessage.Format("An error occurred while trying to get the job."));
-                    CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, responseString, 14, queryOp);
+                    CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, responseString, (byte)MessageIntent.StatusedJobFromMaster, queryOp);
                     return;
-                case 29:
+                case (byte)MessageIntent.GetAllJobsStatusToMaster:
 
                     //Get All Jobs
                     issuccessfulDbOp = databaseInteractors.Item1.TryGetAllJobsList(out var jobs, out dbEx);
                     queryOp = !issuccessfulDbOp ? "remote_operation_failed" : (string.IsNullOrWhiteSpace(jobs)) ? "no_response" : "success";
 
                     responseString = issuccessfulDbOp ? new ConvertibleString(jobs ?? "") : new ConvertibleString(SystemMessage.Format("An error occurred while trying to get all the jobs. {0}", dbEx.ToFullStackTrace()));
-                    CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, responseString, 30, queryOp);
+                    CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, responseString, (byte)MessageIntent.GetAllJobsStatusFromMaster, queryOp);
 
                     return;
-                case 31:
+                case (byte)MessageIntent.GetQueuesToMaster:
 
                     //Get All Queues
                     issuccessfulDbOp = databaseInteractors.Item3.TryGetAllQueuesList(out var queues);
                     queryOp = issuccessfulDbOp ? queues : "remote_operation_failed";
 
-                    CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, queryOp, 32);
+                    CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, queryOp, (byte)MessageIntent.GetQueuesFromMaster);
 
                     return;
 
-                case 37:
-                    var queueInfo37 = CommunicationUtilities.ConstructObjectFromRawData<DataEntityPair<QueueEntry>>(dataByteList);
+                case (byte)MessageIntent.AddQueuesToMaster:
+                    var addedQueue = CommunicationUtilities.ConstructObjectFromRawData<DataEntityPair<QueueEntry>>(dataByteList);
 
-                    issuccessfulDbOp = databaseInteractors.Item3.TryAddQueue(queueInfo37, out dbEx, out var queueAlreadyExists);
+                    issuccessfulDbOp = databaseInteractors.Item3.TryAddQueue(addedQueue, out dbEx, out var queueAlreadyExists);
 
                     CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, (ConvertibleString)((dbEx is QueueException) ? dbEx.Message : dbEx.ToFullStackTrace()),
-                        40, issuccessfulDbOp ? "no_response" : (queueAlreadyExists ? "queue_already_exists" : "remote_operation_failed"));
+                        (byte)MessageIntent.SetQueuesFromMaster, issuccessfulDbOp ? "no_response" : (queueAlreadyExists ? "queue_already_exists" : "remote_operation_failed"));
                     break;
 
-                case 38:
-                    var queueInfo38 = CommunicationUtilities.ConstructObjectFromRawData<DataEntityPair<QueueEntry>>(dataByteList);
+                case (byte)MessageIntent.ModQueuesToMaster:
+                    var modifiedQueue = CommunicationUtilities.ConstructObjectFromRawData<DataEntityPair<QueueEntry>>(dataByteList);
 
-                    issuccessfulDbOp = databaseInteractors.Item3.TryModifyQueue(queueInfo38, out dbEx);
+                    issuccessfulDbOp = databaseInteractors.Item3.TryModifyQueue(modifiedQueue, out dbEx);
 
                     CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, (ConvertibleString)((dbEx is QueueException) ? dbEx.Message : 
-                        dbEx.ToFullStackTrace()), 40, issuccessfulDbOp ? "no_response" : "remote_operation_failed");
+                        dbEx.ToFullStackTrace()), (byte)MessageIntent.SetQueuesFromMaster, issuccessfulDbOp ? "no_response" : "remote_operation_failed");
                     break;
 
-                case 39:
-                    var queueInfo39 = CommunicationUtilities.ConstructObjectFromRawData<DataEntityPair<QueueEntry>>(dataByteList);
+                case (byte)MessageIntent.RemQueuesToMaster:
+                    var removedQueue = CommunicationUtilities.ConstructObjectFromRawData<DataEntityPair<QueueEntry>>(dataByteList);
 
-                    issuccessfulDbOp = databaseInteractors.Item3.TryRemoveQueue(queueInfo39.Key, out dbEx);
+                    issuccessfulDbOp = databaseInteractors.Item3.TryRemoveQueue(removedQueue.Key, out dbEx);
 
                     CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, (ConvertibleString)((dbEx is QueueException) ? dbEx.Message : dbEx.ToFullStackTrace()),
-                        40, issuccessfulDbOp ? "no_response" : "remote_operation_failed");
+                        (byte)MessageIntent.SetQueuesFromMaster, issuccessfulDbOp ? "no_response" : "remote_operation_failed");
                     break;
 
-                case 49:
+                case (byte)MessageIntent.GetNodeLoadInformationToMaster:
                     //Get All Load
-                    var ds49 = CommunicationUtilities.ConstructObjectFromRawData<DataStore>(dataByteList);
+                    var loadRequest = CommunicationUtilities.ConstructObjectFromRawData<DataStore>(dataByteList);
                     var results = new ConvertibleDictionary<DataEntityPair<MachineResources>, SlaveNodeConfigInfo>();
 
-                    if (!string.IsNullOrWhiteSpace(ds49.Data))
+                    if (!string.IsNullOrWhiteSpace(loadRequest.Data))
                     {
-                        var result = GetLoadInformationFromNode(ds49.Data, databaseInteractors.Item2);
+                        var result = GetLoadInformationFromNode(loadRequest.Data, databaseInteractors.Item2);
                         if (result != null)
                         {
                             results.DictionaryData.Add(result.Item1, result.Item2);
@@ -161,10 +162,10 @@ namespace Melmedex.Rsm.Arc.Master
                         results = GetLoadInformationFromAllNodes(databaseInteractors.Item2);
                     }
 
-                    CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, results, 50, "no_response");
+                    CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, results, (byte)MessageIntent.GetNodeLoadInformationFromMaster, "no_response");
                     break;
 
-                case 47:
+                case (byte)MessageIntent.GetDatabaseDirectoryToMaster:
                     // Get Bootstrap Database Directory
                     var appConfig = new ApplicationSettingsConfiguration(ApplicationSettingsConfiguration.ApplicationSettingsFilePath(new VersionInfo().VersionString, true));
                     var masterSettings = appConfig.GetSection("MelmedexRSMCluster");
@@ -173,21 +174,21 @@ namespace Melmedex.Rsm.Arc.Master
                     var actualDatabaseDirectory = ApplicationConfiguration.DetermineArcDatabaseDirectory(userSetDatabaseDirectory, false, false,
                         ApplicationConfiguration.VersionInfo.VersionString);
 
-                    CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, (ConvertibleString)actualDatabaseDirectory, 48, "no_response");
+                    CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, (ConvertibleString)actualDatabaseDirectory, (byte)MessageIntent.GetDatabaseDirectoryFromMaster, "no_response");
                     break;
 
-                case 33:
-                    var credentialEntity33 = CommunicationUtilities.ConstructObjectFromRawData<CredentialEntityInfo<ProcessRequest>>(dataByteList);
-                    var success33 = credentialEntity33.Credentials.TryChangeEncryptionFromTransportToLocalMachine(dataGatherer.CryptographicStoreName, dataGatherer.EncryptedAesKeyBytes, _userLevelEncryptionAvailable);
-                    if (success33)
+                case (byte)MessageIntent.LaunchSecondaryProcessToMaster:
+                    var launchRequest = CommunicationUtilities.ConstructObjectFromRawData<CredentialEntityInfo<ProcessRequest>>(dataByteList);
+                    var launchDecrypted = launchRequest.Credentials.TryChangeEncryptionFromTransportToLocalMachine(dataGatherer.CryptographicStoreName, dataGatherer.EncryptedAesKeyBytes, _userLevelEncryptionAvailable);
+                    if (launchDecrypted)
                     {
                         LogService.Info("Master accepted the launchProcess Call");
-                        TryLaunchRemoteProcess(credentialEntity33, databaseInteractors.Item1, out var passthroughText, out var passthroughCommunicationString);
-                        CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, (ConvertibleString)passthroughText, 34, passthroughCommunicationString);
+                        TryLaunchRemoteProcess(launchRequest, databaseInteractors.Item1, out var passthroughText, out var passthroughCommunicationString);
+                        CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, (ConvertibleString)passthroughText, (byte)MessageIntent.LaunchSecondaryProcessFromMaster, passthroughCommunicationString);
                     }
                     else
                     {
-                        CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, "failed_to_decrypt_data", 12);
+                        CommunicationUtilities.ReturnMessageToStreamCallingCommand(stream, "failed_to_decrypt_data", (byte)MessageIntent.SubmittedJobFromMaster);
                     }
                     break;
 
@@ -223,10 +224,10 @@ namespace Melmedex.Rsm.Arc.Master
                 var data = new ConvertibleString(info.Key);
                 SlaveNodeConfigInfo returnObject = null;
                 var comm = new Communicator<ConvertibleString, SlaveNodeConfigInfo>(
-                    (x, y, z) => GetLoadValidater(x, y, z, out returnObject),
-                    (a, b, c, d, e) => { ArcUtilities.OnLoggedCommunicationFailure(a, b, c, d, e, "execution node"); });
+                    (sentName, returnedConfig, communicationResult) => GetLoadValidater(sentName, returnedConfig, communicationResult, out returnObject),
+                    (failedName, exception, commandName, operationName, machineName) => { ArcUtilities.OnLoggedCommunicationFailure(failedName, exception, commandName, operationName, machineName, "execution node"); });
 
-                var success = comm.SendObjectToRemoteMachine((string)data, ConfigurationSettings.MasterToSlavePort, data, 43, 44, "GetLoadInformationFromNode", "get execution node info for the command" + info.Data);
+                var success = comm.SendObjectToRemoteMachine((string)data, ConfigurationSettings.MasterToSlavePort, data, (byte)MessageIntent.GetSlaveInfoToSlave, (byte)MessageIntent.GetSlaveInfoFromSlave, "GetLoadInformationFromNode", "get execution node info for the command" + info.Data);
                 if (success && returnObject != null)
                 {
                     return new Tuple<DataEntityPair<MachineResources>, SlaveNodeConfigInfo>(info, returnObject);
@@ -271,14 +272,14 @@ namespace Melmedex.Rsm.Arc.Master
                 Exception commException = null;
                 ConvertibleString error = null;
                 var comm = new Communicator<CredentialEntityInfo<ProcessRequest>, ConvertibleString>(
-                    (a, b, c) => CancelValidater(a, b, c, out error),
-                    (a, b, c, d, e) => { ArcUtilities.OnLoggedCommunicationFailure(a, b, c, d, e, "execution node", out commException); });
+                    (request, returnedText, communicationResult) => CancelValidater(request, returnedText, communicationResult, out error),
+                    (request, exception, commandName, operationName, machineName) => { ArcUtilities.OnLoggedCommunicationFailure(request, exception, commandName, operationName, machineName, "execution node", out commException); });
 
                 var processRequest = new ProcessRequest(job.JobNumber, entry.Key, "", new ConvertibleList());
                 var secureProcessRequest = new CredentialEntityInfo<ProcessRequest>(credentials, processRequest);
 
                 var success = comm.SendObjectToRemoteMachine(entry.Key, ConfigurationSettings.MasterToSlavePort, secureProcessRequest,
-                    23, 24, "cancelJob", "Kill job #" + info.JobNumber.ToString(CultureInfo.InvariantCulture),
+                    (byte)MessageIntent.KillJobToSlave, (byte)MessageIntent.KilledJobFromSlave, "cancelJob", "Kill job #" + info.JobNumber.ToString(CultureInfo.InvariantCulture),
                     CommunicationConfiguration.SocketTimeout * 2);
                 if (!success)
                 {
@@ -334,19 +335,19 @@ namespace Melmedex.Rsm.Arc.Master
             string passthroughText = "Unknown error occurred.";
             string passthroughCommString = "remote_operation_failed";
             var comm = new Communicator<CredentialEntityInfo<ProcessRequest>, ConvertibleString>(
-                (x, y, z) => ProcessValidater(x, y, z, out passthroughText, out passthroughCommString),
-                (a, b, c, d, e) => { ArcUtilities.OnLoggedCommunicationFailure(a, b, c, d, e, "execution node"); });
+                (request, returnedText, communicationResult) => ProcessValidater(request, returnedText, communicationResult, out passthroughText, out passthroughCommString),
+                (request, exception, commandName, operationName, machineName) => { ArcUtilities.OnLoggedCommunicationFailure(request, exception, commandName, operationName, machineName, "execution node"); });
 
 
             //This may cause a conflict due to multithreading but very low chance of occurring
             secureLaunchProcessRequest.InternalObject.SubJobId = job.GetSubJobIdAndIncrement();
 
             LogService.Debug("Starting Subjob #" + unsecureLaunchprocessInfo.SubJobId + "for job #" + job.JobNumber);
-            var success2 = comm.SendObjectToRemoteMachine(unsecureLaunchprocessInfo.MachineName, ConfigurationSettings.MasterToSlavePort,
-                secureLaunchProcessRequest, 35, 36, "tryLaunchRemoteProcess", "Launch Secondary Process #"
+            var success = comm.SendObjectToRemoteMachine(unsecureLaunchprocessInfo.MachineName, ConfigurationSettings.MasterToSlavePort,
+                secureLaunchProcessRequest, (byte)MessageIntent.LaunchSecondaryProcessToSlave, (byte)MessageIntent.LaunchSecondaryProcessFromSlave, "tryLaunchRemoteProcess", "Launch Secondary Process #"
                     + secureLaunchProcessRequest.InternalObject.SubJobId + " for job #" + job.JobNumber,
                 CommunicationConfiguration.SocketTimeout * 2);
-            if (success2)
+            if (success)
             {
                 outputText = passthroughText;
                 communicationString = passthroughCommString;
@@ -391,7 +392,7 @@ namespace Melmedex.Rsm.Arc.Master
             var value = jobDatabase.CreateNewJobEntry((JobEntry)jobEntry, credentials).JobNumber;
             if (jobDatabase.TryGetJobByNumber(value, out var jobEntryOnMaster))
             {
-                ((ConvertibleDictionary<ConvertibleString, ConvertibleString>)jobEntryOnMaster.Environment).DictionaryData[(ConvertibleString)"ARC_JOBID"] = (ConvertibleString)value.ToString(CultureInfo.InvariantCulture);
+                jobEntryOnMaster.Environment.DictionaryData[(ConvertibleString)"ARC_JOBID"] = (ConvertibleString)value.ToString(CultureInfo.InvariantCulture);
             }
             else
             {

@@ -66,7 +66,7 @@ namespace Melmedex.Rsm.Arc.Master
                 }
 
                 // When every send succeeds, the Validater callbacks have already moved the job to
-                // Running or ChosenAndReady. Nothing more is done here.
+                // Running or ResourcesHeld. Nothing more is done here.
                 if (!valueHasFailed)
                 {
                     continue;
@@ -117,7 +117,6 @@ namespace Melmedex.Rsm.Arc.Master
         /// </summary>
         private static bool MarkResourceAvailability(JobEntry jobEntry, ILoadDatabaseInteractor loadDatabase, DataEntityPair<MachineResources> resources)
         {
-            bool valueHasFailed = false;
             LogService.Info("Marking execution node machine: {0} as Unavailable since it failed to accept a job",
                 resources.Key);
 
@@ -129,8 +128,7 @@ namespace Melmedex.Rsm.Arc.Master
                 throw ex;
             }
 
-            valueHasFailed = true;
-            return valueHasFailed;
+            return true;
         }
 
         /// <summary>

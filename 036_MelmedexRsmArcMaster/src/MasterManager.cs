@@ -57,21 +57,21 @@ namespace Melmedex.Rsm.Arc.Master
 
             _jobDatabase = new JobManager(jobDatabasePath, cleanDatabase);
 
-            var jobLoadDatabase =
+            var loadDatabasePath =
                 System.IO.Path.Combine(databaseDirectory,
                     ApplicationConfiguration.GetMachineSpecificArcDatabaseName(ConfigurationSettings.MasterLoadDatabaseName,
                         version: ApplicationConfiguration.VersionInfo.VersionString));
 
-            _loadDatabase = new LoadManager(jobLoadDatabase, cleanDatabase);
+            _loadDatabase = new LoadManager(loadDatabasePath, cleanDatabase);
 
-            var queueDatabase =
+            var queueDatabasePath =
                 System.IO.Path.Combine(databaseDirectory,
                     ApplicationConfiguration.GetMachineSpecificArcDatabaseName(ConfigurationSettings.MasterConfigDatabaseName,
                         version: ApplicationConfiguration.VersionInfo.VersionString));
 
             // Unlike the job and load stores, the queue store is never cleaned at startup,
             // whatever cleanDatabase is.
-            _queueDatabase = new QueueManager(queueDatabase, false);
+            _queueDatabase = new QueueManager(queueDatabasePath, false);
 
             PathHelper.SetPythonHome();
 
@@ -87,8 +87,9 @@ namespace Melmedex.Rsm.Arc.Master
                 SaveDatabase(_threadCrashedEvent);
             };
 
-            // Purges only jobs that are Completed, Failed or Canceled; DatabaseCleanupMinJobs is
-            // passed through to Clean unchanged.
+            // JobStatus is not a flags enum: Finished | Failed | Cancelled (10 | 8 | 9) is 11,
+            // JobStatus.Lost, so Clean purges only Lost jobs; DatabaseCleanupMinJobs is passed
+            // through to Clean unchanged.
             _cleanDatabaseDelegate = (source, e) => _jobDatabase.Clean(ConfigurationSettings.DatabaseCleanupMinJobs,
                                                                        JobStatus.Finished | JobStatus.Failed | JobStatus.Cancelled);
 
@@ -103,8 +104,8 @@ namespace Melmedex.Rsm.Arc.Master
             var databaseTuple = new Tuple<IExtendedJobDatabaseInteractor, IExtendedLoadDatabaseInteractor, IQueueDatabaseInteractor>
                 (_jobDatabase, _loadDatabase, _queueDatabase);
 
-            // User commands are handled with pumpMessages set to true; the worker-node watcher on
-            // the other port runs with it set to false.
+            // User commands are handled with setupEncryption set to true; the worker-node watcher
+            // on the other port runs with it set to false.
             _asyncCommandWatcherThread = new System.Threading.Thread(() =>
                                                             new SocketPortWatcher<Tuple<IExtendedJobDatabaseInteractor, IExtendedLoadDatabaseInteractor, IQueueDatabaseInteractor>>()
                                                             .OperationHandlerThread(databaseTuple, new CommandHandler(ConfigurationSettings.CommandPort),

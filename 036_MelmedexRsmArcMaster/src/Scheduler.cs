@@ -32,7 +32,7 @@ namespace Melmedex.Rsm.Arc.Master
             //Sort By Priority
             queueList.Sort((x, y) => x.Data.Priority.CompareTo(y.Data.Priority));
             // A negative AllowedMaxNumberOfJobs means the queue has no limit. Otherwise the queue
-            // stays in the list only while its jobs in Submitted, InSubmission, Initializing or
+            // stays in the list only while its jobs in Submitted, Submitting, ResourcesHeld or
             // Running state are fewer than the limit. For example, a limit of 3 with 3 such jobs
             // skips the queue, and a limit of 0 always skips it.
             queueList = queueList.Where(x => (x.Data.AllowedMaxNumberOfJobs >= 0 ? ((x.Data.AllowedMaxNumberOfJobs > jobDatabase.GetJobsInState(new List<JobStatus> { JobStatus.Submitted, JobStatus.Submitting, JobStatus.ResourcesHeld, JobStatus.Running }).Count(y => y.InternalObject.Queue == x.Key))) : true)).ToList();
@@ -43,14 +43,14 @@ namespace Melmedex.Rsm.Arc.Master
             {
                 // At most one job per queue is considered in each pass, namely the first queued
                 // job whose Queue matches this queue's key.
-                IJobEntry job = pendingJobs.FirstOrDefault(x => ((ISubmittableJobEntry)x).Queue == queuePair.Key);
+                IJobEntry job = pendingJobs.FirstOrDefault(x => x.Queue == queuePair.Key);
                 IList<Melmedex.Rsm.Utilities.Credentials.DataEntityPair<MachineResources>> jobList;
                 if ((job != null) && (CheckIfJobCanBeSubmitted(job, queuePair.Data, loadDatabase, out jobList)))
                 {
                     SetJobToBeSubmitted(job, jobList);
                     if (!PreReserveJobResources(job, loadDatabase))
                     {
-                        LogService.Warn("Job resources for {0} can NOT be reserved.", ((IPostRequestEntry)job).JobNumber);
+                        LogService.Warn("Job resources for {0} can NOT be reserved.", job.JobNumber);
                         // The job's status, assigned resources and ARC_NODES entry are rolled back
                         // so it can be tried again in a later pass.
                         UnSetJobToBeSubmitted(job);
@@ -77,22 +77,22 @@ namespace Melmedex.Rsm.Arc.Master
         private static bool CheckIfJobCanBeSubmitted(IJobEntry job, IQueueEntry queue, ILoadDatabaseInteractor clusterLoad, out IList<Melmedex.Rsm.Utilities.Credentials.DataEntityPair<MachineResources>> machineList)
         {
             machineList = new List<Melmedex.Rsm.Utilities.Credentials.DataEntityPair<MachineResources>>();
-            if (((ISubmittableJobEntry)job).Distribution == DistributionMode.None)
+            if (job.Distribution == DistributionMode.None)
             {
-                var machine = clusterLoad.GetAvailableMachines(((ISubmittableJobEntry)job).RequestedResources).FirstOrDefault(x => Core.Utilities.IsMachineInList(x.Key, queue.AllowedMachineList)); //find first machine with enough resources
+                var machine = clusterLoad.GetAvailableMachines(job.RequestedResources).FirstOrDefault(x => Core.Utilities.IsMachineInList(x.Key, queue.AllowedMachineList)); //find first machine with enough resources
                 // The job is placed on one node only if a single allowed machine can hold all
                 // requested resources.
                 if ((machine == null) || (machine.Equals(null))) return false;
-                machineList = new List<Melmedex.Rsm.Utilities.Credentials.DataEntityPair<MachineResources>>{new Melmedex.Rsm.Utilities.Credentials.DataEntityPair<MachineResources>(machine.Key, ((ISubmittableJobEntry)job).RequestedResources)};
+                machineList = new List<Melmedex.Rsm.Utilities.Credentials.DataEntityPair<MachineResources>>{new Melmedex.Rsm.Utilities.Credentials.DataEntityPair<MachineResources>(machine.Key, job.RequestedResources)};
                 return true;                
             }
 
             // This template describes a single execution unit, with ExecutionUnitCount set to 1.
             // The placement code below multiplies it by the number of units given to each machine.
-            MachineResources resources = new MachineResources(((ISubmittableJobEntry)job).RequestedResources.ExecutionUnitMode, 1, ((ISubmittableJobEntry)job).RequestedResources.MemoryUnit, ((ISubmittableJobEntry)job).RequestedResources.MemoryPerExecutionUnit,
-                                                              ((ISubmittableJobEntry)job).RequestedResources.DiskUnit, ((ISubmittableJobEntry)job).RequestedResources.DiskPerExecutionUnit, ((ISubmittableJobEntry)job).RequestedResources.Exclusive);
+            MachineResources resources = new MachineResources(job.RequestedResources.ExecutionUnitMode, 1, job.RequestedResources.MemoryUnit, job.RequestedResources.MemoryPerExecutionUnit,
+                                                              job.RequestedResources.DiskUnit, job.RequestedResources.DiskPerExecutionUnit, job.RequestedResources.Exclusive);
 
-            int numberOfRequestedTasks = ((ISubmittableJobEntry)job).RequestedResources.ExecutionUnitCount;
+            int numberOfRequestedTasks = job.RequestedResources.ExecutionUnitCount;
 
             int requestedCores = numberOfRequestedTasks;
             var availableMachineList = clusterLoad.GetAvailableUnitsPerMachine(resources).Where(machine => Core.Utilities.IsMachineInList(machine.MachineInfo.Key, queue.AllowedMachineList)).ToList(); ;
@@ -103,7 +103,7 @@ namespace Melmedex.Rsm.Arc.Master
                 return false;
             }
             //else try to distribute the job
-            switch (((ISubmittableJobEntry)job).Distribution)
+            switch (job.Distribution)
             {
                 case DistributionMode.Fill:
                     // Machines are taken in the order returned by the load database. Each machine
@@ -159,7 +159,7 @@ namespace Melmedex.Rsm.Arc.Master
                             // the loop stops and the job stays unplaced.
                             if (requestedCores == reqBeforeIt)
                             {
-                                LogService.Error("Scheduler has encountered an error in assigning resources for job {0}.", ((IPostRequestEntry)job).JobNumber);
+                                LogService.Error("Scheduler has encountered an error in assigning resources for job {0}.", job.JobNumber);
                                 LogService.Error("Available Cores suggest job is assignable, but resources can not be reserved.");
                                 break;
                             }
@@ -178,7 +178,7 @@ namespace Melmedex.Rsm.Arc.Master
             // True is returned only when every requested unit has a machine.
             if (requestedCores == 0)
             {
-                LogService.Debug("Job {0} can be submitted.", ((IPostRequestEntry)job).JobNumber);
+                LogService.Debug("Job {0} can be submitted.", job.JobNumber);
                 return true;
             }
 
@@ -194,9 +194,9 @@ namespace Melmedex.Rsm.Arc.Master
         private static void SetJobToBeSubmitted(IJobEntry job, IEnumerable<Melmedex.Rsm.Utilities.Credentials.DataEntityPair<MachineResources>> machineInfo)
         {
             job.Status = JobStatus.Submitted;
-            ((ISubmittableJobEntry)job).AssignedResources = machineInfo.ToList().AsReadOnly();
+            job.AssignedResources = machineInfo.ToList().AsReadOnly();
             string assignedNodeNumbers = string.Empty;
-            foreach (var machine in ((ISubmittableJobEntry)job).AssignedResources)
+            foreach (var machine in job.AssignedResources)
             {
                 // ARC_NODES holds key and unit-count pairs joined by ':'. For example, two
                 // machines n1 with 3 units and n2 with 2 units give "n1:3:n2:2" once the trailing
@@ -207,7 +207,7 @@ namespace Melmedex.Rsm.Arc.Master
             //remove the extra ':'
             assignedNodeNumbers = assignedNodeNumbers.Remove(assignedNodeNumbers.Length - 1, 1);
 
-            ((ConvertibleDictionary<ConvertibleString, ConvertibleString>)job.Environment).DictionaryData[(ConvertibleString)"ARC_NODES"] = (ConvertibleString)assignedNodeNumbers;
+            job.Environment.DictionaryData[(ConvertibleString)"ARC_NODES"] = (ConvertibleString)assignedNodeNumbers;
         }
 
         /// <summary>
@@ -229,8 +229,8 @@ namespace Melmedex.Rsm.Arc.Master
         {
             // This restores the state the job had before SetJobToBeSubmitted ran.
             job.Status = JobStatus.Queued;
-            ((ISubmittableJobEntry)job).AssignedResources = new List<Melmedex.Rsm.Utilities.Credentials.DataEntityPair<MachineResources>>().AsReadOnly();
-            if (((ConvertibleDictionary<ConvertibleString, ConvertibleString>)job.Environment).DictionaryData.ContainsKey(new ConvertibleString("ARC_NODES"))) ((ConvertibleDictionary<ConvertibleString, ConvertibleString>)job.Environment).DictionaryData.Remove(new ConvertibleString("ARC_NODES"));
+            job.AssignedResources = new List<Melmedex.Rsm.Utilities.Credentials.DataEntityPair<MachineResources>>().AsReadOnly();
+            if (job.Environment.DictionaryData.ContainsKey(new ConvertibleString("ARC_NODES"))) job.Environment.DictionaryData.Remove(new ConvertibleString("ARC_NODES"));
         }
     }
 }
