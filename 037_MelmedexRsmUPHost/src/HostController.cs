@@ -69,10 +69,10 @@ namespace Melmedex.Rsm.UPHost
             var address = string.Format("tcp://localhost:{0}/UserProxy", port);
             // Construct a proxy for use through the well-known-object type 
 
-            var p = Activator.GetObject(typeof(UserProxy), address) as UserProxy;
-            if (p != null)
+            var userProxy = Activator.GetObject(typeof(UserProxy), address) as UserProxy;
+            if (userProxy != null)
             {
-                p.Dispose();
+                userProxy.Dispose();
             }
             if (ApplicationConfiguration.EnableDevelopmentFunctionality)
             {
