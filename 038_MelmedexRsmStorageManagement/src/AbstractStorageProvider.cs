@@ -472,8 +472,7 @@ namespace Melmedex.Rsm.StorageManagement
             // Truncates toward zero, so 999 of 1000 bytes gives 99, not 100. A zero total gives
             // NaN or infinity before the cast.
             double resultF = ((double)sizeTransferred / totalSize) * 100.0;
-            int percent = (int)resultF;
-            return percent;
+            return (int)resultF;
         }
 
         #region Dispose

@@ -24,9 +24,9 @@ namespace Melmedex.Rsm.StorageManagement
             {
                 // The storage management object is chosen from the architecture recorded in the
                 // storage id.
-                IStorageManagement storageAndTransferOptions = StorageUtilities.CreateStorageManagementObject(StorageManagementFactory, StorageId);
+                IStorageManagement storageManagement = StorageUtilities.CreateStorageManagementObject(StorageManagementFactory, StorageId);
 
-                IContentsResult storageContents = storageAndTransferOptions.Contents(StorageId.RealId);
+                IContentsResult storageContents = storageManagement.Contents(StorageId.RealId);
                 // Contents messages are written to the job history before the result is built, and
                 // only files are passed on to the caller.
                 HistoryManager.UpdateLog(StorageId, storageContents.LogMessages);

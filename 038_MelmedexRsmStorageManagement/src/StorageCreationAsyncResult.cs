@@ -48,9 +48,9 @@ namespace Melmedex.Rsm.StorageManagement
                     throw new ArgumentException(Message.Format("Cluster configuration does not exist."));
                 }
 
-                IStorageManagement storageAndTransferOptions = StorageUtilities.CreateStorageManagementObject(StorageManagementFactory, clusterConfig.ClusterType, clusterConfig.FileTransferOption);
+                IStorageManagement storageManagement = StorageUtilities.CreateStorageManagementObject(StorageManagementFactory, clusterConfig.ClusterType, clusterConfig.FileTransferOption);
 
-                ICreationResult creationResult = storageAndTransferOptions.Create(StorageUtilities.CreateStorageRequirements(storageAndTransferOptions.Architecture, clusterConfig));
+                ICreationResult creationResult = storageManagement.Create(StorageUtilities.CreateStorageRequirements(storageManagement.Architecture, clusterConfig));
                 Id id = Id.CreateNewJobId();
                 id.RealId = creationResult.StorageId;
                 // An empty or null storage id leaves the job marked as not fully defined.
@@ -58,7 +58,7 @@ namespace Melmedex.Rsm.StorageManagement
                 // History is created before the log is updated so the messages have a record to
                 // attach to.
                 HistoryManager.CreateHistory(id, clusterConfig);
-                HistoryManager.UpdateLog(id, (IEnumerable<ILogMessage>)creationResult.LogMessages);
+                HistoryManager.UpdateLog(id, creationResult.LogMessages);
 
                 // Success is reported only when the back end reports success and returned a storage id.
                 return new StorageCreationResult(creationResult.Success && id.FullyDefined, id);

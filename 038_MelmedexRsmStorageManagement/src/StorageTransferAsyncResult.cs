@@ -75,7 +75,7 @@ namespace Melmedex.Rsm.StorageManagement
         {
             // Maps the client-side direction enum onto the transfer package's own enum; any value
             // other than Upload becomes Download.
-            var package = new TransferPackage(direction == FileTransferDirection.Upload ? TransferDirection.Upload : TransferDirection.Download, StorageArchitecture.Undefined)
+            return new TransferPackage(direction == FileTransferDirection.Upload ? TransferDirection.Upload : TransferDirection.Download, StorageArchitecture.Undefined)
             {
                 LocalPath = localDirectory,
                 Files = fhd.GetAllSearchPatterns(direction),
@@ -83,8 +83,6 @@ namespace Melmedex.Rsm.StorageManagement
                 TrackUploadFiles = fhd.TrackUploadedFiles,
                 Volatile = fhd.VolatileFiles
             };
-
-            return package;
         }
     }
 }

@@ -158,9 +158,7 @@ namespace Melmedex.Rsm.StorageManagement
                 var dummyPassword = new SecureStringWrapper(false);
                 // Here SubmitHost must be a full absolute URI, unlike the bare-host case above, or
                 // the Uri constructor throws.
-                var requirements = new EkmStorageRequirements(new Uri(clusterConfiguration.SubmitHost), IdentityHelper.CurrentIdentity, dummyPassword, nativeOptionsTokens[0], nativeOptionsTokens[1]);
-
-                return requirements;
+                return new EkmStorageRequirements(new Uri(clusterConfiguration.SubmitHost), IdentityHelper.CurrentIdentity, dummyPassword, nativeOptionsTokens[0], nativeOptionsTokens[1]);
             }
 
             // Any architecture not handled above, Azure included, ends up here.

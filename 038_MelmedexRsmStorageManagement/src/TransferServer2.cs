@@ -226,10 +226,10 @@ namespace Melmedex.Rsm.StorageManagement
            int bufferSize,
            bool overwrite)
         {
-            string relPath = PathHelper.Combine(true, directory, relativeFileName);
-            relPath = PathHelper.ExpandEnvironmentVariables(relPath, true);
+            string fullPath = PathHelper.Combine(true, directory, relativeFileName);
+            fullPath = PathHelper.ExpandEnvironmentVariables(fullPath, true);
 
-            if (!overwrite && File.Exists(relPath))
+            if (!overwrite && File.Exists(fullPath))
             {
                 // Since we're not supposed to overwrite the file, the caller still
                 // needs to check whether the file size and timestamp match with what's
@@ -273,9 +273,9 @@ namespace Melmedex.Rsm.StorageManagement
            string relativeFileName,
            int bufferSize)
         {
-            string relPath = PathHelper.Combine(true, directory, relativeFileName);
-            relPath = PathHelper.ExpandEnvironmentVariables(relPath, true);
-            if (!File.Exists(relPath))
+            string fullPath = PathHelper.Combine(true, directory, relativeFileName);
+            fullPath = PathHelper.ExpandEnvironmentVariables(fullPath, true);
+            if (!File.Exists(fullPath))
             {
                 return new SocketOpenResult { Status = FileOpenStatus.FileDoesNotExist };
             }
@@ -382,15 +382,15 @@ namespace Melmedex.Rsm.StorageManagement
         /// <returns>Whether the file on disk has been changed.</returns>
         public bool CompressFileIfNeeded(string directory, string relativeFileName, long compressionThreshold)
         {
-            string relPath = PathHelper.Combine(true, directory, relativeFileName);
-            relPath = PathHelper.ExpandEnvironmentVariables(relPath, true);
-            if (!File.Exists(relPath))
+            string fullPath = PathHelper.Combine(true, directory, relativeFileName);
+            fullPath = PathHelper.ExpandEnvironmentVariables(fullPath, true);
+            if (!File.Exists(fullPath))
             {
                 return false;
             }
 
             var result = Utilities.CompressFile(
-               relPath,
+               fullPath,
                Melmedex.Rsm.Utilities.Compression.Utilities.CompressedOutputFileExtension,
                compressionThreshold,
                true,

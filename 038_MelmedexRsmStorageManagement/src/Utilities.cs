@@ -46,11 +46,11 @@ namespace Melmedex.Rsm.StorageManagement
       try
       {
         // Start transfer
-        bool sizeCheck;
-        transferId = transferClient.TransferFiles(package, out sizeCheck);
-        // When sizeCheck is true, the package has been queued and not started at once, so the
+        bool isQueued;
+        transferId = transferClient.TransferFiles(package, out isQueued);
+        // When isQueued is true, the package has been queued and not started at once, so the
         // caller is told before polling begins.
-        if (sizeCheck)
+        if (isQueued)
         {
           messages.Add(new LogMessage(LogMessageType.Information, LogMessageSource.Client, 0,
             Message.Format("File transfer package is queued.")));
@@ -441,10 +441,10 @@ namespace Melmedex.Rsm.StorageManagement
       List<string> toNotInclude = exclusions != null ? exclusions.ToList() : new List<string>();
       // The exclusion names are resolved to real files first. That set becomes the literal
       // exclusion list for the include search.
-      var previouslyUploadedFiles = FindLocalMatchingFiles(searchDirectory, toNotInclude, null, null, makeRelative).ToList();
+      var excludedFiles = FindLocalMatchingFiles(searchDirectory, toNotInclude, null, null, makeRelative).ToList();
       // Only this search uses the upload record, so unchanged earlier uploads of plain files are
       // dropped here.
-      var matchedPatterns = FindLocalMatchingFiles(searchDirectory, toInclude, previouslyUploadedFiles, originalUploadedFileinfo, makeRelative);
+      var matchedPatterns = FindLocalMatchingFiles(searchDirectory, toInclude, excludedFiles, originalUploadedFileinfo, makeRelative);
 
       // Also search for ".gz" versions of the files (except for those that already are ".gz" and
       // those that were already found). This doubles the amount of searching, but who said
@@ -463,10 +463,10 @@ namespace Melmedex.Rsm.StorageManagement
 
       // The same exclusions, with the compressed extension added, are resolved so that compressed
       // copies of excluded files are also left out.
-      previouslyUploadedFiles = FindLocalMatchingFiles(searchDirectory, toNotInclude, null, null, makeRelative).ToList();
+      excludedFiles = FindLocalMatchingFiles(searchDirectory, toNotInclude, null, null, makeRelative).ToList();
       // The compressed pass gets no upload record, so compressed files are never skipped as
       // previously uploaded.
-      var matchedCompressedFiles = FindLocalMatchingFiles(searchDirectory, expandedIncludeList, previouslyUploadedFiles, null, makeRelative);
+      var matchedCompressedFiles = FindLocalMatchingFiles(searchDirectory, expandedIncludeList, excludedFiles, null, makeRelative);
 
       // To add, need to strip off the ".gz".
       foreach (string srcFileName in matchedCompressedFiles.Where(compressedFile => !matchedPatterns.Contains(compressedFile.Substring(
@@ -508,11 +508,11 @@ namespace Melmedex.Rsm.StorageManagement
       }
 
       HashSet<string> matches = new HashSet<string>();
-      foreach (string sharedFileName in patterns)
+      foreach (string pattern in patterns)
       {
         // Each pattern searches all subdirectories. Overlapping patterns are deduplicated by the
         // HashSet.
-        string[] files = FileUtilities.TryDirectoryGetFiles(searchDirectory, sharedFileName, SearchOption.AllDirectories);
+        string[] files = FileUtilities.TryDirectoryGetFiles(searchDirectory, pattern, SearchOption.AllDirectories);
         foreach (var file in files)
         {
           string fileToCheck = makeRelative ? PathHelper.StripOffBaseDirectory(searchDirectory, file) : file;
@@ -534,11 +534,11 @@ namespace Melmedex.Rsm.StorageManagement
             FileInfo fileInfo = new FileInfo(file);
             // A recorded size of -1 matches any length. It is the value used for compressed
             // entries.
-            bool canBeSkipped = originalUploadFileInfo.Item2 == -1 || originalUploadFileInfo.Item2 == fileInfo.Length;
+            bool sizeMatches = originalUploadFileInfo.Item2 == -1 || originalUploadFileInfo.Item2 == fileInfo.Length;
             // Allow some small difference in seconds, perhaps not deployed to the second
-            bool canBeSkipped2 = (fileInfo.LastWriteTimeUtc <= originalUploadFileInfo.Item1.AddSeconds(1)
-                               && fileInfo.LastWriteTimeUtc >= originalUploadFileInfo.Item1.AddSeconds(-1));
-            if (canBeSkipped && canBeSkipped2)
+            bool timeMatches = (fileInfo.LastWriteTimeUtc <= originalUploadFileInfo.Item1.AddSeconds(1)
+                             && fileInfo.LastWriteTimeUtc >= originalUploadFileInfo.Item1.AddSeconds(-1));
+            if (sizeMatches && timeMatches)
             {
               continue;
             }

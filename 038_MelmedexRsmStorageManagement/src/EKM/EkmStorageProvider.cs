@@ -67,17 +67,17 @@ namespace Melmedex.Rsm.StorageManagement.EKM
         /// </summary>
         protected override long DoTransfer()
         {
-            string workspace;
+            string url;
             string userName;
-            string machinePath;
-            string machine;
+            string workspace;
+            string connectionName;
             string jobSpaceId;
-            // Only the machine and job space id are used here; the other parts are parsed and
-            // ignored.
-            EkmStorageManagement.ParseEkmStorageId(_package.RemotePath, out workspace, out userName, out machinePath, out machine, out jobSpaceId);
+            // Only the connection name and job space id are used here; the other parts are parsed
+            // and ignored.
+            EkmStorageManagement.ParseEkmStorageId(_package.RemotePath, out url, out userName, out workspace, out connectionName, out jobSpaceId);
             // Must come before the transfer, because UploadFiles and DownloadFiles throw if the
             // raw service has not been created.
-            CheckConnectionAndCreateServiceObject(machine);
+            CheckConnectionAndCreateServiceObject(connectionName);
             // Check direction - default is download
 
             if (_package.Direction == TransferDirection.Upload)
@@ -109,15 +109,15 @@ namespace Melmedex.Rsm.StorageManagement.EKM
                 throw new ArgumentNullException("location");
             }
 
-            string workspace;
+            string url;
             string userName;
-            string machinePath;
-            string machine;
+            string workspace;
+            string connectionName;
             string jobSpaceId;
-            EkmStorageManagement.ParseEkmStorageId(location, out workspace, out userName, out machinePath, out machine, out jobSpaceId);
-            // Throws if no configuration matches the machine name or the connection cannot be
+            EkmStorageManagement.ParseEkmStorageId(location, out url, out userName, out workspace, out connectionName, out jobSpaceId);
+            // Throws if no configuration matches the connection name or the connection cannot be
             // opened.
-            CheckConnectionAndCreateServiceObject(machine); // throws
+            CheckConnectionAndCreateServiceObject(connectionName); // throws
 
             // The creation data uses the temp folder and fixed names; only the returned job space
             // id is kept.
@@ -132,13 +132,13 @@ namespace Melmedex.Rsm.StorageManagement.EKM
         /// </summary>
         public override void DeleteStorage(string location)
         {
-            string workspace;
+            string url;
             string userName;
-            string machinePath;
-            string machine;
+            string workspace;
+            string connectionName;
             string jobSpaceId;
-            EkmStorageManagement.ParseEkmStorageId(location, out workspace, out userName, out machinePath, out machine, out jobSpaceId);
-            CheckConnectionAndCreateServiceObject(machine); // throws
+            EkmStorageManagement.ParseEkmStorageId(location, out url, out userName, out workspace, out connectionName, out jobSpaceId);
+            CheckConnectionAndCreateServiceObject(connectionName); // throws
 
             // The job space is released on the Portal rather than deleted file by file.
             _rawService.ReleaseJobSpace(jobSpaceId);

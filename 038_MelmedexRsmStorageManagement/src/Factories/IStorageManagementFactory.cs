@@ -6,12 +6,12 @@ namespace Melmedex.Rsm.StorageManagement.Factories
     public interface IStorageManagementFactory
     {
         /// <summary>
-        /// Creates a new RSM storage management (Windows / SMB / UNC shares).
+        /// Creates a new RSM storage management (socket connection to the UserProxy).
         /// </summary>
         IStorageManagement CreateRsmStorageManagement();
 
         /// <summary>
-        /// Creates a new SCP storage management over SSH.
+        /// Creates a new storage management that copies files through the file system (Windows / SMB / UNC shares).
         /// </summary>
         IStorageManagement CreateFileCopyStorageManagement();
 

@@ -169,7 +169,7 @@ namespace Melmedex.Rsm.StorageManagement.SSH
 
             messages.Add(new LogMessage(LogMessageType.Normal, LogMessageSource.Client, 0, "Storage contents:"));
             // Each file is indented four spaces under the heading line.
-            messages.AddRange(files.Select(file => new LogMessage(LogMessageType.Normal, LogMessageSource.Client, 0, "    " + file)).Cast<ILogMessage>().ToList());
+            messages.AddRange(files.Select(file => new LogMessage(LogMessageType.Normal, LogMessageSource.Client, 0, "    " + file)).ToList());
 
             return new ContentsResult(true, files, messages);
         }

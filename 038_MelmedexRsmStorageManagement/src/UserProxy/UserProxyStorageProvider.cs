@@ -129,7 +129,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy
             // When the directory exists here it is listed directly even if a server is available,
             // which avoids a remote call.
             ReadOnlyCollection<string> files = Directory.Exists(package.RemotePath) ?
-                Utilities.GetLocalMatchingFiles(package, package.RemotePath, true, true) // multifiles, bCase
+                Utilities.GetLocalMatchingFiles(package, package.RemotePath, true, true) // makeRelative, excludePreviouslyUploadedFiles
                 : server.GetMatchingFiles(package);
 
             // No matches is only a warning, and the empty collection is still returned.

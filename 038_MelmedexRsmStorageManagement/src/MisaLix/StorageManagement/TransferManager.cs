@@ -674,8 +674,7 @@ namespace Melmedex.Rsm.StorageManagement
                 {
                     try
                     {
-                        var queued = _transferQueue.First(p => p.Id == id);
-                        return queued;
+                        return _transferQueue.First(p => p.Id == id);
                     }
                     catch (InvalidOperationException) //must not be found in queue
                     {

@@ -146,7 +146,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
          // The header and one indented line per file give a readable listing in the returned
          // messages.
          messages.Add(new LogMessage(LogMessageType.Information, LogMessageSource.All, 0, "Storage contents:"));
-         messages.AddRange((from file in files select(new LogMessage(LogMessageType.Information, LogMessageSource.All, 0, "    " + file)) ).Cast<ILogMessage>());
+         messages.AddRange((from file in files select(new LogMessage(LogMessageType.Information, LogMessageSource.All, 0, "    " + file)) ));
 
          return new ContentsResult(true, files, messages);
       }

@@ -704,7 +704,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
       /// the path itself on Unix when it exists (null otherwise), and otherwise a UNC path built
       /// from the share base.
       /// </summary>
-      internal static string GetNetworkShareForRemotePath(string machineName, string remotePath, string appSettingName, ITransferServer queryRemoteServer)
+      internal static string GetNetworkShareForRemotePath(string machineName, string remotePath, string networkShareName, ITransferServer queryRemoteServer)
       {
          if (string.IsNullOrEmpty(remotePath))
             throw new ArgumentNullException("remotePath");
@@ -724,7 +724,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.OS
          }
 
          // basic strategy: determine the shared directory that (hopefully) is mapped to remotePath
-         string uncBase = PathHelper.BaseUncForOSTransfer(machineName, appSettingName);
+         string uncBase = PathHelper.BaseUncForOSTransfer(machineName, networkShareName);
          // By default only the last path segment is appended to the share base. For example, with
          // base \\host\RSM and remote path D:\jobs\j1 the result is \\host\RSM\j1.
          string relativePath = Path.GetFileName(remotePath);

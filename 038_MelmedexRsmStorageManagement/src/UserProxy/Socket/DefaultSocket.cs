@@ -69,8 +69,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
 
         public int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
         {
-            var bytesTransferred = _socket.Send(buffer, offset, size, socketFlags);
-            return bytesTransferred;
+            return _socket.Send(buffer, offset, size, socketFlags);
         }
 
         public int Receive(byte[] buffer, int offset, int size, SocketFlags socketFlags)

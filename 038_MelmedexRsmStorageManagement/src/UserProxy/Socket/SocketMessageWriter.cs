@@ -25,8 +25,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
             // Close flushes the writer. ToArray still works on a closed MemoryStream, but the
             // writer cannot be used after this.
             Close();
-            var data = _ms.ToArray();
-            return data;
+            return _ms.ToArray();
         }
     }
 }

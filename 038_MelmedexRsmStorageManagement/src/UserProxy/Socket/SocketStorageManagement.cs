@@ -142,14 +142,14 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
         public override string UpdatePersistedStorageId(string id, int port)
         {
             var platformId = StorageIdUtilities.PlatformDependentId(id);
-            int p;
+            int currentPort;
             string machine;
             string directory;
-            ParseStorageId(platformId, out machine, out p, out directory);
+            ParseStorageId(platformId, out machine, out currentPort, out directory);
 
             // A new id is built only when the port changes. Otherwise the original persisted id is
             // returned unchanged.
-            if (p != port)
+            if (currentPort != port)
             {
                 return StorageIdUtilities.CreatePersistableId(GetArchitecture(), CreateSocketStorageId(machine, port, directory));
             }
@@ -178,7 +178,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
 
             var messages = new List<ILogMessage>();
             messages.Add(new LogMessage(LogMessageType.Default, LogMessageSource.Client, 0, "Storage contents:"));
-            messages.AddRange(matches.Select(file => new LogMessage(LogMessageType.Default, LogMessageSource.Client, 0, "    " + file)).Cast<ILogMessage>());
+            messages.AddRange(matches.Select(file => new LogMessage(LogMessageType.Default, LogMessageSource.Client, 0, "    " + file)));
 
             return new ContentsResult(true, matches, messages);
         }

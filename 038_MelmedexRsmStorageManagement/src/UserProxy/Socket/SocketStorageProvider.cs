@@ -390,9 +390,8 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
 
                 string fullRemotePath = UnixPath.Combine(_package.RemotePath, relativeFilename);
 
-                SocketOpenResult result = server.OpenUploadSocket(_package.RemotePath, relativeFilename, bufferSize,
+                status = server.OpenUploadSocket(_package.RemotePath, relativeFilename, bufferSize,
                     _package.Overwrite);
-                status = result;
                 //Log error, if file is not allow to be overwritten ...
                 if (status.Status == FileOpenStatus.FileAlreadyExists)
                 {
@@ -411,10 +410,9 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                         _package.Machine, status.Port,
                         _bufferSize))
                 {
-                    long numberOfBytesTransferred = TransferFileOverSocket(server, transferer,
+                    return TransferFileOverSocket(server, transferer,
                         SocketTransferMode.Send,
                         _cancelEvent);
-                    return numberOfBytesTransferred;
                 }
             }
             catch (ThreadAbortException)
@@ -594,8 +592,8 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
 
             // The relative name comes from the server, so the combined path is checked to make
             // sure it stays under clientDir before anything is written.
-            string localDir = UnixPath.Combine(clientDir, relativeFile);
-            if (!IsWithinDirectory(clientDir, localDir))
+            string localFilePath = UnixPath.Combine(clientDir, relativeFile);
+            if (!IsWithinDirectory(clientDir, localFilePath))
                 throw new InvalidOperationException(
                     Message.Format("File {0} is outside of the local directory {1}", relativeFile, clientDir));
 
@@ -612,7 +610,7 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
 
                 try
                 {
-                    string directory = Path.GetDirectoryName(localDir);
+                    string directory = Path.GetDirectoryName(localFilePath);
                     // Creates any subdirectories the relative path needs, on every attempt.
                     if (directory != null && !Directory.Exists(directory))
                         Directory.CreateDirectory(directory);
@@ -620,8 +618,8 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                     if (retry == 0)
                     {
                         AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
-                            Message.Format("Downloading file: {0}", localDir)));
-                        if (File.Exists(localDir))
+                            Message.Format("Downloading file: {0}", localFilePath)));
+                        if (File.Exists(localFilePath))
                             AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
                                 Message.Format("Overwriting local file.")));
                     }
@@ -726,8 +724,8 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                     {
                         // A failed attempt removes the partial local file so a truncated file is
                         // never left behind. Delete errors are logged and do not stop the retry.
-                        if (downloadFailed && File.Exists(localDir))
-                            File.Delete(localDir);
+                        if (downloadFailed && File.Exists(localFilePath))
+                            File.Delete(localFilePath);
                     }
                     catch (Exception ex)
                     {
@@ -747,13 +745,13 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                     _error = TransferError.ConnectionLost;
                     throw new InvalidOperationException(
                         Message.Format(
-                            "Failed transfer of {0} after trying {1} times", localDir,
+                            "Failed transfer of {0} after trying {1} times", localFilePath,
                             _maxRetries));
                 }
 
                 retry++;
                 AddMessage(new LogMessage(LogMessageType.FileHandling, LogMessageSource.UserProxy,
-                    SystemMessage.Format("        Retrying downloading file {0}, {1} times", localDir, retry + 1)));
+                    SystemMessage.Format("        Retrying downloading file {0}, {1} times", localFilePath, retry + 1)));
             }
 
             return numberOfBytesTransferred;
@@ -826,11 +824,10 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
             try
             {
                 // Open a socket for transferring response files output
-                SocketOpenResult result = server.OpenDownloadSocket(remoteDirectory, relativeFileName, _bufferSize);
+                status = server.OpenDownloadSocket(remoteDirectory, relativeFileName, _bufferSize);
 
                 // Deal with a situation when a file does not exist on UserProxy machine
                 // This case is valid and reported as success
-                status = result;
                 if (status.Status == FileOpenStatus.FileDoesNotExist)
                 {
                     AddMessage(new LogMessage(LogMessageType.Warning, LogMessageSource.UserProxy,

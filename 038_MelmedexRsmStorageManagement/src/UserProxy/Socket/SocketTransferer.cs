@@ -795,17 +795,17 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
                         throw new OverflowException("size of message too large for buffer");
                     }
 
-                    int data = ReceiveData(_socket, _buffer, 0, msgSize);
+                    int totalReceived = ReceiveData(_socket, _buffer, 0, msgSize);
 
-                    while (data < msgSize)
+                    while (totalReceived < msgSize)
                     {
-                        int dataRead = ReceiveData(_socket, _buffer, data, msgSize - data);
+                        int dataRead = ReceiveData(_socket, _buffer, totalReceived, msgSize - totalReceived);
                         if (dataRead == 0)
                         {   // Should never happen
                             break;
                         }
 
-                        data += dataRead;
+                        totalReceived += dataRead;
                     }
 
                     // Do not use msgSize beyond this point, since _buffer includes garbage from the previous read
