@@ -20,7 +20,7 @@ namespace Melmedex.Rsm.UI.JobMonitor
         [STAThread]
         static void Main(string[] args)
         {
-            // false selects the standard, non-administrative startup mode.
+            // false starts the job monitor rather than the cluster configuration window.
             Core.Program.SubMain(args, false);
         }
     }

@@ -22,7 +22,7 @@ namespace Melmedex.Rsm.UI.JobMonitorConsole
         [STAThread]
         static void Main(string[] args)
         {
-            // The false argument runs the shared startup in non-interactive mode.
+            // The false argument starts the job monitor rather than the cluster configuration window.
             Core.Program.SubMain(args, false);
         }
         

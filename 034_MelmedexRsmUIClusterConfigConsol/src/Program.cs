@@ -27,7 +27,7 @@ namespace Melmedex.Rsm.UI.ClusterConfigConsole
         static void Main(string[] args)
         {
 
-            // The true argument selects console mode for the shared startup routine.
+            // The true argument starts the cluster configuration window rather than the job monitor.
             Melmedex.Rsm.UI.Core.Program.SubMain(args, true);
         }
         #endregion
