@@ -396,16 +396,16 @@ namespace Melviren.Deployment.RSMUnconfigure
             // The cluster master and node flags appear in the usage line only in advanced mode.
             // Without it, the empty placeholders leave extra spaces in the "{0} {1} {2}" string.
             Console.WriteLine();
-            var advFlag = "";
+            var masterFlag = "";
             var nodeFlag = "";
             if (showAdvanced)
             {
-                advFlag = ArcMasterFlag;
+                masterFlag = ArcMasterFlag;
                 nodeFlag = ArcNodeFlag;
             }
             // SystemMessage formats the command-line syntax, while the lines of help text below go
             // through Message.
-            var flags = SystemMessage.Format("{0} {1} {2} -help", LauncherFlag, advFlag, nodeFlag);
+            var flags = SystemMessage.Format("{0} {1} {2} -help", LauncherFlag, masterFlag, nodeFlag);
             if (Environment.OSVersion.Platform == PlatformID.Unix)
             {
                 Console.WriteLine(Message.Format("Usage: {0}", "rsmunconfig " + flags));

@@ -222,9 +222,8 @@ namespace Melviren.Deployment.RSMConfigure
             Console.WriteLine(Melmedex.Rsm.Utilities.Locale.Message.Format("Addresses for {0}", Dns.GetHostName()));
             foreach (IPAddress ip in ips)
             {
-                var af = ip.AddressFamily;
                 // Only the address family of each DNS address is printed, not the address itself.
-                Console.WriteLine("{0}", af.ToString());
+                Console.WriteLine("{0}", ip.AddressFamily.ToString());
             }
         }
 
@@ -311,8 +310,7 @@ namespace Melviren.Deployment.RSMConfigure
             const string genScriptExe = "generate_service_script";
             string generateServiceScript = Path.Combine(scriptDir, genScriptExe);
 
-            string arguments = args;
-            StartProcess(generateServiceScript, arguments, workingdir);
+            StartProcess(generateServiceScript, args, workingdir);
         }
 
         private static void InstallLinuxDaemon(string scriptDir, string args)
@@ -322,9 +320,8 @@ namespace Melviren.Deployment.RSMConfigure
             var installDaemonExe = Path.Combine(scriptDir, "install_daemon");
 
             // run from the script directory
-            string arguments = args;
             // Each daemon installer runs with its own script directory as the working directory.
-            StartProcess(installDaemonExe, arguments, scriptDir);
+            StartProcess(installDaemonExe, args, scriptDir);
         }
 
 
