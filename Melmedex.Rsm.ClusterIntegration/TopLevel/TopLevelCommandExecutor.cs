@@ -169,7 +169,7 @@ internal ITopLevelCommandResults Run(IJobHandle jobHandle, string workingDirecto
 	// Run the pre run commands
 	TransformationChainData preAndPostOperationTransformationChain = _topLevelCommand.TransformationData.PreAndPostTransformationChain;
 	var preRunVariableOutputDictionary = new VariableDictionary(initialVariablesForPreAndPostOperations);
-	var preRunOperationResults = RunExternalOperationCollection(jobHandle, _topLevelCommand.PreCommands, workingDirectory, preAndPostOperationTransformationChain.ChainData, preRunVariableOutputDictionary);
+	var preRunOperationResults = RunExternalOperationCollection(jobHandle, _topLevelCommand.PreCommands, workingDirectory, preAndPostOperationTransformationChain.ChainData, preRunVariableOutputDictionary, false);
 
 	bool shouldHaltExecution = preRunOperationResults.Item1;
 
@@ -363,11 +363,8 @@ private static void UpdateVariableDictionaryWithAdditionsOnly(IDictionary<string
 /// Used for process this ExternalCommandData.
 /// </param>
 /// <param name="variables">For the output variables.</param>
+/// <param name="shouldHaltExecution">Whether execution is already halted when the collection starts.</param>
 /// <returns>Item1 = ShouldHaltExecution, Item2 = Results of running the operation, Item3 = output variables</returns>
-private Tuple<bool, IEnumerable<IExternalOperationResults>, IDictionary<string, VariableValue>> RunExternalOperationCollection(IJobHandle jobHandle, IEnumerable<IExternalOperationData> operationDataCollection, string workingDirectory, IEnumerable<IExternalOperationTransformationData> transformationDatas, IDictionary<string, VariableValue> variables) {
-	return RunExternalOperationCollection(jobHandle, operationDataCollection, workingDirectory, transformationDatas, variables, false);
-}
-
 private Tuple<bool, IEnumerable<IExternalOperationResults>, IDictionary<string, VariableValue>> RunExternalOperationCollection(IJobHandle jobHandle, IEnumerable<IExternalOperationData> operationDataCollection, string workingDirectory, IEnumerable<IExternalOperationTransformationData> transformationDatas, IDictionary<string, VariableValue> variables, bool shouldHaltExecution) {
 	var results = new List<IExternalOperationResults>();
 	List<IExternalOperationTransformationData> transformationDataList = transformationDatas.ToList();
