@@ -77,9 +77,8 @@ namespace Melmedex.Rsm.Arc.Master
                     {
                         LogService.Error("Failed to Update Execution node load with loadEntry: " + receivedDataObject.Key);
                         LogService.LogException(ex);
-                        // After this failure reply, the "no_response" reply below is still written
-                        // to the same stream. The node therefore receives two replies.
                         Utilities.Communication.Utilities.ReturnMessageToStreamCallingCommand(sslStream, "remote_operation_failed", (byte)MessageIntent.SlaveUpdatedLoad);
+                        break;
                     }
                     Utilities.Communication.Utilities.ReturnMessageToStreamCallingCommand(sslStream, "no_response", (byte)MessageIntent.SlaveUpdatedLoad);
                     break;
