@@ -501,6 +501,7 @@ namespace Melmedex.Rsm.GeneralUtilities.FileSystem
                     }
                     currentPtr = new IntPtr((currentPtr.ToInt64()) + structSize);
                 }
+                NativeMethods.NetApiBufferFree(pointerStruct);
             }
             else
             {
