@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.StorageManagement;
+using Melmedex.Rsm.StorageManagement.UserProxy.OS;
+using Melmedex.Rsm.StorageManagement.UserProxy.Socket;
 using Melmedex.Rsm.Utilities;
 using Xunit;
 
@@ -91,6 +93,43 @@ namespace Melmedex.Rsm.Tests
             finally
             {
                 Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
+        public void TransferPathsExpandTheirEnvironmentVariables()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "rsm038_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            Environment.SetEnvironmentVariable("RSM038_DIR", root);
+            try
+            {
+                // A base directory given as a variable is expanded before it must be rooted.
+                File.WriteAllText(Path.Combine(root, "a.dat"), "input");
+                using (var transferer = new SocketTransferer(SocketTransferMode.Send, "$RSM038_DIR", "a.dat", 1024))
+                {
+                    Assert.Equal(Path.Combine(root, "a.dat"), transferer.LocalFilePath);
+                }
+
+                // The path asked for is expanded, not the package's remote path.
+                var package = new TransferPackage(TransferDirection.Upload) { Machine = "localhost", RemotePath = "/package" };
+                var provider = new ExpandingProvider(package);
+                Assert.Equal(Path.Combine(root, "sub"), provider.Expand("$RSM038_DIR/sub"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("RSM038_DIR", null);
+                Directory.Delete(root, true);
+            }
+        }
+
+        private sealed class ExpandingProvider : OperatingSystemStorageProvider
+        {
+            public ExpandingProvider(TransferPackage package) : base(1, package, m => { }, id => { }) { }
+
+            public string Expand(string remotePath)
+            {
+                return DoGetRemoteExpandedPath(remotePath);
             }
         }
 

@@ -66,9 +66,8 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy
         protected override string DoGetRemoteExpandedPath(string remotePath)
         {
             // The path is expanded by the transfer server, so variables resolve on the machine
-            // that holds the files; the argument is not read and the package remote path is used
-            // instead.
-            return this.TransferServer.GetExpandedPath(_package.RemotePath);
+            // that holds the files.
+            return this.TransferServer.GetExpandedPath(remotePath);
         }
 
         /// <summary>

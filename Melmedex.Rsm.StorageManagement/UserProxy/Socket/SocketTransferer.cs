@@ -131,14 +131,14 @@ namespace Melmedex.Rsm.StorageManagement.UserProxy.Socket
             LocalDirectory = baseDirectory;
 
             LocalFilePath = UnixPath.Combine(LocalDirectory, relativeFile);
-            if (!Path.IsPathRooted(LocalFilePath))
-                throw new ArgumentException("Path is not rooted");
 
             // Environment variable expansion is done to support passing arguments (e.g. -dir $FLUENT_INC/src -file /home/myname/myfile)
             if (LocalFilePath.IndexOfAny(new[] { '%', '$' }) != -1)  // no harm calling unnecessarily since implementation is checking for these characters, in the case of ExpandEnvironmentVariables(String) it is checking for presence of one character before calling Replace, else returns the origial string
             {
                 LocalFilePath = PathHelper.ExpandEnvironmentVariables(LocalFilePath, true);
             }
+            if (!Path.IsPathRooted(LocalFilePath))
+                throw new ArgumentException("Path is not rooted");
 
             if (mode == SocketTransferMode.Send && !File.Exists(LocalFilePath))
             {
