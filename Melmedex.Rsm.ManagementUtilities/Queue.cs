@@ -222,18 +222,27 @@ namespace Melmedex.Rsm.ManagementUtilities
                 throw new XmlException(Message.Format("enabled tag not found"));
             }
             Enabled = Boolean.Parse(node.InnerText);
+
+            // Files written before the cluster type was stored have no clusterType tag; those
+            // queues keep the default ClusterType.
+            node = xmlNode.SelectSingleNode("clusterType");
+            if (node != null)
+            {
+                ClusterType = (ClusterType)Enum.Parse(typeof(ClusterType), node.InnerText);
+            }
         }
 
         public override void ToXmlWriter(XmlTextWriter xml)
         {
-            // ClusterType and ReadOnly are not written, and FromTopLevelXmlNode does not read
-            // them. A queue read back has the default ClusterType and is editable.
+            // ReadOnly is not written, and FromTopLevelXmlNode does not read it. A queue read back
+            // is editable.
             xml.WriteStartElement(TopLevelTag);
             xml.WriteAttributeString("version", "1");
             xml.WriteElementString("name", Name);
             xml.WriteElementString("clusterConfigurationName", ClusterConfigurationName);
             xml.WriteElementString("clusterQueueName", ClusterQueueName);
             xml.WriteElementString("enabled", Enabled.ToString());
+            xml.WriteElementString("clusterType", ClusterType.ToString());
             xml.WriteEndElement();
         }
 #endregion

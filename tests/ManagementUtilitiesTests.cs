@@ -39,6 +39,14 @@ namespace Melmedex.Rsm.Tests
         }
 
         [Fact]
+        public void QueueKeepsItsClusterTypeThroughXml()
+        {
+            var reread = new Queue();
+            reread.FromXmlString(new Queue("q1", "all.q", "cfg1", ClusterType.SGE, true).ToString());
+            Assert.Equal(ClusterType.SGE, reread.ClusterType);
+        }
+
+        [Fact]
         public void JobHistoryRecordsFinishedJobAndAnswersQueries()
         {
             string dir = Path.Combine(Path.GetTempPath(), "rsm001h_" + Guid.NewGuid().ToString("N"));
