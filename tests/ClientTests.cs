@@ -73,6 +73,7 @@ namespace Melmedex.Rsm.Tests
             Assert.True(job.WaitForRunning().IsActive, Log(job));
             Assert.True(job.WaitForCompletion().Successful, Log(job));
             Assert.Equal(new[] { "submitted", "finished" }, _events);
+            Assert.False(PendingSubmitTracker.IsSubmissionPendingInExternalProcess(job.PersistableId));
             Assert.Contains("<command name=\"solve\">", File.ReadAllText(Path.Combine(_dir, "commands.xml")));
 
             IFinalizationClient finalized = InteractionFactory.CreateAuto(Requirements.CreateRsm()).ResumeFinalize(job.PersistableId.ToPersistableFormat());

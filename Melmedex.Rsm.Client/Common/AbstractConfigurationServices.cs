@@ -298,8 +298,8 @@ namespace Melmedex.Rsm.Client.Common
 
 		public virtual bool ValidateCredentialsWithClusterConfiguration(string clusterConfigurationName, bool launchUserProxy, bool clearIfInvalid)
 		{
-			// All three credential overloads ignore their arguments and forward a null id, so only
-			// the IPersistableId overload decides the outcome.
+			// This overload and the queue overload ignore their arguments and forward a null id, so
+			// only the IPersistableId overload decides the outcome.
 			return ValidateCredentials((IPersistableId)null);
 		}
 
@@ -315,7 +315,7 @@ namespace Melmedex.Rsm.Client.Common
 
 		public virtual bool ValidateCredentials(string persistedJobId)
 		{
-			return ValidateCredentials((IPersistableId)null);
+			return ValidateCredentials(InteractionFactory.ParseId(persistedJobId));
 		}
 
 		public virtual ReadOnlyCollection<string> GetCredentialsForDestination(string configuredQueue)

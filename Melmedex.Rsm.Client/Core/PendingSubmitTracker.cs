@@ -87,9 +87,9 @@ namespace Melmedex.Rsm.Client.Core
     /// <returns>True if the specified submitted job is in a pending submit state in an external process, false otherwise.</returns>
     public static bool IsSubmissionPendingInExternalProcess(IPersistableId idToCheck)
     {
-      // The result is the negation of the local cache lookup, so any id not active in this process
-      // is reported as pending elsewhere. A null id throws a NullReferenceException here.
-      return ActiveSubmitCache.GlobalActiveSubmitCache.IsActive(idToCheck.ToPersistableFormat()) == false;
+      // Submits of other processes are not tracked (see the class summary), and an id missing from
+      // the local cache says nothing about them, so no id is known to be pending elsewhere.
+      return false;
     }
     #endregion
 
