@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security;
 using System.Threading;
 using Melmedex.Rsm.JobManagement.Client;
+using Melmedex.Rsm.JobManagement.Utilities;
 using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.ManagementUtilities.History;
 using Melmedex.Rsm.ManagementUtilities.Jobs;
@@ -165,6 +166,29 @@ namespace Melmedex.Rsm.Tests
             string log = string.Join("\n", _history.GetLog(jobId, new Melmedex.Rsm.ManagementUtilities.Log.LogState()).Messages.Select(m => m.Message));
             Assert.Contains("Command Exit Code: 1", log);
             Assert.Contains("a.txt: No such file", log);
+        }
+
+        [Fact]
+        public void ForceRemotingMakesTheLocalHostNeedCredentials()
+        {
+            Assert.True(new DefaultCredentialValidator().ValidateCredentials("", null, _queue, "localhost"));
+            ForceRemoting(true);
+            try
+            {
+                Assert.False(new DefaultCredentialValidator().ValidateCredentials("", null, _queue, "localhost"));
+            }
+            finally
+            {
+                ForceRemoting(false);
+            }
+        }
+
+        // The JobManagement setting ForceRemoting, merged over the loaded settings.
+        private void ForceRemoting(bool on)
+        {
+            string file = Path.Combine(_root, "force.AppSettings.config");
+            File.WriteAllText(file, "<configuration><appSettings name=\"JobManagement\"><add key=\"ForceRemoting\" value=\"" + (on ? "true" : "false") + "\" /></appSettings></configuration>");
+            ApplicationConfiguration.AppSettingsConfiguration.Combine(new ApplicationSettingsConfiguration(file));
         }
 
         [Fact]

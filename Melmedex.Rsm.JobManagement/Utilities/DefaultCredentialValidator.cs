@@ -14,7 +14,7 @@ namespace Melmedex.Rsm.JobManagement.Utilities
     {
         public bool ValidateCredentials(string userName, SecureStringWrapper password, string clusterConfigName, string machineIdentifier)
         {
-            if (GeneralUtilities.NetworkUtilities.IsLocalMachine(machineIdentifier))
+            if (NetworkUtilities.IsLocalMachine(machineIdentifier))
             {
                 return true;
             }
