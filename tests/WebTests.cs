@@ -108,6 +108,12 @@ namespace Melmedex.Rsm.Tests
             Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.CacheCredentials("webuser", "secret", new JavaScriptSerializer().Serialize(new[] { "web" }))));
             Assert.Contains("web", Serializer.DeserializeWebResult<List<string>>(_f.Launcher.GetClusterConfigurations()).Data);
             Assert.Contains("opts=-l h_vmem=4G", Serializer.DeserializeWebResult<WebClusterConfiguration>(proxy.GetClusterConfiguration("web")).Data.NativeSettings);
+            // An update replaces the directory mappings: one removed from the web list is gone.
+            web.DirectoryMappings = new[] { "/old", "/kept" };
+            Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.AddOrUpdateClusterConfiguration(web.Serialize())));
+            web.DirectoryMappings = new[] { "/kept" };
+            Assert.Equal(ServiceCallOutcome.Success, Outcome(proxy.AddOrUpdateClusterConfiguration(web.Serialize())));
+            Assert.Equal(new[] { "/kept" }, Serializer.DeserializeWebResult<WebClusterConfiguration>(proxy.GetClusterConfiguration("web")).Data.DirectoryMappings);
             Assert.Equal("lq", Serializer.DeserializeWebResult<List<QueueInformation>>(_f.Launcher.GetQueues("local")).Data.Single().Name);
             var accounts = Serializer.DeserializeWebResult<GetCachedAccountsResult>(proxy.GetCachedAccounts()).Data.Accounts;
             Assert.Contains("web", accounts.Single(account => account.Name == "webuser").Destinations);

@@ -192,9 +192,9 @@ namespace Melmedex.Rsm.Web.Data.Results
             jmClusterConfig.UseSshForLinuxMpi = webCc.UseSshForLinuxMpi;
             jmClusterConfig.DeleteStagingDirectory = webCc.DeleteStagingDirectory;
             jmClusterConfig.NativeSubmitOptions = webCc.NativeSubmitOptions;
-            // Mappings are only added and the existing ones are not cleared first, unlike the
-            // native settings below, so a mapping that is already present is passed to
-            // AddDirectoryMapping again.
+            // The mappings are cleared first, like the native settings below, so the web list
+            // replaces them completely.
+            jmClusterConfig.ClearDirectoryMappings();
             foreach (var mapping in webCc.DirectoryMappings)
             {
                 jmClusterConfig.AddDirectoryMapping(mapping);
