@@ -113,7 +113,7 @@ namespace Melmedex.Rsm.Utilities.Remoting
             }
 
             var formatter = new BinaryServerFormatterSinkProvider();
-            formatter.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+            formatter.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
             var tcpChannel = new TcpChannel(channelSinkProperties, null, formatter);
             ChannelServices.RegisterChannel(tcpChannel, isSecure);
             var csd = tcpChannel.ChannelData as ChannelDataStore;
