@@ -3,12 +3,14 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Xml;
 using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Utilities.Communication;
 using Melmedex.Rsm.Utilities.Databases;
 using Melmedex.Rsm.Utilities.Logging;
+using Melmedex.Rsm.Utilities.Logon;
 using Melmedex.Rsm.Utilities.PythonUtils;
 using Melmedex.Rsm.Utilities.Remoting;
 using Xunit;
@@ -293,6 +295,19 @@ namespace Melmedex.Rsm.Tests
             Assert.Null(restored.GetPasswordEntry("nodeX"));
             restored.RemoveDestinationFromFirstMatch("nodeA", "alice");
             Assert.Equal(new[] { "nodeB", "nodeC" }, new PasswordManager(file).GetPasswordEntry("nodeC").Destinations);
+        }
+
+        [Fact]
+        public void CredentialToolGetsPasswordOnceAfterItsPrompt()
+        {
+            // The tool prompts, keeps running for several polls, then exits with the number of lines it was sent.
+            var setCredentials = typeof(WindowsLogon).GetMethod("SetCredentials", BindingFlags.NonPublic | BindingFlags.Instance);
+            using (var password = new SecureStringWrapper(false).FromChars("s3cret".ToCharArray()))
+            {
+                object exitCode = setCredentials.Invoke(new WindowsLogon(),
+                    new object[] { "/bin/sh", "-c 'echo password:; sleep 2; exit $(timeout 1 cat | wc -l)'", password, Path.GetTempPath() });
+                Assert.Equal(1, exitCode);
+            }
         }
 
         [Fact]

@@ -24,7 +24,8 @@ namespace Melmedex.Rsm.Utilities.Logon
 
         /// <summary>
         /// Counts password prompts seen in the credential tool's output. It goes from 0 to 1 on the
-        /// first line containing "password", and SetCredentials resets it to 0 for each tool run.
+        /// first line containing "password", to 2 once SetCredentials has entered the password, and
+        /// SetCredentials resets it to 0 for each tool run.
         /// </summary>
         private int _promptNumber;
         /// <summary>
@@ -355,7 +356,7 @@ namespace Melmedex.Rsm.Utilities.Logon
 
         /// <summary>
         /// Runs the tool as the logged-on user and polls every 250 ms. Once LogOutput has counted a
-        /// prompt, the password is entered. Returns the tool's exit code, or 1 if an exception was
+        /// prompt, the password is entered once. Returns the tool's exit code, or 1 if an exception was
         /// caught.
         /// </summary>
         private int SetCredentials(string application, string arguments, SecureStringWrapper password, string workingDirectory)
@@ -377,6 +378,7 @@ namespace Melmedex.Rsm.Utilities.Logon
                         // during entry reaches the log.
                         process.LogOutput -= LogOutput;
                         password.EnterPasswordAtPrompt(process);
+                        _promptNumber++;
                         process.LogOutput += LogOutput;
                     }
 
@@ -408,7 +410,7 @@ namespace Melmedex.Rsm.Utilities.Logon
 
         /// <summary>
         /// Empty lines are ignored. The first line containing lowercase "password" moves the prompt
-        /// count from 0 to 1, and later matches leave it at 1.
+        /// count from 0 to 1, and later matches leave it unchanged.
         /// </summary>
         private void LogOutput(string message, OutputSource source)
         {
