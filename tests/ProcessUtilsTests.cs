@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Melmedex.Rsm.Utilities.ProcessUtils;
 using Xunit;
 
@@ -52,6 +53,17 @@ namespace Melmedex.Rsm.Tests
                 Assert.Equal(-1, sleeper.ExitCode);
 
                 sleeper.Process.Kill();
+            }
+        }
+
+        [Fact]
+        public void AsyncPerformanceCounterLibrary_NegativeIdGivesRequestedCounterOfFirstInstance()
+        {
+            string instance = new PerformanceCounterCategory("Process").GetInstanceNames().First();
+            using (var counter = new AsyncPerformanceCounterLibrary().GetCounterByNameAndId(-1, instance, "Working Set"))
+            {
+                Assert.Equal("Working Set", counter.CounterName);
+                Assert.Equal(instance, counter.InstanceName);
             }
         }
     }

@@ -92,11 +92,11 @@ public class AsyncPerformanceCounterLibrary : MarshalByRefObject
                 if (matchingInstances.Length == 0)
                     return null;
 
-                // A negative processId skips the id match and returns the searchIdType counter of
+                // A negative processId skips the id match and returns the counterName counter of
                 // the first matching instance. The caller disposes it.
                 if (processId < 0)
                 {
-                    return new PerformanceCounter("Process", searchIdType, matchingInstances[0], true);
+                    return new PerformanceCounter("Process", counterName, matchingInstances[0], true);
                 }
 
                 PerformanceCounter pc;

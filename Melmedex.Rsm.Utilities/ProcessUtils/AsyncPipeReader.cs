@@ -272,7 +272,7 @@ internal class AsyncPipeReader : IDisposable
             {
                 foreach (var item in messageQueue)
                 {
-                    userCallBack((string) item, OutputSource.StdOut);
+                    userCallBack((string) item, messageQueue == stderrQueue ? OutputSource.StdErr : OutputSource.StdOut);
                 }
             }
 
