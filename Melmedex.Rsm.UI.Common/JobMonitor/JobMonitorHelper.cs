@@ -104,15 +104,15 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
 
 		internal static bool CanActAsJobOwner(JobViewItemTag tag, DispatcherInformation dispInfo)
 		{
-			// An owner of "???\???" is treated as owned by anyone, and when dispInfo is not null,
-			// everyone passes this check.
+			// An owner of "???\???" is treated as owned by anyone; a job of another user is
+			// refused, with or without dispInfo.
 			if (IsOwner(tag.Owner) || tag.Owner.Equals("???\\???", StringComparison.OrdinalIgnoreCase))
 				return true;
 
 			if (dispInfo == null)
 				return false;
 
-			return true;
+			return false;
 		}
   
 		internal static bool IsOwner(string ownerName)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Melmedex.Rsm.Client.Core;
 using Melmedex.Rsm.Utilities.Locale;
 using System.Threading;
@@ -199,9 +200,9 @@ namespace Melmedex.Rsm.UI.Common.JobMonitor
 			                                                   MessageBoxButtons.YesNo);
 			if (result == DialogResult.Yes)
 			{
-				// All selected jobs are released in one request, without the per-job checks
-				// RemoveSelectedJob makes.
-				AsyncJobActionTracker.InvokeAsyncJobAction(SelectedJobTags(), AsyncJobAction.HardRelease);
+				// The selected jobs the user may act on as owner are released in one request,
+				// without the other per-job checks RemoveSelectedJob makes.
+				AsyncJobActionTracker.InvokeAsyncJobAction(SelectedJobTags().Where(tag => JobMonitorHelper.CanActAsJobOwner(tag, JobProperties.GetSelectedNodeTagDispatcherInformation())), AsyncJobAction.HardRelease);
 			}
 			// Runs whether or not the user confirmed.
 			UpdateListViewFromJobs();
