@@ -41,11 +41,12 @@ namespace Melmedex.Rsm.UI.Common
 
     public void SetEnabled(bool enabled)
     {
-      // Skipping an unchanged state keeps the colours from being reapplied needlessly.
+      // The colours are always set, so a button that starts enabled shows them too; only an
+      // unchanged Enabled is skipped.
+      SetColor(enabled);
       if (Enabled == enabled)
         return;
 
-      SetColor(enabled);
       Enabled = enabled;
     }
 

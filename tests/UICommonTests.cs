@@ -3,8 +3,14 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Threading;
+using Melmedex.Rsm.ManagementUtilities;
 using Melmedex.Rsm.UI.Common;
+using Melmedex.Rsm.UI.Common.ClusterConfig;
+using Melmedex.Rsm.UI.Common.JobMonitor;
+using Melmedex.Rsm.UI.Common.Panels;
+using Melmedex.Rsm.Utilities;
 using Melmedex.Rsm.Utilities.Logging;
 using Melmedex.UI.Toolkit;
 using Xunit;
@@ -133,6 +139,69 @@ namespace Melmedex.Rsm.Tests
             cache.AppendLogMessages(new ReadOnlyCollection<ILogMessage>(Messages(2)), "job1");
             Assert.Equal(5, cache.LogCount);
             Assert.Equal(new[] { "m0", "m1", "m2", "m0", "m1" }, cache.LogMessages.Select(m => m.Message));
+        }
+
+        // With dispatcher information, another user's job can be neither removed nor cancelled; the
+        // user's own running job can be cancelled.
+        [Fact]
+        public void OnlyTheOwnerMayRemoveOrCancelAJob()
+        {
+            var job = (JobViewItemTag)FormatterServices.GetUninitializedObject(typeof(JobViewItemTag));
+            job.Owner = "someoneelse";
+            job.Status = JobState.Finished;
+            var dispatcher = new DispatcherInformation("cluster");
+            Assert.False(JobMonitorHelper.CanDeleteJob(job, dispatcher));
+            job.Status = JobState.Running;
+            string message;
+            Assert.False(JobMonitorHelper.CanCancelJob(job, out message, dispatcher));
+            Assert.Equal("Job can only be cancelled by its owner.", message);
+            job.Owner = Environment.UserName;
+            Assert.True(JobMonitorHelper.CanCancelJob(job, out message, dispatcher));
+        }
+
+        // A new attention button, enabled from the start, shows the attention colours once enabled.
+        [Fact]
+        public void EnabledAttentionButtonShowsTheAttentionColours()
+        {
+            Application.Initialize();
+            var button = new AttentionButton("Apply");
+            button.SetEnabled(true);
+            Assert.Equal(new[] { 0, 0, 255 }, new[] { button.BackColor.Red, button.BackColor.Green, button.BackColor.Blue });
+        }
+
+        // A configuration of a type the proxy's list leaves out (None, TORQUE) keeps its type when the
+        // proxy commits it.
+        [Theory]
+        [InlineData(ClusterType.None)]
+        [InlineData(ClusterType.TORQUE)]
+        [InlineData(ClusterType.ARC)]
+        public void ProxyCommitKeepsTheClusterType(ClusterType type)
+        {
+            var config = new ClusterConfiguration("proxytype") { SubmitHost = "localhost", ClusterType = type };
+            var proxy = new ClusterConfigurationProxy(new ClusterConfigurationInformation(config));
+            proxy.CommitToClusterConfig();
+            Assert.Equal(type, proxy.ClusterType);
+        }
+
+        // A destination ticked for an account that the credential cache cannot update shows unticked again,
+        // as the cache holds it.
+        [Fact]
+        public void DestinationTickThatTheCacheRefusesIsUndone()
+        {
+            UICoreTests.ConfigWindow.Hide();
+            var panel = new DestinationCheckedListPanel();
+            var list = (CheckedListBox)UICoreTests.Field(panel, "_destinationCheckedListBox");
+            Assert.NotEqual(0, list.Items.Count);
+            var window = new Window { Text = "destinations", Size = new Melmedex.UI.Toolkit.Drawing.Size(300, 300) };
+            window.SetControl(panel.Panel);
+            window.Show();
+            Application.ProcessEvents();
+            panel.SetSelectedAccount(Guid.NewGuid(), "nobody");
+            list.SetItemCheckState(0, CheckState.Checked);
+            for (int i = 0; i < 10; i++) { Application.ProcessEvents(); Thread.Sleep(50); }
+            CheckState shown = list.GetItemCheckedState(0);
+            window.Close();
+            Assert.Equal(CheckState.Unchecked, shown);
         }
     }
 }

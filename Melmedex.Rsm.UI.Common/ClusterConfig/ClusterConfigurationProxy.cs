@@ -767,8 +767,8 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
 
         private void DetermineClusterIndexFromType()
         {
-            // Unknown cluster types fall through to 6, the Plugin index, so the round trip through
-            // ConvertToClusterType may change the type.
+            // A new configuration (Undefined) starts at 6, ARC; other cluster types take the index
+            // that ConvertToClusterType turns back into them, or 0 (None) when there is none.
             ClusterIndex = 0;
             switch (ClusterType)
             {
@@ -800,8 +800,11 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
                     ClusterIndex = 7;
                     EnableCustomCluster = true;
                     break;
-                default:
+                case ClusterType.Undefined:
                     ClusterIndex = 6;
+                    break;
+                default:
+                    ClusterIndex = Enumerable.Range(ClusterTypes.NONE, ClusterTypes.LastType + 1).FirstOrDefault(index => ClusterTypes.ConvertToClusterType(index) == ClusterType);
                     break;
             }
         }

@@ -220,10 +220,10 @@ namespace Melmedex.Rsm.UI.Common.Panels
         }
 
         /// <summary>
-        /// Replaces the account's whole destination list with _associatedDestinations; failures are
-        /// only logged and the check boxes keep their new state.
+        /// Replaces the account's whole destination list with _associatedDestinations; on a failure
+        /// it is logged, the check boxes are reloaded from the cache and false is returned.
         /// </summary>
-        void UpdateSelectedAccountDestinations()
+        bool UpdateSelectedAccountDestinations()
         {
             string waitMessage = Message.Format("Updating destinations for User Name '{0}", _selectedUserName);
             using (var statusBarMsg = StatusBarManager.AddMessage("Credentials_UpdateSelectedAccountDestinations", waitMessage, true))
@@ -232,12 +232,15 @@ namespace Melmedex.Rsm.UI.Common.Panels
                 {
                     IAdvancedCredentialCache cache = CredentialCacheFactory.GetCredentialCache();
                     cache.ModifyDestinationList(_selectedAccountId, _associatedDestinations);
+                    return true;
                 }
                 catch (Exception e)
                 {
                     Console.WriteLine("Updating destinations failed: " + e.Message);
                 }
             }
+            UpdateCheckStates();
+            return false;
         }
 
         /// <summary>
@@ -291,17 +294,15 @@ namespace Melmedex.Rsm.UI.Common.Panels
             // conflict.
             _associatedDestinations.AddRange(_destinationCheckedListBox.Items.Select(item => item.Text));
 
-            UpdateSelectedAccountDestinations();
-
-            UpdateAllCheckStates(Melmedex.UI.Toolkit.CheckState.Checked);
+            if (UpdateSelectedAccountDestinations())
+                UpdateAllCheckStates(Melmedex.UI.Toolkit.CheckState.Checked);
         }
 
         void UnselectAll()
         {
             _associatedDestinations.Clear();
-            UpdateSelectedAccountDestinations();
-
-            UpdateAllCheckStates(Melmedex.UI.Toolkit.CheckState.Unchecked);
+            if (UpdateSelectedAccountDestinations())
+                UpdateAllCheckStates(Melmedex.UI.Toolkit.CheckState.Unchecked);
         }
 
         void UpdateAllCheckStates(Melmedex.UI.Toolkit.CheckState checkState)
