@@ -216,6 +216,16 @@ namespace Melmedex.Rsm.Tests
             Assert.Null(JobManagementSettingsProxy.TimeSpanAsLocalizedString("-01:00:00"));
             Assert.Null(JobManagementSettingsProxy.TimeSpanAsLocalizedString("soon"));
         }
+
+        // A wizard page made with a title and a subtitle shows both in its header.
+        [Fact]
+        public void WizardPageHeaderShowsItsTitleAndSubtitle()
+        {
+            Application.Initialize();
+            var page = new Melmedex.Rsm.UI.Core.Panels.WizardPage(new Melmedex.Rsm.UI.Core.Panels.WizardPanel(), "Page title", "Page subtitle");
+            var header = (System.Windows.Forms.Control)Field(page.PageHeader, "Native");
+            Assert.Equal(new[] { "Page title", "Page subtitle" }, header.Controls.Cast<System.Windows.Forms.Control>().Select(c => c.Text).OrderBy(t => t.Length));
+        }
     }
 
     // A finished job of a local queue (set up as ClientTests does) saved through the job report dialog:

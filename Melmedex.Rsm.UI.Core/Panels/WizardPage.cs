@@ -212,9 +212,10 @@ namespace Melmedex.Rsm.UI.Core.Panels
 
             int numberOfLines = 2;
 
+            Label lbl2 = null;
             if (SubTitle != null)
             {
-                Label lbl2 = new Label(SubTitle);
+                lbl2 = new Label(SubTitle);
                 sz = Graphics.MeasureStringWithNonspecificGraphics(SubTitle, lbl2.Font);
 
                 subtitleWidth = (int)sz.Width + 70;
@@ -256,6 +257,18 @@ namespace Melmedex.Rsm.UI.Core.Panels
             layout.Columns.Add(TableLayoutSizeType.Percent, 100);
             layout.Columns.Add(TableLayoutSizeType.Percent, 100);
             layout.Columns.Add(TableLayoutSizeType.Percent, 100);
+
+            // Rows: a gap, the title, a gap, the subtitle, a gap; each label spans the three columns.
+            layout.Rows.Add(TableLayoutSizeType.Absolute, verticalPaddingBetweenLines);
+            layout.Rows.Add(TableLayoutSizeType.Absolute, titleHeight);
+            layout.Rows.Add(TableLayoutSizeType.Absolute, verticalPaddingBetweenLines);
+            layout.Rows.Add(TableLayoutSizeType.Absolute, subtitleHeight);
+            layout.Rows.Add(TableLayoutSizeType.Absolute, verticalPaddingBetweenLines);
+            layout.Controls.Add(lbl, 1, 0, 1, 3);
+            if (lbl2 != null)
+            {
+                layout.Controls.Add(lbl2, 3, 0, 1, 3);
+            }
 
             _pageHeader = layout;
         }
