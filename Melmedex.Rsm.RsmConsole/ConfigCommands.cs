@@ -668,9 +668,8 @@ namespace Melmedex.Rsm.RsmConsole
 
             if (String.IsNullOrEmpty(csName))
             {
-                // With no -name, the configuration is named after the submit host; "localhost" by
-                // default.
-                csName = submitHost;
+                // With no -name, the configuration is named after the cluster type option, as typed.
+                csName = clusterTypeArg;
             }
 
             // Cloud types need only a name and an http(s) URL, so the platform, queue and transfer

@@ -94,6 +94,9 @@ namespace Melmedex.Rsm.Tests
             list = Rsm("config list");
             Assert.DoesNotContain("mycluster", list.output);
             Assert.Contains("Local [localhost, local]", list.output);
+            // With no -name, the configuration takes the cluster type's name and leaves localhost as it is.
+            Assert.Contains("normal [LSF, normal]", Rsm("config create LSF -cq normal -p lin").output);
+            Assert.Contains("Local [localhost, local]", Rsm("config list").output);
         }
 
         [Fact]
