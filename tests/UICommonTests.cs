@@ -183,6 +183,20 @@ namespace Melmedex.Rsm.Tests
             Assert.Equal(type, proxy.ClusterType);
         }
 
+        // A stored External transfer without the external protocol shows as RSM transfer; commit keeps it so, with its
+        // staging directory.
+        [Fact]
+        public void ProxyCommitStoresTheShownFileTransferOption()
+        {
+            var config = new ClusterConfiguration("proxytransfer") { SubmitHost = "127.0.0.1", FileTransferOption = FileTransferOption.External, StagingDirectory = "/stage" };
+            var proxy = new ClusterConfigurationProxy(new ClusterConfigurationInformation(config));
+            Assert.Equal(FileTransferOption.NativeRsm, proxy.FileTransferOption);
+            proxy.CommitToClusterConfig();
+            config = proxy.ClusterConfigurationInfo.ClusterConfiguration;
+            Assert.Equal(FileTransferOption.NativeRsm, config.FileTransferOption);
+            Assert.Equal("/stage", config.StagingDirectory);
+        }
+
         // A destination ticked for an account that the credential cache cannot update shows unticked again,
         // as the cache holds it.
         [Fact]

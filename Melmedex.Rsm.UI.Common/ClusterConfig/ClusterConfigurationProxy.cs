@@ -663,6 +663,8 @@ namespace Melmedex.Rsm.UI.Common.ClusterConfig
 
         private void PostprocessFileTransferOption(ClusterConfiguration config)
         {
+            // The option is stored as shown: External without the external protocol is NativeRsm.
+            config.FileTransferOption = FileTransferOption;
             bool hasStagingDir = config.FileTransferOption == FileTransferOption.NativeRsm ||
                                  config.FileTransferOption == FileTransferOption.NativeOS;
 
