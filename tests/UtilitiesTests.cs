@@ -227,6 +227,8 @@ namespace Melmedex.Rsm.Tests
                     Assert.True(thread.Join(10000));
                 }
             }
+            // A stopped watcher no longer listens: a late connection would reach a callback after Dispose.
+            Assert.Throws<SocketException>(() => new TcpClient().Connect("127.0.0.1", handler.Port));
         }
 
         public class TestHostController : MarshalByRefObject, IHostController

@@ -202,6 +202,11 @@ namespace Melmedex.Rsm.Utilities.Communication
                WaitHandle.WaitAny(waitHandles);
             }
 
+            // Closing the listener ends the pending accept; once its callback has set the event, none is left to use
+            // the event after Dispose.
+            listener.Close();
+            _asyncConnectionEstablished.WaitOne(5000);
+
             if (_encryptionUpdateThread != null)
                _encryptionUpdateThread.Join(5000);
          }
@@ -235,6 +240,11 @@ namespace Melmedex.Rsm.Utilities.Communication
             catch (IOException ex)
             {
                LogService.Warn("There was an exception handling the NetworkStream connection and it was dropped: " + ex.ToFullStackTrace());
+               return;
+            }
+            catch (ObjectDisposedException)
+            {
+               // The listener was closed when the watcher stopped.
                return;
             }
             catch (NullReferenceException ex)
