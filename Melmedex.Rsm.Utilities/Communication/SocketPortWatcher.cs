@@ -28,6 +28,7 @@ namespace Melmedex.Rsm.Utilities.Communication
       private static readonly X509Certificate ServerCertificate;
       private string _storeName;
       private string _lastStoreName;
+      private static readonly object AcceptLock = new object();
 
       static SocketPortWatcher()
       {
@@ -187,7 +188,10 @@ namespace Melmedex.Rsm.Utilities.Communication
                _asyncConnectionEstablished.Reset();
                try
                {
-                  listener.BeginAccept(asyncResult => HandleConnection(asyncResult, interactionObject, operationHandler), listener);
+                  // One watcher at a time: the master's two watchers' first accepts at once, while a key pair is made,
+                  // can deadlock Mono's first I/O selector set-up.
+                  lock (AcceptLock)
+                     listener.BeginAccept(asyncResult => HandleConnection(asyncResult, interactionObject, operationHandler), listener);
                }
                catch (SocketException ex)
                {
